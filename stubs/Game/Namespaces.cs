@@ -1,0 +1,2 @@
+// Stand-in for the game's assembly: placeholder until its classes are written.
+internal static class GameAssembly { }
