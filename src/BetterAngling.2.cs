@@ -235,10 +235,10 @@ namespace BetterAngling
                     Played[i]++;
                     continue;
                 }
-                // Channel 4 (the struggle key) plays the Impact cue. Channel 2 (the impact key)
-                // switches between Hurt and HurtAlt on the parity of the synced hit count, so
+                // Channel 4 (the struggle key) plays the Struggle cue. Channel 2 (the impact key)
+                // switches between ImpactA and ImpactB on the parity of the synced hit count, so
                 // every client picks the same variant for a given hit.
-                SquidSound cue = i == 5 ? SquidSound.CrushingGrip : i == 4 ? SquidSound.Impact : i == 3 ? SquidSound.Retreat : i == 1 ? SquidSound.AttackWarning : i == 0 ? SquidSound.Engage : zdo.GetInt("BA_squid_hitCount") % 2 == 1 ? SquidSound.Hurt : SquidSound.HurtAlt;
+                SquidSound cue = i == 5 ? SquidSound.CrushingGrip : i == 4 ? SquidSound.Struggle : i == 3 ? SquidSound.Retreat : i == 1 ? SquidSound.ArmSweep : i == 0 ? SquidSound.Engage : zdo.GetInt("BA_squid_hitCount") % 2 == 1 ? SquidSound.ImpactA : SquidSound.ImpactB;
                 Vector3 point = i == 2 ? zdo.GetVec3(ImpactPointKey, transform.position) : _creature.SquidModelPoint(new Vector3(0f, .1f, 2.6f));
                 Play(i, cue, point, stamp);
             }
@@ -269,7 +269,7 @@ namespace BetterAngling
         static bool Prefix(Character __instance)
         {
             MarineCreature m = __instance.GetComponent<MarineCreature>();
-            if (m?.Kind != MarineCreatureKind.ColossalSquid || m.Data == null || !m.View.IsOwner() || __instance.GetHealth() > 0f) return true;
+            if (m?.Kind != MarineKind.Squid || m.Data == null || !m.View.IsOwner() || __instance.GetHealth() > 0f) return true;
             ZDO zdo = m.Data; long now = ZNet.instance.GetTime().Ticks;
             long start = zdo.GetLong("BA_squid_death", 0L);
             // The death start is stamped only on the first call. Clearing the attack stamp ends

@@ -26,7 +26,6 @@ internal enum SquidSound {Engage,ArmSweep,ImpactA,ImpactB,Retreat,Struggle,Crush
 internal enum SquidStage {Roam,Dive,Cross,Rise,Surface,Retreat,Cooldown,Approach,Turn,Grip}
 internal enum VoyageStatus {Sailing,Admission,Interrupted,Finished}
 internal enum WhaleAttack {Ram,Tail,Bite,Breach}
-internal enum WhaleSound {Awareness,Charge,TailLift,JawOpen,RamImpact,TailImpact,BiteImpact,Breath,Dive,Hurt,Struggle,BreachImpact,HullGroan,WoundCry}
 internal enum WhaleStage {Cruise,Surface,Dive,Stalk,Attack,Recovery,Withdraw}
 /// <summary>
 /// Character.cs passes the current move to MobyRealmRules.Weakness to scale incoming damage.

@@ -306,7 +306,7 @@ namespace BetterAngling
             if (BoardingPhase(data)) return Mathf.Max(1f, MobyRealmRules.BoardingRemaining(MobyBoarding.StabCount(data), MobyBoarding.CrewScale(data)));
             return Phase(data) == 1 ? 19500f : 9000f;
         }
-        internal static bool Active(ZDO data) => Record(data)?.Phase == HuntPhase.Arena && (Record(data) == null || Record(data).Combat != HuntCombat.Parley);
+        internal static bool Active(ZDO data) => Record(data)?.Phase == HuntPhase.Arena && (Record(data) == null || Record(data).Combat != HuntCombat.Waiting);
         internal static bool LocalMember(ZDO data) => EternalHunt.Instance?.Recovery?.Id == Id(data) && EternalHunt.Instance.Recovery.Stage == "arena";
         internal static Ship Ship(string id)
         {
@@ -360,7 +360,7 @@ namespace BetterAngling
             var record = Record(data);
             // The 0.1 margin catches health clamped exactly onto the floor. If the checkpoint
             // throws, the phase stays put; health is still at the floor, so the next tick retries.
-            if (record.Combat < HuntCombat.Boarding && boss.Character.GetHealth() <= Floor(data) + 0.1f)
+            if (record.Combat < HuntCombat.BoardingReady && boss.Character.GetHealth() <= Floor(data) + 0.1f)
             {
                 try { EternalHunt.Instance.State.AdvanceCombat(record.Id, record.Combat + 1); }
                 catch (Exception e) { Debug.LogWarning("[ETERNAL HUNT] Phase checkpoint deferred: " + e.Message); return false; }
@@ -416,7 +416,7 @@ namespace BetterAngling
                         if (z != null && !interest.Contains(z) && EternalHunt.Instance.IsCrew(h.Id, player)) interest.Add(z);
                     }
                     if (h.Phase != HuntPhase.Arena) continue;
-                    ZDO ship = h.Finale?.ShipDoomed == true ? null : EternalHuntCombat.Actor(h.Id, true), boss = h.Combat == HuntCombat.Parley ? null : EternalHuntCombat.Actor(h.Id, false);
+                    ZDO ship = h.Finale?.ShipDoomed == true ? null : EternalHuntCombat.Actor(h.Id, true), boss = h.Combat == HuntCombat.Waiting ? null : EternalHuntCombat.Actor(h.Id, false);
                     if (ship != null) interest.Add(ship);
                     if (boss != null) interest.Add(boss);
                     foreach (var peer in ZNet.instance.GetPlayerList()) KeepCrew(peer.m_characterID);
@@ -468,7 +468,7 @@ namespace BetterAngling
             EternalHuntState state = EternalHunt.Instance?.State;
             string id = z.GetString(EternalHuntArena.ShipTag, "");
             HuntRecord record = state?.Find(id);
-            if (record?.Pequod == true && record.Phase == HuntPhase.Arena && record.Combat != HuntCombat.Parley && record.Finale == null && __instance.m_nview.IsOwner())
+            if (record?.Pequod == true && record.Phase == HuntPhase.Arena && record.Combat != HuntCombat.Waiting && record.Finale == null && __instance.m_nview.IsOwner())
             {
                 if (float.IsNaN(damage) || float.IsInfinity(damage) || damage <= 0f) { damage = 0f; return; }
                 // Non-lethal damage passes through. Lethal damage records a wreck and returns the

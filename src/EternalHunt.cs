@@ -6,6 +6,7 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
+using Jotunn.Configs;
 using Newtonsoft.Json;
 using UnityEngine;
 
@@ -391,7 +392,7 @@ namespace BetterAngling
                     else
                     {
                         if (!h.Wrecked) EternalHuntArena.EnsureShip(h.Id);
-                        if (h.Pequod && h.Combat == HuntCombat.Prelude && h.Crew.All(c => c.Arrived) && State.AdvanceCombat(h.Id, HuntCombat.Leviathan))
+                        if (h.Pequod && h.Combat == HuntCombat.Waiting && h.Crew.All(c => c.Arrived) && State.AdvanceCombat(h.Id, HuntCombat.Leviathan))
                             EternalHuntCombat.Spawn(h.Id);
                     }
                 }

@@ -29,9 +29,9 @@ namespace BetterAngling
                 // Only Pequod hunts store a return point. It must be finite and no higher than
                 // 100.
                 if (h.Pequod && new[] { h.ShipX, h.ShipY, h.ShipZ, h.ShipYaw }.Any(v => float.IsNaN(v) || float.IsInfinity(v) || h.ShipY > 100f)) throw new InvalidOperationException("Invalid Pequod return point.");
-                if (h.Phase == HuntPhase.Reception || h.Phase == HuntPhase.Arena) arenas++;
+                if (h.Phase == HuntPhase.Preparing || h.Phase == HuntPhase.Arena) arenas++;
                 if (h.Phase == HuntPhase.Arena && h.Crew.Any(c => !c.Prepared)) throw new InvalidOperationException("Entry barrier was not met.");
-                if (h.Combat != HuntCombat.None && (h.Phase == HuntPhase.Reception || h.Crew.Any(c => !c.Arrived))) throw new InvalidOperationException("Combat arrival barrier was not met.");
+                if (h.Combat != HuntCombat.Waiting && (h.Phase == HuntPhase.Preparing || h.Crew.Any(c => !c.Arrived))) throw new InvalidOperationException("Combat arrival barrier was not met.");
                 if (h.Phase == HuntPhase.Closed && h.Crew.Any(c => !c.Returned)) throw new InvalidOperationException("Unacknowledged return.");
                 ValidateBoarding(h); ValidateFinale(h);
                 // Only sailors who have not returned count. A sailor may have at most one open
@@ -56,9 +56,9 @@ namespace BetterAngling
         internal string Begin(IEnumerable<string> crew, long sourceUser, uint sourceId, long utc, bool pequod = false, float x = 0, float y = 0, float z = 0, float yaw = 0, string voyageId = null)
         {
             var keys = crew.ToArray();
-            // Only one hunt may hold Reception or Arena. No sailor may already have an unreturned
+            // Only one hunt may hold Preparing or Arena. No sailor may already have an unreturned
             // hunt.
-            if (keys.Length == 0 || keys.Length > 32 || keys.Distinct().Count() != keys.Length || keys.Any(k => Pending(k) != null) || Ledger.Hunts.Any(h => h.Phase == HuntPhase.Reception || h.Phase == HuntPhase.Arena)) throw new InvalidOperationException("The crew or arena already has an unfinished passage.");
+            if (keys.Length == 0 || keys.Length > 32 || keys.Distinct().Count() != keys.Length || keys.Any(k => Pending(k) != null) || Ledger.Hunts.Any(h => h.Phase == HuntPhase.Preparing || h.Phase == HuntPhase.Arena)) throw new InvalidOperationException("The crew or arena already has an unfinished passage.");
             var id = Guid.NewGuid().ToString("N");
             if (voyageId != null)
             {
@@ -84,11 +84,11 @@ namespace BetterAngling
                 return true;
             }
             if (c == null || h.Phase != phase) return false;
-            if (phase == HuntPhase.Reception && c.Prepared || phase == HuntPhase.Arena && c.Arrived || phase == HuntPhase.Returning && c.Returned) return true;
+            if (phase == HuntPhase.Preparing && c.Prepared || phase == HuntPhase.Arena && c.Arrived || phase == HuntPhase.Returning && c.Returned) return true;
             // Closed is reached through the last return, never acknowledged directly.
             if (phase == HuntPhase.Closed) return false;
             // The last sailor to acknowledge return closes the hunt.
-            Commit(l => { var r = l.Hunts.First(x => x.Id == id); var row = r.Crew.First(x => x.Key == key); if (phase == HuntPhase.Reception) row.Prepared = true; if (phase == HuntPhase.Arena) row.Arrived = true; if (phase == HuntPhase.Returning) { row.Returned = true; if (r.Crew.All(x => x.Returned)) r.Phase = HuntPhase.Closed; } });
+            Commit(l => { var r = l.Hunts.First(x => x.Id == id); var row = r.Crew.First(x => x.Key == key); if (phase == HuntPhase.Preparing) row.Prepared = true; if (phase == HuntPhase.Arena) row.Arrived = true; if (phase == HuntPhase.Returning) { row.Returned = true; if (r.Crew.All(x => x.Returned)) r.Phase = HuntPhase.Closed; } });
             return true;
         }
 
@@ -96,7 +96,7 @@ namespace BetterAngling
         {
             // A wreck applies only to Pequod hunts in combat before the finale. Repeats return
             // true.
-            var h = Find(id); if (h?.Phase != HuntPhase.Arena || !h.Pequod || h.Combat == HuntCombat.None || h.Finale != null) return false;
+            var h = Find(id); if (h?.Phase != HuntPhase.Arena || !h.Pequod || h.Combat == HuntCombat.Waiting || h.Finale != null) return false;
             if (!h.Wrecked) Commit(l => l.Hunts.First(x => x.Id == id).Wrecked = true); return true;
         }
 
@@ -110,7 +110,7 @@ namespace BetterAngling
 
         internal bool Enter(string id)
         {
-            var h = Find(id); if (h?.Phase != HuntPhase.Reception || h.Crew.Any(c => !c.Prepared)) return false;
+            var h = Find(id); if (h?.Phase != HuntPhase.Preparing || h.Crew.Any(c => !c.Prepared)) return false;
             Commit(l => l.Hunts.First(x => x.Id == id).Phase = HuntPhase.Arena); return true;
         }
 
@@ -131,10 +131,10 @@ namespace BetterAngling
         }
         internal void RecoverInterrupted()
         {
-            if (!Ledger.Hunts.Any(h => h.Phase == HuntPhase.Reception || h.Phase == HuntPhase.Arena)) return;
+            if (!Ledger.Hunts.Any(h => h.Phase == HuntPhase.Preparing || h.Phase == HuntPhase.Arena)) return;
             // A hunt whose ship was already doomed counts as completed. Any other hunt in
-            // Reception or Arena is sent back to Returning. Both happen in one commit.
-            Commit(l => { foreach (var h in l.Hunts.Where(h => h.Phase == HuntPhase.Reception || h.Phase == HuntPhase.Arena)) if (h.Finale?.ShipDoomed == true) Finish(l, h); else { h.Phase = HuntPhase.Returning; h.Reason = "The interrupted passage returns its crew safely."; } });
+            // Preparing or Arena is sent back to Returning. Both happen in one commit.
+            Commit(l => { foreach (var h in l.Hunts.Where(h => h.Phase == HuntPhase.Preparing || h.Phase == HuntPhase.Arena)) if (h.Finale?.ShipDoomed == true) Finish(l, h); else { h.Phase = HuntPhase.Returning; h.Reason = "The interrupted passage returns its crew safely."; } });
         }
 
         /// <summary>
@@ -227,7 +227,7 @@ namespace BetterAngling
             var f = h.Finale; if (f == null) return;
             // Receipts exist only after completion. Completion requires a doomed ship and a phase
             // past Arena.
-            if (!Clock(f.Began) || h.Boarding?.FinaleReady != true || f.Eligible == null || f.Receipts == null || f.Eligible.Count == 0 || f.Eligible.Distinct().Count() != f.Eligible.Count || f.Eligible.Any(k => !h.Crew.Any(c => c.Key == k && c.Arrived)) || f.Receipts.Distinct().Count() != f.Receipts.Count || f.Receipts.Any(k => !f.Eligible.Contains(k)) || (f.Completed && (!f.ShipDoomed || h.Phase == HuntPhase.Arena || h.Phase == HuntPhase.Reception)) || (!f.Completed && f.Receipts.Count != 0)) throw new InvalidOperationException("Invalid Eternal Hunt ending checkpoint.");
+            if (!Clock(f.Began) || h.Boarding?.FinaleReady != true || f.Eligible == null || f.Receipts == null || f.Eligible.Count == 0 || f.Eligible.Distinct().Count() != f.Eligible.Count || f.Eligible.Any(k => !h.Crew.Any(c => c.Key == k && c.Arrived)) || f.Receipts.Distinct().Count() != f.Receipts.Count || f.Receipts.Any(k => !f.Eligible.Contains(k)) || (f.Completed && (!f.ShipDoomed || h.Phase == HuntPhase.Arena || h.Phase == HuntPhase.Preparing)) || (!f.Completed && f.Receipts.Count != 0)) throw new InvalidOperationException("Invalid Eternal Hunt ending checkpoint.");
         }
         internal static void ValidateStory(HuntLedger l)
         {
@@ -269,7 +269,7 @@ namespace BetterAngling
         {
             // The captain needs the Tooth clue and each sailor needs Rumor. Failure returns null
             // rather than throwing.
-            var keys = crew.ToList(); if (Clue(captain) < HuntClue.Tooth || keys.Any(k => Clue(k) < HuntClue.Rumor || Sailing(k) != null || Pending(k) != null) || Ledger.Voyages.Any(v => v.ShipUser == user && v.ShipId == ship && (v.Status == VoyageStatus.Sailing || v.Status == VoyageStatus.Admission))) return null;
+            var keys = crew.ToList(); if (Clue(captain) < HuntClue.Harpoon || keys.Any(k => Clue(k) < HuntClue.Warning || Sailing(k) != null || Pending(k) != null) || Ledger.Voyages.Any(v => v.ShipUser == user && v.ShipId == ship && (v.Status == VoyageStatus.Sailing || v.Status == VoyageStatus.Admission))) return null;
             var id = Guid.NewGuid().ToString("N"); Commit(l => l.Voyages.Add(new HuntVoyage { Id = id, Captain = captain, Crew = keys, ShipUser = user, ShipId = ship, SecondsPerDay = seconds, Stage = Pursuit.Sighting })); return id;
         }
         internal bool Sail(string id, double elapsed, bool allAboardAndAtSea)
@@ -309,7 +309,7 @@ namespace BetterAngling
             // An admitted voyage answers true only for the hunt it was admitted to.
             var v = Voyage(id); if (v?.Status == VoyageStatus.Admission) return v.HuntId == hunt;
             if (v?.Status != VoyageStatus.Sailing || v.Stage != Pursuit.FinalTow) return false;
-            var h = Find(hunt); if (h?.Phase != HuntPhase.Reception) return false;
+            var h = Find(hunt); if (h?.Phase != HuntPhase.Preparing) return false;
             Commit(l => { var r = l.Voyages.First(x => x.Id == id); r.HuntId = hunt; r.Status = VoyageStatus.Admission; }); return true;
         }
         /// <summary>

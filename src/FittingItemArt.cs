@@ -75,7 +75,7 @@ namespace BetterAngling
             if (relicTier > 0) {
                 root.layer = prefab.layer;
                 HuntRelicArt.Build(root.transform,
-                    NetCatalog.Model(relicTier, prefab.name == "BA_SalvageTrawl"));
+                    NetCatalog.Model(relicTier, prefab.name == "BA_SalvageTrawl", true), Vector3.zero);
                 return;
             }
             GameObject viking = PrefabManager.Cache.GetPrefab<GameObject>("VikingShip");

@@ -17,9 +17,9 @@ namespace BetterAngling
 
         internal void Update(HeavySeaFishing rod, bool visible)
         {
-            // A missing rod or a hidden gauge is treated as Idle, so rod is non-null past this
+            // A missing rod or a hidden gauge is treated as None, so rod is non-null past this
             // check.
-            HeavyRodCue cue = visible && rod != null ? rod.Cue : HeavyRodCue.Idle;
+            HeavyRodCue cue = visible && rod != null ? rod.Cue : HeavyRodCue.None;
             if (cue != HeavyRodCue.Reel && cue != HeavyRodCue.Struggling)
             {
                 Hide();

@@ -22,7 +22,7 @@ internal static class HeavyRodRules
     private const int PointsPerSecond = 3;
 
     /// Whether a run is under way this many ticks after the bite, and the ticks spent in runs so far.
-    internal static (bool Reeling, long Reeled) FightClock(long sinceBite)
+    internal static (bool running, long Reeled) FightClock(long sinceBite)
     {
         if (sinceBite < 0) return (false, 0);
         long reeling = 0;

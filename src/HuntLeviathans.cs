@@ -26,7 +26,7 @@ internal static class HuntLeviathans
     {
         var voyage = HuntStory.Instance?.Local.Voyage;
         var player = Player.m_localPlayer;
-        if (voyage is not { Status: HuntVoyageStatus.Active } || player == null) return;
+        if (voyage is not { Status: VoyageStatus.Sailing } || player == null) return;
         var ship = ZDOMan.instance.GetZDO(new ZDOID(voyage.ShipUser, voyage.ShipId));
         // Applies only while the local player is within 210 m of the voyage ship.
         if (ship == null || (ship.GetPosition() - player.transform.position).sqrMagnitude > 210f * 210f)

@@ -320,7 +320,7 @@ namespace BetterAngling
             var voyage = State.Sailing(key);
             // An explicit message wins. With nothing to say, a shown reply carries the orders of
             // an active voyage, or else Ishmael's line for the current clue.
-            string visible = show && message == "" && voyage != null && voyage.Status == VoyageStatus.Active ? HuntStoryEffects.Orders(voyage) : show && message == "" ? Dialogue(State.Clue(key)) : message;
+            string visible = show && message == "" && voyage != null && voyage.Status == VoyageStatus.Sailing ? HuntStoryEffects.Orders(voyage) : show && message == "" ? Dialogue(State.Clue(key)) : message;
             var reply = new HuntStoryReply
             {
                 World = world,
@@ -448,7 +448,7 @@ namespace BetterAngling
                 siteIds[prefab] = z.m_uid;
             }
             // ToArray, because StopVoyage changes the ledger during the loop.
-            foreach (var v in State.Ledger.Voyages.Where(v => v.Status == VoyageStatus.Active || v.Status == VoyageStatus.Admission).ToArray())
+            foreach (var v in State.Ledger.Voyages.Where(v => v.Status == VoyageStatus.Sailing || v.Status == VoyageStatus.Admission).ToArray())
             {
                 var ship = ZDOMan.instance.GetZDO(new ZDOID(v.ShipUser, v.ShipId));
                 if (v.Status == VoyageStatus.Admission)

@@ -323,7 +323,7 @@ internal static class HuntStoryEffects
         {
             // Probes 3 and 4 are the fluke tips and bend with the tail stock. The others follow
             // the dorsal region.
-            MobySkeleton.Region region = i >= 3 ? MobySkeleton.Region.TailStock : MobySkeleton.Region.Dorsal;
+            MobySkeleton.Region region = i >= 3 ? MobySkeleton.Region.Flukes : MobySkeleton.Region.Body;
             skin = whale.Root.TransformPoint(whale.Skeleton.Point(SurfaceProbes[i], region));
             return skin.y - PursuitWaterHeight(skin, ref probeWater[i]);
         }

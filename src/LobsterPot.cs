@@ -40,7 +40,7 @@ public sealed class LobsterPot : MonoBehaviour, Hoverable, Interactable
         var existing = rig.ReadCargo(); if (!existing.Readable) return false;
         PreserveHide(pot, true); var candidate = TackleStorage.Copy(existing.Inventory);
         if (candidate.GetTotalWeight() + pot.GetWeight() > 200f) return false;
-        var plan = TackleStorage.PlanInsert(candidate, pot); if (plan == null) return false; plan.Apply(candidate);
+        var plan = TackleStorage.PlanInsert(candidate, pot, pot.m_stack); if (plan == null) return false; plan.Apply(candidate);
         var encoded = SalvageStorage.Encode(candidate);
         // The pot is marked redeemed and its item cleared before the pot is destroyed, so no
         // second salvage or haul can pay out again, and any replica's Update sees the flag and
@@ -281,7 +281,7 @@ public sealed class LobsterPot : MonoBehaviour, Hoverable, Interactable
         // All placements are planned on a copy, so the real inventory is untouched unless the pot
         // and the catch both fit.
         var scratch = TackleStorage.Copy(inventory);
-        var potPlan = TackleStorage.PlanInsert(scratch, pot);
+        var potPlan = TackleStorage.PlanInsert(scratch, pot, pot.m_stack);
         if (potPlan == null) return false;
         potPlan.Apply(scratch);
 

@@ -233,7 +233,7 @@ sealed class MaelstromCurrent : MonoBehaviour
 						uAxis -= tileOrigin; vAxis -= tileOrigin;
 					}
 				}
-				var xs = Axis(origin.x, width, true), zs = Axis(origin.z, depth, false);
+				List<float> xs = Axis(origin.x, width, true), zs = Axis(origin.z, depth, false);
 				int count = xs.Count * zs.Count; world = new Vector3[count]; rest = new Vector3[count]; points = new Vector3[count];
 				var textures = new Vector2[count]; var normals = new Vector3[count]; var triangles = new int[6 * (xs.Count - 1) * (zs.Count - 1)]; int t = 0;
 				for (int z = 0; z < zs.Count; ++z) for (int x = 0; x < xs.Count; ++x)

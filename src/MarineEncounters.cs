@@ -325,8 +325,8 @@ namespace BetterAngling
             foreach (var lod in prefab.GetComponentsInChildren<LODGroup>(true)) lod.enabled = false;
             // Only child colliders are disabled. The root capsule, reshaped below, stays as the
             // body's only collider.
-            foreach (var collider in prefab.GetComponentsInChildren<Collider>(true))
-                if (collider.gameObject != prefab) collider.enabled = false;
+            foreach (var child in prefab.GetComponentsInChildren<Collider>(true))
+                if (child.gameObject != prefab) child.enabled = false;
 
             var character = prefab.GetComponent<Character>();
             character.m_name = Name(kind); character.m_health = MarineRules.Health(kind);

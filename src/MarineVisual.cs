@@ -45,7 +45,7 @@ public sealed class MarineVisual : MonoBehaviour
         var kind = (MarineKind)Species;
         _model = new GameObject("BA_MarineModel");
         _model.transform.SetParent(transform, false);
-        if (kind == MarineKind.ColossalSquid)
+        if (kind == MarineKind.Squid)
         {
             SquidRig = new ColossalSquidVisual(_model.transform);
             _creature = GetComponent<MarineCreature>();
@@ -69,7 +69,7 @@ public sealed class MarineVisual : MonoBehaviour
             return;
         }
         var whiteWhale = kind == MarineKind.Moby;
-        var skin = Surface(kind == MarineKind.ColossalSquid ? new Color(.4f, .12f, .17f) : whiteWhale ? new Color(.88f, .85f, .73f) : new Color(.14f, .2f, .24f));
+        var skin = Surface(kind == MarineKind.Squid ? new Color(.4f, .12f, .17f) : whiteWhale ? new Color(.88f, .85f, .73f) : new Color(.14f, .2f, .24f));
         var dark = Surface(new Color(.025f, .035f, .04f));
         var eye = Surface(new Color(.65f, .6f, .37f));
         Whale(skin, dark, eye, whiteWhale);
@@ -301,7 +301,7 @@ public sealed class MarineVisual : MonoBehaviour
             // tail splash off.
             var struggle = now - (d?.GetLong("BA_marine_struggle", 0) ?? 0) / 1e7;
             var target = _creature?.WhaleTarget()?.GetComponent<MarineCreature>();
-            var duelActive = target != null && target.Kind == MarineKind.ColossalSquid &&
+            var duelActive = target != null && target.Kind == MarineKind.Squid &&
                 !_creature.DuelBreaking &&
                 Vector3.Distance(transform.position, target.transform.position) < 32;
             // The first factor rises over the first 0.4 s after a struggle stamp. The second
@@ -375,7 +375,7 @@ public sealed class MarineVisual : MonoBehaviour
                     speed = 0;
                 }
                 else if (_creature?.SquidStageValue == SquidStage.Approach)
-                    pose = speed > .35f ? SquidPose.Swim : SquidPose.Pulse;
+                    pose = speed > .35f ? SquidPose.Swim : SquidPose.Hover;
                 else if (_creature?.SquidStageValue == SquidStage.Retreat)
                 {
                     pose = SquidPose.Swim;

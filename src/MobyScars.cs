@@ -245,8 +245,8 @@ public sealed class MobyWound : MonoBehaviour, Hoverable
             float t0 = start + (step + pinch) * sweep / 34, t1 = start + (step + 1 - pinch) * sweep / 34;
             Morsel(t0, out Vector3 a, out Vector3 b, out Vector3 c, chipped);
             Morsel(t1, out Vector3 j, out Vector3 k, out Vector3 l, chipped);
-            mesh.Quad(chipped ? ScarInk.Torn : ScarInk.Pale, a, j, k, b);
-            mesh.Quad(chipped ? ScarInk.Bruise : ScarInk.Shadow, b, k, l, c);
+            mesh.Quad(chipped ? ScarInk.Rose : ScarInk.Pale, a, j, k, b);
+            mesh.Quad(chipped ? ScarInk.Flushed : ScarInk.Shadow, b, k, l, c);
             if (chipped || Index == 2 && (step == 0 || step == 33))
             { mesh.Face(ScarInk.Shadow, a, b, c); mesh.Face(ScarInk.Nick, j, l, k); }
         }

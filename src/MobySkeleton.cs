@@ -146,7 +146,7 @@ namespace BetterAngling
             float dive = EternalFinale.Smooth(age, 2.8f, 3.7f) * (1f - EternalFinale.Smooth(age, 4.2f, 5.3f));
             // One full wave, delayed 0.25 s more toward the tail: at caudal 1 it runs from age 3.7
             // to 5.35.
-            float beat = Mathf.Sin(WhaleMotion.TwoPi * Mathf.Clamp01((age - 3.45f - 0.25f * caudal) / 1.65f));
+            float beat = Mathf.Sin(Mathf.PI * 2f * Mathf.Clamp01((age - 3.45f - 0.25f * caudal) / 1.65f));
             return rotation * Quaternion.Euler(rostral * (-17f * rise + 31f * dive) + caudal * 35f * beat,
                 rostral * rise * 5f * Mathf.Sin(age * 11f), 0f);
         }

@@ -55,7 +55,7 @@ internal static class OrcaIceHunt
     internal static bool Move(OrcaCreature orca, float age, float dt)
     {
         ZDO data = orca.Data;
-        ZNetView view = ZNetScene.instance.FindInstance(data.GetZDOID("BA_orca_attackTarget"));
+        UnityEngine.GameObject view = ZNetScene.instance.FindInstance(data.GetZDOID("BA_orca_attackTarget"));
         Character seal = view != null ? view.GetComponent<Character>() : null;
         // Returning false ends the attack.
         if (!OrcaWildlife.IsSeal(seal) || seal.IsDead()) return false;

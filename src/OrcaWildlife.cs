@@ -2,6 +2,7 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
+using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using System;
@@ -195,7 +196,7 @@ internal sealed class OrcaWildlife : IDisposable
         if (!creature || !creature.ValidTarget(victim) || creature.DyingAge >= 0f || Vector3.Distance(creature.transform.position, victim.transform.position) > 30f) return;
         var pod = ResolvePod(data); if (pod == null || pod.GetPrefab() != PodPrefab.GetStableHashCode() || OrcaCreature.Stamp < pod.GetLong("BA_orca_leaseUntil", 0)) return;
         if (OrcaCreature.Stamp < data.GetLong("BA_orca_nextAttack", 0)) return;
-        if (kind == (int)OrcaAttack.Ice && !OrcaIceHunt.Reachable(creature, victim.GetComponent<Character>(), out _)) return;
+        if (kind == (int)OrcaAttack.IceGrab && !OrcaIceHunt.Reachable(creature, victim.GetComponent<Character>(), out _)) return;
         // The server takes the pod ZDO before writing the lease fields.
         pod.SetOwner(ZDOMan.GetSessionID());
         var seal = IsSeal(victim.GetComponent<Character>()); if (seal) { pod.Set("BA_orca_huntedSeal", target); pod.Set("BA_orca_huntUntil", OrcaCreature.Stamp + 25L * 10000000L); }

@@ -45,7 +45,7 @@ namespace BetterAngling
             bool hadHits = showHits;
             showHits = false;
             waitingForPassage = false;
-            if (player == null || player.IsDead() || ZNetScene.instance == null || EternalFinaleView.Live != null || (!plant && (recovery != null || voyage?.Status != HuntStatus.Running)))
+            if (player == null || player.IsDead() || ZNetScene.instance == null || EternalFinaleView.Live != null || (!plant && (recovery != null || voyage?.Status != VoyageStatus.Sailing)))
             {
                 encounter = null;
                 reminder = null;

@@ -40,7 +40,7 @@ namespace BetterAngling
             get
             {
                 var voyage = HuntStory.Instance?.Local.Voyage;
-                return voyage?.Status == HuntStatus.Running &&
+                return voyage?.Status == VoyageStatus.Sailing &&
                        ship.m_nview?.GetZDO()?.m_uid == new ZDOID(voyage.ShipUser, voyage.ShipId)
                     ? voyage
                     : null;

@@ -59,7 +59,7 @@ public sealed class PursuitHull : MonoBehaviour
         Pursuit stage = (Pursuit)packet.ReadInt();
         // An idle stage clears the course only for the current voyage. An idle for any other id is
         // ignored.
-        if (stage == Pursuit.Idle) { if (id == voyage) course = null; return; }
+        if (stage == Pursuit.Legacy) { if (id == voyage) course = null; return; }
         voyage = id;
         // Without a fresh packet within 3 unscaled seconds, Active turns false and the tow stops.
         expires = Time.unscaledTime + 3f;
@@ -80,8 +80,8 @@ public sealed class PursuitHull : MonoBehaviour
     {
         // A kinematic body ignores forces, so the step is skipped.
         if (!Active || ship.m_body.isKinematic) return;
-        // Relies on every stage from Flensing to FlenseBite lying between them in enum order.
-        bool running = course.Stage >= Pursuit.Flensing && course.Stage <= Pursuit.FlenseBite;
+        // Relies on every stage from Mist to Repel lying between them in enum order.
+        bool running = course.Stage >= Pursuit.Mist && course.Stage <= Pursuit.Repel;
         if (!Fastened && !running) return;
         if (course.AtMaelstrom(transform.position, MobySession.Now)) return;
 

@@ -17,7 +17,7 @@ public sealed class PursuitShot : MonoBehaviour, IHitProjectile
         HuntVoyage voyage = HuntStory.Instance?.Local.Voyage;
         Ship ship = Ship.GetLocalShip();
         // The local ship must be the active voyage's hull.
-        return voyage != null && voyage.Status == MobyStatus.Active && ship != null &&
+        return voyage != null && voyage.Status == VoyageStatus.Sailing && ship != null &&
             ship.GetComponent<ZNetView>().GetZDO()?.m_uid == new ZDOID(voyage.ShipUser, voyage.ShipId);
     }
 
@@ -26,7 +26,7 @@ public sealed class PursuitShot : MonoBehaviour, IHitProjectile
     {
         HuntStory story = HuntStory.Instance;
         HuntVoyage voyage = story?.Local.Voyage;
-        if (owner != Player.m_localPlayer || weapon == null || voyage == null || voyage.Status != MobyStatus.Active) return true;
+        if (owner != Player.m_localPlayer || weapon == null || voyage == null || voyage.Status != VoyageStatus.Sailing) return true;
         Ship ship = Ship.GetLocalShip();
         ZDOID hull = new ZDOID(voyage.ShipUser, voyage.ShipId);
         if (ship == null || ship.GetComponent<ZNetView>().GetZDO()?.m_uid != hull) return true;

@@ -296,7 +296,7 @@ namespace BetterAngling
             if (_bow != null) _bow.SetActive(_rig.HolderTier > 0);
             if (_stern == null) return;
             _stern.SetActive(_rig.WinchInstalled);
-            bool laid = _rig.NetTier > 0 && _rig.State == RigState.NetDeployed;
+            bool laid = _rig.NetTier > 0 && _rig.State == 1;
             if (_rotor != null)
             {
                 var target = Quaternion.AngleAxis(_rig.DrumAngle, Vector3.right);
@@ -327,13 +327,13 @@ namespace BetterAngling
                 _hadLineOut = laid;
                 // Exactly the length of line wound off so far, so the drum turns in step with the rope.
                 float lead = laid ? (1f - _gather) * _setRun + (salvaging ? salvageDepth : 0f) : 0;
-                if (_rig.State == RigState.RetrieveReady)
+                if (_rig.State == 2)
                     _cableMetres = 0;
                 else _cableMetres = Mathf.MoveTowards(_cableMetres, lead, Time.deltaTime * 18);
                 // Line length over 0.315 gives radians. One metre is about 3.17 rad, or about 182
                 // degrees.
                 _drakkarAxle.localRotation = Quaternion.AngleAxis(-_cableMetres * Mathf.Rad2Deg / 0.315f, Vector3.right);
-                _mainWarp.enabled = _rig.State != RigState.RetrieveReady;
+                _mainWarp.enabled = _rig.State != 2;
                 // Two points when stowed, drum to fairlead. Laid adds the fork point that the tow
                 // ropes read back below.
                 _mainWarp.positionCount = laid ? 3 : 2;
@@ -361,7 +361,7 @@ namespace BetterAngling
             _net.transform.rotation = salvaging ? _rig.transform.rotation : Quaternion.Slerp(_rig.FishingHeading, _rig.transform.rotation, _gather);
 
             // Replace the fishing model only when the deployed variant actually changes.
-            string laidModel = NetCatalog.Model(_rig.NetTier, salvaging);
+            string laidModel = NetCatalog.Model(_rig.NetTier, salvaging, false);
             if (laidModel != _modelId)
             {
                 _floatline?.Dispose(); _floatline = null;

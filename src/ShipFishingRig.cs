@@ -266,7 +266,7 @@ namespace BetterAngling
             Data.Set("BA_salvage_reeling", true);
             var inv = ReadCargo().Inventory;
             var first = inv.GetAllItems().FirstOrDefault();
-            float hauling = player.GetSkillFactor(NetCatalog.Fishing);
+            float hauling = player.GetSkillFactor(Skills.SkillType.Fishing);
             // Haul difficulty comes from salvage weight: 1 plus one level per 40 weight, clamped
             // to 1-5. A weight of 95 gives level 3.
             int level = Mathf.Clamp(1 + (int)(inv.GetTotalWeight() / 40), 1, 5);
@@ -929,7 +929,7 @@ namespace BetterAngling
             var cargo = ReadCargo().Inventory;
             var first = cargo.GetAllItems().FirstOrDefault();
             int currentLevel = first != null ? first.m_quality : 1;
-            float fishing = player.GetSkillFactor(NetCatalog.Fishing);
+            float fishing = player.GetSkillFactor(Skills.SkillType.Fishing);
             float cost = RigRules.HaulStaminaPerSecond(currentLevel, fishing) * dt;
             if (!player.HaveStamina(cost)) { Say(player, "Too tired to haul. Release Use and recover stamina."); _haulUntil = 0; return; }
             player.UseStamina(cost);
@@ -962,7 +962,7 @@ namespace BetterAngling
             Data.Set(ProgressKey, 0f);
             first.m_customData.TryGetValue("BA_catch_id", out string catchId);
             CatchJournal.Fish(player, taken, "Net", "net:" + (catchId ?? Guid.NewGuid().ToString("N")), NetAnchor);
-            player.RaiseSkill(NetCatalog.Fishing, RigRules.CatchExperience(currentLevel));
+            player.RaiseSkill(Skills.SkillType.Fishing, RigRules.CatchExperience(currentLevel));
             Say(player, $"Landed {Localization.instance.Localize(taken.m_shared.m_name)} (level {currentLevel}). Fishing experience gained.");
             if (cargo.GetAllItems().Sum(i => i.m_stack) == 1) Data.Set(StateKey, 0);
         }

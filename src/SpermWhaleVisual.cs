@@ -610,9 +610,9 @@ internal sealed class SpermWhaleVisual : IDisposable
     if (white && parent.name != "Contact spray")
     {
       MobySkeleton.Region region = parent == Jaw ? MobySkeleton.Region.Jaw
-        : parent == Tail ? MobySkeleton.Region.Tail
-        : parent == _flippers[0] ? MobySkeleton.Region.LeftFin
-        : parent == _flippers[1] ? MobySkeleton.Region.RightFin : MobySkeleton.Region.Body;
+        : parent == Tail ? MobySkeleton.Region.Flukes
+        : parent == _flippers[0] ? MobySkeleton.Region.LeftFlipper
+        : parent == _flippers[1] ? MobySkeleton.Region.RightFlipper : MobySkeleton.Region.Body;
       _skinParts.Add(new KeyValuePair<GameObject, MobySkeleton.Region>(g, region));
     }
   }

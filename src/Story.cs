@@ -120,9 +120,9 @@ internal static class HuntStoryAssets
     {
         Player player = Player.m_localPlayer;
         if (player == null) return;
-        // Clues are compared by enum order, so every clue from Ishmael on teaches the recipe and
+        // Clues are compared by enum order, so every clue from Prophecy on teaches the recipe and
         // every clue from Harpoon on unlocks the ship.
-        if (clue >= HuntClue.Ishmael && HarpoonRecipe != null) player.AddKnownRecipe(HarpoonRecipe);
+        if (clue >= HuntClue.Prophecy && HarpoonRecipe != null) player.AddKnownRecipe(HarpoonRecipe);
         if (clue >= HuntClue.Harpoon && ShipPrefab != null)
         {
             RefreshAvailability(true);
@@ -208,8 +208,8 @@ internal static class HuntStoryRecipePatch
     private static void Postfix(ref List<Recipe> available)
     {
         // The recipe is removed when the story is off, when there is no story instance, or before
-        // the Ishmael clue, even if the player already knows it.
-        if (HuntStory.Instance?.Enabled != true || HuntStory.Instance.Local.Clue < HuntClue.Ishmael)
+        // the Prophecy clue, even if the player already knows it.
+        if (HuntStory.Instance?.Enabled != true || HuntStory.Instance.Local.Clue < HuntClue.Prophecy)
             available.RemoveAll(r => ((Component)r.m_item)?.gameObject.name == HuntStoryAssets.Harpoon);
     }
 }

@@ -116,8 +116,8 @@ internal sealed class WhaleAudio : MonoBehaviour
             WhaleAttack attack = _creature.WhaleAttackValue;
             // Breach and ram share one warning clip. Channel 0 and any unmatched channel play
             // Awareness.
-            WhaleSound cue = c == 1 ? (attack == WhaleAttack.Breach || attack == WhaleAttack.Ram ? WhaleSound.RamWarn : attack == WhaleAttack.Tail ? WhaleSound.TailWind : WhaleSound.AttackWarn)
-                : c == 2 ? (attack == WhaleAttack.Breach ? WhaleSound.BreachImpact : attack == WhaleAttack.Ram ? WhaleSound.RamImpact : attack == WhaleAttack.Tail ? WhaleSound.TailImpact : WhaleSound.Impact)
+            WhaleSound cue = c == 1 ? (attack == WhaleAttack.Breach || attack == WhaleAttack.Ram ? WhaleSound.Charge : attack == WhaleAttack.Tail ? WhaleSound.TailLift : WhaleSound.JawOpen)
+                : c == 2 ? (attack == WhaleAttack.Breach ? WhaleSound.BreachImpact : attack == WhaleAttack.Ram ? WhaleSound.RamImpact : attack == WhaleAttack.Tail ? WhaleSound.TailImpact : WhaleSound.BiteImpact)
                 : c == 3 ? WhaleSound.Breath : c == 4 ? WhaleSound.Dive : c == 5 ? WhaleSound.Hurt : c == 6 ? WhaleSound.Struggle : WhaleSound.Awareness;
             // Impacts play at the stored contact point, falling back to the whale's position.
             // Every other cue plays from the blowhole.

@@ -57,7 +57,7 @@ internal static class WhaleMotion
         // closes from 1.7 to 2.3 s.
         return (11f * Smooth(age / 0.38) + 44f * Smooth((age - 0.65) / 0.9)) * (1 - Smooth((age - 1.7) / 0.6));
     }
-    internal static float TailAngle(WhaleAttack kind, double age, float time, float speed)
+    internal static float TailAngle(WhaleAttack kind, double age, float time = 0f, float speed = 0f)
     {
         // Lift, sweep nearly horizontal, then recover and settle.
         if (kind == WhaleAttack.Tail && age >= 0 && age < 3.6)

@@ -145,7 +145,7 @@ public sealed class WhiteWhaleBoss : MonoBehaviour
     {
         hurtAt = Time.time;
         if (Phase == 2) { calls?.Hurt(); return; }
-        Play(Phase == 3 ? WhaleSound.Surprised : WhaleSound.Startled, Phase == 3 ? 1f : 0.85f);
+        Play(Phase == 3 ? WhaleSound.WoundCry : WhaleSound.Hurt, Phase == 3 ? 1f : 0.85f);
     }
 
     internal void SetMove(WhiteWhaleMove move)
@@ -178,7 +178,7 @@ public sealed class WhiteWhaleBoss : MonoBehaviour
         MobyRealm.Say(move == WhiteWhaleMove.Breach ? "WHITE SKY — steer clear of his landing!"
             : move == WhiteWhaleMove.Tail ? "FLUKES RISING — keep away from the stern!"
             : move == WhiteWhaleMove.Jaw ? "JAWS OPEN — strike, then pull away!" : "WHITE WAKE — turn across his charge!");
-        Play(move == WhiteWhaleMove.Tail ? WhaleSound.FlukeSlap : move == WhiteWhaleMove.Jaw ? WhaleSound.Distressed : WhaleSound.Awareness);
+        Play(move == WhiteWhaleMove.Tail ? WhaleSound.TailLift : move == WhiteWhaleMove.Jaw ? WhaleSound.JawOpen : WhaleSound.Awareness);
     }
 
     void FixedUpdate()
@@ -597,7 +597,7 @@ public sealed class WhiteWhaleBoss : MonoBehaviour
         {
             if (Eternal) rig.ShowHuntScars(Data.GetInt("eh_oldWounds"));
             WhiteWhaleMove m = Move;
-            WhaleAttack attack = m == WhiteWhaleMove.Tail ? WhaleAttack.Tail : m == WhiteWhaleMove.Jaw ? WhaleAttack.Jaw : WhaleAttack.None;
+            WhaleAttack attack = m == WhiteWhaleMove.Tail ? WhaleAttack.Tail : m == WhiteWhaleMove.Jaw ? WhaleAttack.Bite : WhaleAttack.Ram;
             // scale the animation's windup to the movement's windup
             float attackAge = m == WhiteWhaleMove.Tail || m == WhiteWhaleMove.Jaw
                 ? Age * (float)WhaleMotion.Windup(attack) / MobyRealmRules.Windup(m)
@@ -632,7 +632,7 @@ public sealed class WhiteWhaleBoss : MonoBehaviour
 
     void PlayImpact(WhiteWhaleMove move, bool hull)
     {
-        Play(move == WhiteWhaleMove.Breach ? WhaleSound.Vocalizing : move == WhiteWhaleMove.Tail ? WhaleSound.TailSlap : move == WhiteWhaleMove.Jaw ? WhaleSound.Vocalizing2 : WhaleSound.Purr);
+        Play(move == WhiteWhaleMove.Breach ? WhaleSound.BreachImpact : move == WhiteWhaleMove.Tail ? WhaleSound.TailImpact : move == WhiteWhaleMove.Jaw ? WhaleSound.BiteImpact : WhaleSound.RamImpact);
         if (hull && timber != null) timber.PlayOneShot(timber.clip, move == WhiteWhaleMove.Breach ? 0.7f : 0.56f);
     }
 

@@ -1,3 +1,1 @@
-// Stand-in for BepInEx: namespace anchors until their types are written.
-namespace BepInEx { internal static class Anchor { } }
-namespace BepInEx.Configuration { internal static class Anchor { } }
+// Stand-in for BepInEx: no namespace anchors are needed any more; every BepInEx namespace the plug-in imports holds its types.

@@ -1,2 +1,0 @@
-// Stand-in for the game's assembly: placeholder until its classes are written.
-internal static class GameAssembly { }

@@ -1,0 +1,43 @@
+// Stand-in for the game hooks that real Jotunn patches in (FejdStartup's ObjectDB copy, ZNetScene.Awake, ObjectDB.Awake, Localization setup): the host calls these as the game becomes ready.
+using System;
+using BepInEx.Logging;
+using Jotunn.Managers;
+namespace Jotunn
+{
+public static class HostHooks
+{
+    // Main menu: the vanilla prefabs are loaded. Raises OnVanillaPrefabsAvailable, puts the custom items, recipes and status effects into db, raises OnItemsRegisteredFejd.
+    public static void MenuReady(ObjectDB db)
+    {
+        PrefabManager.RaiseVanillaPrefabsAvailable();
+        ItemManager.Instance.Register(db);
+        ItemManager.RaiseItemsRegistered(true);
+    }
+    // World start: custom prefabs into the ZNetScene; items, recipes and status effects into db (OnItemsRegistered); pieces into their piece tables (OnPiecesRegistered); translations into Localization.
+    public static void WorldReady(ZNetScene scene, ObjectDB db)
+    {
+        PrefabManager.Instance.Register(scene);
+        ItemManager.Instance.Register(db);
+        ItemManager.RaiseItemsRegistered(false);
+        PieceManager.Instance.Register();
+        PieceManager.RaisePiecesRegistered();
+        LocalizationManager.Instance.Apply();
+    }
+    // Both steps in the game's order, for a host whose menu and world share one ObjectDB.
+    public static void GameReady(ZNetScene scene, ObjectDB db) { MenuReady(db); WorldReady(scene, db); }
+    // Forgets all custom content, the prefab holder and the event handlers (between tests).
+    public static void Reset() { PrefabManager.Instance.Clear(); ItemManager.Instance.Clear(); PieceManager.Instance.Clear(); LocalizationManager.Instance.Clear(); }
+}
+internal static class Main
+{
+    internal static readonly ManualLogSource Log = new ManualLogSource("Jotunn");
+    // Like Jotunn's SafeInvoke: one failing handler is logged and the others still run.
+    internal static void Raise(Action handlers, string name)
+    {
+        if (handlers == null) return;
+        foreach (Action handler in handlers.GetInvocationList())
+            try { handler(); }
+            catch (Exception e) { Log.LogError("Exception in " + name + " handler " + handler.Method.DeclaringType?.Name + "." + handler.Method.Name + ": " + e); }
+    }
+}
+}
