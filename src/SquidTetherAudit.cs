@@ -74,7 +74,7 @@ namespace BetterAngling
                 yield return new WaitForSecondsRealtime(.3f);
                 Check(!hook.m_broken && !hook.IsDone() && player.m_stamina==0,"Native rope does not stack continuous drain or cancel a paid hold at zero stamina",log);
                 yield return new WaitForSecondsRealtime(12);
-                Check(squid.TrySquidDive()==SquidDiveResult.Released && hook.m_broken && player.m_stamina==0,"Exhausted harpooner releases the next attempted dive",log);
+                Check(squid.TrySquidDive()==SquidDiveResult.Allowed && hook.m_broken && player.m_stamina==0,"Exhausted harpooner releases the next attempted dive",log);
                 squid.enabled=false;squid.Character.SetMoveDir(Vector3.zero);squid.Character.m_swimDepth=.65f;player.m_stamina=100;
                 long now=ZNet.instance.GetTime().Ticks;
                 // Two claims at the same tick against 100 stamina: the first takes 75, and the
@@ -82,7 +82,7 @@ namespace BetterAngling
                 Check(MarineCreature.PaySquidBrace(player,"concurrent-a",now) && !MarineCreature.PaySquidBrace(player,"concurrent-b",now) && player.m_stamina==25,"Two simultaneous creature costs cannot overspend the player's actual stamina",log);
                 // Hands ownership to another ID; the owner is put back two lines below.
                 long owner=squid.Data.GetOwner();squid.Data.SetOwner(owner+102);
-                Check(squid.TrySquidDive()==SquidDiveResult.Released && player.m_stamina==25,"Non-owner simulation cannot debit stamina",log);
+                Check(squid.TrySquidDive()==SquidDiveResult.Allowed && player.m_stamina==25,"Non-owner simulation cannot debit stamina",log);
                 squid.Data.SetOwner(owner);
                 squid.Character.GetSEMan().RemoveStatusEffect(hook,true);
                 player.transform.position=rig.HarpoonAnchor;player.m_stamina=150;
@@ -100,7 +100,7 @@ namespace BetterAngling
                 attempt=squid.Data.GetLong("BA_squid_diveAttempt",0);token=squid.Data.GetString("BA_harpoon_token","");before=Health(ship);
                 Check(rig.ApplySquidDive(squid,token,attempt) && Health(ship)==before,"Duplicate mounted request cannot damage hull twice",log);
                 squid.Data.Set("BA_squid_diveUntil",0L);yield return null;
-                Check(squid.TrySquidDive()==SquidDiveResult.Released && hook.m_broken && rig.Target==ZDOID.None && rig.Data.GetBool("BA_rig_towBroken",false),"Weak holder's second surge snaps its line and releases squid",log);
+                Check(squid.TrySquidDive()==SquidDiveResult.Allowed && hook.m_broken && rig.Target==ZDOID.None && rig.Data.GetBool("BA_rig_towBroken",false),"Weak holder's second surge snaps its line and releases squid",log);
                 squid.Character.GetSEMan().RemoveStatusEffect(hook,true);
                 rig.Data.Set("BA_rig_holder",4);rig.Data.Set("BA_rig_towBroken",false);player.transform.position=rig.HarpoonAnchor;hook=Hook(squid,player);
                 Check(rig.SecureHarpoon(player),"Replacement native throw secures to the stronger holder",log);
