@@ -49,7 +49,7 @@ namespace BetterAngling
                 item.enabled = item == collider;
             }
 
-            var filters = art.GetComponentsInChildren<MeshFilter>();
+            var filters = art.GetComponentsInChildren<MeshFilter>(true);
             // The union uses each mesh's own local bounds; child transforms are not applied.
             var bounds = filters[0].sharedMesh.bounds;
             foreach (var filter in filters)

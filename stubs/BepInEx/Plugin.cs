@@ -1,7 +1,8 @@
-// Stand-in for BepInEx's plug-in model: BaseUnityPlugin, the plug-in attributes, Paths, the chainloader's plug-in table, and HarmonyX's UnpatchSelf/CreateAndPatchAll.
+// Stand-in for BepInEx's plug-in model: BaseUnityPlugin, the plug-in attributes, Paths, the chainloader, and HarmonyX's UnpatchSelf/CreateAndPatchAll.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -44,7 +45,47 @@ public static class Paths
 }
 namespace BepInEx.Bootstrap
 {
-public static class Chainloader { public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>(); }
+// The mod loader: finds the BaseUnityPlugin types with [BepInPlugin] in the given assemblies, orders them by [BepInDependency],
+// skips those whose hard dependency is missing or that meet an [BepInIncompatibility], and adds each to one manager GameObject.
+public static class Chainloader
+{
+    static readonly ManualLogSource Log = new ManualLogSource("BepInEx");
+    public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
+    public static List<BaseUnityPlugin> Plugins { get; } = new List<BaseUnityPlugin>();
+    public static UnityEngine.GameObject ManagerObject { get; private set; }
+    public static void Start(params Assembly[] assemblies)
+    {
+        var found = new Dictionary<string, Type>();
+        foreach (Assembly assembly in assemblies)
+            foreach (Type type in assembly.GetTypes())
+                if (!type.IsAbstract && typeof(BaseUnityPlugin).IsAssignableFrom(type) && type.GetCustomAttribute<BepInPlugin>() is BepInPlugin meta) found[meta.GUID] = type;
+        Log.LogInfo(found.Count + " plugins to load");
+        if (ManagerObject == null) { ManagerObject = new UnityEngine.GameObject("BepInEx_Manager"); UnityEngine.Object.DontDestroyOnLoad(ManagerObject); }
+        var done = new HashSet<string>();
+        void Load(string guid, HashSet<string> visiting)
+        {
+            if (done.Contains(guid) || !visiting.Add(guid)) return;
+            Type type = found[guid]; BepInPlugin meta = type.GetCustomAttribute<BepInPlugin>();
+            foreach (BepInDependency dep in type.GetCustomAttributes<BepInDependency>()) if (found.ContainsKey(dep.DependencyGUID)) Load(dep.DependencyGUID, visiting);
+            done.Add(guid);
+            foreach (BepInDependency dep in type.GetCustomAttributes<BepInDependency>())
+                if (!PluginInfos.TryGetValue(dep.DependencyGUID, out PluginInfo have) || have.Metadata.Version < dep.MinimumVersion)
+                { Log.LogError("Could not load [" + meta.Name + " " + meta.Version + "] because it has missing dependencies: " + dep.DependencyGUID + " (v" + dep.MinimumVersion + " or newer)"); return; }
+            foreach (BepInIncompatibility bad in type.GetCustomAttributes<BepInIncompatibility>())
+                if (PluginInfos.ContainsKey(bad.IncompatibilityGUID)) { Log.LogError("Could not load [" + meta.Name + " " + meta.Version + "] because it is incompatible with: " + bad.IncompatibilityGUID); return; }
+            Log.LogInfo("Loading [" + meta.Name + " " + meta.Version + "]");
+            if (ManagerObject.AddComponent(type) is BaseUnityPlugin plugin) Plugins.Add(plugin);
+        }
+        foreach (string guid in found.Keys.OrderBy(g => g, StringComparer.Ordinal)) Load(guid, new HashSet<string>());
+        Log.LogMessage("Chainloader startup complete");
+    }
+    // Destroys the manager object (each plug-in gets OnDestroy) and forgets the loaded plug-ins.
+    public static void Stop()
+    {
+        if (ManagerObject != null) UnityEngine.Object.DestroyImmediate(ManagerObject);
+        ManagerObject = null; Plugins.Clear(); PluginInfos.Clear();
+    }
+}
 }
 namespace HarmonyLib
 {

@@ -441,6 +441,7 @@ public class ObjectDB : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake() { m_instance = this; UpdateRegisters(); }
     public void OnDestroy() { if (m_instance == this) m_instance = null; }
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void CopyOtherDB(ObjectDB other) { m_items = new List<GameObject>(other.m_items); m_recipes = new List<Recipe>(other.m_recipes); m_StatusEffects = new List<StatusEffect>(other.m_StatusEffects); UpdateRegisters(); }
     public void UpdateRegisters() { UpdateItemHashes(); }
     public void UpdateItemHashes() { m_itemByHash.Clear(); foreach (var item in m_items) if (item) m_itemByHash[item.name.GetStableHashCode()] = item; }

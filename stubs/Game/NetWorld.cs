@@ -30,7 +30,10 @@ public class WorldGenerator
     static float WaterLevel => ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
     public float GetHeight(float wx, float wy)
     {
-        if (s_heightRule != null) return s_heightRule(wx, wy);
+        return s_heightRule != null ? s_heightRule(wx, wy) : PlainHeight(wx, wy);
+    }
+    public static float PlainHeight(float wx, float wy)
+    {
         float d = Mathf.Sqrt(wx * wx + wy * wy), water = WaterLevel;
         if (d <= s_landRadius) return water + s_landHeight * (1f - Utils.SmoothStep(0f, s_landRadius, d));
         return water - s_oceanDepth * Utils.SmoothStep(s_landRadius, s_landRadius + Mathf.Max(s_shelfWidth, 0.001f), d);

@@ -1,6 +1,8 @@
-// Stand-in for the game hooks that real Jotunn patches in (FejdStartup's ObjectDB copy, ZNetScene.Awake, ObjectDB.Awake, Localization setup): the host calls these as the game becomes ready.
+// Stand-in for Jotunn's plug-in (Main) and the game hooks that real Jotunn patches in (FejdStartup's ObjectDB copy, ZNetScene.Awake, ObjectDB.Awake, Localization setup): the host calls these as the game becomes ready.
 using System;
+using BepInEx;
 using BepInEx.Logging;
+using HarmonyLib;
 using Jotunn.Managers;
 namespace Jotunn
 {
@@ -28,9 +30,22 @@ public static class HostHooks
     // Forgets all custom content, the prefab holder and the event handlers (between tests).
     public static void Reset() { PrefabManager.Instance.Clear(); ItemManager.Instance.Clear(); PieceManager.Instance.Clear(); LocalizationManager.Instance.Clear(); }
 }
-internal static class Main
+// Jotunn is itself a BepInEx plug-in: its Awake hooks the game (as real Jotunn's Harmony patches do) so that the custom content
+// goes in as the game's ObjectDB and ZNetScene become ready; OnDestroy unhooks and forgets the content.
+[BepInPlugin("com.jotunn.jotunn", "Jotunn", "2.30.2")]
+public class Main : BaseUnityPlugin
 {
     internal static readonly ManualLogSource Log = new ManualLogSource("Jotunn");
+    Harmony _harmony;
+    void Awake() { _harmony = new Harmony("com.jotunn.jotunn"); _harmony.CreateClassProcessor(typeof(GameHooks)).Patch(); }
+    void OnDestroy() { _harmony?.UnpatchSelf(); HostHooks.Reset(); }
+    // The main menu copies the vanilla ObjectDB (FejdStartup); the world's ObjectDB wakes after its ZNetScene.
+    [HarmonyPatch]
+    static class GameHooks
+    {
+        [HarmonyPostfix, HarmonyPatch(typeof(ObjectDB), nameof(ObjectDB.CopyOtherDB))] static void Menu(ObjectDB __instance) => HostHooks.MenuReady(__instance);
+        [HarmonyPostfix, HarmonyPatch(typeof(ObjectDB), nameof(ObjectDB.Awake))] static void World(ObjectDB __instance) { if (ZNetScene.instance != null) HostHooks.WorldReady(ZNetScene.instance, __instance); }
+    }
     // Like Jotunn's SafeInvoke: one failing handler is logged and the others still run.
     internal static void Raise(Action handlers, string name)
     {

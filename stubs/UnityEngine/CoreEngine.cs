@@ -398,6 +398,13 @@ public static class Engine
         s_EndOfFrames++;
         Resume(co => co.m_Wait == WaitEndOfFrame && s_EndOfFrames > co.m_Mark);
     }
+    // Destroys every GameObject (those kept with DontDestroyOnLoad too) as quitting to the menu and unloading all scenes would; the
+    // assets made at run time (meshes, materials, textures, shaders, clips, ScriptableObjects) stay loaded, as in the same process.
+    public static void UnloadAllScenes()
+    {
+        foreach (var go in s_Objects.Values.OfType<GameObject>().Where(g => g.m_Transform.m_Parent is null).ToArray()) DestroyNow(go);
+        s_PendingDestroy.RemoveAll(p => p.obj.m_Destroyed);
+    }
     public static void Reset()
     {
         foreach (var go in s_Objects.Values.OfType<GameObject>().Where(g => g.m_Transform.m_Parent is null).ToArray()) DestroyNow(go);
