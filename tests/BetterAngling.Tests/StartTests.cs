@@ -9,13 +9,8 @@ public class StartTests
     [Fact]
     public void StartRegistersItemsRecipesAndPiecesWithConfiguredValues()
     {
-        string folder = Path.Combine(Path.GetTempPath(), "ba-start-" + System.Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
-        File.WriteAllText(Path.Combine(folder, "BepInEx", "config", BetterAngling.Plugin.Guid + ".cfg"), "[Bait - Meadows]\nAmount = 7\n");
-        try
+        Started.Run(folder =>
         {
-            GameHost.Start(folder, typeof(Jotunn.Main).Assembly, typeof(BetterAngling.Plugin).Assembly);
-            GameHost.RunSeconds(1f);
             ObjectDB db = ObjectDB.instance;
             foreach (string item in new[] { "BA_SilverHerring", "BA_HerringChum", "BA_HeavySeaRod", "BA_TackleBagDeer", "BA_Lobster" })
                 Assert.NotNull(db.GetItemPrefab(item)?.GetComponent<ItemDrop>());
@@ -28,8 +23,7 @@ public class StartTests
             Assert.NotNull(ZNetScene.instance.GetPrefab("BA_Pequod"));
             Assert.Equal(4, db.GetItemPrefab("Feaster").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.Count(p => p.name.StartsWith("BA_")));
             Assert.NotNull(Player.m_localPlayer);
-            Assert.Contains("Amount = 7", File.ReadAllText(Path.Combine(folder, "BepInEx", "config", BetterAngling.Plugin.Guid + ".cfg")));
-        }
-        finally { GameHost.Stop(); Directory.Delete(folder, true); }
+            Assert.Contains("Amount = 7", File.ReadAllText(Started.ConfigPath(folder)));
+        }, "[Bait - Meadows]\nAmount = 7\n");
     }
 }
