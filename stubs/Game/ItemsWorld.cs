@@ -93,8 +93,9 @@ public class Ship : MonoBehaviour
     public float GetSpeed() => m_body != null ? Vector3.Dot(m_body.linearVelocity, transform.forward) : 0f;
     public Speed GetSpeedSetting() => m_speed;
     public float GetRudderValue() => m_rudderValue;
-    public void Forward() { if (m_speed < Speed.Full) m_speed = m_speed == Speed.Back ? Speed.Stop : m_speed + 1; }
-    public void Backward() { if (m_speed > Speed.Back) m_speed = m_speed == Speed.Slow ? Speed.Stop : m_speed == Speed.Stop ? Speed.Back : m_speed - 1; }
+    // Speed steps run Back, Stop, Slow, Half, Full (the enum lists Back after Stop).
+    public void Forward() { if (m_speed != Speed.Full) m_speed = m_speed == Speed.Back ? Speed.Stop : m_speed == Speed.Stop ? Speed.Slow : m_speed + 1; }
+    public void Backward() { if (m_speed != Speed.Back) m_speed = m_speed == Speed.Slow ? Speed.Stop : m_speed == Speed.Stop ? Speed.Back : m_speed - 1; }
     public void Stop() { m_speed = Speed.Stop; }
     public void ApplyControlls(Vector3 dir) { m_rudderValue = Mathf.Clamp(m_rudderValue + dir.x * m_rudderSpeed * Time.fixedDeltaTime, -1f, 1f); }
 }

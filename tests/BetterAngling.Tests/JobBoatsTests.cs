@@ -48,4 +48,50 @@ public class JobBoatsTests
             Assert.Contains(tray.m_pieces, p => p.name == "BA_ReedbankSmokeBoard");
         }, "[Food - PerchStew]\nHealth = 77\nAmount = 3\n");
     }
+
+    // The local player travels out to sea (the game's teleport), a ship is placed on the water there and the player steps aboard.
+    static Ship AtSea(string prefab)
+    {
+        Player player = Player.m_localPlayer;
+        Vector3 sea = new Vector3(0f, 30f, 700f);
+        player.TeleportTo(sea + Vector3.up, Quaternion.identity, true);
+        for (int i = 0; i < 600 && player.IsTeleporting(); i++) GameHost.RunFrames(1);
+        Ship ship = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), sea, Quaternion.identity).GetComponent<Ship>();
+        player.transform.position = sea + Vector3.up * 0.5f;
+        GameHost.RunFrames(2);
+        Assert.True(ship.IsPlayerInBoat(player));
+        return ship;
+    }
+
+    [Fact]
+    public void ShipRigInstallsWithF9CatchesFishInTheNetAndHaulsThemAboard()
+    {
+        Started.Run(folder =>
+        {
+            Ship ship = AtSea("Karve");
+            Player player = Player.m_localPlayer;
+            var rig = ship.GetComponent<BetterAngling.ShipFishingRig>();
+            player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("BA_HarpoonHolderKit"), 1);
+            player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("BA_TrawlNetKit"), 1);
+            Input.Press(KeyCode.F9); GameHost.RunFrames(2);
+            Assert.Equal(1, rig.Data.GetInt("BA_rig_holder"));
+            Input.Press(KeyCode.F9); GameHost.RunFrames(2);
+            Assert.Equal(1, rig.Data.GetInt("BA_rig_net"));
+            GameObject winch = ship.transform.Find("BA_NetAnchor").gameObject;
+            player.Interact(winch, false, false);
+            Assert.Equal(1, rig.Data.GetInt("BA_rig_state"));
+            ship.Forward(); ship.Forward(); ship.Forward();
+            GameHost.RunSeconds(2);
+            Assert.True(rig.HaulHudVisible);
+            // Fish swim through the spread net (one every 0.7 s, the ship holding its place in the plain physics).
+            for (int i = 0; i < 20 && rig.NetCatchStatus == "Fish: 0 / 6"; i++)
+            { Object.Instantiate(ZNetScene.instance.GetPrefab("Fish1"), rig.NetCenter + Vector3.down * 0.5f, Quaternion.identity); GameHost.RunSeconds(0.7f); }
+            Assert.NotEmpty(rig.Data.GetString("BA_rig_cargo_v1"));
+            Assert.Equal("Fish: 1 / 6", rig.NetCatchStatus);
+            for (int i = 0; i < 300 && rig.State == 1; i++) { player.Interact(winch, true, false); GameHost.RunFrames(1); }
+            Assert.Equal(0, rig.State);
+            Assert.Equal(1, player.GetInventory().CountItems("$item_fish1"));
+            Assert.Contains(MessageHud.s_log, line => line.Contains("Landed"));
+        });
+    }
 }
