@@ -37,4 +37,36 @@ public class JobGearTests
             Assert.Contains("Pot", CatchJournal.Read(player).Entries["BA_Lobster"].Methods);
         }, "[Lobster pots]\nSoakDays = 0.1\n");
     }
+
+    [Fact]
+    public void HideBuoysPlaceMarkersSelectForPotsRefitAndPinTheMap()
+    {
+        Started.Run(_ =>
+        {
+            Player player = Player.m_localPlayer; Aboard();
+            ZInput.PressButton("AltPlace");
+            player.UseItem(player.GetInventory(), Give("BA_BuoyTroll"), true);
+            ZInput.ReleaseButton("AltPlace");
+            Assert.True(LobsterPot.All.Single().Marker);
+            Give("FishRaw"); Give("BA_DeepOceanPot"); ItemDrop.ItemData wolf = Give("BA_BuoyWolf");
+            InventoryGui.instance.Show(null);
+            InventoryGui.instance.OnRightClickItem(InventoryGui.instance.m_playerGrid, wolf, wolf.m_gridPos);
+            Assert.Equal(wolf.m_customData[BuoySelection.IdKey], player.m_customData[BuoySelection.SelectedKey]);
+            LobsterPot pot = LobsterPot.All.Single(p => !p.Marker);
+            Assert.Equal("Wolf", pot.Data.GetString("BA_buoy_type"));
+            ItemDrop.ItemData deer = Assert.Single(player.GetInventory().GetAllItems(), i => i.m_dropPrefab.name == "BA_BuoyDeer");
+            GameHost.RunFrames(1);
+            Assert.True(InventoryGui.instance.m_playerGrid.GetElement(deer.m_gridPos.x, deer.m_gridPos.y, player.GetInventory().GetWidth()).m_equiped.enabled);
+            InventoryGui.instance.Hide();
+            player.m_hovering = pot.gameObject;
+            player.UseItem(player.GetInventory(), Give("BA_BuoyLox"), true);
+            Assert.Equal("Lox", pot.Data.GetString("BA_buoy_type"));
+            GameHost.RunSeconds(3f);
+            Assert.True(BuoyMarkers.Read(player, out var records) && records.Count == 2);
+            var pins = Minimap.instance.m_pins.Where(p => p.m_name.StartsWith("[BA Pot ")).ToList();
+            Assert.Equal(2, pins.Count);
+            Assert.Contains(pins, p => p.m_NamePinData.PinNameText.text.StartsWith("Sea marker — Troll hide"));
+            Assert.Contains(pins, p => p.m_NamePinData.PinNameText.text.StartsWith("Lobster pot — Soaking"));
+        });
+    }
 }
