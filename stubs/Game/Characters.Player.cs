@@ -297,7 +297,8 @@ public class Player : Humanoid
         foreach (Collider c in Physics.OverlapSphere(center, m_autoPickupRange))
         {
             ItemDrop drop = c != null ? c.GetComponentInParent<ItemDrop>() : null;
-            if (drop == null || !drop.m_autoPickup || !drop.CanPickup(true) || !m_inventory.CanAddItem(drop.m_itemData)) continue;
+            // A drop already taken (its network object gone, the object destroyed at the end of the frame) is skipped.
+            if (drop == null || !drop.m_autoPickup || drop.m_nview == null || !drop.m_nview.IsValid() || !drop.CanPickup(true) || !m_inventory.CanAddItem(drop.m_itemData)) continue;
             Pickup(drop.gameObject, true, true);
         }
     }

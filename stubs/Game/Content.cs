@@ -97,7 +97,7 @@ public sealed class VanillaContent
         Shared("FishingRod").m_ammoType = "fishingbait"; Shared("FishingRod").m_animationState = ItemDrop.ItemData.AnimationState.FishingRod; Shared("FishingRod").m_skillType = Skills.SkillType.Fishing;
         foreach (string bait in Items.First(i => i.type == Type.AmmoNonEquipable).names.Split(' ')) Shared(bait).m_ammoType = "fishingbait";
         GameObject floatPrefab = Prefab("FishingFloat"); floatPrefab.AddComponent<Rigidbody>(); floatPrefab.AddComponent<FishingFloat>(); floatPrefab.AddComponent<LineConnect>(); floatPrefab.AddComponent<Floating>();
-        Shared("FishingRod").m_attack.m_attackProjectile = floatPrefab;
+        Shared("FishingRod").m_attack.m_attackProjectile = floatPrefab; Shared("FishingRod").m_attack.m_attackType = Attack.AttackType.Projectile;
         GameObject spear = Prefab("projectile_chitinspear"); spear.AddComponent<Rigidbody>(); spear.AddComponent<Projectile>(); spear.AddComponent<LODGroup>();
         Shared("SpearChitin").m_skillType = Skills.SkillType.Spears; Shared("SpearChitin").m_secondaryAttack.m_attackProjectile = spear; Shared("SpearChitin").m_damages.m_pierce = 30;
         foreach (string atgeir in new[] { "AtgeirBlackmetal", "AtgeirBronze" }) { Shared(atgeir).m_skillType = Skills.SkillType.Polearms; Shared(atgeir).m_damages.m_pierce = 40; Shared(atgeir).m_animationState = ItemDrop.ItemData.AnimationState.Atgeir; }

@@ -69,4 +69,29 @@ public class JobGearTests
             Assert.Contains(pins, p => p.m_NamePinData.PinNameText.text.StartsWith("Lobster pot — Soaking"));
         });
     }
+
+    [Fact]
+    public void TackleBagOpensOnF8StoresAutoStoresFishGivesBaitAndFishingBonus()
+    {
+        Started.Run(_ =>
+        {
+            Player player = Player.m_localPlayer; Inventory pack = player.GetInventory();
+            Assert.Equal(9, ObjectDB.instance.m_recipes.Count(r => r.name.StartsWith("Recipe_BA_TackleBag") && r.m_craftingStation.name == "piece_workbench"));
+            ItemDrop.ItemData bag = Give("BA_TackleBagDeer"); Give("FishingBait", 10);
+            Input.Press(KeyCode.F8); GameHost.RunFrames(2);
+            TackleBagPanel panel = Object.FindObjectsByType<TackleBagPanel>(FindObjectsSortMode.None).Single();
+            UnityEngine.UI.Button Button(string name) => panel.GetComponentsInChildren<UnityEngine.UI.Button>().Single(b => b.name == name);
+            Button("Store fish & bait").Press(); Button("Wear bag").Press();
+            Assert.Equal(0, pack.CountItems("$item_fishingbait"));
+            Assert.Equal(1f, player.GetSkillLevel(Skills.SkillType.Fishing));
+            Button("Close").Press(); GameHost.RunFrames(1);
+            Object.Instantiate(ZNetScene.instance.GetPrefab("FishRaw"), player.transform.position + Vector3.up, Quaternion.identity);
+            GameHost.RunSeconds(1f);
+            Assert.Equal(0, pack.CountItems("$item_fishraw"));
+            player.EquipItem(Give("FishingRod")); player.StartAttack(null, false); GameHost.RunSeconds(1f);
+            var stored = TackleStorage.Read(bag).Inventory;
+            Assert.Equal(9, stored.CountItems("$item_fishingbait"));
+            Assert.Equal(1, stored.CountItems("$item_fishraw"));
+        });
+    }
 }
