@@ -1,0 +1,97 @@
+using System.Linq;
+using BetterAngling;
+using UnityEngine;
+using Xunit;
+
+// Jobs 9-12 and 16 (pots, buoys, tackle bags, fish holds, catch journal), driven as a player does in the started game.
+public class JobGearTests
+{
+    // A Karve on open water 700 m out (50 m deep) with the local player standing on its deck.
+    static Ship Aboard()
+    {
+        var ship = Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), new Vector3(0, 30, 700), Quaternion.identity).GetComponent<Ship>();
+        Player.m_localPlayer.transform.position = ship.transform.position + Vector3.up * 1.3f;
+        GameHost.RunSeconds(1f);
+        return ship;
+    }
+    static ItemDrop.ItemData Give(string name, int amount = 1) => Player.m_localPlayer.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(name), amount);
+
+    [Fact]
+    public void LobsterPotDeploysSoaksAndHaulsLobsters()
+    {
+        Started.Run(_ =>
+        {
+            Player player = Player.m_localPlayer; Aboard();
+            Give("FishRaw", 2);
+            player.UseItem(player.GetInventory(), Give("BA_DeepOceanPot"), true);
+            LobsterPot pot = LobsterPot.All.Single();
+            Assert.Equal(1, player.GetInventory().CountItems("$item_fishraw"));
+            Assert.InRange(pot.Data.GetFloat(LobsterPot.DepthKey), 15f, 80f);
+            GameHost.RunSeconds(125f);
+            for (int i = 0; i < 400 && pot != null; i++) { if (i % 40 < 15) player.Interact(pot.gameObject, i % 40 > 0, false); GameHost.RunFrames(7); }
+            int lobsters = player.GetInventory().GetAllItems().Where(i => i.m_dropPrefab?.name == "BA_Lobster").Sum(i => i.m_stack);
+            Assert.InRange(lobsters, 1, 3);
+            Assert.Equal(1, player.GetInventory().GetAllItems().Count(LobsterFishing.IsPot));
+            Assert.True(player.GetSkillLevel(Skills.SkillType.Fishing) > 0);
+            Assert.Equal(7, LobsterFoodCatalog.All.Count(f => ObjectDB.instance.m_recipes.Any(r => r.name == "Recipe_" + f.Prefab && r.m_craftingStation.name == "piece_cauldron")));
+            Assert.Contains("Pot", CatchJournal.Read(player).Entries["BA_Lobster"].Methods);
+        }, "[Lobster pots]\nSoakDays = 0.1\n");
+    }
+
+    [Fact]
+    public void HideBuoysPlaceMarkersSelectForPotsRefitAndPinTheMap()
+    {
+        Started.Run(_ =>
+        {
+            Player player = Player.m_localPlayer; Aboard();
+            ZInput.PressButton("AltPlace");
+            player.UseItem(player.GetInventory(), Give("BA_BuoyTroll"), true);
+            ZInput.ReleaseButton("AltPlace");
+            Assert.True(LobsterPot.All.Single().Marker);
+            Give("FishRaw"); Give("BA_DeepOceanPot"); ItemDrop.ItemData wolf = Give("BA_BuoyWolf");
+            InventoryGui.instance.Show(null);
+            InventoryGui.instance.OnRightClickItem(InventoryGui.instance.m_playerGrid, wolf, wolf.m_gridPos);
+            Assert.Equal(wolf.m_customData[BuoySelection.IdKey], player.m_customData[BuoySelection.SelectedKey]);
+            LobsterPot pot = LobsterPot.All.Single(p => !p.Marker);
+            Assert.Equal("Wolf", pot.Data.GetString("BA_buoy_type"));
+            ItemDrop.ItemData deer = Assert.Single(player.GetInventory().GetAllItems(), i => i.m_dropPrefab.name == "BA_BuoyDeer");
+            GameHost.RunFrames(1);
+            Assert.True(InventoryGui.instance.m_playerGrid.GetElement(deer.m_gridPos.x, deer.m_gridPos.y, player.GetInventory().GetWidth()).m_equiped.enabled);
+            InventoryGui.instance.Hide();
+            player.m_hovering = pot.gameObject;
+            player.UseItem(player.GetInventory(), Give("BA_BuoyLox"), true);
+            Assert.Equal("Lox", pot.Data.GetString("BA_buoy_type"));
+            GameHost.RunSeconds(3f);
+            Assert.True(BuoyMarkers.Read(player, out var records) && records.Count == 2);
+            var pins = Minimap.instance.m_pins.Where(p => p.m_name.StartsWith("[BA Pot ")).ToList();
+            Assert.Equal(2, pins.Count);
+            Assert.Contains(pins, p => p.m_NamePinData.PinNameText.text.StartsWith("Sea marker — Troll hide"));
+            Assert.Contains(pins, p => p.m_NamePinData.PinNameText.text.StartsWith("Lobster pot — Soaking"));
+        });
+    }
+
+    [Fact]
+    public void TackleBagOpensOnF8StoresAutoStoresFishGivesBaitAndFishingBonus()
+    {
+        Started.Run(_ =>
+        {
+            Player player = Player.m_localPlayer; Inventory pack = player.GetInventory();
+            Assert.Equal(9, ObjectDB.instance.m_recipes.Count(r => r.name.StartsWith("Recipe_BA_TackleBag") && r.m_craftingStation.name == "piece_workbench"));
+            ItemDrop.ItemData bag = Give("BA_TackleBagDeer"); Give("FishingBait", 10);
+            Input.Press(KeyCode.F8); GameHost.RunFrames(2);
+            TackleBagPanel panel = Object.FindObjectsByType<TackleBagPanel>(FindObjectsSortMode.None).Single();
+            UnityEngine.UI.Button Button(string name) => panel.GetComponentsInChildren<UnityEngine.UI.Button>().Single(b => b.name == name);
+            Button("Store fish & bait").Press(); Button("Wear bag").Press();
+            Assert.Equal(0, pack.CountItems("$item_fishingbait"));
+            Assert.Equal(1f, player.GetSkillLevel(Skills.SkillType.Fishing));
+            Button("Close").Press(); GameHost.RunFrames(1);
+            Object.Instantiate(ZNetScene.instance.GetPrefab("FishRaw"), player.transform.position + Vector3.up, Quaternion.identity);
+            GameHost.RunSeconds(1f);
+            Assert.Equal(0, pack.CountItems("$item_fishraw"));
+            player.EquipItem(Give("FishingRod")); player.StartAttack(null, false); GameHost.RunSeconds(1f);
+            var stored = TackleStorage.Read(bag).Inventory;
+            Assert.Equal(9, stored.CountItems("$item_fishingbait"));
+            Assert.Equal(1, stored.CountItems("$item_fishraw"));
+        });
+    }
+}
