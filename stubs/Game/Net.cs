@@ -203,8 +203,9 @@ public class ZNet : MonoBehaviour
     public bool IsReferencePositionPublic() => m_publicReferencePosition;
     public Vector3 GetReferencePosition()
     {
+        // The local player's position as last synced to its ZDO, so the area never moves ahead of the player's own object.
         Player player = Player.m_localPlayer;
-        if (player != null) m_referencePosition = player.transform.position;
+        if (player != null) m_referencePosition = player.m_nview != null && player.m_nview.IsValid() ? player.m_nview.GetZDO().GetPosition() : player.transform.position;
         return m_referencePosition;
     }
     // The host's own character is in the player list once it has one, as on a listen server.
