@@ -16,6 +16,36 @@ public class JobHuntTests
         return Object.FindObjectsByType<IshmaelShack>(FindObjectsSortMode.None).Single();
     }
 
+    // Hears Ishmael's story (he hands over the whalebone call), then stands on a Karve 700 m out at sea (50 m deep).
+    internal static Ship HearIshmaelThenSail()
+    {
+        IshmaelShack shack = VisitIshmael();
+        Player player = Player.m_localPlayer;
+        player.transform.position = shack.Resident.transform.position + Vector3.forward;
+        player.Interact(shack.Resident.gameObject, false, false);
+        var ship = Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), new Vector3(0, 30, 700), Quaternion.identity).GetComponent<Ship>();
+        player.transform.position = ship.transform.position + Vector3.up * 1.3f;
+        GameHost.RunSeconds(1f);
+        return ship;
+    }
+
+    [Fact]
+    public void WhiteWhaleCallCarriesTheBoatIntoTheArenaAndSpawnsTheBoss()
+    {
+        Started.Run(folder =>
+        {
+            Ship ship = HearIshmaelThenSail();
+            Player player = Player.m_localPlayer;
+            player.UseItem(player.GetInventory(), player.GetInventory().GetAllItems().Single(i => i.m_dropPrefab?.name == "BA_WhiteWhaleCall"), true);
+            Assert.Equal(MobyRealmState.Opening, MobyRealm.Active.State);
+            GameHost.RunSeconds(9f);
+            Assert.Equal(MobyRealmState.Battle, MobyRealm.Active.State);
+            Assert.Equal(new Vector3(0, 6000, -105), MobyRealm.Active.Boat.transform.position);
+            Assert.True(player.transform.position.y > 5990f);
+            Assert.NotNull(Object.FindObjectsByType<WhiteWhaleBoss>(FindObjectsSortMode.None).Single());
+        });
+    }
+
     [Fact]
     public void IshmaelsShackIsBuiltOnceAndHisRefugeBlocksDamage()
     {
