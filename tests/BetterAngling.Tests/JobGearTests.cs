@@ -37,4 +37,61 @@ public class JobGearTests
             Assert.Contains("Pot", CatchJournal.Read(player).Entries["BA_Lobster"].Methods);
         }, "[Lobster pots]\nSoakDays = 0.1\n");
     }
+
+    [Fact]
+    public void HideBuoysPlaceMarkersSelectForPotsRefitAndPinTheMap()
+    {
+        Started.Run(_ =>
+        {
+            Player player = Player.m_localPlayer; Aboard();
+            ZInput.PressButton("AltPlace");
+            player.UseItem(player.GetInventory(), Give("BA_BuoyTroll"), true);
+            ZInput.ReleaseButton("AltPlace");
+            Assert.True(LobsterPot.All.Single().Marker);
+            Give("FishRaw"); Give("BA_DeepOceanPot"); ItemDrop.ItemData wolf = Give("BA_BuoyWolf");
+            InventoryGui.instance.Show(null);
+            InventoryGui.instance.OnRightClickItem(InventoryGui.instance.m_playerGrid, wolf, wolf.m_gridPos);
+            Assert.Equal(wolf.m_customData[BuoySelection.IdKey], player.m_customData[BuoySelection.SelectedKey]);
+            LobsterPot pot = LobsterPot.All.Single(p => !p.Marker);
+            Assert.Equal("Wolf", pot.Data.GetString("BA_buoy_type"));
+            ItemDrop.ItemData deer = Assert.Single(player.GetInventory().GetAllItems(), i => i.m_dropPrefab.name == "BA_BuoyDeer");
+            GameHost.RunFrames(1);
+            Assert.True(InventoryGui.instance.m_playerGrid.GetElement(deer.m_gridPos.x, deer.m_gridPos.y, player.GetInventory().GetWidth()).m_equiped.enabled);
+            InventoryGui.instance.Hide();
+            player.m_hovering = pot.gameObject;
+            player.UseItem(player.GetInventory(), Give("BA_BuoyLox"), true);
+            Assert.Equal("Lox", pot.Data.GetString("BA_buoy_type"));
+            GameHost.RunSeconds(3f);
+            Assert.True(BuoyMarkers.Read(player, out var records) && records.Count == 2);
+            var pins = Minimap.instance.m_pins.Where(p => p.m_name.StartsWith("[BA Pot ")).ToList();
+            Assert.Equal(2, pins.Count);
+            Assert.Contains(pins, p => p.m_NamePinData.PinNameText.text.StartsWith("Sea marker — Troll hide"));
+            Assert.Contains(pins, p => p.m_NamePinData.PinNameText.text.StartsWith("Lobster pot — Soaking"));
+        });
+    }
+
+    [Fact]
+    public void TackleBagOpensOnF8StoresAutoStoresFishGivesBaitAndFishingBonus()
+    {
+        Started.Run(_ =>
+        {
+            Player player = Player.m_localPlayer; Inventory pack = player.GetInventory();
+            Assert.Equal(9, ObjectDB.instance.m_recipes.Count(r => r.name.StartsWith("Recipe_BA_TackleBag") && r.m_craftingStation.name == "piece_workbench"));
+            ItemDrop.ItemData bag = Give("BA_TackleBagDeer"); Give("FishingBait", 10);
+            Input.Press(KeyCode.F8); GameHost.RunFrames(2);
+            TackleBagPanel panel = Object.FindObjectsByType<TackleBagPanel>(FindObjectsSortMode.None).Single();
+            UnityEngine.UI.Button Button(string name) => panel.GetComponentsInChildren<UnityEngine.UI.Button>().Single(b => b.name == name);
+            Button("Store fish & bait").Press(); Button("Wear bag").Press();
+            Assert.Equal(0, pack.CountItems("$item_fishingbait"));
+            Assert.Equal(1f, player.GetSkillLevel(Skills.SkillType.Fishing));
+            Button("Close").Press(); GameHost.RunFrames(1);
+            Object.Instantiate(ZNetScene.instance.GetPrefab("FishRaw"), player.transform.position + Vector3.up, Quaternion.identity);
+            GameHost.RunSeconds(1f);
+            Assert.Equal(0, pack.CountItems("$item_fishraw"));
+            player.EquipItem(Give("FishingRod")); player.StartAttack(null, false); GameHost.RunSeconds(1f);
+            var stored = TackleStorage.Read(bag).Inventory;
+            Assert.Equal(9, stored.CountItems("$item_fishingbait"));
+            Assert.Equal(1, stored.CountItems("$item_fishraw"));
+        });
+    }
 }
