@@ -228,7 +228,6 @@ public class Player : Humanoid
         }
         transform.position = pos; transform.rotation = m_teleportTargetRot;
         if (m_body != null) { m_body.position = pos; m_body.rotation = m_teleportTargetRot; m_body.linearVelocity = Vector3.zero; }
-        if (m_nview != null && m_nview.IsOwner()) m_nview.GetZDO().SetPosition(pos);   // the owner's ZDO moves with it, so its own area keeps it
         m_maxAirAltitude = pos.y; SetLookDir(m_teleportTargetRot * Vector3.forward);
     }
     // --- hover, interact and controls ---
