@@ -30,7 +30,8 @@ public class JobMarineTests
             Assert.True(MarineEncounters.Instance.ValidateRegistered());
             Player player = Player.m_localPlayer;
             Ship ship = Aboard(new Vector3(800f, 30f, 800f));
-            GameHost.RunSeconds(90f); // the server's wildlife roll, every 90 s
+            // The server's wildlife roll, every 90 s, picks squid 45% of the time (whales are configured never to come).
+            for (int roll = 0; roll < 12 && !Object.FindObjectsByType<MarineCreature>(FindObjectsSortMode.None).Any(); roll++) GameHost.RunSeconds(90f);
             MarineCreature squid = Object.FindObjectsByType<MarineCreature>(FindObjectsSortMode.None).Single();
             Assert.Equal(MarineKind.Squid, squid.Kind);
             Assert.InRange(Vector3.Distance(squid.transform.position, ship.transform.position), 75f, 85f);
