@@ -94,4 +94,32 @@ public class JobBoatsTests
             Assert.Contains(MessageHud.s_log, line => line.Contains("Landed"));
         });
     }
+
+    [Fact]
+    public void DeckLampInstallsFromTheKitBurnsBlubberAndPacksWhenEmpty()
+    {
+        Started.Run(folder =>
+        {
+            Ship ship = AtSea("Karve");
+            Player player = Player.m_localPlayer;
+            Inventory pack = player.GetInventory();
+            player.UseItem(pack, pack.AddItem(ObjectDB.instance.GetItemPrefab("BA_BlubberLamp"), 1), false);
+            var lamp = ship.GetComponent<BetterAngling.BoatLamp>();
+            Assert.True(lamp.Installed);
+            Assert.Empty(pack.GetAllItems());
+            GameHost.RunFrames(2);
+            GameObject deckLamp = ship.transform.Find("BA_DeckLamp").gameObject;
+            pack.AddItem(ObjectDB.instance.GetItemPrefab("BA_WhaleBlubber"), 1);
+            player.Interact(deckLamp, false, false);
+            Assert.Empty(pack.GetAllItems());
+            Assert.InRange(lamp.Seconds, 1190, 1200);
+            player.Interact(deckLamp, false, true);
+            Assert.True(lamp.Installed);
+            Assert.Contains(MessageHud.s_log, line => line.Contains("burn empty"));
+            ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 1300);
+            player.Interact(deckLamp, false, true);
+            Assert.False(lamp.Installed);
+            Assert.Equal("BA_BlubberLamp", pack.GetAllItems().Single().m_dropPrefab.name);
+        });
+    }
 }
