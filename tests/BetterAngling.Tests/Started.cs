@@ -1,10 +1,22 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 
 // Starts the plug-in through the host's bootstrap (GameHost: chainloader, main menu, world, local player) in a fresh game
-// folder, with an optional config file text, runs the body and always stops the host.
+// folder, with an optional config file text, runs the body and always stops the host. The plug-in is built to be loaded
+// once per game process, so before each start its static fields get back the values of a fresh load, as a new process
+// would give them (static readonly caches of assets stay, as assets outlive a world).
 internal static class Started
 {
+    static readonly FieldInfo[] Statics = typeof(BetterAngling.Plugin).Assembly.GetTypes().Where(t => !t.ContainsGenericParameters)
+        .SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+        .Where(f => !f.IsLiteral && !f.IsInitOnly).ToArray();
+    static readonly Dictionary<FieldInfo, object> FreshLoad = Statics.ToDictionary(f => f, f => f.GetValue(null));
+    // Taken when the test assembly loads, before any test has run the plug-in's code.
+    [System.Runtime.CompilerServices.ModuleInitializer] internal static void TakeFreshLoad() => _ = FreshLoad.Count;
+
     internal static string ConfigPath(string folder) => Path.Combine(folder, "BepInEx", "config", BetterAngling.Plugin.Guid + ".cfg");
 
     internal static void Run(Action<string> body, string config = null)
@@ -12,6 +24,7 @@ internal static class Started
         string folder = Path.Combine(Path.GetTempPath(), "ba-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath(folder)));
         if (config != null) File.WriteAllText(ConfigPath(folder), config);
+        foreach (KeyValuePair<FieldInfo, object> field in FreshLoad) field.Key.SetValue(null, field.Value);
         try
         {
             GameHost.Start(folder, typeof(Jotunn.Main).Assembly, typeof(BetterAngling.Plugin).Assembly);
