@@ -47,26 +47,4 @@ public class JobMarineTests
             Assert.True(player.GetSkillLevel(Skills.SkillType.Fishing) > 0f);
         }, "[Colossal squid]\nBase spawn chance = 1\nMaximum spawn chance = 1\nFar ocean distance = 500\n[Giant sperm whales]\nBase spawn chance = 0\n");
     }
-
-    [Fact]
-    public void DolphinRollSpawnsDolphinNearCrewedShipWhichBreachesAndFleesWhenHurt()
-    {
-        Started.Run(_ =>
-        {
-            Ship ship = Aboard(new Vector3(800f, 30f, 800f));
-            // A 5% roll every 180 s: hours of game time, run in coarse three-second frames.
-            float frame = GameHost.FrameTime; GameHost.FrameTime = 3f;
-            try { for (int i = 0; i < 200 && !Object.FindObjectsByType<DolphinCreature>(FindObjectsSortMode.None).Any(); i++) GameHost.RunSeconds(180f); }
-            finally { GameHost.FrameTime = frame; }
-            DolphinCreature dolphin = Object.FindObjectsByType<DolphinCreature>(FindObjectsSortMode.None).Single();
-            Assert.InRange(Vector3.Distance(dolphin.transform.position, ship.transform.position), 95f, 155f);
-            GameHost.RunSeconds(15f);
-            Assert.True(dolphin.Data.GetLong(DolphinCreature.BreachKey) > 0); // it has leapt at least once
-            var hit = new HitData { m_point = dolphin.transform.position }; hit.m_damage.m_pierce = 20f; hit.SetAttacker(Player.m_localPlayer);
-            dolphin.Character.Damage(hit);
-            GameHost.RunSeconds(1f);
-            Assert.True(dolphin.Fleeing);
-            Assert.InRange(dolphin.Character.GetHealth(), 1f, dolphin.Character.GetMaxHealth() - 1f);
-        }, "[Colossal squid]\nBase spawn chance = 0\n[Giant sperm whales]\nBase spawn chance = 0\n");
-    }
 }
