@@ -26,6 +26,9 @@ public sealed class VanillaContent
     };
     static readonly string[] Stations = { "piece_workbench", "forge", "piece_cauldron", "piece_preptable" };
     static readonly string[] Ships = { "Raft", "Karve", "VikingShip", "VikingShip_Ashlands" };
+    // The game's loaded sound clips that the plug-in finds by name (a short silence each), made once per process.
+    static readonly AudioClip[] Sounds = "Splash_Water_Small1 Splash_Water_Small2 Splash_Water_Small3 UI_Craft_Finish_01 Items_Bathtub_Bubbles_Loop Tar_Bubble_Loop Boil_CauldronBubble_Loop Amb_Caves_WaterDrop_01"
+        .Split(' ').Select(n => AudioClip.Create(n, 4410, 1, 44100, false)).ToArray();
 
     public GameObject Holder;
     public ObjectDB Database;                      // the game's ObjectDB prefab (FejdStartup copies it; the world's ObjectDB starts from it)
