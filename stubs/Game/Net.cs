@@ -204,7 +204,8 @@ public class ZNet : MonoBehaviour
     public Vector3 GetReferencePosition()
     {
         Player player = Player.m_localPlayer;
-        if (player != null) m_referencePosition = player.transform.position;
+        // Where the player was last synced (its ZDO), so its own ZDO always lies in the active area even the frame it moves far.
+        if (player != null) m_referencePosition = player.m_nview != null && player.m_nview.IsValid() ? player.m_nview.GetZDO().GetPosition() : player.transform.position;
         return m_referencePosition;
     }
     // The host's own character is in the player list once it has one, as on a listen server.
