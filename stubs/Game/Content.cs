@@ -26,9 +26,8 @@ public sealed class VanillaContent
     };
     static readonly string[] Stations = { "piece_workbench", "forge", "piece_cauldron", "piece_preptable" };
     static readonly string[] Ships = { "Raft", "Karve", "VikingShip", "VikingShip_Ashlands" };
-    // The game's loaded sound clips that the plug-in finds by name (a short silence each), made once per process.
-    static readonly AudioClip[] Sounds = "Splash_Water_Small1 Splash_Water_Small2 Splash_Water_Small3 UI_Craft_Finish_01 Items_Bathtub_Bubbles_Loop Tar_Bubble_Loop Boil_CauldronBubble_Loop Amb_Caves_WaterDrop_01"
-        .Split(' ').Select(n => AudioClip.Create(n, 4410, 1, 44100, false)).ToArray();
+    // The game's loaded sound clips that the plug-in finds by name (a short silence each).
+    const string Sounds = "Splash_Water_Small1 Splash_Water_Small2 Splash_Water_Small3 UI_Craft_Finish_01 Items_Bathtub_Bubbles_Loop Tar_Bubble_Loop Boil_CauldronBubble_Loop Amb_Caves_WaterDrop_01";
 
     public GameObject Holder;
     public ObjectDB Database;                      // the game's ObjectDB prefab (FejdStartup copies it; the world's ObjectDB starts from it)
@@ -52,6 +51,8 @@ public sealed class VanillaContent
         foreach (var (type, stack, weight, names) in Items)
             foreach (string name in names.Split(' ')) db.m_items.Add(c.Item(name, type, stack, weight));
         c.Details();
+        var loaded = new HashSet<string>(Resources.FindObjectsOfTypeAll<AudioClip>().Select(a => a.name));
+        foreach (string sound in Sounds.Split(' ')) if (!loaded.Contains(sound)) AudioClip.Create(sound, 4410, 1, 44100, false);
         return c;
     }
 
