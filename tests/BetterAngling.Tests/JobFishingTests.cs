@@ -30,7 +30,7 @@ public class JobFishingTests
     static ChummedShark Fin(string species = null)
     {
         for (int i = 0; i < 600; i++, GameHost.RunSeconds(1))
-            foreach (var fin in Object.FindObjectsByType<ChummedShark>(FindObjectsSortMode.None)) if (species == null || fin.Species == species) { System.Console.WriteLine($"DBG fin {fin.Species} {fin.transform.position} t {Time.time} {fin.Alive} {fin.gameObject.activeInHierarchy} {fin.name}"); return fin; }
+            foreach (var fin in Object.FindObjectsByType<ChummedShark>(FindObjectsSortMode.None)) if (species == null || fin.Species == species) return fin;
         return null;
     }
     // Fits the bow holder (F9 with the kit) and seats the heavy rod on it, looking at the holder.
@@ -70,7 +70,6 @@ public class JobFishingTests
             GameHost.RunFrames(1);
             Assert.True(Drawn("BITE!\nHook now"));
             var sources = BetterAngling.Plugin.Instance.GetComponents<AudioSource>();
-            System.Console.WriteLine("DBG " + string.Join(",", sources.SelectMany(s => s.oneShots).Select(o => o.clip?.name)) + " clips " + string.Join(",", Resources.FindObjectsOfTypeAll<AudioClip>().Select(c => c.name)) + " rt " + Time.realtimeSinceStartup);
             Assert.Contains(sources, s => s.oneShots.Any(o => o.clip.name == "Splash_Water_Small2"));
             Assert.True(ff.Pull());
             GameHost.RunFrames(1);
