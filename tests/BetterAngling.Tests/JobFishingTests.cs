@@ -17,10 +17,10 @@ public class JobFishingTests
         return Me.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == name);
     }
     // Teleports the player far offshore (deep water beyond 6000 m, between the host's islands) and launches a Karve under them;
-    // the seed makes the first wild fin a shark about 35 s later.
-    static Ship AtSea()
+    // a seed of 1 makes the first wild fin a shark about 35 s later.
+    static Ship AtSea(int? seed = null)
     {
-        MessageHud.s_log.Clear(); Random.InitState(1);
+        MessageHud.s_log.Clear(); if (seed != null) Random.InitState(seed.Value);
         Me.TeleportTo(new Vector3(800, 30.5f, 6000), Quaternion.identity, false); GameHost.RunSeconds(3);
         var ship = Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), new Vector3(800, 30, 6000), Quaternion.identity).GetComponent<Ship>();
         GameHost.RunFrames(2);
@@ -51,7 +51,7 @@ public class JobFishingTests
     }
     static (HeavySeaFishing rod, GameObject holder) Hooked()
     {
-        var (rod, holder) = Rod(AtSea());
+        var (rod, holder) = Rod(AtSea(1));
         Bait(rod, Fin().Species);
         return (rod, holder);
     }
@@ -136,7 +136,7 @@ public class JobFishingTests
     {
         Started.Run(_ =>
         {
-            Ship ship = AtSea();
+            Ship ship = AtSea(1);
             ChummedShark shark = Fin("BA_BorealShark");
             ItemDrop.ItemData chum = Give("BA_HerringChum", 2);
             Me.SetLookDir(shark.transform.position - ship.transform.position); GameHost.RunFrames(1);
