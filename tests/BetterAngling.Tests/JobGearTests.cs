@@ -6,13 +6,14 @@ using Xunit;
 // Jobs 9-12 and 16 (pots, buoys, tackle bags, fish holds, catch journal), driven as a player does in the started game.
 public class JobGearTests
 {
-    // A Karve on open water 700 m out (50 m deep) with the local player standing on its deck.
+    // A Karve on open water 700 m out (50 m deep) with the local player standing on its deck (the ship is unloaded while the
+    // player is ashore and loaded again from its ZDO when the player arrives).
     static Ship Aboard()
     {
-        var ship = Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), new Vector3(0, 30, 700), Quaternion.identity).GetComponent<Ship>();
-        Player.m_localPlayer.transform.position = ship.transform.position + Vector3.up * 1.3f;
+        Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), new Vector3(0, 30, 700), Quaternion.identity);
+        Player.m_localPlayer.transform.position = new Vector3(0, 31.3f, 700);
         GameHost.RunSeconds(1f);
-        return ship;
+        return Ship.GetLocalShip();
     }
     static ItemDrop.ItemData Give(string name, int amount = 1) => Player.m_localPlayer.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(name), amount);
 
@@ -92,6 +93,36 @@ public class JobGearTests
             var stored = TackleStorage.Read(bag).Inventory;
             Assert.Equal(9, stored.CountItems("$item_fishingbait"));
             Assert.Equal(1, stored.CountItems("$item_fishraw"));
+        });
+    }
+
+    [Fact]
+    public void FishHoldInstallsUpgradesStoresWeighsTheShipAndDropsWhenTheShipBreaks()
+    {
+        Started.Run(_ =>
+        {
+            Player player = Player.m_localPlayer; Inventory pack = player.GetInventory();
+            Ship ship = Aboard(); BoatFishHold hold = ship.GetComponent<BoatFishHold>();
+            player.UseItem(pack, Give("BA_FishHoldKit"), true);
+            player.UseItem(pack, Give("BA_FishHoldCopper"), true);
+            
+            Assert.Equal(30, hold.Capacity);
+            Assert.Single(pack.GetAllItems(), i => i.m_dropPrefab.name == "BA_FishHoldKit");
+            Give("Fish1"); Give("Fish2"); float mass = ship.m_body.mass;
+            GameHost.RunFrames(1);
+            player.Interact(ship.GetComponentInChildren<FishHoldControl>().gameObject, false, false);
+            FishHoldPanel panel = Object.FindObjectsByType<FishHoldPanel>(FindObjectsSortMode.None).Single();
+            panel.GetComponentsInChildren<UnityEngine.UI.Button>().Single(b => b.name == "Store carried fish").Press();
+            Assert.Equal(2, hold.Read().Inventory.NrOfItems());
+            panel.GetComponentsInChildren<UnityEngine.UI.Button>().First(b => b.name == "").Press();
+            Assert.Equal(1, hold.Read().Inventory.NrOfItems());
+            Assert.Equal(1, pack.GetAllItems().Count(TackleStorage.IsFish));
+            GameHost.RunSeconds(1.5f);
+            Assert.Equal(mass + hold.Weight, ship.m_body.mass, 3);
+            ship.GetComponent<WearNTear>().Damage(new HitData { m_damage = { m_blunt = 100000f } });
+            GameHost.RunFrames(2);
+            ItemDrop kit = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Single(d => d.m_itemData.m_dropPrefab?.name == "BA_FishHoldCopper");
+            Assert.Equal(1, FishHoldStorage.Read(kit.m_itemData.m_customData["BA_hold_recoveredCargo"], 30).Inventory.NrOfItems());
         });
     }
 }
