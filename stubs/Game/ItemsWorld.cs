@@ -204,7 +204,8 @@ public class Fish : MonoBehaviour, Hoverable, Interactable
     public bool Pickup(Humanoid character)
     {
         if (character == null) return false;
-        if (m_pickupItem == null || m_itemDrop != null && m_pickupItem == m_itemDrop.m_itemData.m_dropPrefab) return character.Pickup(gameObject, false, false);
+        // A fish whose pickup item is its own prefab (a reference that Instantiate points at this copy) is picked up itself.
+        if (m_pickupItem == null || m_pickupItem == gameObject || m_itemDrop != null && m_pickupItem == m_itemDrop.m_itemData.m_dropPrefab) return character.Pickup(gameObject, false, false);
         ItemDrop drop = m_pickupItem.GetComponent<ItemDrop>();
         if (drop == null) return false;
         var item = drop.m_itemData.Clone(); item.m_dropPrefab = m_pickupItem; item.m_stack = Mathf.Max(1, m_pickupItemStackSize);

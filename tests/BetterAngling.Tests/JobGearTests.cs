@@ -125,4 +125,29 @@ public class JobGearTests
             Assert.Equal(1, FishHoldStorage.Read(kit.m_itemData.m_customData["BA_hold_recoveredCargo"], 30).Inventory.NrOfItems());
         });
     }
+
+    [Fact]
+    public void CatchJournalRecordsARodCatchAndItsPanelFiltersIt()
+    {
+        Started.Run(_ =>
+        {
+            Player player = Player.m_localPlayer; Aboard();
+            Give("FishingBait", 5); player.EquipItem(Give("FishingRod")); player.StartAttack(null, false);
+            GameHost.RunSeconds(2f);
+            FishingFloat line = FishingFloat.m_allInstances.Single();
+            Fish fish = Object.Instantiate(ZNetScene.instance.GetPrefab("Fish1"), line.transform.position + Vector3.down, Quaternion.identity).GetComponent<Fish>();
+            GameHost.RunFrames(1);
+            line.Nibble(fish, true); Assert.True(line.Pull()); line.Land();
+            Assert.Contains("Rod", CatchJournal.Read(player).Entries["Fish1"].Methods);
+            ItemDrop.ItemData book = Give("BA_CatchJournal");
+            InventoryGui.instance.Show(null);
+            InventoryGui.instance.OnRightClickItem(InventoryGui.instance.m_playerGrid, book, book.m_gridPos);
+            CatchJournalPanel panel = Object.FindObjectsByType<CatchJournalPanel>(FindObjectsSortMode.None).Single();
+            UnityEngine.UI.Button Row() => panel.GetComponentsInChildren<UnityEngine.UI.Button>(true).First(b => b.name == "");
+            panel.GetComponentsInChildren<UnityEngine.UI.Button>().Single(b => b.name == "Wildlife").Press();
+            Assert.False(Row().gameObject.activeSelf);
+            panel.GetComponentsInChildren<UnityEngine.UI.Button>().Single(b => b.name == "Catches").Press();
+            Assert.True(Row().gameObject.activeSelf);
+        });
+    }
 }
