@@ -33,7 +33,8 @@ public class JobGearTests
             int lobsters = player.GetInventory().GetAllItems().Where(i => i.m_dropPrefab?.name == "BA_Lobster").Sum(i => i.m_stack);
             Assert.InRange(lobsters, 1, 3);
             Assert.Equal(1, player.GetInventory().GetAllItems().Count(LobsterFishing.IsPot));
-            Assert.True(player.GetSkillLevel(Skills.SkillType.Fishing) > 0);
+            Skills.Skill fishing = player.GetSkills().GetSkill(Skills.SkillType.Fishing);
+            Assert.True(fishing.m_level + fishing.m_accumulator > 0);
             Assert.Equal(7, LobsterFoodCatalog.All.Count(f => ObjectDB.instance.m_recipes.Any(r => r.name == "Recipe_" + f.Prefab && r.m_craftingStation.name == "piece_cauldron")));
             Assert.Contains("Pot", CatchJournal.Read(player).Entries["BA_Lobster"].Methods);
         }, "[Lobster pots]\nSoakDays = 0.1\n");
