@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using BetterAngling;
 using UnityEngine;
@@ -44,6 +45,47 @@ public class JobHuntTests
             Assert.True(player.transform.position.y > 5990f);
             Assert.NotNull(Object.FindObjectsByType<WhiteWhaleBoss>(FindObjectsSortMode.None).Single());
         });
+    }
+
+    const string Story = "[Eternal Hunt development]\nNarrativeTrial = true\n";
+    static void TalkToIshmael()
+    {
+        IshmaelShack shack = VisitIshmael();
+        Player.m_localPlayer.transform.position = shack.Resident.transform.position + Vector3.forward;
+        Player.m_localPlayer.Interact(shack.Resident.gameObject, false, false);
+        GameHost.RunSeconds(1f);
+    }
+
+    [Fact]
+    public void HuntStoryRegistersItsRelicsAndIshmaelsTalkAdvancesTheClue()
+    {
+        Started.Run(folder =>
+        {
+            foreach (string item in new[] { "BA_PequodDoubloon", "BA_AhabsBrokenHarpoon", "BA_AhabsHarpoon" }) Assert.NotNull(ObjectDB.instance.GetItemPrefab(item));
+            Assert.Equal("forge", ObjectDB.instance.m_recipes.Single(r => r.name == "Recipe_BA_AhabsHarpoon").m_craftingStation.name);
+            Assert.NotNull(ZNetScene.instance.GetPrefab("BA_Pequod"));
+            TalkToIshmael();
+            Assert.Equal(HuntClue.Warning, HuntStory.Instance.Local.Clue);
+            TextViewer.instance.m_text = "";
+            GameHost.Command("ba_hunt_story");
+            GameHost.RunSeconds(1f);
+            Assert.Contains("The tide left the Pequod on the beach", TextViewer.instance.m_text);
+        }, Story);
+    }
+
+    [Fact]
+    public void EternalHuntLedgerIsSavedPerWorldAndReloadedOnRestart()
+    {
+        Started.Run(folder =>
+        {
+            TalkToIshmael();
+            string ledger = Path.Combine(folder, "SaveData", "BetterAngling", "EternalHunt", ZNet.instance.GetWorldUID() + ".json");
+            Assert.Contains("\"Clue\": 1", File.ReadAllText(ledger));
+            GameHost.Stop();
+            GameHost.Start(folder, typeof(Jotunn.Main).Assembly, typeof(Plugin).Assembly);
+            GameHost.RunSeconds(6f);
+            Assert.Equal(HuntClue.Warning, HuntStory.Instance.Local.Clue);
+        }, Story);
     }
 
     [Fact]
