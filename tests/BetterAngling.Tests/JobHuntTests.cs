@@ -47,6 +47,28 @@ public class JobHuntTests
         });
     }
 
+    [Fact]
+    public void WhiteWhaleBossGoesThroughHisPhasesByHealthAndComesToBeBoarded()
+    {
+        Started.Run(folder =>
+        {
+            HearIshmaelThenSail();
+            Player player = Player.m_localPlayer;
+            player.UseItem(player.GetInventory(), player.GetInventory().GetAllItems().Single(i => i.m_dropPrefab?.name == "BA_WhiteWhaleCall"), true);
+            GameHost.RunSeconds(9f);
+            WhiteWhaleBoss boss = Object.FindObjectsByType<WhiteWhaleBoss>(FindObjectsSortMode.None).Single();
+            Assert.Equal((1, 30000f), (boss.Phase, boss.Character.GetHealth()));
+            var hit = new HitData { m_damage = new HitData.DamageTypes { m_pierce = 20000f }, m_point = boss.transform.position };
+            hit.SetAttacker(player);
+            boss.Character.Damage(hit);
+            Assert.Equal((2, 19500f), (boss.Phase, boss.Character.GetHealth()));
+            boss.Character.Damage(hit);
+            GameHost.RunSeconds(1f);
+            Assert.Equal((3, WhiteWhaleMove.BoardingApproach), (boss.Phase, boss.Move));
+            Assert.Equal(MobyRealmRules.BoardingRemaining(0), boss.Character.GetHealth(), 1);
+        });
+    }
+
     const string Story = "[Eternal Hunt development]\nNarrativeTrial = true\n";
     static void TalkToIshmael()
     {
