@@ -69,6 +69,29 @@ public class JobHuntTests
         });
     }
 
+    [Fact]
+    public void PequodDoubloonIsTakenFromTheMastAndPutBack()
+    {
+        Started.Run(folder =>
+        {
+            Player.m_localPlayer.transform.position = new Vector3(0, 32, 700);
+            GameHost.RunSeconds(1f);
+            Object.Instantiate(ZNetScene.instance.GetPrefab("BA_Pequod"), new Vector3(0, 30, 700), Quaternion.identity);
+            GameHost.RunSeconds(1f);
+            PequodDoubloon coin = Object.FindObjectsByType<PequodDoubloon>(FindObjectsSortMode.None).Single();
+            Player player = Player.m_localPlayer;
+            player.transform.position = coin.transform.position + Vector3.back;
+            GameHost.RunSeconds(1f);
+            player.Interact(coin.gameObject, false, false);
+            GameHost.RunSeconds(1f);
+            Assert.False(coin.Mounted);
+            Assert.Equal(1, player.GetInventory().GetAllItems().Count(i => i.m_dropPrefab?.name == "BA_PequodDoubloon"));
+            player.Interact(coin.gameObject, false, false);
+            GameHost.RunSeconds(1f);
+            Assert.True(coin.Mounted);
+        });
+    }
+
     const string Story = "[Eternal Hunt development]\nNarrativeTrial = true\n";
     static void TalkToIshmael()
     {
