@@ -24,7 +24,7 @@ internal static class HuntStoryAssets
     private static bool registered;
 
     internal static void RegisterEvents() => PrefabManager.OnVanillaPrefabsAvailable += Register;
-    internal static void UnregisterEvents() => PrefabManager.OnVanillaPrefabsAvailable -= Register;
+    internal static void UnregisterEvents() { PrefabManager.OnVanillaPrefabsAvailable -= Register; registered = false; }
 
     private static void Register()
     {
