@@ -44,7 +44,7 @@ namespace BetterAngling
             // Staging only works on a save where the lid is shut, this sailor has no clue yet and
             // no receipt exists for this world.
             if (coffinZdo.GetBool("eh_coffinLidOpen") ||
-                story.State.Clue(who) != HuntClue.None ||
+                story.State.Clue(who) != HuntClue.Unmet ||
                 sailor.m_customData.ContainsKey(CoffinHarpoon.Receipt(ZNet.instance.GetWorldUID())))
                 throw new InvalidOperationException("Use a fresh restoration gallery save.");
             foreach (var clue in new[] { HuntClue.Warning, HuntClue.Wreck, HuntClue.SpiritSpout })

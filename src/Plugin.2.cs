@@ -24,6 +24,9 @@ public sealed class Plugin : BaseUnityPlugin
     public const string Name = "Better Angling";
     public const string ModVersion = "0.20.0";
     internal static Plugin Instance;
+    /// <summary>Outcome of the last runtime smoke check (RuntimeSmoke); null until one has been recorded.</summary>
+    internal static bool? SmokeResult { get; private set; }
+    internal static void RecordSmokeResult(bool passed) => SmokeResult = passed;
     private ConfigEntry<bool> _biteEnabled;
     private ConfigEntry<bool> _struggleEnabled;
     private ConfigEntry<bool> _visualEnabled;

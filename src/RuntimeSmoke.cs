@@ -193,14 +193,14 @@ namespace BetterAngling
             yield return new WaitForSecondsRealtime(1f);
             Check(rig.SalvageDepth <= 1f, "Released hauling control leaves loaded basket suspended", log);
             player.GetInventory().RemoveAll();
-            for (int i = 0; i < 80 && rig.State == ShipFishingRig.State.Reeling; ++i)
+            for (int i = 0; i < 80 && rig.State == 1; ++i)
             {
                 player.transform.position = rig.NetAnchor;
                 player.m_stamina = 1000f;
                 rig.Haul(player, 0.25f);
                 yield return null;
             }
-            Check(rig.State == ShipFishingRig.State.Empty && Cargo(rig).Inventory.GetAllItems().Count == 0, "Reeling completes and stows after unloading", log);
+            Check(rig.State == 0 && Cargo(rig).Inventory.GetAllItems().Count == 0, "Reeling completes and stows after unloading", log);
             Check(player.GetInventory().GetAllItems().Any(item => item.m_dropPrefab.name == "SerpentScale" && item.m_stack == 4 && item.m_customData["salvage-test"] == "four original scales"), "Scale stack and original custom data survive recovery", log);
             Check(player.GetInventory().GetAllItems().Any(item => item.m_dropPrefab.name == "TrophySerpent" && item.m_customData["salvage-test"] == "original trophy"), "Original trophy survives recovery", log);
             Check(fishingSkill.m_level == levelBefore && fishingSkill.m_accumulator == xpBefore, "Salvaging loose items grants no fishing XP", log);

@@ -84,9 +84,9 @@ namespace BetterAngling
                     "New bag is empty");
                 foreach (BaitDefinition definition in RecipeCatalog.All)
                     Check(TackleStorage.Accepts(Item(definition.Output)), "Accept regional bait " + definition.Output);
-                foreach (string fish in new[] { "Fish1", "Fish2", "Fish3", "Fish4_cave", "Fish5", "Fish6", "Fish7",
+                foreach (string fishName in new[] { "Fish1", "Fish2", "Fish3", "Fish4_cave", "Fish5", "Fish6", "Fish7",
                     "Fish8", "Fish9", "Fish10", "Fish11", "Fish12", "FishRaw", "FishAnglerRaw" })
-                    Check(TackleStorage.Accepts(Item(fish)), "Accept fish " + fish);
+                    Check(TackleStorage.Accepts(Item(fishName)), "Accept fish " + fishName);
                 foreach (string rejected in new[] { "BA_TackleBag", "Carrot", "ArrowWood", "BA_PerchStew" })
                     Check(!TackleStorage.Accepts(Item(rejected)), "Reject unrelated/nested item " + rejected);
                 ItemDrop.ItemData disguised = Item("Fish1");
@@ -99,7 +99,7 @@ namespace BetterAngling
                 fish.m_customData["specimen"] = "prize catch";
                 fish.m_crafterID = 123L;
                 fish.m_crafterName = "Smoke";
-                Check(TackleStorage.TryAdd(bag, fish), "Store quality fish with metadata");
+                Check(TackleStorage.TryAdd(bag, fish, fish.m_stack), "Store quality fish with metadata");
                 // 2 is taken as the empty bag's own weight. The bag must weigh that plus the
                 // stored bait stack of 10 and the fish.
                 float expectedWeight = 2f + bait.GetWeight() + fish.GetWeight();
@@ -141,7 +141,7 @@ namespace BetterAngling
                 {
                     ItemDrop.ItemData distinct = Item("Fish1", 1, 1);
                     distinct.m_customData["specimen"] = i.ToString();
-                    Check(TackleStorage.TryAdd(full, distinct), "Fill distinct slot " + i);
+                    Check(TackleStorage.TryAdd(full, distinct, distinct.m_stack), "Fill distinct slot " + i);
                 }
                 string fullPayload = full.m_customData["BetterAngling.TackleBag.Data"];
                 Check(!TackleStorage.TryAdd(full, bait, 10) &&
@@ -149,7 +149,7 @@ namespace BetterAngling
                     "Full bag rejects transfer without mutation");
                 // This fish is quality 3 and the fillers are quality 1, so it has no stack to
                 // merge into.
-                Check(!TackleStorage.TryAdd(full, fish),
+                Check(!TackleStorage.TryAdd(full, fish, fish.m_stack),
                     "Different fish quality cannot merge into a full bag");
                 Inventory source = new Inventory("Transfer source", null, 4, 4);
                 Place(source, full);
@@ -194,7 +194,7 @@ namespace BetterAngling
                     lockedBag.m_customData["BetterAngling.TackleBag.Weight"] = "8";
                     Check(!TackleStorage.Read(lockedBag).Readable,
                         "Unsupported/corrupt data is locked");
-                    Check(!TackleStorage.TryAdd(lockedBag, bait) &&
+                    Check(!TackleStorage.TryAdd(lockedBag, bait, bait.m_stack) &&
                         lockedBag.m_customData["BetterAngling.TackleBag.Data"] == invalid,
                         "Unreadable data is preserved unchanged");
                     Check(lockedBag.GetWeight() == 10f,
@@ -229,10 +229,10 @@ namespace BetterAngling
                 {
                     ItemDrop.ItemData fish = Item("Fish1", 1, 3);
                     fish.m_customData["specimen"] = tier.Id + slot;
-                    Check(TackleStorage.TryAdd(bag, fish), "Fill " + tier.Id + " slot " + slot);
+                    Check(TackleStorage.TryAdd(bag, fish, fish.m_stack), "Fill " + tier.Id + " slot " + slot);
                 }
                 string full = bag.m_customData["BetterAngling.TackleBag.Data"];
-                Check(!TackleStorage.TryAdd(bag, Item("FishingBait")) &&
+                Check(!TackleStorage.TryAdd(bag, Item("FishingBait"), 1) &&
                     bag.m_customData["BetterAngling.TackleBag.Data"] == full,
                     "Full tier preserves contents: " + tier.Id);
                 Inventory custody = new Inventory("Tier transfer", null, 2, 2);
@@ -249,7 +249,7 @@ namespace BetterAngling
                     preExpansion.m_customData["BetterAngling.TackleBag.Data"] = FutureData(1, 110);
                     string payload = preExpansion.m_customData["BetterAngling.TackleBag.Data"];
                     Check(!TackleStorage.Read(preExpansion).Readable &&
-                        !TackleStorage.TryAdd(preExpansion, Item("FishingBait")) &&
+                        !TackleStorage.TryAdd(preExpansion, Item("FishingBait"), 1) &&
                         preExpansion.m_customData["BetterAngling.TackleBag.Data"] == payload,
                         "Larger payload never truncated into small bag: " + tier.Id);
                 }
@@ -399,7 +399,7 @@ namespace BetterAngling
                 {
                     ItemDrop.ItemData distinct = Item("Fish1");
                     distinct.m_customData["distinct"] = i.ToString();
-                    TackleStorage.TryAdd(full, distinct);
+                    TackleStorage.TryAdd(full, distinct, distinct.m_stack);
                 }
                 string fullBefore = full.m_customData["BetterAngling.TackleBag.Data"];
                 ItemDrop.ItemData fallbackFish = Item("Fish6");

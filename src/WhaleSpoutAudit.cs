@@ -32,7 +32,7 @@ internal static class WhaleSpoutAudit
         // GetParticles fills at most 256 per system, so each system adds no more than 256 to the
         // count.
         var buffer = new ParticleSystem.Particle[256];
-        using (var capture = new SquidCapture(root))
+        using (var capture = new SquidCapture(root, false))
         {
             while (Time.realtimeSinceStartup - start < 3.8f)
             {

@@ -170,6 +170,15 @@ public class Humanoid : Character
         return true;
     }
     protected virtual void OnPickedUp(ItemDrop.ItemData item) {}
+    // Drops amount of the item in front of the character as a world item.
+    public bool DropItem(Inventory inventory, ItemDrop.ItemData item, int amount)
+    {
+        if (amount == 0 || inventory == null || !inventory.ContainsItem(item)) return false;
+        if (IsItemEquiped(item)) UnequipItem(item, true);
+        if (ItemDrop.DropItem(item, amount, transform.position + transform.forward + transform.up, transform.rotation) == null) return false;
+        inventory.RemoveItem(item, amount);
+        return true;
+    }
     // --- attacks ---
     public override bool InAttack() => m_currentAttack != null;
     [MethodImpl(MethodImplOptions.NoInlining)]

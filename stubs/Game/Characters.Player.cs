@@ -9,7 +9,7 @@ public interface IDoodadController { void OnUseStop(Player player); Component Ge
 public class Player : Humanoid
 {
     public class Food { public string m_name = ""; public ItemDrop.ItemData m_item; public float m_time, m_health, m_stamina, m_eitr; public bool CanEatAgain() => m_time < m_item.m_shared.m_foodBurnTime / 2f; }
-    public static Player m_localPlayer; public static List<Player> s_players = new List<Player>();
+    public static Player m_localPlayer; public static bool m_localPlayerExists; public static List<Player> s_players = new List<Player>();
     public static List<Player> GetAllPlayers() => s_players;
     public static Player GetPlayer(long playerID) { foreach (Player p in s_players) if (p.GetPlayerID() == playerID) return p; return null; }
     public static Player GetClosestPlayer(Vector3 point, float maxRange) { Player best = null; float bestDist = maxRange; foreach (Player p in s_players) { float d = Vector3.Distance(p.transform.position, point); if (d < bestDist) { best = p; bestDist = d; } } return best; }
@@ -22,7 +22,9 @@ public class Player : Humanoid
     public bool m_godMode, m_noPlacementCost, m_debugFly, m_ghostMode, m_crouchToggled, m_dodgeInvincible, m_enableAutoPickup = true;
     public bool m_teleporting, m_distantTeleport; public float m_teleportTimer, m_teleportCooldown = 10f; public Vector3 m_teleportFromPos, m_teleportTargetPos; public Quaternion m_teleportTargetRot = Quaternion.identity;
     public IDoodadController m_doodadController; public CraftingStation m_currentStation; public Piece m_hoveringPiece;
-    public float m_maxInteractDistance = 5f, m_autoPickupRange = 2f, m_lastHoverInteractTime; public GameObject m_tombstone;
+    public float m_maxCarryWeight = 300f, m_maxInteractDistance = 5f, m_autoPickupRange = 2f, m_lastHoverInteractTime; public GameObject m_tombstone;
+    // Layers the hover and interact ray hits: all of them here.
+    public int m_interactMask = -1;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public new void Awake()
     {
@@ -41,8 +43,8 @@ public class Player : Humanoid
         m_nview.Register<Vector3, Quaternion, bool>("RPC_TeleportTo", (sender, pos, rot, distant) => TeleportTo(pos, rot, distant));
         if (m_nview.IsOwner() && m_nview.GetZDO().GetFloat(ZDOVars.s_maxHealth, 0f) <= 0f) SetMaxHealth(m_baseHP);
     }
-    protected override void OnDestroyed() { s_players.Remove(this); if (m_localPlayer == this) m_localPlayer = null; }
-    public void SetLocalPlayer() { m_localPlayer = this; }
+    protected override void OnDestroyed() { s_players.Remove(this); if (m_localPlayer == this) { m_localPlayer = null; m_localPlayerExists = false; } }
+    public void SetLocalPlayer() { m_localPlayer = this; m_localPlayerExists = true; }
     public void SetPlayerID(long playerID, string name) { if (m_nview == null || m_nview.GetZDO() == null) return; m_nview.GetZDO().Set(ZDOVars.s_playerID, playerID); m_nview.GetZDO().Set(ZDOVars.s_playerName, name); }
     public long GetPlayerID() { EnsurePlayerID(); return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_playerID, 0L) : 0L; }
     public string GetPlayerName() { EnsurePlayerID(); return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString(ZDOVars.s_playerName, "...") : ""; }
@@ -245,7 +247,7 @@ public class Player : Humanoid
     {
         hover = null; hoverCreature = null;
         Vector3 origin = GetEyePoint();
-        RaycastHit[] hits = Physics.RaycastAll(origin, m_lookDir, 50f);
+        RaycastHit[] hits = Physics.RaycastAll(origin, m_lookDir, 50f, m_interactMask);
         Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
         foreach (RaycastHit h in hits)
         {

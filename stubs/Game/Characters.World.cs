@@ -108,6 +108,8 @@ public class Raven : MonoBehaviour, Hoverable, Interactable
     public static void UnregisterStaticText(RavenText text) { m_staticTexts.Remove(text); }
     public bool IsSpawned() => m_spawned;
     public bool IsFlying() => m_flyTimer > 0f;
+    // Not landed beside the player: not spawned, or still flying in.
+    public bool IsAway() => !m_spawned || IsFlying();
     public void Update()
     {
         if (m_flyTimer > 0f) m_flyTimer -= Time.deltaTime;

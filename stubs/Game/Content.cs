@@ -126,10 +126,14 @@ public sealed class VanillaContent
             var station = go.AddComponent<CraftingStation>(); station.m_name = "$" + name; station.m_icon = _icon;
             station.m_roofCheckPoint = Child<Transform>(go, "roofcheck"); station.m_connectionPoint = Child<Transform>(go, "connection");
         }
-        GameObject stand = Prefab("itemstand");
-        MakePiece(stand, "itemstand", global::Piece.PieceCategory.Furniture); hammer.m_pieces.Add(stand);
-        var itemStand = stand.AddComponent<ItemStand>(); itemStand.m_name = "$piece_itemstand"; itemStand.m_attachOther = Child<Transform>(stand, "attach_other");
-        itemStand.m_attachOther.localPosition = new Vector3(0, 0, .05f); itemStand.m_attachOther.localRotation = Quaternion.Euler(0, 180, 0);
+        foreach (string name in new[] { "itemstand", "itemstandh" })
+        {
+            GameObject stand = Prefab(name);
+            MakePiece(stand, name, global::Piece.PieceCategory.Furniture); hammer.m_pieces.Add(stand);
+            var itemStand = stand.AddComponent<ItemStand>(); itemStand.m_name = "$piece_" + name; itemStand.m_attachOther = Child<Transform>(stand, "attach_other");
+            if (name == "itemstandh") { itemStand.m_orientationType = ItemStand.Orientation.Floor; itemStand.m_attachOther.localPosition = new Vector3(0, .1f, 0); continue; }
+            itemStand.m_attachOther.localPosition = new Vector3(0, 0, .05f); itemStand.m_attachOther.localRotation = Quaternion.Euler(0, 180, 0);
+        }
         foreach (string name in Ships) MakeShip(name);
         MakeCreature("Serpent"); MakeCreature("Seal");
         MakePlayer();

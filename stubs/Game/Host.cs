@@ -66,7 +66,7 @@ public static class GameHost
     {
         Chainloader.Stop();
         Engine.UnloadAllScenes();
-        Player.m_localPlayer = null; ZNet.m_world = null; WorldGenerator.s_heightRule = null;
+        Player.m_localPlayer = null; Player.m_localPlayerExists = false; ZNet.m_world = null; WorldGenerator.s_heightRule = null;
         GameMain = null; Content = null;
     }
 }

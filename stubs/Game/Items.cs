@@ -147,26 +147,24 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         if (m_nview.GetZDO().GetInt("stack", 0) <= 0) { if (m_nview.IsOwner()) Save(); } else Load();
     }
     public void OnDestroy() { s_instances.Remove(this); }
-    public void Save()
+    public void Save() { if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner()) SaveToZDO(m_itemData, m_nview.GetZDO()); }
+    public static void SaveToZDO(ItemData item, ZDO zdo)
     {
-        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
-        ZDO zdo = m_nview.GetZDO();
-        zdo.Set("durability", m_itemData.m_durability); zdo.Set("stack", m_itemData.m_stack); zdo.Set("quality", m_itemData.m_quality); zdo.Set("variant", m_itemData.m_variant);
-        zdo.Set("crafterID", m_itemData.m_crafterID); zdo.Set("crafterName", m_itemData.m_crafterName ?? ""); zdo.Set("worldLevel", m_itemData.m_worldLevel); zdo.Set("pickedUp", m_itemData.m_pickedUp);
-        zdo.Set("dataCount", m_itemData.m_customData.Count);
+        zdo.Set("durability", item.m_durability); zdo.Set("stack", item.m_stack); zdo.Set("quality", item.m_quality); zdo.Set("variant", item.m_variant);
+        zdo.Set("crafterID", item.m_crafterID); zdo.Set("crafterName", item.m_crafterName ?? ""); zdo.Set("worldLevel", item.m_worldLevel); zdo.Set("pickedUp", item.m_pickedUp);
+        zdo.Set("dataCount", item.m_customData.Count);
         int i = 0;
-        foreach (var pair in m_itemData.m_customData) { zdo.Set("data_" + i, pair.Key); zdo.Set("data__" + i, pair.Value ?? ""); i++; }
+        foreach (var pair in item.m_customData) { zdo.Set("data_" + i, pair.Key); zdo.Set("data__" + i, pair.Value ?? ""); i++; }
     }
-    public void Load()
+    public void Load() { if (m_nview != null && m_nview.IsValid()) LoadFromZDO(m_itemData, m_nview.GetZDO()); }
+    public static void LoadFromZDO(ItemData item, ZDO zdo)
     {
-        if (m_nview == null || !m_nview.IsValid()) return;
-        ZDO zdo = m_nview.GetZDO();
-        m_itemData.m_durability = zdo.GetFloat("durability", m_itemData.m_durability); m_itemData.m_stack = zdo.GetInt("stack", m_itemData.m_stack); m_itemData.m_quality = zdo.GetInt("quality", m_itemData.m_quality);
-        m_itemData.m_variant = zdo.GetInt("variant", m_itemData.m_variant); m_itemData.m_crafterID = zdo.GetLong("crafterID", m_itemData.m_crafterID); m_itemData.m_crafterName = zdo.GetString("crafterName", m_itemData.m_crafterName);
-        m_itemData.m_worldLevel = zdo.GetInt("worldLevel", m_itemData.m_worldLevel); m_itemData.m_pickedUp = zdo.GetBool("pickedUp", m_itemData.m_pickedUp);
+        item.m_durability = zdo.GetFloat("durability", item.m_durability); item.m_stack = zdo.GetInt("stack", item.m_stack); item.m_quality = zdo.GetInt("quality", item.m_quality);
+        item.m_variant = zdo.GetInt("variant", item.m_variant); item.m_crafterID = zdo.GetLong("crafterID", item.m_crafterID); item.m_crafterName = zdo.GetString("crafterName", item.m_crafterName);
+        item.m_worldLevel = zdo.GetInt("worldLevel", item.m_worldLevel); item.m_pickedUp = zdo.GetBool("pickedUp", item.m_pickedUp);
         int count = zdo.GetInt("dataCount", 0);
-        m_itemData.m_customData = new Dictionary<string, string>();
-        for (int i = 0; i < count; i++) m_itemData.m_customData[zdo.GetString("data_" + i, "")] = zdo.GetString("data__" + i, "");
+        item.m_customData = new Dictionary<string, string>();
+        for (int i = 0; i < count; i++) item.m_customData[zdo.GetString("data_" + i, "")] = zdo.GetString("data__" + i, "");
     }
     public void SetStack(int stack) { m_itemData.m_stack = Mathf.Clamp(stack, 1, Mathf.Max(1, m_itemData.m_shared.m_maxStackSize)); Save(); }
     public bool IsPiece() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool("piece", false);
@@ -390,6 +388,13 @@ public class Inventory
         Changed(); fromInventory.Changed();
         return moved;
     }
+    // The grave takes the original's size and every item in its slot; the original is left empty.
+    public void MoveInventoryToGrave(Inventory original)
+    {
+        m_inventory.Clear(); m_width = original.m_width; m_height = original.m_height;
+        m_inventory.AddRange(original.m_inventory); original.m_inventory.Clear();
+        Changed(); original.Changed();
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void MoveAll(Inventory fromInventory)
     {
@@ -437,6 +442,7 @@ public class ObjectDB : MonoBehaviour
     public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
     public List<GameObject> m_items = new List<GameObject>();
     public List<Recipe> m_recipes = new List<Recipe>();
+    public List<TerrainOp> m_terrainOps = new List<TerrainOp>();
     public Dictionary<int, GameObject> m_itemByHash = new Dictionary<int, GameObject>();
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake() { m_instance = this; UpdateRegisters(); }
@@ -627,9 +633,43 @@ public class ItemStand : MonoBehaviour
     public class OrientationSettings { public Orientation m_orientations; public Vector3 m_rotation; public Vector3 m_position; }
     public string m_name = "";
     public Transform m_attachOther;
-    public Orientation m_orientation = Orientation.Wall;
+    public Orientation m_orientationType = Orientation.Wall;
     public ZNetView m_nview;
+    public GameObject m_visualItem; string m_visualName = "";
     public void Awake() { m_nview = GetComponent<ZNetView>(); if (m_attachOther == null) m_attachOther = transform; }
+    string Attached() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString("item", "") : "";
+    public bool HaveAttachment() => Attached() != "";
+    public bool CanAttach(ItemDrop.ItemData item) => item?.m_dropPrefab != null && GetAttachPrefab(item.m_dropPrefab) != null;
+    // Hangs one of the item on the stand: its data goes into the stand's ZDO and Update shows it.
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        if (Attached() != "" || m_nview == null || !m_nview.IsValid() || !CanAttach(item)) return false;
+        ItemDrop.SaveToZDO(item, m_nview.GetZDO()); m_nview.GetZDO().Set("stack", 1); m_nview.GetZDO().Set("item", item.m_dropPrefab.name);
+        if (user.IsItemEquiped(item)) user.UnequipItem(item, true);
+        user.GetInventory().RemoveItem(item, 1);
+        return true;
+    }
+    public void DropItem()
+    {
+        GameObject prefab = HaveAttachment() ? ZNetScene.instance.GetPrefab(Attached()) : null;
+        if (prefab == null) return;
+        ItemDrop drop = Instantiate(prefab, m_attachOther.position, m_attachOther.rotation).GetComponent<ItemDrop>();
+        if (drop != null) { ItemDrop.LoadFromZDO(drop.m_itemData, m_nview.GetZDO()); drop.Save(); }
+        m_nview.GetZDO().Set("item", "");
+    }
+    // Shows the attached item's attach object at m_attachOther, placed by the item's offsets for this stand's orientation.
+    public void Update()
+    {
+        string name = Attached();
+        if (name == m_visualName) return;
+        if (m_visualItem != null) Destroy(m_visualItem);
+        m_visualItem = null; m_visualName = name;
+        GameObject prefab = name != "" ? ZNetScene.instance.GetPrefab(name) : null, attach = prefab != null ? GetAttachPrefab(prefab) : null;
+        if (attach == null) return;
+        m_visualItem = Instantiate(attach, m_attachOther);
+        var offset = prefab.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_itemStandOffsets.Find(o => (o.m_orientations & m_orientationType) != 0);
+        if (offset != null) m_visualItem.transform.SetLocalPositionAndRotation(offset.m_position, Quaternion.Euler(offset.m_rotation));
+    }
     public static GameObject GetAttachPrefab(GameObject item)
     {
         Transform attach = item.transform.Find("attach");

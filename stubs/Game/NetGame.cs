@@ -78,7 +78,7 @@ public class Game : MonoBehaviour
         if (m_playerPrefab == null) return null;
         GameObject go = UnityEngine.Object.Instantiate(m_playerPrefab, spawnPoint, Quaternion.identity);
         Player player = go.GetComponent<Player>();
-        Player.m_localPlayer = player;
+        Player.m_localPlayer = player; Player.m_localPlayerExists = player != null;
         if (player != null) { player.SetPlayerID(m_playerProfile.GetPlayerID(), m_playerProfile.GetName()); m_playerProfile.LoadPlayerData(player); }
         ZNetView nview = go.GetComponent<ZNetView>();
         if (nview != null && nview.GetZDO() != null) ZNet.instance?.SetCharacterID(nview.GetZDO().m_uid);

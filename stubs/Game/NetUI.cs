@@ -1,4 +1,4 @@
-// Stand-in for the game's HUD, menus, console, map, camera, audio managers, localization and input (plain: values kept, messages printed to stdout).
+// Stand-in for the game's HUD, menus, console, map, camera and its post effects, audio managers, localization and input (plain: values kept, messages printed to stdout).
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -103,22 +103,26 @@ public class Minimap : MonoBehaviour
         }
         public void DestroyMapMarker() { if (PinNameGameObject != null) UnityEngine.Object.Destroy(PinNameGameObject); PinNameGameObject = null; PinNameText = null; PinNameRectTransform = null; }
     }
-    public static Minimap instance;
+    public class SpriteData { public PinType m_name; public Sprite m_icon; }
+    public static Minimap s_instance;
+    public static Minimap instance => s_instance;
     public List<PinData> m_pins = new List<PinData>();
+    public bool[] m_visibleIconTypes = new bool[Enum.GetValues(typeof(PinType)).Length];
+    public List<SpriteData> m_icons = new List<SpriteData>();
     public bool m_pinUpdateRequired;
     public RectTransform m_pinNameRootLarge;
     public void Awake()
     {
-        instance = this;
+        s_instance = this;
         var root = new GameObject("pin_names", typeof(RectTransform));
         root.transform.SetParent(transform, false);
         m_pinNameRootLarge = root.GetComponent<RectTransform>();
     }
-    public void OnDestroy() { if (instance == this) instance = null; }
+    public void OnDestroy() { if (s_instance == this) s_instance = null; }
     public void Update() { UpdatePins(); }
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, Splatform.PlatformUserID author = default)
     {
-        var pin = new PinData { m_type = type, m_name = name ?? "", m_pos = pos, m_save = save, m_checked = isChecked, m_ownerID = ownerID, m_author = author };
+        var pin = new PinData { m_type = type, m_icon = m_icons.Find(s => s.m_name == type)?.m_icon, m_name = name ?? "", m_pos = pos, m_save = save, m_checked = isChecked, m_ownerID = ownerID, m_author = author };
         m_pins.Add(pin); m_pinUpdateRequired = true;
         return pin;
     }
@@ -339,6 +343,17 @@ public class MusicMan : MonoBehaviour
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void UpdateMusic(float dt) { if (m_musicSource != null) m_musicSource.volume = m_musicVolume * m_masterMusicVolume; }
 }
+// Post effects on the game camera (plain: the switches are kept); ApplySettings puts back the player's settings (both on).
+public class CameraEffects : MonoBehaviour
+{
+    public static CameraEffects m_instance;
+    public bool m_dof = true, m_motionBlur = true;
+    public void Awake() => m_instance = this;
+    public void OnDestroy() { if (m_instance == this) m_instance = null; }
+    public void SetDof(bool enabled) => m_dof = enabled;
+    public void SetMotionBlur(bool enabled) => m_motionBlur = enabled;
+    public void ApplySettings() { SetDof(true); SetMotionBlur(true); }
+}
 public class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;
@@ -349,6 +364,7 @@ public class GameCamera : MonoBehaviour
         instance = this;
         m_camera = GetComponent<Camera>();
         if (m_camera == null) m_camera = gameObject.AddComponent<Camera>();
+        if (GetComponent<CameraEffects>() == null) gameObject.AddComponent<CameraEffects>();
         gameObject.tag = "MainCamera";
     }
     public void OnDestroy() { if (instance == this) instance = null; }

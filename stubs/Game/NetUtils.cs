@@ -15,6 +15,8 @@ public static class StringExtensionMethods
 public static class FileHelpers
 {
     public enum FileSource { Auto, Local, Cloud, Legacy }
+    // No platform cloud storage here.
+    public static bool CloudStorageSupportedAndEnabled => false;
     public static bool Exists(string path, FileSource source = FileSource.Local) => File.Exists(path);
 }
 [Serializable]
@@ -41,6 +43,7 @@ public static class Utils
     // Root of the game's save folders (characters, worlds); the host points it at its game folder.
     public static string s_saveDataPath = Path.Combine(Directory.GetCurrentDirectory(), "SaveData");
     public static string GetSaveDataPath(FileHelpers.FileSource fileSource) => s_saveDataPath;
+    public static void SetSaveDataPath(string path) => s_saveDataPath = path;
     public static float DistanceXZ(Vector3 v0, Vector3 v1) { float dx = v1.x - v0.x, dz = v1.z - v0.z; return Mathf.Sqrt(dx * dx + dz * dz); }
     public static float Length(float x, float y) => Mathf.Sqrt(x * x + y * y);
     public static float LengthXZ(Vector3 v) => Mathf.Sqrt(v.x * v.x + v.z * v.z);

@@ -1,4 +1,4 @@
-// Stand-in for the game's world: WorldGenerator (a plain height/biome rule the host can set), Heightmap, ZoneSystem (zones, water, global keys, locations), WaterVolume, SpawnSystem, EnvMan/EnvSetup (time of day and environments).
+// Stand-in for the game's world: WorldGenerator (a plain height/biome rule the host can set), Heightmap, ZoneSystem (zones, water, global keys, locations), WaterVolume, SpawnSystem, EnvMan/EnvSetup (time of day and environments), TerrainOp (a terrain modifier; plain).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -314,3 +314,4 @@ public class EnvMan : MonoBehaviour
     public Vector3 GetWindDir() => m_windDir;
     public float GetWindIntensity() => m_windIntensity;
 }
+public class TerrainOp : MonoBehaviour { }

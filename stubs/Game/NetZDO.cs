@@ -1,4 +1,4 @@
-// Stand-in for the game's ZDO object store: ZDOID, ZDO (typed key/value data with owner and revision), ZDOExtraData (the value tables), ZDOVars and ZDOMan.
+// Stand-in for the game's ZDO object store: ZDOID, ZDO (typed key/value data with owner and revision), ZDOExtraData (the value tables), ZDOVars, ZDOPool and ZDOMan.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -270,6 +270,8 @@ public static class ZDOVars
     public static readonly int s_fuel = "fuel".GetStableHashCode();
     public static readonly int s_startTime = "StartTime".GetStableHashCode();
 }
+// Hands out ZDOs (the game recycles them; here each is new).
+public static class ZDOPool { public static ZDO Create(ZDOID id, Vector3 position) => new ZDO(id, position); }
 public class ZDOMan
 {
     public static ZDOMan instance;

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's meshes (data and bounds/normals done for real), renderers, LOD groups, lights, cameras and animators (values kept).
+// Stand-in for UnityEngine's meshes (data and bounds/normals done for real), renderers, 3D text, LOD groups, lights, cameras and animators (values kept).
 using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
@@ -196,6 +196,7 @@ public class SkinnedMeshRenderer : Renderer
     public Transform rootBone { get; set; }
     public SkinQuality quality { get; set; }
     public bool updateWhenOffscreen { get; set; }
+    public bool forceMatrixRecalculationPerRender { get; set; }
     bool hasLocal; Bounds local;
     public override Bounds localBounds { get => hasLocal ? local : sharedMesh != null ? sharedMesh.bounds : default; set { local = value; hasLocal = true; } }
     public override Bounds bounds { get => WorldBounds(rootBone != null ? rootBone : transform, localBounds); set { } }
@@ -203,6 +204,7 @@ public class SkinnedMeshRenderer : Renderer
     public void SetBlendShapeWeight(int index, float value) => blend[index] = value;
     public float GetBlendShapeWeight(int index) => blend.TryGetValue(index, out var w) ? w : 0f;
 }
+public sealed class TextMesh : Component { }
 public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment, Static }
 public enum LineAlignment { View, TransformZ }
 public class LineRenderer : Renderer
@@ -299,6 +301,9 @@ public sealed class Camera : Behaviour
     float fixedAspect = -1f;
     public float aspect { get => fixedAspect > 0f ? fixedAspect : pixelWidth / (float)pixelHeight; set => fixedAspect = value; }
     public void ResetAspect() => fixedAspect = -1f;
+    public RenderTexture targetTexture { get; set; }
+    // Draws nothing: clears the target to the background colour unless the flags keep it.
+    public void Render() { if (targetTexture != null && clearFlags != CameraClearFlags.Depth && clearFlags != CameraClearFlags.Nothing) Array.Fill(targetTexture.pixels, backgroundColor); }
     float HalfY(float z) => orthographic ? orthographicSize : z * (float)Math.Tan(fieldOfView * Math.PI / 360.0);
     public Vector3 WorldToViewportPoint(Vector3 position)
     {

@@ -173,7 +173,14 @@ public static class SceneManager
     public static event Action<Scene, LoadSceneMode> sceneLoaded;
     public static event Action<Scene> sceneUnloaded;
     public static event Action<Scene, Scene> activeSceneChanged;
-    public static int sceneCount => 1;
+    public static int sceneCount => s_Names.Count - 1;
+    public static Scene CreateScene(string sceneName) { int h = s_Next++; s_Names[h] = sceneName; return new Scene { m_Handle = h }; }
+    public static void MoveGameObjectToScene(GameObject go, Scene scene)
+    {
+        if (go == null || go.transform.parent != null || !scene.isLoaded) throw new ArgumentException("Only a root GameObject can be moved to a loaded scene.");
+        go.m_Scene = scene.m_Handle;
+    }
+    public static bool SetActiveScene(Scene scene) { if (!scene.isLoaded) return false; var old = GetActiveScene(); s_Active = scene.m_Handle; activeSceneChanged?.Invoke(old, scene); return true; }
     public static Scene GetActiveScene() => new Scene { m_Handle = s_Active };
     public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
     public static void LoadScene(string sceneName, LoadSceneMode mode) { s_Pending = sceneName; }
