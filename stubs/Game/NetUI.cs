@@ -107,7 +107,7 @@ public class Minimap : MonoBehaviour
     public static Minimap s_instance;
     public static Minimap instance => s_instance;
     public List<PinData> m_pins = new List<PinData>();
-    public bool[] m_visibleIconTypes = new bool[Enum.GetValues(typeof(PinType)).Length];
+    public bool[] m_visibleIconTypes = Array.ConvertAll(new bool[Enum.GetValues(typeof(PinType)).Length], _ => true);
     public List<SpriteData> m_icons = new List<SpriteData>();
     public bool m_pinUpdateRequired;
     public RectTransform m_pinNameRootLarge;
