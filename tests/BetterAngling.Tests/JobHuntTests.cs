@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using BetterAngling;
 using UnityEngine;
@@ -44,6 +45,92 @@ public class JobHuntTests
             Assert.True(player.transform.position.y > 5990f);
             Assert.NotNull(Object.FindObjectsByType<WhiteWhaleBoss>(FindObjectsSortMode.None).Single());
         });
+    }
+
+    [Fact]
+    public void WhiteWhaleBossGoesThroughHisPhasesByHealthAndComesToBeBoarded()
+    {
+        Started.Run(folder =>
+        {
+            HearIshmaelThenSail();
+            Player player = Player.m_localPlayer;
+            player.UseItem(player.GetInventory(), player.GetInventory().GetAllItems().Single(i => i.m_dropPrefab?.name == "BA_WhiteWhaleCall"), true);
+            GameHost.RunSeconds(9f);
+            WhiteWhaleBoss boss = Object.FindObjectsByType<WhiteWhaleBoss>(FindObjectsSortMode.None).Single();
+            Assert.Equal((1, 30000f), (boss.Phase, boss.Character.GetHealth()));
+            var hit = new HitData { m_damage = new HitData.DamageTypes { m_pierce = 20000f }, m_point = boss.transform.position };
+            hit.SetAttacker(player);
+            boss.Character.Damage(hit);
+            Assert.Equal((2, 19500f), (boss.Phase, boss.Character.GetHealth()));
+            boss.Character.Damage(hit);
+            GameHost.RunSeconds(1f);
+            Assert.Equal((3, WhiteWhaleMove.BoardingApproach), (boss.Phase, boss.Move));
+            Assert.Equal(MobyRealmRules.BoardingRemaining(0), boss.Character.GetHealth(), 1);
+        });
+    }
+
+    [Fact]
+    public void PequodDoubloonIsTakenFromTheMastAndPutBack()
+    {
+        Started.Run(folder =>
+        {
+            Player.m_localPlayer.transform.position = new Vector3(0, 32, 700);
+            GameHost.RunSeconds(1f);
+            Object.Instantiate(ZNetScene.instance.GetPrefab("BA_Pequod"), new Vector3(0, 30, 700), Quaternion.identity);
+            GameHost.RunSeconds(1f);
+            PequodDoubloon coin = Object.FindObjectsByType<PequodDoubloon>(FindObjectsSortMode.None).Single();
+            Player player = Player.m_localPlayer;
+            player.transform.position = coin.transform.position + Vector3.back;
+            GameHost.RunSeconds(1f);
+            player.Interact(coin.gameObject, false, false);
+            GameHost.RunSeconds(1f);
+            Assert.False(coin.Mounted);
+            Assert.Equal(1, player.GetInventory().GetAllItems().Count(i => i.m_dropPrefab?.name == "BA_PequodDoubloon"));
+            player.Interact(coin.gameObject, false, false);
+            GameHost.RunSeconds(1f);
+            Assert.True(coin.Mounted);
+        });
+    }
+
+    const string Story = "[Eternal Hunt development]\nNarrativeTrial = true\n";
+    static void TalkToIshmael()
+    {
+        IshmaelShack shack = VisitIshmael();
+        Player.m_localPlayer.transform.position = shack.Resident.transform.position + Vector3.forward;
+        Player.m_localPlayer.Interact(shack.Resident.gameObject, false, false);
+        GameHost.RunSeconds(1f);
+    }
+
+    [Fact]
+    public void HuntStoryRegistersItsRelicsAndIshmaelsTalkAdvancesTheClue()
+    {
+        Started.Run(folder =>
+        {
+            foreach (string item in new[] { "BA_PequodDoubloon", "BA_AhabsBrokenHarpoon", "BA_AhabsHarpoon" }) Assert.NotNull(ObjectDB.instance.GetItemPrefab(item));
+            Assert.Equal("forge", ObjectDB.instance.m_recipes.Single(r => r.name == "Recipe_BA_AhabsHarpoon").m_craftingStation.name);
+            Assert.NotNull(ZNetScene.instance.GetPrefab("BA_Pequod"));
+            TalkToIshmael();
+            Assert.Equal(HuntClue.Warning, HuntStory.Instance.Local.Clue);
+            TextViewer.instance.m_text = "";
+            GameHost.Command("ba_hunt_story");
+            GameHost.RunSeconds(1f);
+            Assert.Contains("The tide left the Pequod on the beach", TextViewer.instance.m_text);
+        }, Story);
+    }
+
+    [Fact]
+    public void EternalHuntLedgerIsSavedPerWorldAndReloadedOnRestart()
+    {
+        Started.Run(folder =>
+        {
+            TalkToIshmael();
+            string ledger = Path.Combine(folder, "SaveData", "BetterAngling", "EternalHunt", ZNet.instance.GetWorldUID() + ".json");
+            Assert.Contains("\"Clue\": 1", File.ReadAllText(ledger));
+            GameHost.Stop();
+            GameHost.Start(folder, typeof(Jotunn.Main).Assembly, typeof(Plugin).Assembly);
+            GameHost.RunSeconds(6f);
+            Assert.Equal(HuntClue.Warning, HuntStory.Instance.Local.Clue);
+        }, Story);
     }
 
     [Fact]
