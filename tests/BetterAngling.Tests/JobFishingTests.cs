@@ -1,21 +1,61 @@
 using System.Linq;
 using BetterAngling;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
-// Jobs 2 and 6: float alerts and herring schools, driven through the stand-in game.
+// Jobs 2, 3, 6, 7 and 8: float alerts, the heavy sea rod and its HUD, herring schools and chum, driven through the stand-in game.
 public class JobFishingTests
 {
     static Player Me => Player.m_localPlayer;
     static bool Drawn(string text) => GUI.drawn.Any(d => d.text == text);
-    // Teleports the player far offshore (deep water beyond 6000 m, between the host's islands) and launches a Karve under them.
-    static Ship AtSea()
+    static bool Said(string text) => MessageHud.s_log.Any(m => m.Contains(text));
+    static ItemDrop.ItemData Give(string name, int amount = 1)
     {
+        var item = ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>().m_itemData.Clone(); item.m_stack = amount;
+        Me.GetInventory().AddItem(item);
+        return Me.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == name);
+    }
+    // Teleports the player far offshore (deep water beyond 6000 m, between the host's islands) and launches a Karve under them;
+    // a seed of 1 makes the first wild fin a shark about 35 s later.
+    static Ship AtSea(int? seed = null)
+    {
+        MessageHud.s_log.Clear(); if (seed != null) Random.InitState(seed.Value);
         Me.TeleportTo(new Vector3(800, 30.5f, 6000), Quaternion.identity, false); GameHost.RunSeconds(3);
         var ship = Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), new Vector3(800, 30, 6000), Quaternion.identity).GetComponent<Ship>();
         GameHost.RunFrames(2);
         return ship;
     }
+    // Waits (up to 10 game minutes) for a wild shark or swordfish fin near the boat.
+    static ChummedShark Fin(string species = null)
+    {
+        for (int i = 0; i < 600; i++, GameHost.RunSeconds(1))
+            foreach (var fin in Object.FindObjectsByType<ChummedShark>(FindObjectsSortMode.None)) if (species == null || fin.Species == species) return fin;
+        return null;
+    }
+    // Fits the bow holder (F9 with the kit) and seats the heavy rod on it, looking at the holder.
+    static (HeavySeaFishing rod, GameObject holder) Rod(Ship ship)
+    {
+        Give("BA_HarpoonHolderKit"); Input.Press(KeyCode.F9); GameHost.RunFrames(2);
+        GameObject holder = ship.transform.Find("BA_HarpoonAnchor").gameObject;
+        Me.SetLookDir(holder.transform.position - Me.GetEyePoint()); GameHost.RunFrames(1);
+        Me.UseItem(null, Give("BA_HeavySeaRod"), false);
+        return (ship.GetComponent<HeavySeaFishing>(), holder);
+    }
+    // Baits the seated rod with chum for a shark or whole herring for a swordfish and waits for the take.
+    static void Bait(HeavySeaFishing rod, string species)
+    {
+        Me.UseItem(null, Give(species == "BA_BorealShark" ? "BA_HerringChum" : "BA_SilverHerring"), false);
+        for (int i = 0; i < 1800 && rod.Cue == HeavyRodCue.Waiting; i++) GameHost.RunFrames(1);
+        GameHost.RunFrames(1);
+    }
+    static (HeavySeaFishing rod, GameObject holder) Hooked()
+    {
+        var (rod, holder) = Rod(AtSea(1));
+        Bait(rod, Fin().Species);
+        return (rod, holder);
+    }
+    static void Until(HeavySeaFishing rod, HeavyRodCue cue, System.Action each = null) { for (int i = 0; i < 900 && rod.Cue != cue; i++) { each?.Invoke(); GameHost.RunFrames(1); } }
 
     [Fact]
     public void BiteThenHookedFishDrawAlertsAndPlayClips()
@@ -42,6 +82,27 @@ public class JobFishingTests
     }
 
     [Fact]
+    public void HeavyRodFightShowsCentreMessagesTensionBarAndSnap()
+    {
+        Started.Run(_ =>
+        {
+            var (rod, holder) = Hooked();
+            Assert.True(Said("Stop reeling — let it run!"));
+            Until(rod, HeavyRodCue.Reel);
+            GameHost.RunFrames(1);
+            Assert.True(Said("Reel now"));
+            Until(rod, HeavyRodCue.Struggling);
+            Until(rod, HeavyRodCue.Snapped, () => Me.Interact(holder, true, false));   // reeling against the run
+            Transform bar = Hud.instance.m_staminaBar2Root.parent.Find("BA_HeavyRodTension");
+            Assert.Contains(bar.GetComponentsInChildren<Text>(true), t => t.text.EndsWith("%") && int.Parse(t.text.TrimEnd('%')) >= 60);
+            Assert.True(Said("Ease off! The line is near breaking."));
+            GameHost.RunFrames(1);
+            Assert.True(Said("The line snapped! Fish and bait lost."));
+            Assert.False(bar.gameObject.activeSelf);
+        });
+    }
+
+    [Fact]
     public void HerringSchoolGathersNearCrewedBoatAtSea()
     {
         Started.Run(_ =>
@@ -51,6 +112,44 @@ public class JobFishingTests
             Ship ship = AtSea();
             GameHost.RunSeconds(65);
             Assert.Equal(12, Fish.Instances.OfType<Fish>().Count(f => f.m_name == "Silver herring" && Vector3.Distance(f.transform.position, ship.transform.position) < 40));
+        });
+    }
+
+    [Fact]
+    public void HeavyRodLandsFishIntoInventoryJournalAndSkill()
+    {
+        Started.Run(_ =>
+        {
+            var (rod, holder) = Hooked();
+            string species = rod.Species;
+            Until(rod, HeavyRodCue.Land, () => { if (rod.Cue == HeavyRodCue.Reel) Me.Interact(holder, true, false); });
+            Me.Interact(holder, false, false);
+            Assert.Equal(1, Me.GetInventory().CountItems(ObjectDB.instance.GetItemPrefab(species).GetComponent<ItemDrop>().m_itemData.m_shared.m_name));
+            Assert.True(Me.m_customData.ContainsKey("BetterAngling.Journal.v1"));
+            Assert.True(Me.GetSkillLevel(Skills.SkillType.Fishing) > 0);
+            Assert.Equal(HeavyRodCue.None, rod.Cue);
+        });
+    }
+
+    [Fact]
+    public void ChumSlickAboardMarksSharkThatTakesTheLure()
+    {
+        Started.Run(_ =>
+        {
+            Ship ship = AtSea(1);
+            ChummedShark shark = Fin("BA_BorealShark");
+            ItemDrop.ItemData chum = Give("BA_HerringChum", 2);
+            Me.SetLookDir(shark.transform.position - ship.transform.position); GameHost.RunFrames(1);
+            Me.UseItem(null, chum, false);
+            Assert.Equal(1, chum.m_stack);
+            ZDO data = ship.m_nview.GetZDO();
+            Assert.True(data.GetLong("BA_slick_until") > ZNet.instance.GetTime().Ticks);
+            Assert.Equal(shark.Id, data.GetZDOID(ChummedShark.LastShark));
+            Assert.True(Said("A grey fin turns toward the slick."));
+            var (rod, _) = Rod(ship);
+            Bait(rod, "BA_BorealShark");   // the chummed shark takes the lure
+            Assert.Equal(HeavyRodCue.Struggling, rod.Cue);
+            Assert.Equal("BA_BorealShark", rod.Species);
         });
     }
 }
