@@ -56,7 +56,7 @@ public static class GameHost
     {
         float cx = Mathf.Round(x / IslandSpacing) * IslandSpacing, cz = Mathf.Round(z / IslandSpacing) * IslandSpacing, plain = WorldGenerator.PlainHeight(x, z);
         if (cx == 0f && cz == 0f) return plain;
-        float water = ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f, d = Mathf.Sqrt((x - cx) * (x - cx) + (z - cz) * (z - cz));
+        float water = WorldGenerator.WaterLevel, d = Mathf.Sqrt((x - cx) * (x - cx) + (z - cz) * (z - cz));
         return Mathf.Max(plain, water + Mathf.Clamp(0.2f * (IslandRadius - d), -50f, 6f));
     }
     public static void RunFrames(int frames) { for (int i = 0; i < frames; i++) Engine.RunFrame(FrameTime); }

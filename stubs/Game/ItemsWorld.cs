@@ -492,7 +492,7 @@ public class Floating : MonoBehaviour
     public Rigidbody m_body;
     public Collider m_collider;
     public ZNetView m_nview;
-    public static float GetWaterLevel(Vector3 p, ref WaterVolume previousAndOut) => ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
+    public static float GetWaterLevel(Vector3 p, ref WaterVolume previousAndOut) => WorldGenerator.WaterLevel;
     public void Awake() { m_body = GetComponent<Rigidbody>(); m_collider = GetComponentInChildren<Collider>(); m_nview = GetComponent<ZNetView>(); }
     public bool HaveLiquidLevel() => true;
     public bool IsInWater() => m_inWater;

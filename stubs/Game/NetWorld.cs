@@ -27,7 +27,7 @@ public class WorldGenerator
     public WorldGenerator(World world) { m_world = world; }
     public static void Initialize(World world) { instance = new WorldGenerator(world); }
     public static void Deitialize() { instance = null; }
-    static float WaterLevel => ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
+    internal static float WaterLevel => ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
     public float GetHeight(float wx, float wy)
     {
         return s_heightRule != null ? s_heightRule(wx, wy) : PlainHeight(wx, wy);
