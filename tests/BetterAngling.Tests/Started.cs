@@ -12,11 +12,10 @@ internal static class Started
 {
     static readonly FieldInfo[] Statics = typeof(BetterAngling.Plugin).Assembly.GetTypes().Where(t => !t.ContainsGenericParameters)
         .SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-        .Where(f => !f.IsLiteral && !f.IsInitOnly).ToArray();
-    static readonly Dictionary<FieldInfo, object> FreshLoad = Statics.ToDictionary(f => f, f => f.GetValue(null));
+        .Where(f => !f.IsLiteral).ToArray();
+    static readonly Dictionary<FieldInfo, object> FreshLoad = Statics.Where(f => !f.IsInitOnly).ToDictionary(f => f, f => f.GetValue(null));
     // Collections held in static readonly fields go back to their fresh-load contents (arrays are fixed data and stay).
-    static readonly (object list, object[] items)[] FreshCollections = typeof(BetterAngling.Plugin).Assembly.GetTypes().Where(t => !t.ContainsGenericParameters)
-        .SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+    static readonly (object list, object[] items)[] FreshCollections = Statics
         .Where(f => f.IsInitOnly && !f.FieldType.IsArray && f.FieldType.GetMethod("Clear", Type.EmptyTypes) != null)
         .Select(f => f.GetValue(null)).Where(v => v is System.Collections.IEnumerable)
         .Select(v => (v, v is System.Collections.IDictionary map
