@@ -151,4 +151,30 @@ public class JobHuntTests
             Assert.Equal(health, player.GetHealth());
         });
     }
+
+    [Fact]
+    public void PequodPassageTakesTheCrewToTheArenaAndHuntLeaveBringsThemHome()
+    {
+        Started.Run(folder =>
+        {
+            Player player = Player.m_localPlayer;
+            player.transform.position = new Vector3(0, 32, 700);
+            GameHost.RunSeconds(1f);
+            Ship pequod = Object.Instantiate(ZNetScene.instance.GetPrefab("BA_Pequod"), new Vector3(0, 30, 700), Quaternion.identity).GetComponent<Ship>();
+            player.transform.position = pequod.transform.position + Vector3.up * 1.3f;
+            GameHost.RunSeconds(1f);
+            ZDO boat = pequod.GetComponent<ZNetView>().GetZDO();
+            EternalHunt hunt = EternalHunt.Instance;
+            Assert.NotNull(hunt.BeginPequod(hunt.CrewAt(boat.m_uid), boat));
+            GameHost.RunSeconds(12f);
+            Assert.Equal("arena", hunt.Recovery.Stage);
+            Assert.True(player.transform.position.y > 1000f);
+            MessageHud.s_log.Clear();
+            GameHost.Command("ba_hunt_leave");
+            Assert.Contains(MessageHud.s_log, line => line.Contains("The crew takes the safe return passage."));
+            GameHost.RunSeconds(14f);
+            Assert.Contains(MessageHud.s_log, line => line.Contains("The sea returns you safely"));
+            Assert.True(player.transform.position.y < 1000f);
+        });
+    }
 }
