@@ -104,7 +104,7 @@ public sealed class VanillaContent
         Shared("FishingRod").m_attack.m_attackProjectile = floatPrefab; Shared("FishingRod").m_attack.m_attackType = Attack.AttackType.Projectile;
         GameObject spear = Prefab("projectile_chitinspear"); spear.AddComponent<Rigidbody>(); spear.AddComponent<Projectile>(); spear.AddComponent<LODGroup>();
         Shared("SpearChitin").m_skillType = Skills.SkillType.Spears; Shared("SpearChitin").m_secondaryAttack.m_attackProjectile = spear; Shared("SpearChitin").m_damages.m_pierce = 30;
-        foreach (string atgeir in new[] { "AtgeirBlackmetal", "AtgeirBronze" }) { Shared(atgeir).m_skillType = Skills.SkillType.Polearms; Shared(atgeir).m_damages.m_pierce = 40; Shared(atgeir).m_animationState = ItemDrop.ItemData.AnimationState.Atgeir; }
+        foreach (string atgeir in new[] { "AtgeirBlackmetal", "AtgeirBronze" }) { Shared(atgeir).m_skillType = Skills.SkillType.Polearms; Shared(atgeir).m_damages.m_pierce = 40; Shared(atgeir).m_animationState = ItemDrop.ItemData.AnimationState.Atgeir; Shared(atgeir).m_attack.m_attackAnimation = "atgeir_attack"; Shared(atgeir).m_secondaryAttack.m_attackAnimation = "atgeir_secondary"; }
         var strength = ScriptableObject.CreateInstance<SE_Stats>(); strength.name = "BeltStrength"; strength.m_name = "$se_beltstrength_name"; strength.m_addMaxCarryWeight = 150; strength.m_icon = _icon;
         Shared("BeltStrength").m_equipStatusEffect = strength; Database.m_StatusEffects.Add(strength);
         foreach (string fish in Items.First(i => i.type == Type.Fish).names.Split(' '))

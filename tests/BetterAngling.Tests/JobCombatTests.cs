@@ -1,0 +1,60 @@
+using UnityEngine;
+using Xunit;
+
+// Job 26: combat tweaks — a boarding pike spares the ship its wielder stands in; a knife works while swimming.
+public class JobCombatTests
+{
+    static ItemDrop.ItemData Give(string name) => Player.m_localPlayer.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(name), 1);
+
+    // The player stands on the deck of a Karve out at sea and thrusts the weapon down the deck; returns the hull's health after.
+    static float HullAfterThrust(string weapon)
+    {
+        Player player = Player.m_localPlayer;
+        Vector3 sea = new Vector3(0f, 30f, 700f);
+        player.TeleportTo(sea + Vector3.up, Quaternion.identity, true);
+        for (int i = 0; i < 600 && player.IsTeleporting(); i++) GameHost.RunFrames(1);
+        WearNTear hull = Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), sea, Quaternion.identity).GetComponent<WearNTear>();
+        player.transform.position = sea; GameHost.RunFrames(2);
+        float before = hull.GetHealth();
+        Assert.True(player.EquipItem(Give(weapon)));
+        Assert.True(player.StartAttack(null, false));
+        GameHost.RunSeconds(1f);
+        return before - hull.GetHealth();
+    }
+
+    [Fact]
+    public void BoardingPikeThrustSparesTheShipItsWielderStandsIn()
+    {
+        Started.Run(folder => Assert.Equal(0f, HullAfterThrust("BA_BoardingPike")));
+    }
+
+    // The same thrust with a plain atgeir does hit the hull: only pikes spare the ship.
+    [Fact]
+    public void OtherWeaponsStillStrikeTheShipUnderfoot()
+    {
+        Started.Run(folder => Assert.True(HullAfterThrust("AtgeirBlackmetal") > 0f));
+    }
+
+    // Off the ground in deep water: a knife equips, stays in hand and stabs; its secondary attack and an atgeir are refused.
+    [Fact]
+    public void KnifeEquipsAndStabsWhileSwimmingButAnAtgeirDoesNot()
+    {
+        Started.Run(folder =>
+        {
+            Player player = Player.m_localPlayer;
+            player.TeleportTo(new Vector3(0f, 26f, 700f), Quaternion.identity, true);
+            for (int i = 0; i < 600 && player.IsTeleporting(); i++) GameHost.RunFrames(1);
+            GameHost.RunFrames(2);
+            Assert.True(player.IsSwimming() && !player.IsOnGround());
+            var knife = new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_name = "knife", m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon, m_skillType = Skills.SkillType.Knives } };
+            knife.m_shared.m_attack.m_attackAnimation = "knife_stab"; knife.m_shared.m_secondaryAttack.m_attackAnimation = "knife_secondary";
+            Assert.True(player.GetInventory().AddItem(knife));
+            Assert.False(player.EquipItem(Give("AtgeirBlackmetal")));
+            Assert.True(player.EquipItem(knife));
+            GameHost.RunFrames(5);
+            Assert.Same(knife, player.GetRightItem());
+            Assert.False(player.StartAttack(null, true));
+            Assert.True(player.StartAttack(null, false));
+        });
+    }
+}
