@@ -1,0 +1,48 @@
+using System.Linq;
+using BetterAngling;
+using UnityEngine;
+using Xunit;
+
+// Job 17 (marine encounters) past its entry: the fight with a squid that came for a crewed ship.
+public class JobMarineFightTests
+{
+    const string SquidOnly = "[Colossal squid]\nBase spawn chance = 1\nMaximum spawn chance = 1\nFar ocean distance = 500\n[Giant sperm whales]\nBase spawn chance = 0\n";
+
+    // A Karve with the local player on deck far out at sea; the server's 90 s rolls until a squid rises near it.
+    static (Ship ship, MarineCreature squid) SquidNearShip()
+    {
+        Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), new Vector3(800f, 30f, 800f), Quaternion.identity);
+        Player.m_localPlayer.transform.position = new Vector3(800f, 31.3f, 800f);
+        GameHost.RunSeconds(1f);
+        for (int roll = 0; roll < 12 && !Object.FindObjectsByType<MarineCreature>(FindObjectsSortMode.None).Any(); roll++) GameHost.RunSeconds(90f);
+        return (Ship.s_currentShips.Single(), Object.FindObjectsByType<MarineCreature>(FindObjectsSortMode.None).Single());
+    }
+    // The plain physics moves nothing, so sailing is setting the crewed ship (and its crew) down beside `point`.
+    static void SailTo(Ship ship, Vector3 point)
+    {
+        Vector3 offset = Player.m_localPlayer.transform.position - ship.transform.position;
+        ship.transform.position = new Vector3(point.x, ship.transform.position.y, point.z);
+        Player.m_localPlayer.transform.position = ship.transform.position + offset;
+    }
+
+    [Fact]
+    public void HarpoonedSquidMustAskTheLineHolderBeforeDivingUnderTheShipAndAFedHolderPaysStaminaToHoldIt()
+    {
+        Started.Run(_ =>
+        {
+            Player player = Player.m_localPlayer;
+            player.UseItem(player.GetInventory(), player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("BA_StuffedSquid"), 1), true); // 90 stamina of food
+            (Ship ship, MarineCreature squid) = SquidNearShip();
+            SailTo(ship, squid.transform.position + Vector3.right * 20f);
+            // The harpoon's hit carries the game's Harpooned effect, held by the thrower.
+            var hit = new HitData { m_point = squid.transform.position, m_statusEffectHash = "Harpooned".GetStableHashCode() };
+            hit.m_damage.m_pierce = 10f; hit.SetAttacker(player);
+            squid.Character.Damage(hit);
+            float stamina = player.GetStamina();
+            GameHost.RunSeconds(4f); // the squid jets off the hurt, then goes for the ship within 32 m
+            Assert.Contains(MessageHud.s_log, m => m.Contains("SQUID SURGE! 75 stamina — you hold the line."));
+            Assert.True(player.GetStamina() < stamina - 60f);
+            Assert.DoesNotContain(MessageHud.s_log, m => m.Contains("A colossal squid dives beneath the boat"));
+        }, SquidOnly);
+    }
+}
