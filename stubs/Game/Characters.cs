@@ -218,7 +218,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         Vector3 p = transform.position;
         foreach (RaycastHit h in Physics.RaycastAll(p + Vector3.up * 0.5f, Vector3.down, 0.65f))
         {
-            if (h.collider == null || h.collider.transform.IsChildOf(transform)) continue;
+            // A collider that excludes this body's layer makes no contact with it (e.g. hitboxes).
+            if (h.collider == null || h.collider.transform.IsChildOf(transform) || (h.collider.excludeLayers & (1 << gameObject.layer)) != 0) continue;
             m_groundContact = true; m_lowestContactCollider = h.collider; m_standingOnShip = h.collider.GetComponentInParent<Ship>(); break;
         }
         if (!m_groundContact && ZoneSystem.instance != null && ZoneSystem.instance.GetGroundHeight(p, out float ground) && p.y <= ground + 0.1f) m_groundContact = true;

@@ -45,4 +45,20 @@ public class JobMarineFightTests
             Assert.DoesNotContain(MessageHud.s_log, m => m.Contains("A colossal squid dives beneath the boat"));
         }, SquidOnly);
     }
+
+    [Fact]
+    public void SquidStrikesACrewmanOverboard()
+    {
+        Started.Run(_ =>
+        {
+            Player player = Player.m_localPlayer;
+            MarineCreature squid = SquidNearShip().squid;
+            // The sailor goes over the side and swims up to 8 m from the squid, at his swimming depth (water level 30).
+            player.transform.position = new Vector3(squid.transform.position.x + 8f, 30f - player.m_swimDepth, squid.transform.position.z);
+            float health = player.GetHealth();
+            GameHost.RunSeconds(8f); // it turns on him, strikes with its clubs
+            Assert.True(player.GetHealth() < health);
+            Assert.Equal(squid.Character, player.m_lastHit.GetAttacker());
+        }, SquidOnly);
+    }
 }
