@@ -50,4 +50,54 @@ public class JobHuntDeepTests
             Assert.Equal(hull.m_health * 0.7f, hull.GetHealth(), 1);
         });
     }
+
+    // The stand-in's bodies do not fall: the player drops onto what lies beneath his feet, as gravity would.
+    static void Land(Player player)
+    {
+        RaycastHit floor = Physics.RaycastAll(player.transform.position + Vector3.up, Vector3.down, 4f)
+            .Where(h => !h.collider.transform.IsChildOf(player.transform)).OrderBy(h => h.distance).First();
+        player.m_body.position = player.transform.position = floor.point;
+        GameHost.RunFrames(1);
+    }
+
+    [Fact]
+    public void WhiteWhaleIsBoardedStabbedThroughThreeRoundsAndSinksForTheTrophy()
+    {
+        Started.Run(folder =>
+        {
+            JobHuntTests.HearIshmaelThenSail();
+            Player player = Player.m_localPlayer;
+            Vector3 home = player.transform.position;
+            player.UseItem(player.GetInventory(), player.GetInventory().GetAllItems().Single(i => i.m_dropPrefab?.name == "BA_WhiteWhaleCall"), true);
+            GameHost.RunSeconds(9f);
+            MobySession realm = MobyRealm.Active;
+            WhiteWhaleBoss boss = Object.FindObjectsByType<WhiteWhaleBoss>(FindObjectsSortMode.None).Single();
+            var harpoon = new HitData { m_damage = new HitData.DamageTypes { m_pierce = 20000f }, m_point = boss.transform.position };
+            harpoon.SetAttacker(player);
+            boss.Character.Damage(harpoon); boss.Character.Damage(harpoon);
+            for (int t = 0; t < 90 && boss.Move != WhiteWhaleMove.Boarding; t++) GameHost.RunSeconds(1f);
+            MobyBoardRope rope = boss.GetComponentsInChildren<MobyBoardRope>().First();
+            player.transform.position = rope.Boarding.RopePoint(rope.Side);
+            player.Interact(rope.gameObject, false, false);
+            GameHost.RunSeconds(2f);
+            for (int round = 0; round < 3; round++, GameHost.RunSeconds(10.5f))
+                for (int stab = 0; stab < 9; stab++, GameHost.RunSeconds(0.7f))
+                {
+                    Land(player);
+                    var pike = new HitData { m_damage = new HitData.DamageTypes { m_pierce = 40f }, m_skill = Skills.SkillType.Spears, m_point = rope.Boarding.WoundWorld(stab / 3) };
+                    pike.SetAttacker(player);
+                    boss.Character.Damage(pike);
+                }
+            Assert.True(boss == null);
+            Assert.Contains(MessageHud.s_log, line => line.Contains("ROUND 3"));
+            Assert.Equal(MobyRealmState.Victory, realm.State);
+            Assert.Equal("victory", player.m_customData[IshmaelQuest.QuestKey]);
+            Assert.Contains(player.GetInventory().GetAllItems().Concat(realm.Boat.GetComponentsInChildren<Container>().SelectMany(c => c.GetInventory().GetAllItems())), i => i.m_dropPrefab?.name == "BA_MobyTrophy");
+            player.transform.position = realm.Arena.ExitPoint + Vector3.up * 2f;
+            ZInput.PressButton("Use"); GameHost.RunFrames(2); ZInput.ReleaseButton("Use");
+            GameHost.RunSeconds(6f);
+            Assert.Null(MobyRealm.Active);
+            Assert.True(Vector3.Distance(home, player.transform.position) < 3f);
+        });
+    }
 }
