@@ -100,4 +100,47 @@ public class JobHuntDeepTests
             Assert.True(Vector3.Distance(home, player.transform.position) < 3f);
         });
     }
+
+    // Stands the local player at the point and lets the world there load.
+    static void Visit(Vector3 point) { Player.m_localPlayer.transform.position = point; GameHost.RunSeconds(2f); }
+    static HuntClueScene Scene(string name) => Object.FindObjectsByType<HuntClueScene>(FindObjectsSortMode.None).Single(s => s.GetHoverName().Contains(name));
+    static void TalkToIshmael()
+    {
+        IshmaelShack shack = JobHuntTests.VisitIshmael();
+        Visit(shack.Resident.transform.position + Vector3.forward);
+        Player.m_localPlayer.Interact(shack.Resident.gameObject, false, false);
+        GameHost.RunSeconds(2f);
+    }
+
+    [Fact]
+    public void HuntStoryCluesLeadToTheWatchAndTheVoyageSailsOnToTheCast()
+    {
+        Started.Run(folder =>
+        {
+            Player player = Player.m_localPlayer;
+            TalkToIshmael();
+            Visit(Scene("Pequod").transform.position + Vector3.up * 2f);
+            player.Interact(Scene("Pequod").gameObject, false, false);
+            HuntSite spout = HuntStory.Instance.State.Ledger.Sites.Single(s => s.Kind == "spout"), coffin = HuntStory.Instance.State.Ledger.Sites.Single(s => s.Kind == "coffin");
+            EnvMan.instance.m_debugTimeOfDay = true; EnvMan.instance.m_debugTime = 0.9f;
+            Visit(new Vector3(spout.X, 32, spout.Z));
+            Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), new Vector3(spout.X, 30, spout.Z), Quaternion.identity);
+            Visit(new Vector3(spout.X, 31.3f, spout.Z));
+            GameHost.RunSeconds(4f);
+            Assert.Equal(HuntClue.SpiritSpout, HuntStory.Instance.Local.Clue);
+            Visit(new Vector3(coffin.X, coffin.Y + 1.5f, coffin.Z));
+            player.Interact(Scene("coffin").gameObject, false, false);
+            player.EquipItem(player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("BA_AhabsHarpoon"), 1));
+            TalkToIshmael();
+            Assert.Equal(HuntClue.Harpoon, HuntStory.Instance.Local.Clue);
+            Visit(new Vector3(spout.X + 30, 32, spout.Z));
+            Ship pequod = Object.Instantiate(ZNetScene.instance.GetPrefab("BA_Pequod"), new Vector3(spout.X + 30, 30, spout.Z), Quaternion.identity).GetComponent<Ship>();
+            Visit(pequod.transform.position + Vector3.up * 1.3f);
+            pequod.GetComponentInChildren<PequodChart>().UseItem(player, player.GetCurrentWeapon());
+            GameHost.RunSeconds(2f);
+            Assert.Equal(Pursuit.Sighting, HuntStory.Instance.Local.Voyage.Stage);
+            GameHost.RunSeconds(10f);
+            Assert.Equal(Pursuit.FirstCast, HuntStory.Instance.Local.Voyage.Stage);
+        }, "[Eternal Hunt development]\nNarrativeTrial = true\n");
+    }
 }
