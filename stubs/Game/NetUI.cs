@@ -177,9 +177,9 @@ public class MessageHud : MonoBehaviour
 {
     public enum MessageType { TopLeft = 1, Center = 2 }
     public static MessageHud instance;
-    // Every message shown, as printed (also written to standard output).
+    // Every message this game's HUD has shown, as printed (also written to standard output); a new game's HUD starts it afresh.
     public static List<string> s_log = new List<string>();
-    public void Awake() { instance = this; }
+    public void Awake() { instance = this; s_log.Clear(); }
     public void OnDestroy() { if (instance == this) instance = null; }
     static void Print(string line) { s_log.Add(line); System.Console.WriteLine(line); }
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool forceShow = false)
