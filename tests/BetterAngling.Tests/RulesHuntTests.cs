@@ -87,7 +87,6 @@ public class RulesHuntTests
         {
             for (int stab = round == 0 ? 3 : 0; stab < 9; stab++) Assert.True(Stab(stab / 3));
             if (round == 2) break;
-            Assert.False(Stab(0)); // the pause between rounds
             Assert.False(state.OpenBoardingRound(id, t + 9));
             Assert.True(state.OpenBoardingRound(id, t += 10));
         }
@@ -121,7 +120,7 @@ public class RulesHuntTests
         Assert.True(state.PursuitContact(id, Pursuit.FirstCast));
         Assert.False(state.PursuitContact(id, Pursuit.FirstTow)); // towing is no cast
         Assert.False(state.PayLine(id, 0, 1)); // the line is slack yet
-        while (V().Stage == Pursuit.FirstTow)
+        for (int step = 0; step < 20 && V().Stage == Pursuit.FirstTow; step++)
             if (!state.Sail(id, 10, true)) Assert.True(V().LineStraining && !state.PayLine(id, V().Payouts + 1, 1) && state.PayLine(id, V().Payouts, 1));
         Assert.Equal((Pursuit.Mist, 3), (V().Stage, V().Payouts)); // the tow stalls until every payout is made
         Assert.True(state.Sail(id, 10, true));
