@@ -248,7 +248,7 @@ public class Projectile : MonoBehaviour, IProjectile
         Vector3 step = m_vel * dt; float length = step.magnitude;
         if (length > 0f)
         {
-            RaycastHit[] hits = m_rayRadius > 0f ? Physics.SphereCastAll(pos, m_rayRadius, step / length, length) : Physics.RaycastAll(pos, step / length, length);
+            RaycastHit[] hits = m_rayRadius > 0f ? Physics.SphereCastAll(pos, m_rayRadius, step / length, length, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore) : Physics.RaycastAll(pos, step / length, length, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
             Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
             foreach (RaycastHit h in hits)
             {

@@ -105,7 +105,7 @@ public sealed class VanillaContent
         GameObject spear = Prefab("projectile_chitinspear"); spear.AddComponent<Rigidbody>(); spear.AddComponent<Projectile>(); spear.AddComponent<LODGroup>();
         var harpooned = ScriptableObject.CreateInstance<SE_Harpooned>(); harpooned.name = "Harpooned"; harpooned.m_name = "$se_harpooned_name"; harpooned.m_icon = _icon; Database.m_StatusEffects.Add(harpooned);
         spear.GetComponent<Projectile>().m_statusEffect = "Harpooned";
-        Shared("SpearChitin").m_skillType = Skills.SkillType.Spears; Shared("SpearChitin").m_secondaryAttack.m_attackProjectile = spear; Shared("SpearChitin").m_damages.m_pierce = 30;
+        Shared("SpearChitin").m_skillType = Skills.SkillType.Spears; Shared("SpearChitin").m_secondaryAttack.m_attackProjectile = spear; Shared("SpearChitin").m_secondaryAttack.m_attackType = Attack.AttackType.Projectile; Shared("SpearChitin").m_damages.m_pierce = 30;
         foreach (string atgeir in new[] { "AtgeirBlackmetal", "AtgeirBronze" }) { Shared(atgeir).m_skillType = Skills.SkillType.Polearms; Shared(atgeir).m_damages.m_pierce = 40; Shared(atgeir).m_animationState = ItemDrop.ItemData.AnimationState.Atgeir; Shared(atgeir).m_attack.m_attackAnimation = "atgeir_attack"; Shared(atgeir).m_secondaryAttack.m_attackAnimation = "atgeir_secondary"; }
         var strength = ScriptableObject.CreateInstance<SE_Stats>(); strength.name = "BeltStrength"; strength.m_name = "$se_beltstrength_name"; strength.m_addMaxCarryWeight = 150; strength.m_icon = _icon;
         Shared("BeltStrength").m_equipStatusEffect = strength; Database.m_StatusEffects.Add(strength);

@@ -113,7 +113,7 @@ public class JobHuntDeepTests
     }
 
     [Fact]
-    public void HuntStoryCluesLeadToTheWatchAndTheVoyageSailsOnToTheCast()
+    public void HuntStoryCluesLeadToTheWatchWhereAhabsHarpoonFastensTheWhaleAndTheLineIsPaidOut()
     {
         Started.Run(folder =>
         {
@@ -141,6 +141,27 @@ public class JobHuntDeepTests
             Assert.Equal(Pursuit.Sighting, HuntStory.Instance.Local.Voyage.Stage);
             GameHost.RunSeconds(10f);
             Assert.Equal(Pursuit.FirstCast, HuntStory.Instance.Local.Voyage.Stage);
+            // Ahab's harpoon is thrown at the whale's flank, leading it as it swims.
+            CapsuleCollider flank = Object.FindObjectsByType<PursuitShot>(FindObjectsSortMode.None).First().GetComponent<CapsuleCollider>();
+            Vector3 was = flank.transform.TransformPoint(flank.center);
+            GameHost.RunSeconds(0.5f);
+            Vector3 now = flank.transform.TransformPoint(flank.center), aim = now, swim = Vector3.ProjectOnPlane(now - was, Vector3.up) / 0.5f;
+            float throwSpeed = player.GetCurrentWeapon().m_shared.m_secondaryAttack.m_projectileVel;
+            for (int i = 0; i < 4; i++) aim = now + swim * Vector3.Distance(aim, player.GetEyePoint()) / throwSpeed;
+            player.SetLookDir(aim - player.GetEyePoint());
+            player.StartAttack(null, true);
+            GameHost.RunSeconds(4f);
+            Assert.Equal(Pursuit.FirstTow, HuntStory.Instance.Local.Voyage.Stage);
+            // The towed line strains; the player pays it out at the Pequod's line station.
+            for (int t = 0; t < 60 && !HuntStory.Instance.Local.Voyage.LineStraining; t++) GameHost.RunSeconds(1f);
+            PequodLineStation station = pequod.GetComponentInChildren<PequodLineStation>();
+            player.transform.position = station.transform.position;
+            GameHost.RunFrames(2);
+            MessageHud.s_log.Clear();
+            player.Interact(station.gameObject, false, false);
+            GameHost.RunSeconds(1f);
+            Assert.Contains(MessageHud.s_log, line => line.Contains("Line paid out. The strain eases."));
+            Assert.Equal(1, HuntStory.Instance.Local.Voyage.Payouts);
         }, "[Eternal Hunt development]\nNarrativeTrial = true\n");
     }
 }
