@@ -4,13 +4,13 @@ using UnityEngine;
 using Xunit;
 
 // Jobs 21-25, the deeper steps: the Pequod's bench in the arena, the White Whale boarded to his death, the hunt
-// story voyage, the hull HUD.
+// story voyage and the line station.
 public class JobHuntDeepTests
 {
     static ItemDrop.ItemData Give(string name, int amount = 1) => Player.m_localPlayer.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(name), amount);
 
     // A Pequod 700 m out at sea with the local player aboard.
-    static Ship Pequod()
+    internal static Ship Pequod()
     {
         Player player = Player.m_localPlayer;
         player.transform.position = new Vector3(0, 32, 700);

@@ -158,11 +158,7 @@ public class JobHuntTests
         Started.Run(folder =>
         {
             Player player = Player.m_localPlayer;
-            player.transform.position = new Vector3(0, 32, 700);
-            GameHost.RunSeconds(1f);
-            Ship pequod = Object.Instantiate(ZNetScene.instance.GetPrefab("BA_Pequod"), new Vector3(0, 30, 700), Quaternion.identity).GetComponent<Ship>();
-            player.transform.position = pequod.transform.position + Vector3.up * 1.3f;
-            GameHost.RunSeconds(1f);
+            Ship pequod = JobHuntDeepTests.Pequod();
             ZDO boat = pequod.GetComponent<ZNetView>().GetZDO();
             EternalHunt hunt = EternalHunt.Instance;
             Assert.NotNull(hunt.BeginPequod(hunt.CrewAt(boat.m_uid), boat));

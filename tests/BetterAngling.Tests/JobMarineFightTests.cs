@@ -11,18 +11,9 @@ public class JobMarineFightTests
     // A Karve with the local player on deck far out at sea; the server's 90 s rolls until a squid rises near it.
     static (Ship ship, MarineCreature squid) SquidNearShip()
     {
-        Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), new Vector3(800f, 30f, 800f), Quaternion.identity);
-        Player.m_localPlayer.transform.position = new Vector3(800f, 31.3f, 800f);
-        GameHost.RunSeconds(1f);
+        Ship ship = JobMarineTests.Aboard(new Vector3(800f, 30f, 800f));
         for (int roll = 0; roll < 12 && !Object.FindObjectsByType<MarineCreature>(FindObjectsSortMode.None).Any(); roll++) GameHost.RunSeconds(90f);
-        return (Ship.s_currentShips.Single(), Object.FindObjectsByType<MarineCreature>(FindObjectsSortMode.None).Single());
-    }
-    // The plain physics moves nothing, so sailing is setting the crewed ship (and its crew) down beside `point`.
-    static void SailTo(Ship ship, Vector3 point)
-    {
-        Vector3 offset = Player.m_localPlayer.transform.position - ship.transform.position;
-        ship.transform.position = new Vector3(point.x, ship.transform.position.y, point.z);
-        Player.m_localPlayer.transform.position = ship.transform.position + offset;
+        return (ship, Object.FindObjectsByType<MarineCreature>(FindObjectsSortMode.None).Single());
     }
 
     [Fact]
@@ -33,7 +24,7 @@ public class JobMarineFightTests
             Player player = Player.m_localPlayer;
             player.UseItem(player.GetInventory(), player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("BA_StuffedSquid"), 1), true); // 90 stamina of food
             (Ship ship, MarineCreature squid) = SquidNearShip();
-            SailTo(ship, squid.transform.position + Vector3.right * 20f);
+            JobMarineTests.SailTo(ship, squid.transform.position + Vector3.right * 20f);
             // The harpoon's hit carries the game's Harpooned effect, held by the thrower.
             var hit = new HitData { m_point = squid.transform.position, m_statusEffectHash = "Harpooned".GetStableHashCode() };
             hit.m_damage.m_pierce = 10f; hit.SetAttacker(player);

@@ -7,7 +7,7 @@ using Xunit;
 public class JobMarineTests
 {
     // A Karve with the local player on its deck at `at`, far out at sea (the ship is found again after the area loads there).
-    static Ship Aboard(Vector3 at)
+    internal static Ship Aboard(Vector3 at)
     {
         Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), at, Quaternion.identity);
         Player.m_localPlayer.transform.position = at + Vector3.up * 1.3f;
@@ -15,7 +15,7 @@ public class JobMarineTests
         return Ship.s_currentShips.Single();
     }
     // Sailing stands in for the plain physics, which keeps velocities but moves nothing: the crewed ship is set down beside `point`.
-    static void SailTo(Ship ship, Vector3 point)
+    internal static void SailTo(Ship ship, Vector3 point)
     {
         Vector3 offset = Player.m_localPlayer.transform.position - ship.transform.position;
         ship.transform.position = new Vector3(point.x, ship.transform.position.y, point.z);
