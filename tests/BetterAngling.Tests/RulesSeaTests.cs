@@ -76,7 +76,7 @@ public class RulesSeaTests
     }
 
     [Fact]
-    public void DolphinsNeedSixtyConsecutiveFreshSecondsOfFastSailing()
+    public void DolphinsComeOnARareRollAndNeedSixtyConsecutiveFreshSecondsOfFastSailing()
     {
         const double top = 10;
         double seconds = 0;
@@ -93,6 +93,12 @@ public class RulesSeaTests
         Assert.Equal(0, DolphinEncounterRules.Advance(seconds, 8, top, true, true, 0.6)); // a long gap restarts
         Assert.Equal(0, DolphinEncounterRules.SailingTopSpeed(double.NaN, 1, 1, 9.81, 0));
         Assert.Equal(0, DolphinEncounterRules.Advance(0, 8, DolphinEncounterRules.SailingTopSpeed(10, 0, 1, 9.81, 0), true, true, 0.25));
+        // The server's roll: 5%, under the cap of 8 in the world, and none within 600 m of the boat.
+        Assert.True(DolphinEncounterRules.SpawnRoll(0.049, true, true, true, 7, 0));
+        Assert.False(DolphinEncounterRules.SpawnRoll(0.05, true, true, true, 0, 0));
+        Assert.False(DolphinEncounterRules.SpawnRoll(0.01, true, true, true, 8, 0));
+        Assert.False(DolphinEncounterRules.SpawnRoll(0.01, true, true, true, 1, 1));
+        Assert.False(DolphinEncounterRules.SpawnRoll(0.01, true, true, false, 0, 0));
     }
 
     [Fact]
