@@ -4,7 +4,6 @@ using Xunit;
 // Job 26: combat tweaks — a boarding pike spares the ship its wielder stands in; a knife works while swimming.
 public class JobCombatTests
 {
-    static ItemDrop.ItemData Give(string name) => Player.m_localPlayer.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(name), 1);
 
     // The player stands on the deck of a Karve out at sea and thrusts the weapon down the deck; returns the hull's health after.
     static float HullAfterThrust(string weapon)
@@ -16,7 +15,7 @@ public class JobCombatTests
         WearNTear hull = Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), sea, Quaternion.identity).GetComponent<WearNTear>();
         player.transform.position = sea; GameHost.RunFrames(2);
         float before = hull.GetHealth();
-        Assert.True(player.EquipItem(Give(weapon)));
+        Assert.True(player.EquipItem(JobGearTests.Give(weapon)));
         Assert.True(player.StartAttack(null, false));
         GameHost.RunSeconds(1f);
         return before - hull.GetHealth();
@@ -49,7 +48,7 @@ public class JobCombatTests
             var knife = new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_name = "knife", m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon, m_skillType = Skills.SkillType.Knives } };
             knife.m_shared.m_attack.m_attackAnimation = "knife_stab"; knife.m_shared.m_secondaryAttack.m_attackAnimation = "knife_secondary";
             Assert.True(player.GetInventory().AddItem(knife));
-            Assert.False(player.EquipItem(Give("AtgeirBlackmetal")));
+            Assert.False(player.EquipItem(JobGearTests.Give("AtgeirBlackmetal")));
             Assert.True(player.EquipItem(knife));
             GameHost.RunFrames(5);
             Assert.Same(knife, player.GetRightItem());

@@ -10,9 +10,7 @@ public class JobGearExpeditionTests
     static LobsterPot PotFromAboard()
     {
         Player player = Player.m_localPlayer; Inventory pack = player.GetInventory();
-        Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), new Vector3(0, 30, 700), Quaternion.identity);
-        player.transform.position = new Vector3(0, 31.3f, 700);
-        GameHost.RunSeconds(1f);
+        JobGearTests.Aboard();
         pack.AddItem(ObjectDB.instance.GetItemPrefab("FishRaw"), 1);
         player.UseItem(pack, pack.AddItem(ObjectDB.instance.GetItemPrefab("BA_DeepOceanPot"), 1), true);
         return LobsterPot.All.Single();

@@ -8,14 +8,14 @@ public class JobGearTests
 {
     // A Karve on open water 700 m out (50 m deep) with the local player standing on its deck (the ship is unloaded while the
     // player is ashore and loaded again from its ZDO when the player arrives).
-    static Ship Aboard()
+    internal static Ship Aboard()
     {
         Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), new Vector3(0, 30, 700), Quaternion.identity);
         Player.m_localPlayer.transform.position = new Vector3(0, 31.3f, 700);
         GameHost.RunSeconds(1f);
         return Ship.GetLocalShip();
     }
-    static ItemDrop.ItemData Give(string name, int amount = 1) => Player.m_localPlayer.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(name), amount);
+    internal static ItemDrop.ItemData Give(string name, int amount = 1) => Player.m_localPlayer.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(name), amount);
 
     [Fact]
     public void LobsterPotDeploysSoaksAndHaulsLobsters()

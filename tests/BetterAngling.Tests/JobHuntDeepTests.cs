@@ -7,7 +7,6 @@ using Xunit;
 // story voyage and the line station.
 public class JobHuntDeepTests
 {
-    static ItemDrop.ItemData Give(string name, int amount = 1) => Player.m_localPlayer.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(name), amount);
 
     // A Pequod 700 m out at sea with the local player aboard.
     internal static Ship Pequod()
@@ -29,7 +28,7 @@ public class JobHuntDeepTests
             Player player = Player.m_localPlayer;
             Ship pequod = Pequod();
             PequodWorkbench bench = pequod.GetComponentInChildren<PequodWorkbench>();
-            Give("Wood", 10);
+            JobGearTests.Give("Wood", 10);
             player.transform.position = bench.transform.position + Vector3.forward;
             player.Interact(bench.gameObject, false, false);
             GameHost.RunSeconds(1f);
@@ -41,7 +40,7 @@ public class JobHuntDeepTests
             Assert.Equal("arena", EternalHunt.Instance.Recovery.Stage);
             WearNTear hull = pequod.GetComponent<WearNTear>();
             hull.Damage(new HitData { m_damage = new HitData.DamageTypes { m_blunt = hull.m_health * 0.5f } });
-            player.EquipItem(Give("Hammer"));
+            player.EquipItem(JobGearTests.Give("Hammer"));
             player.transform.position = bench.transform.position + Vector3.forward;
             MessageHud.s_log.Clear();
             player.Interact(bench.gameObject, false, false);

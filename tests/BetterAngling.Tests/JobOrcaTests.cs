@@ -7,14 +7,6 @@ using Xunit;
 public class JobOrcaTests
 {
     const string NoSquidOrWhales = "[Colossal squid]\nBase spawn chance = 0\n[Giant sperm whales]\nBase spawn chance = 0\n";
-    // A Karve crewed by the local player in open water past z 8000, the stand-in world's Deep North.
-    static Ship CrewedShip(Vector3 at)
-    {
-        Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), at, Quaternion.identity);
-        Player.m_localPlayer.transform.position = at + Vector3.up * 1.3f;
-        GameHost.RunSeconds(1f);
-        return Ship.s_currentShips.Single();
-    }
     static ZDOID Id(Component c) => c.GetComponent<ZNetView>().GetZDO().m_uid;
 
     [Fact]
@@ -22,7 +14,7 @@ public class JobOrcaTests
     {
         Started.Run(_ =>
         {
-            Ship ship = CrewedShip(new Vector3(0f, 30f, 8800f));
+            Ship ship = JobMarineTests.Aboard(new Vector3(0f, 30f, 8800f)); // open water past z 8000: the stand-in world's Deep North
             // The server's orca roll, every 240 s, brings a pod of two or three 12% of the time, 120-179 m from the crew.
             for (int roll = 0; roll < 40 && !Object.FindObjectsByType<OrcaCreature>(FindObjectsSortMode.None).Any(); roll++) GameHost.RunSeconds(240f);
             OrcaCreature[] pod = Object.FindObjectsByType<OrcaCreature>(FindObjectsSortMode.None);
@@ -49,7 +41,7 @@ public class JobOrcaTests
         Started.Run(_ =>
         {
             Vector3 at = new Vector3(0f, 30f, 8800f);
-            Ship ship = CrewedShip(at);
+            Ship ship = JobMarineTests.Aboard(at);
             OrcaCreature[] pod = OrcaWildlife.SpawnPod(at + new Vector3(6f, 0f, -20f), 2, 1); // 20 and 29.5 m off: too far to bite
             GameHost.RunSeconds(2.5f); // past both members' staggered first attack (1 s and 2 s)
             foreach (OrcaCreature orca in pod.Reverse())
