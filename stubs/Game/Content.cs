@@ -20,7 +20,7 @@ public sealed class VanillaContent
         (Type.Consumable, 1, 5f, "FeastOceans FeastSwamps FeastPlains FeastMistlands FeastDeepNorth"),
         (Type.Tool, 1, 2f, "Hammer Feaster"),
         (Type.Bow, 1, 1f, "FishingRod"),
-        (Type.OneHandedWeapon, 1, 1.5f, "SpearChitin"),
+        (Type.OneHandedWeapon, 1, 1.5f, "SpearChitin KnifeFlint"),
         (Type.TwoHandedWeapon, 1, 3f, "AtgeirBlackmetal AtgeirBronze"),
         (Type.Utility, 1, 1f, "BeltStrength"),
     };
@@ -106,7 +106,10 @@ public sealed class VanillaContent
         var harpooned = ScriptableObject.CreateInstance<SE_Harpooned>(); harpooned.name = "Harpooned"; harpooned.m_name = "$se_harpooned_name"; harpooned.m_icon = _icon; Database.m_StatusEffects.Add(harpooned);
         spear.GetComponent<Projectile>().m_statusEffect = "Harpooned";
         Shared("SpearChitin").m_skillType = Skills.SkillType.Spears; Shared("SpearChitin").m_secondaryAttack.m_attackProjectile = spear; Shared("SpearChitin").m_secondaryAttack.m_attackType = Attack.AttackType.Projectile; Shared("SpearChitin").m_damages.m_pierce = 30;
+        Shared("SpearChitin").m_attack.m_attackAnimation = "spear_poke";
+        Shared("KnifeFlint").m_skillType = Skills.SkillType.Knives; Shared("KnifeFlint").m_damages.m_pierce = 10; Shared("KnifeFlint").m_attack.m_attackAnimation = "knife_stab"; Shared("KnifeFlint").m_secondaryAttack.m_attackAnimation = "knife_secondary";
         foreach (string atgeir in new[] { "AtgeirBlackmetal", "AtgeirBronze" }) { Shared(atgeir).m_skillType = Skills.SkillType.Polearms; Shared(atgeir).m_damages.m_pierce = 40; Shared(atgeir).m_animationState = ItemDrop.ItemData.AnimationState.Atgeir; Shared(atgeir).m_attack.m_attackAnimation = "atgeir_attack"; Shared(atgeir).m_secondaryAttack.m_attackAnimation = "atgeir_secondary"; }
+        foreach (string thrust in new[] { "SpearChitin", "KnifeFlint", "AtgeirBlackmetal", "AtgeirBronze" }) Shared(thrust).m_attack.m_maxYAngle = 90f;   // the thrust aims up or down with the look, down to the feet
         var strength = ScriptableObject.CreateInstance<SE_Stats>(); strength.name = "BeltStrength"; strength.m_name = "$se_beltstrength_name"; strength.m_addMaxCarryWeight = 150; strength.m_icon = _icon;
         Shared("BeltStrength").m_equipStatusEffect = strength; Database.m_StatusEffects.Add(strength);
         foreach (string fish in Items.First(i => i.type == Type.Fish).names.Split(' '))

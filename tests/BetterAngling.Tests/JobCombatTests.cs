@@ -45,9 +45,7 @@ public class JobCombatTests
             for (int i = 0; i < 600 && player.IsTeleporting(); i++) GameHost.RunFrames(1);
             GameHost.RunFrames(2);
             Assert.True(player.IsSwimming() && !player.IsOnGround());
-            var knife = new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_name = "knife", m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon, m_skillType = Skills.SkillType.Knives } };
-            knife.m_shared.m_attack.m_attackAnimation = "knife_stab"; knife.m_shared.m_secondaryAttack.m_attackAnimation = "knife_secondary";
-            Assert.True(player.GetInventory().AddItem(knife));
+            ItemDrop.ItemData knife = JobGearTests.Give("KnifeFlint");
             Assert.False(player.EquipItem(JobGearTests.Give("AtgeirBlackmetal")));
             Assert.True(player.EquipItem(knife));
             GameHost.RunFrames(5);

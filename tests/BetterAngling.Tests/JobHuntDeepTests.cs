@@ -79,13 +79,15 @@ public class JobHuntDeepTests
             player.transform.position = rope.Boarding.RopePoint(rope.Side);
             player.Interact(rope.gameObject, false, false);
             GameHost.RunSeconds(2f);
+            Assert.True(player.EquipItem(JobGearTests.Give("SpearChitin")));
             for (int round = 0; round < 3; round++, GameHost.RunSeconds(10.5f))
-                for (int stab = 0; stab < 9; stab++, GameHost.RunSeconds(0.7f))
+                for (int stab = 0; stab < 9; stab++, GameHost.RunSeconds(0.8f))
                 {
-                    Land(player);
-                    var pike = new HitData { m_damage = new HitData.DamageTypes { m_pierce = 40f }, m_skill = Skills.SkillType.Spears, m_point = rope.Boarding.WoundWorld(stab / 3) };
-                    pike.SetAttacker(player);
-                    boss.Character.Damage(pike);
+                    for (int rest = 0; rest < 20 && !player.HaveStamina(21f); rest++) GameHost.RunSeconds(0.5f);
+                    // Stands on the back just behind the wound, looks at it from the eyes and thrusts the spear down at it.
+                    player.transform.position = rope.Boarding.WoundWorld(stab / 3) - boss.transform.forward * 1.5f; Land(player);
+                    player.SetLookDir(rope.Boarding.WoundWorld(stab / 3) - player.GetEyePoint());
+                    Assert.True(player.StartAttack(null, false));
                 }
             Assert.True(boss == null);
             Assert.Contains(MessageHud.s_log, line => line.Contains("ROUND 3"));

@@ -23,7 +23,7 @@ public class StartTests
             Assert.NotNull(ZNetScene.instance.GetPrefab("BA_Pequod"));
             Assert.Equal(4, db.GetItemPrefab("Feaster").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.Count(p => p.name.StartsWith("BA_")));
             Assert.NotNull(Player.m_localPlayer);
-            Assert.Contains("Amount = 7", File.ReadAllText(Started.ConfigPath(folder)));
+            Assert.Contains("BiteSound = Splash_Water_Small2", File.ReadAllText(Started.ConfigPath(folder)));
         }, "[Bait - Meadows]\nAmount = 7\n");
     }
 }
