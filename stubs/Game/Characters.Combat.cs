@@ -102,6 +102,7 @@ public class Attack
     {
         m_character = character; m_body = body; m_zanim = zanim; m_animEvent = animEvent; m_visEquipment = visEquipment; m_weapon = weapon; m_time = 0f; m_attackDone = m_triggered = false;
         if (m_attackType == AttackType.None) return false;
+        if (m_attackProjectile != null && m_attackProjectile.GetComponent<FishingFloat>() != null && FishingFloat.FindFloat(character) != null) return false; // the line is out: the attack reels it
         Player player = character as Player;
         if (player != null && m_attackStamina > 0f && !player.HaveStamina(m_attackStamina + 0.1f)) { player.Message(MessageHud.MessageType.Center, "$msg_nostamina"); return false; }
         if (!HaveAmmo(character, weapon)) { character.Message(MessageHud.MessageType.Center, "$msg_outof " + weapon.m_shared.m_ammoType); return false; }

@@ -285,7 +285,7 @@ public class Player : Humanoid
         if (IsDead()) { m_moveDir = Vector3.zero; return; }
         if (m_attached && (jump || movedir.sqrMagnitude > 0.01f)) { AttachStop(); jump = false; }
         Vector3 look = m_lookDir; look.y = 0f; look = look.sqrMagnitude > 1e-6f ? look.normalized : transform.forward;
-        m_moveDir = look * movedir.z + Vector3.Cross(Vector3.up, look) * movedir.x; m_run = run;
+        m_moveDir = look * movedir.z + Vector3.Cross(Vector3.up, look) * movedir.x; m_run = run; m_attackHold = attackHold;
         if (crouch) m_crouchToggled = !m_crouchToggled;
         if (jump && IsOnGround() && !IsSwimming() && HaveStamina(m_jumpStaminaUsage)) { UseStamina(m_jumpStaminaUsage); ForceJump(GetVelocity() + Vector3.up * m_jumpForce, true); }
         if (attack && InPlaceMode()) { if (GetHoveringPiece() != null) Repair(m_rightItem, GetHoveringPiece()); }

@@ -16,7 +16,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public float m_swimDepth = 2f, m_swimSpeed = 2f, m_swimTurnSpeed = 100f, m_swimAcceleration = 0.05f, m_flySlowSpeed = 5f, m_flyTurnSpeed = 12f;
     public EffectList m_hitEffects = new EffectList(), m_critHitEffects = new EffectList(), m_backstabHitEffects = new EffectList(), m_deathEffects = new EffectList(), m_waterEffects = new EffectList(), m_jumpEffects = new EffectList();
     public Action<float, Character> m_onDamaged; public Action m_onDeath;
-    public bool m_isDead; public Vector3 m_currentVel, m_moveDir, m_lookDir = Vector3.forward, m_pushForce; public bool m_run, m_walk, m_groundContact, m_running;
+    public bool m_isDead; public Vector3 m_currentVel, m_moveDir, m_lookDir = Vector3.forward, m_pushForce; public bool m_run, m_walk, m_groundContact, m_running, m_attackHold;
     public int m_level = 1; public HitData m_lastHit; public float m_maxAirAltitude = -10000f; public float m_groundForceTimer, m_jumpTimer = 10f, m_lastGroundTouch;
     public Ship m_standingOnShip; public Collider m_lowestContactCollider; public WaterVolume m_waterVolume; public float m_waterLevel = -10000f, m_liquidLevel = -10000f, m_cashedInLiquidDepth;
     public bool m_attached, m_attachedToShip; public Transform m_attachPoint; public Vector3 m_detachOffset; public string m_attachAnimation = ""; public GameObject m_attachColliderRoot;
@@ -196,7 +196,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_currentVel = Vector3.Lerp(m_currentVel, target, Mathf.Clamp01((swimming ? m_swimAcceleration : m_acceleration) * 60f * dt));
         Vector3 vel = m_body.linearVelocity, change;
         if (swimming || flying) { change = m_currentVel - vel; if (swimming) { float depth = GetLiquidLevel() - m_swimDepth - transform.position.y; change.y = Mathf.Clamp(depth * 2f, -2f, 2f) * (m_moveDir.y == 0f ? 1f : 0f) + (m_moveDir.y != 0f ? m_currentVel.y - vel.y : -vel.y * 0.5f); } }
-        else { Vector3 carry = Vector3.zero; Rigidbody deck = m_standingOnShip != null && m_groundForceTimer <= 0f ? m_standingOnShip.GetComponent<Rigidbody>() : null; if (deck != null) carry = Vector3.ProjectOnPlane(deck.GetPointVelocity(transform.position), Vector3.up); change = new Vector3(m_currentVel.x + carry.x - vel.x, 0f, m_currentVel.z + carry.z - vel.z); }
+        else { Vector3 carry = Vector3.zero; Rigidbody deck = m_standingOnShip != null && m_groundForceTimer <= 0f ? m_standingOnShip.GetComponent<Rigidbody>() : null; if (deck != null) carry = deck.GetPointVelocity(transform.position); change = new Vector3(m_currentVel.x + carry.x - vel.x, m_groundContact && vel.y < carry.y ? carry.y - vel.y : 0f, m_currentVel.z + carry.z - vel.z); }
         AddPushbackForce(ref change);
         if (!m_body.isKinematic) m_body.linearVelocity = vel + change;
         UpdateRotation(swimming ? m_swimTurnSpeed : flying ? m_flyTurnSpeed : (m_run ? m_runTurnSpeed : m_turnSpeed), dt);

@@ -165,9 +165,10 @@ public sealed class VanillaContent
     {
         GameObject go = Prefab(name, true, "ship_wood");
         go.transform.Find("model").GetComponent<MeshRenderer>().sharedMaterials = new[] { "ship_wood", "ship_rope", "ship_iron" }.Select(m => new Material(Shader.Find("Standard")) { name = m }).ToArray();
-        var body = go.AddComponent<Rigidbody>(); body.mass = name == "Raft" ? 500 : 1000; body.linearDamping = 0.05f; body.angularDamping = 0.05f;
+        var body = go.AddComponent<Rigidbody>(); body.mass = name == "Raft" ? 500 : 1000; body.linearDamping = 0.05f; body.angularDamping = 0.05f; body.centerOfMass = new Vector3(0, -1, 0);   // ballast under the waterline
         go.AddComponent<ZSyncTransform>().m_syncBodyVelocity = true;
         MakePiece(go, name, global::Piece.PieceCategory.Misc);
+        go.GetComponent<WearNTear>().m_health = name == "Raft" ? 300 : name == "Karve" ? 500 : name == "VikingShip" ? 800 : 900;   // hull health, larger ships stronger
         var size = name == "Raft" ? new Vector3(2.5f, 0.8f, 4f) : name == "Karve" ? new Vector3(2.5f, 1.2f, 7.5f) : new Vector3(4f, 1.5f, 16f);
         var floater = Child<BoxCollider>(go, "FloatCollider"); floater.size = size; floater.isTrigger = true;
         var hull = go.GetComponent<BoxCollider>(); hull.size = size; hull.center = new Vector3(0, size.y / 2, 0);

@@ -27,6 +27,7 @@ public static class GameHost
         Application.dataPath = Path.Combine(GameFolder, "valheim_Data");
         Paths.SetGameRoot(GameFolder);
         WorldGenerator.s_heightRule = WorldHeight;
+        Physics.s_heldUp = HeldUp; Physics.s_groundHeight = p => ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(p) : float.NegativeInfinity;
         Content = VanillaContent.Build();
         Chainloader.Start(plugins);
         // The main menu: FejdStartup copies the game's ObjectDB, then leaves for the world.
@@ -59,6 +60,16 @@ public static class GameHost
         float water = WorldGenerator.WaterLevel, d = Mathf.Sqrt((x - cx) * (x - cx) + (z - cz) * (z - cz));
         return Mathf.Max(plain, water + Mathf.Clamp(0.2f * (IslandRadius - d), -50f, 6f));
     }
+    // What the game's own code holds up against gravity: a character standing, swimming, flying or attached; a ship or floating object
+    // at or under its water line, where its buoyancy holds it; a fish in the water.
+    static bool HeldUp(Rigidbody body)
+    {
+        if (body.GetComponent<Character>() is Character c) return c.m_groundContact || c.IsSwimming() || c.IsFlying() || c.IsAttached();
+        WaterVolume volume = null; float depth = Floating.GetWaterLevel(body.position, ref volume) - body.position.y;
+        if (body.GetComponent<Ship>() is Ship ship) return depth + ship.m_waterLevelOffset >= 0f;
+        if (body.GetComponent<Fish>() is Fish fish) return !fish.m_isJumping && depth >= 0f;
+        return body.GetComponent<Floating>() is Floating floating && depth + floating.m_waterLevelOffset >= 0f;
+    }
     public static void RunFrames(int frames) { for (int i = 0; i < frames; i++) Engine.RunFrame(FrameTime); }
     public static void RunSeconds(float seconds) => RunFrames(Mathf.CeilToInt(seconds / FrameTime));
     // Runs a line as the game's console does: the command of that name with its arguments.
@@ -67,7 +78,7 @@ public static class GameHost
     {
         Chainloader.Stop();
         Engine.UnloadAllScenes();
-        Player.m_localPlayer = null; Player.m_localPlayerExists = false; ZNet.m_world = null; WorldGenerator.s_heightRule = null;
+        Player.m_localPlayer = null; Player.m_localPlayerExists = false; ZNet.m_world = null; WorldGenerator.s_heightRule = null; Physics.s_heldUp = null; Physics.s_groundHeight = null;
         GameMain = null; Content = null;
     }
 }

@@ -57,8 +57,11 @@ public class Ship : MonoBehaviour
         m_sailPosition = Mathf.MoveTowards(m_sailPosition, Mathf.Max(0f, target), fixedDeltaTime);
         Vector3 forward = transform.forward, right = transform.right, velocity = m_body.linearVelocity;
         float along = Vector3.Dot(velocity, forward), side = Vector3.Dot(velocity, right);
-        velocity -= forward * (along * m_dampingForward) + right * (side * m_dampingSideway);
-        velocity += forward * ((m_speed == Speed.Back ? -m_backwardForce * 0.01f : m_sailPosition * m_sailForceFactor * 10f) * fixedDeltaTime);
+        // The sail pushes with the fixed wind's share of its force; the water drags the hull forward with the square of its speed, in the
+        // share that the water bears of its weight, and sideways in proportion.
+        float lift = Mathf.Min(1f, Mathf.Abs(Physics.gravity.y) / (50f * m_force));
+        velocity -= forward * (along * Mathf.Abs(along) * m_dampingForward * lift) + right * (side * m_dampingSideway);
+        velocity += forward * (m_speed == Speed.Back ? -m_backwardForce * 0.01f * fixedDeltaTime : m_sailPosition * m_sailForceFactor * 0.737f);
         WaterVolume volume = null;
         float depth = Floating.GetWaterLevel(transform.position, ref volume) + m_waterLevelOffset - transform.position.y;
         velocity.y += depth * m_force * 10f * fixedDeltaTime - velocity.y * m_damping;
@@ -243,8 +246,7 @@ public class Fish : MonoBehaviour, Hoverable, Interactable
         m_velocity = Vector3.MoveTowards(m_velocity, toTarget.normalized * Mathf.Min(m_speed, toTarget.magnitude / Mathf.Max(fixedDeltaTime, 0.0001f)), m_acceleration * fixedDeltaTime);
         Vector3 next = position + m_velocity * fixedDeltaTime;
         next.y = Mathf.Min(next.y, water - m_height);
-        if (m_body != null) m_body.linearVelocity = m_velocity;
-        transform.position = next;
+        if (m_body != null && !m_body.isKinematic) m_body.linearVelocity = (next - position) / fixedDeltaTime; else transform.position = next;
         if (m_velocity.sqrMagnitude > 0.0001f) transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(new Vector3(m_velocity.x, 0f, m_velocity.z).sqrMagnitude > 0.0001f ? new Vector3(m_velocity.x, 0f, m_velocity.z) : transform.forward), m_turnRate * fixedDeltaTime * 10f);
         if (bait != null && Vector3.Distance(next, bait.transform.position) < 1f && Time.time >= m_nextNibble)
         {
@@ -345,22 +347,24 @@ public class FishingFloat : MonoBehaviour, IProjectile
         m_nibbler = fish;
         m_nibbleEffect?.Create(transform.position, Quaternion.identity, transform);
     }
-    public bool Pull()
-    {
-        if (GetCatch() != null) return true;
-        if (m_nibbler == null || !m_nibbler || Time.time - m_nibbleTime > m_hookWindow) return false;
-        SetCatch(m_nibbler);
-        return true;
-    }
-    public void Land() { Fish fish = GetCatch(); Character owner = GetOwner(); if (fish != null && owner != null) Catch(fish, owner); }
+    public static FishingFloat FindFloat(Character owner) { foreach (var ff in m_allInstances) if (ff && ff.GetOwner() == owner) return ff; return null; }
+    // The owner's held attack reels: it hooks a fish that nibbled within the hook window, then draws the hooked fish in while it isn't
+    // escaping, until it comes within the catch distance and is landed.
     public void FixedUpdate()
     {
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
         Fish fish = GetCatch();
         Character owner = GetOwner();
-        if (fish == null) return;
+        bool reeling = owner != null && owner.m_attackHold;
+        if (fish == null)
+        {
+            if (reeling && m_nibbler != null && m_nibbler && Time.time - m_nibbleTime <= m_hookWindow) SetCatch(m_nibbler);
+            return;
+        }
+        Vector3 toOwner = owner != null ? owner.transform.position - fish.transform.position : Vector3.zero;
+        if (fish.m_body != null) fish.m_body.linearVelocity = reeling && !fish.IsEscaping() ? toOwner.normalized * m_pullLineSpeed : Vector3.zero;
         transform.position = fish.transform.position;
-        if (owner != null && Vector3.Distance(owner.transform.position, fish.transform.position) <= m_catchDistance) Catch(fish, owner);
+        if (owner != null && toOwner.magnitude <= m_catchDistance) Catch(fish, owner);
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Catch(Fish fish, Character owner)
@@ -492,7 +496,13 @@ public class Floating : MonoBehaviour
     public Rigidbody m_body;
     public Collider m_collider;
     public ZNetView m_nview;
-    public static float GetWaterLevel(Vector3 p, ref WaterVolume previousAndOut) => WorldGenerator.WaterLevel;
+    // The surface of the water volume that holds the point (the world's zones and any other volume, e.g. a realm's sea), else the sea level.
+    public static float GetWaterLevel(Vector3 p, ref WaterVolume previousAndOut)
+    {
+        if (!(previousAndOut != null && previousAndOut.m_collider != null && previousAndOut.m_collider.bounds.Contains(p)))
+            previousAndOut = WaterVolume.s_instances.FirstOrDefault(v => v != null && v.m_collider != null && v.m_collider.bounds.Contains(p));
+        return previousAndOut != null ? previousAndOut.GetWaterSurface(p) : WorldGenerator.WaterLevel;
+    }
     public void Awake() { m_body = GetComponent<Rigidbody>(); m_collider = GetComponentInChildren<Collider>(); m_nview = GetComponent<ZNetView>(); }
     public bool HaveLiquidLevel() => true;
     public bool IsInWater() => m_inWater;

@@ -384,7 +384,7 @@ public static class Engine
             while (Time.s_FixedTime + fixedDt <= Time.s_Time + 1e-6)
             {
                 Time.s_FixedTime += fixedDt; Time.s_InFixed = true;
-                try { RunStarts(); Phase(i => i.FixedUpdate); s_FixedSteps++; Resume(co => co.m_Wait == WaitFixed && s_FixedSteps > co.m_Mark); }
+                try { RunStarts(); Phase(i => i.FixedUpdate); Physics.Step(fixedDt); s_FixedSteps++; Resume(co => co.m_Wait == WaitFixed && s_FixedSteps > co.m_Mark); }
                 finally { Time.s_InFixed = false; }
             }
         RunStarts();

@@ -1,5 +1,7 @@
-// Stand-in for UnityEngine's physics: colliders with their simple shapes (box, sphere, capsule, mesh triangles), rigidbodies that keep their state, and
-// Physics queries that test the live colliders' shapes. No simulation runs: nothing falls, collides or integrates velocity.
+// Stand-in for UnityEngine's physics: colliders with their simple shapes (box, sphere, capsule, mesh triangles), rigidbodies, and Physics queries
+// that test the live colliders' shapes. Each fixed step moves every active, non-kinematic, awake body by its velocity and turns it by its angular
+// velocity (within its constraints, slowed by its damping); gravity pulls a body unless the host's rule says the game holds it up, and no body ends a step below the
+// host's ground height. There is no collision solver: bodies pass through one another.
 using System;
 using System.Collections.Generic;
 namespace UnityEngine
@@ -215,7 +217,7 @@ public sealed class Rigidbody : Component
         ForceMode.Impulse => f / m,
         _ => f,
     };
-    Vector3 Mask(Vector3 dv, int shift) { var c = (int)constraints >> shift; if ((c & 2) != 0) dv.x = 0f; if ((c & 4) != 0) dv.y = 0f; if ((c & 8) != 0) dv.z = 0f; return dv; }
+    internal Vector3 Mask(Vector3 dv, int shift) { var c = (int)constraints >> shift; if ((c & 2) != 0) dv.x = 0f; if ((c & 4) != 0) dv.y = 0f; if ((c & 8) != 0) dv.z = 0f; return dv; }
     public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) { if (!isKinematic && mass > 0f) { v += Mask(Change(force, mode, mass), 0); sleeping = false; } }
     public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
     public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
@@ -241,6 +243,25 @@ public static class Physics
     static readonly HashSet<(Collider, Collider)> ignored = new HashSet<(Collider, Collider)>();
     static readonly HashSet<(int, int)> ignoredLayers = new HashSet<(int, int)>();
     public static void SyncTransforms() { }
+    // Set by the host: whether the game's code holds a body up (standing, swimming, floating), and the ground height under a point.
+    public static Func<Rigidbody, bool> s_heldUp;
+    public static Func<Vector3, float> s_groundHeight;
+    // One fixed step of the simulation, run by the engine after the FixedUpdate messages.
+    internal static void Step(float dt)
+    {
+        foreach (var body in Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.InstanceID))
+        {
+            if (body == null || body.isKinematic || body.IsSleeping()) continue;
+            Vector3 v = body.linearVelocity;
+            if (body.useGravity && (s_heldUp == null || !s_heldUp(body))) v += gravity * dt;
+            v = body.Mask(v, 0) / (1f + body.linearDamping * dt); Vector3 w = body.Mask(body.angularVelocity, 3) / (1f + body.angularDamping * dt);
+            Transform t = body.transform; Vector3 p = t.position + v * dt;
+            float ground = s_groundHeight != null ? s_groundHeight(p) : float.NegativeInfinity;
+            if (p.y < ground) { p.y = ground; if (v.y < 0f) v.y = 0f; }
+            body.linearVelocity = v; body.angularVelocity = w; t.position = p;
+            if (w.sqrMagnitude > 1e-12f) t.rotation = Quaternion.AngleAxis(w.magnitude * dt * Mathf.Rad2Deg, w.normalized) * t.rotation;
+        }
+    }
     public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
     {
         lock (ignored) { ignored.RemoveWhere(p => p.Item1 == null || p.Item2 == null); if (ignore) { ignored.Add((collider1, collider2)); ignored.Add((collider2, collider1)); } else { ignored.Remove((collider1, collider2)); ignored.Remove((collider2, collider1)); } }

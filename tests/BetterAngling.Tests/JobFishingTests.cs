@@ -16,13 +16,14 @@ public class JobFishingTests
         Me.GetInventory().AddItem(item);
         return Me.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == name);
     }
-    // Teleports the player far offshore (deep water beyond 6000 m, between the host's islands) and launches a Karve under them;
+    // Teleports the player far offshore (deep water beyond 6000 m, between the host's islands), launches a Karve there and steps aboard;
     // a seed of 1 makes the first wild fin a shark about 35 s later.
     static Ship AtSea(int? seed = null)
     {
         MessageHud.s_log.Clear(); if (seed != null) Random.InitState(seed.Value);
         Me.TeleportTo(new Vector3(800, 30.5f, 6000), Quaternion.identity, false); GameHost.RunSeconds(3);
         var ship = Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), new Vector3(800, 30, 6000), Quaternion.identity).GetComponent<Ship>();
+        Me.transform.position = ship.transform.position + Vector3.up * 1.3f;   // on its deck
         GameHost.RunFrames(2);
         return ship;
     }
@@ -57,27 +58,36 @@ public class JobFishingTests
     }
     static void Until(HeavySeaFishing rod, HeavyRodCue cue, System.Action each = null) { for (int i = 0; i < 900 && rod.Cue != cue; i++) { each?.Invoke(); GameHost.RunFrames(1); } }
 
+    // The player's held attack with the rod out, as the game's controls hand it on: it reels the line in.
+    internal static void HoldAttack(bool held) => Me.SetControls(Vector3.zero, false, held, false, false, false, false, false, false, false, false, false);
+
     [Fact]
-    public void BiteThenHookedFishDrawAlertsAndPlayClips()
+    public void RodCastFromTheShoreBitesIsHookedAndReeledInWithAlertsAndClips()
     {
         Started.Run(_ =>
         {
-            var ff = Object.Instantiate(ZNetScene.instance.GetPrefab("FishingFloat"), new Vector3(0, 30, 305), Quaternion.identity).GetComponent<FishingFloat>();
-            ff.Setup(Me, Vector3.zero, 0f, null, null, null);
-            var fish = Object.Instantiate(ZNetScene.instance.GetPrefab("Fish1"), new Vector3(0, 29, 306), Quaternion.identity).GetComponent<Fish>();
-            GameHost.RunFrames(1);
-            ff.Nibble(fish, true);
-            GameHost.RunFrames(1);
+            // On an island's beach facing the sea; the rod casts its float up and out onto the water, 2 m deep there.
+            Me.TeleportTo(new Vector3(1600, 31, 117), Quaternion.identity, true);
+            for (int i = 0; i < 600 && Me.IsTeleporting(); i++) GameHost.RunFrames(1);
+            Give("FishingBait", 5); Assert.True(Me.EquipItem(Give("FishingRod")));
+            Me.SetLookDir(new Vector3(0, 1, 1)); GameHost.RunFrames(1);
+            Assert.True(Me.StartAttack(null, false));
+            GameHost.RunSeconds(4);
+            var ff = FishingFloat.m_allInstances.Single();
+            Assert.True(ff.IsInWater() && ff.transform.position.z > 125);
+            var fish = Object.Instantiate(ZNetScene.instance.GetPrefab("Fish1"), ff.transform.position + new Vector3(0, -1, 3), Quaternion.identity).GetComponent<Fish>();
+            for (int i = 0; i < 900 && !Drawn("BITE!\nHook now"); i++) GameHost.RunFrames(1);   // it swims to the bait and nibbles
             Assert.True(Drawn("BITE!\nHook now"));
             var sources = BetterAngling.Plugin.Instance.GetComponents<AudioSource>();
             Assert.Contains(sources, s => s.oneShots.Any(o => o.clip.name == "Splash_Water_Small2"));
-            Assert.True(ff.Pull());
-            GameHost.RunFrames(1);
+            HoldAttack(true);
+            GameHost.RunFrames(2);
             Assert.True(Drawn("CALM\nReel in"));
-            for (int i = 0; i < 900 && !fish.IsEscaping(); i++) GameHost.RunFrames(1);   // until the fish bolts
-            GameHost.RunFrames(1);
-            Assert.True(Drawn("STRUGGLING\nEase off the reel"));
+            for (int i = 0; i < 900 && !Drawn("STRUGGLING\nEase off the reel"); i++) GameHost.RunFrames(1);   // until the fish bolts
             Assert.Contains(sources, s => s.isPlaying && s.clip.name == "Items_Bathtub_Bubbles_Loop");
+            for (int i = 0; i < 3600 && fish != null; i++) GameHost.RunFrames(1);
+            HoldAttack(false);
+            Assert.Equal(1, Me.GetInventory().CountItems("$item_fish1"));
         });
     }
 
@@ -146,6 +156,13 @@ public class JobFishingTests
             Assert.True(data.GetLong("BA_slick_until") > ZNet.instance.GetTime().Ticks);
             Assert.Equal(shark.Id, data.GetZDOID(ChummedShark.LastShark));
             Assert.True(Said("A grey fin turns toward the slick."));
+            // It swims to the slick and circles it, about 4 m out.
+            Vector3 patch = data.GetVec3(ChummedShark.Patch, Vector3.zero);
+            float Off() => Vector3.ProjectOnPlane(shark.transform.position - patch, Vector3.up).magnitude;
+            for (int i = 0; i < 90 && Off() > 5f; i++) GameHost.RunSeconds(1);
+            Vector3 was = shark.transform.position; GameHost.RunSeconds(3);
+            Assert.InRange(Off(), 2f, 5f);
+            Assert.True(Vector3.Distance(was, shark.transform.position) > 1f);
             var (rod, _) = Rod(ship);
             Bait(rod, "BA_BorealShark");   // the chummed shark takes the lure
             Assert.Equal(HeavyRodCue.Struggling, rod.Cue);

@@ -138,7 +138,9 @@ public class JobGearTests
             FishingFloat line = FishingFloat.m_allInstances.Single();
             Fish fish = Object.Instantiate(ZNetScene.instance.GetPrefab("Fish1"), line.transform.position + Vector3.down, Quaternion.identity).GetComponent<Fish>();
             GameHost.RunFrames(1);
-            line.Nibble(fish, true); Assert.True(line.Pull()); line.Land();
+            line.Nibble(fish, true); JobFishingTests.HoldAttack(true);   // the player reels the nibbling fish in
+            for (int i = 0; i < 3600 && fish != null; i++) GameHost.RunFrames(1);
+            JobFishingTests.HoldAttack(false);
             Assert.Contains("Rod", CatchJournal.Read(player).Entries["Fish1"].Methods);
             ItemDrop.ItemData book = Give("BA_CatchJournal");
             InventoryGui.instance.Show(null);
