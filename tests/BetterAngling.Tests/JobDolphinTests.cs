@@ -11,25 +11,16 @@ public class JobDolphinTests
     {
         Started.Run(_ =>
         {
-            Vector3 sea = new Vector3(800f, 29f, 800f); // a crewed Karve floats 1 m deep
-            Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), sea, Quaternion.identity);
+            Ship ship = JobMarineTests.Aboard(new Vector3(800f, 30f, 800f));
             Player player = Player.m_localPlayer;
-            player.transform.position = sea + Vector3.up * 1.3f;
-            GameHost.RunSeconds(1f);
-            Ship ship = Ship.s_currentShips.Single(); // found again once the area has loaded there
+            // At the helm: the sail set to Full (Stop, Slow, Half, Full); a ship under full sail for a minute draws dolphins.
+            for (int i = 0; i < 3; i++) ship.Forward();
+            GameHost.RunSeconds(70f);
             // The server's roll (5% every 180 s, too rare to wait for here) spawns through SpawnAt, 100-150 m from a crewed ship.
-            DolphinCreature dolphin = DolphinWildlife.SpawnAt(sea + new Vector3(90f, 0f, 80f));
-            // Under sail at 5 m/s, toward the dolphin and then round it 60 m out. The plain physics keeps velocities but moves
-            // nothing, so each frame moves the ship and its crew as sailing would.
-            for (int frame = 0; frame < 70 * 30; frame++)
-            {
-                Vector3 to = dolphin.transform.position - ship.transform.position; to.y = 0f;
-                Vector3 heading = to.magnitude > 60f ? to.normalized : Vector3.Cross(Vector3.up, to).normalized, step = heading * 5f * GameHost.FrameTime;
-                ship.transform.rotation = Quaternion.LookRotation(heading);
-                ship.m_body.linearVelocity = heading * 5f;
-                ship.transform.position += step; player.transform.position += step;
-                GameHost.RunFrames(1);
-            }
+            DolphinCreature dolphin = DolphinWildlife.SpawnAt(ship.transform.position + new Vector3(60f, -1f, 80f));
+            GameHost.RunSeconds(40f);
+            Assert.True(ship.GetSpeed() > 3f);
+            Assert.InRange(Vector3.Distance(dolphin.transform.position, ship.transform.position), 5f, 35f);   // it keeps pace beside the bow
             Assert.True(ship.IsPlayerInBoat(player));
             Assert.Same(ship, dolphin.EscortBoat);
             Assert.InRange(Vector3.Distance(dolphin.Destination, ship.transform.position), 10f, 30f);
@@ -44,7 +35,9 @@ public class JobDolphinTests
             Assert.Equal(health, player.GetHealth());
             Assert.True(dolphin.Fleeing);
             Assert.Null(dolphin.EscortBoat);
-            Assert.True(Vector3.Distance(dolphin.Destination, player.transform.position) > Vector3.Distance(dolphin.transform.position, player.transform.position) + 30f);
+            float near = Vector3.Distance(dolphin.transform.position, player.transform.position);
+            GameHost.RunSeconds(3f);
+            Assert.True(Vector3.Distance(dolphin.transform.position, player.transform.position) > near + 15f);
         });
     }
 }
