@@ -57,7 +57,7 @@ public class JobBoatsTests
         player.TeleportTo(sea + Vector3.up, Quaternion.identity, true);
         for (int i = 0; i < 600 && player.IsTeleporting(); i++) GameHost.RunFrames(1);
         Ship ship = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), sea, Quaternion.identity).GetComponent<Ship>();
-        player.transform.position = sea + Vector3.up * 0.5f;
+        player.transform.position = new Vector3(sea.x, ship.GetComponent<BoxCollider>().bounds.max.y, sea.z);   // on its deck
         GameHost.RunFrames(2);
         Assert.True(ship.IsPlayerInBoat(player));
         return ship;
@@ -80,10 +80,10 @@ public class JobBoatsTests
             GameObject winch = ship.transform.Find("BA_NetAnchor").gameObject;
             player.Interact(winch, false, false);
             Assert.Equal(1, rig.Data.GetInt("BA_rig_state"));
-            ship.Forward(); ship.Forward(); ship.Forward();
+            ship.Forward();   // trawling under a Slow sail: the net's safe speed is 3 m/s
             GameHost.RunSeconds(2);
             Assert.True(rig.HaulHudVisible);
-            // Fish swim through the spread net (one every 0.7 s, the ship holding its place in the plain physics).
+            // Fish swim through the spread net (one every 0.7 s).
             for (int i = 0; i < 20 && rig.NetCatchStatus == "Fish: 0 / 6"; i++)
             { Object.Instantiate(ZNetScene.instance.GetPrefab("Fish1"), rig.NetCenter + Vector3.down * 0.5f, Quaternion.identity); GameHost.RunSeconds(0.7f); }
             Assert.NotEmpty(rig.Data.GetString("BA_rig_cargo_v1"));

@@ -5,7 +5,7 @@ using Xunit;
 public class JobCombatTests
 {
 
-    // The player stands on the deck of a Karve out at sea and thrusts the weapon down the deck; returns the hull's health after.
+    // The player stands on the deck of a Karve out at sea and thrusts the weapon down at the deck; returns the hull's health after.
     static float HullAfterThrust(string weapon)
     {
         Player player = Player.m_localPlayer;
@@ -13,9 +13,10 @@ public class JobCombatTests
         player.TeleportTo(sea + Vector3.up, Quaternion.identity, true);
         for (int i = 0; i < 600 && player.IsTeleporting(); i++) GameHost.RunFrames(1);
         WearNTear hull = Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), sea, Quaternion.identity).GetComponent<WearNTear>();
-        player.transform.position = sea; GameHost.RunFrames(2);
+        player.transform.position = sea + Vector3.up * 1.3f; GameHost.RunFrames(2);
         float before = hull.GetHealth();
         Assert.True(player.EquipItem(JobGearTests.Give(weapon)));
+        player.SetLookDir(new Vector3(0f, -1f, 1f)); GameHost.RunFrames(1);   // down at the deck ahead
         Assert.True(player.StartAttack(null, false));
         GameHost.RunSeconds(1f);
         return before - hull.GetHealth();
