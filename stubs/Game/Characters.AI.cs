@@ -70,7 +70,7 @@ public class BaseAI : MonoBehaviour
 
 public class MonsterAI : BaseAI
 {
-    public bool m_attackPlayerObjects = true, m_despawnInDay, m_sleeping, m_enableHuntPlayer; public float m_wakeupRange = 5f, m_maxChaseDistance = 0f, m_minAttackInterval = 2f, m_attackTimer;
+    public bool m_attackPlayerObjects = true, m_despawnInDay, m_sleeping, m_enableHuntPlayer; public float m_wakeupRange = 5f, m_maxChaseDistance = 0f, m_minAttackInterval = 2f, m_attackTimer, m_fleeIfLowHealth;
     public EffectList m_wakeupEffects = new EffectList();
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool UpdateAI(float dt)
@@ -86,6 +86,8 @@ public class MonsterAI : BaseAI
         if (m_targetCreature == null) { Character enemy = FindClosestEnemy(m_character, transform.position, m_viewRange); if (enemy != null && (!enemy.IsPlayer() || EffectArea.IsPointInsideArea(transform.position, EffectArea.Type.NoMonsters) == null)) { m_targetCreature = enemy; SetAlerted(true); } }
         if (m_targetCreature == null) { UpdateIdle(dt); return true; }
         Vector3 toward = m_targetCreature.transform.position - transform.position;
+        // A creature hurt below its flee share of health turns away from its foe and runs (level, so a swimmer keeps its depth).
+        if (m_character.GetHealth() < m_character.GetMaxHealth() * m_fleeIfLowHealth) { MoveTowards(new Vector3(-toward.x, 0f, -toward.z), true); return true; }
         Humanoid humanoid = m_character as Humanoid; ItemDrop.ItemData weapon = humanoid != null ? humanoid.GetCurrentWeapon() : null;
         float range = weapon != null && weapon.m_shared.m_attack != null ? weapon.m_shared.m_attack.m_attackRange : 2f;
         if (toward.magnitude > range + m_targetCreature.GetRadius()) { MoveTowards(toward, true); return true; }

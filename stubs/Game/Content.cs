@@ -186,7 +186,7 @@ public sealed class VanillaContent
         Model(visual, "hitbox", "hitbox").AddComponent<BoxCollider>();
         var character = go.AddComponent<Character>(); character.m_name = "$enemy_" + name.ToLowerInvariant(); character.m_health = 600; character.m_faction = Character.Faction.SeaMonsters;
         character.m_canSwim = true; character.m_flying = false;
-        go.AddComponent<MonsterAI>();
+        go.AddComponent<MonsterAI>().m_fleeIfLowHealth = name == "Serpent" ? 0.5f : 0f;   // a badly wounded serpent swims off
         var drop = go.AddComponent<CharacterDrop>(); drop.m_drops.Add(new CharacterDrop.Drop { m_prefab = Get("SerpentMeat"), m_amountMin = 2, m_amountMax = 3 }); drop.m_drops.Add(new CharacterDrop.Drop { m_prefab = Get("TrophySerpent"), m_chance = 0.33f });
     }
     void MakePlayer()

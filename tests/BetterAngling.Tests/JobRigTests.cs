@@ -29,6 +29,7 @@ public class JobRigTests
             Player player = Player.m_localPlayer;
             Assert.Equal(1, rig.HolderTier);
             Character serpent = Object.Instantiate(ZNetScene.instance.GetPrefab("Serpent"), rig.HarpoonAnchor + new Vector3(0f, -1f, 12f), Quaternion.identity).GetComponent<Character>();
+            serpent.SetHealth(serpent.GetMaxHealth() * 0.4f);   // a serpent the crew has already worn down
             GameHost.RunFrames(2);
             // The player's thrown harpoon strikes it: the projectile's hit carries the Harpooned status effect.
             var hit = new HitData { m_damage = { m_pierce = 30f }, m_point = serpent.transform.position, m_statusEffectHash = "Harpooned".GetStableHashCode() };
@@ -37,9 +38,8 @@ public class JobRigTests
             GameHost.RunFrames(2);
             player.Interact(rig.transform.Find("BA_HarpoonAnchor").gameObject, false, false);
             Assert.Equal(serpent.GetZDOID(), rig.Target);
-            // The creature swims off past the taut line: the rig takes over the harpoon and the line tows the boat after it.
-            serpent.transform.position += new Vector3(0f, 0f, 4f);
-            GameHost.RunSeconds(2f);
+            // The wounded creature swims off past the taut line: the rig takes over the harpoon and the line tows the boat after it.
+            GameHost.RunSeconds(1.5f);
             Assert.Equal(rig.Data.m_uid, serpent.GetComponent<ZNetView>().GetZDO().GetZDOID("BA_harpoon_mounted"));
             Assert.InRange(rig.Data.GetFloat("BA_rig_towTension"), 0.5f, 1f);
             Assert.True(rig.Ship.m_body.linearVelocity.z > 0.01f);
