@@ -10,27 +10,23 @@ public class JobOrcaTests
     static ZDOID Id(Component c) => c.GetComponent<ZNetView>().GetZDO().m_uid;
 
     [Fact]
-    public void CrewedShipInDeepNorthWaterDrawsAnOrcaPodThatBitesItThroughTheAttackLease()
+    public void OrcaPodInDeepNorthWaterClosesOnASealAndBitesItThroughTheAttackLease()
     {
         Started.Run(_ =>
         {
-            Ship ship = JobMarineTests.Aboard(new Vector3(0f, 30f, 8800f)); // open water past z 8000: the stand-in world's Deep North
-            // The server's orca roll, every 240 s, brings a pod of two or three 12% of the time, 120-179 m from the crew.
-            for (int roll = 0; roll < 40 && !Object.FindObjectsByType<OrcaCreature>(FindObjectsSortMode.None).Any(); roll++) GameHost.RunSeconds(240f);
-            OrcaCreature[] pod = Object.FindObjectsByType<OrcaCreature>(FindObjectsSortMode.None);
-            Assert.InRange(pod.Length, 2, 3);
-            Assert.All(pod, o => Assert.InRange(OrcaCreature.Distance(o.Data.GetVec3("BA_orca_home", Vector3.zero), ship.transform.position), 120f, 180f));
-            OrcaCreature lead = pod.Single(o => o.Data.GetInt("BA_orca_slot", -1) == 0);
-            // Sailing stands in for the plain physics, which moves nothing: the crewed ship comes up 7 m ahead of the lead orca.
-            Vector3 offset = Player.m_localPlayer.transform.position - ship.transform.position;
-            ship.transform.position = new Vector3(lead.transform.position.x, ship.transform.position.y, lead.transform.position.z) + Vector3.ProjectOnPlane(lead.transform.forward, Vector3.up).normalized * 7f;
-            Player.m_localPlayer.transform.position = ship.transform.position + offset;
-            GameHost.RunSeconds(3f);
-            ZDO podData = lead.Pod;
-            Assert.Equal(lead.Data.m_uid, podData.GetZDOID("BA_orca_lease"));
-            Assert.Equal(Id(ship), podData.GetZDOID("BA_orca_leaseTarget"));
-            Assert.Equal(1, lead.Hits);
-            Assert.True(ship.GetComponent<WearNTear>().GetHealthPercentage() < 1f);
+            Vector3 at = new Vector3(0f, 30f, 8800f); // open water past z 8000: the stand-in world's Deep North
+            JobMarineTests.Aboard(at); // the crew on deck keeps this water in the active area; a seal swims 15 m off the beam
+            Character seal = Object.Instantiate(ZNetScene.instance.GetPrefab("Seal"), at + new Vector3(15f, -2f, 0f), Quaternion.identity).GetComponent<Character>();
+            // The server's roll (12% every 240 s, too slow to wait for here) spawns through SpawnPod, 120-179 m from a player in deep water;
+            // this pod starts 60 m astern, and its members close on the seal by themselves until one is granted the lease and bites.
+            OrcaCreature[] pod = OrcaWildlife.SpawnPod(at + new Vector3(0f, 0f, -60f), 3, 1);
+            for (int i = 0; i < 60 && !pod.Any(o => o.Hits > 0); i++) GameHost.RunSeconds(0.5f);
+            OrcaCreature biter = pod.Single(o => o.Hits > 0);
+            ZDO podData = biter.Pod;
+            Assert.Equal(biter.Data.m_uid, podData.GetZDOID("BA_orca_lease"));
+            Assert.Equal(Id(seal), podData.GetZDOID("BA_orca_leaseTarget"));
+            Assert.Equal(1, biter.Hits);
+            Assert.True(seal.GetHealth() < seal.GetMaxHealth());
         }, NoSquidOrWhales);
     }
 
@@ -42,12 +38,19 @@ public class JobOrcaTests
         {
             Vector3 at = new Vector3(0f, 30f, 8800f);
             Ship ship = JobMarineTests.Aboard(at);
-            OrcaCreature[] pod = OrcaWildlife.SpawnPod(at + new Vector3(6f, 0f, -20f), 2, 1); // 20 and 29.5 m off: too far to bite
-            GameHost.RunSeconds(2.5f); // past both members' staggered first attack (1 s and 2 s)
-            foreach (OrcaCreature orca in pod.Reverse())
-                ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), OrcaWildlife.LeaseRpc, orca.Data.m_uid, Id(ship), (int)OrcaAttack.Bite);
-            GameHost.RunFrames(1);
-            Assert.Equal(pod[1].Data.m_uid, pod[0].Pod.GetZDOID("BA_orca_lease"));
+            OrcaCreature[] pod = OrcaWildlife.SpawnPod(at + new Vector3(6f, 0f, -20f), 2, 1);
+            ZDO podData = pod[0].Pod;
+            // The members close on the crewed ship by themselves until one of them is granted the lease for its bite.
+            for (int frame = 0; frame < 300 && !pod.Any(o => o.HasLease); frame++) GameHost.RunFrames(1);
+            OrcaCreature holder = pod.Single(o => o.HasLease), other = pod.Single(o => !o.HasLease);
+            void Ask() { ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.instance.GetServerPeerID(), OrcaWildlife.LeaseRpc, other.Data.m_uid, Id(ship), (int)OrcaAttack.Bite); GameHost.RunFrames(1); }
+            GameHost.RunSeconds(1f); // past the other member's staggered first attack (2 s after the spawn)
+            Ask();
+            Assert.Equal(holder.Data.m_uid, podData.GetZDOID("BA_orca_lease"));
+            // Once the holder's turn has run out, the same request is granted.
+            while (OrcaCreature.Stamp < podData.GetLong("BA_orca_leaseUntil", 0)) GameHost.RunFrames(1);
+            Ask();
+            Assert.Equal(other.Data.m_uid, podData.GetZDOID("BA_orca_lease"));
         }, NoSquidOrWhales);
     }
 }
