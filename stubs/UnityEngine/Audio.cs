@@ -5,7 +5,6 @@ using UnityEngine.Audio;
 namespace UnityEngine
 {
 public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
 public static class AudioSettings
 {
     // The audio clock follows the engine's unscaled time.
@@ -18,8 +17,6 @@ public sealed class AudioClip : Object
     public int samples { get; private set; }
     public int channels { get; private set; }
     public int frequency { get; private set; }
-    public bool preloadAudioData => true;
-    public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
     public float length => frequency > 0 ? samples / (float)frequency : 0f;
     public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
     {
@@ -28,21 +25,12 @@ public sealed class AudioClip : Object
         if (frequency <= 0) throw new ArgumentException("Frequency in created clip must be greater than 0");
         return new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
     }
-    public bool LoadAudioData() => true;
-    public bool UnloadAudioData() => true;
     // Interleaved samples; offsetSamples counts frames, and data past the clip's end wraps to its start, as in Unity.
     public bool SetData(float[] data, int offsetSamples)
     {
         if (data == null || offsetSamples < 0 || offsetSamples >= samples) return false;
         int start = offsetSamples * channels;
         for (int i = 0; i < data.Length; i++) this.data[(start + i) % this.data.Length] = data[i];
-        return true;
-    }
-    public bool GetData(float[] data, int offsetSamples)
-    {
-        if (data == null || offsetSamples < 0 || offsetSamples >= samples) return false;
-        int start = offsetSamples * channels;
-        for (int i = 0; i < data.Length; i++) data[i] = this.data[(start + i) % this.data.Length];
         return true;
     }
 }
@@ -57,18 +45,12 @@ public sealed class AudioSource : Behaviour
     public bool playOnAwake { get; set; } = true;
     public float spatialBlend { get; set; }
     public float spread { get; set; }
-    public float panStereo { get; set; }
     public float dopplerLevel { get; set; } = 1f;
     public float minDistance { get; set; } = 1f;
     public float maxDistance { get; set; } = 500f;
     public AudioRolloffMode rolloffMode { get; set; }
     public int priority { get; set; } = 128;
-    public float reverbZoneMix { get; set; } = 1f;
-    public bool bypassEffects { get; set; }
-    public bool bypassListenerEffects { get; set; }
     public bool bypassReverbZones { get; set; }
-    public bool ignoreListenerPause { get; set; }
-    public bool ignoreListenerVolume { get; set; }
     // The play clock: playing from clip time `offset` since dspTime `start` (a later start is a scheduled play).
     bool playing, paused; double start; float offset, pausedAt;
     [NonSerialized] public readonly List<(AudioClip clip, float volumeScale, double start)> oneShots = new List<(AudioClip, float, double)>();
@@ -94,12 +76,10 @@ public sealed class AudioSource : Behaviour
     public void Play(ulong delay) => PlayDelayed(delay / 44100f);
     public void PlayDelayed(float delay) { if (playing) offset = 0f; Start(AudioSettings.dspTime + Math.Max(0f, delay)); }
     public void PlayScheduled(double time) => Start(Math.Max(time, AudioSettings.dspTime));
-    public void SetScheduledStartTime(double time) { if (playing) start = time; }
     public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
     public void PlayOneShot(AudioClip clip, float volumeScale) { if (clip != null) oneShots.Add((clip, volumeScale, AudioSettings.dspTime)); }
     public void Stop() { playing = paused = false; offset = pausedAt = 0f; oneShots.Clear(); }
     public void Pause() { if (!Running) return; pausedAt = Elapsed; paused = true; }
-    public void UnPause() { if (!paused) return; paused = false; offset = pausedAt; start = AudioSettings.dspTime; }
     public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
     // As Unity does: a temporary "One shot audio" object that plays the clip in 3D and is destroyed when it ends.
     public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)

@@ -30,6 +30,5 @@ public class AudioMixer : UnityEngine.Object
     }
     public bool SetFloat(string name, float value) { parameters[name] = value; return true; }
     public bool GetFloat(string name, out float value) => parameters.TryGetValue(name, out value);
-    public bool ClearFloat(string name) => parameters.Remove(name);
 }
 }

@@ -21,12 +21,6 @@ public class AnimationCurve
     public Keyframe[] keys { get => (Keyframe[])m_Keys.Clone(); set => m_Keys = value == null ? new Keyframe[0] : ((Keyframe[])value.Clone()); }
     public int length => m_Keys.Length;
     public Keyframe this[int index] => m_Keys[index];
-    public int AddKey(Keyframe key)
-    {
-        int i = 0; while (i < m_Keys.Length && m_Keys[i].time < key.time) i++;
-        if (i < m_Keys.Length && m_Keys[i].time == key.time) return -1;
-        var k = new Keyframe[m_Keys.Length + 1]; Array.Copy(m_Keys, k, i); k[i] = key; Array.Copy(m_Keys, i, k, i + 1, m_Keys.Length - i); m_Keys = k; return i;
-    }
     public float Evaluate(float time)
     {
         int n = m_Keys.Length; if (n == 0) return 0f;

@@ -11,10 +11,8 @@ public class Font : Object
 {
     public Font() { }
     public Font(string name) { this.name = name; }
-    public string[] fontNames { get; set; } = new string[0];
     public int fontSize { get; set; }
     public bool dynamic => true;
-    public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontNames = new[] { fontname }, fontSize = size };
 }
 [Serializable] public sealed class RectOffset
 {
@@ -51,15 +49,6 @@ public class Font : Object
     }
     static GUIStyleState Copy(GUIStyleState s) => new GUIStyleState { textColor = s.textColor, background = s.background };
     public static GUIStyle none => new GUIStyle();
-    public float lineHeight => (fontSize > 0 ? fontSize : 13) * 1.2f;
-    // A plain estimate: half a font size per character, one line per text line.
-    public Vector2 CalcSize(GUIContent content)
-    {
-        int size = fontSize > 0 ? fontSize : 13; string t = content?.text ?? ""; int longest = 0, lines = 1, run = 0;
-        foreach (char c in t) { if (c == '\n') { lines++; run = 0; } else if (++run > longest) longest = run; }
-        return new Vector2(longest * size * .5f + padding.horizontal, lines * lineHeight + padding.vertical);
-    }
-    public float CalcHeight(GUIContent content, float width) => CalcSize(content).y;
 }
 [Serializable] public class GUIContent
 {
@@ -81,29 +70,16 @@ public sealed class GUISkin : ScriptableObject
     public GUIStyle button = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter, normal = { textColor = new Color(.9f, .9f, .9f, 1f) }, padding = new RectOffset(6, 6, 3, 3) };
     public GUIStyle toggle = new GUIStyle { name = "toggle", normal = { textColor = new Color(.9f, .9f, .9f, 1f) } };
     public GUIStyle textField = new GUIStyle { name = "textfield", normal = { textColor = new Color(.8f, .8f, .8f, 1f) }, padding = new RectOffset(3, 3, 3, 3) };
-    public GUIStyle textArea = new GUIStyle { name = "textarea", wordWrap = true, normal = { textColor = new Color(.9f, .9f, .9f, 1f) } };
     public GUIStyle window = new GUIStyle { name = "window", alignment = TextAnchor.UpperCenter, normal = { textColor = new Color(.9f, .9f, .9f, 1f) } };
-    public GUIStyle horizontalSlider = new GUIStyle { name = "horizontalslider" }, horizontalSliderThumb = new GUIStyle { name = "horizontalsliderthumb" };
-    public GUIStyle[] customStyles = new GUIStyle[0];
-    public GUIStyle FindStyle(string styleName)
-    {
-        foreach (var s in new[] { label, box, button, toggle, textField, textArea, window, horizontalSlider, horizontalSliderThumb }) if (string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase)) return s;
-        foreach (var s in customStyles) if (s != null && string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase)) return s;
-        return null;
-    }
-    public GUIStyle GetStyle(string styleName) => FindStyle(styleName) ?? new GUIStyle();
 }
 public sealed class Event
 {
     public EventType type = EventType.Repaint;
     public Vector2 mousePosition, delta;
-    public KeyCode keyCode;
     public char character;
-    public int button, clickCount;
+    public int button;
     public bool shift, control, alt, command;
     public static Event current { get; set; } = new Event();
-    public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-    public bool isMouse => type >= EventType.MouseDown && type <= EventType.MouseDrag;
     public void Use() => type = EventType.Used;
 }
 public static class GUI
@@ -116,7 +92,6 @@ public static class GUI
     }
     public static readonly List<Drawn> drawn = new List<Drawn>();
     static readonly HashSet<string> pressNext = new HashSet<string>(), pressing = new HashSet<string>();
-    static readonly Stack<Vector2> groups = new Stack<Vector2>();
     // Hooked to the engine loop's BeforeGUI event when the assembly loads; runs once per frame at the start of the OnGUI pass:
     // the record is cleared and queued button presses take effect.
     [System.Runtime.CompilerServices.ModuleInitializer] internal static void Hook() => Engine.BeforeGUI += BeginFrame;
@@ -124,14 +99,13 @@ public static class GUI
     public static void BeginFrame()
     {
         if (Time.frameCount == guiFrame) return; guiFrame = Time.frameCount;
-        lock (drawn) { drawn.Clear(); pressing.Clear(); pressing.UnionWith(pressNext); pressNext.Clear(); groups.Clear(); }
+        lock (drawn) { drawn.Clear(); pressing.Clear(); pressing.UnionWith(pressNext); pressNext.Clear(); }
         var m = Input.mousePosition; Event.current = new Event { type = EventType.Repaint, mousePosition = new Vector2(m.x, Screen.height - m.y) };
     }
     // Host input: in the next OnGUI pass, a GUI.Button (or GUILayout.Button) with this text returns true.
     public static void Press(string buttonText) { lock (drawn) pressNext.Add(buttonText ?? ""); }
     public static Color color { get; set; } = Color.white;
     public static Color backgroundColor { get; set; } = Color.white;
-    public static Color contentColor { get; set; } = Color.white;
     public static int depth { get; set; }
     public static bool enabled { get; set; } = true;
     public static bool changed { get; set; }
@@ -141,9 +115,7 @@ public static class GUI
     public static GUISkin skin { get => skinValue ??= new GUISkin { name = "GameSkin" }; set => skinValue = value; }
     internal static void Record(string kind, Rect rect, string text, GUIStyle style, Texture texture = null)
     {
-        Vector2 off = groups.Count > 0 ? groups.Peek() : Vector2.zero;
-        var r = new Rect(rect.x + off.x, rect.y + off.y, rect.width, rect.height);
-        lock (drawn) drawn.Add(new Drawn { kind = kind, rect = r, text = text ?? "", color = color, depth = depth, texture = texture, style = style });
+        lock (drawn) drawn.Add(new Drawn { kind = kind, rect = rect, text = text ?? "", color = color, depth = depth, texture = texture, style = style });
     }
     public static void Label(Rect position, string text) => Record("Label", position, text, skin.label);
     public static void Label(Rect position, string text, GUIStyle style) => Record("Label", position, text, style);
@@ -166,16 +138,12 @@ public static class GUI
     public static bool Toggle(Rect position, bool value, string text) { Record("Toggle", position, (value ? "[x] " : "[ ] ") + text, skin.toggle); return Pressed(text) ? !value : value; }
     public static string TextField(Rect position, string text) { Record("TextField", position, text, skin.textField); return text; }
     public static string TextField(Rect position, string text, GUIStyle style) { Record("TextField", position, text, style); return text; }
-    public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) { Record("Slider", position, value.ToString(System.Globalization.CultureInfo.InvariantCulture), skin.horizontalSlider); return value; }
-    public static void BeginGroup(Rect position) { Vector2 off = groups.Count > 0 ? groups.Peek() : Vector2.zero; groups.Push(new Vector2(off.x + position.x, off.y + position.y)); }
-    public static void EndGroup() { if (groups.Count > 0) groups.Pop(); }
 }
 public sealed class GUILayoutOption { public readonly string type; public readonly float value; internal GUILayoutOption(string type, float value) { this.type = type; this.value = value; } }
-// Layout is not computed: GUILayout calls are recorded with the enclosing area's rect.
+// Layout is not computed: GUILayout calls are recorded with the screen's rect.
 public static class GUILayout
 {
-    static readonly Stack<Rect> areas = new Stack<Rect>();
-    static Rect Area => areas.Count > 0 ? areas.Peek() : new Rect(0f, 0f, Screen.width, Screen.height);
+    static Rect Area => new Rect(0f, 0f, Screen.width, Screen.height);
     public static GUILayoutOption Width(float width) => new GUILayoutOption("Width", width);
     public static GUILayoutOption Height(float height) => new GUILayoutOption("Height", height);
     public static GUILayoutOption MinWidth(float width) => new GUILayoutOption("MinWidth", width);
@@ -188,14 +156,5 @@ public static class GUILayout
     public static bool Toggle(bool value, string text, params GUILayoutOption[] options) { GUI.Record("Toggle", Area, (value ? "[x] " : "[ ] ") + text, GUI.skin.toggle); return GUI.Pressed(text) ? !value : value; }
     public static string TextField(string text, params GUILayoutOption[] options) { GUI.Record("TextField", Area, text, GUI.skin.textField); return text; }
     public static void Space(float pixels) { }
-    public static void FlexibleSpace() { }
-    public static void BeginHorizontal(params GUILayoutOption[] options) { }
-    public static void EndHorizontal() { }
-    public static void BeginVertical(params GUILayoutOption[] options) { }
-    public static void EndVertical() { }
-    public static void BeginArea(Rect screenRect) => areas.Push(screenRect);
-    public static void EndArea() { if (areas.Count > 0) areas.Pop(); }
-    public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
-    public static void EndScrollView() { }
 }
 }

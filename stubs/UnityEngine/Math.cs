@@ -34,7 +34,6 @@ public struct Mathf
     public static float Log(float f, float p) => (float)Math.Log(f, p);
     public static float Log(float f) => (float)Math.Log(f);
     public static float Log10(float f) => (float)Math.Log10(f);
-    public static float Ceil(float f) => (float)Math.Ceiling(f);
     public static float Floor(float f) => (float)Math.Floor(f);
     public static float Round(float f) => (float)Math.Round(f);
     public static int CeilToInt(float f) => (int)Math.Ceiling(f);
@@ -50,7 +49,6 @@ public struct Mathf
     public static float MoveTowards(float current, float target, float maxDelta) { if (Abs(target - current) <= maxDelta) return target; return current + Sign(target - current) * maxDelta; }
     public static float MoveTowardsAngle(float current, float target, float maxDelta) { float deltaAngle = DeltaAngle(current, target); if (-maxDelta < deltaAngle && deltaAngle < maxDelta) return target; target = current + deltaAngle; return MoveTowards(current, target, maxDelta); }
     public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = -2.0F * t * t * t + 3.0F * t * t; return to * t + from * (1F - t); }
-    public static float Gamma(float value, float absmax, float gamma) { bool negative = value < 0F; float absval = Abs(value); if (absval > absmax) return negative ? -absval : absval; float result = Pow(absval / absmax, gamma) * absmax; return negative ? -result : result; }
     public static bool Approximately(float a, float b) => Abs(b - a) < Max(0.000001f * Max(Abs(a), Abs(b)), Epsilon * 8);
     public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed) => SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, Time.deltaTime);
     public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime) => SmoothDamp(current, target, ref currentVelocity, smoothTime, Infinity, Time.deltaTime);
@@ -71,11 +69,8 @@ public struct Mathf
     public static float SmoothDampAngle(float current, float target, ref float currentVelocity, float smoothTime) => SmoothDampAngle(current, target, ref currentVelocity, smoothTime, Infinity, Time.deltaTime);
     public static float SmoothDampAngle(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed, float deltaTime) { target = current + DeltaAngle(current, target); return SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, deltaTime); }
     public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0.0f, length);
-    public static float PingPong(float t, float length) { t = Repeat(t, length * 2F); return length - Abs(t - length); }
     public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0.0f;
     public static float DeltaAngle(float current, float target) { float delta = Repeat(target - current, 360.0F); if (delta > 180.0F) delta -= 360.0F; return delta; }
-    public static bool IsPowerOfTwo(int value) => value > 0 && (value & (value - 1)) == 0;
-    public static int NextPowerOfTwo(int value) { value -= 1; value |= value >> 16; value |= value >> 8; value |= value >> 4; value |= value >> 2; value |= value >> 1; return value + 1; }
     // Classic 2D gradient (Perlin) noise over a fixed permutation, mapped to [0,1].
     static readonly int[] s_Perm = BuildPerm();
     static int[] BuildPerm() { var p = new int[256]; for (int i = 0; i < 256; i++) p[i] = i; var r = new System.Random(1234); for (int i = 255; i > 0; i--) { int j = r.Next(i + 1); (p[i], p[j]) = (p[j], p[i]); } var q = new int[512]; for (int i = 0; i < 512; i++) q[i] = p[i & 255]; return q; }
@@ -112,7 +107,6 @@ public struct Vector2 : IEquatable<Vector2>
     public static Vector2 MoveTowards(Vector2 current, Vector2 target, float maxDistanceDelta) { float tx = target.x - current.x, ty = target.y - current.y, sq = tx * tx + ty * ty; if (sq == 0 || (maxDistanceDelta >= 0 && sq <= maxDistanceDelta * maxDistanceDelta)) return target; float d = (float)Math.Sqrt(sq); return new Vector2(current.x + tx / d * maxDistanceDelta, current.y + ty / d * maxDistanceDelta); }
     public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
     public static float Dot(Vector2 lhs, Vector2 rhs) => lhs.x * rhs.x + lhs.y * rhs.y;
-    public static Vector2 Perpendicular(Vector2 inDirection) => new Vector2(-inDirection.y, inDirection.x);
     public static float Angle(Vector2 from, Vector2 to) { float den = (float)Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude); if (den < 1e-15F) return 0F; float dot = Mathf.Clamp(Dot(from, to) / den, -1F, 1F); return (float)Math.Acos(dot) * Mathf.Rad2Deg; }
     public static float SignedAngle(Vector2 from, Vector2 to) => Angle(from, to) * Mathf.Sign(from.x * to.y - from.y * to.x);
     public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
@@ -176,8 +170,6 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 down => new Vector3(0F, -1F, 0F);
     public static Vector3 left => new Vector3(-1F, 0F, 0F);
     public static Vector3 right => new Vector3(1F, 0F, 0F);
-    public static Vector3 positiveInfinity => new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
-    public static Vector3 negativeInfinity => new Vector3(float.NegativeInfinity, float.NegativeInfinity, float.NegativeInfinity);
     public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
     public float sqrMagnitude => x * x + y * y + z * z;
     public Vector3 normalized => Normalize(this);
@@ -225,7 +217,6 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
     public static Vector3 Cross(Vector3 lhs, Vector3 rhs) => new Vector3(lhs.y * rhs.z - lhs.z * rhs.y, lhs.z * rhs.x - lhs.x * rhs.z, lhs.x * rhs.y - lhs.y * rhs.x);
     public static float Dot(Vector3 lhs, Vector3 rhs) => lhs.x * rhs.x + lhs.y * rhs.y + lhs.z * rhs.z;
-    public static Vector3 Reflect(Vector3 inDirection, Vector3 inNormal) { float f = -2F * Dot(inNormal, inDirection); return new Vector3(f * inNormal.x + inDirection.x, f * inNormal.y + inDirection.y, f * inNormal.z + inDirection.z); }
     public static Vector3 Project(Vector3 vector, Vector3 onNormal) { float sq = Dot(onNormal, onNormal); if (sq < Mathf.Epsilon) return zero; float dot = Dot(vector, onNormal); return new Vector3(onNormal.x * dot / sq, onNormal.y * dot / sq, onNormal.z * dot / sq); }
     public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal) { float sq = Dot(planeNormal, planeNormal); if (sq < Mathf.Epsilon) return vector; float dot = Dot(vector, planeNormal); return new Vector3(vector.x - planeNormal.x * dot / sq, vector.y - planeNormal.y * dot / sq, vector.z - planeNormal.z * dot / sq); }
     public static float Angle(Vector3 from, Vector3 to) { float den = (float)Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude); if (den < kEpsilonNormalSqrt) return 0F; float dot = Mathf.Clamp(Dot(from, to) / den, -1F, 1F); return (float)Math.Acos(dot) * Mathf.Rad2Deg; }
@@ -336,13 +327,6 @@ public struct Quaternion : IEquatable<Quaternion>
         double half = angle * Mathf.Deg2Rad * 0.5; float s = (float)Math.Sin(half) / mag;
         return new Quaternion(axis.x * s, axis.y * s, axis.z * s, (float)Math.Cos(half));
     }
-    public void ToAngleAxis(out float angle, out Vector3 axis)
-    {
-        Quaternion q = Normalize(this); if (q.w < 0) q = new Quaternion(-q.x, -q.y, -q.z, -q.w);
-        angle = 2F * (float)Math.Acos(Mathf.Clamp(q.w, -1F, 1F)) * Mathf.Rad2Deg;
-        float s = (float)Math.Sqrt(1F - q.w * q.w);
-        axis = s > 0.00001f ? new Vector3(q.x / s, q.y / s, q.z / s) : Vector3.right;
-    }
     internal static Quaternion FromMatrix(float m00, float m01, float m02, float m10, float m11, float m12, float m20, float m21, float m22)
     {
         float trace = m00 + m11 + m22; Quaternion q;
@@ -361,7 +345,6 @@ public struct Quaternion : IEquatable<Quaternion>
         r = r.normalized; Vector3 u = Vector3.Cross(f, r);
         return FromMatrix(r.x, u.x, f.x, r.y, u.y, f.y, r.z, u.z, f.z);
     }
-    public void SetLookRotation(Vector3 view, Vector3 up) { this = LookRotation(view, up); }
     public static Quaternion FromToRotation(Vector3 fromDirection, Vector3 toDirection)
     {
         Vector3 a = fromDirection.normalized, b = toDirection.normalized; if (a == Vector3.zero || b == Vector3.zero) return identity;
@@ -370,7 +353,6 @@ public struct Quaternion : IEquatable<Quaternion>
         if (dot < -1F + 1e-6f) { Vector3 axis = Vector3.Cross(a, Math.Abs(a.x) < 0.9f ? Vector3.right : Vector3.up).normalized; return new Quaternion(axis.x, axis.y, axis.z, 0F); }
         return AngleAxis((float)Math.Acos(dot) * Mathf.Rad2Deg, Vector3.Cross(a, b));
     }
-    public void SetFromToRotation(Vector3 fromDirection, Vector3 toDirection) { this = FromToRotation(fromDirection, toDirection); }
     public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
     public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
     {
@@ -409,9 +391,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
     public static Matrix4x4 zero => new Matrix4x4();
     public static Matrix4x4 identity => new Matrix4x4 { m00 = 1F, m11 = 1F, m22 = 1F, m33 = 1F };
     public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
-    public Vector4 GetRow(int index) => new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
-    public void SetColumn(int index, Vector4 column) { this[0, index] = column.x; this[1, index] = column.y; this[2, index] = column.z; this[3, index] = column.w; }
-    public void SetRow(int index, Vector4 row) { this[index, 0] = row.x; this[index, 1] = row.y; this[index, 2] = row.z; this[index, 3] = row.w; }
     public Vector3 GetPosition() => new Vector3(m03, m13, m23);
     public static Matrix4x4 operator *(Matrix4x4 lhs, Matrix4x4 rhs)
     {
@@ -424,11 +403,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
         lhs.m20 * v.x + lhs.m21 * v.y + lhs.m22 * v.z + lhs.m23 * v.w, lhs.m30 * v.x + lhs.m31 * v.y + lhs.m32 * v.z + lhs.m33 * v.w);
     public static bool operator ==(Matrix4x4 lhs, Matrix4x4 rhs) => lhs.GetColumn(0) == rhs.GetColumn(0) && lhs.GetColumn(1) == rhs.GetColumn(1) && lhs.GetColumn(2) == rhs.GetColumn(2) && lhs.GetColumn(3) == rhs.GetColumn(3);
     public static bool operator !=(Matrix4x4 lhs, Matrix4x4 rhs) => !(lhs == rhs);
-    public Vector3 MultiplyPoint(Vector3 p)
-    {
-        float x = m00 * p.x + m01 * p.y + m02 * p.z + m03, y = m10 * p.x + m11 * p.y + m12 * p.z + m13, z = m20 * p.x + m21 * p.y + m22 * p.z + m23;
-        float w = 1F / (m30 * p.x + m31 * p.y + m32 * p.z + m33); return new Vector3(x * w, y * w, z * w);
-    }
     public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
     public Vector3 MultiplyVector(Vector3 v) => new Vector3(m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
     public static Matrix4x4 Scale(Vector3 v) => new Matrix4x4 { m00 = v.x, m11 = v.y, m22 = v.z, m33 = 1F };
@@ -443,10 +417,7 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
             m02 = (xz + wy) * s.z, m12 = (yz - wx) * s.z, m22 = (1F - (xx + yy)) * s.z,
             m03 = pos.x, m13 = pos.y, m23 = pos.z, m33 = 1F };
     }
-    public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) { this = TRS(pos, q, s); }
     public Matrix4x4 transpose { get { var r = new Matrix4x4(); for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) r[i, j] = this[j, i]; return r; } }
-    public float determinant => Determinant(this);
-    public static float Determinant(Matrix4x4 m) { Invert(m, out float det); return det; }
     public Matrix4x4 inverse => Inverse(this);
     public static Matrix4x4 Inverse(Matrix4x4 m) => Invert(m, out _);
     static Matrix4x4 Invert(Matrix4x4 m, out float det)
@@ -473,7 +444,6 @@ public struct Matrix4x4 : IEquatable<Matrix4x4>
             return Quaternion.FromMatrix(c0.x, c1.x, c2.x, c0.y, c1.y, c2.y, c0.z, c1.z, c2.z);
         }
     }
-    public bool isIdentity => this == identity;
     public override bool Equals(object other) => other is Matrix4x4 m && Equals(m);
     public bool Equals(Matrix4x4 o) => GetColumn(0).Equals(o.GetColumn(0)) && GetColumn(1).Equals(o.GetColumn(1)) && GetColumn(2).Equals(o.GetColumn(2)) && GetColumn(3).Equals(o.GetColumn(3));
     public override int GetHashCode() => GetColumn(0).GetHashCode() ^ (GetColumn(1).GetHashCode() << 2) ^ (GetColumn(2).GetHashCode() >> 2) ^ (GetColumn(3).GetHashCode() >> 1);
@@ -492,8 +462,6 @@ public struct Color : IEquatable<Color>
     public static Color white => new Color(1F, 1F, 1F, 1F);
     public static Color black => new Color(0F, 0F, 0F, 1F);
     public static Color yellow => new Color(1F, 235F / 255F, 4F / 255F, 1F);
-    public static Color cyan => new Color(0F, 1F, 1F, 1F);
-    public static Color magenta => new Color(1F, 0F, 1F, 1F);
     public static Color gray => new Color(.5F, .5F, .5F, 1F);
     public static Color grey => new Color(.5F, .5F, .5F, 1F);
     public static Color clear => new Color(0F, 0F, 0F, 0F);
@@ -502,14 +470,6 @@ public struct Color : IEquatable<Color>
     public float maxColorComponent => Mathf.Max(Mathf.Max(r, g), b);
     public static Color Lerp(Color a, Color b, float t) { t = Mathf.Clamp01(t); return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t); }
     public static Color LerpUnclamped(Color a, Color b, float t) => new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
-    public static void RGBToHSV(Color rgbColor, out float H, out float S, out float V)
-    {
-        float max = rgbColor.maxColorComponent, min = Mathf.Min(Mathf.Min(rgbColor.r, rgbColor.g), rgbColor.b), d = max - min; V = max;
-        if (max <= 0F) { H = 0; S = 0; return; }
-        S = d / max; if (d <= 0F) { H = 0; return; }
-        float h = max == rgbColor.r ? (rgbColor.g - rgbColor.b) / d : max == rgbColor.g ? 2F + (rgbColor.b - rgbColor.r) / d : 4F + (rgbColor.r - rgbColor.g) / d;
-        h /= 6F; if (h < 0) h += 1F; H = h;
-    }
     public static Color HSVToRGB(float H, float S, float V) => HSVToRGB(H, S, V, true);
     public static Color HSVToRGB(float H, float S, float V, bool hdr)
     {
@@ -565,7 +525,6 @@ public struct Bounds : IEquatable<Bounds>
     public bool Intersects(Bounds b) => min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y && min.z <= b.max.z && max.z >= b.min.z;
     public bool Contains(Vector3 p) { Vector3 lo = min, hi = max; return p.x >= lo.x && p.x <= hi.x && p.y >= lo.y && p.y <= hi.y && p.z >= lo.z && p.z <= hi.z; }
     public Vector3 ClosestPoint(Vector3 p) { Vector3 lo = min, hi = max; return new Vector3(Mathf.Clamp(p.x, lo.x, hi.x), Mathf.Clamp(p.y, lo.y, hi.y), Mathf.Clamp(p.z, lo.z, hi.z)); }
-    public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
     public static bool operator ==(Bounds lhs, Bounds rhs) => lhs.center == rhs.center && lhs.extents == rhs.extents;
     public static bool operator !=(Bounds lhs, Bounds rhs) => !(lhs == rhs);
     public override bool Equals(object other) => other is Bounds b && Equals(b);
@@ -580,7 +539,6 @@ public struct Rect : IEquatable<Rect>
     public Rect(float x, float y, float width, float height) { m_XMin = x; m_YMin = y; m_Width = width; m_Height = height; }
     public Rect(Vector2 position, Vector2 size) { m_XMin = position.x; m_YMin = position.y; m_Width = size.x; m_Height = size.y; }
     public static Rect zero => new Rect(0, 0, 0, 0);
-    public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
     public float x { get => m_XMin; set => m_XMin = value; }
     public float y { get => m_YMin; set => m_YMin = value; }
     public float width { get => m_Width; set => m_Width = value; }

@@ -17,8 +17,6 @@ public class Object
         get => this is Component c && c.m_GameObject is not null ? c.m_GameObject.m_Name : m_Name;
         set { if (this is Component c && c.m_GameObject is not null) c.m_GameObject.m_Name = value; else m_Name = value; }
     }
-    public HideFlags hideFlags { get; set; }
-    public int GetInstanceID() => m_InstanceID;
     public override int GetHashCode() => m_InstanceID;
     public override bool Equals(object other) { if (other != null && !(other is Object)) return false; return CompareBaseObjects(this, other as Object); }
     public override string ToString() => m_Destroyed ? "null" : name + " (" + GetType().FullName + ")";
@@ -53,11 +51,6 @@ public class Object
     public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object => Engine.Find(typeof(T), findObjectsInactive == FindObjectsInactive.Include, sortMode).Cast<T>().ToArray();
     public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => Engine.Find(type, false, sortMode).ToArray();
     public static T FindFirstObjectByType<T>() where T : Object => (T)Engine.Find(typeof(T), false, FindObjectsSortMode.InstanceID).FirstOrDefault();
-    public static T FindAnyObjectByType<T>() where T : Object => (T)Engine.Find(typeof(T), false, FindObjectsSortMode.None).FirstOrDefault();
-    public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
-    public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)Engine.Find(typeof(T), includeInactive, FindObjectsSortMode.InstanceID).FirstOrDefault();
-    public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
-    public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Engine.Find(typeof(T), includeInactive, FindObjectsSortMode.None).Cast<T>().ToArray();
 }
 
 public sealed class GameObject : Object
@@ -155,7 +148,6 @@ public class Behaviour : Component
 
 public class MonoBehaviour : Behaviour
 {
-    public bool useGUILayout { get; set; } = true;
     public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine, null);
     public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
     public Coroutine StartCoroutine(string methodName, object value)
@@ -164,12 +156,8 @@ public class MonoBehaviour : Behaviour
         if (m == null) { Debug.LogError("Coroutine '" + methodName + "' couldn't be started!"); return null; }
         return Engine.StartCoroutine(this, (IEnumerator)m.Invoke(this, value == null ? null : new[] { value }), methodName);
     }
-    public void StopCoroutine(IEnumerator routine) => Engine.StopCoroutines(this, c => c.m_Routine == routine);
-    public void StopCoroutine(Coroutine routine) => Engine.StopCoroutines(this, c => c == routine);
-    public void StopCoroutine(string methodName) => Engine.StopCoroutines(this, c => c.m_MethodName == methodName);
     public void StopAllCoroutines() => Engine.StopCoroutines(this, c => true);
     public void Invoke(string methodName, float time) => Engine.AddInvoke(this, methodName, time, -1f);
-    public void InvokeRepeating(string methodName, float time, float repeatRate) => Engine.AddInvoke(this, methodName, time, repeatRate);
     public void CancelInvoke() => Engine.CancelInvoke(this, null);
     public void CancelInvoke(string methodName) => Engine.CancelInvoke(this, methodName);
     public bool IsInvoking() => Engine.IsInvoking(this, null);
@@ -206,7 +194,6 @@ public class Transform : Component, IEnumerable
     public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
     public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
     public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-    public bool hasChanged { get; set; }
     internal static Vector3 Div(Vector3 v, Vector3 s) => new Vector3(s.x == 0 ? 0 : v.x / s.x, s.y == 0 ? 0 : v.y / s.y, s.z == 0 ? 0 : v.z / s.z);
     public Vector3 TransformPoint(Vector3 position) { for (var t = this; t is not null; t = t.m_Parent) position = t.m_LocalRotation * Vector3.Scale(t.m_LocalScale, position) + t.m_LocalPosition; return position; }
     public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
@@ -255,11 +242,6 @@ public class Transform : Component, IEnumerable
         return t;
     }
     public bool IsChildOf(Transform parent) { for (var t = this; t is not null; t = t.m_Parent) if (ReferenceEquals(t, parent)) return true; return false; }
-    public int GetSiblingIndex() => m_Parent is null ? 0 : m_Parent.m_Children.IndexOf(this);
-    public void SetSiblingIndex(int index) { if (m_Parent is null) return; var l = m_Parent.m_Children; l.Remove(this); l.Insert(Mathf.Clamp(index, 0, l.Count), this); }
-    public void SetAsFirstSibling() => SetSiblingIndex(0);
-    public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-    public void DetachChildren() { foreach (var c in m_Children.ToArray()) c.SetParent(null, true); }
     public IEnumerator GetEnumerator() { for (int i = 0; i < m_Children.Count; i++) yield return m_Children[i]; }
     public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
     public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
@@ -268,14 +250,11 @@ public class Transform : Component, IEnumerable
     public void Rotate(Vector3 eulers, Space relativeTo = Space.Self) { var q = Quaternion.Euler(eulers); if (relativeTo == Space.Self) localRotation = m_LocalRotation * q; else rotation = q * rotation; }
     public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo = Space.Self) => Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
     public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self) { var worldAxis = relativeTo == Space.Self ? TransformDirection(axis) : axis; rotation = Quaternion.AngleAxis(angle, worldAxis) * rotation; }
-    public void RotateAround(Vector3 point, Vector3 axis, float angle) { var q = Quaternion.AngleAxis(angle, axis); position = point + q * (position - point); rotation = q * rotation; }
     public void Translate(Vector3 translation, Space relativeTo = Space.Self) { position += relativeTo == Space.World ? translation : TransformDirection(translation); }
     public void Translate(float x, float y, float z, Space relativeTo = Space.Self) => Translate(new Vector3(x, y, z), relativeTo);
     public void Translate(Vector3 translation, Transform relativeTo) { position += relativeTo is not null ? relativeTo.TransformDirection(translation) : translation; }
     public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
     public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { m_LocalPosition = localPosition; this.localRotation = localRotation; }
-    public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation) { position = this.position; rotation = this.rotation; }
-    public void GetLocalPositionAndRotation(out Vector3 localPosition, out Quaternion localRotation) { localPosition = m_LocalPosition; localRotation = m_LocalRotation; }
 }
 
 public sealed class RectTransform : Transform
@@ -288,7 +267,6 @@ public sealed class RectTransform : Transform
     public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
     public Vector2 anchoredPosition { get; set; }
     public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
-    public Vector3 anchoredPosition3D { get => new Vector3(anchoredPosition.x, anchoredPosition.y, localPosition.z); set { anchoredPosition = new Vector2(value.x, value.y); var p = localPosition; p.z = value.z; localPosition = p; } }
     public Vector2 offsetMin
     {
         get => anchoredPosition - Vector2.Scale(sizeDelta, pivot);
@@ -301,15 +279,6 @@ public sealed class RectTransform : Transform
     }
     Vector2 ParentSize() => m_Parent is RectTransform p ? p.rect.size : new Vector2(Screen.width, Screen.height);
     public Rect rect { get { Vector2 size = sizeDelta + Vector2.Scale(ParentSize(), anchorMax - anchorMin); return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y); } }
-    public void SetSizeWithCurrentAnchors(Axis axis, float size)
-    {
-        int i = (int)axis; Vector2 sd = sizeDelta, ps = ParentSize(); sd[i] = size - ps[i] * (anchorMax[i] - anchorMin[i]); sizeDelta = sd;
-    }
-    public void GetLocalCorners(Vector3[] fourCornersArray)
-    {
-        Rect r = rect; fourCornersArray[0] = new Vector3(r.x, r.y); fourCornersArray[1] = new Vector3(r.x, r.yMax); fourCornersArray[2] = new Vector3(r.xMax, r.yMax); fourCornersArray[3] = new Vector3(r.xMax, r.y);
-    }
-    public void GetWorldCorners(Vector3[] fourCornersArray) { GetLocalCorners(fourCornersArray); for (int i = 0; i < 4; i++) fourCornersArray[i] = TransformPoint(fourCornersArray[i]); }
 }
 
 public class UnityException : Exception { public UnityException() { } public UnityException(string message) : base(message) { } }

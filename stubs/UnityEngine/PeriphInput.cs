@@ -42,25 +42,13 @@ public static class Input
     public static void Press(KeyCode key) { lock (gate) pressNext.Add(key); }
     public static void Hold(KeyCode key) { lock (gate) { holdNext.Add(key); releaseNext.Remove(key); } }
     public static void Release(KeyCode key) { lock (gate) releaseNext.Add(key); }
-    public static void ReleaseAll() { lock (gate) { releaseNext.UnionWith(held); pressNext.Clear(); holdNext.Clear(); } }
-    public static void SetAxis(string axisName, float value) { lock (gate) axes[axisName] = value; }
     public static Vector3 mousePosition { get; set; }
-    public static Vector2 mouseScrollDelta { get; set; }
-    public static bool mousePresent => true;
-    public static string inputString { get; set; } = "";
     public static bool GetKey(KeyCode key) { lock (gate) { Sync(); return held.Contains(key); } }
     public static bool GetKeyDown(KeyCode key) { lock (gate) { Sync(); return down.Contains(key); } }
     public static bool GetKeyUp(KeyCode key) { lock (gate) { Sync(); return up.Contains(key); } }
     public static bool GetKey(string name) => GetKey(KeyFromName(name));
     public static bool GetKeyDown(string name) => GetKeyDown(KeyFromName(name));
     public static bool GetKeyUp(string name) => GetKeyUp(KeyFromName(name));
-    public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-    public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-    public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-    public static bool anyKey { get { lock (gate) { Sync(); return held.Count > 0; } } }
-    public static bool anyKeyDown { get { lock (gate) { Sync(); return down.Count > 0; } } }
-    public static float GetAxis(string axisName) { lock (gate) return axes.TryGetValue(axisName, out var v) ? v : 0f; }
-    public static float GetAxisRaw(string axisName) => GetAxis(axisName);
     // Unity's key names: "a", "1", "[1]", "left shift", "return", "f1", "mouse 0", "joystick button 0" ...
     public static KeyCode KeyFromName(string name)
     {

@@ -9,17 +9,12 @@ public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, 
 public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, ConeVolume = 8, Circle = 10, SingleSidedEdge = 12, MeshRenderer = 13, SkinnedMeshRenderer = 14, BoxShell = 15, BoxEdge = 16, Donut = 17, Rectangle = 18, Sprite = 19, SpriteRenderer = 20 }
 public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
 public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
-public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
 public sealed class ParticleSystemRenderer : Renderer
 {
     public ParticleSystemRenderMode renderMode { get; set; }
     public Mesh mesh { get; set; }
     public float lengthScale { get; set; } = 2f;
     public float velocityScale { get; set; }
-    public float cameraVelocityScale { get; set; }
-    public float minParticleSize { get; set; }
-    public float maxParticleSize { get; set; } = .5f;
-    public float sortingFudge { get; set; }
 }
 [RequireComponent(typeof(ParticleSystemRenderer))]
 public sealed class ParticleSystem : Component
@@ -68,35 +63,26 @@ public sealed class ParticleSystem : Component
     {
         public float duration { get; set; } = 5f;
         public bool loop { get; set; } = true;
-        public bool prewarm { get; set; }
         public bool playOnAwake { get; set; } = true;
         public int maxParticles { get; set; } = 1000;
         public ParticleSystemSimulationSpace simulationSpace { get; set; }
         public Transform customSimulationSpace { get; set; }
-        public float simulationSpeed { get; set; } = 1f;
-        public ParticleSystemScalingMode scalingMode { get; set; } = ParticleSystemScalingMode.Local;
-        public MinMaxCurve startDelay { get; set; } = 0f;
         public MinMaxCurve startLifetime { get; set; } = 5f;
         public MinMaxCurve startSpeed { get; set; } = 5f;
         public MinMaxCurve startSize { get; set; } = 1f;
-        public MinMaxCurve startRotation { get; set; } = 0f;
         public MinMaxGradient startColor { get; set; } = Color.white;
         public MinMaxCurve gravityModifier { get; set; } = 0f;
-        public float startLifetimeMultiplier { get => startLifetime.curveMultiplier; set { var c = startLifetime; c.curveMultiplier = value; startLifetime = c; } }
     }
     [Serializable] public sealed class EmissionModule
     {
         public bool enabled { get; set; } = true;
         public MinMaxCurve rateOverTime { get; set; } = 10f;
-        public MinMaxCurve rateOverDistance { get; set; } = 0f;
-        public float rateOverTimeMultiplier { get => rateOverTime.constant; set { var c = rateOverTime; c.constant = value; rateOverTime = c; } }
     }
     [Serializable] public sealed class ShapeModule
     {
         public bool enabled { get; set; } = true;
         public ParticleSystemShapeType shapeType { get; set; } = ParticleSystemShapeType.Cone;
         public float radius { get; set; } = 1f;
-        public float radiusThickness { get; set; } = 1f;
         public float angle { get; set; } = 25f;
         public float arc { get; set; } = 360f;
         public float length { get; set; } = 5f;
@@ -106,15 +92,13 @@ public sealed class ParticleSystem : Component
         public Mesh mesh { get; set; }
     }
     [Serializable] public sealed class ColorOverLifetimeModule { public bool enabled { get; set; } public MinMaxGradient color { get; set; } = Color.white; }
-    [Serializable] public sealed class SizeOverLifetimeModule { public bool enabled { get; set; } public MinMaxCurve size { get; set; } = 1f; public float sizeMultiplier { get => size.curveMultiplier; set { var c = size; c.curveMultiplier = value; size = c; } } }
-    [Serializable] public sealed class VelocityOverLifetimeModule { public bool enabled { get; set; } public MinMaxCurve x { get; set; } = 0f; public MinMaxCurve y { get; set; } = 0f; public MinMaxCurve z { get; set; } = 0f; public ParticleSystemSimulationSpace space { get; set; } }
+    [Serializable] public sealed class SizeOverLifetimeModule { public bool enabled { get; set; } public MinMaxCurve size { get; set; } = 1f; }
     [Serializable] public sealed class NoiseModule { public bool enabled { get; set; } public MinMaxCurve strength { get; set; } = 1f; public float frequency { get; set; } = .5f; }
     public struct EmitParams
     {
-        public Vector3 position, velocity, rotation3D, angularVelocity3D, startSize3D;
+        public Vector3 position, velocity;
         public float startLifetime, startSize, rotation, angularVelocity;
         public Color32 startColor;
-        public uint randomSeed;
         public bool applyShapeToPosition;
     }
     public struct Particle { public Vector3 position, velocity; public float startLifetime, remainingLifetime, startSize; public Color32 startColor; }
@@ -123,30 +107,24 @@ public sealed class ParticleSystem : Component
     public ShapeModule shape { get; } = new ShapeModule();
     public ColorOverLifetimeModule colorOverLifetime { get; } = new ColorOverLifetimeModule();
     public SizeOverLifetimeModule sizeOverLifetime { get; } = new SizeOverLifetimeModule();
-    public VelocityOverLifetimeModule velocityOverLifetime { get; } = new VelocityOverLifetimeModule();
     public NoiseModule noise { get; } = new NoiseModule();
-    bool playing = true, paused, emitting = true;
+    bool playing = true, paused;
     // Emitted particles with the Time.time they were born; they are gone once their lifetime passes.
     [NonSerialized] readonly List<(Particle p, float born)> particles = new List<(Particle, float)>();
     public bool isPlaying => playing && !paused;
-    public bool isPaused => paused;
-    public bool isStopped => !playing && particleCount == 0;
-    public bool isEmitting => playing && emitting && !paused;
     public float time { get; set; }
-    public uint randomSeed { get; set; }
-    public bool useAutoRandomSeed { get; set; } = true;
     public int particleCount { get { Prune(); return particles.Count; } }
     void Prune() { float now = Time.time; particles.RemoveAll(e => now - e.born >= e.p.startLifetime); }
     IEnumerable<ParticleSystem> Systems(bool withChildren) { if (!withChildren) return new[] { this }; return GetComponentsInChildren<ParticleSystem>(true); }
     public void Play() => Play(true);
-    public void Play(bool withChildren) { foreach (var s in Systems(withChildren)) { s.playing = s.emitting = true; s.paused = false; } }
+    public void Play(bool withChildren) { foreach (var s in Systems(withChildren)) { s.playing = true; s.paused = false; } }
     public void Pause() => Pause(true);
     public void Pause(bool withChildren) { foreach (var s in Systems(withChildren)) if (s.playing) s.paused = true; }
     public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
     public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
     public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
     {
-        foreach (var s in Systems(withChildren)) { s.playing = s.emitting = s.paused = false; s.time = 0f; if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) s.particles.Clear(); }
+        foreach (var s in Systems(withChildren)) { s.playing = s.paused = false; s.time = 0f; if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) s.particles.Clear(); }
     }
     public void Clear() => Clear(true);
     public void Clear(bool withChildren) { foreach (var s in Systems(withChildren)) s.particles.Clear(); }

@@ -4,11 +4,10 @@ using System.Collections.Generic;
 using UnityEngine.Rendering;
 namespace UnityEngine
 {
-public struct CombineInstance { public Mesh mesh; public int subMeshIndex; public Matrix4x4 transform; public Vector4 lightmapScaleOffset, realtimeLightmapScaleOffset; }
+public struct CombineInstance { public Mesh mesh; public int subMeshIndex; public Matrix4x4 transform; }
 public sealed class Mesh : Object
 {
     Vector3[] verts = new Vector3[0], norms = new Vector3[0];
-    Vector4[] tans = new Vector4[0];
     Color[] cols = new Color[0];
     readonly Vector2[][] uvs = new Vector2[8][];
     readonly List<int[]> subs = new List<int[]> { new int[0] };
@@ -23,20 +22,15 @@ public sealed class Mesh : Object
     public int vertexCount => verts.Length;
     internal Mesh Duplicate()
     {
-        var m = new Mesh { verts = Copy(verts), norms = Copy(norms), tans = Copy(tans), cols = Copy(cols), weights = Copy(weights), binds = Copy(binds), bounds = bounds, indexFormat = indexFormat };
+        var m = new Mesh { verts = Copy(verts), norms = Copy(norms), cols = Copy(cols), weights = Copy(weights), binds = Copy(binds), bounds = bounds, indexFormat = indexFormat };
         for (int i = 0; i < 8; i++) m.uvs[i] = Copy(uvs[i]);
         m.subs.Clear(); foreach (var s in subs) m.subs.Add(Copy(s));
         foreach (var sh in shapes) m.shapes.Add((sh.name, new List<(float, Vector3[], Vector3[], Vector3[])>(sh.frames))); return m;
     }
     public Vector3[] vertices { get => Copy(verts); set => verts = Copy(value); }
     public Vector3[] normals { get => Copy(norms); set => norms = Copy(value); }
-    public Vector4[] tangents { get => Copy(tans); set => tans = Copy(value); }
     public Color[] colors { get => Copy(cols); set => cols = Copy(value); }
-    public Color32[] colors32 { get { var r = new Color32[cols.Length]; for (int i = 0; i < r.Length; i++) r[i] = Texture2D.To32(cols[i]); return r; } set { cols = new Color[value == null ? 0 : value.Length]; for (int i = 0; i < cols.Length; i++) cols[i] = Texture2D.From32(value[i]); } }
     public Vector2[] uv { get => Copy(uvs[0]); set => uvs[0] = Copy(value); }
-    public Vector2[] uv2 { get => Copy(uvs[1]); set => uvs[1] = Copy(value); }
-    public Vector2[] uv3 { get => Copy(uvs[2]); set => uvs[2] = Copy(value); }
-    public Vector2[] uv4 { get => Copy(uvs[3]); set => uvs[3] = Copy(value); }
     public BoneWeight[] boneWeights { get => Copy(weights); set => weights = Copy(value); }
     public Matrix4x4[] bindposes { get => Copy(binds); set => binds = Copy(value); }
     public int subMeshCount { get => subs.Count; set { if (value < 1) value = 1; while (subs.Count > value) subs.RemoveAt(subs.Count - 1); while (subs.Count < value) subs.Add(new int[0]); } }
@@ -54,11 +48,8 @@ public sealed class Mesh : Object
     public void SetNormals(List<Vector3> n) => norms = n.ToArray();
     public void SetNormals(Vector3[] n) => norms = Copy(n);
     public void GetNormals(List<Vector3> n) { n.Clear(); n.AddRange(norms); }
-    public void SetColors(List<Color> c) => cols = c.ToArray();
-    public void SetColors(Color[] c) => cols = Copy(c);
     public void SetUVs(int channel, List<Vector2> u) => uvs[channel] = u.ToArray();
     public void SetUVs(int channel, Vector2[] u) => uvs[channel] = Copy(u);
-    public void GetUVs(int channel, List<Vector2> u) { u.Clear(); u.AddRange(uvs[channel]); }
     public void SetTriangles(List<int> t, int submesh, bool calculateBounds = true) => SetTriangles(t.ToArray(), submesh, calculateBounds);
     public void SetTriangles(int[] t, int submesh, bool calculateBounds = true)
     {
@@ -66,26 +57,20 @@ public sealed class Mesh : Object
         if (submesh >= subs.Count) subMeshCount = submesh + 1;
         subs[submesh] = CheckIndices(t); if (calculateBounds) RecalculateBounds();
     }
-    public int[] GetTriangles(int submesh) => Copy(subs[submesh]);
-    public int[] GetIndices(int submesh) => Copy(subs[submesh]);
     readonly List<(string name, List<(float weight, Vector3[] dv, Vector3[] dn, Vector3[] dt)> frames)> shapes = new List<(string, List<(float, Vector3[], Vector3[], Vector3[])>)>();
     public int blendShapeCount => shapes.Count;
-    public string GetBlendShapeName(int shapeIndex) => shapes[shapeIndex].name;
     public int GetBlendShapeIndex(string blendShapeName) => shapes.FindIndex(s => s.name == blendShapeName);
-    public int GetBlendShapeFrameCount(int shapeIndex) => shapes[shapeIndex].frames.Count;
     public void AddBlendShapeFrame(string shapeName, float frameWeight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
     {
         if (deltaVertices == null || deltaVertices.Length != verts.Length) throw new ArgumentException("Mesh.AddBlendShapeFrame: deltaVertices must match the vertex count");
         int i = GetBlendShapeIndex(shapeName); if (i < 0) { shapes.Add((shapeName, new List<(float, Vector3[], Vector3[], Vector3[])>())); i = shapes.Count - 1; }
         shapes[i].frames.Add((frameWeight, Copy(deltaVertices), deltaNormals == null ? null : Copy(deltaNormals), deltaTangents == null ? null : Copy(deltaTangents)));
     }
-    public void ClearBlendShapes() => shapes.Clear();
     public void MarkDynamic() => dynamic = true;
-    public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
     public void Clear() => Clear(true);
     public void Clear(bool keepVertexLayout)
     {
-        verts = new Vector3[0]; norms = new Vector3[0]; tans = new Vector4[0]; cols = new Color[0]; weights = new BoneWeight[0];
+        verts = new Vector3[0]; norms = new Vector3[0]; cols = new Color[0]; weights = new BoneWeight[0];
         for (int i = 0; i < 8; i++) uvs[i] = new Vector2[0];
         subs.Clear(); subs.Add(new int[0]); bounds = default;
     }
@@ -170,13 +155,9 @@ public class Renderer : Component
     public bool receiveShadows { get; set; } = true;
     public bool forceRenderingOff { get; set; }
     public int sortingOrder { get; set; }
-    public string sortingLayerName { get; set; } = "Default";
-    public uint renderingLayerMask { get; set; } = 1;
-    public bool isVisible => enabled && !forceRenderingOff && gameObject.activeInHierarchy;
     readonly MaterialPropertyBlock block = new MaterialPropertyBlock();
     public void SetPropertyBlock(MaterialPropertyBlock properties) { if (properties == null) block.Clear(); else properties.CopyTo(block); }
     public void GetPropertyBlock(MaterialPropertyBlock dest) => block.CopyTo(dest);
-    public bool HasPropertyBlock() => !block.isEmpty;
     protected virtual Bounds LocalBounds() { var f = GetComponent<MeshFilter>(); return f != null && f.sharedMesh != null ? f.sharedMesh.bounds : default; }
     public virtual Bounds localBounds { get => LocalBounds(); set { } }
     public virtual Bounds bounds { get => WorldBounds(transform, LocalBounds()); set { } }
@@ -187,7 +168,7 @@ public class Renderer : Component
         return r;
     }
 }
-public class MeshRenderer : Renderer { public Mesh additionalVertexStreams { get; set; } }
+public class MeshRenderer : Renderer { }
 public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
 public class SkinnedMeshRenderer : Renderer
 {
@@ -214,14 +195,11 @@ public class LineRenderer : Renderer
     public void SetPosition(int index, Vector3 position) { if (index < 0 || index >= points.Length) throw new ArgumentOutOfRangeException(nameof(index)); points[index] = position; }
     public Vector3 GetPosition(int index) { if (index < 0 || index >= points.Length) throw new ArgumentOutOfRangeException(nameof(index)); return points[index]; }
     public void SetPositions(Vector3[] positions) { if (positions != null) Array.Copy(positions, points, Math.Min(points.Length, positions.Length)); }
-    public int GetPositions(Vector3[] positions) { int n = Math.Min(points.Length, positions.Length); Array.Copy(points, positions, n); return n; }
     public float startWidth { get; set; } = 1f;
     public float endWidth { get; set; } = 1f;
     public float widthMultiplier { get; set; } = 1f;
-    public AnimationCurve widthCurve { get; set; }
     public Color startColor { get; set; } = Color.white;
     public Color endColor { get; set; } = Color.white;
-    public Gradient colorGradient { get; set; }
     public bool useWorldSpace { get; set; } = true;
     public bool loop { get; set; }
     public int numCapVertices { get; set; }
@@ -249,16 +227,9 @@ public struct LOD
 }
 public class LODGroup : Component
 {
-    LOD[] lods = new LOD[0];
     public bool enabled { get; set; } = true;
     public float size { get; set; } = 1f;
-    public Vector3 localReferencePoint { get; set; }
-    public bool animateCrossFading { get; set; }
-    public int lodCount => lods.Length;
-    public LOD[] GetLODs() => (LOD[])lods.Clone();
-    public void SetLODs(LOD[] value) => lods = value == null ? new LOD[0] : (LOD[])value.Clone();
     public void RecalculateBounds() { }
-    public void ForceLOD(int index) { }
 }
 public enum LightType { Spot, Directional, Point, Area, Rectangle = 3, Disc }
 public enum LightShadows { None, Hard, Soft }
@@ -269,10 +240,7 @@ public sealed class Light : Behaviour
     public Color color { get; set; } = Color.white;
     public float intensity { get; set; } = 1f;
     public float range { get; set; } = 10f;
-    public float spotAngle { get; set; } = 30f;
     public LightShadows shadows { get; set; }
-    public float shadowStrength { get; set; } = 1f;
-    public float bounceIntensity { get; set; } = 1f;
     public int cullingMask { get; set; } = -1;
     public LightRenderMode renderMode { get; set; }
 }
@@ -285,8 +253,6 @@ public sealed class Camera : Behaviour
     // The first enabled camera tagged MainCamera, as Unity picks it.
     public static Camera main { get { foreach (var c in Live()) if (c.gameObject.CompareTag("MainCamera")) return c; return null; } }
     public static Camera current => main;
-    public static Camera[] allCameras => Live().ToArray();
-    public static int allCamerasCount => Live().Count;
     public float fieldOfView { get; set; } = 60f;
     public float nearClipPlane { get; set; } = .3f;
     public float farClipPlane { get; set; } = 1000f;
@@ -300,7 +266,6 @@ public sealed class Camera : Behaviour
     public int pixelHeight => Math.Max(1, Screen.height);
     float fixedAspect = -1f;
     public float aspect { get => fixedAspect > 0f ? fixedAspect : pixelWidth / (float)pixelHeight; set => fixedAspect = value; }
-    public void ResetAspect() => fixedAspect = -1f;
     public RenderTexture targetTexture { get; set; }
     // Draws nothing: clears the target to the background colour unless the flags keep it.
     public void Render() { if (targetTexture != null && clearFlags != CameraClearFlags.Depth && clearFlags != CameraClearFlags.Nothing) Array.Fill(targetTexture.pixels, backgroundColor); }
@@ -312,22 +277,6 @@ public sealed class Camera : Behaviour
         if (hy == 0f) return new Vector3(.5f, .5f, p.z);
         return new Vector3(.5f + p.x / (2f * hx), .5f + p.y / (2f * hy), p.z);
     }
-    public Vector3 WorldToScreenPoint(Vector3 position) { var v = WorldToViewportPoint(position); return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z); }
-    public Vector3 ViewportToWorldPoint(Vector3 v)
-    {
-        float hy = HalfY(v.z), hx = hy * aspect;
-        return transform.position + transform.rotation * new Vector3((v.x - .5f) * 2f * hx, (v.y - .5f) * 2f * hy, v.z);
-    }
-    public Vector3 ScreenToWorldPoint(Vector3 p) => ViewportToWorldPoint(new Vector3(p.x / pixelWidth, p.y / pixelHeight, p.z));
-    public Vector3 ScreenToViewportPoint(Vector3 p) => new Vector3(p.x / pixelWidth, p.y / pixelHeight, p.z);
-    public Vector3 ViewportToScreenPoint(Vector3 v) => new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
-    public Ray ViewportPointToRay(Vector3 v)
-    {
-        if (orthographic) return new Ray(ViewportToWorldPoint(new Vector3(v.x, v.y, nearClipPlane)), transform.forward);
-        var far = ViewportToWorldPoint(new Vector3(v.x, v.y, 1f));
-        return new Ray(transform.position, far - transform.position);
-    }
-    public Ray ScreenPointToRay(Vector3 p) => ViewportPointToRay(ScreenToViewportPoint(p));
 }
 public enum HumanBodyBones
 {
@@ -341,7 +290,6 @@ public enum HumanBodyBones
 public enum AvatarIKGoal { LeftFoot, RightFoot, LeftHand, RightHand }
 public enum AvatarIKHint { LeftKnee, RightKnee, LeftElbow, RightElbow }
 public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
-public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime }
 public class Animator : Behaviour
 {
     public readonly Dictionary<int, float> floats = new Dictionary<int, float>();
@@ -355,11 +303,8 @@ public class Animator : Behaviour
     public bool isHuman => humanBones.Count > 0;
     public bool applyRootMotion { get; set; }
     public AnimatorCullingMode cullingMode { get; set; }
-    public AnimatorUpdateMode updateMode { get; set; }
     public bool fireEvents { get; set; } = true;
-    public bool keepAnimatorStateOnDisable { get; set; }
     public float speed { get; set; } = 1f;
-    public bool logWarnings { get; set; } = true;
     public static int StringToHash(string name) { uint h = 2166136261; foreach (char c in name ?? "") h = (h ^ c) * 16777619; return (int)h; }
     public Transform GetBoneTransform(HumanBodyBones humanBoneId) => humanBones.TryGetValue(humanBoneId, out var t) && t != null ? t : null;
     public void SetFloat(string name, float value) => floats[StringToHash(name)] = value;
@@ -378,13 +323,8 @@ public class Animator : Behaviour
     public bool GetBool(int id) => bools.TryGetValue(id, out var v) && v;
     public void SetTrigger(string name) => triggers.Add(StringToHash(name));
     public void SetTrigger(int id) => triggers.Add(id);
-    public void ResetTrigger(string name) => triggers.Remove(StringToHash(name));
-    public void ResetTrigger(int id) => triggers.Remove(id);
     public void SetIKPosition(AvatarIKGoal goal, Vector3 goalPosition) { ikGoals.TryGetValue(goal, out var g); g.position = goalPosition; ikGoals[goal] = g; }
     public void SetIKPositionWeight(AvatarIKGoal goal, float value) { ikGoals.TryGetValue(goal, out var g); g.positionWeight = value; ikGoals[goal] = g; }
-    public void SetIKRotation(AvatarIKGoal goal, Quaternion goalRotation) { ikGoals.TryGetValue(goal, out var g); g.rotation = goalRotation; ikGoals[goal] = g; }
-    public void SetIKRotationWeight(AvatarIKGoal goal, float value) { ikGoals.TryGetValue(goal, out var g); g.rotationWeight = value; ikGoals[goal] = g; }
-    public Vector3 GetIKPosition(AvatarIKGoal goal) => ikGoals.TryGetValue(goal, out var g) ? g.position : Vector3.zero;
     public void SetIKHintPosition(AvatarIKHint hint, Vector3 hintPosition) { ikHints.TryGetValue(hint, out var h); h.position = hintPosition; ikHints[hint] = h; }
     public void SetIKHintPositionWeight(AvatarIKHint hint, float value) { ikHints.TryGetValue(hint, out var h); h.weight = value; ikHints[hint] = h; }
     // Evaluating animation clips is not modelled.

@@ -9,7 +9,6 @@ namespace UnityEngine
 public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
 public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
 [Flags] public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
-public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
 public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 public struct Ray
 {
@@ -28,20 +27,15 @@ public struct RaycastHit
     public Collider collider { get; set; }
     public Transform transform => collider != null ? collider.transform : null;
     public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
-    public int triangleIndex { get; set; }
 }
 public class Collider : Component
 {
     public bool enabled { get; set; } = true;
     public bool isTrigger { get; set; }
     public LayerMask excludeLayers { get; set; }
-    public LayerMask includeLayers { get; set; }
-    public float contactOffset { get; set; } = .01f;
-    public bool providesContacts { get; set; }
     public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
     public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
     public virtual Vector3 ClosestPoint(Vector3 position) => transform.position;
-    public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
     // Ray against the shape grown by `grow`, direction normalized; the hit must lie within [0, max].
     internal virtual bool Cast(Vector3 o, Vector3 d, float max, float grow, out float t, out Vector3 normal) { t = 0f; normal = Vector3.zero; return false; }
     public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
@@ -184,16 +178,11 @@ public sealed class Rigidbody : Component
     public float linearDamping { get; set; }
     public float angularDamping { get; set; } = .05f;
     public float drag { get => linearDamping; set => linearDamping = value; }
-    public float angularDrag { get => angularDamping; set => angularDamping = value; }
     public bool useGravity { get; set; } = true;
     public bool isKinematic { get; set; }
-    public bool detectCollisions { get; set; } = true;
     public float maxAngularVelocity { get; set; } = 7f;
-    public float maxDepenetrationVelocity { get; set; } = 1e32f;
     public RigidbodyInterpolation interpolation { get; set; }
     public RigidbodyConstraints constraints { get; set; }
-    public CollisionDetectionMode collisionDetectionMode { get; set; }
-    public bool freezeRotation { get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation; set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation; }
     public Vector3 linearVelocity { get => v; set => v = value; }
     public Vector3 velocity { get => v; set => v = value; }
     public Vector3 angularVelocity { get => w; set => w = value; }
@@ -206,9 +195,7 @@ public sealed class Rigidbody : Component
     public void MovePosition(Vector3 position) => transform.position = position;
     public void MoveRotation(Quaternion rot) => transform.rotation = rot;
     public void Sleep() => sleeping = true;
-    public void WakeUp() => sleeping = false;
     public bool IsSleeping() => sleeping;
-    public void ResetCenterOfMass() => centerOfMass = Vector3.zero;
     // Velocity change for a force in this mode, applied at once (Force and Acceleration over one fixed step).
     Vector3 Change(Vector3 f, ForceMode mode, float m) => mode switch
     {
@@ -220,7 +207,6 @@ public sealed class Rigidbody : Component
     internal Vector3 Mask(Vector3 dv, int shift) { var c = (int)constraints >> shift; if ((c & 2) != 0) dv.x = 0f; if ((c & 4) != 0) dv.y = 0f; if ((c & 8) != 0) dv.z = 0f; return dv; }
     public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) { if (!isKinematic && mass > 0f) { v += Mask(Change(force, mode, mass), 0); sleeping = false; } }
     public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
-    public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
     public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
     {
         if (isKinematic || mass > 0f == false) return;
@@ -228,20 +214,15 @@ public sealed class Rigidbody : Component
         if (mode == ForceMode.Force || mode == ForceMode.Impulse) { var it = inertiaTensor; dw = new Vector3(dw.x / Math.Max(it.x, 1e-6f), dw.y / Math.Max(it.y, 1e-6f), dw.z / Math.Max(it.z, 1e-6f)); }
         w += Mask(dw, 3); if (w.magnitude > maxAngularVelocity) w = w.normalized * maxAngularVelocity; sleeping = false;
     }
-    public void AddRelativeTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => AddTorque(transform.TransformDirection(torque), mode);
     public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force) { AddForce(force, mode); AddTorque(Vector3.Cross(position - worldCenterOfMass, force), mode); }
     public Vector3 GetPointVelocity(Vector3 worldPoint) => v + Vector3.Cross(w, worldPoint - worldCenterOfMass);
-    public Vector3 GetRelativePointVelocity(Vector3 relativePoint) => GetPointVelocity(transform.TransformPoint(relativePoint));
 }
 public static class Physics
 {
-    public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
+    public const int DefaultRaycastLayers = -5, AllLayers = -1;
     public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
     public static bool queriesHitTriggers { get; set; } = true;
-    public static bool queriesHitBackfaces { get; set; }
-    public static bool autoSyncTransforms { get; set; }
     static readonly HashSet<(Collider, Collider)> ignored = new HashSet<(Collider, Collider)>();
-    static readonly HashSet<(int, int)> ignoredLayers = new HashSet<(int, int)>();
     public static void SyncTransforms() { }
     // Set by the host: whether the game's code holds a body up (standing, swimming, floating), and the ground height under a point.
     public static Func<Rigidbody, bool> s_heldUp;
@@ -267,8 +248,6 @@ public static class Physics
         lock (ignored) { ignored.RemoveWhere(p => p.Item1 == null || p.Item2 == null); if (ignore) { ignored.Add((collider1, collider2)); ignored.Add((collider2, collider1)); } else { ignored.Remove((collider1, collider2)); ignored.Remove((collider2, collider1)); } }
     }
     public static bool GetIgnoreCollision(Collider collider1, Collider collider2) { lock (ignored) return ignored.Contains((collider1, collider2)); }
-    public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) { lock (ignoredLayers) { if (ignore) { ignoredLayers.Add((layer1, layer2)); ignoredLayers.Add((layer2, layer1)); } else { ignoredLayers.Remove((layer1, layer2)); ignoredLayers.Remove((layer2, layer1)); } } }
-    public static bool GetIgnoreLayerCollision(int layer1, int layer2) { lock (ignoredLayers) return ignoredLayers.Contains((layer1, layer2)); }
     // The enabled colliders on active objects that the mask and trigger rule let a query see.
     static List<Collider> Live(int layerMask, QueryTriggerInteraction q)
     {
@@ -304,21 +283,9 @@ public static class Physics
     public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
     public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Cast(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
     public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-    public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(Cast(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction), results);
     static List<Collider> Overlap(Vector3 position, float radius, int layerMask, QueryTriggerInteraction q) => Live(layerMask, q).FindAll(c => (c.ClosestPoint(position) - position).sqrMagnitude <= radius * radius);
     public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Overlap(position, radius, layerMask, queryTriggerInteraction).ToArray();
-    public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(Overlap(position, radius, layerMask, queryTriggerInteraction), results);
     public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Overlap(position, radius, layerMask, queryTriggerInteraction).Count > 0;
-    // Boxes are compared through their world-space bounding boxes.
-    static List<Collider> OverlapB(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask, QueryTriggerInteraction q)
-    {
-        var box = new Bounds(center, Vector3.zero);
-        for (int i = 0; i < 8; i++) box.Encapsulate(center + orientation * new Vector3((i & 1) != 0 ? halfExtents.x : -halfExtents.x, (i & 2) != 0 ? halfExtents.y : -halfExtents.y, (i & 4) != 0 ? halfExtents.z : -halfExtents.z));
-        return Live(layerMask, q).FindAll(c => c.bounds.Intersects(box));
-    }
-    public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => OverlapB(center, halfExtents, Q(orientation), layerMask, queryTriggerInteraction).ToArray();
-    public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default, int mask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(OverlapB(center, halfExtents, Q(orientation), mask, queryTriggerInteraction), results);
-    public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layermask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => OverlapB(center, halfExtents, Q(orientation), layermask, queryTriggerInteraction).Count > 0;
     static Quaternion Q(Quaternion q) => q.x == 0f && q.y == 0f && q.z == 0f && q.w == 0f ? Quaternion.identity : q;
     // Penetration of the two colliders' world bounding boxes, moved to the given poses; the direction pushes A out of B along the shallowest axis.
     public static bool ComputePenetration(Collider colliderA, Vector3 positionA, Quaternion rotationA, Collider colliderB, Vector3 positionB, Quaternion rotationB, out Vector3 direction, out float distance)

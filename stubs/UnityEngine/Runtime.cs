@@ -6,14 +6,12 @@ namespace UnityEngine
 {
 public enum LogType { Error, Assert, Warning, Log, Exception }
 public enum Space { World, Self }
-[Flags] public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
 public enum FindObjectsSortMode { None, InstanceID }
 public enum FindObjectsInactive { Exclude, Include }
 [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
 
 public static class Debug
 {
-    public static bool isDebugBuild => false;
     static void Write(LogType type, string msg, string trace)
     {
         string prefix = type == LogType.Log ? "" : type == LogType.Warning ? "[Warning] " : type == LogType.Exception ? "[Exception] " : "[Error] ";
@@ -23,17 +21,12 @@ public static class Debug
     static string Str(object message) => message == null ? "Null" : message.ToString();
     public static void Log(object message) => Write(LogType.Log, Str(message), null);
     public static void Log(object message, Object context) => Write(LogType.Log, Str(message), null);
-    public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args), null);
     public static void LogWarning(object message) => Write(LogType.Warning, Str(message), null);
     public static void LogWarning(object message, Object context) => Write(LogType.Warning, Str(message), null);
     public static void LogError(object message) => Write(LogType.Error, Str(message), null);
     public static void LogError(object message, Object context) => Write(LogType.Error, Str(message), null);
     public static void LogException(Exception exception) => Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.StackTrace);
     public static void LogException(Exception exception, Object context) => LogException(exception);
-    public static void DrawLine(Vector3 start, Vector3 end) { }
-    public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0.0f, bool depthTest = true) { }
-    public static void DrawRay(Vector3 start, Vector3 dir) { }
-    public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0.0f, bool depthTest = true) { }
 }
 
 public static class Random
@@ -50,7 +43,6 @@ public static class Random
     }
     public static Vector3 insideUnitSphere { get { Vector3 v; do v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f); return v; } }
     public static Vector2 insideUnitCircle { get { Vector2 v; do v = new Vector2(Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f); return v; } }
-    public static Vector3 onUnitSphere { get { Vector3 v; float sq; do { v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)); sq = v.sqrMagnitude; } while (sq > 1f || sq < 1e-6f); return v / (float)Math.Sqrt(sq); } }
     public static Quaternion rotation
     {
         get
@@ -59,12 +51,11 @@ public static class Random
             return new Quaternion((float)(a * Math.Sin(u2)), (float)(a * Math.Cos(u2)), (float)(b * Math.Sin(u3)), (float)(b * Math.Cos(u3)));
         }
     }
-    public static Quaternion rotationUniform => rotation;
 }
 
 public static class Time
 {
-    internal static double s_Time, s_Unscaled, s_Realtime, s_FixedTime, s_SceneStart;
+    internal static double s_Time, s_Unscaled, s_Realtime, s_FixedTime;
     internal static float s_Delta, s_UnscaledDelta;
     internal static int s_Frame;
     internal static bool s_InFixed;
@@ -73,16 +64,12 @@ public static class Time
     public static float deltaTime => s_InFixed ? fixedDeltaTime : s_Delta;
     public static float unscaledTime => (float)s_Unscaled;
     public static float unscaledDeltaTime => s_UnscaledDelta;
-    public static float fixedTime => (float)s_FixedTime;
     public static float fixedDeltaTime { get; set; } = 0.02f;
     public static float maximumDeltaTime { get; set; } = 1f / 3f;
     public static float timeScale { get; set; } = 1f;
     public static float realtimeSinceStartup => (float)s_Realtime;
-    public static double realtimeSinceStartupAsDouble => s_Realtime;
-    public static float timeSinceLevelLoad => (float)(s_Time - s_SceneStart);
     public static int frameCount => s_Frame;
-    public static bool inFixedTimeStep => s_InFixed;
-    internal static void Reset() { s_Time = s_Unscaled = s_Realtime = s_FixedTime = s_SceneStart = 0; s_Delta = s_UnscaledDelta = 0; s_Frame = 0; s_InFixed = false; fixedDeltaTime = 0.02f; maximumDeltaTime = 1f / 3f; timeScale = 1f; }
+    internal static void Reset() { s_Time = s_Unscaled = s_Realtime = s_FixedTime = 0; s_Delta = s_UnscaledDelta = 0; s_Frame = 0; s_InFixed = false; fixedDeltaTime = 0.02f; maximumDeltaTime = 1f / 3f; timeScale = 1f; }
 }
 
 public static class Application
@@ -92,17 +79,13 @@ public static class Application
     public static event Action quitting;
     internal static void RaiseLog(string c, string s, LogType t) { var h = logMessageReceived; if (h != null) h(c, s, t); }
     public static bool isPlaying => true;
-    public static bool isEditor => false;
     public static bool isBatchMode { get; set; }
     public static bool isFocused { get; set; } = true;
     public static bool runInBackground { get; set; } = true;
     public static int targetFrameRate { get; set; } = -1;
     public static string dataPath { get; set; } = System.IO.Path.Combine(AppContext.BaseDirectory, "valheim_Data");
     public static string persistentDataPath { get; set; } = System.IO.Path.Combine(AppContext.BaseDirectory, "persistent");
-    public static string streamingAssetsPath => System.IO.Path.Combine(dataPath, "StreamingAssets");
-    public static string productName { get; set; } = "Valheim";
     public static string version { get; set; } = "0.0.0";
-    public static string unityVersion => "2022.3.50f1";
     public static bool isQuitting { get; private set; }
     public static void Quit() => Quit(0);
     public static void Quit(int exitCode) { if (isQuitting) return; isQuitting = true; Engine.SendToAll("OnApplicationQuit"); quitting?.Invoke(); }
@@ -113,8 +96,6 @@ public static class Screen
 {
     public static int width { get; set; } = 1920;
     public static int height { get; set; } = 1080;
-    public static float dpi { get; set; } = 96f;
-    public static bool fullScreen { get; set; } = true;
 }
 
 public struct LayerMask
@@ -128,7 +109,6 @@ public struct LayerMask
     public int value { get => m_Mask; set => m_Mask = value; }
     public static implicit operator int(LayerMask mask) => mask.m_Mask;
     public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
-    public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_Names[layer] : "";
     public static int NameToLayer(string layerName) { if (string.IsNullOrEmpty(layerName)) return -1; return Array.IndexOf(s_Names, layerName); }
     public static int GetMask(params string[] layerNames) { int mask = 0; foreach (var n in layerNames) { int l = NameToLayer(n); if (l != -1) mask |= 1 << l; } return mask; }
 }
@@ -152,9 +132,7 @@ public struct Scene : IEquatable<Scene>
     public int handle => m_Handle;
     public string name => SceneManager.NameOf(m_Handle);
     public bool isLoaded => m_Handle != 0 && SceneManager.NameOf(m_Handle) != null;
-    public int buildIndex => m_Handle == SceneManager.DontDestroyHandle ? -1 : 0;
     public bool IsValid() => isLoaded;
-    public int rootCount => GetRootGameObjects().Length;
     public GameObject[] GetRootGameObjects() { int h = m_Handle; return Engine.AllObjects().OfType<GameObject>().Where(g => g.transform.parent == null && g.m_Scene == h).ToArray(); }
     public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
     public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
@@ -173,7 +151,6 @@ public static class SceneManager
     public static event Action<Scene, LoadSceneMode> sceneLoaded;
     public static event Action<Scene> sceneUnloaded;
     public static event Action<Scene, Scene> activeSceneChanged;
-    public static int sceneCount => s_Names.Count - 1;
     public static Scene CreateScene(string sceneName) { int h = s_Next++; s_Names[h] = sceneName; return new Scene { m_Handle = h }; }
     public static void MoveGameObjectToScene(GameObject go, Scene scene)
     {
@@ -191,7 +168,7 @@ public static class SceneManager
         var old = GetActiveScene();
         foreach (var go in old.GetRootGameObjects()) Object.DestroyImmediate(go);
         s_Names.Remove(old.m_Handle); sceneUnloaded?.Invoke(old);
-        int h = s_Next++; s_Names[h] = name; s_Active = h; Time.s_SceneStart = Time.s_Time;
+        int h = s_Next++; s_Names[h] = name; s_Active = h;
         var scene = GetActiveScene(); activeSceneChanged?.Invoke(old, scene); sceneLoaded?.Invoke(scene, LoadSceneMode.Single);
     }
     internal static void Reset() { s_Names.Clear(); s_Names[1] = "main"; s_Names[DontDestroyHandle] = "DontDestroyOnLoad"; s_Active = 1; s_Next = 2; s_Pending = null; }

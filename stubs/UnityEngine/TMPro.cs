@@ -6,32 +6,18 @@ namespace TMPro
 {
 public enum TextAlignmentOptions { TopLeft = 257, Top = 258, TopRight = 260, TopJustified = 264, Left = 513, Center = 514, Right = 516, Justified = 520, BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, BaselineLeft = 2049, Baseline = 2050, BaselineRight = 2052, MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100, CaplineLeft = 8193, Capline = 8194, CaplineRight = 8196 }
 [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512 }
-public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
-public class TMP_FontAsset : ScriptableObject { public Font sourceFontFile; public Material material; }
+public class TMP_FontAsset : ScriptableObject { public Material material; }
 public abstract class TMP_Text : MaskableGraphic
 {
     string value = "";
     public virtual string text { get => value; set => this.value = value ?? ""; }
     public TMP_FontAsset font { get; set; }
-    public Material fontSharedMaterial { get; set; }
     public float fontSize { get; set; } = 36f;
-    public float fontSizeMin { get; set; } = 18f;
-    public float fontSizeMax { get; set; } = 72f;
-    public bool enableAutoSizing { get; set; }
     public FontStyles fontStyle { get; set; }
     public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
-    public bool enableWordWrapping { get; set; } = true;
     public bool richText { get; set; } = true;
-    public TextOverflowModes overflowMode { get; set; }
     public Vector4 margin { get; set; }
-    public float lineSpacing { get; set; }
-    public float characterSpacing { get; set; }
-    public Color faceColor { get => color; set => color = value; }
     public Color outlineColor { get; set; } = Color.black;
-    public float outlineWidth { get; set; }
-    public bool autoSizeTextContainer { get; set; }
-    public void SetText(string sourceText) => text = sourceText;
-    public void ForceMeshUpdate() { }
 }
 public class TextMeshProUGUI : TMP_Text { }
 public class TextMeshPro : TMP_Text { }

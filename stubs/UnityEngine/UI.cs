@@ -10,20 +10,12 @@ public class UnityEvent
 {
     readonly List<UnityAction> calls = new List<UnityAction>();
     public void AddListener(UnityAction call) { if (call != null) calls.Add(call); }
-    public void RemoveListener(UnityAction call) => calls.Remove(call);
-    public void RemoveAllListeners() => calls.Clear();
-    public int GetPersistentEventCount() => 0;
-    public int listenerCount => calls.Count;
     public void Invoke() { foreach (var c in calls.ToArray()) c(); }
 }
 public class UnityEvent<T0>
 {
     readonly List<UnityAction<T0>> calls = new List<UnityAction<T0>>();
     public void AddListener(UnityAction<T0> call) { if (call != null) calls.Add(call); }
-    public void RemoveListener(UnityAction<T0> call) => calls.Remove(call);
-    public void RemoveAllListeners() => calls.Clear();
-    public int GetPersistentEventCount() => 0;
-    public int listenerCount => calls.Count;
     public void Invoke(T0 arg0) { foreach (var c in calls.ToArray()) c(arg0); }
 }
 }
@@ -38,15 +30,8 @@ public sealed class Canvas : Behaviour
 {
     public RenderMode renderMode { get; set; }
     public int sortingOrder { get; set; }
-    public bool overrideSorting { get; set; }
-    public string sortingLayerName { get; set; } = "Default";
     public Camera worldCamera { get; set; }
     public float planeDistance { get; set; } = 100f;
-    public float scaleFactor { get; set; } = 1f;
-    public float referencePixelsPerUnit { get; set; } = 100f;
-    public bool pixelPerfect { get; set; }
-    public Canvas rootCanvas { get { Canvas root = this; for (var t = transform.parent; t != null; t = t.parent) { var c = t.GetComponent<Canvas>(); if (c != null) root = c; } return root; } }
-    public bool isRootCanvas => rootCanvas == this;
 }
 public sealed class CanvasRenderer : Component
 {
@@ -55,14 +40,11 @@ public sealed class CanvasRenderer : Component
     public bool cullTransparentMesh { get; set; }
     public void SetColor(Color value) => color = value;
     public Color GetColor() => color;
-    public void SetAlpha(float alpha) => color.a = alpha;
-    public float GetAlpha() => color.a;
 }
 public sealed class CanvasGroup : Behaviour
 {
     public float alpha { get; set; } = 1f;
     public bool interactable { get; set; } = true;
-    public bool blocksRaycasts { get; set; } = true;
     public bool ignoreParentGroups { get; set; }
 }
 }
@@ -72,7 +54,7 @@ using UnityEngine.Events;
 using UnityEngine.EventSystems;
 public struct UIVertex
 {
-    public Vector3 position, normal; public Vector4 tangent; public Color32 color; public Vector4 uv0, uv1, uv2, uv3;
+    public Vector3 position, normal; public Vector4 tangent; public Color32 color; public Vector4 uv0, uv1;
     public static UIVertex simpleVert => new UIVertex { normal = new Vector3(0f, 0f, -1f), tangent = new Vector4(1f, 0f, 0f, -1f), color = new Color32(255, 255, 255, 255) };
 }
 [Serializable] public class VertexHelper : IDisposable
@@ -80,22 +62,11 @@ public struct UIVertex
     public readonly List<UIVertex> vertices = new List<UIVertex>();
     public readonly List<int> indices = new List<int>();
     public int currentVertCount => vertices.Count;
-    public int currentIndexCount => indices.Count;
     public void Clear() { vertices.Clear(); indices.Clear(); }
     public void AddVert(UIVertex v) => vertices.Add(v);
     public void AddVert(Vector3 position, Color32 color, Vector4 uv0) { var v = UIVertex.simpleVert; v.position = position; v.color = color; v.uv0 = uv0; vertices.Add(v); }
     public void AddVert(Vector3 position, Color32 color, Vector4 uv0, Vector4 uv1, Vector3 normal, Vector4 tangent) { vertices.Add(new UIVertex { position = position, color = color, uv0 = uv0, uv1 = uv1, normal = normal, tangent = tangent }); }
     public void AddTriangle(int idx0, int idx1, int idx2) { indices.Add(idx0); indices.Add(idx1); indices.Add(idx2); }
-    public void AddUIVertexQuad(UIVertex[] verts) { int i = vertices.Count; for (int k = 0; k < 4; k++) vertices.Add(verts[k]); AddTriangle(i, i + 1, i + 2); AddTriangle(i + 2, i + 3, i); }
-    public void PopulateUIVertex(ref UIVertex vertex, int i) => vertex = vertices[i];
-    public void SetUIVertex(UIVertex vertex, int i) => vertices[i] = vertex;
-    public void GetUIVertexStream(List<UIVertex> stream) { stream.Clear(); foreach (int i in indices) stream.Add(vertices[i]); }
-    public void FillMesh(Mesh mesh)
-    {
-        mesh.Clear(); var p = new Vector3[vertices.Count]; var c = new Color32[vertices.Count]; var uv = new Vector2[vertices.Count];
-        for (int i = 0; i < p.Length; i++) { p[i] = vertices[i].position; c[i] = vertices[i].color; uv[i] = new Vector2(vertices[i].uv0.x, vertices[i].uv0.y); }
-        mesh.vertices = p; mesh.colors32 = c; mesh.uv = uv; mesh.SetTriangles(indices, 0);
-    }
     public void Dispose() => Clear();
 }
 [RequireComponent(typeof(CanvasRenderer))]
@@ -112,17 +83,10 @@ public abstract class Graphic : UIBehaviour
     public readonly VertexHelper mesh = new VertexHelper();
     public bool verticesDirty { get; private set; } = true;
     public virtual void SetVerticesDirty() => verticesDirty = true;
-    public virtual void SetMaterialDirty() { }
-    public virtual void SetLayoutDirty() { }
-    public virtual void SetAllDirty() { SetVerticesDirty(); SetMaterialDirty(); SetLayoutDirty(); }
     public void Rebuild() { mesh.Clear(); OnPopulateMesh(mesh); verticesDirty = false; }
     protected virtual void OnPopulateMesh(VertexHelper vh) { vh.Clear(); }
-    public void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) => color = useAlpha ? targetColor : new Color(targetColor.r, targetColor.g, targetColor.b, color.a);
-    public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => canvasRenderer.SetAlpha(alpha);
 }
-public abstract class MaskableGraphic : Graphic { public bool maskable { get; set; } = true; }
-public enum HorizontalWrapMode { Wrap, Overflow }
-public enum VerticalWrapMode { Truncate, Overflow }
+public abstract class MaskableGraphic : Graphic { }
 public class Text : MaskableGraphic
 {
     public virtual string text { get; set; } = "";
@@ -131,43 +95,22 @@ public class Text : MaskableGraphic
     public FontStyle fontStyle { get; set; }
     public TextAnchor alignment { get; set; }
     public bool supportRichText { get; set; } = true;
-    public bool resizeTextForBestFit { get; set; }
-    public int resizeTextMinSize { get; set; } = 10;
-    public int resizeTextMaxSize { get; set; } = 40;
-    public HorizontalWrapMode horizontalOverflow { get; set; }
-    public VerticalWrapMode verticalOverflow { get; set; }
-    public float lineSpacing { get; set; } = 1f;
-    public bool alignByGeometry { get; set; }
 }
 public class Image : MaskableGraphic
 {
     public enum Type { Simple, Sliced, Tiled, Filled }
-    public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
     public Sprite sprite { get; set; }
     public Sprite overrideSprite { get => overrideValue ?? sprite; set => overrideValue = value; }
     Sprite overrideValue;
     public Type type { get; set; }
     public bool preserveAspect { get; set; }
-    public bool fillCenter { get; set; } = true;
-    public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
     public float fillAmount { get => fill; set => fill = Math.Clamp(value, 0f, 1f); }
     float fill = 1f;
-    public bool fillClockwise { get; set; } = true;
-    public int fillOrigin { get; set; }
-    public float pixelsPerUnitMultiplier { get; set; } = 1f;
     public override Texture mainTexture => overrideSprite != null ? overrideSprite.texture : null;
-    public void SetNativeSize() { var s = overrideSprite; var r = rectTransform; if (s != null && r != null) r.sizeDelta = new Vector2(s.rect.width, s.rect.height); }
-}
-public class RawImage : MaskableGraphic
-{
-    public Texture texture { get; set; }
-    public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
-    public override Texture mainTexture => texture;
 }
 public class Selectable : UIBehaviour
 {
     public bool interactable { get; set; } = true;
-    public Graphic targetGraphic { get; set; }
     public virtual bool IsInteractable()
     {
         if (!interactable) return false;
@@ -187,37 +130,10 @@ public class Button : Selectable
 public sealed class CanvasScaler : UIBehaviour
 {
     public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-    public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
     public ScaleMode uiScaleMode { get; set; }
     public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
-    public ScreenMatchMode screenMatchMode { get; set; }
     public float matchWidthOrHeight { get; set; }
-    public float scaleFactor { get; set; } = 1f;
-    public float referencePixelsPerUnit { get; set; } = 100f;
-    public float dynamicPixelsPerUnit { get; set; } = 1f;
 }
-public class GraphicRaycaster : UIBehaviour
-{
-    public enum BlockingObjects { None, TwoD, ThreeD, All }
-    public bool ignoreReversedGraphics { get; set; } = true;
-    public BlockingObjects blockingObjects { get; set; }
-}
-public class LayoutElement : UIBehaviour
-{
-    public bool ignoreLayout { get; set; }
-    public float minWidth { get; set; } = -1f;
-    public float minHeight { get; set; } = -1f;
-    public float preferredWidth { get; set; } = -1f;
-    public float preferredHeight { get; set; } = -1f;
-    public float flexibleWidth { get; set; } = -1f;
-    public float flexibleHeight { get; set; } = -1f;
-    public int layoutPriority { get; set; } = 1;
-}
-public class Shadow : UIBehaviour
-{
-    public Color effectColor { get; set; } = new Color(0f, 0f, 0f, .5f);
-    public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
-    public bool useGraphicAlpha { get; set; } = true;
-}
-public class Outline : Shadow { }
+public class GraphicRaycaster : UIBehaviour { }
+public class Shadow : UIBehaviour { }
 }
