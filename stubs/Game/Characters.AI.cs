@@ -8,8 +8,8 @@ using Object = UnityEngine.Object;
 public class BaseAI : MonoBehaviour
 {
     public static List<BaseAI> m_instances = new List<BaseAI>();
-    public Character m_character; public ZNetView m_nview; public Rigidbody m_body; public Character m_targetCreature; public bool m_alerted, m_aggravatable, m_avoidWater = true;
-    public float m_viewRange = 50f, m_viewAngle = 90f, m_hearRange = 9999f, m_timeSinceHurt = 99999f, m_randomMoveRange = 5f; public Vector3 m_spawnPoint;
+    public Character m_character; public ZNetView m_nview; public Rigidbody m_body; public Character m_targetCreature; public bool m_alerted, m_aggravatable;
+    public float m_viewRange = 50f, m_timeSinceHurt = 99999f; public Vector3 m_spawnPoint;
     public EffectList m_alertedEffects = new EffectList(), m_idleSound = new EffectList(); public float m_idleSoundInterval = 5f, m_idleSoundChance = 0.5f, m_idleSoundTimer;
     public void Awake()
     {
@@ -70,7 +70,7 @@ public class BaseAI : MonoBehaviour
 
 public class MonsterAI : BaseAI
 {
-    public bool m_attackPlayerObjects = true, m_despawnInDay, m_sleeping, m_enableHuntPlayer; public float m_wakeupRange = 5f, m_maxChaseDistance = 0f, m_minAttackInterval = 2f, m_attackTimer;
+    public bool m_attackPlayerObjects = true, m_despawnInDay, m_sleeping; public float m_wakeupRange = 5f, m_minAttackInterval = 2f, m_attackTimer;
     public EffectList m_wakeupEffects = new EffectList();
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool UpdateAI(float dt)
@@ -109,9 +109,8 @@ public class MonsterAI : BaseAI
 
 public class Tameable : MonoBehaviour
 {
-    public float m_tamingTime = 1800f; public EffectList m_tamedEffect = new EffectList(); public Character m_character; public ZNetView m_nview;
+    public Character m_character; public ZNetView m_nview;
     public void Awake() { m_character = GetComponent<Character>(); m_nview = GetComponent<ZNetView>(); }
-    public void Tame() { if (m_character == null || m_character.IsTamed()) return; m_character.SetTamed(true); m_tamedEffect.Create(transform.position, transform.rotation, null); }
 }
 
 public class CharacterDrop : MonoBehaviour
@@ -119,7 +118,6 @@ public class CharacterDrop : MonoBehaviour
     [Serializable] public class Drop { public GameObject m_prefab; public int m_amountMin = 1, m_amountMax = 1; public float m_chance = 1f; public bool m_onePerPlayer, m_levelMultiplier = true, m_dontScale; }
     public Vector3 m_spawnOffset = Vector3.zero; public List<Drop> m_drops = new List<Drop>(); public bool m_dropsEnabled = true; public Character m_character;
     public void Start() { m_character = GetComponent<Character>(); if (m_character != null) m_character.m_onDeath += OnDeath; }
-    public void SetDropsEnabled(bool enabled) { m_dropsEnabled = enabled; }
     public void OnDeath() { if (!m_dropsEnabled || m_character == null) return; DropItems(GenerateDropList(), m_character.GetCenterPoint() + transform.TransformVector(m_spawnOffset), 0.5f); }
     public List<KeyValuePair<GameObject, int>> GenerateDropList()
     {
@@ -173,7 +171,7 @@ public class VisEquipment : MonoBehaviour
 {
     [Serializable] public class PlayerModel { public Mesh m_mesh; public Material m_baseMaterial; }
     public SkinnedMeshRenderer m_bodyModel; public ZNetView m_nViewOverride; public Player m_playerComponent; public bool m_isPlayer; public PlayerModel[] m_models = new PlayerModel[0];
-    public Transform m_leftHand, m_rightHand, m_helmet, m_backShield, m_backMelee, m_backTwohandedMelee, m_backBow, m_backTool, m_backAtgeir;
+    public Transform m_leftHand, m_rightHand, m_backMelee, m_backTool;
     public GameObject m_leftItemInstance, m_rightItemInstance, m_leftBackItemInstance, m_rightBackItemInstance;
     public int m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_beardItem, m_hairItem, m_modelIndex; public Vector3 m_skinColor = Vector3.one, m_hairColor = Vector3.one;
     public int m_currentRightItemHash, m_currentLeftItemHash;

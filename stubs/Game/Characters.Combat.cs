@@ -19,9 +19,6 @@ public class HitData
     public struct DamageTypes
     {
         public float m_damage, m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
-        public bool HaveDamage() => m_damage > 0f || m_blunt > 0f || m_slash > 0f || m_pierce > 0f || m_chop > 0f || m_pickaxe > 0f || m_fire > 0f || m_frost > 0f || m_lightning > 0f || m_poison > 0f || m_spirit > 0f;
-        public float GetTotalPhysicalDamage() => m_blunt + m_slash + m_pierce;
-        public float GetTotalElementalDamage() => m_fire + m_frost + m_lightning;
         public float GetTotalStaggerDamage() => m_blunt + m_slash + m_pierce + m_lightning;
         public float GetTotalDamage() => m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
         public void Modify(float multiplier) { m_damage *= multiplier; m_blunt *= multiplier; m_slash *= multiplier; m_pierce *= multiplier; m_chop *= multiplier; m_pickaxe *= multiplier; m_fire *= multiplier; m_frost *= multiplier; m_lightning *= multiplier; m_poison *= multiplier; m_spirit *= multiplier; }
@@ -90,9 +87,9 @@ public class HitData
 public class Attack
 {
     public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
-    public AttackType m_attackType; public string m_attackAnimation = ""; public int m_attackChainLevels; public bool m_consumeItem; public float m_attackStamina = 20f, m_speedFactor = 0.2f, m_damageMultiplier = 1f, m_forceMultiplier = 1f, m_raiseSkillAmount = 1f;
+    public AttackType m_attackType; public string m_attackAnimation = ""; public int m_attackChainLevels; public bool m_consumeItem; public float m_attackStamina = 20f, m_damageMultiplier = 1f, m_raiseSkillAmount = 1f;
     public float m_attackRange = 1.5f, m_attackHeight = 0.6f, m_attackOffset, m_attackAngle = 90f, m_attackRayWidth, m_maxYAngle, m_attackHitNoise, m_hitTime = 0.3f, m_duration = 0.7f;
-    public GameObject m_attackProjectile; public float m_projectileVel = 10f, m_projectileAccuracy = 10f; public int m_projectiles = 1; public bool m_requiresReload;
+    public GameObject m_attackProjectile; public float m_projectileVel = 10f, m_projectileAccuracy = 10f; public int m_projectiles = 1;
     public EffectList m_hitEffect = new EffectList(), m_triggerEffect = new EffectList();
     [NonSerialized] public Humanoid m_character; [NonSerialized] public ItemDrop.ItemData m_weapon, m_ammoItem, m_lastUsedAmmo; [NonSerialized] public Rigidbody m_body; [NonSerialized] public ZSyncAnimation m_zanim; [NonSerialized] public VisEquipment m_visEquipment; [NonSerialized] public CharacterAnimEvent m_animEvent;
     [NonSerialized] public float m_time; [NonSerialized] public bool m_attackDone, m_triggered;

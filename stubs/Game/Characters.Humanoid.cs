@@ -9,7 +9,7 @@ public class Humanoid : Character
     public Inventory m_inventory; public VisEquipment m_visEquipment; public CharacterAnimEvent m_animEvent;
     public ItemDrop.ItemData m_rightItem, m_leftItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem, m_ammoItem, m_hiddenRightItem, m_hiddenLeftItem;
     public Attack m_currentAttack, m_previousAttack; public bool m_currentAttackIsSecondary; public float m_timeSinceLastAttack = 999f, m_lastCombatTimer = 999f;
-    public ItemDrop m_unarmedWeapon; public GameObject[] m_defaultItems = new GameObject[0]; public EffectList m_pickupEffects = new EffectList(), m_equipEffects = new EffectList();
+    public ItemDrop m_unarmedWeapon; public EffectList m_pickupEffects = new EffectList(), m_equipEffects = new EffectList();
     public GameObject m_hovering; public Character m_hoveringCreature;
     public HashSet<StatusEffect> m_equipmentStatusEffects = new HashSet<StatusEffect>();
     public new void Awake()
@@ -20,7 +20,6 @@ public class Humanoid : Character
     }
     public Inventory GetInventory() => m_inventory;
     public GameObject GetHoverObject() => m_hovering;
-    public Character GetHoverCreature() => m_hoveringCreature;
     protected override void CustomFixedUpdate(float dt)
     {
         base.CustomFixedUpdate(dt);
@@ -80,7 +79,6 @@ public class Humanoid : Character
     public float GetBodyArmor() { float armor = 0f; foreach (ItemDrop.ItemData i in new[] { m_chestItem, m_legItem, m_helmetItem, m_shoulderItem }) if (i != null) armor += i.GetArmor(); return armor; }
     protected override void ApplyArmor(HitData hit) { hit.ApplyArmor(GetBodyArmor()); }
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
     public ItemDrop.ItemData GetCurrentWeapon()
     {
         if (IsWeapon(m_rightItem)) return m_rightItem;

@@ -4,22 +4,20 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public interface IDoodadController { void OnUseStop(Player player); Component GetControlledComponent(); bool IsValid(); }
+public interface IDoodadController { void OnUseStop(Player player); bool IsValid(); }
 
 public class Player : Humanoid
 {
     public class Food { public string m_name = ""; public ItemDrop.ItemData m_item; public float m_time, m_health, m_stamina, m_eitr; public bool CanEatAgain() => m_time < m_item.m_shared.m_foodBurnTime / 2f; }
     public static Player m_localPlayer; public static bool m_localPlayerExists; public static List<Player> s_players = new List<Player>();
     public static List<Player> GetAllPlayers() => s_players;
-    public static Player GetPlayer(long playerID) { foreach (Player p in s_players) if (p.GetPlayerID() == playerID) return p; return null; }
     public static Player GetClosestPlayer(Vector3 point, float maxRange) { Player best = null; float bestDist = maxRange; foreach (Player p in s_players) { float d = Vector3.Distance(p.transform.position, point); if (d < bestDist) { best = p; bestDist = d; } } return best; }
-    public static void GetPlayersInRange(Vector3 point, float range, List<Player> players) { foreach (Player p in s_players) if (Vector3.Distance(p.transform.position, point) < range) players.Add(p); }
     public static bool IsPlayerInRange(Vector3 point, float range) { foreach (Player p in s_players) if (Vector3.Distance(p.transform.position, point) < range) return true; return false; }
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     public float m_baseHP = 25f, m_baseStamina = 50f, m_stamina = 50f, m_maxStamina = 50f, m_staminaRegen = 5f, m_staminaRegenDelay = 1f, m_staminaRegenTimer, m_jumpStaminaUsage = 10f, m_healthRegenTimer;
     public Skills m_skills; public List<Food> m_foods = new List<Food>();
     public HashSet<string> m_knownRecipes = new HashSet<string>(), m_knownMaterial = new HashSet<string>(), m_knownStations = new HashSet<string>(); public List<string> m_shownTutorials = new List<string>();
-    public bool m_godMode, m_noPlacementCost, m_debugFly, m_ghostMode, m_crouchToggled, m_dodgeInvincible, m_enableAutoPickup = true;
+    public bool m_godMode, m_noPlacementCost, m_debugFly, m_crouchToggled, m_dodgeInvincible, m_enableAutoPickup = true;
     public bool m_teleporting, m_distantTeleport; public float m_teleportTimer, m_teleportCooldown = 10f; public Vector3 m_teleportFromPos, m_teleportTargetPos; public Quaternion m_teleportTargetRot = Quaternion.identity;
     public IDoodadController m_doodadController; public CraftingStation m_currentStation; public Piece m_hoveringPiece;
     public float m_maxCarryWeight = 300f, m_maxInteractDistance = 5f, m_autoPickupRange = 2f, m_lastHoverInteractTime; public GameObject m_tombstone;
@@ -75,7 +73,6 @@ public class Player : Humanoid
     public override bool IsDebugFlying() => m_debugFly;
     public override bool IsDodgeInvincible() => m_dodgeInvincible;
     public override bool IsCrouching() => m_crouchToggled;
-    public void SetCrouch(bool crouch) { m_crouchToggled = crouch; }
     public override bool IsTeleporting() => m_teleporting;
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateCrouch(float dt)
@@ -137,7 +134,6 @@ public class Player : Humanoid
         inventory.RemoveItem(item, 1);
         return true;
     }
-    public void UseHotbarItem(int index) { ItemDrop.ItemData item = m_inventory.GetItemAt(index - 1, 0); if (item != null) UseItem(null, item, false); }
     // --- skills ---
     public Skills GetSkills() => m_skills;
     public void RaiseSkill(Skills.SkillType skill, float value = 1f) { if (skill != Skills.SkillType.None) m_skills.RaiseSkill(skill, value); }
@@ -151,10 +147,8 @@ public class Player : Humanoid
         if (m_knownRecipes.Add(name)) Message(MessageHud.MessageType.TopLeft, "$msg_newrecipe", 0, recipe.m_item.m_itemData.GetIcon());
     }
     public void AddKnownPiece(Piece piece) { if (piece != null && m_knownRecipes.Add(piece.m_name)) Message(MessageHud.MessageType.TopLeft, "$msg_newpiece", 0, piece.m_icon); }
-    public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
     public void AddKnownItem(ItemDrop.ItemData item) { if (item != null && m_knownMaterial.Add(item.m_shared.m_name)) { Message(MessageHud.MessageType.TopLeft, "$msg_newitem", 0, item.GetIcon()); UpdateKnownRecipesList(); } }
     public void SetCraftingStation(CraftingStation station) { m_currentStation = station; if (station != null) m_knownStations.Add(station.m_name); }
-    public CraftingStation GetCurrentCraftingStation() => m_currentStation;
     public void UpdateKnownRecipesList()
     {
         if (ObjectDB.instance == null) return;
@@ -205,7 +199,6 @@ public class Player : Humanoid
         if (m_body != null) m_body.linearVelocity = Vector3.zero;
     }
     void SetCollisionsWith(GameObject root, bool ignore) { if (root == null || m_collider == null) return; foreach (Collider c in root.GetComponentsInChildren<Collider>()) Physics.IgnoreCollision(m_collider, c, ignore); }
-    public void StartDoodadControl(IDoodadController controller) { m_doodadController = controller; }
     public void StopDoodadControl() { if (m_doodadController == null) return; IDoodadController c = m_doodadController; m_doodadController = null; if (c.IsValid()) c.OnUseStop(this); }
     // --- teleport ---
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)

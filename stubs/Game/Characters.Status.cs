@@ -42,7 +42,7 @@ public class StatusEffect : ScriptableObject
 public class SE_Stats : StatusEffect
 {
     public Skills.SkillType m_skillLevel = Skills.SkillType.None, m_skillLevel2 = Skills.SkillType.None; public float m_skillLevelModifier, m_skillLevelModifier2;
-    public float m_healthOverTime, m_healthOverTimeDuration, m_healthRegenMultiplier = 1f, m_staminaRegenMultiplier = 1f, m_addMaxCarryWeight, m_speedModifier;
+    public float m_healthOverTime, m_healthOverTimeDuration, m_addMaxCarryWeight;
     public override void ModifySkillLevel(Skills.SkillType skill, ref float level)
     {
         if (m_skillLevel == Skills.SkillType.All || m_skillLevel == skill) level += m_skillLevelModifier;
@@ -109,7 +109,6 @@ public class SEMan
     public SEMan(Character character, ZNetView nview) { m_character = character; m_nview = nview; }
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
     public StatusEffect GetStatusEffect(int nameHash) { foreach (StatusEffect se in m_statusEffects) if (se != null && se.NameHash() == nameHash) return se; return null; }
-    public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
     public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f)
     {
         if (statusEffect == null || m_character == null) return null;
@@ -159,7 +158,6 @@ public class Skills : MonoBehaviour
             return true;
         }
         public float GetNextLevelRequirement() => Mathf.Pow(Mathf.Floor(m_level + 1f), 1.5f) * 0.5f + 0.5f;
-        public float GetLevelPercentage() => m_level >= 100f ? 0f : Mathf.Clamp01(m_accumulator / GetNextLevelRequirement());
     }
     public List<SkillDef> m_skills = new List<SkillDef>(); public float m_DeathLowerFactor = 0.05f; public Player m_player;
     public Dictionary<SkillType, Skill> m_skillData = new Dictionary<SkillType, Skill>();
@@ -200,10 +198,9 @@ public class EffectList
     [Serializable]
     public class EffectData
     {
-        public GameObject m_prefab; public bool m_enabled = true; public int m_variant = -1; public bool m_attach, m_follow, m_inheritParentRotation, m_inheritParentScale, m_randomRotation, m_scale; public string m_childTransform = "";
+        public GameObject m_prefab; public bool m_enabled = true; public int m_variant = -1; public bool m_attach, m_follow, m_inheritParentRotation, m_randomRotation, m_scale; public string m_childTransform = "";
     }
     public EffectData[] m_effectPrefabs = new EffectData[0];
-    public bool HasEffects() { if (m_effectPrefabs == null) return false; foreach (EffectData e in m_effectPrefabs) if (e != null && e.m_enabled && e.m_prefab != null) return true; return false; }
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
     {
         List<GameObject> made = new List<GameObject>();

@@ -99,11 +99,6 @@ public class Raven : MonoBehaviour, Hoverable, Interactable
     public void Awake() { if (!m_isMunin) m_instance = this; if (m_visual != null) m_visual.SetActive(false); }
     public void OnDestroy() { if (m_instance == this) m_instance = null; }
     public static bool IsInstantiated() => m_instance != null;
-    public static void AddTempText(string key, string topic, string text, string label, bool munin)
-    {
-        if (!string.IsNullOrEmpty(key)) foreach (RavenText t in m_tempTexts) if (t.m_key == key) return;
-        m_tempTexts.Add(new RavenText { m_key = key, m_topic = topic, m_text = text, m_label = label, m_munin = munin });
-    }
     public static void RegisterStaticText(RavenText text) { if (!m_staticTexts.Contains(text)) m_staticTexts.Add(text); }
     public static void UnregisterStaticText(RavenText text) { m_staticTexts.Remove(text); }
     public bool IsSpawned() => m_spawned;
@@ -196,5 +191,5 @@ public class GuidePoint : MonoBehaviour
 
 public class RandomFlyingBird : MonoBehaviour
 {
-    public GameObject m_flyingModel, m_landedModel; public float m_flyRange = 20f, m_minAlt = 5f, m_maxAlt = 20f, m_speed = 10f, m_turnRate = 10f;
+    public GameObject m_flyingModel, m_landedModel; public float m_speed = 10f, m_turnRate = 10f;
 }

@@ -14,9 +14,9 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public float m_health = 10f; public HitData.DamageModifiers m_damageModifiers; public bool m_tamed; public bool m_flying; public bool m_canSwim = true; public bool m_disableWhileSleeping; public bool m_deathAnimation = true;
     public float m_walkSpeed = 1.6f, m_runSpeed = 4f, m_speed = 2f, m_turnSpeed = 300f, m_runTurnSpeed = 300f, m_acceleration = 1f, m_jumpForce = 8f;
     public float m_swimDepth = 2f, m_swimSpeed = 2f, m_swimTurnSpeed = 100f, m_swimAcceleration = 0.05f, m_flySlowSpeed = 5f, m_flyTurnSpeed = 12f;
-    public EffectList m_hitEffects = new EffectList(), m_critHitEffects = new EffectList(), m_backstabHitEffects = new EffectList(), m_deathEffects = new EffectList(), m_waterEffects = new EffectList(), m_jumpEffects = new EffectList();
+    public EffectList m_hitEffects = new EffectList(), m_critHitEffects = new EffectList(), m_backstabHitEffects = new EffectList(), m_deathEffects = new EffectList(), m_jumpEffects = new EffectList();
     public Action<float, Character> m_onDamaged; public Action m_onDeath;
-    public bool m_isDead; public Vector3 m_currentVel, m_moveDir, m_lookDir = Vector3.forward, m_pushForce; public bool m_run, m_walk, m_groundContact, m_running, m_attackHold;
+    public bool m_isDead; public Vector3 m_currentVel, m_moveDir, m_lookDir = Vector3.forward, m_pushForce; public bool m_run, m_walk, m_groundContact, m_attackHold;
     public int m_level = 1; public HitData m_lastHit; public float m_maxAirAltitude = -10000f; public float m_groundForceTimer, m_jumpTimer = 10f, m_lastGroundTouch;
     public Ship m_standingOnShip; public Collider m_lowestContactCollider; public WaterVolume m_waterVolume; public float m_waterLevel = -10000f, m_liquidLevel = -10000f, m_cashedInLiquidDepth;
     public bool m_attached, m_attachedToShip; public Transform m_attachPoint; public Vector3 m_detachOffset; public string m_attachAnimation = ""; public GameObject m_attachColliderRoot;
@@ -168,7 +168,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public Vector3 GetLookDir() => m_lookDir;
     public Vector3 GetVelocity() => m_body != null ? m_body.linearVelocity : Vector3.zero;
     public Vector3 GetCenterPoint() => m_collider != null ? m_collider.bounds.center : transform.position + Vector3.up;
-    public Vector3 GetTopPoint() => m_collider != null ? new Vector3(GetCenterPoint().x, m_collider.bounds.max.y, GetCenterPoint().z) : transform.position + Vector3.up * 2f;
     public Vector3 GetEyePoint() => m_eye != null ? m_eye.position : transform.position + Vector3.up * 1.6f;
     public float GetMass() => m_body != null ? m_body.mass : 1f;
     public float GetRadius() => m_collider != null ? m_collider.radius : 0.5f;
@@ -231,8 +230,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     void UpdateWater() { m_waterLevel = Floating.GetWaterLevel(transform.position, ref m_waterVolume); m_liquidLevel = m_waterLevel; m_cashedInLiquidDepth = Mathf.Max(0f, m_liquidLevel - transform.position.y); }
     public void InvalidateCachedLiquidDepth() { m_cashedInLiquidDepth = 0f; UpdateWater(); }
     public float GetLiquidLevel() => m_liquidLevel;
-    public bool InLiquid() => m_liquidLevel - transform.position.y > 0f;
-    public bool InWater() => m_waterLevel - transform.position.y > 0f;
     public bool InLiquidSwimDepth() => m_liquidLevel - transform.position.y > Mathf.Max(0f, m_swimDepth - 0.4f);
     public bool IsSwimming() => m_canSwim && !m_attached && !m_flying && InLiquidSwimDepth();
     public bool IsFlying() => m_flying;
@@ -240,10 +237,8 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public bool IsPlayer() => this is Player;
     public bool IsBoss() => m_boss;
     public bool IsTamed() { ZDO z = m_nview != null ? m_nview.GetZDO() : null; return z != null ? z.GetBool(ZDOVars.s_tamed, m_tamed) : m_tamed; }
-    public void SetTamed(bool tamed) { if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) m_nview.InvokeRPC("RPC_SetTamed", tamed); else RPC_SetTamed(0L, tamed); }
     void RPC_SetTamed(long sender, bool tamed) { m_tamed = tamed; if (m_nview != null && m_nview.GetZDO() != null) m_nview.GetZDO().Set(ZDOVars.s_tamed, tamed); }
     public Faction GetFaction() => m_faction;
-    public string GetGroup() => m_group;
     public string GetHoverName() => Localization.instance != null ? Localization.instance.Localize(m_name) : m_name;
     public string GetHoverText() => IsTamed() ? GetHoverName() + " ( $hud_tame )" : GetHoverName();
     public virtual bool IsTeleporting() => false;

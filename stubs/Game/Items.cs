@@ -16,50 +16,32 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public class SharedData
         {
             public string m_name = "";
-            public string m_dlc = "";
             public ItemType m_itemType = ItemType.Misc;
             public Sprite[] m_icons = new Sprite[0];
-            public ItemType m_attachOverride;
             public string m_description = "";
             public int m_maxStackSize = 1;
-            public bool m_autoStack = true;
             public int m_maxQuality = 1;
             public float m_scaleWeightByQuality;
             public float m_weight = 1f;
             public int m_value;
             public bool m_teleportable = true;
             public bool m_questItem;
-            public float m_equipDuration = 1f;
-            public int m_variants;
             public PieceTable m_buildPieces;
-            public bool m_centerCamera;
-            public string m_setName = "";
-            public int m_setSize;
-            public StatusEffect m_setStatusEffect;
             public StatusEffect m_equipStatusEffect;
             public StatusEffect m_consumeStatusEffect;
-            public float m_movementModifier;
             public float m_food;
             public float m_foodStamina;
             public float m_foodEitr;
             public float m_foodBurnTime;
             public float m_foodRegen;
-            public bool m_isDrink;
             public float m_armor;
             public float m_armorPerLevel = 1f;
             public bool m_useDurability;
-            public float m_durabilityDrain = 1f;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
-            public bool m_canBeReparied = true;
-            public bool m_destroyBroken = true;
             public bool m_dodgeable;
             public bool m_blockable;
             public int m_toolTier;
-            public float m_blockPower = 10f;
-            public float m_blockPowerPerLevel;
-            public float m_deflectionForce;
-            public float m_timedBlockBonus = 1.5f;
             public AnimationState m_animationState = AnimationState.OneHanded;
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
             public HitData.DamageTypes m_damages;
@@ -70,7 +52,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public Attack m_secondaryAttack = new Attack();
             public string m_ammoType = "";
             public List<ItemStand.OrientationSettings> m_itemStandOffsets = new List<ItemStand.OrientationSettings>();
-            public string m_appendToolTip = "";
         }
         public int m_stack = 1;
         public float m_durability = 100f;
@@ -84,7 +65,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public Vector2i m_gridPos;
         public bool m_equipped;
         public GameObject m_dropPrefab;
-        public float m_lastAttackTime;
         public bool m_pickedUp;
         public bool m_cheated;
         public ItemData Clone() { var copy = (ItemData)MemberwiseClone(); copy.m_customData = new Dictionary<string, string>(m_customData); return copy; }
@@ -95,7 +75,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             if (m_shared.m_scaleWeightByQuality != 0f && m_quality != 1) weight += weight * (m_quality - 1) * m_shared.m_scaleWeightByQuality;
             return weight * (stackOverride >= 0 ? stackOverride : m_stack);
         }
-        public float GetNonStackedWeight() => GetWeight(1);
         public Sprite GetIcon() { var icons = m_shared.m_icons; return icons == null || icons.Length == 0 ? null : icons[Mathf.Clamp(m_variant, 0, icons.Length - 1)]; }
         public bool IsEquipable() { var t = m_shared.m_itemType; return t is ItemType.OneHandedWeapon or ItemType.Bow or ItemType.Shield or ItemType.Helmet or ItemType.Chest or ItemType.Ammo or ItemType.Legs or ItemType.Hands or ItemType.TwoHandedWeapon or ItemType.Torch or ItemType.Shoulder or ItemType.Utility or ItemType.Tool or ItemType.Attach_Atgeir or ItemType.TwoHandedWeaponLeft or ItemType.Trinket; }
         public bool IsWeapon() { var t = m_shared.m_itemType; return t is ItemType.OneHandedWeapon or ItemType.Bow or ItemType.TwoHandedWeapon or ItemType.TwoHandedWeaponLeft or ItemType.Torch; }
@@ -129,7 +108,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     public static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
     public ItemData m_itemData = new ItemData();
     public bool m_autoPickup = true;
-    public bool m_autoDestroy = true;
     public ZNetView m_nview;
     public Rigidbody m_body;
     public float m_spawnTime;
@@ -166,7 +144,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         item.m_customData = new Dictionary<string, string>();
         for (int i = 0; i < count; i++) item.m_customData[zdo.GetString("data_" + i, "")] = zdo.GetString("data__" + i, "");
     }
-    public void SetStack(int stack) { m_itemData.m_stack = Mathf.Clamp(stack, 1, Mathf.Max(1, m_itemData.m_shared.m_maxStackSize)); Save(); }
     public bool IsPiece() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool("piece", false);
     public void MakePiece() { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("piece", true); }
     public bool CanPickup(bool autoPickupDelay = true)
@@ -211,17 +188,14 @@ public class Inventory
     public const int currentVersion = 106;
     public Inventory(string name, Sprite bkg, int w, int h) { m_name = name; m_bkg = bkg; m_width = w; m_height = h; }
     public string GetName() => m_name;
-    public Sprite GetBkg() => m_bkg;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int NrOfItems() => m_inventory.Count;
-    public float SlotsUsedPercentage() => (float)m_inventory.Count / (m_width * m_height) * 100f;
     public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
     public bool HaveEmptySlot() => m_inventory.Count < m_width * m_height;
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
     public ItemDrop.ItemData GetItemAt(int x, int y) { foreach (var item in m_inventory) if (item.m_gridPos.x == x && item.m_gridPos.y == y) return item; return null; }
-    public List<ItemDrop.ItemData> GetEquippedItems() => m_inventory.Where(i => i.m_equipped).ToList();
     public float GetTotalWeight() => m_totalWeight;
     public void UpdateTotalWeight() { float total = 0f; foreach (var item in m_inventory) total += item.GetWeight(); m_totalWeight = total; }
     public void Changed(bool onlyWeight = false, bool silent = false) { UpdateTotalWeight(); if (!onlyWeight && !silent) m_onChanged?.Invoke(); }
@@ -238,12 +212,6 @@ public class Inventory
         ItemDrop.ItemData best = null;
         foreach (var item in m_inventory) if (Stacks(item, name, quality, worldLevel) && item.m_stack < item.m_shared.m_maxStackSize && (best == null || item.m_stack < best.m_stack)) best = item;
         return best;
-    }
-    public int FindFreeStackSpace(string name, int worldLevel)
-    {
-        int space = 0;
-        foreach (var item in m_inventory) if (Stacks(item, name, -1, worldLevel) && item.m_stack < item.m_shared.m_maxStackSize) space += item.m_shared.m_maxStackSize - item.m_stack;
-        return space;
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
@@ -335,7 +303,6 @@ public class Inventory
         Changed();
         return true;
     }
-    public bool RemoveOneItem(ItemDrop.ItemData item) => RemoveItem(item, 1);
     public void RemoveItem(string name, int amount, int itemQuality = -1, bool worldLevelBased = true)
     {
         foreach (var item in m_inventory.Where(i => i.m_shared.m_name == name && (itemQuality < 0 || i.m_quality == itemQuality)).OrderBy(i => i.m_quality).ToList())
@@ -470,27 +437,21 @@ public class Recipe : ScriptableObject
     public int m_amount = 1;
     public bool m_enabled = true;
     public float m_qualityResultAmountMultiplier = 1f;
-    public int m_listSortWeight = 100;
     public CraftingStation m_craftingStation;
-    public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
     public bool m_requireOnlyOneIngredient;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
-    public CraftingStation GetRequiredStation(int quality) => m_craftingStation != null ? m_craftingStation : m_repairStation;
-    public int GetRequiredStationLevel(int quality) => Mathf.Max(1, m_minStationLevel) + (quality - 1);
     public int GetAmount(int quality) => m_qualityResultAmountMultiplier <= 1f ? m_amount : Mathf.RoundToInt(m_amount * Mathf.Pow(m_qualityResultAmountMultiplier, quality - 1));
 }
 
 public class Piece : MonoBehaviour
 {
     public enum PieceCategory { Misc = 0, Crafting = 1, BuildingWorkbench = 2, BuildingStonecutter = 3, Furniture = 4, Feasts = 5, Food = 6, Meads = 7, Max = 8, All = 100 }
-    public enum ComfortGroup { None, Fire, Bed, Banner, Chair, Table, Carpet }
     [Serializable]
     public class Requirement
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_extraAmountOnlyOneIngredient;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
         public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
@@ -501,12 +462,7 @@ public class Piece : MonoBehaviour
     public string m_description = "";
     public Sprite m_icon;
     public PieceCategory m_category;
-    public int m_comfort;
-    public ComfortGroup m_comfortGroup;
-    public bool m_groundPiece;
-    public bool m_allowedInDungeons;
     public bool m_canBeRemoved = true;
-    public bool m_isUpgrade;
     public float m_extraPlacementDistance;
     public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
@@ -514,20 +470,11 @@ public class Piece : MonoBehaviour
     public long m_creator;
     public void Awake() { if (!s_allPieces.Contains(this)) s_allPieces.Add(this); m_nview = GetComponent<ZNetView>(); if (m_nview != null && m_nview.IsValid()) m_creator = m_nview.GetZDO().GetLong(ZDOVars.s_creator, 0L); }
     public void OnDestroy() { s_allPieces.Remove(this); }
-    public void SetCreator(long uid) { m_creator = uid; if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_creator, uid); }
-    public long GetCreator() => m_creator;
-    public bool IsPlacedByPlayer() => GetCreator() != 0;
-    public bool CanBeRemoved() => m_canBeRemoved;
 }
 
 public class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
-    public bool m_useCategories = true;
-    public bool m_canRemovePieces = true;
-    public int m_selectedPiece;
-    public Piece.PieceCategory m_selectedCategory;
-    public List<Piece> GetPiecesInCategory(Piece.PieceCategory category) => m_pieces.Select(p => p ? p.GetComponent<Piece>() : null).Where(p => p != null && (category == Piece.PieceCategory.All || p.m_category == category)).ToList();
 }
 
 public class CraftingStation : MonoBehaviour, Hoverable, Interactable
@@ -535,7 +482,6 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public static readonly List<CraftingStation> m_allStations = new List<CraftingStation>();
     public string m_name = "";
     public Sprite m_icon;
-    public float m_discoverRange = 4f;
     public float m_rangeBuild = 10f;
     public bool m_craftRequireRoof = true;
     public bool m_craftRequireFire = true;
@@ -543,9 +489,7 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public Transform m_connectionPoint;
     public bool m_showBasicRecipies;
     public float m_useDistance = 2f;
-    public int m_useAnimation;
     public EffectList m_craftItemEffects = new EffectList();
-    public EffectList m_craftItemDoneEffects = new EffectList();
     public EffectList m_repairItemDoneEffects = new EffectList();
     public ZNetView m_nview;
     public void Awake() { m_nview = GetComponent<ZNetView>(); if (!m_allStations.Contains(this)) m_allStations.Add(this); if (m_roofCheckPoint == null) m_roofCheckPoint = transform; if (m_connectionPoint == null) m_connectionPoint = transform; }
@@ -563,18 +507,11 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
         return true;
     }
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-    public static CraftingStation GetCraftingStation(Vector3 point)
-    {
-        CraftingStation best = null; float bestDistance = float.MaxValue;
-        foreach (var station in m_allStations) { if (!station) continue; float d = Vector3.Distance(station.transform.position, point); if (d < station.m_rangeBuild && d < bestDistance) { best = station; bestDistance = d; } }
-        return best;
-    }
     public static CraftingStation HaveBuildStationInRange(string name, Vector3 point)
     {
         foreach (var station in m_allStations) if (station && station.m_name == name && Vector3.Distance(station.transform.position, point) < station.m_rangeBuild) return station;
         return null;
     }
-    public static void FindStationsInRange(string name, Vector3 point, float range, List<CraftingStation> stations) { foreach (var s in m_allStations) if (s && s.m_name == name && Vector3.Distance(s.transform.position, point) < range) stations.Add(s); }
 }
 
 public class Container : MonoBehaviour, Hoverable, Interactable
@@ -583,8 +520,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public Sprite m_bkg;
     public int m_width = 3;
     public int m_height = 2;
-    public bool m_checkGuardStone;
-    public bool m_autoDestroyEmpty;
     public Inventory m_inventory;
     public ZNetView m_nview;
     public string m_lastDataString = "";
@@ -597,7 +532,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     }
     public Inventory GetInventory() { if (m_inventory == null) Awake(); return m_inventory; }
     public void OnContainerChanged() { Save(); }
-    public bool IsInUse() => InventoryGui.instance != null && InventoryGui.IsVisible() && InventoryGui.instance.m_currentContainer == this;
     public void Save()
     {
         if (m_nview == null || !m_nview.IsValid() || m_inventory == null) return;

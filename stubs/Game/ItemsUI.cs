@@ -8,7 +8,6 @@ using UnityEngine.UI;
 
 public class UITooltip : MonoBehaviour
 {
-    public GameObject m_tooltipPrefab;
     public string m_topic = "";
     public string m_text = "";
     public void Set(string topic, string text) { m_topic = topic ?? ""; m_text = text ?? ""; }
@@ -16,16 +15,10 @@ public class UITooltip : MonoBehaviour
 
 public class UIInputHandler : MonoBehaviour
 {
-    public Action<UIInputHandler> m_onLeftClick, m_onLeftDown, m_onLeftUp, m_onRightClick, m_onRightDown, m_onRightUp, m_onMiddleClick, m_onMiddleDown, m_onMiddleUp;
-    public void LeftClick() { m_onLeftDown?.Invoke(this); m_onLeftUp?.Invoke(this); m_onLeftClick?.Invoke(this); }
-    public void RightClick() { m_onRightDown?.Invoke(this); m_onRightUp?.Invoke(this); m_onRightClick?.Invoke(this); }
-    public void MiddleClick() { m_onMiddleDown?.Invoke(this); m_onMiddleUp?.Invoke(this); m_onMiddleClick?.Invoke(this); }
+    public Action<UIInputHandler> m_onLeftClick, m_onLeftDown, m_onLeftUp, m_onRightClick, m_onRightDown;
 }
 
-public class UIDragHandler : MonoBehaviour
-{
-    public Action<UIDragHandler> m_onBeginDrag, m_onDrag, m_onEndDrag;
-}
+public class UIDragHandler : MonoBehaviour { }
 
 public class InventoryElement : MonoBehaviour
 {
@@ -182,7 +175,6 @@ public class InventoryGui : MonoBehaviour
     }
     public void OnDestroy() { if (m_instance == this) m_instance = null; }
     public static bool IsVisible() => m_instance != null && m_instance.m_visible;
-    public bool IsContainerOpen() => m_currentContainer != null;
     public void Show(Container container, int activeGroup = 1)
     {
         m_visible = true; m_currentContainer = container; m_activeGroup = activeGroup;
@@ -255,11 +247,5 @@ public class InventoryGui : MonoBehaviour
         if (!inventory.CanAddItem(item)) return;
         if (!free) foreach (var req in recipe.m_resources) if (req.m_resItem != null) inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.GetAmount(1));
         inventory.AddItem(item);
-    }
-    public void OnTakeAll()
-    {
-        Player player = Player.m_localPlayer;
-        if (player == null || m_currentContainer == null) return;
-        player.GetInventory().MoveAll(m_currentContainer.GetInventory());
     }
 }

@@ -24,14 +24,9 @@ public class Ship : MonoBehaviour
     public float m_dampingForward = 0.01f;
     public float m_angularDamping = 0.01f;
     public float m_disableLevel = -0.5f;
-    public float m_sailForceOffset;
     public float m_sailForceFactor = 0.1f;
-    public float m_rudderSpeed = 0.5f;
-    public float m_stearForceOffset = -10f;
     public float m_stearForce = 0.5f;
-    public float m_stearVelForceFactor = 0.1f;
     public float m_backwardForce = 50f;
-    public float m_rudderRotationMax = 30f;
     public float m_sailPosition;
     public float m_rudderValue;
     public Speed m_speed;
@@ -85,7 +80,6 @@ public class Ship : MonoBehaviour
     public bool IsPlayerInBoat(Player player) => player != null && m_players.Contains(player);
     public bool IsPlayerInBoat(ZDOID zdoid) => m_players.Any(p => p != null && p.GetZDOID() == zdoid);
     public bool IsPlayerInBoat(long playerID) => m_players.Any(p => p != null && p.GetPlayerID() == playerID);
-    public bool HasPlayerOnboard() => m_players.Count > 0;
     public static Ship GetLocalShip()
     {
         Player local = Player.m_localPlayer;
@@ -94,13 +88,10 @@ public class Ship : MonoBehaviour
         return null;
     }
     public float GetSpeed() => m_body != null ? Vector3.Dot(m_body.linearVelocity, transform.forward) : 0f;
-    public Speed GetSpeedSetting() => m_speed;
-    public float GetRudderValue() => m_rudderValue;
     // Speed steps run Back, Stop, Slow, Half, Full (the enum lists Back after Stop).
     public void Forward() { if (m_speed != Speed.Full) m_speed = m_speed == Speed.Back ? Speed.Stop : m_speed == Speed.Stop ? Speed.Slow : m_speed + 1; }
     public void Backward() { if (m_speed != Speed.Back) m_speed = m_speed == Speed.Slow ? Speed.Stop : m_speed == Speed.Stop ? Speed.Back : m_speed - 1; }
     public void Stop() { m_speed = Speed.Stop; }
-    public void ApplyControlls(Vector3 dir) { m_rudderValue = Mathf.Clamp(m_rudderValue + dir.x * m_rudderSpeed * Time.fixedDeltaTime, -1f, 1f); }
 }
 
 public class ShipControlls : MonoBehaviour
@@ -113,7 +104,6 @@ public class ShipControlls : MonoBehaviour
     public string m_attachAnimation = "attach_chair";
     public ZNetView m_nview;
     public void Awake() { if (m_ship == null) m_ship = GetComponentInParent<Ship>(); m_nview = m_ship != null ? m_ship.GetComponent<ZNetView>() : GetComponentInParent<ZNetView>(); if (m_attachPoint == null) m_attachPoint = transform; }
-    public Ship GetShip() => m_ship;
     public bool InUseDistance(Humanoid human) => human != null && Vector3.Distance(human.transform.position, m_attachPoint.position) < m_maxUseRange;
 }
 
@@ -134,27 +124,15 @@ public class Fish : MonoBehaviour, Hoverable, Interactable
     public float m_avoidSpeedScale = 2f;
     public float m_avoidRange = 5f;
     public float m_height = 0.2f;
-    public float m_hookForce = 4f;
-    public float m_staminaUse = 1f;
-    public float m_escapeStaminaUse = 2f;
     public float m_escapeMin = 0.5f;
     public float m_escapeMax = 3f;
     public float m_escapeWaitMin = 0.75f;
     public float m_escapeWaitMax = 4f;
-    public float m_escapeMaxPerLevel = 1.5f;
-    public float m_baseHookChance = 0.5f;
     public GameObject m_pickupItem;
     public int m_pickupItemStackSize = 1;
-    public float m_blockChange = 5f;
     public float m_jumpSpeed = 3f;
-    public float m_jumpHeight = 14f;
     public float m_jumpForwardStrength = 16f;
-    public float m_jumpHeightLand = 3f;
     public float m_jumpChance = 0.25f;
-    public float m_jumpOnLandChance = 0.5f;
-    public float m_jumpOnLandDecay = 0.5f;
-    public float m_maxJumpDepthOffset = 0.5f;
-    public float m_jumpFrequencySeconds = 0.1f;
     public float m_baitRange = 10f;
     public float m_nibbleInterval = 2f;
     public List<BaitSetting> m_baits = new List<BaitSetting>();
@@ -170,7 +148,6 @@ public class Fish : MonoBehaviour, Hoverable, Interactable
     public bool m_isJumping;
     public bool m_escaping;
     public float m_nextEscapeTime;
-    public float m_escapeUntil;
     public float m_swimTimer;
     public float m_nextNibble;
     public float m_inWater = -10000f;
@@ -271,24 +248,16 @@ public class FishingFloat : MonoBehaviour, IProjectile
 {
     public static readonly List<FishingFloat> m_allInstances = new List<FishingFloat>();
     public float m_maxDistance = 30f;
-    public float m_moveForce = 10f;
     public float m_pullLineSpeed = 1f;
-    public float m_pullStaminaUse = 10f;
-    public float m_hookedStaminaPerSec = 1f;
     public float m_breakDistance = 4f;
-    public float m_range = 10f;
     public float m_nibbleTime;
     public float m_hookWindow = 1.5f;
     public float m_catchDistance = 2f;
     public float m_lineLength;
-    public float m_msgTime;
     public Fish m_nibbler;
-    public LineConnect m_rodLine;
-    public LineConnect m_hookLine;
     public ZNetView m_nview;
     public Rigidbody m_body;
     public EffectList m_nibbleEffect = new EffectList();
-    public EffectList m_lineBreakEffect = new EffectList();
     public static List<FishingFloat> GetAllInstances() => m_allInstances;
     public void Awake()
     {
@@ -379,9 +348,6 @@ public class WearNTear : MonoBehaviour, IDestructible
 {
     public static readonly List<WearNTear> s_allInstances = new List<WearNTear>();
     public float m_health = 100f;
-    public int m_minToolTier;
-    public bool m_noRoofWear = true;
-    public bool m_noSupportWear = true;
     public EffectList m_destroyedEffect = new EffectList();
     public EffectList m_hitEffect = new EffectList();
     public Action m_onDestroyed;
@@ -446,7 +412,6 @@ public class LineConnect : MonoBehaviour
     public string m_childObject = "";
     public bool m_hideIfNoConnection = true;
     public Vector3 m_noConnectionWorldOffset = new Vector3(0f, -1f, 0f);
-    public bool m_dynamicSlack;
     public bool m_dynamicThickness = true;
     public float m_minDistance = 6f;
     public float m_maxDistance = 30f;
@@ -490,7 +455,6 @@ public class Floating : MonoBehaviour
     public float m_waterLevelOffset;
     public float m_forceDistance = 1f;
     public float m_force = 0.5f;
-    public float m_balanceForceFraction = 0.02f;
     public float m_damping = 0.05f;
     public bool m_inWater;
     public Rigidbody m_body;
@@ -504,7 +468,6 @@ public class Floating : MonoBehaviour
         return previousAndOut != null ? previousAndOut.GetWaterSurface(p) : WorldGenerator.WaterLevel;
     }
     public void Awake() { m_body = GetComponent<Rigidbody>(); m_collider = GetComponentInChildren<Collider>(); m_nview = GetComponent<ZNetView>(); }
-    public bool HaveLiquidLevel() => true;
     public bool IsInWater() => m_inWater;
     public void FixedUpdate()
     {

@@ -28,13 +28,9 @@ public class ZNetPeer
     public ZRpc m_rpc;
     public long m_uid;
     public bool m_server;
-    public Vector3 m_refPos;
-    public bool m_publicRefPos;
     public ZDOID m_characterID = ZDOID.None;
     public string m_playerName = "";
     public ZNetPeer(ZRpc rpc, bool server) { m_rpc = rpc; m_server = server; }
-    public bool IsReady() => m_uid != 0L;
-    public Vector3 GetRefPos() => m_refPos;
 }
 // Loopback RPC channel: what is invoked reaches the handlers registered on the same channel.
 public class ZRpc
@@ -45,7 +41,6 @@ public class ZRpc
     public void Register<T, U>(string name, Action<ZRpc, T, U> f) { m_functions[name.GetStableHashCode()] = (r, a) => f(r, RoutedMethodBase.Arg<T>(a, 0), RoutedMethodBase.Arg<U>(a, 1)); }
     public void Unregister(string name) { m_functions.Remove(name.GetStableHashCode()); }
     public void Invoke(string method, params object[] parameters) { if (m_functions.TryGetValue(method.GetStableHashCode(), out var f)) f(this, RoutedMethodBase.Transport(parameters)); }
-    public bool IsConnected() => true;
 }
 public abstract class RoutedMethodBase
 {
@@ -92,7 +87,6 @@ public class ZRoutedRpc
     public long m_id;
     public bool m_server;
     public Dictionary<int, RoutedMethodBase> m_functions = new Dictionary<int, RoutedMethodBase>();
-    public Action<long> m_onNewPeer;
     public ZRoutedRpc(bool server) { instance = this; m_server = server; m_id = ZDOMan.GetSessionID(); }
     public void SetUID(long uid) { m_id = uid; }
     public long GetServerPeerID() => m_id;
@@ -145,7 +139,6 @@ public class ZNet : MonoBehaviour
     public List<PlayerInfo> m_players = new List<PlayerInfo>();
     public ZDOMan m_zdoMan;
     public ZRoutedRpc m_routedRpc;
-    public bool m_haveStoped;
     public void Awake()
     {
         instance = this;
@@ -182,25 +175,16 @@ public class ZNet : MonoBehaviour
     }
     public bool IsServer() => m_isServer;
     public bool IsDedicated() => false;
-    public static bool IsSinglePlayer => true;
-    public long GetUID() => ZDOMan.GetSessionID();
     public DateTime GetTime() => new DateTime((long)(m_netTime * TimeSpan.TicksPerSecond));
     public double GetTimeSeconds() => m_netTime;
     public float GetWrappedDayTimeSeconds() { long day = EnvMan.instance != null ? EnvMan.instance.m_dayLengthSec : 1200L; return (float)(m_netTime % day); }
     public void SetNetTime(double time) { m_netTime = time; }
     public long GetWorldUID() => m_world != null ? m_world.m_uid : 0L;
-    public string GetWorldName() => m_world != null ? m_world.m_name : null;
     public List<ZNetPeer> GetPeers() => m_peers;
-    public List<ZNetPeer> GetConnectedPeers() => new List<ZNetPeer>(m_peers);
     public ZNetPeer GetPeer(long uid) { foreach (ZNetPeer p in m_peers) if (p.m_uid == uid) return p; return null; }
-    public ZNetPeer GetServerPeer() => null;
-    public int GetNrOfPlayers() => m_players.Count;
     public List<PlayerInfo> GetPlayerList() => m_players;
     public void SetCharacterID(ZDOID id) { m_characterID = id; UpdatePlayerList(); }
-    public ZDOID LocalPlayerCharacterID => CharacterID();
     public void SetReferencePosition(Vector3 pos) { m_referencePosition = pos; }
-    public void SetPublicReferencePosition(bool pub) { m_publicReferencePosition = pub; }
-    public bool IsReferencePositionPublic() => m_publicReferencePosition;
     public Vector3 GetReferencePosition()
     {
         // The local player's position as last synced to its ZDO, so the area never moves ahead of the player's own object.
@@ -295,9 +279,6 @@ public class ZNetView : MonoBehaviour
     public bool HasOwner() => IsValid() && m_zdo.HasOwner();
     public void ClaimOwnership() { if (IsValid() && !IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID()); }
     public void ResetZDO() { m_zdo = null; }
-    public void SetPersistent(bool persistent) { m_persistent = persistent; if (m_zdo != null) m_zdo.Persistent = persistent; }
-    public void SetLocalScale(Vector3 scale) { transform.localScale = scale; if (m_zdo != null && m_syncInitialScale && IsOwner()) m_zdo.Set(ZDOVars.s_scaleHash, scale); }
-    public void LoadFields() { }
     public void Destroy() { if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject); else UnityEngine.Object.Destroy(gameObject); }
     public void Register(string name, Action<long> f) { m_functions[name.GetStableHashCode()] = new RoutedMethod(f); }
     public void Register<T>(string name, Action<long, T> f) { m_functions[name.GetStableHashCode()] = RoutedMethod.Of(f); }
@@ -335,10 +316,7 @@ public class ZNetScene : MonoBehaviour
     public void AddPrefab(GameObject prefab) { if (prefab == null) return; if (!m_prefabs.Contains(prefab)) m_prefabs.Add(prefab); m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab; }
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject go) ? go : null;
-    public int GetPrefabHash(GameObject go) => Utils.GetPrefabName(go).GetStableHashCode();
-    public List<string> GetPrefabNames() { var list = new List<string>(); foreach (GameObject go in m_namedPrefabs.Values) if (go != null) list.Add(go.name); return list; }
     public void AddInstance(ZDO zdo, ZNetView nview) { zdo.Created = true; m_instances[zdo] = nview; }
-    public bool HaveInstance(ZDO zdo) => m_instances.TryGetValue(zdo, out ZNetView v) && v != null;
     public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView v) && v != null ? v : null;
     public GameObject FindInstance(ZDOID id) { ZNetView v = FindInstance(ZDOMan.instance?.GetZDO(id)); return v != null ? v.gameObject : null; }
     public void Destroy(GameObject go)
@@ -369,7 +347,6 @@ public class ZNetScene : MonoBehaviour
         int area = ZNet.instance != null ? ZNet.instance.GetSyncedSimulationDistance().m_activeArea : 2;
         return InActiveArea(ZoneSystem.GetZone(point), ZoneSystem.GetZone(ReferencePosition()), area);
     }
-    public bool OutsideActiveArea(Vector3 point) => !PointInsideActiveArea(point);
     public static bool InActiveArea(Vector2i zone, Vector3 refPoint) => InActiveArea(zone, ZoneSystem.GetZone(refPoint), ZoneSystem.instance != null ? ZoneSystem.instance.m_activeArea : 2);
     public static bool InActiveArea(Vector2i zone, Vector2i refCenterZone, int area) => Math.Abs(zone.x - refCenterZone.x) <= area && Math.Abs(zone.y - refCenterZone.y) <= area;
     public static Vector3 ReferencePosition() => ZNet.instance != null ? ZNet.instance.GetReferencePosition() : Vector3.zero;
@@ -427,7 +404,6 @@ public class ZNetScene : MonoBehaviour
             m_instances.Remove(zdo); zdo.Created = false; view.ResetZDO(); UnityEngine.Object.Destroy(view.gameObject);
         }
     }
-    public void Shutdown() { foreach (ZNetView v in m_instances.Values) if (v != null) { v.ResetZDO(); UnityEngine.Object.Destroy(v.gameObject); } m_instances.Clear(); }
 }
 public class ZSyncTransform : MonoBehaviour
 {
@@ -435,7 +411,6 @@ public class ZSyncTransform : MonoBehaviour
     public bool m_syncRotation = true;
     public bool m_syncScale;
     public bool m_syncBodyVelocity;
-    public bool m_characterParentSync;
     public bool m_useGravity = true;
     public bool m_isKinematicBody;
     public ZNetView m_nview;

@@ -15,12 +15,6 @@ public class Game : MonoBehaviour
     public static float m_playerDamageRate = 1f;
     public static float m_enemyDamageRate = 1f;
     public static float m_staminaRate = 1f;
-    public static float m_moveStaminaRate = 1f;
-    public static float m_staminaRegenRate = 1f;
-    public static float m_skillGainRate = 1f;
-    public static float m_skillReductionRate = 1f;
-    public static float m_resourceRate = 1f;
-    public static float m_eventRate = 1f;
     public static int m_worldLevel;
     // Character file the game opens (the main menu's choice in the real game).
     public static string m_profileFilename = "player";
@@ -29,7 +23,6 @@ public class Game : MonoBehaviour
     public PlayerProfile m_playerProfile;
     public string m_StartLocation = "StartTemple";
     public bool m_firstSpawn = true;
-    public bool m_shuttingDown;
     public bool m_paused;
     public float m_saveTimer;
     public float m_saveInterval = 1800f;
@@ -57,9 +50,7 @@ public class Game : MonoBehaviour
     }
     public void OnDestroy() { if (instance == this) instance = null; }
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
-    public static bool IsPaused() => instance != null && instance.m_paused;
     public static void Pause() { if (instance != null) instance.m_paused = true; }
-    public static void Unpause() { if (instance != null) instance.m_paused = false; }
     // The player's data (custom data) and, when asked, the logout point go into the profile, which is written to its file.
     public void SavePlayerProfile(bool setLogoutPoint, bool isLogout = false)
     {
@@ -86,15 +77,12 @@ public class Game : MonoBehaviour
         return player;
     }
     public float GetDifficultyDamageScaleEnemy(Vector3 pos) => m_enemyDamageRate;
-    public float GetDifficultyDamageScalePlayer(Vector3 pos) => m_playerDamageRate;
-    public int GetPlayerDifficulty(Vector3 pos) => 1;
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void RPC_RegisterKill(long sender, string enemyName, int bossNumber)
     {
         m_kills.TryGetValue(enemyName ?? "", out int n); m_kills[enemyName ?? ""] = n + 1;
         if (bossNumber > 0) m_bossKills.Add(bossNumber);
     }
-    public void Logout() { m_shuttingDown = true; SavePlayerProfile(true, true); ZNet.instance?.Save(true); }
 }
 public class PlayerProfile
 {
@@ -122,23 +110,14 @@ public class PlayerProfile
     public string GetName() => m_playerName;
     public void SetName(string name) { m_playerName = name; }
     public long GetPlayerID() => m_playerID;
-    public string GetFilename() => m_filename;
     public string GetPath() => Path.Combine(Utils.GetSaveDataPath(m_fileSource), "characters", m_filename + ".fch");
     WorldPlayerData GetWorldData(long worldUID) { if (!m_worldData.TryGetValue(worldUID, out var d)) m_worldData[worldUID] = d = new WorldPlayerData(); return d; }
     WorldPlayerData Current => GetWorldData(ZNet.instance != null ? ZNet.instance.GetWorldUID() : 0L);
     public bool HaveCustomSpawnPoint() => Current.m_haveCustomSpawnPoint;
     public Vector3 GetCustomSpawnPoint() => Current.m_spawnPoint;
     public void SetCustomSpawnPoint(Vector3 point) { Current.m_haveCustomSpawnPoint = true; Current.m_spawnPoint = point; }
-    public void ClearCustomSpawnPoint() { Current.m_haveCustomSpawnPoint = false; }
-    public bool HaveLogoutPoint() => Current.m_haveLogoutPoint;
-    public Vector3 GetLogoutPoint() => Current.m_logoutPoint;
     public void SetLogoutPoint(Vector3 point) { Current.m_haveLogoutPoint = true; Current.m_logoutPoint = point; }
-    public void ClearLoguoutPoint() { Current.m_haveLogoutPoint = false; }
-    public bool HaveDeathPoint() => Current.m_haveDeathPoint;
-    public Vector3 GetDeathPoint() => Current.m_deathPoint;
-    public void SetDeathPoint(Vector3 point) { Current.m_haveDeathPoint = true; Current.m_deathPoint = point; }
     public void IncrementStat(PlayerStatType stat, float amount = 1f, bool onlyIfTracked = false) { m_playerStats.TryGetValue(stat, out float v); m_playerStats[stat] = v + amount; }
-    public float GetStat(PlayerStatType stat) => m_playerStats.TryGetValue(stat, out float v) ? v : 0f;
     public void IncrementStatItemPickup(string itemName, int amount, bool cheated) { if (cheated) return; m_itemPickupStats.TryGetValue(itemName, out float v); m_itemPickupStats[itemName] = v + amount; }
     public void SavePlayerData(Player player) { m_customData = new Dictionary<string, string>(player.m_customData); }
     public void LoadPlayerData(Player player) { player.m_customData.Clear(); foreach (var kv in m_customData) player.m_customData[kv.Key] = kv.Value; }

@@ -16,7 +16,6 @@ public class ZPackage
     public void Load(byte[] data) { Clear(); if (data != null) m_writer.Write(data); m_stream.Position = 0; }
     public void Clear() { m_writer.Flush(); m_stream.SetLength(0); m_stream.Position = 0; }
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
-    public string GetBase64() => Convert.ToBase64String(GetArray());
     public void SetPos(int pos) { m_stream.Position = pos; }
     public int GetPos() => (int)m_stream.Position;
     public int Size() { m_writer.Flush(); return (int)m_stream.Length; }
@@ -40,25 +39,19 @@ public class ZPackage
     public void Write(Vector2i v2) { m_writer.Write(v2.x); m_writer.Write(v2.y); }
     public void Write(Quaternion q) { m_writer.Write(q.x); m_writer.Write(q.y); m_writer.Write(q.z); m_writer.Write(q.w); }
     public void Write(List<string> list) { m_writer.Write(list.Count); foreach (string s in list) Write(s); }
-    public void WriteNumItems(int num) { m_writer.Write(num); }
     public ZDOID ReadZDOID() { long user = m_reader.ReadInt64(); uint id = m_reader.ReadUInt32(); return new ZDOID(user, id); }
     public bool ReadBool() => m_reader.ReadBoolean();
     public char ReadChar() => m_reader.ReadChar();
     public byte ReadByte() => m_reader.ReadByte();
     public sbyte ReadSByte() => m_reader.ReadSByte();
-    public short ReadShort() => m_reader.ReadInt16();
     public short ReadInt16() => m_reader.ReadInt16();
-    public ushort ReadUShort() => m_reader.ReadUInt16();
     public int ReadInt() => m_reader.ReadInt32();
     public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
-    public ulong ReadULong() => m_reader.ReadUInt64();
     public float ReadSingle() => m_reader.ReadSingle();
     public double ReadDouble() => m_reader.ReadDouble();
     public string ReadString() => m_reader.ReadString();
-    public int ReadNumItems() => m_reader.ReadInt32();
     public Vector3 ReadVector3() { float x = m_reader.ReadSingle(), y = m_reader.ReadSingle(), z = m_reader.ReadSingle(); return new Vector3(x, y, z); }
-    public Vector2i ReadVector2i() { int x = m_reader.ReadInt32(), y = m_reader.ReadInt32(); return new Vector2i(x, y); }
     public Quaternion ReadQuaternion() { float x = m_reader.ReadSingle(), y = m_reader.ReadSingle(), z = m_reader.ReadSingle(), w = m_reader.ReadSingle(); return new Quaternion(x, y, z, w); }
     public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
     public void ReadPackage(ref ZPackage pkg) { pkg.Load(ReadByteArray()); }

@@ -14,8 +14,6 @@ public class Localization
     public string m_language = "English";
     static readonly Regex s_token = new Regex(@"\$(\w+)");
     public string GetSelectedLanguage() => m_language;
-    public void SetLanguage(string language) { m_language = language; }
-    public List<string> GetLanguages() => new List<string> { "English" };
     public void AddWord(string key, string value) { if (!string.IsNullOrEmpty(key)) m_translations[key.TrimStart('$')] = value; }
     public bool TryTranslate(string word, out string translated)
     {
@@ -54,17 +52,13 @@ public class ZInput
         { "Jump", "Space" }, { "Crouch", "Left Ctrl" }, { "Run", "Left Shift" }, { "Inventory", "Tab" }, { "Map", "M" }, { "Hide", "R" }, { "Sit", "X" }, { "AutoRun", "Q" }, { "Remove", "Mouse 3" }, { "Forward", "W" }, { "Backward", "S" }, { "Left", "A" }, { "Right", "D" }
     };
     static readonly HashSet<string> s_held = new HashSet<string>();
-    static readonly Dictionary<string, int> s_downFrame = new Dictionary<string, int>(), s_upFrame = new Dictionary<string, int>();
+    static readonly Dictionary<string, int> s_downFrame = new Dictionary<string, int>();
     public static void PressButton(string name) { if (s_held.Add(name)) s_downFrame[name] = Time.frameCount + 1; }
-    public static void ReleaseButton(string name) { if (s_held.Remove(name)) s_upFrame[name] = Time.frameCount + 1; }
-    public static void ReleaseAll() { foreach (string b in new List<string>(s_held)) ReleaseButton(b); }
+    public static void ReleaseButton(string name) => s_held.Remove(name);
     public static bool GetButton(string name) => s_held.Contains(name);
     public static bool GetButtonDown(string name) => s_downFrame.TryGetValue(name, out int f) && f == Time.frameCount;
-    public static bool GetButtonUp(string name) => s_upFrame.TryGetValue(name, out int f) && f == Time.frameCount;
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
-    public static bool IsGamepadActive() => false;
-    public static bool IsMouseActive() => true;
     public string GetBoundKeyString(string name, bool emptyStringOnMissing = false) => s_bindings.TryGetValue(name, out string k) ? k : emptyStringOnMissing ? "" : name;
 }
 public class Minimap : MonoBehaviour
@@ -80,10 +74,6 @@ public class Minimap : MonoBehaviour
         public long m_ownerID;
         public Splatform.PlatformUserID m_author;
         public bool m_checked;
-        public bool m_doubleSize;
-        public bool m_animate;
-        public float m_worldSize;
-        public RectTransform m_uiElement;
         public PinNameData m_NamePinData;
     }
     public class PinNameData
@@ -134,7 +124,6 @@ public class Minimap : MonoBehaviour
         foreach (PinData p in m_pins) { float d = Utils.DistanceXZ(pos, p.m_pos); if (d < radius && d < bestDist) { best = p; bestDist = d; } }
         return best;
     }
-    public bool HaveSimilarPin(Vector3 pos, PinType type, string name, bool save) { foreach (PinData p in m_pins) if (p.m_name == name && p.m_type == type && p.m_save == save && Utils.DistanceXZ(pos, p.m_pos) < 1f) return true; return false; }
     // Each named pin gets a label object whose text is set through PinNameData.SetTextAndGameObject.
     public void UpdatePins()
     {
@@ -169,9 +158,7 @@ public class Hud : MonoBehaviour
     }
     public void OnDestroy() { if (instance == this) instance = null; }
     public bool IsVisible() => m_rootObject != null && m_rootObject.activeSelf;
-    public void SetVisible(bool visible) { if (m_rootObject != null) m_rootObject.SetActive(visible); }
     public static bool IsUserHidden() => instance != null && instance.m_userHidden;
-    public static void SetUserHidden(bool hidden) { if (instance != null) instance.m_userHidden = hidden; }
 }
 public class MessageHud : MonoBehaviour
 {
@@ -187,8 +174,6 @@ public class MessageHud : MonoBehaviour
         text = Localization.instance.Localize(text);
         Print("[message] " + text + (amount > 1 ? " x" + amount : ""));
     }
-    public void QueueUnlockMsg(Sprite icon, string topic, string description) { Print("[unlock] " + Localization.instance.Localize(topic) + ": " + Localization.instance.Localize(description)); }
-    public void ShowBiomeFoundMsg(string text, bool playStinger) { Print("[biome] " + Localization.instance.Localize(text)); }
 }
 public class Menu : MonoBehaviour
 {
@@ -208,9 +193,6 @@ public class ConsoleEventArgs
     public ConsoleEventArgs(string line, Terminal context) { FullLine = line; Context = context; Args = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries); }
     public int Length => Args.Length;
     public string this[int i] => Args[i];
-    public int TryParameterInt(int parameterIndex, int defaultValue = 1) => Args.Length > parameterIndex && int.TryParse(Args[parameterIndex], out int v) ? v : defaultValue;
-    public float TryParameterFloat(int parameterIndex, float defaultValue = 1f) => Args.Length > parameterIndex && float.TryParse(Args[parameterIndex], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float v) ? v : defaultValue;
-    public bool HasArgumentAnywhere(string value, int firstIndexToCheck = 0, bool toLower = true) { for (int i = firstIndexToCheck; i < Args.Length; i++) if ((toLower ? Args[i].ToLowerInvariant() : Args[i]) == value) return true; return false; }
 }
 public class Terminal : MonoBehaviour
 {
@@ -257,7 +239,6 @@ public class Terminal : MonoBehaviour
         if (result is string error) context.AddString(error);
         return true;
     }
-    public void TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false) { TryRun(text); }
 }
 public class Console : Terminal
 {
@@ -274,7 +255,6 @@ public class Chat : Terminal
     public void Awake() { instance = this; }
     public void OnDestroy() { if (instance == this) instance = null; }
     public bool HasFocus() => m_focused;
-    public bool IsChatDialogWindowVisible() => m_focused;
 }
 public class TextViewer : MonoBehaviour
 {
@@ -330,7 +310,6 @@ public class MusicMan : MonoBehaviour
     public AudioMixerGroup m_musicMixer;
     public AudioSource m_musicSource;
     public float m_musicVolume = 1f;
-    public string m_currentMusic = "";
     public void Awake()
     {
         instance = this;
@@ -358,7 +337,7 @@ public class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;
     public Camera m_camera;
-    public float m_distance = 4f, m_minDistance = 1f, m_maxDistance = 6f, m_fov = 65f, m_height = 1.8f;
+    public float m_distance = 4f, m_minDistance = 1f, m_maxDistance = 6f, m_height = 1.8f;
     public void Awake()
     {
         instance = this;

@@ -46,10 +46,8 @@ public static class Utils
     public static void SetSaveDataPath(string path) => s_saveDataPath = path;
     public static float DistanceXZ(Vector3 v0, Vector3 v1) { float dx = v1.x - v0.x, dz = v1.z - v0.z; return Mathf.Sqrt(dx * dx + dz * dz); }
     public static float Length(float x, float y) => Mathf.Sqrt(x * x + y * y);
-    public static float LengthXZ(Vector3 v) => Mathf.Sqrt(v.x * v.x + v.z * v.z);
     public static float LerpStep(float l, float h, float v) => Mathf.Clamp01((v - l) / (h - l));
     public static float SmoothStep(float p_Min, float p_Max, float p_X) { float t = Mathf.Clamp01((p_X - p_Min) / (p_Max - p_Min)); return t * t * (3f - 2f * t); }
-    public static Vector3 DirectionXZ(Vector3 dir) { dir.y = 0f; return dir.normalized; }
     public static Camera GetMainCamera() => Camera.main;
     public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject.name);
     public static string GetPrefabName(string name) { int i = name.IndexOfAny(new[] { '(', ' ' }); return i >= 0 ? name.Substring(0, i) : name; }

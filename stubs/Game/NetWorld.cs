@@ -26,7 +26,6 @@ public class WorldGenerator
     public World m_world;
     public WorldGenerator(World world) { m_world = world; }
     public static void Initialize(World world) { instance = new WorldGenerator(world); }
-    public static void Deitialize() { instance = null; }
     internal static float WaterLevel => ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel : 30f;
     public float GetHeight(float wx, float wy)
     {
@@ -39,7 +38,6 @@ public class WorldGenerator
         return water - s_oceanDepth * Utils.SmoothStep(s_landRadius, s_landRadius + Mathf.Max(s_shelfWidth, 0.001f), d);
     }
     public float GetHeight(Vector3 point) => GetHeight(point.x, point.z);
-    public float GetBiomeHeight(Heightmap.Biome biome, float wx, float wy) => GetHeight(wx, wy);
     public Heightmap.Biome GetBiome(float wx, float wy)
     {
         if (s_biomeRule != null) return s_biomeRule(wx, wy);
@@ -48,8 +46,6 @@ public class WorldGenerator
     }
     public Heightmap.Biome GetBiome(Vector3 point) => GetBiome(point.x, point.z);
     public static bool IsDeepnorth(float x, float y) => y > s_deepNorthZ;
-    public static bool IsAshlands(float x, float y) => y < -s_deepNorthZ;
-    public static float WorldAngle(float wx, float wy) => Mathf.Atan2(wx, wy);
 }
 public class Heightmap : MonoBehaviour
 {
@@ -59,20 +55,15 @@ public class Heightmap : MonoBehaviour
     public float m_scale = 1f;
     public void OnEnable() { s_heightmaps.Add(this); }
     public void OnDisable() { s_heightmaps.Remove(this); }
-    public bool IsPointInside(Vector3 point, float radius = 0f) { float h = m_width * m_scale * 0.5f; Vector3 p = transform.position; return point.x + radius >= p.x - h && point.x - radius <= p.x + h && point.z + radius >= p.z - h && point.z - radius <= p.z + h; }
-    public static Heightmap FindHeightmap(Vector3 point) { foreach (Heightmap h in s_heightmaps) if (h != null && h.IsPointInside(point)) return h; return null; }
     public static bool GetHeight(Vector3 worldPos, out float height) { height = WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(worldPos) : 0f; return WorldGenerator.instance != null; }
-    public bool GetWorldHeight(Vector3 worldPos, out float height) => GetHeight(worldPos, out height);
     public float GetHeight(float x, float z) => WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(x, z) : 0f;
     public Biome GetBiome(Vector3 point) => WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(point) : Biome.None;
-    public static Biome FindBiome(Vector3 point) => WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(point) : Biome.None;
 }
 public class ZoneSystem : MonoBehaviour
 {
-    public class ZoneLocation { public string m_prefabName; public bool m_iconAlways; public bool m_iconPlaced; }
+    public class ZoneLocation { public string m_prefabName; public bool m_iconAlways; }
     public struct LocationInstance { public ZoneLocation m_location; public Vector3 m_position; public bool m_placed; }
     public const float c_ZoneSize = 64f;
-    public const int ZoneSize = 64;
     public static ZoneSystem instance;
     public float m_waterLevel = 30f;
     public int m_activeArea = 2;
@@ -99,7 +90,6 @@ public class ZoneSystem : MonoBehaviour
     public static Vector3 GetZonePos(Vector2i id) => new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
     public bool IsZoneLoaded(Vector3 point) => IsZoneLoaded(GetZone(point));
     public bool IsZoneLoaded(Vector2i zoneID) => m_zones.ContainsKey(zoneID);
-    public bool IsActiveAreaLoaded() { Vector2i c = GetZone(ZNetScene.ReferencePosition()); for (int y = -m_activeArea; y <= m_activeArea; y++) for (int x = -m_activeArea; x <= m_activeArea; x++) if (!IsZoneLoaded(new Vector2i(c.x + x, c.y + y))) return false; return true; }
     // Zones around the reference position are loaded (each with its sea water, heightmap and spawn system) and far ones unloaded.
     public void Update()
     {
@@ -143,8 +133,6 @@ public class ZoneSystem : MonoBehaviour
     }
     public float GetGroundHeight(Vector3 p) => WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p) : 0f;
     public bool GetGroundHeight(Vector3 p, out float height) { height = GetGroundHeight(p); return WorldGenerator.instance != null; }
-    public float GetSolidHeight(Vector3 p) => GetGroundHeight(p);
-    public bool GetSolidHeight(Vector3 p, out float height, int sourceLayer = 0, bool ignoreBiome = false) => GetGroundHeight(p, out height);
     public bool FindFloor(Vector3 p, out float height) { height = GetGroundHeight(p); return WorldGenerator.instance != null && height <= p.y + 1f; }
     public bool GetLocationIcon(string name, out Vector3 pos)
     {
@@ -162,7 +150,6 @@ public class ZoneSystem : MonoBehaviour
     public bool GetGlobalKey(GlobalKeys key, out string value) => GetGlobalKey(key.ToString(), out value);
     public void RemoveGlobalKey(string name) { SplitKey(name, out string key, out _); m_globalKeys.Remove(key); m_globalKeysValues.Remove(key); }
     public void RemoveGlobalKey(GlobalKeys key) => RemoveGlobalKey(key.ToString());
-    public void ResetGlobalKeys() { m_globalKeys.Clear(); m_globalKeysValues.Clear(); }
     public List<string> GetGlobalKeys() { var list = new List<string>(); foreach (string k in m_globalKeys) list.Add(m_globalKeysValues.TryGetValue(k, out string v) && v.Length > 0 ? k + " " + v : k); return list; }
 }
 public class WaterVolume : MonoBehaviour
@@ -180,7 +167,6 @@ public class WaterVolume : MonoBehaviour
     public void OnDisable() { s_instances.Remove(this); }
     // Calm sea: the surface is flat at the volume's height plus its offset.
     public float GetWaterSurface(Vector3 point, float waveFactor = 1f) => transform.position.y + m_surfaceOffset;
-    public float GetDepth(Vector3 point) => GetWaterSurface(point) - (WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(point) : 0f);
     public bool Contains(Vector3 point)
     {
         var box = (m_collider != null ? m_collider : GetComponent<Collider>()) as BoxCollider;
@@ -189,12 +175,6 @@ public class WaterVolume : MonoBehaviour
         return Mathf.Abs(local.x) <= half.x && Mathf.Abs(local.y) <= half.y && Mathf.Abs(local.z) <= half.z;
     }
     public static WaterVolume Find(Vector3 point) { foreach (WaterVolume v in s_instances) if (v != null && v.isActiveAndEnabled && v.Contains(point)) return v; return null; }
-    // The water level at a point (keeping the volume found in volume), or -10000 where there is no water.
-    public static float FindWaterLevel(Vector3 point, ref WaterVolume volume)
-    {
-        if (volume == null || !volume.isActiveAndEnabled || !volume.Contains(point)) volume = Find(point);
-        return volume != null ? volume.GetWaterSurface(point) : -10000f;
-    }
 }
 public class SpawnSystem : MonoBehaviour
 {
@@ -211,23 +191,15 @@ public class EnvSetup
 {
     public string m_name = "";
     public bool m_default;
-    public bool m_isWet, m_isFreezing, m_isFreezingAtNight, m_isCold, m_isColdAtNight = true, m_alwaysDark;
+    public bool m_isWet, m_isCold, m_isColdAtNight = true, m_alwaysDark;
     public Color m_ambColorNight, m_ambColorDay;
     public Color m_fogColorNight, m_fogColorMorning, m_fogColorDay, m_fogColorEvening;
     public Color m_fogColorSunNight, m_fogColorSunMorning, m_fogColorSunDay, m_fogColorSunEvening;
     public float m_fogDensityNight = 0.01f, m_fogDensityMorning = 0.01f, m_fogDensityDay = 0.01f, m_fogDensityEvening = 0.01f;
-    public Color m_sunColorNight, m_sunColorMorning, m_sunColorDay, m_sunColorEvening;
+    public Color m_sunColorNight, m_sunColorDay;
     public float m_lightIntensityDay = 1.2f, m_lightIntensityNight;
-    public float m_sunAngle = 60f;
     public float m_windMin, m_windMax = 1f;
-    public GameObject m_envObject;
     public GameObject[] m_psystems = new GameObject[0];
-    public bool m_psystemsOutsideOnly;
-    public float m_rainCloudAlpha;
-    public AudioClip m_ambientLoop;
-    public float m_ambientVol = 0.3f;
-    public string m_ambientList = "";
-    public string m_musicMorning = "", m_musicEvening = "", m_musicDay = "", m_musicNight = "";
     public EnvSetup Clone() => (EnvSetup)MemberwiseClone();
 }
 public class EnvMan : MonoBehaviour
@@ -241,8 +213,6 @@ public class EnvMan : MonoBehaviour
     public float m_debugTime = 0.5f;
     public EnvSetup m_currentEnv;
     public float m_smoothDayFraction;
-    public Vector3 m_windDir = Vector3.forward;
-    public float m_windIntensity = 0.5f;
     public void Awake()
     {
         instance = this;
@@ -294,24 +264,12 @@ public class EnvMan : MonoBehaviour
     public void AppendEnvironment(EnvSetup env) { m_environments.Add(env); }
     public void SetForceEnvironment(string env) { m_forceEnv = env ?? ""; }
     public EnvSetup GetCurrentEnvironment() => m_currentEnv;
-    public string GetCurrentEnvironmentName() => m_currentEnv?.m_name ?? "";
-    public bool IsEnvironment(string name) => m_currentEnv != null && m_currentEnv.m_name == name;
     public float GetDayFraction()
     {
         if (m_debugTimeOfDay) return m_debugTime;
         double t = ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : 0.0;
         return (float)(t % m_dayLengthSec / m_dayLengthSec);
     }
-    public int GetDay(double time) => (int)(time / m_dayLengthSec);
-    public int GetCurrentDay() => GetDay(ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : 0.0);
-    public static bool IsDay() => instance != null && !IsNight();
     public static bool IsNight() { if (instance == null) return false; float f = instance.GetDayFraction(); return f < 0.25f || f > 0.75f; }
-    public static bool IsDaylight() => instance != null && !IsNight() && (instance.m_currentEnv == null || !instance.m_currentEnv.m_alwaysDark);
-    public static bool IsAfternoon() { if (instance == null) return false; float f = instance.GetDayFraction(); return f > 0.5f && f < 0.75f; }
-    public bool IsFreezing() => m_currentEnv != null && (m_currentEnv.m_isFreezing || (m_currentEnv.m_isFreezingAtNight && IsNight()));
-    public bool IsCold() => m_currentEnv != null && (m_currentEnv.m_isCold || (m_currentEnv.m_isColdAtNight && IsNight()));
-    public bool IsWet() => m_currentEnv != null && m_currentEnv.m_isWet;
-    public Vector3 GetWindDir() => m_windDir;
-    public float GetWindIntensity() => m_windIntensity;
 }
 public class TerrainOp : MonoBehaviour { }

@@ -47,10 +47,6 @@ public static class ZDOExtraData
     {
         s_floats.Remove(id); s_vec3.Remove(id); s_quats.Remove(id); s_ints.Remove(id); s_longs.Remove(id); s_strings.Remove(id); s_byteArrays.Remove(id); s_connections.Remove(id);
     }
-    public static void ReleaseAll()
-    {
-        s_floats.Clear(); s_vec3.Clear(); s_quats.Clear(); s_ints.Clear(); s_longs.Clear(); s_strings.Clear(); s_byteArrays.Clear(); s_connections.Clear();
-    }
 }
 public class ZDO
 {
@@ -74,11 +70,9 @@ public class ZDO
     public long GetOwner() => m_owner;
     public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner != 0L && m_owner == ZDOMan.GetSessionID();
-    public bool IsOwnerOrServer() => IsOwner() || (ZNet.instance != null && ZNet.instance.IsServer());
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void SetOwner(long uid) { if (m_owner == uid) return; m_owner = uid; IncreaseOwnerRevision(); }
     public void SetOwnerInternal(long uid) { m_owner = uid; }
-    public void SetLocal() { SetOwner(ZDOMan.GetSessionID()); }
     // Prefab, transform
     public int GetPrefab() => m_prefab;
     public void SetPrefab(int prefab) { if (m_prefab == prefab) return; m_prefab = prefab; IncreaseDataRevision(); }
@@ -130,16 +124,9 @@ public class ZDO
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => ZDOExtraData.TryGet(ZDOExtraData.s_byteArrays, m_uid, hash, out byte[] v) ? v : defaultValue;
     public ZDOID GetZDOID(string name) => GetZDOID(GetHashZDOID(name));
     public ZDOID GetZDOID(KeyValuePair<int, int> hashPair) { long user = GetLong(hashPair.Key, 0L); uint id = (uint)GetLong(hashPair.Value, 0L); return user == 0L || id == 0u ? ZDOID.None : new ZDOID(user, id); }
-    public bool RemoveInt(int hash) => Removed(ZDOExtraData.s_ints, hash);
-    public bool RemoveFloat(int hash) => Removed(ZDOExtraData.s_floats, hash);
-    public bool RemoveLong(int hash) => Removed(ZDOExtraData.s_longs, hash);
-    public bool RemoveVec3(int hash) => Removed(ZDOExtraData.s_vec3, hash);
-    bool Removed<T>(Dictionary<ZDOID, Dictionary<int, T>> table, int hash) { bool r = table.TryGetValue(m_uid, out var v) && v.Remove(hash); if (r) IncreaseDataRevision(); return r; }
     // Connections
-    public void SetConnection(ZDOExtraData.ConnectionType type, ZDOID target) { if (target.IsNone()) ZDOExtraData.s_connections.Remove(m_uid); else ZDOExtraData.s_connections[m_uid] = new ZDOExtraData.ZDOConnection(type, target); IncreaseDataRevision(); }
     public ZDOExtraData.ZDOConnection GetConnection() => ZDOExtraData.s_connections.TryGetValue(m_uid, out var c) ? c : null;
     public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) { var c = GetConnection(); return c != null && (c.m_type & ~ZDOExtraData.ConnectionType.Target) == (type & ~ZDOExtraData.ConnectionType.Target) ? c.m_target : ZDOID.None; }
-    public ZDOExtraData.ConnectionType GetConnectionType() => GetConnection()?.m_type ?? ZDOExtraData.ConnectionType.None;
     // Serialization: flags, prefab, rotation, then every value table and the connection.
     public void Serialize(ZPackage pkg)
     {
@@ -199,9 +186,7 @@ public static class ZDOVars
     public static readonly int s_playerID = "playerID".GetStableHashCode();
     public static readonly int s_playerName = "playerName".GetStableHashCode();
     public static readonly int s_creator = "creator".GetStableHashCode();
-    public static readonly int s_creatorName = "creatorName".GetStableHashCode();
     public static readonly int s_relPosHash = "relPos".GetStableHashCode();
-    public static readonly int s_relRotHash = "relRot".GetStableHashCode();
     public static readonly int s_rightItem = "RightItem".GetStableHashCode();
     public static readonly int s_leftItem = "LeftItem".GetStableHashCode();
     public static readonly int s_chestItem = "ChestItem".GetStableHashCode();
@@ -211,63 +196,12 @@ public static class ZDOVars
     public static readonly int s_utilityItem = "UtilityItem".GetStableHashCode();
     public static readonly int s_rodOwner = "rodOwner".GetStableHashCode();
     public static readonly int s_scaleHash = "scale".GetStableHashCode();
-    public static readonly int s_scaleScalarHash = "scaleScalar".GetStableHashCode();
     public static readonly int s_items = "items".GetStableHashCode();
-    public static readonly int s_addedDefaultItems = "addedDefaultItems".GetStableHashCode();
-    public static readonly int s_stack = "stack".GetStableHashCode();
-    public static readonly int s_quality = "quality".GetStableHashCode();
-    public static readonly int s_variant = "variant".GetStableHashCode();
-    public static readonly int s_durability = "durability".GetStableHashCode();
-    public static readonly int s_crafterID = "crafterID".GetStableHashCode();
-    public static readonly int s_crafterName = "crafterName".GetStableHashCode();
-    public static readonly int s_worldLevel = "worldLevel".GetStableHashCode();
-    public static readonly int s_pickedUp = "pickedUp".GetStableHashCode();
-    public static readonly int s_dataCount = "dataCount".GetStableHashCode();
-    public static readonly int s_spawnTime = "spawntime".GetStableHashCode();
     public static readonly int s_tamed = "tamed".GetStableHashCode();
-    public static readonly int s_noise = "noise".GetStableHashCode();
     public static readonly int s_dead = "dead".GetStableHashCode();
     public static readonly int s_stamina = "stamina".GetStableHashCode();
-    public static readonly int s_eitr = "eitr".GetStableHashCode();
-    public static readonly int s_stealth = "Stealth".GetStableHashCode();
-    public static readonly int s_inUse = "InUse".GetStableHashCode();
-    public static readonly int s_user = "user".GetStableHashCode();
-    public static readonly int s_owner = "owner".GetStableHashCode();
-    public static readonly int s_text = "text".GetStableHashCode();
-    public static readonly int s_state = "state".GetStableHashCode();
-    public static readonly int s_support = "support".GetStableHashCode();
-    public static readonly int s_forward = "forward".GetStableHashCode();
-    public static readonly int s_rudder = "rudder".GetStableHashCode();
     public static readonly int s_velHash = "vel".GetStableHashCode();
-    public static readonly int s_bodyVelHash = "body_vel".GetStableHashCode();
     public static readonly int s_bodyAVelHash = "body_avel".GetStableHashCode();
-    public static readonly int s_attachJointHash = "attachJoint".GetStableHashCode();
-    public static readonly int s_emoteID = "emoteID".GetStableHashCode();
-    public static readonly int s_emote = "emote".GetStableHashCode();
-    public static readonly int s_emoteOneshot = "emote_oneshot".GetStableHashCode();
-    public static readonly int s_inWater = "inWater".GetStableHashCode();
-    public static readonly int s_isBlockingHash = "IsBlocking".GetStableHashCode();
-    public static readonly int s_aggravated = "aggravated".GetStableHashCode();
-    public static readonly int s_alert = "alert".GetStableHashCode();
-    public static readonly int s_huntPlayer = "huntplayer".GetStableHashCode();
-    public static readonly int s_haveTarget = "haveTarget".GetStableHashCode();
-    public static readonly int s_lastWorldTime = "lastWorldTime".GetStableHashCode();
-    public static readonly int s_seAttrib = "seAttrib".GetStableHashCode();
-    public static readonly int s_randomSkillFactor = "RandomSkillFactor".GetStableHashCode();
-    public static readonly int s_ammo = "ammo".GetStableHashCode();
-    public static readonly int s_ammoType = "ammoType".GetStableHashCode();
-    public static readonly int s_lovePoints = "lovePoints".GetStableHashCode();
-    public static readonly int s_pregnant = "pregnant".GetStableHashCode();
-    public static readonly int s_tameTimeLeft = "TameTimeLeft".GetStableHashCode();
-    public static readonly int s_tamedName = "TamedName".GetStableHashCode();
-    public static readonly int s_follow = "follow".GetStableHashCode();
-    public static readonly int s_patrolPoint = "patrolPoint".GetStableHashCode();
-    public static readonly int s_patrol = "patrol".GetStableHashCode();
-    public static readonly int s_spawnPoint = "spawnpoint".GetStableHashCode();
-    public static readonly int s_bakeTimer = "bakeTimer".GetStableHashCode();
-    public static readonly int s_item = "item".GetStableHashCode();
-    public static readonly int s_type = "type".GetStableHashCode();
-    public static readonly int s_fuel = "fuel".GetStableHashCode();
     public static readonly int s_startTime = "StartTime".GetStableHashCode();
 }
 // Hands out ZDOs (the game recycles them; here each is new).
@@ -283,7 +217,6 @@ public class ZDOMan
     public List<ZDOID> m_destroySendList = new List<ZDOID>();
     public ZDOMan(int width = 0) { instance = this; m_sessionID = s_sessionID; }
     public static long GetSessionID() => instance != null ? instance.m_sessionID : s_sessionID;
-    public long GetMyID() => m_sessionID;
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {
         ZDOID id; do { id = new ZDOID(m_sessionID, m_nextUid++); } while (m_objectsByID.ContainsKey(id));
@@ -306,20 +239,6 @@ public class ZDOMan
         ZNetScene.instance?.OnZDODestroyed(zdo);
         ZDOExtraData.Release(uid);
     }
-    public void ForceSendZDO(ZDOID id) { }
-    public void ForceSendZDO(long peerID, ZDOID id) { }
-    public int NrOfObjects() => m_objectsByID.Count;
-    public void FindSectorObjects(Vector2i sector, int area, int distantArea, List<ZDO> sectorObjects, List<ZDO> distantSectorObjects = null)
-    {
-        foreach (ZDO zdo in m_objectsByID.Values)
-        {
-            Vector2i s = zdo.GetSector(); int d = Math.Max(Math.Abs(s.x - sector.x), Math.Abs(s.y - sector.y));
-            if (d <= area) sectorObjects.Add(zdo);
-            else if (d <= area + distantArea && zdo.Distant) (distantSectorObjects ?? sectorObjects).Add(zdo);
-        }
-    }
-    public void FindObjects(Vector2i sector, List<ZDO> objects) { foreach (ZDO zdo in m_objectsByID.Values) if (zdo.GetSector() == sector) objects.Add(zdo); }
-    public List<ZDO> GetAllZDOsWithPrefab(string prefab) { int hash = prefab.GetStableHashCode(); var list = new List<ZDO>(); foreach (ZDO z in m_objectsByID.Values) if (z.GetPrefab() == hash) list.Add(z); return list; }
     // Ownerless objects near this peer are taken over, as the game does for objects in a peer's area.
     public void ReleaseNearbyZDOS(Vector3 refPosition, long uid)
     {
