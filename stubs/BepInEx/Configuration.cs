@@ -256,8 +256,6 @@ public struct KeyboardShortcut : IEquatable<KeyboardShortcut>
     public KeyCode MainKey => Keys[0];
     public IEnumerable<KeyCode> Modifiers => Keys.Skip(1);
     public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld();
-    public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
-    public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld();
     bool ModifiersHeld() => Modifiers.All(Input.GetKey);
     public string Serialize() => string.Join(" + ", Keys.Select(k => k.ToString()));
     public static KeyboardShortcut Deserialize(string str)

@@ -12,11 +12,9 @@ public class ManualLogSource
     {
         lock (Gate) Console.Out.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
     }
-    public void LogFatal(object data) => Log(LogLevel.Fatal, data);
     public void LogError(object data) => Log(LogLevel.Error, data);
     public void LogWarning(object data) => Log(LogLevel.Warning, data);
     public void LogMessage(object data) => Log(LogLevel.Message, data);
     public void LogInfo(object data) => Log(LogLevel.Info, data);
-    public void LogDebug(object data) => Log(LogLevel.Debug, data);
 }
 }

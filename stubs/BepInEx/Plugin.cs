@@ -39,7 +39,6 @@ public static class Paths
     public static string GameRootPath { get; private set; } = AppContext.BaseDirectory;
     public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
     public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-    public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
     public static void SetGameRoot(string folder) { GameRootPath = Path.GetFullPath(folder); Directory.CreateDirectory(ConfigPath); }
 }
 }

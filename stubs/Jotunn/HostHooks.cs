@@ -25,8 +25,6 @@ public static class HostHooks
         PieceManager.RaisePiecesRegistered();
         LocalizationManager.Instance.Apply();
     }
-    // Both steps in the game's order, for a host whose menu and world share one ObjectDB.
-    public static void GameReady(ZNetScene scene, ObjectDB db) { MenuReady(db); WorldReady(scene, db); }
     // Forgets all custom content, the prefab holder and the event handlers (between tests).
     public static void Reset() { PrefabManager.Instance.Clear(); ItemManager.Instance.Clear(); PieceManager.Instance.Clear(); LocalizationManager.Instance.Clear(); }
 }
