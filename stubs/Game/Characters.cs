@@ -18,7 +18,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public Action<float, Character> m_onDamaged; public Action m_onDeath;
     public bool m_isDead; public Vector3 m_currentVel, m_moveDir, m_lookDir = Vector3.forward, m_pushForce; public bool m_run, m_walk, m_groundContact, m_running, m_attackHold;
     public int m_level = 1; public HitData m_lastHit; public float m_maxAirAltitude = -10000f; public float m_groundForceTimer, m_jumpTimer = 10f, m_lastGroundTouch;
-    public Ship m_standingOnShip; public Collider m_lowestContactCollider; public WaterVolume m_waterVolume; public float m_waterLevel = -10000f, m_liquidLevel = -10000f, m_cashedInLiquidDepth;
+    public Ship m_standingOnShip; public Collider m_lowestContactCollider; public Rigidbody m_lastGroundBody; public Vector3 m_lastGroundLocal, m_lastGroundPoint; public WaterVolume m_waterVolume; public float m_waterLevel = -10000f, m_liquidLevel = -10000f, m_cashedInLiquidDepth;
     public bool m_attached, m_attachedToShip; public Transform m_attachPoint; public Vector3 m_detachOffset; public string m_attachAnimation = ""; public GameObject m_attachColliderRoot;
     float m_localHealth = -1f, m_localMaxHealth = -1f;
     public void Awake()
@@ -185,7 +185,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public void UpdateMotion(float dt)
     {
         if (m_body == null) return;
-        if (m_attached) { UpdateAttached(); return; }
+        if (m_attached) { m_lastGroundBody = null; UpdateAttached(); return; }
         if (m_staggerTimer > 0f) m_staggerTimer -= dt;
         UpdateGroundContact();
         bool swimming = IsSwimming(), flying = IsFlying();
@@ -195,8 +195,17 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         Vector3 target = Vector3.ClampMagnitude(move, 1f) * speed;
         m_currentVel = Vector3.Lerp(m_currentVel, target, Mathf.Clamp01((swimming ? m_swimAcceleration : m_acceleration) * 60f * dt));
         Vector3 vel = m_body.linearVelocity, change;
-        if (swimming || flying) { change = m_currentVel - vel; if (swimming) { float depth = GetLiquidLevel() - m_swimDepth - transform.position.y; change.y = Mathf.Clamp(depth * 2f, -2f, 2f) * (m_moveDir.y == 0f ? 1f : 0f) + (m_moveDir.y != 0f ? m_currentVel.y - vel.y : -vel.y * 0.5f); } }
-        else { Vector3 carry = Vector3.zero; Rigidbody deck = m_standingOnShip != null && m_groundForceTimer <= 0f ? m_standingOnShip.GetComponent<Rigidbody>() : null; if (deck != null) carry = deck.GetPointVelocity(transform.position); change = new Vector3(m_currentVel.x + carry.x - vel.x, m_groundContact && vel.y < carry.y ? carry.y - vel.y : 0f, m_currentVel.z + carry.z - vel.z); }
+        if (swimming || flying) { m_lastGroundBody = null; change = m_currentVel - vel; if (swimming) { float depth = GetLiquidLevel() - m_swimDepth - transform.position.y; change.y = Mathf.Clamp(depth * 2f, -2f, 2f) * (m_moveDir.y == 0f ? 1f : 0f) + (m_moveDir.y != 0f ? m_currentVel.y - vel.y : -vel.y * 0.5f); } }
+        else
+        {
+            Vector3 carry = Vector3.zero; Rigidbody deck = m_standingOnShip != null && m_groundForceTimer <= 0f ? m_standingOnShip.GetComponent<Rigidbody>() : null; if (deck != null) carry = deck.GetPointVelocity(transform.position);
+            // A kinematic body underfoot (a platform moved by MovePosition/MoveRotation) carries him, up and down, as its surface moved under his feet since the last step.
+            Rigidbody ground = deck != null || !IsOnGround() ? null : m_groundContact ? m_lowestContactCollider?.attachedRigidbody : m_lastGroundBody;
+            if (ground != null && !ground.isKinematic) ground = null;
+            if (ground != null && ground == m_lastGroundBody) carry = (ground.transform.TransformPoint(m_lastGroundLocal) - m_lastGroundPoint) / dt;
+            m_lastGroundBody = ground; if (ground != null) { m_lastGroundLocal = ground.transform.InverseTransformPoint(transform.position); m_lastGroundPoint = transform.position; }
+            change = new Vector3(m_currentVel.x + carry.x - vel.x, ground != null || m_groundContact && vel.y < carry.y ? carry.y - vel.y : 0f, m_currentVel.z + carry.z - vel.z);
+        }
         AddPushbackForce(ref change);
         if (!m_body.isKinematic) m_body.linearVelocity = vel + change;
         UpdateRotation(swimming ? m_swimTurnSpeed : flying ? m_flyTurnSpeed : (m_run ? m_runTurnSpeed : m_turnSpeed), dt);

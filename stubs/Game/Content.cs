@@ -102,7 +102,7 @@ public sealed class VanillaContent
         foreach (string bait in Items.First(i => i.type == Type.AmmoNonEquipable).names.Split(' ')) Shared(bait).m_ammoType = "fishingbait";
         GameObject floatPrefab = Prefab("FishingFloat"); floatPrefab.AddComponent<Rigidbody>(); floatPrefab.AddComponent<FishingFloat>(); floatPrefab.AddComponent<LineConnect>(); floatPrefab.AddComponent<Floating>();
         Shared("FishingRod").m_attack.m_attackProjectile = floatPrefab; Shared("FishingRod").m_attack.m_attackType = Attack.AttackType.Projectile;
-        GameObject spear = Prefab("projectile_chitinspear"); spear.AddComponent<Rigidbody>(); spear.AddComponent<Projectile>(); spear.AddComponent<LODGroup>();
+        GameObject spear = Prefab("projectile_chitinspear"); spear.AddComponent<Rigidbody>().isKinematic = true; spear.AddComponent<Projectile>(); spear.AddComponent<LODGroup>();   // the projectile flies itself (m_vel, m_gravity): its body is kinematic
         var harpooned = ScriptableObject.CreateInstance<SE_Harpooned>(); harpooned.name = "Harpooned"; harpooned.m_name = "$se_harpooned_name"; harpooned.m_icon = _icon; Database.m_StatusEffects.Add(harpooned);
         spear.GetComponent<Projectile>().m_statusEffect = "Harpooned";
         Shared("SpearChitin").m_skillType = Skills.SkillType.Spears; Shared("SpearChitin").m_secondaryAttack.m_attackProjectile = spear; Shared("SpearChitin").m_secondaryAttack.m_attackType = Attack.AttackType.Projectile; Shared("SpearChitin").m_damages.m_pierce = 30;

@@ -29,7 +29,7 @@ public class JobHuntDeepTests
             Ship pequod = Pequod();
             PequodWorkbench bench = pequod.GetComponentInChildren<PequodWorkbench>();
             JobGearTests.Give("Wood", 10);
-            player.transform.position = bench.transform.position + Vector3.forward;
+            Walk(player, () => bench.transform.position, 1f, 10f);
             player.Interact(bench.gameObject, false, false);
             GameHost.RunSeconds(1f);
             Assert.True(bench.Installed);
@@ -41,22 +41,13 @@ public class JobHuntDeepTests
             WearNTear hull = pequod.GetComponent<WearNTear>();
             hull.Damage(new HitData { m_damage = new HitData.DamageTypes { m_blunt = hull.m_health * 0.5f } });
             player.EquipItem(JobGearTests.Give("Hammer"));
-            player.transform.position = bench.transform.position + Vector3.forward;
+            Walk(player, () => bench.transform.position, 1f, 10f);
             MessageHud.s_log.Clear();
             player.Interact(bench.gameObject, false, false);
             GameHost.RunSeconds(1f);
             Assert.Contains(MessageHud.s_log, line => line.Contains("You patched the Pequod's hull."));
             Assert.Equal(hull.m_health * 0.7f, hull.GetHealth(), 1);
         });
-    }
-
-    // The stand-in's bodies do not fall: the player drops onto what lies beneath his feet, as gravity would.
-    static void Land(Player player)
-    {
-        RaycastHit floor = Physics.RaycastAll(player.transform.position + Vector3.up, Vector3.down, 4f)
-            .Where(h => !h.collider.transform.IsChildOf(player.transform)).OrderBy(h => h.distance).First();
-        player.m_body.position = player.transform.position = floor.point;
-        GameHost.RunFrames(1);
     }
 
     [Fact]
@@ -75,31 +66,58 @@ public class JobHuntDeepTests
             harpoon.SetAttacker(player);
             boss.Character.Damage(harpoon); boss.Character.Damage(harpoon);
             for (int t = 0; t < 90 && boss.Move != WhiteWhaleMove.Boarding; t++) GameHost.RunSeconds(1f);
-            MobyBoardRope rope = boss.GetComponentsInChildren<MobyBoardRope>().First();
-            player.transform.position = rope.Boarding.RopePoint(rope.Side);
+            // He climbs the whale's rope on the side toward him.
+            MobyBoardRope rope = boss.GetComponentsInChildren<MobyBoardRope>().OrderBy(r => Vector3.Distance(r.Boarding.RopePoint(r.Side), player.transform.position)).First();
             player.Interact(rope.gameObject, false, false);
             GameHost.RunSeconds(2f);
             Assert.True(player.EquipItem(JobGearTests.Give("SpearChitin")));
-            for (int round = 0; round < 3; round++, GameHost.RunSeconds(10.5f))
-                for (int stab = 0; stab < 9; stab++, GameHost.RunSeconds(0.8f))
+            // On the back he keeps his footing just behind the wound, crouched, stepping back to it when the whale's roll slides him off it
+            // (off the back, he stands still).
+            Vector3 Behind(int wound) => rope.Boarding.WoundWorld(wound) - boss.transform.forward * 1.5f;
+            void Brace(int wound, float seconds) => Walk(player, () => rope.Boarding.WithinBack(player) ? Behind(wound) : player.transform.position, 0.3f, seconds, true, true);
+            for (int round = 0; round < 3; round++)
+            {
+                for (int stab = 0; stab < 9; stab++)
                 {
-                    for (int rest = 0; rest < 20 && !player.HaveStamina(21f); rest++) GameHost.RunSeconds(0.5f);
-                    // Stands on the back just behind the wound, looks at it from the eyes and thrusts the spear down at it.
-                    player.transform.position = rope.Boarding.WoundWorld(stab / 3) - boss.transform.forward * 1.5f; Land(player);
-                    player.SetLookDir(rope.Boarding.WoundWorld(stab / 3) - player.GetEyePoint());
+                    int wound = stab / 3;
+                    Walk(player, () => Behind(wound), 0.3f, 8f, false, true);
+                    for (int rest = 0; rest < 20 && !player.HaveStamina(21f); rest++) Brace(wound, 0.5f);
+                    // Looks at the wound from the eyes and thrusts the spear down at it.
+                    player.SetLookDir(rope.Boarding.WoundWorld(wound) - player.GetEyePoint());
                     Assert.True(player.StartAttack(null, false));
+                    Brace(wound, 0.8f);
                 }
+                if (round < 2) Brace(2, 10.5f); else GameHost.RunSeconds(10.5f);   // he holds on through the roll between rounds
+            }
             Assert.True(boss == null);
             Assert.Contains(MessageHud.s_log, line => line.Contains("ROUND 3"));
             Assert.Equal(MobyRealmState.Victory, realm.State);
             Assert.Equal("victory", player.m_customData[IshmaelQuest.QuestKey]);
             Assert.Contains(player.GetInventory().GetAllItems().Concat(realm.Boat.GetComponentsInChildren<Container>().SelectMany(c => c.GetInventory().GetAllItems())), i => i.m_dropPrefab?.name == "BA_MobyTrophy");
-            player.transform.position = realm.Arena.ExitPoint + Vector3.up * 2f;
+            // The golden return current lies astern: he backs the boat onto it.
+            realm.Boat.Backward();
+            for (int t = 0; t < 60 && Vector3.Distance(player.transform.position, realm.Arena.ExitPoint) > 8f; t++) GameHost.RunSeconds(1f);
             ZInput.PressButton("Use"); GameHost.RunFrames(2); ZInput.ReleaseButton("Use");
             GameHost.RunSeconds(6f);
             Assert.Null(MobyRealm.Active);
             Assert.True(Vector3.Distance(home, player.transform.position) < 3f);
         });
+    }
+
+    // The player walks toward a point that may move (the game's move control, taken relative to where he looks, crouched if asked)
+    // while he is farther than the reach from it, for the seconds given; unless he holds the spot, he stops on reaching it.
+    internal static void Walk(Player player, System.Func<Vector3> to, float reach, float seconds, bool hold = false, bool crouch = false)
+    {
+        for (int frame = 0; frame < seconds / GameHost.FrameTime; frame++)
+        {
+            Vector3 off = Vector3.ProjectOnPlane(to() - player.transform.position, Vector3.up), look = Vector3.ProjectOnPlane(player.GetLookDir(), Vector3.up).normalized;
+            if (look == Vector3.zero) look = player.transform.forward;
+            if (off.magnitude <= reach && !hold) break;
+            Vector3 move = off.magnitude > reach ? off.normalized : Vector3.zero;
+            player.SetControls(new Vector3(Vector3.Dot(move, Vector3.Cross(Vector3.up, look)), 0f, Vector3.Dot(move, look)), false, false, false, false, false, false, false, crouch && !player.IsCrouching(), false, false, false);
+            GameHost.RunFrames(1);
+        }
+        player.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false, false);
     }
 
     // Stands the local player at the point and lets the world there load.
@@ -108,7 +126,7 @@ public class JobHuntDeepTests
     static void TalkToIshmael()
     {
         IshmaelShack shack = JobHuntTests.VisitIshmael();
-        Visit(shack.Resident.transform.position + Vector3.forward);
+        Walk(Player.m_localPlayer, () => shack.Resident.transform.position, 1.5f, 20f);
         Player.m_localPlayer.Interact(shack.Resident.gameObject, false, false);
         GameHost.RunSeconds(2f);
     }
@@ -137,6 +155,7 @@ public class JobHuntDeepTests
             Visit(new Vector3(spout.X + 30, 32, spout.Z));
             Ship pequod = Object.Instantiate(ZNetScene.instance.GetPrefab("BA_Pequod"), new Vector3(spout.X + 30, 30, spout.Z), Quaternion.identity).GetComponent<Ship>();
             Visit(pequod.transform.position + Vector3.up * 1.3f);
+            player.EquipItem(player.GetInventory().GetAllItems().Single(i => i.m_dropPrefab?.name == "BA_AhabsHarpoon"));   // the drop into the sea at the last visit put it away: he draws it again
             pequod.GetComponentInChildren<PequodChart>().UseItem(player, player.GetCurrentWeapon());
             GameHost.RunSeconds(2f);
             Assert.Equal(Pursuit.Sighting, HuntStory.Instance.Local.Voyage.Stage);
@@ -156,8 +175,7 @@ public class JobHuntDeepTests
             // The towed line strains; the player pays it out at the Pequod's line station.
             for (int t = 0; t < 60 && !HuntStory.Instance.Local.Voyage.LineStraining; t++) GameHost.RunSeconds(1f);
             PequodLineStation station = pequod.GetComponentInChildren<PequodLineStation>();
-            player.transform.position = station.transform.position;
-            GameHost.RunFrames(2);
+            Walk(player, () => station.transform.position, 0.8f, 10f);
             MessageHud.s_log.Clear();
             player.Interact(station.gameObject, false, false);
             GameHost.RunSeconds(1f);

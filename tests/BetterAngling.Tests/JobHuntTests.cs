@@ -22,7 +22,7 @@ public class JobHuntTests
     {
         IshmaelShack shack = VisitIshmael();
         Player player = Player.m_localPlayer;
-        player.transform.position = shack.Resident.transform.position + Vector3.forward;
+        JobHuntDeepTests.Walk(player, () => shack.Resident.transform.position, 1.5f, 20f);
         player.Interact(shack.Resident.gameObject, false, false);
         var ship = Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), new Vector3(0, 30, 700), Quaternion.identity).GetComponent<Ship>();
         player.transform.position = ship.transform.position + Vector3.up * 1.3f;
@@ -31,11 +31,11 @@ public class JobHuntTests
     }
 
     [Fact]
-    public void WhiteWhaleCallCarriesTheBoatIntoTheArenaAndSpawnsTheBoss()
+    public void WhiteWhaleCallCarriesTheBoatIntoTheArenaWhereTheBossRamsItAndItSurvives()
     {
         Started.Run(folder =>
         {
-            Ship ship = HearIshmaelThenSail();
+            HearIshmaelThenSail();
             Player player = Player.m_localPlayer;
             player.UseItem(player.GetInventory(), player.GetInventory().GetAllItems().Single(i => i.m_dropPrefab?.name == "BA_WhiteWhaleCall"), true);
             Assert.Equal(MobyRealmState.Opening, MobyRealm.Active.State);
@@ -44,6 +44,15 @@ public class JobHuntTests
             Assert.Equal(new Vector3(0, 6000, -105), MobyRealm.Active.Boat.transform.position);
             Assert.True(player.transform.position.y > 5990f);
             Assert.NotNull(Object.FindObjectsByType<WhiteWhaleBoss>(FindObjectsSortMode.None).Single());
+            // He circles out and charges the boat by himself; his ram breaks into the hull, which holds, and the boat stays afloat.
+            Ship boat = MobyRealm.Active.Boat; WearNTear hull = boat.GetComponent<WearNTear>();
+            for (int t = 0; t < 300 && hull.GetHealth() == hull.m_health; t++) GameHost.RunSeconds(0.1f);
+            Assert.Contains(MessageHud.s_log, line => line.Contains("WHITE WAKE"));
+            Assert.Equal(hull.m_health - MobyRealmRules.Damage(WhiteWhaleMove.Ram, 1), hull.GetHealth());
+            GameHost.RunSeconds(5f);
+            Assert.True(boat != null && boat.GetComponent<ZNetView>().IsValid() && hull.GetHealth() > 0f);
+            Assert.Equal(6000f, boat.transform.position.y, 0.5f);
+            Assert.Equal(MobyRealmState.Battle, MobyRealm.Active.State);
         });
     }
 
@@ -74,14 +83,10 @@ public class JobHuntTests
     {
         Started.Run(folder =>
         {
-            Player.m_localPlayer.transform.position = new Vector3(0, 32, 700);
-            GameHost.RunSeconds(1f);
-            Object.Instantiate(ZNetScene.instance.GetPrefab("BA_Pequod"), new Vector3(0, 30, 700), Quaternion.identity);
-            GameHost.RunSeconds(1f);
+            JobHuntDeepTests.Pequod();
             PequodDoubloon coin = Object.FindObjectsByType<PequodDoubloon>(FindObjectsSortMode.None).Single();
             Player player = Player.m_localPlayer;
-            player.transform.position = coin.transform.position + Vector3.back;
-            GameHost.RunSeconds(1f);
+            JobHuntDeepTests.Walk(player, () => coin.transform.position, 1f, 10f);
             player.Interact(coin.gameObject, false, false);
             GameHost.RunSeconds(1f);
             Assert.False(coin.Mounted);
@@ -96,7 +101,7 @@ public class JobHuntTests
     static void TalkToIshmael()
     {
         IshmaelShack shack = VisitIshmael();
-        Player.m_localPlayer.transform.position = shack.Resident.transform.position + Vector3.forward;
+        JobHuntDeepTests.Walk(Player.m_localPlayer, () => shack.Resident.transform.position, 1.5f, 20f);
         Player.m_localPlayer.Interact(shack.Resident.gameObject, false, false);
         GameHost.RunSeconds(1f);
     }
@@ -141,7 +146,7 @@ public class JobHuntTests
             IshmaelShack shack = VisitIshmael();
             Assert.True(ZoneSystem.instance.GetGlobalKey("ba_ishmael_built"));
             Player player = Player.m_localPlayer;
-            player.transform.position = shack.Resident.transform.position + Vector3.forward;
+            JobHuntDeepTests.Walk(player, () => shack.Resident.transform.position, 1.5f, 20f);
             player.Interact(shack.Resident.gameObject, false, false);
             Assert.Equal("hunt", player.m_customData[IshmaelQuest.QuestKey]);
             Assert.Contains(player.GetInventory().GetAllItems(), i => i.m_dropPrefab?.name == "BA_WhiteWhaleCall");
