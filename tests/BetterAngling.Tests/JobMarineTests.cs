@@ -6,6 +6,8 @@ using Xunit;
 // Jobs 17-19 and 26 (marine encounters, dolphins, orcas, combat tweaks), driven in the started game.
 public class JobMarineTests
 {
+    internal const string Dives = "A colossal squid dives beneath the boat";
+
     // A Karve with the local player on its deck at `at`, far out at sea (the ship is found again after the area loads there).
     internal static Ship Aboard(Vector3 at)
     {
@@ -14,12 +16,18 @@ public class JobMarineTests
         GameHost.RunSeconds(1f);
         return Ship.s_currentShips.Single();
     }
-    // Sailing stands in for the plain physics, which keeps velocities but moves nothing: the crewed ship is set down beside `point`.
-    internal static void SailTo(Ship ship, Vector3 point)
+    // The server's wildlife roll, every 90 s, until a creature rises near the crewed ship.
+    internal static MarineCreature Rises()
     {
-        Vector3 offset = Player.m_localPlayer.transform.position - ship.transform.position;
-        ship.transform.position = new Vector3(point.x, ship.transform.position.y, point.z);
-        Player.m_localPlayer.transform.position = ship.transform.position + offset;
+        for (int roll = 0; roll < 12 && !Object.FindObjectsByType<MarineCreature>(FindObjectsSortMode.None).Any(); roll++) GameHost.RunSeconds(90f);
+        return Object.FindObjectsByType<MarineCreature>(FindObjectsSortMode.None).Single();
+    }
+    // Squid roam where they rose; the first to come within 32 m of the crewed ship dives under it (that squid is returned).
+    internal static MarineCreature DivesUnder(Ship ship)
+    {
+        for (int second = 0; second < 1200 && !MessageHud.s_log.Any(m => m.Contains(Dives)); second++) GameHost.RunSeconds(1f);
+        Assert.Contains(MessageHud.s_log, m => m.Contains(Dives));
+        return Object.FindObjectsByType<MarineCreature>(FindObjectsSortMode.None).OrderBy(c => Vector3.Distance(c.transform.position, ship.transform.position)).First();
     }
 
     [Fact]
@@ -30,14 +38,15 @@ public class JobMarineTests
             Assert.True(MarineEncounters.Instance.ValidateRegistered());
             Player player = Player.m_localPlayer;
             Ship ship = Aboard(new Vector3(800f, 30f, 800f));
-            // The server's wildlife roll, every 90 s, picks squid 45% of the time (whales are configured never to come).
-            for (int roll = 0; roll < 12 && !Object.FindObjectsByType<MarineCreature>(FindObjectsSortMode.None).Any(); roll++) GameHost.RunSeconds(90f);
-            MarineCreature squid = Object.FindObjectsByType<MarineCreature>(FindObjectsSortMode.None).Single();
-            Assert.Equal(MarineKind.Squid, squid.Kind);
-            Assert.InRange(Vector3.Distance(squid.transform.position, ship.transform.position), 75f, 85f);
-            SailTo(ship, squid.transform.position + Vector3.right * 25f);
-            GameHost.RunSeconds(2f);
-            Assert.Contains(MessageHud.s_log, m => m.Contains("A colossal squid dives beneath the boat"));
+            WearNTear hull = ship.GetComponent<WearNTear>();
+            // The roll picks squid 45% of the time (whales are configured never to come); it rises 80 m out.
+            MarineCreature risen = Rises();
+            Assert.Equal(MarineKind.Squid, risen.Kind);
+            Assert.InRange(Vector3.Distance(risen.transform.position, ship.transform.position), 75f, 85f);
+            MarineCreature squid = DivesUnder(ship);
+            float health = hull.GetHealth();
+            GameHost.RunSeconds(30f); // it crosses under the keel, rises on the far side and strikes the hull with its clubs
+            Assert.True(hull.GetHealth() < health);
             var hit = new HitData { m_point = squid.transform.position };
             hit.m_damage.m_pierce = 5000f; hit.SetAttacker(player);
             squid.Character.Damage(hit);
@@ -46,5 +55,26 @@ public class JobMarineTests
             Assert.Contains("Hunt", CatchJournal.Read(player).Entries[MarineEncounters.Squid].Methods);
             Assert.True(player.GetSkillLevel(Skills.SkillType.Fishing) > 0f);
         }, "[Colossal squid]\nBase spawn chance = 1\nMaximum spawn chance = 1\nFar ocean distance = 500\n[Giant sperm whales]\nBase spawn chance = 0\n");
+    }
+
+    [Fact]
+    public void WhaleStruckFromTheDeckRamsTheShip()
+    {
+        Started.Run(_ =>
+        {
+            Player player = Player.m_localPlayer;
+            Ship ship = Aboard(new Vector3(800f, 30f, 800f));
+            WearNTear hull = ship.GetComponent<WearNTear>();
+            MarineCreature whale = Rises(); // the roll picks whales 55% of the time (squid are configured never to come)
+            Assert.Equal(MarineKind.Whale, whale.Kind);
+            // A hit from the deck provokes it against the boat its attacker stands in.
+            var hit = new HitData { m_point = whale.transform.position };
+            hit.m_damage.m_pierce = 10f; hit.SetAttacker(player);
+            whale.Character.Damage(hit);
+            float health = hull.GetHealth();
+            GameHost.RunSeconds(15f); // it swims in to 22 m, lines up, lowers its head and charges into the hull
+            Assert.Contains(MessageHud.s_log, m => m.Contains("SPERM WHALE — head down, charge incoming!"));
+            Assert.True(hull.GetHealth() < health);
+        }, "[Colossal squid]\nBase spawn chance = 0\n[Giant sperm whales]\nBase spawn chance = 1\nMaximum spawn chance = 1\n");
     }
 }
