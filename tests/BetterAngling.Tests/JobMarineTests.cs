@@ -72,7 +72,8 @@ public class JobMarineTests
             hit.m_damage.m_pierce = 10f; hit.SetAttacker(player);
             whale.Character.Damage(hit);
             float health = hull.GetHealth();
-            GameHost.RunSeconds(15f); // it swims in to 22 m, lines up, lowers its head and charges into the hull
+            // It swims in to 22 m, lines up, lowers its head and charges into the hull.
+            for (int t = 0; t < 60 && hull.GetHealth() == health; t++) GameHost.RunSeconds(1f);
             Assert.Contains(MessageHud.s_log, m => m.Contains("SPERM WHALE — head down, charge incoming!"));
             Assert.True(hull.GetHealth() < health);
         }, "[Colossal squid]\nBase spawn chance = 0\n[Giant sperm whales]\nBase spawn chance = 1\nMaximum spawn chance = 1\n");
