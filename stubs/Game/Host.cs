@@ -19,7 +19,7 @@ public static class GameHost
     public static void Start(string gameFolder, params Assembly[] plugins)
     {
         if (Running) Stop();
-        UnityEngine.Random.InitState(0); // every start rolls the same world, whatever ran before it in the process
+        Engine.Reset(); // every start begins as a fresh process would: clocks at zero, the same random rolls, whatever ran before it
         GameFolder = Path.GetFullPath(string.IsNullOrEmpty(gameFolder) ? Path.Combine(Path.GetTempPath(), "standin-game-" + Guid.NewGuid().ToString("N")) : gameFolder);
         string saves = Path.Combine(GameFolder, "SaveData");
         foreach (string folder in new[] { "worlds_local", "characters" }) Directory.CreateDirectory(Path.Combine(saves, folder));
