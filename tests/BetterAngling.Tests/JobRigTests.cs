@@ -13,7 +13,7 @@ public class JobRigTests
         player.TeleportTo(sea + Vector3.up, Quaternion.identity, true);
         for (int i = 0; i < 600 && player.IsTeleporting(); i++) GameHost.RunFrames(1);
         Ship ship = Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"), sea, Quaternion.identity).GetComponent<Ship>();
-        player.transform.position = sea + Vector3.up * 0.5f;
+        player.transform.position = sea + Vector3.up * 1.3f;   // on its deck
         GameHost.RunFrames(2);
         player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(kit), 1);
         Input.Press(KeyCode.F9); GameHost.RunFrames(2);
