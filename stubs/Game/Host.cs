@@ -65,10 +65,11 @@ public static class GameHost
     static bool HeldUp(Rigidbody body)
     {
         if (body.GetComponent<Character>() is Character c) return c.m_groundContact || c.IsSwimming() || c.IsFlying() || c.IsAttached();
+        // Only a body that floats or swims asks for the water level (a scan of the water volumes).
+        Ship ship = body.GetComponent<Ship>(); Fish fish = ship == null ? body.GetComponent<Fish>() : null; Floating floating = ship == null && fish == null ? body.GetComponent<Floating>() : null;
+        if (ship == null && floating == null && (fish == null || fish.m_isJumping)) return false;
         WaterVolume volume = null; float depth = Floating.GetWaterLevel(body.position, ref volume) - body.position.y;
-        if (body.GetComponent<Ship>() is Ship ship) return depth + ship.m_waterLevelOffset >= 0f;
-        if (body.GetComponent<Fish>() is Fish fish) return !fish.m_isJumping && depth >= 0f;
-        return body.GetComponent<Floating>() is Floating floating && depth + floating.m_waterLevelOffset >= 0f;
+        return depth + (ship != null ? ship.m_waterLevelOffset : floating != null ? floating.m_waterLevelOffset : 0f) >= 0f;
     }
     public static void RunFrames(int frames) { for (int i = 0; i < frames; i++) Engine.RunFrame(FrameTime); }
     public static void RunSeconds(float seconds) => RunFrames(Mathf.CeilToInt(seconds / FrameTime));

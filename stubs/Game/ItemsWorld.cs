@@ -300,6 +300,7 @@ public class FishingFloat : MonoBehaviour, IProjectile
         m_nibbler = null;
     }
     public static FishingFloat FindFloat(Fish fish) { foreach (var ff in m_allInstances) if (ff && ff.GetCatch() == fish) return ff; return null; }
+    public static FishingFloat FindFloat(Character owner) { foreach (var ff in m_allInstances) if (ff && ff.GetOwner() == owner) return ff; return null; }
     public void Nibble(Fish fish, bool correctBait)
     {
         if (m_nview == null || !m_nview.IsValid() || fish == null || fish.m_nview == null || !fish.m_nview.IsValid()) return;
@@ -316,7 +317,6 @@ public class FishingFloat : MonoBehaviour, IProjectile
         m_nibbler = fish;
         m_nibbleEffect?.Create(transform.position, Quaternion.identity, transform);
     }
-    public static FishingFloat FindFloat(Character owner) { foreach (var ff in m_allInstances) if (ff && ff.GetOwner() == owner) return ff; return null; }
     // The owner's held attack reels: it hooks a fish that nibbled within the hook window, then draws the hooked fish in while it isn't
     // escaping, until it comes within the catch distance and is landed.
     public void FixedUpdate()

@@ -230,7 +230,7 @@ public static class Physics
     // One fixed step of the simulation, run by the engine after the FixedUpdate messages.
     internal static void Step(float dt)
     {
-        foreach (var body in Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.InstanceID))
+        foreach (var body in Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None))
         {
             if (body == null || body.isKinematic || body.IsSleeping()) continue;
             Vector3 v = body.linearVelocity;
