@@ -318,7 +318,8 @@ public class FishingFloat : MonoBehaviour, IProjectile
         m_nibbleEffect?.Create(transform.position, Quaternion.identity, transform);
     }
     // The owner's held attack reels: it hooks a fish that nibbled within the hook window, then draws the hooked fish in while it isn't
-    // escaping, until it comes within the catch distance and is landed.
+    // escaping, until it comes within the catch distance and is landed. With nothing hooked it draws the float back in; a float whose
+    // hooked fish is gone (landed, picked up, killed) leaves.
     public void FixedUpdate()
     {
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
@@ -327,7 +328,14 @@ public class FishingFloat : MonoBehaviour, IProjectile
         bool reeling = owner != null && owner.m_attackHold;
         if (fish == null)
         {
-            if (reeling && m_nibbler != null && m_nibbler && Time.time - m_nibbleTime <= m_hookWindow) SetCatch(m_nibbler);
+            if (m_nview.GetZDO().GetZDOID("catchID") != ZDOID.None) m_nview.Destroy();
+            else if (reeling && m_nibbler != null && m_nibbler && Time.time - m_nibbleTime <= m_hookWindow) SetCatch(m_nibbler);
+            else if (reeling)
+            {
+                Vector3 back = owner.transform.position - transform.position;
+                if (back.magnitude <= m_catchDistance) m_nview.Destroy();
+                else if (m_body != null) m_body.linearVelocity = back.normalized * m_pullLineSpeed;
+            }
             return;
         }
         Vector3 toOwner = owner != null ? owner.transform.position - fish.transform.position : Vector3.zero;

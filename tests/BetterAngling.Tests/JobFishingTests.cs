@@ -88,6 +88,16 @@ public class JobFishingTests
             for (int i = 0; i < 3600 && fish != null; i++) GameHost.RunFrames(1);
             HoldAttack(false);
             Assert.Equal(1, Me.GetInventory().CountItems("$item_fish1"));
+            // The float leaves with its fish, so the rod casts again; an empty float is drawn back in and the next cast is accepted.
+            GameHost.RunFrames(2);
+            Assert.True(Me.StartAttack(null, false));
+            GameHost.RunSeconds(4);
+            Assert.True(FishingFloat.m_allInstances.Single().IsInWater());
+            HoldAttack(true);
+            for (int i = 0; i < 3600 && FishingFloat.m_allInstances.Count > 0; i++) GameHost.RunFrames(1);
+            HoldAttack(false);
+            Assert.Empty(FishingFloat.m_allInstances);
+            Assert.True(Me.StartAttack(null, false));
         });
     }
 
