@@ -1,6 +1,7 @@
-// Stand-in for the game's Player class: local player, stamina, food, skills, known recipes, custom data, attach, teleport, hover and interact.
+// Stand-in for the game's Player class: local player, stamina, food, skills, known recipes, custom data, attach, teleport, hover and interact, placing pieces.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -20,7 +21,8 @@ public class Player : Humanoid
     public bool m_godMode, m_noPlacementCost, m_debugFly, m_crouchToggled, m_dodgeInvincible, m_enableAutoPickup = true;
     public bool m_teleporting, m_distantTeleport; public float m_teleportTimer, m_teleportCooldown = 10f; public Vector3 m_teleportFromPos, m_teleportTargetPos; public Quaternion m_teleportTargetRot = Quaternion.identity;
     public IDoodadController m_doodadController; public CraftingStation m_currentStation; public Piece m_hoveringPiece;
-    public float m_maxCarryWeight = 300f, m_maxInteractDistance = 5f, m_autoPickupRange = 2f, m_lastHoverInteractTime; public GameObject m_tombstone;
+    public float m_maxCarryWeight = 300f, m_maxInteractDistance = 5f, m_autoPickupRange = 2f, m_lastHoverInteractTime, m_maxPlaceDistance = 5f; public GameObject m_tombstone;
+    public Piece m_buildPiece;   // the piece chosen from the build tool's menu, which the attack places
     // Layers the hover and interact ray hits: all of them here.
     public int m_interactMask = -1;
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -272,6 +274,24 @@ public class Player : Humanoid
         Message(MessageHud.MessageType.TopLeft, piece.m_name + " $msg_repaired");
         UseStamina(toolItem.m_shared.m_attack.m_attackStamina);
     }
+    public void SetSelectedPiece(Piece piece) { m_buildPiece = piece; }
+    // Places the chosen piece of the tool in hand on the ground where the look meets it within reach, paying its resources.
+    public bool PlacePiece(Piece piece)
+    {
+        if (!InPlaceMode() || !m_rightItem.m_shared.m_buildPieces.m_pieces.Contains(piece.gameObject) || ZoneSystem.instance == null) return false;
+        if (!m_noPlacementCost && piece.m_resources.Any(r => r.m_resItem != null && m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount)) return false;
+        for (float d = 1f; d <= m_maxPlaceDistance; d += 0.25f)
+        {
+            Vector3 point = GetEyePoint() + m_lookDir * d;
+            if (!ZoneSystem.instance.GetGroundHeight(point, out float ground) || point.y > ground) continue;
+            point.y = ground;
+            if (!m_noPlacementCost) foreach (var r in piece.m_resources) if (r.m_resItem != null) m_inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount);
+            Vector3 facing = m_lookDir; facing.y = 0f;
+            Instantiate(piece.gameObject, point, facing.sqrMagnitude > 1e-6f ? Quaternion.LookRotation(facing) : transform.rotation);
+            return true;
+        }
+        return false;
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge)
     {
@@ -281,7 +301,7 @@ public class Player : Humanoid
         m_moveDir = look * movedir.z + Vector3.Cross(Vector3.up, look) * movedir.x; m_run = run; m_attackHold = attackHold;
         if (crouch) m_crouchToggled = !m_crouchToggled;
         if (jump && IsOnGround() && !IsSwimming() && HaveStamina(m_jumpStaminaUsage)) { UseStamina(m_jumpStaminaUsage); ForceJump(GetVelocity() + Vector3.up * m_jumpForce, true); }
-        if (attack && InPlaceMode()) { if (GetHoveringPiece() != null) Repair(m_rightItem, GetHoveringPiece()); }
+        if (attack && InPlaceMode()) { if (m_buildPiece != null) PlacePiece(m_buildPiece); else if (GetHoveringPiece() != null) Repair(m_rightItem, GetHoveringPiece()); }
         else if (attack || attackHold) StartAttack(null, false);
         else if (secondaryAttack || secondaryAttackHold) StartAttack(null, true);
     }

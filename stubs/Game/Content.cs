@@ -135,6 +135,14 @@ public sealed class VanillaContent
             var station = go.AddComponent<CraftingStation>(); station.m_name = "$" + name; station.m_icon = _icon;
             station.m_roofCheckPoint = Child<Transform>(go, "roofcheck"); station.m_connectionPoint = Child<Transform>(go, "connection");
         }
+        foreach (var (station, count) in new[] { ("forge", 5), ("piece_cauldron", 6), ("piece_workbench", 3) })   // enough for the plug-in's highest level at each
+            for (int i = 1; i <= count; i++)
+            {
+                string name = station + "_ext" + i;
+                GameObject go = Prefab(name);
+                MakePiece(go, name, global::Piece.PieceCategory.Crafting); hammer.m_pieces.Add(go);
+                go.AddComponent<StationExtension>().m_craftingStation = Get(station).GetComponent<CraftingStation>();
+            }
         foreach (string name in new[] { "itemstand", "itemstandh" })
         {
             GameObject stand = Prefab(name);

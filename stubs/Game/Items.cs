@@ -494,7 +494,9 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
     public ZNetView m_nview;
     public void Awake() { m_nview = GetComponent<ZNetView>(); if (!m_allStations.Contains(this)) m_allStations.Add(this); if (m_roofCheckPoint == null) m_roofCheckPoint = transform; if (m_connectionPoint == null) m_connectionPoint = transform; }
     public void OnDestroy() { m_allStations.Remove(this); }
-    public int GetLevel(bool checkExtensions = true) => 1;
+    // 1 plus the number of different extension pieces of this station within their reach.
+    public int GetLevel(bool checkExtensions = true) => 1 + (checkExtensions ? StationExtension.s_instances.Where(e => e && e.m_craftingStation != null && e.m_craftingStation.m_name == m_name
+        && Vector3.Distance(e.transform.position, transform.position) <= e.m_maxStationDistance).Select(e => e.GetComponent<Piece>()?.m_name ?? e.name).Distinct().Count() : 0);
     public bool InUseDistance(Humanoid human) => human != null && Vector3.Distance(human.transform.position, transform.position) < m_useDistance;
     public bool CheckUsable(Player player, bool showMessage) => true;
     public string GetHoverName() => m_name;
@@ -512,6 +514,16 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
         foreach (var station in m_allStations) if (station && station.m_name == name && Vector3.Distance(station.transform.position, point) < station.m_rangeBuild) return station;
         return null;
     }
+}
+
+// A piece that raises its station's level while it stands within reach of it.
+public class StationExtension : MonoBehaviour
+{
+    public static readonly List<StationExtension> s_instances = new List<StationExtension>();
+    public CraftingStation m_craftingStation;
+    public float m_maxStationDistance = 5f;
+    public void Awake() { if (!s_instances.Contains(this)) s_instances.Add(this); }
+    public void OnDestroy() { s_instances.Remove(this); }
 }
 
 public class Container : MonoBehaviour, Hoverable, Interactable

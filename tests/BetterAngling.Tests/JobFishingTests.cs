@@ -135,6 +135,36 @@ public class JobFishingTests
         });
     }
 
+    // With the hammer in hand, chooses the piece and places it (the attack) where the look meets the ground.
+    static void Build(string piece, Vector3 look)
+    {
+        Me.SetSelectedPiece(ZNetScene.instance.GetPrefab(piece).GetComponent<Piece>());
+        Me.SetLookDir(look); GameHost.RunFrames(1);
+        Me.SetControls(Vector3.zero, true, false, false, false, false, false, false, false, false, false, false); GameHost.RunFrames(1);
+    }
+
+    [Fact]
+    public void HeavySeaRodIsCraftedAtAForgeRaisedToLevelThreeByTwoExtensions()
+    {
+        Started.Run(_ =>
+        {
+            Assert.True(Me.EquipItem(Give("Hammer"))); Give("Wood", 30);
+            Build("forge", new Vector3(0, -1, 0.9f));
+            CraftingStation forge = Object.FindObjectsByType<CraftingStation>(FindObjectsSortMode.None).Single();
+            Recipe recipe = ObjectDB.instance.m_recipes.Single(r => r.m_item?.name == "BA_HeavySeaRod");
+            foreach (var r in recipe.m_resources) Give(r.m_resItem.name, r.m_amount);
+            Me.Interact(forge.gameObject, false, false);
+            InventoryGui.instance.m_selectedRecipe = recipe;
+            string rod = recipe.m_item.m_itemData.m_shared.m_name;
+            InventoryGui.instance.OnCraftPressed();
+            Assert.Equal(0, Me.GetInventory().CountItems(rod));   // the forge alone is level 1; the rod needs 3
+            Build("forge_ext1", new Vector3(-1, -1, 0.5f)); Build("forge_ext2", new Vector3(1, -1, 0.5f));
+            Assert.Equal(3, forge.GetLevel());
+            InventoryGui.instance.OnCraftPressed();
+            Assert.Equal(1, Me.GetInventory().CountItems(rod));
+        });
+    }
+
     [Fact]
     public void HeavyRodLandsFishIntoInventoryJournalAndSkill()
     {
