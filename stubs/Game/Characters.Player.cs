@@ -274,18 +274,21 @@ public class Player : Humanoid
         Message(MessageHud.MessageType.TopLeft, piece.m_name + " $msg_repaired");
         UseStamina(toolItem.m_shared.m_attack.m_attackStamina);
     }
+    // A piece's or recipe's resources: whether the inventory holds them, and taking them (neither under the no-cost cheat).
+    public bool HaveRequirements(Piece.Requirement[] resources) => m_noPlacementCost || resources.All(r => r.m_resItem == null || m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) >= r.GetAmount(1));
+    public void ConsumeResources(Piece.Requirement[] resources) { if (!m_noPlacementCost) foreach (var r in resources) if (r.m_resItem != null) m_inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.GetAmount(1)); }
     public void SetSelectedPiece(Piece piece) { m_buildPiece = piece; }
     // Places the chosen piece of the tool in hand on the ground where the look meets it within reach, paying its resources.
     public bool PlacePiece(Piece piece)
     {
-        if (!InPlaceMode() || !m_rightItem.m_shared.m_buildPieces.m_pieces.Contains(piece.gameObject) || ZoneSystem.instance == null) return false;
-        if (!m_noPlacementCost && piece.m_resources.Any(r => r.m_resItem != null && m_inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount)) return false;
+        if (!InPlaceMode() || !m_rightItem.m_shared.m_buildPieces.m_pieces.Contains(piece.gameObject) || ZoneSystem.instance == null || !HaveRequirements(piece.m_resources)) return false;
+        Vector3 eye = GetEyePoint();
         for (float d = 1f; d <= m_maxPlaceDistance; d += 0.25f)
         {
-            Vector3 point = GetEyePoint() + m_lookDir * d;
+            Vector3 point = eye + m_lookDir * d;
             if (!ZoneSystem.instance.GetGroundHeight(point, out float ground) || point.y > ground) continue;
             point.y = ground;
-            if (!m_noPlacementCost) foreach (var r in piece.m_resources) if (r.m_resItem != null) m_inventory.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount);
+            ConsumeResources(piece.m_resources);
             Vector3 facing = m_lookDir; facing.y = 0f;
             Instantiate(piece.gameObject, point, facing.sqrMagnitude > 1e-6f ? Quaternion.LookRotation(facing) : transform.rotation);
             return true;

@@ -240,12 +240,11 @@ public class InventoryGui : MonoBehaviour
             if (station == null || station.GetLevel() < recipe.m_minStationLevel) return;
         }
         Inventory inventory = player.GetInventory();
-        bool free = player.NoCostCheat();
-        if (!free) foreach (var req in recipe.m_resources) if (req.m_resItem != null && inventory.CountItems(req.m_resItem.m_itemData.m_shared.m_name) < req.GetAmount(1)) return;
+        if (!player.HaveRequirements(recipe.m_resources)) return;
         var item = recipe.m_item.m_itemData.Clone();
         item.m_dropPrefab = recipe.m_item.gameObject; item.m_stack = recipe.m_amount; item.m_quality = 1; item.m_durability = item.GetMaxDurability(1); item.m_crafterID = player.GetPlayerID();
         if (!inventory.CanAddItem(item)) return;
-        if (!free) foreach (var req in recipe.m_resources) if (req.m_resItem != null) inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.GetAmount(1));
+        player.ConsumeResources(recipe.m_resources);
         inventory.AddItem(item);
     }
 }
