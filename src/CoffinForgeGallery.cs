@@ -34,7 +34,7 @@ namespace BetterAngling
             // Waits until the coffin is streamed in, the story state exists and the sailor's
             // identity resolves. Gives up after 45 real seconds.
             while ((coffin = ZNetScene.instance.FindInstance(exhibit)?.GetComponentInChildren<CoffinFlotation>()) == null ||
-                story?.State is null || !EternalHunt.Instance.Identity(ZDOMan.GetSessionID(), sailor.GetZDOID(), out who))
+                (story = HuntStory.Instance)?.State is null || !EternalHunt.Instance.Identity(ZDOMan.GetSessionID(), sailor.GetZDOID(), out who))
             {
                 if (Time.realtimeSinceStartup > deadline) throw new TimeoutException("Streaming the gallery coffin and sailor");
                 yield return null;
