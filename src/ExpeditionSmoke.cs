@@ -60,6 +60,9 @@ namespace BetterAngling {
             // of writing one back.
             string originalJournal = player.m_customData.TryGetValue("BetterAngling.Journal.v1", out var tampered)
                 ? tampered : null;
+            var originalInventory = new ZPackage();
+            player.GetInventory().Save(originalInventory);
+            bool originalDead = player.m_nview.GetZDO().GetBool(ZDOVars.s_dead);
             try {
                 // Prove the headless-dedicated context: no local player.
                 Player.m_localPlayer = null;
@@ -482,6 +485,13 @@ namespace BetterAngling {
                 if (!originalShip) Ship.s_currentShips.Remove(ship);
                 if (originalJournal == null) player.m_customData.Remove("BetterAngling.Journal.v1");
                 else player.m_customData["BetterAngling.Journal.v1"] = originalJournal;
+                player.m_nview.GetZDO().Set(ZDOVars.s_dead, originalDead);
+                originalInventory.SetPos(0);
+                player.GetInventory().Load(originalInventory);
+                foreach (GameObject g in objects) {
+                    ZNetView v = g.GetComponent<ZNetView>();
+                    if (v != null && v.m_zdo != null) manager.m_objectsByID.Remove(v.m_zdo.m_uid);
+                }
                 // Unity destroys these objects at the end of the frame, not immediately.
                 foreach (GameObject g in objects) UnityEngine.Object.Destroy(g);
             }
