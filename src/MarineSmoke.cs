@@ -101,7 +101,7 @@ internal static class MarineSmoke
                     {
                         visual.SquidRig.Animate(2f,0.1f,pose,2d,0.2,pose==SquidPose.Dying?2:0,
                             2f,0.5f,new Vector3(0,1,8),0f);
-                        Check(visual.Model.GetComponentsInChildren<MeshFilter>().All(f=>f.sharedMesh.vertices
+                        Check(visual.Model.GetComponentsInChildren<MeshFilter>(true).All(f=>f.sharedMesh.vertices
                             .All(v=>!float.IsNaN(v.x)&&!float.IsNaN(v.y)&&!float.IsNaN(v.z))),
                             "Animation has finite geometry: "+pose);
                     }
@@ -183,7 +183,7 @@ internal static class MarineSmoke
                     foreach(WhaleAttack attack in (WhaleAttack[])Enum.GetValues(typeof(WhaleAttack)))
                     {
                         visual.WhaleRig.Animate(2f,.1f,attack,1.6,2f,.4f,0f,-10f,0f,-10f);
-                        Check(visual.Model.GetComponentsInChildren<MeshFilter>().All(f=>f.sharedMesh.vertices
+                        Check(visual.Model.GetComponentsInChildren<MeshFilter>(true).All(f=>f.sharedMesh.vertices
                             .All(v=>!float.IsNaN(v.x)&&!float.IsNaN(v.y)&&!float.IsNaN(v.z))),
                             "Whale attack geometry remains finite: "+attack);
                     }
