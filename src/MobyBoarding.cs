@@ -478,7 +478,7 @@ namespace BetterAngling
                 int hits = Boss.Data.GetInt("ww_scar" + i, 0);
                 // The 0.65 s cooldown is kept in the ZDO, so it is shared by all wounds and all
                 // players. The -10 default lets the first stab through.
-                if (ScarProgress(i) >= 3 || MobySession.Now - MobyStoredTime.ReadMobyTime(Boss.Data, "ww_stab", -10) < 0.65) return;
+                if (ScarProgress(i) >= PerWound || MobySession.Now - MobyStoredTime.ReadMobyTime(Boss.Data, "ww_stab", -10) < 0.65) return;
                 Boss.Data.Set("ww_scar" + i, hits + 1);
                 MobyStoredTime.WriteMobyTime(Boss.Data, "ww_stab", MobySession.Now);
                 // Target health comes from the total stab count, so it never depends on damage
@@ -497,7 +497,7 @@ namespace BetterAngling
                     Boss.Character.SetHealth(health);
                 }
                 finally { ApplyingStab = false; }
-                bool completed = ScarProgress(i) == 3;
+                bool completed = ScarProgress(i) == PerWound;
                 MobyRealm.Say((completed ? "THE OLD WOUND BREAKS — " : "THE HARPOON WOUND OPENS — ") + Stabs + " / 27");
                 // The last round (2) gets no intermission.
                 if (RoundComplete && Round < 2)
