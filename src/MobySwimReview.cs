@@ -97,7 +97,7 @@ internal sealed class MobySwimReview : IDisposable
                 sample.x *= side;
                 for (int lane = -1; lane <= 1; lane++)
                 {
-                    Vector3 offset = Quaternion.Euler(0, side * (90 - Heading(index / (float)Hz)), 0) * Vector3.forward * (lane * 29);
+                    Vector3 offset = Quaternion.Euler(0, side * (90 - Heading(index / (float)Hz)), 0) * Vector3.right * (lane * 29);
                     if (WorldGenerator.instance.GetHeight(center + facing * (sample + offset)) > 14) return false;
                 }
             }
