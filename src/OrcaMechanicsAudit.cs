@@ -41,7 +41,7 @@ namespace BetterAngling {
 							// orientation.
 							clone.transform.localPosition = offset + source.transform.InverseTransformPoint(renderer.transform.position);
 							clone.transform.localRotation = Quaternion.Inverse(source.transform.rotation) * renderer.transform.rotation;
-							clone.transform.localScale = renderer.transform.lossyScale;
+							clone.transform.localScale = renderer is SkinnedMeshRenderer ? Vector3.one : renderer.transform.lossyScale;
 							clone.GetComponent<MeshFilter>().sharedMesh = mesh;
 							clone.GetComponent<Renderer>().sharedMaterials = renderer.sharedMaterials;
 							// Native and copied bounds are logged side by side so that a scale
