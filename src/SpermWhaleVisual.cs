@@ -667,7 +667,7 @@ internal sealed class SpermWhaleVisual : IDisposable
     int crown = v.Count; v.Add(WhaleShape.Forehead(0f, 0f)); uv.Add(new Vector2(.5f, .9f));
     for (int c = 0; c < 48; c++)
     {
-      int last = (rows - 1) * 49 + c;
+      int last = (rings - 1) * 49 + c;
       if (!moby) t.AddRange(new[] { rear, c + 1, c });
       t.AddRange(new[] { crown, last, last + 1 });
     }

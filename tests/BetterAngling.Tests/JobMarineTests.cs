@@ -67,6 +67,11 @@ public class JobMarineTests
             WearNTear hull = ship.GetComponent<WearNTear>();
             MarineCreature whale = Rises(); // the roll picks whales 55% of the time (squid are configured never to come)
             Assert.Equal(MarineKind.Whale, whale.Kind);
+            // Its head and body are one closed skin: every edge is shared by exactly two triangles (the crown closes the forehead).
+            Mesh skin = whale.GetComponentsInChildren<MeshFilter>().Single(f => f.name == "Massive wrinkled head and body").sharedMesh;
+            Vector3[] at = skin.vertices; int[] corners = skin.triangles;
+            var edges = Enumerable.Range(0, corners.Length).Select(i => new[] { at[corners[i]], at[corners[i - i % 3 + (i + 1) % 3]] }.Select(v => (Mathf.Round(v.x * 1e3f), Mathf.Round(v.y * 1e3f), Mathf.Round(v.z * 1e3f))).OrderBy(v => v).ToArray());
+            Assert.All(edges.Where(e => e[0] != e[1]).GroupBy(e => (e[0], e[1])), g => Assert.Equal(2, g.Count()));
             // A hit from the deck provokes it against the boat its attacker stands in.
             var hit = new HitData { m_point = whale.transform.position };
             hit.m_damage.m_pierce = 10f; hit.SetAttacker(player);
