@@ -136,7 +136,8 @@ namespace BetterAngling
                 _camera.targetTexture=oldTarget;
                 _camera.transform.SetPositionAndRotation(oldPosition,oldRotation);
                 _camera.orthographicSize=oldSize;
-                _camera.aspect=oldAspect;
+                if(_studio)_camera.aspect=oldAspect;
+                else _camera.ResetAspect();
             }
         }
 

@@ -266,6 +266,7 @@ public sealed class Camera : Behaviour
     public int pixelHeight => Math.Max(1, Screen.height);
     float fixedAspect = -1f;
     public float aspect { get => fixedAspect > 0f ? fixedAspect : pixelWidth / (float)pixelHeight; set => fixedAspect = value; }
+    public void ResetAspect() { fixedAspect = -1f; }
     public RenderTexture targetTexture { get; set; }
     // Draws nothing: clears the target to the background colour unless the flags keep it.
     public void Render() { if (targetTexture != null && clearFlags != CameraClearFlags.Depth && clearFlags != CameraClearFlags.Nothing) Array.Fill(targetTexture.pixels, backgroundColor); }
