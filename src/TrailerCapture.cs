@@ -232,7 +232,8 @@ internal sealed class TrailerCapture
         Directory.CreateDirectory(root);
         string[] args = Environment.GetCommandLineArgs();
         // The encoder path is the argument right after -trailer-ffmpeg.
-        ffmpeg = args[Array.IndexOf(args, "-trailer-ffmpeg") + 1];
+        int encoderFlag = Array.IndexOf(args, "-trailer-ffmpeg");
+        ffmpeg = (encoderFlag < 0) ? "" : args[encoderFlag + 1];
         if (!File.Exists(ffmpeg))
         {
             throw new Exception("Capture encoder missing.");
@@ -543,7 +544,7 @@ internal sealed class TrailerCapture
                     {
                         hooked.m_escapeTime = 0f;
                         hooked.m_nextEscape = Time.time + 30f;
-                        hooked.m_nview.GetZDO().Set(ZDOVars.s_escape, 0);
+                        hooked.m_nview.GetZDO().Set(ZDOVars.s_escape, 0f);
                     }
                     if (t > 3f && t < 5.5f)
                     {
