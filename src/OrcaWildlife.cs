@@ -144,16 +144,16 @@ internal sealed class OrcaWildlife : IDisposable
         var candidates = Player.GetAllPlayers().Where(a => a && !a.IsDead() && Habitat(a.transform.position, 10f)).OrderBy(_ => UnityEngine.Random.value);
         var target = candidates.FirstOrDefault(); if (!target) return;
         // Integer Random.Range excludes the upper bound, so this is 2 or 3.
-        var level = UnityEngine.Random.Range(2, 4);
+        var count = UnityEngine.Random.Range(2, 4);
         var animals = ZDOMan.instance.m_objectsByID.Values.Where(z => z.GetPrefab() == Prefab.GetStableHashCode()).ToArray();
-        if (!OrcaRules.Spawn(UnityEngine.Random.value, true, true, true, animals.Length, animals.Count(z => Vector3.Distance(z.GetPosition(), target.transform.position) < 700f), level)) return;
+        if (!OrcaRules.Spawn(UnityEngine.Random.value, true, true, true, animals.Length, animals.Count(z => Vector3.Distance(z.GetPosition(), target.transform.position) < 700f), count)) return;
         // Up to eight points on a 120–179 m ring around the player; the first non-empty pod ends
         // the search.
         for (var attempt = 0; attempt < 8; attempt++) {
             var ring = UnityEngine.Random.insideUnitCircle.normalized * UnityEngine.Random.Range(120, 180);
             var point = target.transform.position + new Vector3(ring.x, 0, ring.y);
             if (!Habitat(point, 12f)) continue; var roll = UnityEngine.Random.value;
-            if (SpawnPod(point, level, roll < .02f ? 3 : roll < .14f ? 2 : 1).Length > 0) break;
+            if (SpawnPod(point, count, roll < .02f ? 3 : roll < .14f ? 2 : 1).Length > 0) break;
         }
     }
 
