@@ -1,752 +1,451 @@
+#nullable disable
+namespace BetterAngling;
+
+using System.Collections.Generic;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using Jotunn.Configs;
-using Jotunn.Entities;
-using Jotunn.Extensions;
-using Jotunn.Managers;
 using Jotunn.Utils;
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Reflection;
 using UnityEngine;
-using UnityEngine.SceneManagement;
-using BepInEx.Bootstrap;
-using Splatform;
-
-namespace BetterAngling
-{
-internal sealed class BaitRecipes : IDisposable
-{
-    private readonly ManualLogSource _log;
-    private readonly ConfigEntry<bool> _enabled;
-    private bool _ready;
-    /// <summary>
-    /// Set by every config change handler. Edits made before registration stay pending until _ready
-    /// is true.
-    /// </summary>
-    private volatile bool _dirty;
-    private readonly List<Entry> _entries = new List<Entry>();
-
-    internal BaitRecipes(ConfigFile config, ManualLogSource log)
-    {
-        _log = log;
-        var admin = new ConfigurationManagerAttributes { IsAdminOnly = true };
-        _enabled = config.Bind("Bait", "Enabled", true,
-            new ConfigDescription("Enable our additional workbench recipes. Vanilla recipes remain available.",
-                null, admin));
-        _enabled.SettingChanged += Changed;
-        foreach (BaitDefinition definition in RecipeCatalog.All)
-        {
-            string section = "Bait - " + definition.Biome;
-            Entry entry = new Entry
-            {
-                Definition = definition,
-                Enabled = config.Bind(section, "Enabled", true,
-                    new ConfigDescription("Enable this additional bait recipe.", null, admin)),
-                Amount = config.Bind(section, "Amount", 20,
-                    new ConfigDescription("Bait produced per craft.",
-                        new AcceptableValueRange<int>(1, 100), admin)),
-                Costs = config.Bind(section, "Ingredients", definition.Costs,
-                    new ConfigDescription("Comma-separated vanilla prefab names and quantities. Invalid costs disable the entire recipe.",
-                        null, admin))
-            };
-            entry.Enabled.SettingChanged += Changed;
-            entry.Amount.SettingChanged += Changed;
-            entry.Costs.SettingChanged += Changed;
-            _entries.Add(entry);
-        }
-        PrefabManager.OnVanillaPrefabsAvailable += Register;
-        ItemManager.OnItemsRegisteredFejd += ValidateDefinitions;
-        ItemManager.OnItemsRegistered += ValidateRegistered;
-    }
-
-    private void Changed(object sender, EventArgs args) { _dirty = true; }
-    private static ItemDrop FindItem(string name)
-    {
-        GameObject prefab = PrefabManager.Cache.GetPrefab<GameObject>(name);
-        return prefab ? prefab.GetComponent<ItemDrop>() : null;
-    }
-
-    private void Register()
-    {
-        if (_ready) return;
-        GameObject workbench = PrefabManager.Cache.GetPrefab<GameObject>("piece_workbench");
-        CraftingStation station = workbench ? workbench.GetComponent<CraftingStation>() : null;
-        if (!station)
-        {
-            _log.LogError("Workbench not found; bait recipes were not registered.");
-            return;
-        }
-
-        foreach (Entry entry in _entries)
-        {
-            ItemDrop output = FindItem(entry.Definition.Output);
-            if (!output)
-            {
-                _log.LogError("Missing bait item: " + entry.Definition.Output);
-                continue;
-            }
-
-            Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
-            recipe.name = "Recipe_BetterAngling_" + entry.Definition.Output;
-            recipe.m_item = output;
-            recipe.m_craftingStation = station;
-            recipe.m_minStationLevel = 1;
-            recipe.m_enabled = false; // Enabled only after all costs resolve.
-            recipe.m_resources = Array.Empty<Piece.Requirement>();
-            entry.Recipe = recipe;
-            // Costs are applied before AddRecipe, so the registered recipe either has resolved
-            // costs or stays disabled.
-            Apply(entry);
-
-            if (!ItemManager.Instance.AddRecipe(new CustomRecipe(recipe, false, false)))
-            {
-                _log.LogError("Could not register " + recipe.name);
-                entry.Recipe = null;
-            }
-        }
-
-        // Set even when some entries failed, so a later vanilla-prefabs event never registers
-        // duplicate recipes.
-        _ready = true;
-        // The implicit Unity bool conversion counts only entries whose recipe still exists.
-        _log.LogInfo("Registered " + _entries.FindAll(entry => entry.Recipe).Count +
-                     " additional bait recipes.");
-    }
-
-    private void Apply(Entry entry)
-    {
-        Recipe recipe = entry.Recipe;
-        if (!recipe) return;
-        // Disabled first so any parse failure leaves the recipe off. The previous resources stay
-        // in place but cannot be crafted.
-        recipe.m_enabled = false;
-        Ingredient[] ingredients;
-        string error;
-        if (!IngredientParser.TryParse(entry.Costs.Value, name => FindItem(name) != null,
-            out ingredients, out error))
-        {
-            _log.LogWarning(entry.Definition.Biome + " bait disabled: " + error);
-            return;
-        }
-
-        List<Piece.Requirement> requirements = new List<Piece.Requirement>();
-        foreach (Ingredient ingredient in ingredients)
-        {
-            requirements.Add(new Piece.Requirement
-            {
-                m_resItem = FindItem(ingredient.Item),
-                m_amount = ingredient.Amount,
-                m_amountPerLevel = 0,
-                m_recover = false
-            });
-        }
-        recipe.m_resources = requirements.ToArray();
-        recipe.m_amount = entry.Amount.Value;
-        // The master switch and the per-recipe switch must both be on.
-        recipe.m_enabled = _enabled.Value && entry.Enabled.Value;
-    }
-
-    internal void Update()
-    {
-        if (!_ready || !_dirty) return;
-        // Cleared before applying, so a change raised during the loop sets the flag again and is
-        // applied on the next call.
-        _dirty = false;
-        foreach (Entry entry in _entries) Apply(entry);
-        // The known-recipes list is refreshed so crafting menus reflect the change.
-        if (Player.m_localPlayer) Player.m_localPlayer.UpdateKnownRecipesList();
-    }
-
-    // ObjectDB is still unavailable here, so only definitions are validated.
-    private void ValidateDefinitions()
-    {
-        int definitions = _entries.FindAll(entry =>
-            entry.Recipe != null && ItemManager.Instance.GetRecipe(entry.Recipe.name) != null).Count;
-        _log.LogInfo("Bait definitions ready: " + definitions + "/" + _entries.Count +
-                     ". Recipes enter ObjectDB when a world starts.");
-    }
-
-    private void ValidateRegistered()
-    {
-        int registered = 0;
-        bool valid = true;
-        foreach (Entry entry in _entries)
-        {
-            if (entry.Recipe == null || ObjectDB.instance == null ||
-                !ObjectDB.instance.m_recipes.Contains(entry.Recipe))
-            {
-                _log.LogError("Bait recipe missing from ObjectDB: " + entry.Definition.Output);
-                valid = false;
-                continue;
-            }
-
-            registered++;
-            Recipe recipe = entry.Recipe;
-            // These checks mirror what Register and Apply set. A recipe whose costs failed at
-            // registration keeps an empty resource array and is reported here.
-            bool resolved = recipe.m_item != null && recipe.m_item.name == entry.Definition.Output &&
-                            recipe.m_craftingStation != null && recipe.m_minStationLevel == 1 &&
-                            recipe.m_amount > 0 && recipe.m_resources.Length > 0;
-            foreach (Piece.Requirement requirement in recipe.m_resources)
-                resolved &= requirement.m_resItem != null && requirement.m_amount > 0;
-            if (!resolved)
-            {
-                _log.LogError("Unresolved or invalid bait recipe: " + entry.Definition.Output);
-                valid = false;
-            }
-        }
-        _log.LogInfo("Bait recipe validation: " + registered + "/" + _entries.Count +
-                     " present in ObjectDB.");
-        valid &= Plugin.Instance && Plugin.Instance.ValidateFoodRegistration();
-    }
-
-    /// <summary>
-    /// Unsubscribes every handler added in the constructor.
-    /// </summary>
-    public void Dispose()
-    {
-        PrefabManager.OnVanillaPrefabsAvailable -= Register;
-        ItemManager.OnItemsRegisteredFejd -= ValidateDefinitions;
-        ItemManager.OnItemsRegistered -= ValidateRegistered;
-        _enabled.SettingChanged -= Changed;
-        foreach (Entry e in _entries)
-        {
-            e.Enabled.SettingChanged -= Changed;
-            e.Amount.SettingChanged -= Changed;
-            e.Costs.SettingChanged -= Changed;
-        }
-    }
-
-    private sealed class Entry
-    {
-        internal BaitDefinition Definition;
-        internal ConfigEntry<bool> Enabled;
-        internal ConfigEntry<int> Amount;
-        internal ConfigEntry<string> Costs;
-        internal Recipe Recipe;
-    }
-}
-
-[HarmonyPatch(typeof(Attack), nameof(Attack.DoMeleeAttack))]
-internal static class BoardingPikeSweep
-{
-    /// <summary>
-    /// Per thread, so an attack in progress on one thread does not affect the projectile patch on
-    /// another.
-    /// </summary>
-    [ThreadStatic] internal static Player User;
-    private static void Prefix(Attack __instance, out Player __state)
-    {
-        // The previous value is kept in __state and restored by the Finalizer, so nested attacks
-        // and exceptions leave User as it was.
-        __state = User;
-        User = MarineCrafting.IsPike(__instance.m_weapon?.m_dropPrefab?.name)
-            ? __instance.m_character as Player : null;
-    }
-
-    private static Exception Finalizer(Exception __exception, Player __state)
-    {
-        // Finalizer runs even when the attack throws; returning the exception passes it on
-        // unchanged.
-        User = __state;
-        return __exception;
-    }
-}
-
-[HarmonyPatch(typeof(Projectile), nameof(Projectile.FindHitObject))]
-internal static class BoardingPikeRailPatch
-{
-    private static void Postfix(ref GameObject __result)
-    {
-        Player player = BoardingPikeSweep.User;
-        if (!player || !__result) return;
-        Ship ship = __result.GetComponent<Ship>();
-        // During a pike attack, a hit on the ship the wielder stands in becomes the wielder's own
-        // object, so the hull is not the struck target.
-        if (ship && ship.IsPlayerInBoat(player)) __result = player.gameObject;
-    }
-}
 
 /// <summary>
-/// The hold's state lives in the ship's ZDO: kit record under ItemKey, encoded cargo under
-/// CargoKey, and a mirrored weight. Renaming a key orphans the data already stored.
+/// Central plugin object that creates every feature module in Awake, updates them each frame and
+/// disposes them in OnDestroy. It also owns the bite, struggle and heavy-rod alerts.
 /// </summary>
-public sealed class BoatFishHold : MonoBehaviour
+[BepInPlugin(Plugin.Guid, Plugin.Name, Plugin.ModVersion)]
+[BepInDependency("com.jotunn.jotunn", "2.30.2")]
+[BepInIncompatibility("modauthor.mods.BaitMeBruh")]
+[BepInIncompatibility("online.buddycloud.fishcues")]
+[NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Patch)]
+public sealed class Plugin : BaseUnityPlugin
 {
-    internal const string ItemKey = "BA_hold_item";
-    internal const string CargoKey = "BA_hold_cargo_v1";
-    private const string UserKey = "BA_hold_user";
-    private const string LeaseKey = "BA_hold_lease";
-    internal Ship Ship;
-    internal ZNetView View;
-    string _raw, _kitRecord;
-    FishHoldDefinition _definition;
-    int _readSlots, _visualSlots;
-    TackleStorage.State _state;
-    float _appliedWeight, _weightTick;
-    GameObject _visual, _fill, _gauge;
-    string _hull;
-    Material _catchMaterial;
+    public const string Guid = "lorlatia.valheim.betterangling";
+    public const string Name = "Better Angling";
+    public const string ModVersion = "0.20.0";
+    internal static Plugin Instance;
+    /// <summary>Outcome of the last runtime smoke check (RuntimeSmoke); null until one has been recorded.</summary>
+    internal static bool? SmokeResult { get; private set; }
+    internal static void RecordSmokeResult(bool passed) => SmokeResult = passed;
+    private ConfigEntry<bool> _biteEnabled;
+    private ConfigEntry<bool> _struggleEnabled;
+    private ConfigEntry<bool> _visualEnabled;
+    private ConfigEntry<bool> _audioEnabled;
+    private ConfigEntry<bool> _muteUnfocused;
+    private ConfigEntry<float> _biteVolume;
+    private ConfigEntry<float> _struggleVolume;
+    private ConfigEntry<float> _pitch;
+    private ConfigEntry<float> _hudY;
+    private ConfigEntry<string> _biteSound;
+    private ConfigEntry<string> _struggleSound;
+    private BaitRecipes _recipes;
+    private FishFoods _foods;
+    private PelagicFishing _pelagic;
+    private TackleBag _bags;
+    private BoatFishing _boatFishing;
+    private LobsterFishing _lobsterFishing;
+    private ExpeditionGear _expeditions;
+    private MarineEncounters _marine;
+    private DolphinWildlife _dolphins;
+    private OrcaWildlife _orcas;
+    private MobyRealm _mobyRealm;
+    private EternalHunt _eternalHunt;
+    private HuntStory _huntStory;
+    private IshmaelQuest _ishmael;
+    private SoundBank _sounds;
+    private Harmony _harmony;
+    private AudioSource _biteSource;
+    private AudioSource _struggleSource;
+    private FishingFloat _biteFloat;
+    private float _biteUntil;
+    private float _nextClipRefresh;
+    private FishingCue _cue;
+    private HeavySeaFishing _heavyRod;
+    private HeavyRodCue _heavyCue;
+    private HeavyRodCue _visibleRodCue;
+    private HeavySeaFishing _visibleRod;
+    private bool _tensionWarning;
+    private GUIStyle _label;
+    private readonly HashSet<string> _warnings = new HashSet<string>();
+    private readonly PequodHullHud _pequodHull = new PequodHullHud();
+    private readonly HeavyRodHud _heavyRodHud = new HeavyRodHud();
 
-    internal ZDO Data { get { return View != null && View.IsValid() ? View.GetZDO() : null; } }
-    internal bool Installed { get { return Data != null && !string.IsNullOrEmpty(Data.GetString(ItemKey)); } }
-    internal FishHoldDefinition Definition
+    /// <summary>
+    /// Heavy-rod visual alerts need both the Struggle and the Visual switches on.
+    /// </summary>
+    internal bool HeavyRodVisualAlerts => _struggleEnabled.Value && _visualEnabled.Value;
+
+    private void Awake()
     {
-        get
+        Instance = this;
+        _biteEnabled = Config.Bind("Alerts", "Bite", true, "Alert when your float receives a hookable bite.");
+        _struggleEnabled = Config.Bind("Alerts", "Struggle", true, "Indicate when your hooked fish struggles or rests.");
+        _visualEnabled = Config.Bind("Alerts", "Visual", true, "Show bite, struggle and calm text below the crosshair.");
+        _audioEnabled = Config.Bind("Audio", "Enabled", true, "Play bite and struggle sounds.");
+        _muteUnfocused = Config.Bind("Audio", "MuteWhenUnfocused", true, "Silence sounds while the game is in the background.");
+        _biteSound = Config.Bind("Audio", "BiteSound", "Splash_Water_Small2", "Name of a sound from your installed game.");
+        _struggleSound = Config.Bind("Audio", "StruggleSound", "Items_Bathtub_Bubbles_Loop", "Loop while your fish struggles; silence means calm.");
+        _biteVolume = Config.Bind("Audio", "BiteVolume", 0.3f,
+            new ConfigDescription("Bite sound volume (0 mutes it).", new AcceptableValueRange<float>(0f, 1f)));
+        _struggleVolume = Config.Bind("Audio", "StruggleVolume", 0.2f,
+            new ConfigDescription("Struggle sound volume (0 mutes it).", new AcceptableValueRange<float>(0f, 1f)));
+        _pitch = Config.Bind("Audio", "StrugglePitch", 1f,
+            new ConfigDescription("Struggle sound pitch.", new AcceptableValueRange<float>(0.5f, 2f)));
+        _hudY = Config.Bind("Alerts", "VerticalPosition", 0.6f,
+            new ConfigDescription("Vertical position as a fraction of screen height.", new AcceptableValueRange<float>(0.15f, 0.9f)));
+        _sounds = new SoundBank(Logger);
+        _recipes = new BaitRecipes(Config, Logger);
+        _pelagic = new PelagicFishing();
+        _foods = new FishFoods(Config, Logger);
+        _boatFishing = new BoatFishing(Config, Logger);
+        _lobsterFishing = new LobsterFishing(Config, Logger);
+        _expeditions = new ExpeditionGear(Config, Logger);
+        _marine = new MarineEncounters(Config, Logger);
+        _dolphins = new DolphinWildlife();
+        _orcas = new OrcaWildlife(Config, Logger);
+        _mobyRealm = new MobyRealm(Config, Logger);
+        _eternalHunt = new EternalHunt(Config, Logger);
+        _ishmael = new IshmaelQuest(Logger);
+        _huntStory = new HuntStory(Config, Logger);
+        _bags = new TackleBag(Config, Logger);
+        // The remaining patch classes go on this same Harmony instance, so the single UnpatchSelf
+        // in OnDestroy removes all of them.
+        _harmony = Harmony.CreateAndPatchAll(typeof(NibblePatch), Guid);
+        _harmony.CreateClassProcessor(typeof(IshmaelRefugeDamage)).Patch();
+        _harmony.CreateClassProcessor(typeof(PequodBattleHammer)).Patch();
+        _harmony.CreateClassProcessor(typeof(PequodFittingHover)).Patch();
+        Logger.LogInfo("Better Angling 0.20.0 loaded for Valheim " + global::Version.GetVersionString(false) + ".");
+    }
+
+    private void Update()
+    {
+        // Any exception clears the alert state, and the next frame tries again. The warning is
+        // logged only once under the "update" context.
+        try
         {
-            string record = Data?.GetString(ItemKey) ?? "";
-            // Re-decoded only when the stored record string changes. An empty or undecodable
-            // record falls back to the first catalog entry.
-            if (_definition == null || record != _kitRecord)
-            {
-                _kitRecord = record;
-                ItemDrop.ItemData kit;
-                string error;
-                _definition = EquipmentRecord.TryDecode(record, FishHoldCatalog.IsKit, out kit, out error)
-                    ? FishHoldCatalog.Find(kit.m_dropPrefab.name) : FishHoldCatalog.All[0];
-            }
-            return _definition;
+            _recipes?.Update();
+            _foods?.Update();
+            _bags?.Update();
+            _boatFishing?.Update();
+            _expeditions?.Update();
+            _marine?.Update();
+            _dolphins?.Update();
+            _orcas?.Update();
+            _mobyRealm?.Update();
+            _eternalHunt?.Update();
+            _ishmael?.Update();
+            _huntStory?.Update();
+            _pequodHull.Update();
+            Player player = Player.m_localPlayer;
+            bool playing = !Application.isBatchMode && player != null && !player.IsDead() && !player.IsTeleporting();
+            FishingFloat fishingFloat = playing ? FindOwnFloat(player) : null;
+            Fish fish = fishingFloat != null ? fishingFloat.GetCatch() : null;
+            // A bite holds only for the float that reported it and only until its deadline, so a
+            // new or recast float never inherits an old bite.
+            bool bite = _biteEnabled.Value && _biteFloat != null && fishingFloat == _biteFloat && Time.time < _biteUntil;
+            _cue = CueRules.Resolve(playing, fish != null, fish != null && fish.IsEscaping(), bite);
+            // Turning off struggle alerts hides Calm and Struggling but keeps Bite.
+            if (!_struggleEnabled.Value && (_cue == FishingCue.Calm || _cue == FishingCue.Struggling))
+                _cue = FishingCue.None;
+            // Dropping the float here stops a later frame from bringing back an expired bite.
+            if (_cue == FishingCue.None) _biteFloat = null;
+            // Passing null clears the heavy-rod state whenever the player is not playing or
+            // struggle alerts are off.
+            UpdateHeavyRodAlerts(playing && _struggleEnabled.Value ? HeavySeaFishing.ForLocalPlayer(player) : null);
+            UpdateAudio();
         }
-    }
-    internal int Capacity { get { return Definition.Slots; } }
-    bool Fits(FishHoldDefinition definition)
-    {
-        // Catalog order matters: a Karve accepts kits up to the slot count of the entry four from
-        // the end. Appending or reordering catalog entries moves that limit. A Raft never accepts
-        // a hold.
-        return _hull != "Raft" &&
-            (_hull != "Karve" || definition.Slots <= FishHoldCatalog.All[FishHoldCatalog.All.Length - 4].Slots);
-    }
-
-    internal void Awake()
-    {
-        Ship = GetComponent<Ship>();
-        View = GetComponent<ZNetView>();
-        _hull = Utils.GetPrefabName(gameObject);
-    }
-
-    internal static BoatFishHold Aboard(Player player)
-    {
-        Ship ship = global::Ship.GetLocalShip();
-        return player && ship && ship.IsPlayerInBoat(player)
-            ? ship.GetComponent<BoatFishHold>() : null;
-    }
-
-    internal TackleStorage.State Read()
-    {
-        string raw = Data?.GetString(CargoKey) ?? "";
-        // The cache is keyed on both the raw string and the capacity, so an upgrade forces a
-        // re-parse at the new slot count.
-        if (_state != null && _raw == raw && _readSlots == Capacity) return _state;
-        _raw = raw;
-        _readSlots = Capacity;
-        _state = FishHoldStorage.Read(raw, Capacity);
-        // Non-fish contents only set Error; the stored string is left untouched.
-        if (_state.Readable && _state.Inventory.GetAllItems().Any(i => !TackleStorage.IsFish(i)))
-            _state.Error = "Unexpected hold contents; original data preserved.";
-        return _state;
-    }
-
-    internal bool CanOperate(Player player)
-    {
-        return Data != null && BoatFishing.Instance?.Enabled.Value == true && player &&
-               player == Player.m_localPlayer && !player.IsDead() && !player.IsTeleporting() &&
-               Ship.IsPlayerInBoat(player);
-    }
-
-    internal bool Own(Player player)
-    {
-        if (!CanOperate(player)) return false;
-        ZDOID owner = Data.GetZDOID(UserKey);
-        long leased = Data.GetLong(LeaseKey);
-        // Another player's unexpired lease blocks access. An expired lease or one held by the same
-        // player passes through to the authority check.
-        if (owner != ZDOID.None && owner != player.GetZDOID() &&
-            leased > ZNet.instance.GetTime().Ticks) return false;
-        return ExpeditionAuthority.For(gameObject).TryAcquire(player);
-    }
-
-    internal bool Acquire(Player player)
-    {
-        if (!Installed || !Own(player)) return false;
-        Data.Set(UserKey, player.GetZDOID());
-        // The lease lasts three seconds of network time and is renewed by every Acquire.
-        Data.Set(LeaseKey, ZNet.instance.GetTime().AddSeconds(3).Ticks);
-        return true;
-    }
-
-    internal void Release(Player player)
-    {
-        // Only the view owner may clear the lease, and only for the player recorded as its user.
-        if (Data == null || !View.IsOwner() || !player || Data.GetZDOID(UserKey) != player.GetZDOID()) return;
-        Data.Set(UserKey, ZDOID.None);
-        Data.Set(LeaseKey, 0L);
-        ExpeditionAuthority.For(gameObject).Release(player);
-    }
-
-    internal bool Install(Player player, ItemDrop.ItemData kit)
-    {
-        if (!CanOperate(player) || !FishHoldCatalog.IsKit(kit) || !player.GetInventory().ContainsItem(kit)) return false;
-        FishHoldDefinition next = FishHoldCatalog.Find(kit.m_dropPrefab.name);
-        bool upgrade = Installed;
-        if (!Fits(next))
+        catch (System.Exception exception)
         {
-            LobsterFishing.Say(player, _hull == "Raft" ? "A raft has no fish hold mount." :
-                "The Karve fits wood, copper, bronze and iron fish holds.");
-            return false;
+            ResetAlerts();
+            WarnOnce("update", exception);
         }
-        if (NeedsRecovery)
-        {
-            LobsterFishing.Say(player, "Use the boat fitting install key to recover the old fish hold first.");
-            return false;
-        }
-        if (!Own(player)) return false;
-        // Upgrades must strictly increase the slot count.
-        if (upgrade && next.Slots <= Capacity)
-        {
-            LobsterFishing.Say(player, "Use a larger metal hold kit to expand this hold.");
-            return false;
-        }
-        // An upgrade reads the cargo already in the hold, not the kit's, so a kit that carries
-        // recovered cargo is refused here; fitting it as an upgrade would discard that catch.
-        if (upgrade && kit.m_customData.ContainsKey("BA_hold_recoveredCargo"))
-        {
-            LobsterFishing.Say(player, "Install the recovered loaded hold on a boat with no hold first.");
-            return false;
-        }
-        string recovered;
-        TackleStorage.State current = upgrade ? Read() : FishHoldStorage.Read(
-            kit.m_customData.TryGetValue("BA_hold_recoveredCargo", out recovered) ? recovered : "", next.Slots);
-        if (!current.Readable)
-        {
-            LobsterFishing.Say(player, current.Error);
-            return false;
-        }
-
-        string cargo = FishHoldStorage.Encode(FishHoldStorage.Resize(current.Inventory, next.Slots));
-        ItemDrop.ItemData old = null;
-        if (upgrade)
-        {
-            string error;
-            if (!EquipmentRecord.TryDecode(Data.GetString(ItemKey), FishHoldCatalog.IsKit, out old, out error))
-                return false;
-        }
-        ItemDrop.ItemData installed = kit.Clone();
-        // The installed record drops the cargo copy so the catch exists only in the hold.
-        installed.m_customData.Remove("BA_hold_recoveredCargo");
-        string record = EquipmentRecord.Encode(installed);
-        // Every check and decode comes before this removal and no shared data is written before
-        // it, so a refusal leaves the kit, the hold record and the cargo unchanged.
-        if (!player.GetInventory().RemoveItem(kit, 1)) return false;
-        Data.Set(ItemKey, record);
-        SetCargo(cargo);
-        if (old != null)
-        {
-            old.m_customData.Remove("BA_hold_recoveredCargo");
-            TackleStorage.PlanInsert(player.GetInventory(), old, 1, false)
-                .Apply(player.GetInventory());
-            player.GetInventory().Changed(false, false);
-        }
-        LobsterFishing.Say(player, next.Metal + " fish hold " +
-            (upgrade ? "expanded" : "installed") + ": " + next.Slots + " slots. Catch preserved.");
-        return true;
-    }
-
-    internal bool Prepare(Player player, ItemDrop.ItemData fish, out string encoded)
-    {
-        encoded = null;
-        // The count check rejects a hold that already holds more entries than its capacity.
-        if (!Installed || !Fits(Definition) || !TackleStorage.IsFish(fish) || !Own(player) || !Read().Readable ||
-            Read().Inventory.NrOfItems() > Capacity) return false;
-        ItemDrop.ItemData incoming = LandedFish.ForStorage(fish);
-        // Works on a copy and writes nothing; callers decide whether to commit the encoded result.
-        Inventory inventory = TackleStorage.Copy(Read().Inventory);
-        TackleStorage.InsertPlan plan = TackleStorage.PlanInsert(inventory, incoming,
-            incoming.m_stack, false);
-        if (plan == null) return false;
-        plan.Apply(inventory);
-        encoded = FishHoldStorage.Encode(inventory);
-        return true;
-    }
-
-    internal bool Store(Player player, ItemDrop.ItemData fish)
-    {
-        string encoded;
-        if (!Prepare(player, fish, out encoded)) return false;
-        SetCargo(encoded);
-        return true;
     }
 
     /// <summary>
-    /// CargoKey must be written before the weight is computed, so that Read() re-parses the new
-    /// string; reversing the two lines would store the old cargo's weight.
+    /// Sets the bite cue right away rather than waiting for the next Update. The text cue is set
+    /// even when audio is muted.
     /// </summary>
-    internal void SetCargo(string encoded)
+    internal void OnBite(FishingFloat fishingFloat)
     {
-        Data.Set(CargoKey, encoded);
-        Data.Set("BA_hold_weight", Read().Inventory.GetTotalWeight());
+        if (!isActiveAndEnabled || !_biteEnabled.Value || Application.isBatchMode) return;
+        _biteFloat = fishingFloat;
+        // The cue lasts half a second past the nibble time: a nibble time of 10.0 keeps it until
+        // 10.5.
+        _biteUntil = fishingFloat.m_nibbleTime + 0.5f;
+        _cue = FishingCue.Bite;
+        if (!AudioAllowed || _biteVolume.Value <= 0f) return;
+        EnsureSources();
+        AudioClip clip = _sounds.Find(_biteSound.Value, new[] { "Splash_Water_Small3", "Splash_Water_Small1", "UI_Craft_Finish_01" });
+        if (clip != null) _biteSource.PlayOneShot(clip, _biteVolume.Value);
     }
 
-    internal bool Deposit(Player player, ItemDrop.ItemData fish)
+    private bool AudioAllowed =>
+        _audioEnabled.Value && (!_muteUnfocused.Value || Application.isFocused) && !Application.isBatchMode;
+
+    private void UpdateHeavyRodAlerts(HeavySeaFishing rod)
     {
-        string encoded;
-        if (!Acquire(player) || !player.GetInventory().ContainsItem(fish) ||
-            !Prepare(player, fish, out encoded))
-            return false;
-        // The hold is written before the fish leaves the player inventory.
-        SetCargo(encoded);
-        player.GetInventory().GetAllItems().Remove(fish);
-        player.GetInventory().Changed(false, false);
-        return true;
+        HeavyRodCue cue = rod != null ? rod.Cue : HeavyRodCue.None;
+        // This must be computed before the fields are overwritten, so sounds play only on a change
+        // of rod or cue.
+        bool changed = rod != _heavyRod || cue != _heavyCue;
+        _heavyRod = rod;
+        _heavyCue = cue;
+        if (rod == null) return;
+        // Runs after the float cue is resolved, so an active heavy rod replaces it. Reel shows as
+        // Calm, Struggling drives the bubble loop, and every other cue clears it.
+        _cue = cue == HeavyRodCue.Struggling ? FishingCue.Struggling : cue == HeavyRodCue.Reel ? FishingCue.Calm : FishingCue.None;
+        // Heavy-rod one-shots use the bite volume. None and Waiting stay silent.
+        if (!changed || !AudioAllowed || _biteVolume.Value <= 0f || cue == HeavyRodCue.None || cue == HeavyRodCue.Waiting) return;
+        EnsureSources();
+        AudioClip clip = cue == HeavyRodCue.Reel || cue == HeavyRodCue.Land
+            ? _sounds.Find("UI_Craft_Finish_01", new[] { "Splash_Water_Small1" })
+            : _sounds.Find(_biteSound.Value, new[] { "Splash_Water_Small3", "UI_Craft_Finish_01" });
+        if (clip != null) _biteSource.PlayOneShot(clip, _biteVolume.Value);
     }
 
-    internal bool Withdraw(Player player, ItemDrop.ItemData fish)
+    private void EnsureSources()
     {
-        if (!Acquire(player) || !Read().Readable || !Read().Inventory.ContainsItem(fish)) return false;
-        Inventory playerInventory = player.GetInventory();
-        if (LandedFish.Consolidate(playerInventory)) playerInventory.Changed(false, false);
-        TackleStorage.InsertPlan plan = TackleStorage.PlanInsert(playerInventory, fish,
-            fish.m_stack, false);
-        if (plan == null) return false;
-        Inventory inventory = TackleStorage.Copy(Read().Inventory);
-        // The stored fish is located by grid position within the copied hold.
-        inventory.GetAllItems().Remove(inventory.GetItemAt(fish.m_gridPos.x, fish.m_gridPos.y));
-        string encoded = FishHoldStorage.Encode(inventory);
-        List<ItemDrop.ItemData> target = playerInventory.GetAllItems();
-        // The list is grown before the hold is written, so the adds made after SetCargo need no
-        // further growth.
-        if (target.Capacity < target.Count + plan.Added.Count)
-            target.Capacity = target.Count + plan.Added.Count;
-        SetCargo(encoded);
-        plan.Apply(playerInventory);
-        playerInventory.Changed(false, false);
-        return true;
-    }
-
-    internal void TakeAll(Player player)
-    {
-        if (!Acquire(player) || !Read().Readable) return;
-        Inventory playerInventory = player.GetInventory();
-        if (LandedFish.Consolidate(playerInventory)) playerInventory.Changed(false, false);
-        Inventory inventory = TackleStorage.Copy(playerInventory);
-        Inventory remaining = TackleStorage.Copy(Read().Inventory);
-        bool changed = false;
-        foreach (ItemDrop.ItemData fish in remaining.GetAllItems())
+        if (_biteSource == null) _biteSource = MakeSource(false);
+        if (_struggleSource == null) _struggleSource = MakeSource(true);
+        // Without an AudioMan the sources keep their default output. The mixer is set again on
+        // every call.
+        if (AudioMan.instance != null)
         {
-            TackleStorage.InsertPlan plan = TackleStorage.PlanInsert(inventory, fish, fish.m_stack, true);
-            if (plan == null) continue;
-            plan.Apply(inventory);
-            // Each stack is reduced by the amount that fitted; stacks that reach zero are removed
-            // below and the rest stay in the hold.
-            fish.m_stack -= plan.Amount;
-            changed = true;
-        }
-        if (!changed) return;
-        remaining.GetAllItems().RemoveAll(fish => fish.m_stack == 0);
-        string encoded = FishHoldStorage.Encode(remaining);
-        List<ItemDrop.ItemData> target = playerInventory.GetAllItems();
-        target.Capacity = Math.Max(target.Capacity, inventory.NrOfItems());
-        SetCargo(encoded);
-        // Only fish are copied back from the simulation. Empty positions receive the new item and
-        // occupied ones take the new stack count.
-        foreach (ItemDrop.ItemData stored in inventory.GetAllItems().Where(TackleStorage.IsFish))
-        {
-            ItemDrop.ItemData itemAt = playerInventory.GetItemAt(stored.m_gridPos.x, stored.m_gridPos.y);
-            if (itemAt == null) target.Add(stored);
-            else itemAt.m_stack = stored.m_stack;
-        }
-        playerInventory.Changed(false, false);
-    }
-
-    internal float Weight
-    {
-        get
-        {
-            // An unreadable hold keeps the larger of the applied weight and the stored weight, so
-            // damaged cargo data never makes the ship lighter.
-            return Installed
-                ? (Read().Readable ? Read().Inventory.GetTotalWeight()
-                    : Mathf.Max(_appliedWeight, Data?.GetFloat("BA_hold_weight") ?? 0f))
-                : 0f;
+            _biteSource.outputAudioMixerGroup = AudioMan.instance.m_guiMixer;
+            _struggleSource.outputAudioMixerGroup = AudioMan.instance.m_guiMixer;
         }
     }
-    internal bool NeedsRecovery { get { return Installed && !Fits(Definition); } }
-    internal bool Recover(Player player)
+
+    private void LateUpdate()
     {
-        ItemDrop.ItemData old;
-        string error;
-        if (!NeedsRecovery || !Own(player) || !Read().Readable ||
-            !EquipmentRecord.TryDecode(Data.GetString(ItemKey), FishHoldCatalog.IsKit, out old, out error)) return false;
-        // The cargo travels inside the kit's custom data, so a reinstall on a hull with no hold
-        // restores it.
-        old.m_customData["BA_hold_recoveredCargo"] = FishHoldStorage.Encode(Read().Inventory);
-        TackleStorage.InsertPlan plan = TackleStorage.PlanInsert(player.GetInventory(), old, 1, false);
-        if (plan == null)
+        // The heavy-rod HUD hides behind the inventory, the menu, the tackle bag and the
+        // expedition window.
+        bool visible = _heavyRod != null && _visualEnabled.Value && Hud.instance != null && Hud.instance.IsVisible() &&
+            !Hud.IsUserHidden() && !InventoryGui.IsVisible() && !Menu.IsVisible() &&
+            _bags?.IsOpen != true && (_expeditions == null || !_expeditions.IsOpen);
+        _heavyRodHud.Update(_heavyRod, visible);
+        HeavySeaFishing rod = visible ? _heavyRod : null;
+        HeavyRodCue cue = visible ? _heavyCue : HeavyRodCue.None;
+        // Visible implies a non-null rod, and the cue is None otherwise, so Tension is read only
+        // when the rod exists.
+        bool strained = cue == HeavyRodCue.Struggling && rod.Tension >= 0.6f;
+        // Warns once when tension reaches 0.6 during a struggle, or again when the rod changes.
+        // Staying strained does not repeat it.
+        bool warn = strained && (!_tensionWarning || rod != _visibleRod);
+        _tensionWarning = strained;
+        // A message is sent only when the rod or cue changes or a fresh warning fires.
+        if (!warn && rod == _visibleRod && cue == _visibleRodCue) return;
+        _visibleRod = rod;
+        _visibleRodCue = cue;
+        string message = null;
+        switch (cue)
         {
-            LobsterFishing.Say(player, "Free one inventory slot to recover the loaded fish hold.");
-            return false;
+            case HeavyRodCue.Reel:
+                message = "Reel now";
+                break;
+            case HeavyRodCue.Struggling:
+                message = "Stop reeling — let it run!";
+                break;
+            case HeavyRodCue.Land:
+                message = "Bring the catch aboard";
+                break;
+            case HeavyRodCue.Snapped:
+                message = "The line snapped! Fish and bait lost.";
+                break;
+            case HeavyRodCue.Escaped:
+                message = "The fish got away with the bait!";
+                break;
         }
-        // The hold is cleared only after a free slot is confirmed.
-        Data.Set(ItemKey, "");
-        Data.Set(CargoKey, "");
-        Data.Set("BA_hold_weight", 0f);
-        plan.Apply(player.GetInventory());
-        player.GetInventory().Changed(false, false);
-        LobsterFishing.Say(player, "Recovered the fish hold and its catch.");
-        return true;
+        // The strain warning replaces the struggle message for that change.
+        if (warn) message = "Ease off! The line is near breaking.";
+        if (message != null) HeavySeaFishing.Tell(Player.m_localPlayer, message);
     }
 
-    internal void ApplyWeight()
+    private AudioSource MakeSource(bool loop)
     {
-        if (Ship?.m_body == null) return;
-        float next = Weight;
-        // Adds only the change since the last call, never the full weight again. Example: mass
-        // 300, 20 applied, hold now weighs 35 gives 315. Mass is clamped to at least 1.
-        Ship.m_body.mass = Mathf.Max(1f, Ship.m_body.mass + next - _appliedWeight);
-        _appliedWeight = next;
+        AudioSource source = gameObject.AddComponent<AudioSource>();
+        source.playOnAwake = false;
+        source.loop = loop;
+        // A spatial blend of 0 makes the sound 2D, with no distance falloff.
+        source.spatialBlend = 0f;
+        return source;
     }
 
-    void FixedUpdate()
+    private void UpdateAudio()
     {
-        _weightTick += Time.fixedDeltaTime;
-        // Weight is applied at most about once per second of fixed time.
-        if (_weightTick < 1f || Ship?.m_body == null) return;
-        _weightTick = 0f;
-        ApplyWeight();
-    }
-
-    void Update()
-    {
-        // A headless process builds no visuals.
-        if (Application.isBatchMode) return;
-        if (!Installed || !Fits(Definition))
+        // An active heavy rod keeps the sources alive even when the float cue is None, so its
+        // one-shots are not cut off.
+        if (!AudioAllowed || (_cue == FishingCue.None && _heavyRod == null))
         {
-            if (_visual != null) ClearVisual();
+            StopSources();
             return;
         }
-        // A change of capacity (an upgrade) rebuilds the model.
-        if (_visual == null || _visualSlots != Capacity)
+        if (_cue != FishingCue.Struggling || _struggleVolume.Value <= 0f)
         {
-            ClearVisual();
-            BuildVisual();
+            if (_struggleSource != null) _struggleSource.Stop();
+            return;
         }
-        if (_fill != null && Read().Readable)
+        EnsureSources();
+        // The clip is looked up again at most every 5 real seconds, so a changed StruggleSound
+        // setting takes effect within that time.
+        if (_struggleSource.clip == null || Time.realtimeSinceStartup >= _nextClipRefresh)
         {
-            int used = Read().Inventory.GetAllItems().Count;
-            // Fill height is the share of used slots times 0.3. With 6 of 12 slots it is 0.15, the
-            // fill's y-scale is 0.185, and it is centred at 0.208.
-            float height = 0.300f * Mathf.Min(used, Capacity) / Capacity;
-            _fill.SetActive(used > 0);
-            _fill.transform.localScale = new Vector3(1.15f, 0.035f + height, 0.420f);
-            _fill.transform.localPosition = new Vector3(0, 0.133f + height / 2f, 0);
-            _gauge.transform.localScale = new Vector3(0.026f, 0.012f + height, 0.010f);
-            _gauge.transform.localPosition = new Vector3(0.250f, 0.12f + height / 2f, 0.345f);
+            _nextClipRefresh = Time.realtimeSinceStartup + 5f;
+            AudioClip clip = _sounds.Find(_struggleSound.Value, new[] { "Tar_Bubble_Loop", "Boil_CauldronBubble_Loop", "Amb_Caves_WaterDrop_01" });
+            // The clip is swapped only when it differs, so the running loop does not restart every
+            // refresh.
+            if (_struggleSource.clip != clip)
+            {
+                _struggleSource.Stop();
+                _struggleSource.clip = clip;
+            }
         }
+        _struggleSource.volume = _struggleVolume.Value;
+        _struggleSource.pitch = _pitch.Value;
+        if (_struggleSource.clip != null && !_struggleSource.isPlaying) _struggleSource.Play();
     }
 
-    void BuildVisual()
+    internal static bool IsOwnFloat(FishingFloat fishingFloat, Player player)
     {
-        _visualSlots = Capacity;
-        _visual = new GameObject("BA_FishHold");
-        _visual.layer = LayerMask.NameToLayer("piece");
-        _visual.transform.SetParent(transform, false);
-        // Karve gets a narrow back-left mounting cradle; her large fill
-        // stations remain free. Drakkar remains the single amidships hold.
-        Vector3 anchor;
-        Quaternion rotation = Quaternion.identity;
-        float scale = 1f;
-        switch (_hull)
+        if (player == null || fishingFloat == null || fishingFloat.m_nview == null || !fishingFloat.m_nview.IsValid()) return false;
+        // A float counts as the player's own when its rod-owner value equals the player's UserID.
+        // A missing value reads as 0.
+        return fishingFloat.m_nview.GetZDO().GetLong(ZDOVars.s_rodOwner, 0L) == player.GetZDOID().UserID;
+    }
+
+    /// <summary>
+    /// Prefers a float with a catch. Otherwise it returns the last own float seen, or null if there
+    /// is none.
+    /// </summary>
+    private static FishingFloat FindOwnFloat(Player player)
+    {
+        FishingFloat found = null;
+        foreach (FishingFloat fishingFloat in FishingFloat.GetAllInstances())
         {
-            case "Karve":
-                anchor = new Vector3(-0.69f, 0.081f, 0.100f);
-                rotation = Quaternion.Euler(0f, 0f, 9.2f);
-                scale = 0.81f; break;
-            case "VikingShip":
-                anchor = new Vector3(-1.03f, 0.639f, 0.85f);
-                rotation = Quaternion.Euler(0f, 0f, 1.2f); break;
-            case "VikingShip_Ashlands":
-                anchor = new Vector3(-1.55f, 1.947f, 1.25f);
-                rotation = Quaternion.Euler(0.3f, 0f, 0f);
-                scale = 1.12f; break;
-            case "BA_Pequod":
-                anchor = new Vector3(-1.25f, 0.740f, -1.72f); break;
-            default:
-                anchor = ShipFishingRig.FloatBoxAnchor(Ship, RigStation.Net);
-                // Other hulls mirror the net float box's x, scaled to 0.45, and centre the hold
-                // lengthwise.
-                anchor.x *= -0.45f;
-                anchor.z = 0f; break;
+            if (!IsOwnFloat(fishingFloat, player)) continue;
+            if (fishingFloat.GetCatch() != null) return fishingFloat;
+            found = fishingFloat;
         }
-        _visual.transform.localPosition = anchor;
-        _visual.transform.localRotation = rotation * Quaternion.Euler(0f, 90f, 0f);
-        _visual.transform.localScale = Vector3.one * scale;
-        BoxCollider collider = _visual.AddComponent<BoxCollider>();
-        collider.center = new Vector3(0f, 0.285f, 0f);
-        collider.size = new Vector3(1.50f, 0.57f, 0.70f);
-        collider.isTrigger = true;
-        _visual.AddComponent<FishHoldControl>().Hold = this;
-        HuntRelicArt.Build(_visual.transform, Definition.Model, Vector3.zero, 1f);
-        // Catch level is a native-colour material; the gauge channel
-        // shares the piece mesh material so graphics changes cannot mismatch.
-        _catchMaterial = RigVisual.CloneNativeMaterial(null, RigMaterialKind.Metal);
-        _fill = Part("Visible catch", Vector3.zero, Vector3.zero, _catchMaterial);
-        Part("Gauge channel", new Vector3(0.25f, 0.267f, 0.336f),
-            new Vector3(0.042f, 0.32f, 0.011f), _visual.GetComponentInChildren<MeshRenderer>().sharedMaterial);
-        _gauge = Part("Fill gauge", Vector3.zero, Vector3.zero, _catchMaterial);
+        return found;
     }
 
-    GameObject Part(string name, Vector3 pos, Vector3 scale, Material material)
+    private void OnGUI()
     {
-        GameObject part = GameObject.CreatePrimitive(PrimitiveType.Cube);
-        part.name = name;
-        part.transform.SetParent(_visual.transform, false);
-        part.transform.localPosition = pos;
-        part.transform.localScale = scale;
-        // Destroy only takes effect at the end of the frame, so the collider is disabled first to
-        // keep it out of physics and interaction until then.
-        part.GetComponent<Collider>().enabled = false;
-        Destroy(part.GetComponent<Collider>());
-        part.GetComponent<Renderer>().sharedMaterial = material;
-        return part;
+        // An open expedition window suppresses all drawing. An open tackle bag draws only the bag.
+        if (_expeditions?.IsOpen ?? false) return;
+        if (_bags?.IsOpen ?? false)
+        {
+            _bags.Draw();
+            return;
+        }
+        _bags?.DrawBaitStatus();
+        _expeditions?.DrawStatus();
+        _pequodHull.Draw();
+        // Heavy-rod text goes through HeavySeaFishing.Tell and the heavy-rod HUD, so the float
+        // label is skipped while a heavy rod is active.
+        if (!_visualEnabled.Value || _heavyRod != null || _cue == FishingCue.None || Player.m_localPlayer == null ||
+            Player.m_localPlayer.IsDead() || Hud.instance == null || !Hud.instance.IsVisible() || Hud.IsUserHidden() ||
+            InventoryGui.IsVisible() || Menu.IsVisible()) return;
+        if (_label == null)
+            _label = new GUIStyle(GUI.skin.label) { alignment = TextAnchor.MiddleCenter, fontStyle = FontStyle.Bold, wordWrap = true };
+        // Screen height over 1080, clamped: 720p gives 0.8 and 2160p gives 1.6. The font is
+        // therefore between 16 and 32.
+        float scale = Mathf.Clamp(Screen.height / 1080f, 0.8f, 1.6f);
+        _label.fontSize = Mathf.RoundToInt(20f * scale);
+        string text;
+        Color color;
+        if (_cue == FishingCue.Bite)
+        {
+            text = "BITE!\nHook now";
+            color = new Color(1f, 0.9f, 0.45f);
+        }
+        else if (_cue == FishingCue.Struggling)
+        {
+            text = "STRUGGLING\nEase off the reel";
+            color = new Color(1f, 0.65f, 0.3f);
+        }
+        else
+        {
+            text = "CALM\nReel in";
+            color = new Color(0.65f, 0.95f, 1f);
+        }
+        // A 340 by 65 box, scaled and centred horizontally. At 1920x1080 with 0.6 it sits at x
+        // 790, y 648.
+        Rect area = new Rect((Screen.width - 340f * scale) / 2f, Screen.height * _hudY.Value, 340f * scale, 65f * scale);
+        // A black copy is drawn 2 pixels down and right first, as a shadow behind the coloured
+        // text.
+        _label.normal.textColor = Color.black;
+        GUI.Label(new Rect(area.x + 2f, area.y + 2f, area.width, area.height), text, _label);
+        _label.normal.textColor = color;
+        GUI.Label(area, text, _label);
     }
 
-    internal void DropOnDestruction()
+    private void StopSources()
     {
-        // Drops only when the authority can write and the cargo is readable; otherwise the ZDO
-        // data is left as it was.
-        if (!Installed || !ExpeditionAuthority.For(gameObject).ReadyToWrite || !Read().Readable) return;
-        ItemDrop.ItemData kit;
-        string error;
-        if (!EquipmentRecord.TryDecode(Data.GetString(ItemKey),
-            FishHoldCatalog.IsKit, out kit, out error)) return;
-        kit.m_customData["BA_hold_recoveredCargo"] = FishHoldStorage.Encode(Read().Inventory);
-        WaterVolume ignored = null;
-        Vector3 position = transform.position + Vector3.up;
-        // The drop spawns at least 0.7 above the water surface.
-        position.y = Mathf.Max(position.y, Floating.GetWaterLevel(position, ref ignored) + 0.7f);
-        ItemDrop.DropItem(kit, 1, position, Quaternion.identity);
-        Data.Set(ItemKey, "");
-        Data.Set(CargoKey, "");
-        Data.Set("BA_hold_weight", 0f);
+        if (_biteSource != null) _biteSource.Stop();
+        if (_struggleSource != null) _struggleSource.Stop();
     }
 
-    void ClearVisual()
+    private void ResetAlerts()
     {
-        // Deactivated first because Destroy is deferred; the old model would otherwise render for
-        // one more frame beside its rebuilt replacement.
-        if (_visual != null) { _visual.SetActive(false); Destroy(_visual); _visual = null; }
-        if (_catchMaterial != null) { Destroy(_catchMaterial); _catchMaterial = null; }
+        _cue = FishingCue.None;
+        _heavyRod = null;
+        _heavyCue = HeavyRodCue.None;
+        _biteFloat = null;
+        _biteUntil = 0f;
+        StopSources();
     }
 
-    void OnDestroy()
+    private void OnDisable()
     {
-        // Removes this hold's share of the mass when the component goes away.
-        if (Ship?.m_body != null) Ship.m_body.mass = Mathf.Max(1f, Ship.m_body.mass - _appliedWeight);
-        ClearVisual();
+        ResetAlerts();
+        // Clearing the shown cue makes the current heavy-rod message appear again after
+        // re-enabling.
+        _visibleRod = null;
+        _visibleRodCue = HeavyRodCue.None;
+        _heavyRodHud.Hide();
+        _bags?.Close();
     }
-}
+
+    private void OnDestroy()
+    {
+        ResetAlerts();
+        _heavyRodHud.Dispose();
+        _recipes?.Dispose();
+        _foods?.Dispose();
+        _pelagic?.Dispose();
+        _bags?.Dispose();
+        _boatFishing?.Dispose();
+        _lobsterFishing?.Dispose();
+        _expeditions?.Dispose();
+        _marine?.Dispose();
+        _dolphins?.Dispose();
+        _orcas?.Dispose();
+        _mobyRealm?.Dispose();
+        _eternalHunt?.Dispose();
+        _huntStory?.Dispose();
+        _ishmael?.Dispose();
+        _harmony?.UnpatchSelf();
+        // Instance is cleared only if it still points to this object.
+        if (Instance == this) Instance = null;
+    }
+
+    internal void WarnOnce(string context, System.Exception exception)
+    {
+        // Each context is logged at most once for the plugin's lifetime.
+        if (_warnings.Add(context))
+            Logger.LogWarning(context + " failed; alerts will retry safely: " + exception?.ToString());
+    }
+
+    internal bool ValidateFoodRegistration()
+    {
+        // The non-short-circuit & runs every module's check even after one fails. A null module
+        // counts as a failure.
+        return (_foods != null && _foods.ValidateRegistered()) &
+            (_bags != null && _bags.ValidateRegistered()) &
+            (_boatFishing != null && _boatFishing.ValidateRegistered()) &
+            (_lobsterFishing != null && _lobsterFishing.ValidateRegistered()) &
+            (_expeditions != null && _expeditions.ValidateRegistered()) &
+            (_marine != null && _marine.ValidateRegistered());
+    }
 }
