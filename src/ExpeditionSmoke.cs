@@ -362,12 +362,12 @@ namespace BetterAngling {
                     "Discovered rod species hints use native bait preferences and swimming depth");
                 // The valid journal is saved, replaced by an unreadable one and then put back, so
                 // the marker steps keep a valid journal.
-                string rich = player.m_customData["BetterAngling.Journal.v1"];
+                string validJournal = player.m_customData["BetterAngling.Journal.v1"];
                 player.m_customData["BetterAngling.Journal.v1"] = "unknown original journal";
                 Check(!CatchJournal.Record(player, "Fish1", "Perch", 1, 1, 1, "Rod", "test:corrupt", Vector3.zero) &&
                       player.m_customData["BetterAngling.Journal.v1"] == "unknown original journal",
                     "Unsupported journal remains preserved and locked");
-                player.m_customData["BetterAngling.Journal.v1"] = rich;
+                player.m_customData["BetterAngling.Journal.v1"] = validJournal;
 
                 var map = Obj("Test expedition map", objects).AddComponent<Minimap>();
                 Minimap.s_instance = map;

@@ -98,11 +98,11 @@ namespace BetterAngling
                     Transform model = ship.transform.Find("BA_TrawlNet/Fishing mesh/BA_Relic_" + NetCatalog.Model(net.Tier, rig.IsSalvage, false));
                     if (model == null || !model.gameObject.activeInHierarchy) throw new Exception("Missing net " + net.Name);
                     VerifyNetClear(model, hull, crew);
-                    bool seamanTest = rig.IsSalvage;
+                    bool salvage = rig.IsSalvage;
                     // Salvage rigs skip towing. Otherwise the tow coroutine is stepped inline.
-                    for (IEnumerator tow = seamanTest ? null : DrakkarNetArtAudit.Tow(ship, player, 4.3f); !seamanTest && tow.MoveNext();) yield return tow.Current;
-                    if (!seamanTest && rig.TowFill < .98f) throw new Exception(crew + " tow did not open " + net.Name);
-                    if (!seamanTest) VerifyNetClear(model, hull, crew);
+                    for (IEnumerator tow = salvage ? null : DrakkarNetArtAudit.Tow(ship, player, 4.3f); !salvage && tow.MoveNext();) yield return tow.Current;
+                    if (!salvage && rig.TowFill < .98f) throw new Exception(crew + " tow did not open " + net.Name);
+                    if (!salvage) VerifyNetClear(model, hull, crew);
                     // Resets cargo, state and player position so each net starts stowed from the
                     // same spot.
                     rig.Data.Set("BA_rig_cargo_v1", ""); rig.Data.Set("BA_rig_state", (int)RigState.Stowed);

@@ -261,10 +261,10 @@ public sealed class HuntAssetGallery : MonoBehaviour
             {
                 ScreenCapture.CaptureScreenshot(Path.Combine(folder, "Pequod-in-world.png")); // hull, mast relics and the shack
                 var hullRoot = Ship.transform;
-                using var capture3 = new SquidCapture(folder);
-                capture3.Still("Pequod-bow-in-world.png", hullRoot.TransformPoint(0f, 1.9f, 9.75f),
+                using var capture = new SquidCapture(folder);
+                capture.Still("Pequod-bow-in-world.png", hullRoot.TransformPoint(0f, 1.9f, 9.75f),
                     hullRoot.TransformDirection(-7.6f, 3.5f, 3.4f));
-                capture3.Still("Pequod-transom-in-world.png", hullRoot.TransformPoint(0f, 0.95f, -8.38f),
+                capture.Still("Pequod-transom-in-world.png", hullRoot.TransformPoint(0f, 0.95f, -8.38f),
                     hullRoot.TransformDirection(0.85f, 3.4f, -4.5f));
             }
         }
@@ -687,9 +687,9 @@ public sealed class HuntAssetGallery : MonoBehaviour
         // Under another world name the shore landmark must disappear and the world name must
         // appear instead.
         entry.World = "Another chart"; entry.Position = shore;
-        var sold = JournalBearings.Describe(entry);
-        if (sold.Contains("Ishmael") || !sold.Contains(entry.World))
-            throw new InvalidOperationException(sold);
+        var otherWorldBearing = JournalBearings.Describe(entry);
+        if (otherWorldBearing.Contains("Ishmael") || !otherWorldBearing.Contains(entry.World))
+            throw new InvalidOperationException(otherWorldBearing);
         entry.Species = "BetterAngling_MobyDick"; var whiteEpithet = JournalBearings.Describe(entry);
         if (whiteEpithet != "In the Heart of the Sea") throw new InvalidOperationException("Lost Moby’s journal epithet.");
 

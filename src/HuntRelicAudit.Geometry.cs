@@ -78,14 +78,14 @@ internal static partial class HuntRelicAudit
         Vector3 spawn = (
             p.transform.position + Vector3.up * 30f
         );
-        Ship submitFlagShip = UnityEngine.Object.Instantiate(
+        Ship ship = UnityEngine.Object.Instantiate(
             HuntStoryAssets.ShipPrefab,
             spawn,
             Quaternion.identity
         ).GetComponent<Ship>();
         // A kinematic body with no gravity keeps the ship 30 units up, where it was spawned.
-        submitFlagShip.m_body.isKinematic = true;
-        submitFlagShip.m_body.useGravity = false;
+        ship.m_body.isKinematic = true;
+        ship.m_body.useGravity = false;
         // The player is pinned to the deck every frame for 3 seconds. The offset (0, 1.8, 0.55) is
         // in ship-local space.
         float settle = Time.realtimeSinceStartup + 3f;
@@ -93,7 +93,7 @@ internal static partial class HuntRelicAudit
         {
             MobySession.MovePlayer(
                 p,
-                submitFlagShip.transform.TransformPoint(
+                ship.transform.TransformPoint(
                     0f,
                     1.8f,
                     0.55f
@@ -102,12 +102,12 @@ internal static partial class HuntRelicAudit
             );
             yield return null;
         }
-        PequodDoubloon mount = submitFlagShip
+        PequodDoubloon mount = ship
             .GetComponentInChildren<PequodDoubloon>();
         Check(
             mount != null
                 && mount.Mounted
-                && submitFlagShip.IsPlayerInBoat(p),
+                && ship.IsPlayerInBoat(p),
             "Pequod has a reachable mounted coin and separate nail",
             log
         );
@@ -163,7 +163,7 @@ internal static partial class HuntRelicAudit
             "Remount consumes precisely one inventory coin",
             log
         );
-        ZNetView view = submitFlagShip.GetComponent<ZNetView>();
+        ZNetView view = ship.GetComponent<ZNetView>();
         ZDO zdo = view.GetZDO();
         ZPackage state = AuthoritySnapshot.Capture(zdo);
         // This captures and reapplies the ship ZDO. The item record must stay non-empty and the

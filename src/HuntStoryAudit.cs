@@ -467,9 +467,9 @@ internal static class HuntStoryAudit {
         yield return Wait(() => pequodZdo.GetBool("eh_courseBound", false), 8f, "harpoon binds vessel");
         TextViewer.instance.Hide();
         using (var capture = new SquidCapture(Path.GetDirectoryName(saves), false, false)) capture.Still("story-pequod.png", dock + Vector3.up * 2f, new Vector3(11f, 7f, 14f), 10f);
-        var murphy = pequod.transform.position + Vector3.right * 85f;
-        var levObj = UnityEngine.Object.Instantiate(Jotunn.Managers.PrefabManager.Instance.GetPrefab("Leviathan"), murphy, Quaternion.identity);
-        var leviathanId = levObj.GetComponent<ZNetView>().GetZDO().m_uid;
+        var leviathanSpot = pequod.transform.position + Vector3.right * 85f;
+        var leviathan = UnityEngine.Object.Instantiate(Jotunn.Managers.PrefabManager.Instance.GetPrefab("Leviathan"), leviathanSpot, Quaternion.identity);
+        var leviathanId = leviathan.GetComponent<ZNetView>().GetZDO().m_uid;
         // The voyage loop below allows 210 s, so all three days must fit inside it.
         story.DaySeconds.Value = 30f;
         // The chart is first retried 1 s from now and then every 1.5 s, only while the player is
@@ -555,7 +555,7 @@ internal static class HuntStoryAudit {
         var houseWorld = p.transform.position;
         p.m_debugFly = true;
 
-        yield return Place(p, murphy + Vector3.up * 10f, 2f);
+        yield return Place(p, leviathanSpot + Vector3.up * 10f, 2f);
         // The Leviathan spawned before the voyage must come back under the same id.
         yield return Wait(() => ZNetScene.instance.FindInstance(leviathanId) != null, 30f, "same Leviathan restreams after voyage");
         Check(ZNetScene.instance.FindInstance(leviathanId).GetComponent<Leviathan>() != null, "Returning to the ocean restores the same native Leviathan");

@@ -128,7 +128,7 @@ namespace BetterAngling
             Vector3[] blowVertices = visibleBlowhole.GetComponent<MeshFilter>().sharedMesh.vertices; for (int i = 0; i < blowVertices.Length; i++) if (Mathf.Abs(blowVertices[i].z - 9.1f) > .20f) throw new Exception("Blowhole outside brow patch");
             // The duel gets at most 80 s of real time, sampled every 0.25 s, which gives up to 320
             // samples.
-            GameMixCapture mix = GameMixCapture.Begin(); float end = Time.realtimeSinceStartup + 80; bool wh = false, sq = false, dived = false; int frame = 0; float squidPitch = 0, airSince = -1, longestAir = 0, peakAir = 0;
+            GameMixCapture mix = GameMixCapture.Begin(); float end = Time.realtimeSinceStartup + 80; bool whaleHit = false, squidHit = false, dived = false; int frame = 0; float squidPitch = 0, airSince = -1, longestAir = 0, peakAir = 0;
             List<string> trace = new List<string> { "time,whaleStage,whaleAge,whaleHits,whaleX,whaleZ,squidX,squidZ,routeLeft,breakAge,squidPitch,squidDepth,squidVy,whaleHealth,squidHealth" };
             using (SquidCapture capture = new SquidCapture(root))
             {
@@ -137,7 +137,7 @@ namespace BetterAngling
                 {
                     // These flags are sticky. A dive counts once the squid is more than 7 m below
                     // the liquid level.
-                    wh |= whale.Data.GetInt("BA_whale_hitCount") > 0; sq |= squid.Data.GetInt("BA_squid_hitCount") > 0; dived |= squid.Character.GetLiquidLevel() - squid.transform.position.y > 7;
+                    whaleHit |= whale.Data.GetInt("BA_whale_hitCount") > 0; squidHit |= squid.Data.GetInt("BA_squid_hitCount") > 0; dived |= squid.Character.GetLiquidLevel() - squid.transform.position.y > 7;
                     squidPitch = Mathf.Max(squidPitch, Mathf.Abs(squid.TravelPitch)); float squidAir = squid.transform.position.y - squid.Character.GetLiquidLevel(); peakAir = Mathf.Max(peakAir, squidAir);
                     // airSince is -1 while the squid is not airborne. Only a continuous stretch
                     // more than 0.8 m above the water counts, and it is measured to within one
@@ -158,7 +158,7 @@ namespace BetterAngling
             // Audio is finished only if Begin returned a capture.
             mix?.Finish(Path.Combine(root, "polish-audio"));
             File.WriteAllLines(Path.Combine(root, "polish-duel-trace.csv"), trace);
-            Assert(wh && sq, "Polish duel did not exchange real hits: whale=" + wh + " squid=" + sq);
+            Assert(whaleHit && squidHit, "Polish duel did not exchange real hits: whale=" + whaleHit + " squid=" + squidHit);
             // The whale needs at least 4 hits within the 80 s window.
             int bites = whale.Data.GetInt("BA_whale_hitCount"); log.LogInfo("[WHALE DUEL CADENCE] actual bites in 80s=" + bites); Assert(bites >= 4, "Whale did not sustain repeat bites across duel breaks: " + bites);
             Assert(whale.GetComponent<WhaleAudio>().Played[6] >= 2 && squid.GetComponent<SquidAudio>().Played[4] >= 2, "Missing repeated live struggle audio");

@@ -38,14 +38,14 @@ namespace BetterAngling
             var player = Player.m_localPlayer;
             var voyage = HuntStory.Instance?.Local.Voyage;
             var recovery = EternalHunt.Instance?.Recovery;
-            bool plant = recovery?.Stage == "arena" && recovery.Pequod;
+            bool arenaRecovery = recovery?.Stage == "arena" && recovery.Pequod;
             visible = false;
             // Captured before the reset so the storm receipt appears only on the first Storm read
             // after a tick that was showing Repel hits.
             bool hadHits = showHits;
             showHits = false;
             waitingForPassage = false;
-            if (player == null || player.IsDead() || ZNetScene.instance == null || EternalFinaleView.Live != null || (!plant && (recovery != null || voyage?.Status != VoyageStatus.Sailing)))
+            if (player == null || player.IsDead() || ZNetScene.instance == null || EternalFinaleView.Live != null || (!arenaRecovery && (recovery != null || voyage?.Status != VoyageStatus.Sailing)))
             {
                 encounter = null;
                 reminder = null;
@@ -53,7 +53,7 @@ namespace BetterAngling
                 return;
             }
 
-            var ship = plant
+            var ship = arenaRecovery
                 ? EternalHuntCombat.Ship(recovery.Id)
                 : ZNetScene.instance.FindInstance(new ZDOID(voyage.ShipUser, voyage.ShipId))
                     ?.GetComponent<Ship>();
@@ -64,7 +64,7 @@ namespace BetterAngling
 
             visible = true;
             health = wearNTear.GetHealthPercentage();
-            string key = plant ? recovery.Id : voyage.Id;
+            string key = arenaRecovery ? recovery.Id : voyage.Id;
             // A new voyage or recovery id starts clean: no carried-over band, reminder or storm
             // receipt.
             if (encounter != key)
@@ -76,15 +76,15 @@ namespace BetterAngling
                 stormReceiptUntil = 0;
             }
 
-            waitingForPassage = !plant && voyage.Stage == Pursuit.FinalTow &&
+            waitingForPassage = !arenaRecovery && voyage.Stage == Pursuit.FinalTow &&
                                 HuntStory.Instance.Local.Pass is { WaitingForPassage: true };
-            if (!plant && voyage.Stage == Pursuit.Repel)
+            if (!arenaRecovery && voyage.Stage == Pursuit.Repel)
             {
                 showHits = true;
                 landed = voyage.RepelHits;
                 required = voyage.HitsToStorm;
             }
-            else if (!plant && voyage.Stage == Pursuit.Storm && hadHits)
+            else if (!arenaRecovery && voyage.Stage == Pursuit.Storm && hadHits)
             {
                 landed = voyage.RepelHits;
                 required = voyage.HitsToStorm;
@@ -92,13 +92,13 @@ namespace BetterAngling
                 // on the next tick; the receipt lasts 3 s.
                 stormReceiptUntil = Time.unscaledTime + 3;
             }
-            else if (plant || voyage.Stage != Pursuit.Storm)
+            else if (arenaRecovery || voyage.Stage != Pursuit.Storm)
                 stormReceiptUntil = 0;
 
-            var actor = plant ? EternalHuntCombat.Actor(key, false) : null;
+            var actor = arenaRecovery ? EternalHuntCombat.Actor(key, false) : null;
             // Recovery with no actor counts as phase 1. Reminders start only at phase or day 2,
             // and band is left unchanged before then.
-            int phase = plant ? actor == null ? 1 : EternalHuntCombat.Phase(actor) : voyage.Day;
+            int phase = arenaRecovery ? actor == null ? 1 : EternalHuntCombat.Phase(actor) : voyage.Day;
             if (phase < 2) return;
             // Bands: 0 above 2/3, 1 above 1/3 up to 2/3, 2 at or below 1/3. Health 0.5 gives band
             // 1.

@@ -350,10 +350,10 @@ namespace BetterAngling
             // Close the cylinder at both visible borders with a raised worn border.
             Band(band, start - .002f, start + .006f, rx + .002f, ry + .002f, 12);
             Band(band, end - .006f, end + .002f, rx + .002f, ry + .002f, 12);
-            int bolts_n = large ? 8 : 6;
-            for (int i = 0; i < bolts_n; i++)
+            int boltCount = large ? 8 : 6;
+            for (int i = 0; i < boltCount; i++)
             {
-                float angle = i * Mathf.PI * 2f / bolts_n;
+                float angle = i * Mathf.PI * 2f / boltCount;
                 // Rivets sit at mid-length, .004 outside the band.
                 Vector3 p = new Vector3(Mathf.Cos(angle) * (rx + .004f), Mathf.Sin(angle) * (ry + .004f), (start + end) * .5f);
                 bolts.Ellipsoid(p, Vector3.one * (large ? .013f : .008f), 8, 5);

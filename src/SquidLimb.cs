@@ -77,12 +77,12 @@ namespace BetterAngling
             }
             else
             {
-                for (int ring2 = 0; ring2 < 3; ring2++)
+                for (int layer = 0; layer < 3; layer++)
                     for (int i = 0; i < 8; i++)
                     {
-                        float angle = i * Mathf.PI / 4f, radius = ring2 == 0 ? .09f : ring2 == 1 ? .095f : .047f;
-                        shape.Add(new Vector3(Mathf.Cos(angle) * radius, ring2 == 0 ? 0f : ring2 == 1 ? .07f : .035f, Mathf.Sin(angle) * radius));
-                        if (ring2 < 2) { int p = start + ring2 * 8 + i, q = start + ring2 * 8 + (i + 1) % 8; triangles.AddRange(new int[] { p, q, p + 8, q, q + 8, p + 8 }); }
+                        float angle = i * Mathf.PI / 4f, radius = layer == 0 ? .09f : layer == 1 ? .095f : .047f;
+                        shape.Add(new Vector3(Mathf.Cos(angle) * radius, layer == 0 ? 0f : layer == 1 ? .07f : .035f, Mathf.Sin(angle) * radius));
+                        if (layer < 2) { int p = start + layer * 8 + i, q = start + layer * 8 + (i + 1) % 8; triangles.AddRange(new int[] { p, q, p + 8, q, q + 8, p + 8 }); }
                     }
             }
             // Start is the offset of this detail's vertices after the 264 tube vertices, so

@@ -158,11 +158,11 @@ internal sealed class WhaleAudio : MonoBehaviour
         if (_mixer == null && AudioMan.instance != null) _mixer = AudioMan.instance.m_masterMixer.FindMatchingGroups("SFX").FirstOrDefault();
         // Big hits carry further (breach 55 to 200 m, other impacts 45 to 180 m). They are partly
         // non-spatial and have a lower priority number, so Unity keeps them over other sounds.
-        bool big = cue == WhaleSound.BreachImpact, object_impact = big || cue == WhaleSound.RamImpact || cue == WhaleSound.TailImpact;
-        source.minDistance = big ? 55 : object_impact ? 45 : 22;
-        source.maxDistance = big ? 200 : object_impact ? 180 : 150;
-        source.spatialBlend = big ? 0.85f : object_impact ? 0.9f : 1f;
-        source.priority = big ? 30 : object_impact ? 45 : 85;
+        bool big = cue == WhaleSound.BreachImpact, impact = big || cue == WhaleSound.RamImpact || cue == WhaleSound.TailImpact;
+        source.minDistance = big ? 55 : impact ? 45 : 22;
+        source.maxDistance = big ? 200 : impact ? 180 : 150;
+        source.spatialBlend = big ? 0.85f : impact ? 0.9f : 1f;
+        source.priority = big ? 30 : impact ? 45 : 85;
         source.outputAudioMixerGroup = _mixer;
         source.transform.position = point;
         source.clip = Clip(cue);

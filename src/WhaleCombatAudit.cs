@@ -164,11 +164,11 @@ internal static class WhaleCombatAudit
         receive.Invoke(rig, new object[] { oldOwner + 123, whale.Data.m_uid, attackStart });
         Check(ship.m_body.linearVelocity == before, "Forged non-owner shove request is ignored", log);
         receive.Invoke(rig, new object[] { oldOwner, whale.Data.m_uid, attackStart });
-        var afterOracle = ship.m_body.linearVelocity;
+        var afterShove = ship.m_body.linearVelocity;
         // An identical second request must leave velocity unchanged, so any repeat application is
         // caught.
         receive.Invoke(rig, new object[] { oldOwner, whale.Data.m_uid, attackStart });
-        Check(ship.m_body.linearVelocity == afterOracle && afterOracle.y == before.y, "Boat-owner shove receipt prevents duplicates and preserves vertical velocity", log);
+        Check(ship.m_body.linearVelocity == afterShove && afterShove.y == before.y, "Boat-owner shove receipt prevents duplicates and preserves vertical velocity", log);
         whale.View.Destroy(); yield return null;
         // Variants is driven from inside Boat, so its failures surface through Boat's MoveNext and
         // are recorded as Boat's failure.
