@@ -74,11 +74,11 @@ internal sealed class TrailerCapture
         // False when there is no message HUD.
         get
         {
-            if ((Object)(object)MessageHud.instance != (Object)null)
+            if (MessageHud.instance != null)
             {
                 if (MessageHud.instance.m_unlockMsgQueue.Count <= 0)
                 {
-                    return Enumerable.Any<GameObject>((IEnumerable<GameObject>)MessageHud.instance.m_unlockMessages, (Func<GameObject, bool>)((GameObject message) => (Object)(object)message != (Object)null));
+                    return Enumerable.Any<GameObject>((IEnumerable<GameObject>)MessageHud.instance.m_unlockMessages, (Func<GameObject, bool>)((GameObject message) => message != null));
                 }
                 return true;
             }
@@ -154,7 +154,7 @@ internal sealed class TrailerCapture
                         throw new Exception("Capture resolution changed.");
                     }
                     Texture2D image = ((capture.format == TextureFormat.RGB24) ? capture : new Texture2D(width, height, TextureFormat.RGB24, mipChain: false));
-                    if ((Object)(object)image != (Object)(object)capture)
+                    if (image != capture)
                     {
                         image.SetPixels32(capture.GetPixels32());
                         image.Apply();
@@ -165,15 +165,15 @@ internal sealed class TrailerCapture
                     }
                     finally
                     {
-                        if ((Object)(object)image != (Object)(object)capture)
+                        if (image != capture)
                         {
-                            Object.Destroy((Object)(object)image);
+                            Object.Destroy(image);
                         }
                     }
                 }
                 finally
                 {
-                    Object.Destroy((Object)(object)capture);
+                    Object.Destroy(capture);
                 }
                 // Stamina is refilled after every frame.
                 player.m_stamina = 1000f;
@@ -183,7 +183,7 @@ internal sealed class TrailerCapture
         {
             // The audio capture is finished in the finally block, so it ends even when a frame
             // throws.
-            if ((Object)(object)sound != (Object)null)
+            if (sound != null)
             {
                 sound.Finish(Path.Combine(root, name + "-audio"));
             }
@@ -260,14 +260,14 @@ internal sealed class TrailerCapture
         foreach (GameObject item in ObjectDB.instance.m_items)
         {
             ItemDrop component = item.GetComponent<ItemDrop>();
-            if ((Object)(object)component != (Object)null)
+            if (component != null)
             {
                 player.m_knownMaterial.Add(component.m_itemData.m_shared.m_name);
             }
         }
         foreach (Recipe recipe in ObjectDB.instance.m_recipes)
         {
-            if ((Object)(object)recipe.m_item != (Object)null)
+            if (recipe.m_item != null)
             {
                 player.m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);
             }
@@ -442,7 +442,7 @@ internal sealed class TrailerCapture
             ItemDrop drop = ItemDrop.DropItem(scale, 4, fall - Vector3.up, Quaternion.identity);
             // Follows the drop while it exists. Once it is gone, the camera aims at a point 3 m
             // below the drop spot.
-            yield return Film("01-scales-sinking", 5f, (float t) => (((Object)(object)drop != (Object)null) ? ((Component)drop).transform.position : (fall - Vector3.up * 3f)) + new Vector3(1f, 0.1f, 2f), (float t) => ((Object)(object)drop != (Object)null) ? ((Component)drop).transform.position : (fall - Vector3.up * 3f));
+            yield return Film("01-scales-sinking", 5f, (float t) => ((drop != null) ? ((Component)drop).transform.position : (fall - Vector3.up * 3f)) + new Vector3(1f, 0.1f, 2f), (float t) => (drop != null) ? ((Component)drop).transform.position : (fall - Vector3.up * 3f));
             rig.InteractAtStation(player, false, false, RigStation.Net);
             yield return Wait(24f);
             // After 24 s, pulls for up to 1500 frames (50 s) until the salvage depth is 7 or less.
@@ -510,7 +510,7 @@ internal sealed class TrailerCapture
             ((Humanoid)player).EquipItem(rod, false);
             Seat(new Vector3(0f, 1.7f, 2f), ((Component)ship).transform.forward);
             yield return QuietSet();
-            GameObject floatPrefab = Enumerable.First<GameObject>((IEnumerable<GameObject>)ZNetScene.instance.m_prefabs, (Func<GameObject, bool>)((GameObject prefab) => (Object)(object)prefab != (Object)null && (Object)(object)prefab.GetComponent<FishingFloat>() != (Object)null));
+            GameObject floatPrefab = Enumerable.First<GameObject>((IEnumerable<GameObject>)ZNetScene.instance.m_prefabs, (Func<GameObject, bool>)((GameObject prefab) => prefab != null && prefab.GetComponent<FishingFloat>() != null));
             log.LogInfo((object)("[TRAILER ROD] Native float prefab " + ((Object)floatPrefab).name));
             FishingFloat bobber = Object.Instantiate<GameObject>(floatPrefab, ((Component)player).transform.position + ((Component)ship).transform.forward * 8f - Vector3.up, Quaternion.identity).GetComponent<FishingFloat>();
             bobber.Setup((Character)(object)player, Vector3.zero, 0f, null, rod, EquipmentRecord.Create("FishingBait"));
@@ -531,7 +531,7 @@ internal sealed class TrailerCapture
             });
             yield return Shot("05-rod-struggle-and-land", 7f, ((Component)player).transform.position + ((Component)ship).transform.forward * 3f + Vector3.up, new Vector3(4f, 2f, -5f), delegate(float t)
             {
-                if (!((Object)(object)hooked == (Object)null))
+                if (!(hooked == null))
                 {
                     if (t < 2f)
                     {
@@ -646,7 +646,7 @@ internal sealed class TrailerCapture
         {
             // The window [1, 1.04) covers frames 30 and 31 (t = 1.0 and 1.033). The null check
             // lets Deploy run on the first of them only.
-            if ((Object)(object)pot == (Object)null && t >= 1f && t < 1.04f)
+            if (pot == null && t >= 1f && t < 1.04f)
             {
                 ((Component)camera).transform.rotation = Quaternion.LookRotation(-((Component)ship).transform.right);
                 if (!LobsterFishing.Instance.Deploy(player, potItem))
@@ -656,7 +656,7 @@ internal sealed class TrailerCapture
                 pot = Enumerable.Last<LobsterPot>((IEnumerable<LobsterPot>)LobsterPot.All);
             }
         });
-        if ((Object)(object)pot == (Object)null)
+        if (pot == null)
         {
             throw new Exception("No deployed pot.");
         }
@@ -671,16 +671,16 @@ internal sealed class TrailerCapture
         ExpeditionGear.Instance.UseHook(player);
         // Hauls for up to 3000 frames (100 s), until progress reaches 0.87 or the pot is gone.
         // Film records the rest of the haul.
-        for (int poll = 0; poll < 3000 && (Object)(object)pot != (Object)null && pot.Data.GetFloat("BA_pot_progress", 0f) < 0.87f; poll++)
+        for (int poll = 0; poll < 3000 && pot != null && pot.Data.GetFloat("BA_pot_progress", 0f) < 0.87f; poll++)
         {
             pot.RefreshHook(player);
             pot.InteractAtBuoy(player, true, false);
             player.m_stamina = 1000f;
             yield return null;
         }
-        yield return Film("11-pot-hook-and-haul", 7f, (float t) => ((Object)(object)pot != (Object)null) ? (((Component)pot).transform.position + new Vector3(3f, 2f, 4f)) : (rig.NetAnchor + new Vector3(3f, 2f, 4f)), (float t) => ((Object)(object)pot != (Object)null) ? ((Component)pot).transform.position : rig.NetAnchor, delegate(float t)
+        yield return Film("11-pot-hook-and-haul", 7f, (float t) => (pot != null) ? (((Component)pot).transform.position + new Vector3(3f, 2f, 4f)) : (rig.NetAnchor + new Vector3(3f, 2f, 4f)), (float t) => (pot != null) ? ((Component)pot).transform.position : rig.NetAnchor, delegate(float t)
         {
-            if ((Object)(object)pot != (Object)null)
+            if (pot != null)
             {
                 pot.RefreshHook(player);
                 pot.InteractAtBuoy(player, true, false);
@@ -806,7 +806,7 @@ internal sealed class TrailerCapture
             hitboxes.Refresh();
             // Aims at the nearest point on any enabled damage collider. First throws if none is
             // enabled, which ends the take.
-            Vector3 point = Enumerable.First<Vector3>(Enumerable.OrderBy<Vector3, float>(Enumerable.Select<Collider, Vector3>(Enumerable.Where<Collider>(hitboxes.DamageColliders, (Collider c) => (Object)(object)c != (Object)null && c.enabled), (Collider c) => c.ClosestPoint(((Character)player).GetEyePoint())), (Vector3 p) => (p - ((Character)player).GetEyePoint()).sqrMagnitude));
+            Vector3 point = Enumerable.First<Vector3>(Enumerable.OrderBy<Vector3, float>(Enumerable.Select<Collider, Vector3>(Enumerable.Where<Collider>(hitboxes.DamageColliders, (Collider c) => c != null && c.enabled), (Collider c) => c.ClosestPoint(((Character)player).GetEyePoint())), (Vector3 p) => (p - ((Character)player).GetEyePoint()).sqrMagnitude));
             ((Character)player).SetLookDir((point - ((Character)player).GetEyePoint()).normalized);
             // Puts the pike back in hand whenever no attack is running and another weapon is held.
             if (!((Character)player).InAttack() && ((Humanoid)player).GetCurrentWeapon()?.m_dropPrefab?.name != "BA_BoardingPike")
@@ -922,7 +922,7 @@ internal sealed class TrailerCapture
             Vector3 point = station.TransformPoint(new Vector3(0.82f, -0.36f, -0.11f));
             Ray ray = new Ray(point + ((Component)ship).transform.up * 1.4f, -((Component)ship).transform.up);
             RaycastHit? nearest = ((Component)ship).GetComponentsInChildren<Collider>()
-                .Where((Collider c) => c.enabled && !c.isTrigger && (Object)(object)c != (Object)(object)ship.m_floatCollider)
+                .Where((Collider c) => c.enabled && !c.isTrigger && c != ship.m_floatCollider)
                 .Select((Collider c) => c.Raycast(ray, out RaycastHit hit, 2f) ? new RaycastHit?(hit) : null)
                 .Where((RaycastHit? hit) => hit.HasValue)
                 .OrderBy((RaycastHit? hit) => hit.Value.distance)
@@ -1442,7 +1442,7 @@ internal sealed class TrailerCapture
         center.y = ZoneSystem.instance.m_waterLevel + 0.2f;
         Character serpent = Object.Instantiate<GameObject>(PrefabManager.Instance.GetPrefab("Serpent"), center, Quaternion.LookRotation(-((Component)ship).transform.right)).GetComponent<Character>();
         BaseAI ai = ((Component)serpent).GetComponent<BaseAI>();
-        if ((Object)(object)ai != (Object)null)
+        if (ai != null)
         {
             ((Behaviour)ai).enabled = false;
         }
@@ -1470,23 +1470,23 @@ internal sealed class TrailerCapture
         Projectile aimedArrow = null;
         List<string> trace = new List<string> { "frame,event,x,y,z" };
         // Returns the first serpent-scale drop within 50 m of the spawn point, or null.
-        Func<ItemDrop> loose = () => Enumerable.FirstOrDefault<ItemDrop>((IEnumerable<ItemDrop>)Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None), (Func<ItemDrop, bool>)((ItemDrop i) => (Object)(object)i.m_itemData.m_dropPrefab != (Object)null && ((Object)i.m_itemData.m_dropPrefab).name == "SerpentScale" && Vector3.Distance(((Component)i).transform.position, center) < 50f));
+        Func<ItemDrop> loose = () => Enumerable.FirstOrDefault<ItemDrop>((IEnumerable<ItemDrop>)Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None), (Func<ItemDrop, bool>)((ItemDrop i) => i.m_itemData.m_dropPrefab != null && ((Object)i.m_itemData.m_dropPrefab).name == "SerpentScale" && Vector3.Distance(((Component)i).transform.position, center) < 50f));
         Vector3 startEye = ((Component)player).transform.position - ((Component)ship).transform.right * 4f - ((Component)ship).transform.forward * 4f + Vector3.up * 3f;
         Vector3 endEye = ((Component)player).transform.position - ((Component)ship).transform.right * 2f - ((Component)ship).transform.forward * 2f + Vector3.up * 2.2f;
         wide = true;
         yield return Film("01a-serpent-bow-kill", 3.7f, (float t) => Vector3.Lerp(startEye, endEye, Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(t / 3.7f))), (float t) => Vector3.Lerp(((Component)player).transform.position + Vector3.up, center, 0.65f), delegate(float t)
         {
-            if ((Object)(object)serpent != (Object)null && !serpent.IsDead())
+            if (serpent != null && !serpent.IsDead())
             {
                 aim = serpent.GetCenterPoint();
                 ((Character)player).SetLookDir((aim - ((Character)player).GetEyePoint()).normalized);
                 ((Character)player).m_attackHold = t >= 0.3f && t < 2.5f;
                 // Only the first arrow the bow produces is redirected. Any later arrow keeps its
                 // own velocity.
-                if ((Object)(object)bow.m_lastProjectile != (Object)null && (Object)(object)aimedArrow == (Object)null)
+                if ((Object)(object)bow.m_lastProjectile != (Object)null && aimedArrow == null)
                 {
                     aimedArrow = bow.m_lastProjectile.GetComponent<Projectile>();
-                    if ((Object)(object)aimedArrow != (Object)null)
+                    if (aimedArrow != null)
                     {
                         Vector3 bodyCenter = ((Component)serpent).GetComponent<Collider>().bounds.center;
                         Vector3 toTarget = bodyCenter - ((Component)aimedArrow).transform.position;
@@ -1509,7 +1509,7 @@ internal sealed class TrailerCapture
                 ((Character)player).m_attackHold = false;
                 trace.Add(Mathf.RoundToInt(t * 30f) + ",native-arrow-kill,0,0,0");
             }
-            if ((Object)(object)scales == (Object)null)
+            if (scales == null)
             {
                 scales = loose();
             }
@@ -1520,12 +1520,12 @@ internal sealed class TrailerCapture
             throw new Exception("The native arrow did not kill the serpent; refusing fake death footage.");
         }
         // Allows up to 150 more frames (5 s) for the scale drop to appear.
-        for (int frame = 0; frame < 150 && (Object)(object)scales == (Object)null; frame++)
+        for (int frame = 0; frame < 150 && scales == null; frame++)
         {
             scales = loose();
             yield return null;
         }
-        if ((Object)(object)scales == (Object)null)
+        if (scales == null)
         {
             throw new Exception("No native serpent scale loot appeared.");
         }
@@ -1560,9 +1560,9 @@ internal sealed class TrailerCapture
         Vector3 eye = focus - ((Component)ship).transform.right * 4f + ((Component)ship).transform.forward * 1.5f + Vector3.up * 2.4f;
         LobsterPot pot = null;
         wide = false;
-        yield return Film("10-centered-pot-deployment", 3.7f, (float t) => eye, (float t) => ((Object)(object)pot != (Object)null) ? ((Component)pot).transform.position : focus, delegate(float t)
+        yield return Film("10-centered-pot-deployment", 3.7f, (float t) => eye, (float t) => (pot != null) ? ((Component)pot).transform.position : focus, delegate(float t)
         {
-            if ((Object)(object)pot == (Object)null && t >= 0.45f && t < 0.5f)
+            if (pot == null && t >= 0.45f && t < 0.5f)
             {
                 ((Component)camera).transform.rotation = Quaternion.LookRotation(-((Component)ship).transform.right);
                 if (!LobsterFishing.Instance.Deploy(player, item))
@@ -1572,7 +1572,7 @@ internal sealed class TrailerCapture
                 pot = Enumerable.Last<LobsterPot>((IEnumerable<LobsterPot>)LobsterPot.All);
             }
         });
-        if ((Object)(object)pot == (Object)null)
+        if (pot == null)
         {
             throw new Exception("No buoy for centered take.");
         }
@@ -1588,7 +1588,7 @@ internal sealed class TrailerCapture
         }
         ((Component)camera).transform.LookAt(((Component)pot).transform.position);
         ExpeditionGear.Instance.UseHook(player);
-        for (int frame = 0; frame < 3000 && (Object)(object)pot != (Object)null; frame++)
+        for (int frame = 0; frame < 3000 && pot != null; frame++)
         {
             // Depth 15 or less gives a factor of 1 and depth 80 or more gives 2. Example: depth
             // 47.5 gives 1.5, so the rate is divided by 1.5.
@@ -1610,7 +1610,7 @@ internal sealed class TrailerCapture
         eye = focus - ((Component)ship).transform.right * 3.8f - ((Component)ship).transform.forward * 1.8f + Vector3.up * 2.2f;
         yield return Film("11-centered-buoy-haul", 3.8f, (float t) => eye, (float t) => focus, delegate(float t)
         {
-            if ((Object)(object)pot != (Object)null)
+            if (pot != null)
             {
                 pot.RefreshHook(player);
                 pot.InteractAtBuoy(player, true, false);
@@ -1771,7 +1771,7 @@ internal sealed class TrailerCapture
         if (outfit)
         {
             Transform worn = ((Component)player).GetComponentsInChildren<Transform>().FirstOrDefault((Transform t) => ((Object)t).name == "BA_Relic_tackle-lox");
-            if ((Object)(object)worn == (Object)null || !((Humanoid)player).IsItemEquiped(fishingBag))
+            if (worn == null || !((Humanoid)player).IsItemEquiped(fishingBag))
             {
                 throw new Exception("The finished Lox model is not visibly worn.");
             }
@@ -1785,7 +1785,7 @@ internal sealed class TrailerCapture
             InventoryGui.instance.Hide();
             yield return Wait(0.5f);
         }
-        GameObject floatPrefab = Enumerable.First<GameObject>((IEnumerable<GameObject>)ZNetScene.instance.m_prefabs, (Func<GameObject, bool>)((GameObject prefab) => (Object)(object)prefab != (Object)null && (Object)(object)prefab.GetComponent<FishingFloat>() != (Object)null));
+        GameObject floatPrefab = Enumerable.First<GameObject>((IEnumerable<GameObject>)ZNetScene.instance.m_prefabs, (Func<GameObject, bool>)((GameObject prefab) => prefab != null && prefab.GetComponent<FishingFloat>() != null));
         Vector3 lakePoint = land + direction * 10f;
         lakePoint.y = ZoneSystem.instance.m_waterLevel - 1f;
         WaterVolume water = null;
@@ -1816,13 +1816,13 @@ internal sealed class TrailerCapture
                 bobber.TryToHook();
             }
         });
-        if ((Object)(object)bobber.GetCatch() != (Object)fish)
+        if (bobber.GetCatch() != fish)
         {
             throw new Exception("Shoreline fish was not hooked; refusing an empty UI take.");
         }
         yield return Film("05-shore-fishing-struggle", 5.1f, position, look, delegate(float t)
         {
-            if (!((Object)(object)fish == (Object)null))
+            if (!(fish == null))
             {
                 bool flag = t < 1.7f;
                 // Forces escape for the first 1.7 s. After that escape is cleared and the next
@@ -1875,12 +1875,12 @@ internal sealed class TrailerCapture
         MobySession.MovePlayer(player, site + facing * new Vector3(1.2f, 1.4f, 5.5f), facing);
         IshmaelShack cabin = null;
         // Waits up to 1950 frames (65 s) for a workroom with a resident.
-        for (int frame2 = 0; frame2 < 1950 && (Object)(object)cabin == (Object)null; frame2++)
+        for (int frame2 = 0; frame2 < 1950 && cabin == null; frame2++)
         {
-            cabin = Enumerable.FirstOrDefault<IshmaelShack>((IEnumerable<IshmaelShack>)Object.FindObjectsByType<IshmaelShack>(FindObjectsSortMode.None), (Func<IshmaelShack, bool>)((IshmaelShack c) => (Object)(object)c.Resident != (Object)null));
+            cabin = Enumerable.FirstOrDefault<IshmaelShack>((IEnumerable<IshmaelShack>)Object.FindObjectsByType<IshmaelShack>(FindObjectsSortMode.None), (Func<IshmaelShack, bool>)((IshmaelShack c) => c.Resident != null));
             yield return null;
         }
-        if ((Object)(object)cabin == (Object)null)
+        if (cabin == null)
         {
             throw new Exception("Ishmael workroom did not stream.");
         }
@@ -1916,13 +1916,13 @@ internal sealed class TrailerCapture
         yield return Film("18-northern-orca-hunt", 12f, delegate(float t)
         {
             // Follows the seal while it lives, then the first orca of the pod.
-            Vector3 goal = (((Object)(object)seal != (Object)null && !seal.IsDead()) ? ((Component)seal).transform.position : ((Component)pod[0]).transform.position) + new Vector3(17f, 6f, 20f);
+            Vector3 goal = ((seal != null && !seal.IsDead()) ? ((Component)seal).transform.position : ((Component)pod[0]).transform.position) + new Vector3(17f, 6f, 20f);
             // Moves the camera about 6.5% of the way toward its goal each frame.
             anchor = Vector3.Lerp(anchor, goal, 1f - Mathf.Exp(-0.06666667f));
             return anchor;
         }, delegate(float t)
         {
-            Vector3 subject = (((Object)(object)seal != (Object)null && !seal.IsDead()) ? ((Component)seal).transform.position : ((Component)pod[0]).transform.position);
+            Vector3 subject = ((seal != null && !seal.IsDead()) ? ((Component)seal).transform.position : ((Component)pod[0]).transform.position);
             // Moves the focus about 9.5% of the way toward its subject each frame.
             focus = Vector3.Lerp(focus, subject, 1f - Mathf.Exp(-0.1f));
             return focus;
@@ -1971,7 +1971,7 @@ internal sealed class TrailerCapture
         yield return QuietSet();
         yield return Wait(0.5f);
         // First throws if no broth recipe exists.
-        Recipe recipe = Enumerable.First<Recipe>((IEnumerable<Recipe>)ObjectDB.instance.m_recipes, (Func<Recipe, bool>)((Recipe r) => (Object)(object)r.m_item != (Object)null && ((Object)r.m_item).name == "BA_LobsterBroth"));
+        Recipe recipe = Enumerable.First<Recipe>((IEnumerable<Recipe>)ObjectDB.instance.m_recipes, (Func<Recipe, bool>)((Recipe r) => r.m_item != null && ((Object)r.m_item).name == "BA_LobsterBroth"));
         // The index is taken from the recipe list the GUI currently shows.
         int index = InventoryGui.instance.m_availableRecipes.FindIndex((InventoryGui.RecipeDataPair r) => (Object)(object)r.Recipe == (Object)(object)recipe);
         if (index < 0)
