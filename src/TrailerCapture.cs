@@ -44,7 +44,7 @@ internal sealed class TrailerCapture
         insertPlan.Apply(player.GetInventory());
         // Notifies inventory listeners after the planned insert.
         player.GetInventory().Changed(fromDB: false, fromP2P: false);
-        return ((IEnumerable<ItemDrop.ItemData>)player.GetInventory().GetAllItems()).Last((Func<ItemDrop.ItemData, bool>)((ItemDrop.ItemData i) => ((Object)i.m_dropPrefab).name == name));
+        return ((IEnumerable<ItemDrop.ItemData>)player.GetInventory().GetAllItems()).Last((Func<ItemDrop.ItemData, bool>)((ItemDrop.ItemData i) => i.m_dropPrefab.name == name));
     }
     /// <summary>
     /// Only rotation is frozen, so physics still moves the sailor. The local point is given in ship
@@ -54,8 +54,8 @@ internal sealed class TrailerCapture
     {
         player.m_debugFly = false;
         player.m_body.constraints = RigidbodyConstraints.FreezeRotation;
-        MobySession.MovePlayer(player, ((Component)ship).transform.TransformPoint(local), Quaternion.LookRotation(facing));
-        ((Character)player).SetLookDir(facing);
+        MobySession.MovePlayer(player, ship.transform.TransformPoint(local), Quaternion.LookRotation(facing));
+        player.SetLookDir(facing);
     }
     /// <summary>
     /// Counts frames, not real seconds. With the fixed 1/30 s step this equals game time. Example:
@@ -137,8 +137,8 @@ internal sealed class TrailerCapture
                 {
                     popupFrames++;
                 }
-                ((Component)camera).transform.position = position(time);
-                ((Component)camera).transform.LookAt(look(time));
+                camera.transform.position = position(time);
+                camera.transform.LookAt(look(time));
                 camera.fieldOfView = wide ? 63 : 52;
                 // Capture runs after the frame has rendered. The frame index is also the file
                 // number, so the "%05d" input pattern of the encoder must stay in step with the
@@ -149,7 +149,7 @@ internal sealed class TrailerCapture
                 {
                     // Every frame must match the size read at the start of the take. A resize
                     // during the take ends it with an exception.
-                    if (((Texture)capture).width != width || ((Texture)capture).height != height)
+                    if (capture.width != width || capture.height != height)
                     {
                         throw new Exception("Capture resolution changed.");
                     }
@@ -226,7 +226,7 @@ internal sealed class TrailerCapture
         }
         player = sailor;
         ship = vessel;
-        rig = ((Component)ship).GetComponent<ShipFishingRig>();
+        rig = ship.GetComponent<ShipFishingRig>();
         log = logger;
         root = Path.Combine(Path.GetDirectoryName(saves), "footage");
         Directory.CreateDirectory(root);
@@ -250,12 +250,12 @@ internal sealed class TrailerCapture
         EnvMan.instance.m_debugTimeOfDay = true;
         EnvMan.instance.m_debugTime = 0.42f;
         EnvMan.instance.m_debugEnv = "Clear";
-        camera = ((Component)GameCamera.instance).GetComponent<Camera>();
-        ((Behaviour)GameCamera.instance).enabled = false;
+        camera = GameCamera.instance.GetComponent<Camera>();
+        GameCamera.instance.enabled = false;
         CameraEffects.m_instance?.SetDof(enabled: false);
         CameraEffects.m_instance?.SetMotionBlur(enabled: false);
         ship.m_body.constraints = RigidbodyConstraints.FreezeAll;
-        ((Humanoid)player).GetInventory().RemoveAll();
+        player.GetInventory().RemoveAll();
         player.SetGodMode(true);
         foreach (GameObject item in ObjectDB.instance.m_items)
         {
@@ -275,12 +275,12 @@ internal sealed class TrailerCapture
         Give("ArmorLeatherChest");
         Give("ArmorLeatherLegs");
         // A copy, so equipping does not run over the live item list.
-        ItemDrop.ItemData[] starting = ((Humanoid)player).GetInventory().GetAllItems().ToArray();
+        ItemDrop.ItemData[] starting = player.GetInventory().GetAllItems().ToArray();
         foreach (ItemDrop.ItemData item2 in starting)
         {
-            ((Humanoid)player).EquipItem(item2, false);
+            player.EquipItem(item2, false);
         }
-        Seat(new Vector3(0f, 1.7f, -2f), ((Component)ship).transform.forward);
+        Seat(new Vector3(0f, 1.7f, -2f), ship.transform.forward);
         yield return Wait(2f);
         // The first matching flag picks the scene set and ends the run, so the order matters where
         // flags overlap.
@@ -371,20 +371,20 @@ internal sealed class TrailerCapture
         if (Enumerable.Contains<string>((IEnumerable<string>)args, "-trailer-whale-only"))
         {
             yield return QuietSet();
-            Vector3 center = ((Component)ship).transform.position;
-            MarineCreature whale = Object.Instantiate<GameObject>(PrefabManager.Instance.GetPrefab(MarineEncounters.Prefab(MarineKind.Whale)), center - ((Component)ship).transform.forward * 22f - Vector3.up, ((Component)ship).transform.rotation).GetComponent<MarineCreature>();
+            Vector3 center = ship.transform.position;
+            MarineCreature whale = Object.Instantiate<GameObject>(PrefabManager.Instance.GetPrefab(MarineEncounters.Prefab(MarineKind.Whale)), center - ship.transform.forward * 22f - Vector3.up, ship.transform.rotation).GetComponent<MarineCreature>();
             yield return Wait(0.3f);
-            whale.CommitWhaleTarget(((Component)ship).gameObject);
-            whale.BeginWhaleAttack(WhaleAttack.Breach, ((Component)ship).gameObject);
+            whale.CommitWhaleTarget(ship.gameObject);
+            whale.BeginWhaleAttack(WhaleAttack.Breach, ship.gameObject);
             wide = true;
-            yield return Film("14-whale-breach", 9f, (float t) => center + ((Component)ship).transform.right * 32f + ((Component)ship).transform.forward * 10f + Vector3.up * 10f, (float t) => center - ((Component)ship).transform.forward * 5f + Vector3.up * 3f);
+            yield return Film("14-whale-breach", 9f, (float t) => center + ship.transform.right * 32f + ship.transform.forward * 10f + Vector3.up * 10f, (float t) => center - ship.transform.forward * 5f + Vector3.up * 3f);
             yield break;
         }
         if (Enumerable.Contains<string>((IEnumerable<string>)args, "-trailer-squid-only"))
         {
             yield return QuietSet();
-            Vector3 center = ((Component)ship).transform.position;
-            MarineCreature squid = Object.Instantiate<GameObject>(PrefabManager.Instance.GetPrefab("BetterAngling_GiantSquid"), center + ((Component)ship).transform.right * 24f - Vector3.up, Quaternion.LookRotation(-((Component)ship).transform.right)).GetComponent<MarineCreature>();
+            Vector3 center = ship.transform.position;
+            MarineCreature squid = Object.Instantiate<GameObject>(PrefabManager.Instance.GetPrefab("BetterAngling_GiantSquid"), center + ship.transform.right * 24f - Vector3.up, Quaternion.LookRotation(-ship.transform.right)).GetComponent<MarineCreature>();
             squid.Data.Set("BA_squid_visit", 4);
             wide = true;
             int guard = 0;
@@ -392,8 +392,8 @@ internal sealed class TrailerCapture
             // framing of the take.
             while (squid.SquidStageValue != SquidStage.Surface && guard++ < 3000)
             {
-                ((Component)camera).transform.position = center - ((Component)ship).transform.right * 15f - ((Component)ship).transform.forward * 18f + Vector3.up * 9f;
-                ((Component)camera).transform.LookAt(center + Vector3.up * 2f);
+                camera.transform.position = center - ship.transform.right * 15f - ship.transform.forward * 18f + Vector3.up * 9f;
+                camera.transform.LookAt(center + Vector3.up * 2f);
                 yield return null;
             }
             if (squid.SquidStageValue != SquidStage.Surface)
@@ -401,13 +401,13 @@ internal sealed class TrailerCapture
                 throw new Exception("Squid did not reach its native strike.");
             }
             List<string> trace = new List<string> { "frame,stage,age,attackAge,x,y,z,yaw,gripCue" };
-            yield return Film("16-squid-strike-grip", 10f, (float t) => center - ((Component)ship).transform.right * 15f - ((Component)ship).transform.forward * 18f + Vector3.up * 9f, (float t) => (center + ((Component)squid).transform.position) * 0.5f + Vector3.up * 2f, delegate(float t)
+            yield return Film("16-squid-strike-grip", 10f, (float t) => center - ship.transform.right * 15f - ship.transform.forward * 18f + Vector3.up * 9f, (float t) => (center + squid.transform.position) * 0.5f + Vector3.up * 2f, delegate(float t)
             {
                 // Ticks divided by 10^7 give seconds since the attack timestamp.
-                trace.Add(Mathf.RoundToInt(t * 30f) + "," + squid.SquidStageValue + "," + squid.SquidStageAge + "," + ((ZNet.instance.GetTime().Ticks - squid.Data.GetLong("BA_squid_attack", 0L)) / 1E+07) + "," + ((Component)squid).transform.position.x + "," + ((Component)squid).transform.position.y + "," + ((Component)squid).transform.position.z + "," + ((Component)squid).transform.eulerAngles.y + "," + squid.Data.GetLong("BA_squid_gripCall", 0L));
+                trace.Add(Mathf.RoundToInt(t * 30f) + "," + squid.SquidStageValue + "," + squid.SquidStageAge + "," + ((ZNet.instance.GetTime().Ticks - squid.Data.GetLong("BA_squid_attack", 0L)) / 1E+07) + "," + squid.transform.position.x + "," + squid.transform.position.y + "," + squid.transform.position.z + "," + squid.transform.eulerAngles.y + "," + squid.Data.GetLong("BA_squid_gripCall", 0L));
             });
             File.WriteAllLines(Path.Combine(root, "squid-motion.csv"), trace);
-            File.WriteAllLines(Path.Combine(root, "squid-audio-events.csv"), ((Component)squid).GetComponent<SquidAudio>().AuditEvents);
+            File.WriteAllLines(Path.Combine(root, "squid-audio-events.csv"), squid.GetComponent<SquidAudio>().AuditEvents);
             yield break;
         }
         if (Enumerable.Contains<string>((IEnumerable<string>)args, "-trailer-cooking-only"))
@@ -426,23 +426,23 @@ internal sealed class TrailerCapture
             ItemDrop.ItemData trawl = Give("BA_SalvageTrawl");
             // The net anchor in ship space, moved to the centreline and raised 0.4 m, gives the
             // working seat.
-            Vector3 working = ((Component)ship).transform.InverseTransformPoint(rig.NetAnchor);
+            Vector3 working = ship.transform.InverseTransformPoint(rig.NetAnchor);
             working.x = 0f;
             working.y += 0.4f;
-            Seat(working, -((Component)ship).transform.forward);
+            Seat(working, -ship.transform.forward);
             yield return Wait(1f);
             if (!rig.MountNet(player, trawl, false))
             {
                 throw new Exception("Cannot mount salvage fixture.");
             }
             yield return QuietSet();
-            Vector3 fall = rig.NetAnchor - ((Component)ship).transform.forward * 4f;
+            Vector3 fall = rig.NetAnchor - ship.transform.forward * 4f;
             ItemDrop.ItemData scale = EquipmentRecord.Create("SerpentScale");
             scale.m_stack = 4;
             ItemDrop drop = ItemDrop.DropItem(scale, 4, fall - Vector3.up, Quaternion.identity);
             // Follows the drop while it exists. Once it is gone, the camera aims at a point 3 m
             // below the drop spot.
-            yield return Film("01-scales-sinking", 5f, (float t) => ((drop != null) ? ((Component)drop).transform.position : (fall - Vector3.up * 3f)) + new Vector3(1f, 0.1f, 2f), (float t) => (drop != null) ? ((Component)drop).transform.position : (fall - Vector3.up * 3f));
+            yield return Film("01-scales-sinking", 5f, (float t) => ((drop != null) ? drop.transform.position : (fall - Vector3.up * 3f)) + new Vector3(1f, 0.1f, 2f), (float t) => (drop != null) ? drop.transform.position : (fall - Vector3.up * 3f));
             rig.InteractAtStation(player, false, false, RigStation.Net);
             yield return Wait(24f);
             // After 24 s, pulls for up to 1500 frames (50 s) until the salvage depth is 7 or less.
@@ -458,12 +458,12 @@ internal sealed class TrailerCapture
             }
             log.LogInfo((object)"[TRAILER SALVAGE] Item salvage trawl mounted; weighted iron basket and native cargo recovery.");
             // Between 2 s and 4.5 s the camera cuts to the net itself.
-            yield return Film("02-salvage-recovery", 8f, (float t) => (t >= 2f && t < 4.5f) ? (rig.NetCenter - ((Component)ship).transform.right * 4f - ((Component)ship).transform.forward * 2f + Vector3.up * 1.2f) : (rig.NetAnchor - ((Component)ship).transform.right * 4f + ((Component)ship).transform.forward * 1.5f + Vector3.up * 2.2f), (float t) => (t >= 2f && t < 4.5f) ? (rig.NetCenter - ((Component)ship).transform.forward) : Vector3.Lerp(((Component)player).transform.position + Vector3.up, rig.NetAnchor, 0.5f), delegate(float t)
+            yield return Film("02-salvage-recovery", 8f, (float t) => (t >= 2f && t < 4.5f) ? (rig.NetCenter - ship.transform.right * 4f - ship.transform.forward * 2f + Vector3.up * 1.2f) : (rig.NetAnchor - ship.transform.right * 4f + ship.transform.forward * 1.5f + Vector3.up * 2.2f), (float t) => (t >= 2f && t < 4.5f) ? (rig.NetCenter - ship.transform.forward) : Vector3.Lerp(player.transform.position + Vector3.up, rig.NetAnchor, 0.5f), delegate(float t)
             {
                 rig.InteractAtStation(player, true, false, RigStation.Net);
             });
             yield return Wait(2f);
-            log.LogInfo((object)("[TRAILER SALVAGE] native scales recovered=" + Enumerable.Any<ItemDrop.ItemData>((IEnumerable<ItemDrop.ItemData>)((Humanoid)player).GetInventory().GetAllItems(), (Func<ItemDrop.ItemData, bool>)((ItemDrop.ItemData i) => ((Object)i.m_dropPrefab).name == "SerpentScale"))));
+            log.LogInfo((object)("[TRAILER SALVAGE] native scales recovered=" + Enumerable.Any<ItemDrop.ItemData>((IEnumerable<ItemDrop.ItemData>)player.GetInventory().GetAllItems(), (Func<ItemDrop.ItemData, bool>)((ItemDrop.ItemData i) => i.m_dropPrefab.name == "SerpentScale"))));
             // With -trailer-salvage-only the run stops here, after the shore takes if
             // -trailer-shore-after-salvage is also given.
             if (Enumerable.Contains<string>((IEnumerable<string>)args, "-trailer-salvage-only"))
@@ -484,10 +484,10 @@ internal sealed class TrailerCapture
             Give("Fish2", 2);
             // A snapshot of the items the bag accepts, taken before the deposits change the
             // inventory.
-            ItemDrop.ItemData[] storable = ((Humanoid)player).GetInventory().GetAllItems().Where((Func<ItemDrop.ItemData, bool>)TackleStorage.Accepts).ToArray();
+            ItemDrop.ItemData[] storable = player.GetInventory().GetAllItems().Where((Func<ItemDrop.ItemData, bool>)TackleStorage.Accepts).ToArray();
             foreach (ItemDrop.ItemData item3 in storable)
             {
-                TackleStorage.Deposit(((Humanoid)player).GetInventory(), bag, item3, item3.m_stack);
+                TackleStorage.Deposit(player.GetInventory(), bag, item3, item3.m_stack);
             }
             yield return QuietSet();
             TackleBag.Instance.Open(bag);
@@ -496,7 +496,7 @@ internal sealed class TrailerCapture
             ItemDrop.ItemData baitItem = Enumerable.First((IEnumerable<ItemDrop.ItemData>)TackleStorage.Read(bag).Inventory.GetAllItems(), (Func<ItemDrop.ItemData, bool>)TackleStorage.IsBait);
             // The bag grid is read as six slots wide. Example: grid position (2, 1) is slot 8.
             int slot = baitItem.m_gridPos.y * 6 + baitItem.m_gridPos.x;
-            yield return Shot("03-bag-bait-selection", 5f, ((Component)player).transform.position + Vector3.up, new Vector3(2f, 2f, 3f), delegate(float t)
+            yield return Shot("03-bag-bait-selection", 5f, player.transform.position + Vector3.up, new Vector3(2f, 2f, 3f), delegate(float t)
             {
                 // Frames 30 and 31 both fall in [1, 1.04).
                 if (t >= 1f && t < 1.04f)
@@ -507,16 +507,16 @@ internal sealed class TrailerCapture
             TackleBag.Instance.Close();
             InventoryGui.instance.Hide();
             ItemDrop.ItemData rod = Give("FishingRod");
-            ((Humanoid)player).EquipItem(rod, false);
-            Seat(new Vector3(0f, 1.7f, 2f), ((Component)ship).transform.forward);
+            player.EquipItem(rod, false);
+            Seat(new Vector3(0f, 1.7f, 2f), ship.transform.forward);
             yield return QuietSet();
             GameObject floatPrefab = Enumerable.First<GameObject>((IEnumerable<GameObject>)ZNetScene.instance.m_prefabs, (Func<GameObject, bool>)((GameObject prefab) => prefab != null && prefab.GetComponent<FishingFloat>() != null));
-            log.LogInfo((object)("[TRAILER ROD] Native float prefab " + ((Object)floatPrefab).name));
-            FishingFloat bobber = Object.Instantiate<GameObject>(floatPrefab, ((Component)player).transform.position + ((Component)ship).transform.forward * 8f - Vector3.up, Quaternion.identity).GetComponent<FishingFloat>();
-            bobber.Setup((Character)(object)player, Vector3.zero, 0f, null, rod, EquipmentRecord.Create("FishingBait"));
-            Fish hooked = SpawnFish(((Component)bobber).transform.position - Vector3.up);
+            log.LogInfo((object)("[TRAILER ROD] Native float prefab " + floatPrefab.name));
+            FishingFloat bobber = Object.Instantiate<GameObject>(floatPrefab, player.transform.position + ship.transform.forward * 8f - Vector3.up, Quaternion.identity).GetComponent<FishingFloat>();
+            bobber.Setup(player, Vector3.zero, 0f, null, rod, EquipmentRecord.Create("FishingBait"));
+            Fish hooked = SpawnFish(bobber.transform.position - Vector3.up);
             hooked.m_speed = 0f;
-            yield return Shot("04-rod-bite", 4f, ((Component)player).transform.position + ((Component)ship).transform.forward * 4f + Vector3.up, new Vector3(4f, 2f, -5f), delegate(float t)
+            yield return Shot("04-rod-bite", 4f, player.transform.position + ship.transform.forward * 4f + Vector3.up, new Vector3(4f, 2f, -5f), delegate(float t)
             {
                 // Frames 39 and 40 both fall in [1.3, 1.34). Only frame 49 falls in [1.62, 1.66),
                 // 0.3 s after the first nibble.
@@ -529,7 +529,7 @@ internal sealed class TrailerCapture
                     bobber.TryToHook();
                 }
             });
-            yield return Shot("05-rod-struggle-and-land", 7f, ((Component)player).transform.position + ((Component)ship).transform.forward * 3f + Vector3.up, new Vector3(4f, 2f, -5f), delegate(float t)
+            yield return Shot("05-rod-struggle-and-land", 7f, player.transform.position + ship.transform.forward * 3f + Vector3.up, new Vector3(4f, 2f, -5f), delegate(float t)
             {
                 if (!(hooked == null))
                 {
@@ -556,23 +556,23 @@ internal sealed class TrailerCapture
                     {
                         // Catching removes the fish and the float. Setting hooked to null makes
                         // every later frame skip this block.
-                        FishingFloat.Catch(hooked, (Character)(object)player);
+                        FishingFloat.Catch(hooked, player);
                         bobber.m_nview.Destroy();
                         hooked = null;
                     }
                 }
             });
-            ((Humanoid)player).UnequipItem(rod, false);
+            player.UnequipItem(rod, false);
         }
         if (!Enumerable.Contains<string>((IEnumerable<string>)args, "-trailer-pot-only"))
         {
             // Clears the rig state and cargo left by the salvage takes.
             rig.Data.Set("BA_rig_state", 0);
             rig.Data.Set("BA_rig_cargo_v1", "");
-            Vector3 working = ((Component)ship).transform.InverseTransformPoint(rig.NetAnchor);
+            Vector3 working = ship.transform.InverseTransformPoint(rig.NetAnchor);
             working.x = 0f;
             working.y += 0.4f;
-            Seat(working, -((Component)ship).transform.forward);
+            Seat(working, -ship.transform.forward);
             yield return Wait(1f);
             // Packs only when a net is mounted.
             if (rig.NetTier != 0 && !rig.PackNet(player))
@@ -593,7 +593,7 @@ internal sealed class TrailerCapture
                 wide = true;
                 // The offset is turned by the ship's rotation, so the camera keeps its place
                 // relative to the hull.
-                yield return Shot((tier == 1) ? "06-copper-net" : "07-bloodgold-net", 5f, ((Component)ship).transform.position - ((Component)ship).transform.forward * 4f, ((Component)ship).transform.rotation * new Vector3(15f, 13f, -21f));
+                yield return Shot((tier == 1) ? "06-copper-net" : "07-bloodgold-net", 5f, ship.transform.position - ship.transform.forward * 4f, ship.transform.rotation * new Vector3(15f, 13f, -21f));
                 wide = false;
                 // State and cargo are cleared before packing, so the filmed net can be packed and
                 // the next tier mounted.
@@ -604,7 +604,7 @@ internal sealed class TrailerCapture
                     throw new Exception("Cannot swap filmed net.");
                 }
             }
-            BoatFishHold hold = ((Component)ship).GetComponent<BoatFishHold>();
+            BoatFishHold hold = ship.GetComponent<BoatFishHold>();
             hold.Install(player, Give("BA_FishHoldKit"));
             rig.MountNet(player, Give(NetCatalog.Prefab(6)), false);
             rig.InteractAtStation(player, false, false, RigStation.Net);
@@ -612,7 +612,7 @@ internal sealed class TrailerCapture
             {
                 // Spawns six fish across the net at offsets of -1, -0.65, -0.3, 0.05, 0.4 and 0.75
                 // m along the ship's right axis. Each one is captured 0.4 s after it spawns.
-                SpawnFish(rig.NetCenter + ((Component)ship).transform.right * ((float)i * 0.35f - 1f)).m_speed = 0f;
+                SpawnFish(rig.NetCenter + ship.transform.right * ((float)i * 0.35f - 1f)).m_speed = 0f;
                 yield return Wait(0.4f);
                 rig.CaptureFish();
             }
@@ -623,22 +623,22 @@ internal sealed class TrailerCapture
             });
             ExpeditionGear.Instance.OpenHold(player, hold);
             yield return Wait(0.5f);
-            yield return Shot("09-fish-hold", 4f, ((Component)ship).transform.position + Vector3.up, new Vector3(4f, 5f, -4f));
+            yield return Shot("09-fish-hold", 4f, ship.transform.position + Vector3.up, new Vector3(4f, 5f, -4f));
             ExpeditionGear.Instance.Close();
             InventoryGui.instance.Hide();
         }
-        Vector3 buoySeat = ((Component)ship).transform.InverseTransformPoint(rig.NetAnchor);
+        Vector3 buoySeat = ship.transform.InverseTransformPoint(rig.NetAnchor);
         buoySeat.x = 0f;
         buoySeat.y += 0.4f;
         if (Enumerable.Contains<string>((IEnumerable<string>)args, "-trailer-pot-only"))
         {
-            ((Component)ship).GetComponent<BoatFishHold>().Install(player, Give("BA_FishHoldKit"));
+            ship.GetComponent<BoatFishHold>().Install(player, Give("BA_FishHoldKit"));
         }
         Give("FishRaw", 2);
         Give("BA_BuoyWhale");
         Give("BA_BoatHook");
-        ((Component)camera).transform.rotation = Quaternion.LookRotation(-((Component)ship).transform.right);
-        Seat(buoySeat, -((Component)ship).transform.right);
+        camera.transform.rotation = Quaternion.LookRotation(-ship.transform.right);
+        Seat(buoySeat, -ship.transform.right);
         LobsterPot pot = null;
         ItemDrop.ItemData potItem = Give("BA_DeepOceanPot");
         yield return QuietSet();
@@ -648,7 +648,7 @@ internal sealed class TrailerCapture
             // lets Deploy run on the first of them only.
             if (pot == null && t >= 1f && t < 1.04f)
             {
-                ((Component)camera).transform.rotation = Quaternion.LookRotation(-((Component)ship).transform.right);
+                camera.transform.rotation = Quaternion.LookRotation(-ship.transform.right);
                 if (!LobsterFishing.Instance.Deploy(player, potItem))
                 {
                     throw new Exception("Pot deployment failed.");
@@ -667,7 +667,7 @@ internal sealed class TrailerCapture
         {
             throw new Exception("Boat hook did not reach buoy.");
         }
-        ((Component)camera).transform.LookAt(((Component)pot).transform.position);
+        camera.transform.LookAt(pot.transform.position);
         ExpeditionGear.Instance.UseHook(player);
         // Hauls for up to 3000 frames (100 s), until progress reaches 0.87 or the pot is gone.
         // Film records the rest of the haul.
@@ -678,7 +678,7 @@ internal sealed class TrailerCapture
             player.m_stamina = 1000f;
             yield return null;
         }
-        yield return Film("11-pot-hook-and-haul", 7f, (float t) => (pot != null) ? (((Component)pot).transform.position + new Vector3(3f, 2f, 4f)) : (rig.NetAnchor + new Vector3(3f, 2f, 4f)), (float t) => (pot != null) ? ((Component)pot).transform.position : rig.NetAnchor, delegate(float t)
+        yield return Film("11-pot-hook-and-haul", 7f, (float t) => (pot != null) ? (pot.transform.position + new Vector3(3f, 2f, 4f)) : (rig.NetAnchor + new Vector3(3f, 2f, 4f)), (float t) => (pot != null) ? pot.transform.position : rig.NetAnchor, delegate(float t)
         {
             if (pot != null)
             {
@@ -690,7 +690,7 @@ internal sealed class TrailerCapture
         ExpeditionGear.Instance.OpenJournal(player);
         yield return Wait(0.5f);
         CatchJournalPanel book = Object.FindFirstObjectByType<CatchJournalPanel>();
-        yield return Shot("13-journal-reading", 5f, ((Component)player).transform.position + Vector3.up, new Vector3(4f, 3f, 4f), delegate(float t)
+        yield return Shot("13-journal-reading", 5f, player.transform.position + Vector3.up, new Vector3(4f, 3f, 4f), delegate(float t)
         {
             // Frames 60 and 61 both fall in [2, 2.04).
             if (t >= 2f && t < 2.04f)
@@ -713,12 +713,12 @@ internal sealed class TrailerCapture
     }
     private IEnumerator StormSquidShots()
     {
-        ItemDrop.ItemData[] inventory = ((Humanoid)player).GetInventory().GetAllItems().ToArray();
+        ItemDrop.ItemData[] inventory = player.GetInventory().GetAllItems().ToArray();
         foreach (ItemDrop.ItemData item2 in inventory)
         {
-            ((Humanoid)player).UnequipItem(item2, false);
+            player.UnequipItem(item2, false);
         }
-        ((Humanoid)player).GetInventory().RemoveAll();
+        player.GetInventory().RemoveAll();
         string[] supplies = new string[8] { "BA_BoardingPike", "ShieldBlackmetal", "Hammer", "SwordBlackmetal", "BowDraugrFang", "FishWraps", "BloodPudding", "LoxPie" };
         ItemDrop.ItemData[] slots = new ItemDrop.ItemData[8];
         for (int i = 0; i < supplies.Length; i++)
@@ -729,10 +729,10 @@ internal sealed class TrailerCapture
         string[] armor = new string[4] { "ArmorPaddedCuirass", "ArmorPaddedGreaves", "HelmetPadded", "CapeLinen" };
         foreach (string name in armor)
         {
-            ((Humanoid)player).EquipItem(Give(name), false);
+            player.EquipItem(Give(name), false);
         }
         int bag = 0;
-        foreach (ItemDrop.ItemData item in ((Humanoid)player).GetInventory().GetAllItems().Where((ItemDrop.ItemData item) => !((IEnumerable<ItemDrop.ItemData>)slots).Contains(item)))
+        foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems().Where((ItemDrop.ItemData item) => !((IEnumerable<ItemDrop.ItemData>)slots).Contains(item)))
         {
             // Items not on the hotbar go to row 1 across eight columns, cycling after eight. Row 0
             // holds the hotbar in supply order.
@@ -742,12 +742,12 @@ internal sealed class TrailerCapture
         {
             slots[i].m_gridPos = new Vector2i(i, 0);
         }
-        ((Humanoid)player).GetInventory().Changed(fromDB: false, fromP2P: false);
-        ((Humanoid)player).EquipItem(slots[0], false);
+        player.GetInventory().Changed(fromDB: false, fromP2P: false);
+        player.EquipItem(slots[0], false);
         Skills.SkillType[] relevant = new Skills.SkillType[2] { Skills.SkillType.Spears, Skills.SkillType.Polearms };
         foreach (Skills.SkillType type in relevant)
         {
-            Skills.Skill skill2 = ((Character)player).GetSkills().GetSkill(type);
+            Skills.Skill skill2 = player.GetSkills().GetSkill(type);
             skill2.m_level = 15f;
             skill2.m_accumulator = 0f;
         }
@@ -761,13 +761,13 @@ internal sealed class TrailerCapture
         EnvMan.instance.ForceInstantEnvironmentSwitch();
         yield return QuietSet();
         // The player controller is turned off for the scripted take and turned back on at the end.
-        PlayerController controller = ((Component)player).GetComponent<PlayerController>();
+        PlayerController controller = player.GetComponent<PlayerController>();
         if ((Object)(object)controller != (Object)null)
         {
             ((Behaviour)controller).enabled = false;
         }
-        Vector3 center = ((Component)ship).transform.position;
-        MarineCreature squid = Object.Instantiate<GameObject>(PrefabManager.Instance.GetPrefab("BetterAngling_GiantSquid"), center + ((Component)ship).transform.right * 24f - Vector3.up, Quaternion.LookRotation(-((Component)ship).transform.right)).GetComponent<MarineCreature>();
+        Vector3 center = ship.transform.position;
+        MarineCreature squid = Object.Instantiate<GameObject>(PrefabManager.Instance.GetPrefab("BetterAngling_GiantSquid"), center + ship.transform.right * 24f - Vector3.up, Quaternion.LookRotation(-ship.transform.right)).GetComponent<MarineCreature>();
         squid.Data.Set("BA_squid_visit", 4);
         int waiting = 0;
         while (squid.SquidStageValue != SquidStage.Surface && waiting++ < 3000)
@@ -778,16 +778,16 @@ internal sealed class TrailerCapture
         {
             throw new Exception("Squid did not reach its native storm strike.");
         }
-        Vector3 portFacing = ((Component)squid).transform.position - center;
+        Vector3 portFacing = squid.transform.position - center;
         portFacing.y = 0f;
         portFacing.Normalize();
         // A unit direction in ship space, scaled by 1.8, becomes a point 1.8 m from the hull
         // centre towards the squid. The deck height is then set to 1.7 m.
-        Vector3 working = ((Component)ship).transform.InverseTransformDirection(portFacing) * 1.8f;
+        Vector3 working = ship.transform.InverseTransformDirection(portFacing) * 1.8f;
         working.y = 1.7f;
         Seat(working, portFacing);
         yield return Wait(0.5f);
-        ((Humanoid)player).EquipItem(slots[0], false);
+        player.EquipItem(slots[0], false);
         List<string> trace = new List<string> { "frame,stage,age,gripHits,spears,polearms,swings,weapon,swimming" };
         int swings = 0;
         float nextSwing = 5.6f;
@@ -796,38 +796,38 @@ internal sealed class TrailerCapture
         {
             // Before 5.1 s this is a wide shot from aft. After that it is an over-the-shoulder
             // view 3.9 m behind the player, 0.55 m to the side and 2.3 m up.
-            return (t < 5.1f) ? (center - ((Component)ship).transform.right * 15f - ((Component)ship).transform.forward * 18f + Vector3.up * 9f) : (((Component)player).transform.position - portFacing * 3.9f + Vector3.Cross(Vector3.up, portFacing) * 0.55f + Vector3.up * 2.3f);
+            return (t < 5.1f) ? (center - ship.transform.right * 15f - ship.transform.forward * 18f + Vector3.up * 9f) : (player.transform.position - portFacing * 3.9f + Vector3.Cross(Vector3.up, portFacing) * 0.55f + Vector3.up * 2.3f);
         }, delegate(float t)
         {
-            return (t < 5.1f) ? ((center + ((Component)squid).transform.position) * 0.5f + Vector3.up * 2f) : (((Component)player).transform.position + portFacing * 7f + Vector3.up * 1.8f);
+            return (t < 5.1f) ? ((center + squid.transform.position) * 0.5f + Vector3.up * 2f) : (player.transform.position + portFacing * 7f + Vector3.up * 1.8f);
         }, delegate(float t)
         {
-            SquidHitboxes hitboxes = ((Component)squid).GetComponent<SquidHitboxes>();
+            SquidHitboxes hitboxes = squid.GetComponent<SquidHitboxes>();
             hitboxes.Refresh();
             // Aims at the nearest point on any enabled damage collider. First throws if none is
             // enabled, which ends the take.
-            Vector3 point = Enumerable.First<Vector3>(Enumerable.OrderBy<Vector3, float>(Enumerable.Select<Collider, Vector3>(Enumerable.Where<Collider>(hitboxes.DamageColliders, (Collider c) => c != null && c.enabled), (Collider c) => c.ClosestPoint(((Character)player).GetEyePoint())), (Vector3 p) => (p - ((Character)player).GetEyePoint()).sqrMagnitude));
-            ((Character)player).SetLookDir((point - ((Character)player).GetEyePoint()).normalized);
+            Vector3 point = Enumerable.First<Vector3>(Enumerable.OrderBy<Vector3, float>(Enumerable.Select<Collider, Vector3>(Enumerable.Where<Collider>(hitboxes.DamageColliders, (Collider c) => c != null && c.enabled), (Collider c) => c.ClosestPoint(player.GetEyePoint())), (Vector3 p) => (p - player.GetEyePoint()).sqrMagnitude));
+            player.SetLookDir((point - player.GetEyePoint()).normalized);
             // Puts the pike back in hand whenever no attack is running and another weapon is held.
-            if (!((Character)player).InAttack() && ((Humanoid)player).GetCurrentWeapon()?.m_dropPrefab?.name != "BA_BoardingPike")
+            if (!player.InAttack() && player.GetCurrentWeapon()?.m_dropPrefab?.name != "BA_BoardingPike")
             {
-                ((Humanoid)player).EquipItem(slots[0], false);
+                player.EquipItem(slots[0], false);
             }
             // Swings only during the Grip stage, at most once every 1.35 s, starting at t = 5.6.
             // The timer moves on even when StartAttack refuses, and only accepted starts are
             // counted.
             if (t >= nextSwing && squid.SquidStageValue == SquidStage.Grip)
             {
-                if (((Character)player).StartAttack(null, false))
+                if (player.StartAttack(null, false))
                 {
                     swings++;
                 }
                 nextSwing = t + 1.35f;
             }
-            trace.Add(Mathf.RoundToInt(t * 30f) + "," + squid.SquidStageValue + "," + squid.SquidStageAge + "," + squid.Data.GetInt("BA_squid_gripHits") + "," + ((Character)player).GetSkills().GetSkill(Skills.SkillType.Spears).m_level + "," + ((Character)player).GetSkills().GetSkill(Skills.SkillType.Polearms).m_level + "," + swings + "," + ((Humanoid)player).GetCurrentWeapon()?.m_dropPrefab?.name + "," + ((Character)player).IsSwimming());
+            trace.Add(Mathf.RoundToInt(t * 30f) + "," + squid.SquidStageValue + "," + squid.SquidStageAge + "," + squid.Data.GetInt("BA_squid_gripHits") + "," + player.GetSkills().GetSkill(Skills.SkillType.Spears).m_level + "," + player.GetSkills().GetSkill(Skills.SkillType.Polearms).m_level + "," + swings + "," + player.GetCurrentWeapon()?.m_dropPrefab?.name + "," + player.IsSwimming());
         });
         File.WriteAllLines(Path.Combine(root, "storm-defense-events.csv"), trace);
-        File.WriteAllLines(Path.Combine(root, "storm-defense-loadout.csv"), Enumerable.Select<ItemDrop.ItemData, string>((IEnumerable<ItemDrop.ItemData>)((Humanoid)player).GetInventory().GetAllItems(), (Func<ItemDrop.ItemData, string>)((ItemDrop.ItemData item) => item.m_gridPos.x + "," + item.m_gridPos.y + "," + ((Object)item.m_dropPrefab).name + "," + item.m_equipped)));
+        File.WriteAllLines(Path.Combine(root, "storm-defense-loadout.csv"), Enumerable.Select<ItemDrop.ItemData, string>((IEnumerable<ItemDrop.ItemData>)player.GetInventory().GetAllItems(), (Func<ItemDrop.ItemData, string>)((ItemDrop.ItemData item) => item.m_gridPos.x + "," + item.m_gridPos.y + "," + item.m_dropPrefab.name + "," + item.m_equipped)));
         if ((Object)(object)controller != (Object)null)
         {
             ((Behaviour)controller).enabled = true;
@@ -837,17 +837,17 @@ internal sealed class TrailerCapture
     }
     private IEnumerator NetRefreshShots()
     {
-        foreach (ItemDrop.ItemData item in ((Humanoid)player).GetInventory().GetAllItems().ToArray())
+        foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems().ToArray())
         {
-            ((Humanoid)player).UnequipItem(item, false);
+            player.UnequipItem(item, false);
         }
-        ((Humanoid)player).GetInventory().RemoveAll();
+        player.GetInventory().RemoveAll();
         string[] armor = new string[4] { "ArmorPaddedCuirass", "ArmorPaddedGreaves", "HelmetPadded", "CapeLinen" };
         foreach (string name in armor)
         {
-            ((Humanoid)player).EquipItem(Give(name), false);
+            player.EquipItem(Give(name), false);
         }
-        Skills.Skill rowing = ((Character)player).GetSkills().GetSkill(Skills.SkillType.Fishing);
+        Skills.Skill rowing = player.GetSkills().GetSkill(Skills.SkillType.Fishing);
         rowing.m_level = 40f;
         rowing.m_accumulator = 0f;
         foreach (string prefab in NetCatalog.All.Select((NetDefinition n) => n.Prefab))
@@ -895,23 +895,23 @@ internal sealed class TrailerCapture
         // The body, the transform and the network position are all moved to the origin.
         // SyncTransforms applies the move to physics at once, and SetReferencePosition loads the
         // area around it.
-        ship.m_body.position = (((Component)ship).transform.position = origin);
+        ship.m_body.position = (ship.transform.position = origin);
         ship.m_body.linearVelocity = Vector3.zero;
-        ((Component)ship).GetComponent<ZNetView>().GetZDO().SetPosition(origin);
+        ship.GetComponent<ZNetView>().GetZDO().SetPosition(origin);
         Physics.SyncTransforms();
         ZNet.instance.SetReferencePosition(origin);
-        Seat(new Vector3(0f, 1.2f, -3f), ((Component)ship).transform.forward);
+        Seat(new Vector3(0f, 1.2f, -3f), ship.transform.forward);
         EnvMan.instance.m_debugTime = 0.42f;
         EnvMan.instance.m_debugEnv = "Clear";
         EnvMan.instance.ForceInstantEnvironmentSwitch();
         yield return Wait(20f);
         yield return QuietSet();
-        PlayerController controller = ((Component)player).GetComponent<PlayerController>();
+        PlayerController controller = player.GetComponent<PlayerController>();
         if ((Object)(object)controller != (Object)null)
         {
             ((Behaviour)controller).enabled = false;
         }
-        Transform station = ((Component)ship).transform.Find("BA_NetAnchor");
+        Transform station = ship.transform.Find("BA_NetAnchor");
         Vector3 working = DetermineWork();
         // Drops a point, offset from the net anchor, onto the deck. A 2 m ray is cast from 1.4 m
         // above along the ship's down axis, ignoring triggers and the float collider, and the
@@ -920,8 +920,8 @@ internal sealed class TrailerCapture
         Vector3 DetermineWork()
         {
             Vector3 point = station.TransformPoint(new Vector3(0.82f, -0.36f, -0.11f));
-            Ray ray = new Ray(point + ((Component)ship).transform.up * 1.4f, -((Component)ship).transform.up);
-            RaycastHit? nearest = ((Component)ship).GetComponentsInChildren<Collider>()
+            Ray ray = new Ray(point + ship.transform.up * 1.4f, -ship.transform.up);
+            RaycastHit? nearest = ship.GetComponentsInChildren<Collider>()
                 .Where((Collider c) => c.enabled && !c.isTrigger && c != ship.m_floatCollider)
                 .Select((Collider c) => c.Raycast(ray, out RaycastHit hit, 2f) ? new RaycastHit?(hit) : null)
                 .Where((RaycastHit? hit) => hit.HasValue)
@@ -929,33 +929,33 @@ internal sealed class TrailerCapture
                 .FirstOrDefault();
             if (nearest.HasValue)
             {
-                point = nearest.Value.point + ((Component)ship).transform.up * 0.015f;
+                point = nearest.Value.point + ship.transform.up * 0.015f;
             }
-            return ((Component)ship).transform.InverseTransformPoint(point);
+            return ship.transform.InverseTransformPoint(point);
         }
         // Runs on every frame of the haul takes. It pins the sailor to the work point, facing
         // along -station.right, with no movement or velocity.
         void PlaceSailor()
         {
-            Vector3 placed = ((Component)ship).transform.TransformPoint(working);
+            Vector3 placed = ship.transform.TransformPoint(working);
             Quaternion rotation = Quaternion.LookRotation(-station.right);
-            ((Component)player).transform.SetPositionAndRotation(placed, rotation);
-            ((Character)player).m_body.position = placed;
-            ((Character)player).m_body.rotation = rotation;
-            ((Character)player).SetLookDir(-station.right);
-            ((Character)player).SetMoveDir(Vector3.zero);
-            ((Character)player).m_body.linearVelocity = Vector3.zero;
+            player.transform.SetPositionAndRotation(placed, rotation);
+            player.m_body.position = placed;
+            player.m_body.rotation = rotation;
+            player.SetLookDir(-station.right);
+            player.SetMoveDir(Vector3.zero);
+            player.m_body.linearVelocity = Vector3.zero;
         }
         Seat(working, -station.right);
-        ((Character)player).m_body.constraints = RigidbodyConstraints.FreezeAll;
+        player.m_body.constraints = RigidbodyConstraints.FreezeAll;
         yield return Wait(1f);
-        BoatFishHold hold = ((Component)ship).GetComponent<BoatFishHold>();
+        BoatFishHold hold = ship.GetComponent<BoatFishHold>();
         if (!hold.Install(player, holdPart))
         {
             throw new Exception("Initial hold setup failed.");
         }
         Vector3 forestDirection = (forest - origin).normalized;
-        if (!rig.MountNet(player, Enumerable.First<ItemDrop.ItemData>((IEnumerable<ItemDrop.ItemData>)((Humanoid)player).GetInventory().GetAllItems(), (Func<ItemDrop.ItemData, bool>)((ItemDrop.ItemData i) => ((Object)i.m_dropPrefab).name == "BA_SalvageTrawl")), false))
+        if (!rig.MountNet(player, Enumerable.First<ItemDrop.ItemData>((IEnumerable<ItemDrop.ItemData>)player.GetInventory().GetAllItems(), (Func<ItemDrop.ItemData, bool>)((ItemDrop.ItemData i) => i.m_dropPrefab.name == "BA_SalvageTrawl")), false))
         {
             throw new Exception("Salvage mount failed.");
         }
@@ -972,7 +972,7 @@ internal sealed class TrailerCapture
             throw new Exception("Native salvage did not collect the staged scale.");
         }
         wide = false;
-        yield return Film("02-new-salvage-haul", 6f, (float t) => ((Component)player).transform.position - forestDirection * 4f + ((Component)ship).transform.forward * 1.7f + Vector3.up * 2.1f, (float t) => Vector3.Lerp(((Component)player).transform.position + Vector3.up, rig.NetAnchor, 0.4f), delegate(float t)
+        yield return Film("02-new-salvage-haul", 6f, (float t) => player.transform.position - forestDirection * 4f + ship.transform.forward * 1.7f + Vector3.up * 2.1f, (float t) => Vector3.Lerp(player.transform.position + Vector3.up, rig.NetAnchor, 0.4f), delegate(float t)
         {
             PlaceSailor();
             rig.InteractAtStation(player, true, false, RigStation.Net);
@@ -994,12 +994,12 @@ internal sealed class TrailerCapture
         for (int index = 0; index < tiers.Length; index++)
         {
             int tier = tiers[index];
-            ship.m_body.position = (((Component)ship).transform.position = origin);
+            ship.m_body.position = (ship.transform.position = origin);
             ship.m_body.linearVelocity = Vector3.zero;
-            ((Component)ship).GetComponent<ZNetView>().GetZDO().SetPosition(origin);
+            ship.GetComponent<ZNetView>().GetZDO().SetPosition(origin);
             Physics.SyncTransforms();
-            ItemDrop.ItemData netItem = Enumerable.First<ItemDrop.ItemData>((IEnumerable<ItemDrop.ItemData>)((Humanoid)player).GetInventory().GetAllItems(), (Func<ItemDrop.ItemData, bool>)((ItemDrop.ItemData i) => ((Object)i.m_dropPrefab).name == NetCatalog.Prefab(tier)));
-            Seat(working, ((Component)ship).transform.forward);
+            ItemDrop.ItemData netItem = Enumerable.First<ItemDrop.ItemData>((IEnumerable<ItemDrop.ItemData>)player.GetInventory().GetAllItems(), (Func<ItemDrop.ItemData, bool>)((ItemDrop.ItemData i) => i.m_dropPrefab.name == NetCatalog.Prefab(tier)));
+            Seat(working, ship.transform.forward);
             yield return Wait(0.4f);
             if (!rig.MountNet(player, netItem, false))
             {
@@ -1007,7 +1007,7 @@ internal sealed class TrailerCapture
             }
             rig.InteractAtStation(player, false, false, RigStation.Net);
             yield return Wait(3f);
-            Vector3 aboard = ((Component)ship).transform.InverseTransformPoint(((Component)player).transform.position);
+            Vector3 aboard = ship.transform.InverseTransformPoint(player.transform.position);
             // Only horizontal movement is left free while towing.
             ship.m_body.constraints = RigidbodyConstraints.FreezePositionY | RigidbodyConstraints.FreezeRotation;
             ship.m_speed = Ship.Speed.Half;
@@ -1022,13 +1022,13 @@ internal sealed class TrailerCapture
             }
             else
             {
-                yield return Film($"net-{tier}-opening-under-sail", 7f, (float t) => ((Component)ship).transform.position + new Vector3(14f, 12f, -25f), (float t) => ((Component)ship).transform.position - ((Component)ship).transform.forward * 6f, delegate(float t)
+                yield return Film($"net-{tier}-opening-under-sail", 7f, (float t) => ship.transform.position + new Vector3(14f, 12f, -25f), (float t) => ship.transform.position - ship.transform.forward * 6f, delegate(float t)
                 {
                     // Eases the ship from 0.3 to 2.65 m/s over the first 2 s. Example: at t = 1,
                     // SmoothStep gives 0.5 and the speed is 1.475 m/s. The sailor is held at the
                     // ship-space spot captured before sailing.
-                    ship.m_body.linearVelocity = ((Component)ship).transform.forward * Mathf.Lerp(0.3f, 2.65f, Mathf.SmoothStep(0f, 1f, t / 2f));
-                    ((Character)player).m_body.position = (((Component)player).transform.position = ((Component)ship).transform.TransformPoint(aboard));
+                    ship.m_body.linearVelocity = ship.transform.forward * Mathf.Lerp(0.3f, 2.65f, Mathf.SmoothStep(0f, 1f, t / 2f));
+                    player.m_body.position = (player.transform.position = ship.transform.TransformPoint(aboard));
                     trace.Add($"{tier},{Mathf.RoundToInt(t * 30f)},{rig.TowFill},{rig.NetHalfWidth},{rig.NetGather},{rig.State},False");
                 });
             }
@@ -1038,10 +1038,10 @@ internal sealed class TrailerCapture
             // The work point is found again before the haul take.
             working = DetermineWork();
             Seat(working, -station.right);
-            ((Character)player).m_body.constraints = RigidbodyConstraints.FreezeAll;
+            player.m_body.constraints = RigidbodyConstraints.FreezeAll;
             yield return Wait(0.3f);
             wide = false;
-            yield return Film($"net-{tier}-new-hauling", 5.8f, (float t) => ((Component)player).transform.position - forestDirection * 4f + ((Component)ship).transform.forward * 1.8f + Vector3.up * 2.2f, (float t) => Vector3.Lerp(((Component)player).transform.position + Vector3.up, rig.NetAnchor, 0.42f), delegate(float t)
+            yield return Film($"net-{tier}-new-hauling", 5.8f, (float t) => player.transform.position - forestDirection * 4f + ship.transform.forward * 1.8f + Vector3.up * 2.2f, (float t) => Vector3.Lerp(player.transform.position + Vector3.up, rig.NetAnchor, 0.42f), delegate(float t)
             {
                 PlaceSailor();
                 rig.InteractAtStation(player, true, false, RigStation.Net);
@@ -1058,33 +1058,33 @@ internal sealed class TrailerCapture
             }
         }
         File.WriteAllLines(Path.Combine(root, "net-refresh-events.csv"), trace);
-        Vector3 target = ((Component)ship).transform.Find("BA_FishHold").position;
-        Vector3 approach = target + ((Component)ship).transform.right * 1.4f + ((Component)ship).transform.forward * 2.4f;
-        approach.y = ((Component)player).transform.position.y;
-        ((Character)player).m_body.constraints = RigidbodyConstraints.FreezeRotation;
-        MobySession.MovePlayer(player, approach, Quaternion.LookRotation(-((Component)ship).transform.forward));
+        Vector3 target = ship.transform.Find("BA_FishHold").position;
+        Vector3 approach = target + ship.transform.right * 1.4f + ship.transform.forward * 2.4f;
+        approach.y = player.transform.position.y;
+        player.m_body.constraints = RigidbodyConstraints.FreezeRotation;
+        MobySession.MovePlayer(player, approach, Quaternion.LookRotation(-ship.transform.forward));
         yield return Wait(0.5f);
         bool upgraded = false;
         wide = false;
-        yield return Film("08-walk-up-blackmetal-hold-upgrade", 6f, (float t) => target - forestDirection * 4.4f + ((Component)ship).transform.forward * 3f + Vector3.up * 2.5f, (float t) => target + Vector3.up * 0.65f, delegate(float t)
+        yield return Film("08-walk-up-blackmetal-hold-upgrade", 6f, (float t) => target - forestDirection * 4.4f + ship.transform.forward * 3f + Vector3.up * 2.5f, (float t) => target + Vector3.up * 0.65f, delegate(float t)
         {
-            ((Character)player).SetLookDir(-((Component)ship).transform.forward);
-            ((Character)player).SetMoveDir((t < 1f) ? (-((Component)ship).transform.forward) : Vector3.zero);
+            player.SetLookDir(-ship.transform.forward);
+            player.SetMoveDir((t < 1f) ? (-ship.transform.forward) : Vector3.zero);
             ((Character)player).SetWalk(walk: true);
             // The upgrade is installed once, at 2.2 s or later, after the walk toward the hold
             // stops at 1 s.
             if (t >= 2.2f && !upgraded)
             {
-                ((Character)player).SetMoveDir(Vector3.zero);
+                player.SetMoveDir(Vector3.zero);
                 if (!hold.Install(player, upgrade))
                 {
                     throw new Exception("Blackmetal hold upgrade failed.");
                 }
                 upgraded = true;
-                ((Character)player).m_zanim.SetTrigger("interact");
+                player.m_zanim.SetTrigger("interact");
             }
         });
-        ((Character)player).SetMoveDir(Vector3.zero);
+        player.SetMoveDir(Vector3.zero);
         if (hold.Capacity != FishHoldCatalog.Find("BA_FishHoldBlackMetal").Slots || !upgraded)
         {
             throw new Exception("Black metal hold upgrade failed.");
@@ -1097,16 +1097,16 @@ internal sealed class TrailerCapture
     }
     private IEnumerator NewHoldModels()
     {
-        ItemDrop.ItemData[] items = ((Humanoid)player).GetInventory().GetAllItems().ToArray();
+        ItemDrop.ItemData[] items = player.GetInventory().GetAllItems().ToArray();
         foreach (ItemDrop.ItemData item in items)
         {
-            ((Humanoid)player).UnequipItem(item, false);
+            player.UnequipItem(item, false);
         }
-        ((Humanoid)player).GetInventory().RemoveAll();
+        player.GetInventory().RemoveAll();
         string[] armor = new string[4] { "ArmorPaddedCuirass", "ArmorPaddedGreaves", "HelmetPadded", "CapeLinen" };
         foreach (string name in armor)
         {
-            ((Humanoid)player).EquipItem(Give(name), false);
+            player.EquipItem(Give(name), false);
         }
         // Kits are keyed by prefab. ToDictionary throws if a prefab appears twice.
         Dictionary<string, ItemDrop.ItemData> kits = FishHoldCatalog.All.ToDictionary((FishHoldDefinition def) => def.Prefab, (FishHoldDefinition def) => Give(def.Prefab));
@@ -1124,7 +1124,7 @@ internal sealed class TrailerCapture
             Give("LoxPie", 10)
         };
         int bag = 0;
-        foreach (ItemDrop.ItemData item2 in ((Humanoid)player).GetInventory().GetAllItems().Where((ItemDrop.ItemData item) => !((IEnumerable<ItemDrop.ItemData>)quickSlots).Contains(item)))
+        foreach (ItemDrop.ItemData item2 in player.GetInventory().GetAllItems().Where((ItemDrop.ItemData item) => !((IEnumerable<ItemDrop.ItemData>)quickSlots).Contains(item)))
         {
             item2.m_gridPos = new Vector2i(bag++ % 8, 1);
         }
@@ -1132,43 +1132,43 @@ internal sealed class TrailerCapture
         {
             quickSlots[i].m_gridPos = new Vector2i(i, 0);
         }
-        ((Humanoid)player).GetInventory().Changed(fromDB: false, fromP2P: false);
+        player.GetInventory().Changed(fromDB: false, fromP2P: false);
         Vector3 site = new Vector3(182.9623f, ZoneSystem.instance.m_waterLevel, 860.7699f);
         ship.m_body.constraints = RigidbodyConstraints.FreezeAll;
-        ship.m_body.position = (((Component)ship).transform.position = site);
+        ship.m_body.position = (ship.transform.position = site);
         ship.m_body.linearVelocity = Vector3.zero;
-        ((Component)ship).GetComponent<ZNetView>().GetZDO().SetPosition(site);
+        ship.GetComponent<ZNetView>().GetZDO().SetPosition(site);
         Physics.SyncTransforms();
-        Seat(new Vector3(0.2f, 1.2f, 2f), -((Component)ship).transform.forward);
+        Seat(new Vector3(0.2f, 1.2f, 2f), -ship.transform.forward);
         ZNet.instance.SetReferencePosition(site);
         EnvMan.instance.m_debugTime = 0.42f;
         EnvMan.instance.m_debugEnv = "Clear";
         EnvMan.instance.ForceInstantEnvironmentSwitch();
         yield return Wait(20f);
         yield return QuietSet();
-        PlayerController controller = ((Component)player).GetComponent<PlayerController>();
+        PlayerController controller = player.GetComponent<PlayerController>();
         if ((Object)(object)controller != (Object)null)
         {
             ((Behaviour)controller).enabled = false;
         }
-        BoatFishHold hold = ((Component)ship).GetComponent<BoatFishHold>();
+        BoatFishHold hold = ship.GetComponent<BoatFishHold>();
         if (!hold.Install(player, kits["BA_FishHoldKit"]))
         {
             throw new Exception("Cannot install new wood fish-box model.");
         }
         yield return Wait(0.6f);
-        Vector3 target = ((Component)ship).transform.Find("BA_FishHold").position;
-        Vector3 beside = target + ((Component)ship).transform.right * 1.15f;
-        beside.y = ((Component)player).transform.position.y;
-        Vector3 notchApproach = beside + ((Component)ship).transform.forward * 2f;
-        MobySession.MovePlayer(player, notchApproach, Quaternion.LookRotation(-((Component)ship).transform.forward));
+        Vector3 target = ship.transform.Find("BA_FishHold").position;
+        Vector3 beside = target + ship.transform.right * 1.15f;
+        beside.y = player.transform.position.y;
+        Vector3 notchApproach = beside + ship.transform.forward * 2f;
+        MobySession.MovePlayer(player, notchApproach, Quaternion.LookRotation(-ship.transform.forward));
         ((Character)player).SetWalk(walk: true);
         bool upgraded = false;
         wide = false;
-        yield return Film("08-new-fish-box-blackmetal-upgrade", 6f, (float t) => target + ((Component)ship).transform.right * 3.4f + ((Component)ship).transform.forward * 1.5f + Vector3.up * 2.4f, (float t) => target + Vector3.up * 0.5f, delegate(float t)
+        yield return Film("08-new-fish-box-blackmetal-upgrade", 6f, (float t) => target + ship.transform.right * 3.4f + ship.transform.forward * 1.5f + Vector3.up * 2.4f, (float t) => target + Vector3.up * 0.5f, delegate(float t)
         {
-            ((Character)player).SetLookDir(-((Component)ship).transform.forward);
-            ((Character)player).SetMoveDir((t < 0.85f) ? (-((Component)ship).transform.forward) : Vector3.zero);
+            player.SetLookDir(-ship.transform.forward);
+            player.SetMoveDir((t < 0.85f) ? (-ship.transform.forward) : Vector3.zero);
             if (t >= 2f && !upgraded)
             {
                 if (!hold.Install(player, kits["BA_FishHoldBlackMetal"]))
@@ -1176,21 +1176,21 @@ internal sealed class TrailerCapture
                     throw new Exception("New Blackmetal fish-box upgrade failed.");
                 }
                 upgraded = true;
-                ((Character)player).m_zanim.SetTrigger("interact");
+                player.m_zanim.SetTrigger("interact");
             }
         });
-        ((Character)player).SetMoveDir(Vector3.zero);
+        player.SetMoveDir(Vector3.zero);
         // The model name and the slot count must both match Blackmetal.
         if (!upgraded || hold.Definition.Model != "fish-hold-blackmetal" || hold.Capacity != FishHoldCatalog.Find("BA_FishHoldBlackMetal").Slots)
         {
             throw new Exception("Wrong new fish-box model or capacity.");
         }
         // The hold position is read again after the upgrade.
-        target = ((Component)ship).transform.Find("BA_FishHold").position;
-        Seat(((Component)ship).transform.InverseTransformPoint(beside), -((Component)ship).transform.right);
+        target = ship.transform.Find("BA_FishHold").position;
+        Seat(ship.transform.InverseTransformPoint(beside), -ship.transform.right);
         yield return Wait(0.5f);
         bool deposited = false;
-        yield return Film("09-new-fish-box-store-catch", 4.5f, (float t) => target + ((Component)ship).transform.right * 2.8f - ((Component)ship).transform.forward * 1.8f + Vector3.up * 1.9f, (float t) => target + Vector3.up * 0.32f, delegate(float t)
+        yield return Film("09-new-fish-box-store-catch", 4.5f, (float t) => target + ship.transform.right * 2.8f - ship.transform.forward * 1.8f + Vector3.up * 1.9f, (float t) => target + Vector3.up * 0.32f, delegate(float t)
         {
             if (t >= 0.7f && !deposited)
             {
@@ -1199,12 +1199,12 @@ internal sealed class TrailerCapture
                     throw new Exception("New fish box rejected native fish deposit.");
                 }
                 deposited = true;
-                ((Character)player).m_zanim.SetTrigger("interact");
+                player.m_zanim.SetTrigger("interact");
             }
         });
         ExpeditionGear.Instance.OpenHold(player, hold);
         yield return Wait(0.6f);
-        yield return Film("09-new-fish-box-inventory", 3.7f, (float t) => target + ((Component)ship).transform.right * 2.8f + Vector3.up * 2f, (float t) => target);
+        yield return Film("09-new-fish-box-inventory", 3.7f, (float t) => target + ship.transform.right * 2.8f + Vector3.up * 2f, (float t) => target);
         ExpeditionGear.Instance.Close();
         InventoryGui.instance.Hide();
         string[] modelTrailers = new string[2] { "BA_FishHoldFlametal", "BA_FishHoldBloodgold" };
@@ -1216,7 +1216,7 @@ internal sealed class TrailerCapture
             }
             yield return Wait(0.6f);
             // The take name is the metal name with spaces removed, in lower case.
-            yield return Film("fish-box-" + hold.Definition.Metal.Replace(" ", "").ToLowerInvariant(), 3.5f, (float t) => target + ((Component)ship).transform.right * 2.3f - ((Component)ship).transform.forward * 1.4f + Vector3.up * 1.6f, (float t) => target + Vector3.up * 0.25f);
+            yield return Film("fish-box-" + hold.Definition.Metal.Replace(" ", "").ToLowerInvariant(), 3.5f, (float t) => target + ship.transform.right * 2.3f - ship.transform.forward * 1.4f + Vector3.up * 1.6f, (float t) => target + Vector3.up * 0.25f);
         }
         log.LogInfo((object)"[TRAILER NEW HOLDS] Current wood, Blackmetal, Flametal and Bloodgold models; native upgrade, fish deposit, capacity UI and preserved catch.");
         if ((Object)(object)controller != (Object)null)
@@ -1226,22 +1226,22 @@ internal sealed class TrailerCapture
     }
     private IEnumerator WreckDiscoveryShot()
     {
-        ItemDrop.ItemData[] inventory = ((Humanoid)player).GetInventory().GetAllItems().ToArray();
+        ItemDrop.ItemData[] inventory = player.GetInventory().GetAllItems().ToArray();
         foreach (ItemDrop.ItemData item in inventory)
         {
-            ((Humanoid)player).UnequipItem(item, false);
+            player.UnequipItem(item, false);
         }
-        ((Humanoid)player).GetInventory().RemoveAll();
+        player.GetInventory().RemoveAll();
         string[] supplies = new string[8] { "BA_BoardingPike", "ShieldBlackmetal", "Hammer", "SwordBlackmetal", "BowDraugrFang", "FishWraps", "BloodPudding", "LoxPie" };
         ItemDrop.ItemData[] hotbar = supplies.Select<string, ItemDrop.ItemData>((string id) => Give(id)).ToArray();
         string[] armor = new string[4] { "ArmorPaddedCuirass", "ArmorPaddedGreaves", "HelmetPadded", "CapeLinen" };
         foreach (string name in armor)
         {
-            ((Humanoid)player).EquipItem(Give(name), false);
+            player.EquipItem(Give(name), false);
         }
         ItemDrop.ItemData torch = Give("Torch");
         int bag = 0;
-        foreach (ItemDrop.ItemData item2 in from item in ((Humanoid)player).GetInventory().GetAllItems()
+        foreach (ItemDrop.ItemData item2 in from item in player.GetInventory().GetAllItems()
                                             where !((IEnumerable<ItemDrop.ItemData>)hotbar).Contains(item)
                                             select item)
         {
@@ -1251,7 +1251,7 @@ internal sealed class TrailerCapture
         {
             hotbar[i].m_gridPos = new Vector2i(i, 0);
         }
-        ((Humanoid)player).GetInventory().Changed(fromDB: false, fromP2P: false);
+        player.GetInventory().Changed(fromDB: false, fromP2P: false);
         Vector3 beach = Vector3.zero;
         Vector3 seaward = Vector3.forward;
         bool found = false;
@@ -1322,9 +1322,9 @@ internal sealed class TrailerCapture
         start.y = ZoneSystem.instance.GetGroundHeight(start) + 0.15f;
         MobySession.MovePlayer(player, start, Quaternion.LookRotation(seaward));
         yield return Wait(2f);
-        ((Humanoid)player).EquipItem(torch, false);
+        player.EquipItem(torch, false);
         yield return QuietSet();
-        PlayerController controller = ((Component)player).GetComponent<PlayerController>();
+        PlayerController controller = player.GetComponent<PlayerController>();
         if ((Object)(object)controller != (Object)null)
         {
             ((Behaviour)controller).enabled = false;
@@ -1333,39 +1333,39 @@ internal sealed class TrailerCapture
         wide = true;
         // Over the 9 s take the camera pulls back from 4 to 6 m and out from 1.3 to 5 m to the
         // side.
-        yield return Film("21-torchlit-pequod-wreck-discovery", 9f, (float t) => ((Component)player).transform.position - seaward * Mathf.Lerp(4f, 6f, Mathf.SmoothStep(0f, 1f, t / 9f)) + side * Mathf.Lerp(1.3f, 5f, t / 9f) + Vector3.up * 2.4f, (float t) => Vector3.Lerp(((Component)player).transform.position + Vector3.up * 1.3f, pointOfInterest + Vector3.up * 2.1f, 0.48f), delegate(float t)
+        yield return Film("21-torchlit-pequod-wreck-discovery", 9f, (float t) => player.transform.position - seaward * Mathf.Lerp(4f, 6f, Mathf.SmoothStep(0f, 1f, t / 9f)) + side * Mathf.Lerp(1.3f, 5f, t / 9f) + Vector3.up * 2.4f, (float t) => Vector3.Lerp(player.transform.position + Vector3.up * 1.3f, pointOfInterest + Vector3.up * 2.1f, 0.48f), delegate(float t)
         {
-            ((Character)player).SetLookDir(seaward);
-            ((Character)player).SetMoveDir((t < 7f) ? seaward : Vector3.zero);
+            player.SetLookDir(seaward);
+            player.SetMoveDir((t < 7f) ? seaward : Vector3.zero);
             // Puts the torch back whenever it is not the right-hand item.
-            if (((Humanoid)player).m_rightItem != torch)
+            if (player.m_rightItem != torch)
             {
-                ((Humanoid)player).EquipItem(torch, false);
+                player.EquipItem(torch, false);
             }
         });
-        ((Character)player).SetMoveDir(Vector3.zero);
+        player.SetMoveDir(Vector3.zero);
         if ((Object)(object)controller != (Object)null)
         {
             ((Behaviour)controller).enabled = true;
         }
-        File.WriteAllLines(Path.Combine(root, "wreck-loadout.csv"), Enumerable.Select<ItemDrop.ItemData, string>((IEnumerable<ItemDrop.ItemData>)((Humanoid)player).GetInventory().GetAllItems(), (Func<ItemDrop.ItemData, string>)((ItemDrop.ItemData item) => item.m_gridPos.x + "," + item.m_gridPos.y + "," + ((Object)item.m_dropPrefab).name + "," + item.m_equipped)));
+        File.WriteAllLines(Path.Combine(root, "wreck-loadout.csv"), Enumerable.Select<ItemDrop.ItemData, string>((IEnumerable<ItemDrop.ItemData>)player.GetInventory().GetAllItems(), (Func<ItemDrop.ItemData, string>)((ItemDrop.ItemData item) => item.m_gridPos.x + "," + item.m_gridPos.y + "," + item.m_dropPrefab.name + "," + item.m_equipped)));
         log.LogInfo((object)("[TRAILER WRECK] Native torchlit walk to " + WorldGenerator.instance.GetBiome(beach).ToString() + " beach, wreck at " + pointOfInterest.ToString()));
     }
     private IEnumerator DolphinRefreshShot()
     {
-        Vector3 start = ((Component)ship).transform.position + ((Component)ship).transform.right * 35f;
+        Vector3 start = ship.transform.position + ship.transform.right * 35f;
         start.y = DolphinCreature.Water(start) - 0.8f;
-        DolphinCreature dolphin = Object.Instantiate<GameObject>(PrefabManager.Instance.GetPrefab("BetterAngling_Dolphin"), start, Quaternion.LookRotation(((Component)ship).transform.forward)).GetComponent<DolphinCreature>();
+        DolphinCreature dolphin = Object.Instantiate<GameObject>(PrefabManager.Instance.GetPrefab("BetterAngling_Dolphin"), start, Quaternion.LookRotation(ship.transform.forward)).GetComponent<DolphinCreature>();
         yield return Wait(1f);
         // Pushes the dolphin's own next jump 180 s ahead, past the 8 s take.
         dolphin.Data.Set("BA_dolphin_nextJump", (ZNet.instance.GetTime() + TimeSpan.FromSeconds(180.0)).Ticks);
         bool jumped = false;
         wide = false;
-        Vector3 focus = ((Component)dolphin).transform.position;
+        Vector3 focus = dolphin.transform.position;
         yield return Film("13-current-dolphin-swim-breach", 8f, (float t) => focus + new Vector3(7f, 3.2f, -5f), delegate(float t)
         {
             // Moves the focus 1 - e^-0.2 (about 18%) of the way toward the dolphin each frame.
-            focus = Vector3.Lerp(focus, ((Component)dolphin).transform.position, 1f - Mathf.Exp(-0.2f));
+            focus = Vector3.Lerp(focus, dolphin.transform.position, 1f - Mathf.Exp(-0.2f));
             return focus + Vector3.up * 0.25f;
         }, delegate(float t)
         {
@@ -1387,19 +1387,19 @@ internal sealed class TrailerCapture
         EnvMan.instance.m_debugEnv = "ThunderStorm";
         EnvMan.instance.ForceInstantEnvironmentSwitch();
         yield return QuietSet();
-        Vector3 center = ((Component)ship).transform.position + ((Component)ship).transform.forward * 35f;
+        Vector3 center = ship.transform.position + ship.transform.forward * 35f;
         center.y = ZoneSystem.instance.m_waterLevel - 1f;
         MarineCreature whale = Object.Instantiate<GameObject>(PrefabManager.Instance.GetPrefab(MarineEncounters.Prefab(MarineKind.Whale)), center, Quaternion.identity).GetComponent<MarineCreature>();
         MarineCreature squid = Object.Instantiate<GameObject>(PrefabManager.Instance.GetPrefab("BetterAngling_GiantSquid"), center + Vector3.forward * 23f, Quaternion.LookRotation(Vector3.back)).GetComponent<MarineCreature>();
         yield return Wait(0.8f);
-        whale.CommitWhaleTarget(((Component)squid).gameObject);
-        whale.BeginWhaleAttack(WhaleAttack.Bite, ((Component)squid).gameObject);
+        whale.CommitWhaleTarget(squid.gameObject);
+        whale.BeginWhaleAttack(WhaleAttack.Bite, squid.gameObject);
         List<string> events = new List<string> { "frame,whaleHits,squidHits,attackAge,grapple,whaleX,whaleZ,squidX,squidZ" };
         wide = true;
         Vector3 focus = center + Vector3.forward * 8f;
         yield return Film("15-whale-squid-fluid-duel", 18f, (float t) => focus + new Vector3(30f - t * 0.18f, 8.5f, 3f + t * 0.1f), delegate(float t)
         {
-            Vector3 middle = (((Component)whale).transform.position + ((Component)squid).transform.position) * 0.5f;
+            Vector3 middle = (whale.transform.position + squid.transform.position) * 0.5f;
             // Moves the focus about 4.9% of the way toward the midpoint each frame.
             focus = Vector3.Lerp(focus, middle, 1f - Mathf.Exp(-0.05f));
             return focus;
@@ -1409,42 +1409,42 @@ internal sealed class TrailerCapture
             // 2.5 s.
             double attackAge = (double)(ZNet.instance.GetTime().Ticks - squid.Data.GetLong("BA_squid_attack")) / 1E+07;
             // The grapple column is true when the grapple and attack timestamps are equal.
-            events.Add(string.Concat(Mathf.RoundToInt(t * 30f).ToString(), ",", whale.Data.GetInt("BA_whale_hitCount").ToString(), ",", squid.Data.GetInt("BA_squid_hitCount").ToString(), ",", attackAge.ToString(), ",", (squid.Data.GetLong("BA_squid_grapple") == squid.Data.GetLong("BA_squid_attack")).ToString(), ",", ((Component)whale).transform.position.x, ",", ((Component)whale).transform.position.z, ",", ((Component)squid).transform.position.x, ",", ((Component)squid).transform.position.z));
+            events.Add(string.Concat(Mathf.RoundToInt(t * 30f).ToString(), ",", whale.Data.GetInt("BA_whale_hitCount").ToString(), ",", squid.Data.GetInt("BA_squid_hitCount").ToString(), ",", attackAge.ToString(), ",", (squid.Data.GetLong("BA_squid_grapple") == squid.Data.GetLong("BA_squid_attack")).ToString(), ",", whale.transform.position.x, ",", whale.transform.position.z, ",", squid.transform.position.x, ",", squid.transform.position.z));
         });
         File.WriteAllLines(Path.Combine(root, "duel-events.csv"), events);
         log.LogInfo((object)("[TRAILER DUEL] Native duel captured; whale hits=" + whale.Data.GetInt("BA_whale_hitCount") + " squid hits=" + squid.Data.GetInt("BA_squid_hitCount")));
     }
     private IEnumerator SerpentOpening()
     {
-        Seat(new Vector3(0f, 1.7f, 0f), ((Component)ship).transform.right);
+        Seat(new Vector3(0f, 1.7f, 0f), ship.transform.right);
         string[] armor = new string[4] { "ArmorPaddedCuirass", "ArmorPaddedGreaves", "HelmetPadded", "CapeLinen" };
         foreach (string name in armor)
         {
-            ((Humanoid)player).EquipItem(Give(name), false);
+            player.EquipItem(Give(name), false);
         }
         ItemDrop.ItemData bow = Give("BowDraugrFang");
         ItemDrop.ItemData arrows = Give("ArrowIron", 10);
-        ((Humanoid)player).EquipItem(bow, false);
-        ((Humanoid)player).EquipItem(arrows, false);
-        Skills.Skill skill = ((Character)player).GetSkills().GetSkill(Skills.SkillType.Bows);
+        player.EquipItem(bow, false);
+        player.EquipItem(arrows, false);
+        Skills.Skill skill = player.GetSkills().GetSkill(Skills.SkillType.Bows);
         skill.m_level = 40f;
         skill.m_accumulator = 0f;
         EnvMan.instance.m_debugTime = 0.02f;
         EnvMan.instance.m_debugEnv = "ThunderStorm";
         EnvMan.instance.ForceInstantEnvironmentSwitch();
         yield return QuietSet();
-        PlayerController controller = ((Component)player).GetComponent<PlayerController>();
+        PlayerController controller = player.GetComponent<PlayerController>();
         if ((Object)(object)controller != (Object)null)
         {
             ((Behaviour)controller).enabled = false;
         }
-        Vector3 center = ((Component)ship).transform.position + ((Component)ship).transform.right * 13f + ((Component)ship).transform.forward * 2f;
+        Vector3 center = ship.transform.position + ship.transform.right * 13f + ship.transform.forward * 2f;
         center.y = ZoneSystem.instance.m_waterLevel + 0.2f;
-        Character serpent = Object.Instantiate<GameObject>(PrefabManager.Instance.GetPrefab("Serpent"), center, Quaternion.LookRotation(-((Component)ship).transform.right)).GetComponent<Character>();
-        BaseAI ai = ((Component)serpent).GetComponent<BaseAI>();
+        Character serpent = Object.Instantiate<GameObject>(PrefabManager.Instance.GetPrefab("Serpent"), center, Quaternion.LookRotation(-ship.transform.right)).GetComponent<Character>();
+        BaseAI ai = serpent.GetComponent<BaseAI>();
         if (ai != null)
         {
-            ((Behaviour)ai).enabled = false;
+            ai.enabled = false;
         }
         // Health is set to 1 here and again after the 0.7 s wait. The take requires an arrow kill,
         // which is checked after Film.
@@ -1470,17 +1470,17 @@ internal sealed class TrailerCapture
         Projectile aimedArrow = null;
         List<string> trace = new List<string> { "frame,event,x,y,z" };
         // Returns the first serpent-scale drop within 50 m of the spawn point, or null.
-        Func<ItemDrop> loose = () => Enumerable.FirstOrDefault<ItemDrop>((IEnumerable<ItemDrop>)Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None), (Func<ItemDrop, bool>)((ItemDrop i) => i.m_itemData.m_dropPrefab != null && ((Object)i.m_itemData.m_dropPrefab).name == "SerpentScale" && Vector3.Distance(((Component)i).transform.position, center) < 50f));
-        Vector3 startEye = ((Component)player).transform.position - ((Component)ship).transform.right * 4f - ((Component)ship).transform.forward * 4f + Vector3.up * 3f;
-        Vector3 endEye = ((Component)player).transform.position - ((Component)ship).transform.right * 2f - ((Component)ship).transform.forward * 2f + Vector3.up * 2.2f;
+        Func<ItemDrop> loose = () => Enumerable.FirstOrDefault<ItemDrop>((IEnumerable<ItemDrop>)Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None), (Func<ItemDrop, bool>)((ItemDrop i) => i.m_itemData.m_dropPrefab != null && i.m_itemData.m_dropPrefab.name == "SerpentScale" && Vector3.Distance(i.transform.position, center) < 50f));
+        Vector3 startEye = player.transform.position - ship.transform.right * 4f - ship.transform.forward * 4f + Vector3.up * 3f;
+        Vector3 endEye = player.transform.position - ship.transform.right * 2f - ship.transform.forward * 2f + Vector3.up * 2.2f;
         wide = true;
-        yield return Film("01a-serpent-bow-kill", 3.7f, (float t) => Vector3.Lerp(startEye, endEye, Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(t / 3.7f))), (float t) => Vector3.Lerp(((Component)player).transform.position + Vector3.up, center, 0.65f), delegate(float t)
+        yield return Film("01a-serpent-bow-kill", 3.7f, (float t) => Vector3.Lerp(startEye, endEye, Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(t / 3.7f))), (float t) => Vector3.Lerp(player.transform.position + Vector3.up, center, 0.65f), delegate(float t)
         {
             if (serpent != null && !serpent.IsDead())
             {
                 aim = serpent.GetCenterPoint();
-                ((Character)player).SetLookDir((aim - ((Character)player).GetEyePoint()).normalized);
-                ((Character)player).m_attackHold = t >= 0.3f && t < 2.5f;
+                player.SetLookDir((aim - player.GetEyePoint()).normalized);
+                player.m_attackHold = t >= 0.3f && t < 2.5f;
                 // Only the first arrow the bow produces is redirected. Any later arrow keeps its
                 // own velocity.
                 if ((Object)(object)bow.m_lastProjectile != (Object)null && aimedArrow == null)
@@ -1488,8 +1488,8 @@ internal sealed class TrailerCapture
                     aimedArrow = bow.m_lastProjectile.GetComponent<Projectile>();
                     if (aimedArrow != null)
                     {
-                        Vector3 bodyCenter = ((Component)serpent).GetComponent<Collider>().bounds.center;
-                        Vector3 toTarget = bodyCenter - ((Component)aimedArrow).transform.position;
+                        Vector3 bodyCenter = serpent.GetComponent<Collider>().bounds.center;
+                        Vector3 toTarget = bodyCenter - aimedArrow.transform.position;
                         float speed = aimedArrow.m_vel.magnitude;
                         float flight = toTarget.magnitude / Mathf.Max(1f, speed);
                         // Raises the aim to cancel the drop over an estimated flight time of
@@ -1497,7 +1497,7 @@ internal sealed class TrailerCapture
                         // 0.5 s, and with gravity 20 the aim rises by 2.5 m.
                         toTarget.y += 0.5f * aimedArrow.m_gravity * flight * flight;
                         aimedArrow.m_vel = toTarget.normalized * speed;
-                        log.LogInfo((object)("[TRAILER ARROW] spawn=" + ((Component)aimedArrow).transform.position.ToString() + " target=" + bodyCenter.ToString() + " velocity=" + aimedArrow.m_vel.ToString()));
+                        log.LogInfo((object)("[TRAILER ARROW] spawn=" + aimedArrow.transform.position.ToString() + " target=" + bodyCenter.ToString() + " velocity=" + aimedArrow.m_vel.ToString()));
                     }
                 }
             }
@@ -1506,7 +1506,7 @@ internal sealed class TrailerCapture
                 // Records the first frame on which the serpent is dead or destroyed, and lets go
                 // of the attack.
                 deathTime = t;
-                ((Character)player).m_attackHold = false;
+                player.m_attackHold = false;
                 trace.Add(Mathf.RoundToInt(t * 30f) + ",native-arrow-kill,0,0,0");
             }
             if (scales == null)
@@ -1514,7 +1514,7 @@ internal sealed class TrailerCapture
                 scales = loose();
             }
         });
-        ((Character)player).m_attackHold = false;
+        player.m_attackHold = false;
         if (deathTime < 0f)
         {
             throw new Exception("The native arrow did not kill the serpent; refusing fake death footage.");
@@ -1530,13 +1530,13 @@ internal sealed class TrailerCapture
             throw new Exception("No native serpent scale loot appeared.");
         }
         wide = false;
-        yield return Film("01b-native-scales-to-seabed", 9f, (float t) => ((Component)scales).transform.position + ((Component)ship).transform.right * 3f - ((Component)ship).transform.forward * 3f + Vector3.up * 2f, (float t) => ((Component)scales).transform.position, delegate(float t)
+        yield return Film("01b-native-scales-to-seabed", 9f, (float t) => scales.transform.position + ship.transform.right * 3f - ship.transform.forward * 3f + Vector3.up * 2f, (float t) => scales.transform.position, delegate(float t)
         {
-            Vector3 sinking = ((Component)scales).transform.position;
+            Vector3 sinking = scales.transform.position;
             trace.Add(Mathf.RoundToInt(t * 30f) + ",sinking-scale," + sinking.x + "," + sinking.y + "," + sinking.z);
         });
         File.WriteAllLines(Path.Combine(root, "serpent-opening-events.csv"), trace);
-        log.LogInfo((object)("[TRAILER SERPENT] Native arrow killed serpent at " + deathTime + "s; real scales followed to " + ((Component)scales).transform.position.ToString()));
+        log.LogInfo((object)("[TRAILER SERPENT] Native arrow killed serpent at " + deathTime + "s; real scales followed to " + scales.transform.position.ToString()));
         if ((Object)(object)controller != (Object)null)
         {
             ((Behaviour)controller).enabled = true;
@@ -1544,27 +1544,27 @@ internal sealed class TrailerCapture
     }
     private IEnumerator BuoyShots()
     {
-        Vector3 working = ((Component)ship).transform.InverseTransformPoint(rig.NetAnchor);
+        Vector3 working = ship.transform.InverseTransformPoint(rig.NetAnchor);
         working.x = 0f;
         working.y += 0.4f;
-        Seat(working, -((Component)ship).transform.right);
-        ((Component)ship).GetComponent<BoatFishHold>().Install(player, Give("BA_FishHoldKit"));
+        Seat(working, -ship.transform.right);
+        ship.GetComponent<BoatFishHold>().Install(player, Give("BA_FishHoldKit"));
         Give("FishRaw", 2);
         Give("BA_BuoyWhale");
         Give("BA_BoatHook");
         ItemDrop.ItemData item = Give("BA_DeepOceanPot");
         yield return QuietSet();
-        ((Component)camera).transform.rotation = Quaternion.LookRotation(-((Component)ship).transform.right);
+        camera.transform.rotation = Quaternion.LookRotation(-ship.transform.right);
         Vector3 focus = LobsterFishing.DeploymentPoint(player, ship);
         focus.y = ZoneSystem.instance.m_waterLevel;
-        Vector3 eye = focus - ((Component)ship).transform.right * 4f + ((Component)ship).transform.forward * 1.5f + Vector3.up * 2.4f;
+        Vector3 eye = focus - ship.transform.right * 4f + ship.transform.forward * 1.5f + Vector3.up * 2.4f;
         LobsterPot pot = null;
         wide = false;
-        yield return Film("10-centered-pot-deployment", 3.7f, (float t) => eye, (float t) => (pot != null) ? ((Component)pot).transform.position : focus, delegate(float t)
+        yield return Film("10-centered-pot-deployment", 3.7f, (float t) => eye, (float t) => (pot != null) ? pot.transform.position : focus, delegate(float t)
         {
             if (pot == null && t >= 0.45f && t < 0.5f)
             {
-                ((Component)camera).transform.rotation = Quaternion.LookRotation(-((Component)ship).transform.right);
+                camera.transform.rotation = Quaternion.LookRotation(-ship.transform.right);
                 if (!LobsterFishing.Instance.Deploy(player, item))
                 {
                     throw new Exception("Centered pot deployment failed.");
@@ -1586,7 +1586,7 @@ internal sealed class TrailerCapture
         {
             throw new Exception("Centered buoy out of native hook range.");
         }
-        ((Component)camera).transform.LookAt(((Component)pot).transform.position);
+        camera.transform.LookAt(pot.transform.position);
         ExpeditionGear.Instance.UseHook(player);
         for (int frame = 0; frame < 3000 && pot != null; frame++)
         {
@@ -1606,8 +1606,8 @@ internal sealed class TrailerCapture
             player.m_stamina = 1000f;
             yield return null;
         }
-        focus = ((Component)pot).transform.position;
-        eye = focus - ((Component)ship).transform.right * 3.8f - ((Component)ship).transform.forward * 1.8f + Vector3.up * 2.2f;
+        focus = pot.transform.position;
+        eye = focus - ship.transform.right * 3.8f - ship.transform.forward * 1.8f + Vector3.up * 2.2f;
         yield return Film("11-centered-buoy-haul", 3.8f, (float t) => eye, (float t) => focus, delegate(float t)
         {
             if (pot != null)
@@ -1624,22 +1624,22 @@ internal sealed class TrailerCapture
         ItemDrop.ItemData fishingBag = null;
         if (outfit)
         {
-            ItemDrop.ItemData[] inventory = ((Humanoid)player).GetInventory().GetAllItems().ToArray();
+            ItemDrop.ItemData[] inventory = player.GetInventory().GetAllItems().ToArray();
             foreach (ItemDrop.ItemData item2 in inventory)
             {
-                ((Humanoid)player).UnequipItem(item2, false);
+                player.UnequipItem(item2, false);
             }
-            ((Humanoid)player).GetInventory().RemoveAll();
+            player.GetInventory().RemoveAll();
             string[] fishingGear = new string[3] { "ArmorTunic1", "ArmorLeatherLegs", "HelmetFishingHat" };
             foreach (string name in fishingGear)
             {
-                if (!((Humanoid)player).EquipItem(Give(name), false))
+                if (!player.EquipItem(Give(name), false))
                 {
                     throw new Exception("Cannot equip fishing outfit: " + name);
                 }
             }
             fishingBag = Give("BA_TackleBagLox");
-            Skills.Skill rowing = ((Character)player).GetSkills().GetSkill(Skills.SkillType.Fishing);
+            Skills.Skill rowing = player.GetSkills().GetSkill(Skills.SkillType.Fishing);
             rowing.m_level = 40f;
             rowing.m_accumulator = 0f;
         }
@@ -1710,8 +1710,8 @@ internal sealed class TrailerCapture
             throw new Exception("No clear gentle shoreline found.");
         }
         ZNet.instance.SetReferencePosition(land);
-        ((Component)camera).transform.position = land - direction * 3.5f + side * 2f + Vector3.up * 2.4f;
-        ((Component)camera).transform.LookAt(land + direction * 6f);
+        camera.transform.position = land - direction * 3.5f + side * 2f + Vector3.up * 2.4f;
+        camera.transform.LookAt(land + direction * 6f);
         // The sailor is held frozen 2 m up while terrain loads for 18 s, then placed just above
         // the ground and released.
         player.m_body.constraints = RigidbodyConstraints.FreezeAll;
@@ -1727,23 +1727,23 @@ internal sealed class TrailerCapture
         {
             throw new Exception("Sailor did not settle on real shoreline terrain.");
         }
-        log.LogInfo((object)("[TRAILER FOOTING] Native terrain contact confirmed at " + ((Component)player).transform.position.ToString()));
+        log.LogInfo((object)("[TRAILER FOOTING] Native terrain contact confirmed at " + player.transform.position.ToString()));
         ItemDrop.ItemData rod = Give("FishingRod");
         ItemDrop.ItemData bait = Give("FishingBait", 20);
-        ((Humanoid)player).EquipItem(rod, false);
+        player.EquipItem(rod, false);
         if (outfit)
         {
-            if (!((Humanoid)player).EquipItem(fishingBag, false))
+            if (!player.EquipItem(fishingBag, false))
             {
                 throw new Exception("Finished Lox bag is not natively wearable.");
             }
             // 15 of the 20 bait go into the bag.
-            if (!TackleStorage.Deposit(((Humanoid)player).GetInventory(), fishingBag, bait, 15))
+            if (!TackleStorage.Deposit(player.GetInventory(), fishingBag, bait, 15))
             {
                 throw new Exception("Cannot pack bait in the Lox bag.");
             }
             ItemDrop.ItemData caught = Give("Fish1", 2);
-            if (!TackleStorage.Deposit(((Humanoid)player).GetInventory(), fishingBag, caught, 2))
+            if (!TackleStorage.Deposit(player.GetInventory(), fishingBag, caught, 2))
             {
                 throw new Exception("Cannot pack fish in the Lox bag.");
             }
@@ -1751,7 +1751,7 @@ internal sealed class TrailerCapture
             fishingBag.m_customData["BetterAngling.TackleBag.Active"] = "1";
             ItemDrop.ItemData[] quickSlots = new ItemDrop.ItemData[6] { rod, fishingBag, bait, Give("FishWraps", 10), Give("BloodPudding", 10), Give("LoxPie", 10) };
             int bag = 0;
-            foreach (ItemDrop.ItemData item3 in ((Humanoid)player).GetInventory().GetAllItems().Where((ItemDrop.ItemData item) => !((IEnumerable<ItemDrop.ItemData>)quickSlots).Contains(item)))
+            foreach (ItemDrop.ItemData item3 in player.GetInventory().GetAllItems().Where((ItemDrop.ItemData item) => !((IEnumerable<ItemDrop.ItemData>)quickSlots).Contains(item)))
             {
                 item3.m_gridPos = new Vector2i(bag++ % 8, 1);
             }
@@ -1761,8 +1761,8 @@ internal sealed class TrailerCapture
                 // Example: i = 3 goes to column 5.
                 quickSlots[i].m_gridPos = new Vector2i((i < 3) ? i : (i + 2), 0);
             }
-            ((Humanoid)player).GetInventory().Changed(fromDB: false, fromP2P: false);
-            File.WriteAllLines(Path.Combine(root, "fishing-outfit.csv"), Enumerable.Select<ItemDrop.ItemData, string>((IEnumerable<ItemDrop.ItemData>)((Humanoid)player).GetInventory().GetAllItems(), (Func<ItemDrop.ItemData, string>)((ItemDrop.ItemData item) => ((Object)item.m_dropPrefab).name + "," + item.m_equipped + "," + item.m_gridPos.x + "," + item.m_gridPos.y)));
+            player.GetInventory().Changed(fromDB: false, fromP2P: false);
+            File.WriteAllLines(Path.Combine(root, "fishing-outfit.csv"), Enumerable.Select<ItemDrop.ItemData, string>((IEnumerable<ItemDrop.ItemData>)player.GetInventory().GetAllItems(), (Func<ItemDrop.ItemData, string>)((ItemDrop.ItemData item) => item.m_dropPrefab.name + "," + item.m_equipped + "," + item.m_gridPos.x + "," + item.m_gridPos.y)));
         }
         EnvMan.instance.m_debugEnv = "Clear";
         EnvMan.instance.m_debugTime = 0.42f;
@@ -1770,17 +1770,17 @@ internal sealed class TrailerCapture
         yield return QuietSet();
         if (outfit)
         {
-            Transform worn = ((Component)player).GetComponentsInChildren<Transform>().FirstOrDefault((Transform t) => ((Object)t).name == "BA_Relic_tackle-lox");
-            if (worn == null || !((Humanoid)player).IsItemEquiped(fishingBag))
+            Transform worn = player.GetComponentsInChildren<Transform>().FirstOrDefault((Transform t) => t.name == "BA_Relic_tackle-lox");
+            if (worn == null || !player.IsItemEquiped(fishingBag))
             {
                 throw new Exception("The finished Lox model is not visibly worn.");
             }
             log.LogInfo((object)("[TRAILER OUTFIT] Native Fishing Hat, tunic, leather trousers and worn Lox mesh at " + worn.position.ToString() + "; dry footing=" + player.IsOnGround()));
             wide = false;
-            yield return Film("03-new-lox-bag-fishing-outfit", 4f, (float t) => land - direction * 3.6f - side * Mathf.Lerp(2.2f, 0.8f, t / 4f) + Vector3.up * 2f, (float t) => Vector3.Lerp(((Component)player).transform.position + Vector3.up * 1.1f, land + direction * 5f, 0.2f));
+            yield return Film("03-new-lox-bag-fishing-outfit", 4f, (float t) => land - direction * 3.6f - side * Mathf.Lerp(2.2f, 0.8f, t / 4f) + Vector3.up * 2f, (float t) => Vector3.Lerp(player.transform.position + Vector3.up * 1.1f, land + direction * 5f, 0.2f));
             TackleBag.Instance.Open(fishingBag);
             yield return Wait(0.4f);
-            yield return Film("03-new-lox-bag-storage", 2.5f, (float t) => land - direction * 3.5f - side * 2f + Vector3.up * 2.1f, (float t) => ((Component)player).transform.position + Vector3.up);
+            yield return Film("03-new-lox-bag-storage", 2.5f, (float t) => land - direction * 3.5f - side * 2f + Vector3.up * 2.1f, (float t) => player.transform.position + Vector3.up);
             TackleBag.Instance.Close();
             InventoryGui.instance.Hide();
             yield return Wait(0.5f);
@@ -1841,7 +1841,7 @@ internal sealed class TrailerCapture
                 }
                 if (t >= 4.5f)
                 {
-                    FishingFloat.Catch(fish, (Character)(object)player);
+                    FishingFloat.Catch(fish, player);
                     bobber.m_nview.Destroy();
                     fish = null;
                 }
@@ -1852,12 +1852,12 @@ internal sealed class TrailerCapture
     private IEnumerator Outro()
     {
         yield return QuietSet();
-        Vector3 approach = ((Component)ship).transform.position + ((Component)ship).transform.forward * 24f;
-        Ship pequod = Object.Instantiate<GameObject>(HuntStoryAssets.ShipPrefab, approach, ((Component)ship).transform.rotation).GetComponent<Ship>();
+        Vector3 approach = ship.transform.position + ship.transform.forward * 24f;
+        Ship pequod = Object.Instantiate<GameObject>(HuntStoryAssets.ShipPrefab, approach, ship.transform.rotation).GetComponent<Ship>();
         pequod.m_speed = Ship.Speed.Half;
         yield return Wait(4f);
         wide = true;
-        yield return Film("21-pequod-under-sail", 6f, (float t) => ((Component)pequod).transform.position + ((Component)pequod).transform.rotation * new Vector3(15f - t * 0.35f, 7f, 19f), (float t) => ((Component)pequod).transform.position + Vector3.up * 3f);
+        yield return Film("21-pequod-under-sail", 6f, (float t) => pequod.transform.position + pequod.transform.rotation * new Vector3(15f - t * 0.35f, 7f, 19f), (float t) => pequod.transform.position + Vector3.up * 3f);
         Vector3 site = Vector3.zero;
         Quaternion facing = Quaternion.identity;
         for (int frame = 0; frame < 3600 && !IshmaelQuest.Site(out site, out facing); frame++)
@@ -1869,8 +1869,8 @@ internal sealed class TrailerCapture
             throw new Exception("No Ishmael shore for outro.");
         }
         ZNet.instance.SetReferencePosition(site);
-        ((Component)camera).transform.position = site + facing * new Vector3(1.2f, 3f, 5f);
-        ((Component)camera).transform.LookAt(site + Vector3.up * 2f);
+        camera.transform.position = site + facing * new Vector3(1.2f, 3f, 5f);
+        camera.transform.LookAt(site + Vector3.up * 2f);
         player.m_body.constraints = RigidbodyConstraints.FreezeAll;
         MobySession.MovePlayer(player, site + facing * new Vector3(1.2f, 1.4f, 5.5f), facing);
         IshmaelShack cabin = null;
@@ -1889,14 +1889,14 @@ internal sealed class TrailerCapture
         EnvMan.instance.ForceInstantEnvironmentSwitch();
         yield return QuietSet();
         wide = false;
-        Transform home = ((Component)cabin).transform;
+        Transform home = cabin.transform;
         yield return Film("19-ishmael-workroom", 6f, (float t) => home.TransformPoint(new Vector3(1.1f - t * 0.035f, 2.3f, 1.65f - t * 0.08f)), (float t) => home.TransformPoint(new Vector3(0.15f, 2.1f, -1.2f)));
         yield return Film("20-ishmael-charts", 6f, (float t) => home.TransformPoint(new Vector3(-1.1f - t * 0.04f, 3.08f, -0.32f - t * 0.06f)), (float t) => home.TransformPoint(new Vector3(-1.65f, 1.93f, -1.83f)));
         Vector3 north = OrcaAudit.FindSite();
         ZNet.instance.SetReferencePosition(north);
         MobySession.MovePlayer(player, north + Vector3.up * 12f, Quaternion.identity);
-        ((Component)camera).transform.position = north + new Vector3(18f, 7f, 20f);
-        ((Component)camera).transform.LookAt(north);
+        camera.transform.position = north + new Vector3(18f, 7f, 20f);
+        camera.transform.LookAt(north);
         EnvMan.instance.m_debugTime = 0.48f;
         EnvMan.instance.m_debugEnv = "Clear";
         EnvMan.instance.ForceInstantEnvironmentSwitch();
@@ -1911,18 +1911,18 @@ internal sealed class TrailerCapture
         Character seal = Object.Instantiate<GameObject>(PrefabManager.Instance.GetPrefab(Enumerable.FirstOrDefault<string>((IEnumerable<string>)OrcaWildlife.SealNames, (Func<string, bool>)((string n) => n == "Seal")) ?? OrcaWildlife.SealNames[0]), north + Vector3.right * 24f + Vector3.forward * 35f, Quaternion.identity).GetComponent<Character>();
         yield return Wait(1f);
         wide = true;
-        Vector3 focus = ((Component)seal).transform.position;
-        Vector3 anchor = ((Component)camera).transform.position;
+        Vector3 focus = seal.transform.position;
+        Vector3 anchor = camera.transform.position;
         yield return Film("18-northern-orca-hunt", 12f, delegate(float t)
         {
             // Follows the seal while it lives, then the first orca of the pod.
-            Vector3 goal = ((seal != null && !seal.IsDead()) ? ((Component)seal).transform.position : ((Component)pod[0]).transform.position) + new Vector3(17f, 6f, 20f);
+            Vector3 goal = ((seal != null && !seal.IsDead()) ? seal.transform.position : pod[0].transform.position) + new Vector3(17f, 6f, 20f);
             // Moves the camera about 6.5% of the way toward its goal each frame.
             anchor = Vector3.Lerp(anchor, goal, 1f - Mathf.Exp(-0.06666667f));
             return anchor;
         }, delegate(float t)
         {
-            Vector3 subject = ((seal != null && !seal.IsDead()) ? ((Component)seal).transform.position : ((Component)pod[0]).transform.position);
+            Vector3 subject = ((seal != null && !seal.IsDead()) ? seal.transform.position : pod[0].transform.position);
             // Moves the focus about 9.5% of the way toward its subject each frame.
             focus = Vector3.Lerp(focus, subject, 1f - Mathf.Exp(-0.1f));
             return focus;
@@ -1947,8 +1947,8 @@ internal sealed class TrailerCapture
         }
         land.y = WorldGenerator.instance.GetHeight(land);
         ZNet.instance.SetReferencePosition(land);
-        ((Component)camera).transform.position = land + new Vector3(3f, 3f, -3f);
-        ((Component)camera).transform.LookAt(land);
+        camera.transform.position = land + new Vector3(3f, 3f, -3f);
+        camera.transform.LookAt(land);
         MobySession.MovePlayer(player, land + Vector3.up * 2f, Quaternion.identity);
         // The sailor is frozen for 12 s while terrain loads, then lowered and released.
         player.m_body.constraints = RigidbodyConstraints.FreezeAll;
@@ -1971,7 +1971,7 @@ internal sealed class TrailerCapture
         yield return QuietSet();
         yield return Wait(0.5f);
         // First throws if no broth recipe exists.
-        Recipe recipe = Enumerable.First<Recipe>((IEnumerable<Recipe>)ObjectDB.instance.m_recipes, (Func<Recipe, bool>)((Recipe r) => r.m_item != null && ((Object)r.m_item).name == "BA_LobsterBroth"));
+        Recipe recipe = Enumerable.First<Recipe>((IEnumerable<Recipe>)ObjectDB.instance.m_recipes, (Func<Recipe, bool>)((Recipe r) => r.m_item != null && r.m_item.name == "BA_LobsterBroth"));
         // The index is taken from the recipe list the GUI currently shows.
         int index = InventoryGui.instance.m_availableRecipes.FindIndex((InventoryGui.RecipeDataPair r) => (Object)(object)r.Recipe == (Object)(object)recipe);
         if (index < 0)
@@ -1989,6 +1989,6 @@ internal sealed class TrailerCapture
             }
         });
         InventoryGui.instance.Hide();
-        log.LogInfo((object)("[TRAILER COOKING] dish present=" + Enumerable.Any<ItemDrop.ItemData>((IEnumerable<ItemDrop.ItemData>)((Humanoid)player).GetInventory().GetAllItems(), (Func<ItemDrop.ItemData, bool>)((ItemDrop.ItemData i) => ((Object)i.m_dropPrefab).name == "BA_LobsterBroth"))));
+        log.LogInfo((object)("[TRAILER COOKING] dish present=" + Enumerable.Any<ItemDrop.ItemData>((IEnumerable<ItemDrop.ItemData>)player.GetInventory().GetAllItems(), (Func<ItemDrop.ItemData, bool>)((ItemDrop.ItemData i) => i.m_dropPrefab.name == "BA_LobsterBroth"))));
     }
 }
