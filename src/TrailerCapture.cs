@@ -17,7 +17,7 @@ internal sealed class TrailerCapture
     {
         get
         {
-            return Enumerable.Contains<string>(Environment.GetCommandLineArgs(), "-betterangling-trailer-capture");
+            return Environment.GetCommandLineArgs().Contains("-betterangling-trailer-capture");
         }
     }
     private Player player;
@@ -44,7 +44,7 @@ internal sealed class TrailerCapture
         insertPlan.Apply(player.GetInventory());
         // Notifies inventory listeners after the planned insert.
         player.GetInventory().Changed(fromDB: false, fromP2P: false);
-        return ((IEnumerable<ItemDrop.ItemData>)player.GetInventory().GetAllItems()).Last((Func<ItemDrop.ItemData, bool>)((ItemDrop.ItemData i) => i.m_dropPrefab.name == name));
+        return player.GetInventory().GetAllItems().Last(i => i.m_dropPrefab.name == name);
     }
     /// <summary>
     /// Only rotation is frozen, so physics still moves the sailor. The local point is given in ship
@@ -78,7 +78,7 @@ internal sealed class TrailerCapture
             {
                 if (MessageHud.instance.m_unlockMsgQueue.Count <= 0)
                 {
-                    return Enumerable.Any<GameObject>((IEnumerable<GameObject>)MessageHud.instance.m_unlockMessages, (Func<GameObject, bool>)((GameObject message) => message != null));
+                    return Enumerable.Any<GameObject>((IEnumerable<GameObject>)MessageHud.instance.m_unlockMessages, message => message != null);
                 }
                 return true;
             }
@@ -207,7 +207,7 @@ internal sealed class TrailerCapture
     {
         // The offset is in world space, and the camera drifts right by 0.05 m per second. Example:
         // a 5 s shot drifts 0.25 m.
-        return Film(name, seconds, (float t) => target + offset + Vector3.right * t * 0.05f, (float t) => target, action);
+        return Film(name, seconds, t => target + offset + Vector3.right * t * 0.05f, t => target, action);
     }
     private Fish SpawnFish(Vector3 point, string prefab = "Fish1")
     {
@@ -284,39 +284,39 @@ internal sealed class TrailerCapture
         yield return Wait(2f);
         // The first matching flag picks the scene set and ends the run, so the order matters where
         // flags overlap.
-        if (Enumerable.Contains<string>((IEnumerable<string>)args, "-trailer-new-holds-only"))
+        if (args.Contains("-trailer-new-holds-only"))
         {
             yield return NewHoldModels();
             yield break;
         }
-        if (Enumerable.Contains<string>((IEnumerable<string>)args, "-trailer-hold-and-lox-outfit"))
+        if (args.Contains("-trailer-hold-and-lox-outfit"))
         {
             yield return NewHoldModels();
             yield return ShoreFishing();
             yield break;
         }
-        if (Enumerable.Contains<string>((IEnumerable<string>)args, "-trailer-lox-fishing-only"))
+        if (args.Contains("-trailer-lox-fishing-only"))
         {
             yield return ShoreFishing();
             yield break;
         }
-        if (Enumerable.Contains<string>((IEnumerable<string>)args, "-trailer-wreck-discovery-only"))
+        if (args.Contains("-trailer-wreck-discovery-only"))
         {
             yield return WreckDiscoveryShot();
             yield break;
         }
-        if (Enumerable.Contains<string>((IEnumerable<string>)args, "-trailer-final-pickups"))
+        if (args.Contains("-trailer-final-pickups"))
         {
             yield return NetRefreshShots();
             yield return WreckDiscoveryShot();
             yield break;
         }
-        if (Enumerable.Contains<string>((IEnumerable<string>)args, "-trailer-winch-only"))
+        if (args.Contains("-trailer-winch-only"))
         {
             yield return NetRefreshShots();
             yield break;
         }
-        if (Enumerable.Contains<string>((IEnumerable<string>)args, "-trailer-refresh-pass"))
+        if (args.Contains("-trailer-refresh-pass"))
         {
             yield return StormSquidShots();
             yield return NetRefreshShots();
@@ -324,33 +324,33 @@ internal sealed class TrailerCapture
             yield return Cooking();
             yield break;
         }
-        if (Enumerable.Contains<string>((IEnumerable<string>)args, "-trailer-storm-squid-only"))
+        if (args.Contains("-trailer-storm-squid-only"))
         {
             yield return StormSquidShots();
             yield break;
         }
-        if (Enumerable.Contains<string>((IEnumerable<string>)args, "-trailer-duel-only"))
+        if (args.Contains("-trailer-duel-only"))
         {
             yield return DuelShot();
             yield break;
         }
-        if (Enumerable.Contains<string>((IEnumerable<string>)args, "-trailer-serpent-opening-only"))
+        if (args.Contains("-trailer-serpent-opening-only"))
         {
             yield return SerpentOpening();
             yield break;
         }
-        if (Enumerable.Contains<string>((IEnumerable<string>)args, "-trailer-centered-buoy-only"))
+        if (args.Contains("-trailer-centered-buoy-only"))
         {
             yield return BuoyShots();
             yield break;
         }
-        if (Enumerable.Contains<string>((IEnumerable<string>)args, "-trailer-buoy-and-shore"))
+        if (args.Contains("-trailer-buoy-and-shore"))
         {
             yield return BuoyShots();
             yield return ShoreFishing();
             yield break;
         }
-        if (Enumerable.Contains<string>((IEnumerable<string>)args, "-trailer-shore-fishing-only"))
+        if (args.Contains("-trailer-shore-fishing-only"))
         {
             IEnumerator scene = ShoreFishing();
             while (scene.MoveNext())
@@ -359,7 +359,7 @@ internal sealed class TrailerCapture
             }
             yield break;
         }
-        if (Enumerable.Contains<string>((IEnumerable<string>)args, "-trailer-outro-only"))
+        if (args.Contains("-trailer-outro-only"))
         {
             IEnumerator scene = Outro();
             while (scene.MoveNext())
@@ -368,7 +368,7 @@ internal sealed class TrailerCapture
             }
             yield break;
         }
-        if (Enumerable.Contains<string>((IEnumerable<string>)args, "-trailer-whale-only"))
+        if (args.Contains("-trailer-whale-only"))
         {
             yield return QuietSet();
             Vector3 center = ship.transform.position;
@@ -377,10 +377,10 @@ internal sealed class TrailerCapture
             whale.CommitWhaleTarget(ship.gameObject);
             whale.BeginWhaleAttack(WhaleAttack.Breach, ship.gameObject);
             wide = true;
-            yield return Film("14-whale-breach", 9f, (float t) => center + ship.transform.right * 32f + ship.transform.forward * 10f + Vector3.up * 10f, (float t) => center - ship.transform.forward * 5f + Vector3.up * 3f);
+            yield return Film("14-whale-breach", 9f, t => center + ship.transform.right * 32f + ship.transform.forward * 10f + Vector3.up * 10f, t => center - ship.transform.forward * 5f + Vector3.up * 3f);
             yield break;
         }
-        if (Enumerable.Contains<string>((IEnumerable<string>)args, "-trailer-squid-only"))
+        if (args.Contains("-trailer-squid-only"))
         {
             yield return QuietSet();
             Vector3 center = ship.transform.position;
@@ -401,7 +401,7 @@ internal sealed class TrailerCapture
                 throw new Exception("Squid did not reach its native strike.");
             }
             List<string> trace = new List<string> { "frame,stage,age,attackAge,x,y,z,yaw,gripCue" };
-            yield return Film("16-squid-strike-grip", 10f, (float t) => center - ship.transform.right * 15f - ship.transform.forward * 18f + Vector3.up * 9f, (float t) => (center + squid.transform.position) * 0.5f + Vector3.up * 2f, delegate(float t)
+            yield return Film("16-squid-strike-grip", 10f, t => center - ship.transform.right * 15f - ship.transform.forward * 18f + Vector3.up * 9f, t => (center + squid.transform.position) * 0.5f + Vector3.up * 2f, delegate(float t)
             {
                 // Ticks divided by 10^7 give seconds since the attack timestamp.
                 trace.Add(Mathf.RoundToInt(t * 30f) + "," + squid.SquidStageValue + "," + squid.SquidStageAge + "," + ((ZNet.instance.GetTime().Ticks - squid.Data.GetLong("BA_squid_attack", 0L)) / 1E+07) + "," + squid.transform.position.x + "," + squid.transform.position.y + "," + squid.transform.position.z + "," + squid.transform.eulerAngles.y + "," + squid.Data.GetLong("BA_squid_gripCall", 0L));
@@ -410,7 +410,7 @@ internal sealed class TrailerCapture
             File.WriteAllLines(Path.Combine(root, "squid-audio-events.csv"), squid.GetComponent<SquidAudio>().AuditEvents);
             yield break;
         }
-        if (Enumerable.Contains<string>((IEnumerable<string>)args, "-trailer-cooking-only"))
+        if (args.Contains("-trailer-cooking-only"))
         {
             IEnumerator scene = Cooking();
             while (scene.MoveNext())
@@ -421,7 +421,7 @@ internal sealed class TrailerCapture
         }
         // -trailer-gear-only and -trailer-pot-only skip the salvage, bag and rod takes.
         // -trailer-pot-only also skips the nets below.
-        if (!Enumerable.Contains<string>((IEnumerable<string>)args, "-trailer-gear-only") && !Enumerable.Contains<string>((IEnumerable<string>)args, "-trailer-pot-only"))
+        if (!args.Contains("-trailer-gear-only") && !args.Contains("-trailer-pot-only"))
         {
             ItemDrop.ItemData trawl = Give("BA_SalvageTrawl");
             // The net anchor in ship space, moved to the centreline and raised 0.4 m, gives the
@@ -442,7 +442,7 @@ internal sealed class TrailerCapture
             ItemDrop drop = ItemDrop.DropItem(scale, 4, fall - Vector3.up, Quaternion.identity);
             // Follows the drop while it exists. Once it is gone, the camera aims at a point 3 m
             // below the drop spot.
-            yield return Film("01-scales-sinking", 5f, (float t) => ((drop != null) ? drop.transform.position : (fall - Vector3.up * 3f)) + new Vector3(1f, 0.1f, 2f), (float t) => (drop != null) ? drop.transform.position : (fall - Vector3.up * 3f));
+            yield return Film("01-scales-sinking", 5f, t => ((drop != null) ? drop.transform.position : (fall - Vector3.up * 3f)) + new Vector3(1f, 0.1f, 2f), t => (drop != null) ? drop.transform.position : (fall - Vector3.up * 3f));
             rig.InteractAtStation(player, false, false, RigStation.Net);
             yield return Wait(24f);
             // After 24 s, pulls for up to 1500 frames (50 s) until the salvage depth is 7 or less.
@@ -458,17 +458,17 @@ internal sealed class TrailerCapture
             }
             log.LogInfo((object)"[TRAILER SALVAGE] Item salvage trawl mounted; weighted iron basket and native cargo recovery.");
             // Between 2 s and 4.5 s the camera cuts to the net itself.
-            yield return Film("02-salvage-recovery", 8f, (float t) => (t >= 2f && t < 4.5f) ? (rig.NetCenter - ship.transform.right * 4f - ship.transform.forward * 2f + Vector3.up * 1.2f) : (rig.NetAnchor - ship.transform.right * 4f + ship.transform.forward * 1.5f + Vector3.up * 2.2f), (float t) => (t >= 2f && t < 4.5f) ? (rig.NetCenter - ship.transform.forward) : Vector3.Lerp(player.transform.position + Vector3.up, rig.NetAnchor, 0.5f), delegate(float t)
+            yield return Film("02-salvage-recovery", 8f, t => (t >= 2f && t < 4.5f) ? (rig.NetCenter - ship.transform.right * 4f - ship.transform.forward * 2f + Vector3.up * 1.2f) : (rig.NetAnchor - ship.transform.right * 4f + ship.transform.forward * 1.5f + Vector3.up * 2.2f), t => (t >= 2f && t < 4.5f) ? (rig.NetCenter - ship.transform.forward) : Vector3.Lerp(player.transform.position + Vector3.up, rig.NetAnchor, 0.5f), delegate(float t)
             {
                 rig.InteractAtStation(player, true, false, RigStation.Net);
             });
             yield return Wait(2f);
-            log.LogInfo((object)("[TRAILER SALVAGE] native scales recovered=" + Enumerable.Any<ItemDrop.ItemData>((IEnumerable<ItemDrop.ItemData>)player.GetInventory().GetAllItems(), (Func<ItemDrop.ItemData, bool>)((ItemDrop.ItemData i) => i.m_dropPrefab.name == "SerpentScale"))));
+            log.LogInfo((object)("[TRAILER SALVAGE] native scales recovered=" + player.GetInventory().GetAllItems().Any(i => i.m_dropPrefab.name == "SerpentScale")));
             // With -trailer-salvage-only the run stops here, after the shore takes if
             // -trailer-shore-after-salvage is also given.
-            if (Enumerable.Contains<string>((IEnumerable<string>)args, "-trailer-salvage-only"))
+            if (args.Contains("-trailer-salvage-only"))
             {
-                if (Enumerable.Contains<string>((IEnumerable<string>)args, "-trailer-shore-after-salvage"))
+                if (args.Contains("-trailer-shore-after-salvage"))
                 {
                     IEnumerator scene = ShoreFishing();
                     while (scene.MoveNext())
@@ -484,7 +484,7 @@ internal sealed class TrailerCapture
             Give("Fish2", 2);
             // A snapshot of the items the bag accepts, taken before the deposits change the
             // inventory.
-            ItemDrop.ItemData[] storable = player.GetInventory().GetAllItems().Where((Func<ItemDrop.ItemData, bool>)TackleStorage.Accepts).ToArray();
+            ItemDrop.ItemData[] storable = player.GetInventory().GetAllItems().Where(TackleStorage.Accepts).ToArray();
             foreach (ItemDrop.ItemData item3 in storable)
             {
                 TackleStorage.Deposit(player.GetInventory(), bag, item3, item3.m_stack);
@@ -493,7 +493,7 @@ internal sealed class TrailerCapture
             TackleBag.Instance.Open(bag);
             yield return Wait(0.5f);
             TackleBagPanel panel = Object.FindFirstObjectByType<TackleBagPanel>();
-            ItemDrop.ItemData baitItem = Enumerable.First((IEnumerable<ItemDrop.ItemData>)TackleStorage.Read(bag).Inventory.GetAllItems(), (Func<ItemDrop.ItemData, bool>)TackleStorage.IsBait);
+            ItemDrop.ItemData baitItem = TackleStorage.Read(bag).Inventory.GetAllItems().First(TackleStorage.IsBait);
             // The bag grid is read as six slots wide. Example: grid position (2, 1) is slot 8.
             int slot = baitItem.m_gridPos.y * 6 + baitItem.m_gridPos.x;
             yield return Shot("03-bag-bait-selection", 5f, player.transform.position + Vector3.up, new Vector3(2f, 2f, 3f), delegate(float t)
@@ -510,7 +510,7 @@ internal sealed class TrailerCapture
             player.EquipItem(rod, false);
             Seat(new Vector3(0f, 1.7f, 2f), ship.transform.forward);
             yield return QuietSet();
-            GameObject floatPrefab = Enumerable.First<GameObject>((IEnumerable<GameObject>)ZNetScene.instance.m_prefabs, (Func<GameObject, bool>)((GameObject prefab) => prefab != null && prefab.GetComponent<FishingFloat>() != null));
+            GameObject floatPrefab = ZNetScene.instance.m_prefabs.First(prefab => prefab != null && prefab.GetComponent<FishingFloat>() != null);
             log.LogInfo((object)("[TRAILER ROD] Native float prefab " + floatPrefab.name));
             FishingFloat bobber = Object.Instantiate<GameObject>(floatPrefab, player.transform.position + ship.transform.forward * 8f - Vector3.up, Quaternion.identity).GetComponent<FishingFloat>();
             bobber.Setup(player, Vector3.zero, 0f, null, rod, EquipmentRecord.Create("FishingBait"));
@@ -564,7 +564,7 @@ internal sealed class TrailerCapture
             });
             player.UnequipItem(rod, false);
         }
-        if (!Enumerable.Contains<string>((IEnumerable<string>)args, "-trailer-pot-only"))
+        if (!args.Contains("-trailer-pot-only"))
         {
             // Clears the rig state and cargo left by the salvage takes.
             rig.Data.Set("BA_rig_state", 0);
@@ -630,7 +630,7 @@ internal sealed class TrailerCapture
         Vector3 buoySeat = ship.transform.InverseTransformPoint(rig.NetAnchor);
         buoySeat.x = 0f;
         buoySeat.y += 0.4f;
-        if (Enumerable.Contains<string>((IEnumerable<string>)args, "-trailer-pot-only"))
+        if (args.Contains("-trailer-pot-only"))
         {
             ship.GetComponent<BoatFishHold>().Install(player, Give("BA_FishHoldKit"));
         }
@@ -653,7 +653,7 @@ internal sealed class TrailerCapture
                 {
                     throw new Exception("Pot deployment failed.");
                 }
-                pot = Enumerable.Last<LobsterPot>((IEnumerable<LobsterPot>)LobsterPot.All);
+                pot = LobsterPot.All.Last();
             }
         });
         if (pot == null)
@@ -678,7 +678,7 @@ internal sealed class TrailerCapture
             player.m_stamina = 1000f;
             yield return null;
         }
-        yield return Film("11-pot-hook-and-haul", 7f, (float t) => (pot != null) ? (pot.transform.position + new Vector3(3f, 2f, 4f)) : (rig.NetAnchor + new Vector3(3f, 2f, 4f)), (float t) => (pot != null) ? pot.transform.position : rig.NetAnchor, delegate(float t)
+        yield return Film("11-pot-hook-and-haul", 7f, t => (pot != null) ? (pot.transform.position + new Vector3(3f, 2f, 4f)) : (rig.NetAnchor + new Vector3(3f, 2f, 4f)), t => (pot != null) ? pot.transform.position : rig.NetAnchor, delegate(float t)
         {
             if (pot != null)
             {
@@ -732,7 +732,7 @@ internal sealed class TrailerCapture
             player.EquipItem(Give(name), false);
         }
         int bag = 0;
-        foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems().Where((ItemDrop.ItemData item) => !((IEnumerable<ItemDrop.ItemData>)slots).Contains(item)))
+        foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems().Where(item => !slots.Contains(item)))
         {
             // Items not on the hotbar go to row 1 across eight columns, cycling after eight. Row 0
             // holds the hotbar in supply order.
@@ -806,7 +806,7 @@ internal sealed class TrailerCapture
             hitboxes.Refresh();
             // Aims at the nearest point on any enabled damage collider. First throws if none is
             // enabled, which ends the take.
-            Vector3 point = Enumerable.First<Vector3>(Enumerable.OrderBy<Vector3, float>(Enumerable.Select<Collider, Vector3>(Enumerable.Where<Collider>(hitboxes.DamageColliders, (Collider c) => c != null && c.enabled), (Collider c) => c.ClosestPoint(player.GetEyePoint())), (Vector3 p) => (p - player.GetEyePoint()).sqrMagnitude));
+            Vector3 point = hitboxes.DamageColliders.Where(c => c != null && c.enabled).Select(c => c.ClosestPoint(player.GetEyePoint())).OrderBy(p => (p - player.GetEyePoint()).sqrMagnitude).First();
             player.SetLookDir((point - player.GetEyePoint()).normalized);
             // Puts the pike back in hand whenever no attack is running and another weapon is held.
             if (!player.InAttack() && player.GetCurrentWeapon()?.m_dropPrefab?.name != "BA_BoardingPike")
@@ -827,7 +827,7 @@ internal sealed class TrailerCapture
             trace.Add(Mathf.RoundToInt(t * 30f) + "," + squid.SquidStageValue + "," + squid.SquidStageAge + "," + squid.Data.GetInt("BA_squid_gripHits") + "," + player.GetSkills().GetSkill(Skills.SkillType.Spears).m_level + "," + player.GetSkills().GetSkill(Skills.SkillType.Polearms).m_level + "," + swings + "," + player.GetCurrentWeapon()?.m_dropPrefab?.name + "," + player.IsSwimming());
         });
         File.WriteAllLines(Path.Combine(root, "storm-defense-events.csv"), trace);
-        File.WriteAllLines(Path.Combine(root, "storm-defense-loadout.csv"), Enumerable.Select<ItemDrop.ItemData, string>((IEnumerable<ItemDrop.ItemData>)player.GetInventory().GetAllItems(), (Func<ItemDrop.ItemData, string>)((ItemDrop.ItemData item) => item.m_gridPos.x + "," + item.m_gridPos.y + "," + item.m_dropPrefab.name + "," + item.m_equipped)));
+        File.WriteAllLines(Path.Combine(root, "storm-defense-loadout.csv"), player.GetInventory().GetAllItems().Select(item => item.m_gridPos.x + "," + item.m_gridPos.y + "," + item.m_dropPrefab.name + "," + item.m_equipped));
         if ((Object)(object)controller != (Object)null)
         {
             ((Behaviour)controller).enabled = true;
@@ -850,7 +850,7 @@ internal sealed class TrailerCapture
         Skills.Skill rowing = player.GetSkills().GetSkill(Skills.SkillType.Fishing);
         rowing.m_level = 40f;
         rowing.m_accumulator = 0f;
-        foreach (string prefab in NetCatalog.All.Select((NetDefinition n) => n.Prefab))
+        foreach (string prefab in NetCatalog.All.Select(n => n.Prefab))
         {
             Give(prefab);
         }
@@ -922,10 +922,10 @@ internal sealed class TrailerCapture
             Vector3 point = station.TransformPoint(new Vector3(0.82f, -0.36f, -0.11f));
             Ray ray = new Ray(point + ship.transform.up * 1.4f, -ship.transform.up);
             RaycastHit? nearest = ship.GetComponentsInChildren<Collider>()
-                .Where((Collider c) => c.enabled && !c.isTrigger && c != ship.m_floatCollider)
-                .Select((Collider c) => c.Raycast(ray, out RaycastHit hit, 2f) ? new RaycastHit?(hit) : null)
-                .Where((RaycastHit? hit) => hit.HasValue)
-                .OrderBy((RaycastHit? hit) => hit.Value.distance)
+                .Where(c => c.enabled && !c.isTrigger && c != ship.m_floatCollider)
+                .Select(c => c.Raycast(ray, out RaycastHit hit, 2f) ? new RaycastHit?(hit) : null)
+                .Where(hit => hit.HasValue)
+                .OrderBy(hit => hit.Value.distance)
                 .FirstOrDefault();
             if (nearest.HasValue)
             {
@@ -955,7 +955,7 @@ internal sealed class TrailerCapture
             throw new Exception("Initial hold setup failed.");
         }
         Vector3 forestDirection = (forest - origin).normalized;
-        if (!rig.MountNet(player, Enumerable.First<ItemDrop.ItemData>((IEnumerable<ItemDrop.ItemData>)player.GetInventory().GetAllItems(), (Func<ItemDrop.ItemData, bool>)((ItemDrop.ItemData i) => i.m_dropPrefab.name == "BA_SalvageTrawl")), false))
+        if (!rig.MountNet(player, player.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "BA_SalvageTrawl"), false))
         {
             throw new Exception("Salvage mount failed.");
         }
@@ -972,7 +972,7 @@ internal sealed class TrailerCapture
             throw new Exception("Native salvage did not collect the staged scale.");
         }
         wide = false;
-        yield return Film("02-new-salvage-haul", 6f, (float t) => player.transform.position - forestDirection * 4f + ship.transform.forward * 1.7f + Vector3.up * 2.1f, (float t) => Vector3.Lerp(player.transform.position + Vector3.up, rig.NetAnchor, 0.4f), delegate(float t)
+        yield return Film("02-new-salvage-haul", 6f, t => player.transform.position - forestDirection * 4f + ship.transform.forward * 1.7f + Vector3.up * 2.1f, t => Vector3.Lerp(player.transform.position + Vector3.up, rig.NetAnchor, 0.4f), delegate(float t)
         {
             PlaceSailor();
             rig.InteractAtStation(player, true, false, RigStation.Net);
@@ -990,7 +990,7 @@ internal sealed class TrailerCapture
         List<string> trace = new List<string> { "tier,frame,fill,halfWidth,gather,state,haulActive" };
         // With -trailer-final-pickups or -trailer-winch-only, only tiers 1 and 6 are filmed.
         // Otherwise all six tiers are filmed in order.
-        int[] tiers = (Enumerable.Any<string>((IEnumerable<string>)Environment.GetCommandLineArgs(), (Func<string, bool>)((string arg) => arg == "-trailer-final-pickups" || arg == "-trailer-winch-only")) ? new int[2] { 1, 6 } : new int[6] { 1, 2, 3, 4, 5, 6 });
+        int[] tiers = (Environment.GetCommandLineArgs().Any(arg => arg == "-trailer-final-pickups" || arg == "-trailer-winch-only") ? new int[2] { 1, 6 } : new int[6] { 1, 2, 3, 4, 5, 6 });
         for (int index = 0; index < tiers.Length; index++)
         {
             int tier = tiers[index];
@@ -998,7 +998,7 @@ internal sealed class TrailerCapture
             ship.m_body.linearVelocity = Vector3.zero;
             ship.GetComponent<ZNetView>().GetZDO().SetPosition(origin);
             Physics.SyncTransforms();
-            ItemDrop.ItemData netItem = Enumerable.First<ItemDrop.ItemData>((IEnumerable<ItemDrop.ItemData>)player.GetInventory().GetAllItems(), (Func<ItemDrop.ItemData, bool>)((ItemDrop.ItemData i) => i.m_dropPrefab.name == NetCatalog.Prefab(tier)));
+            ItemDrop.ItemData netItem = player.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == NetCatalog.Prefab(tier));
             Seat(working, ship.transform.forward);
             yield return Wait(0.4f);
             if (!rig.MountNet(player, netItem, false))
@@ -1012,7 +1012,7 @@ internal sealed class TrailerCapture
             ship.m_body.constraints = RigidbodyConstraints.FreezePositionY | RigidbodyConstraints.FreezeRotation;
             ship.m_speed = Ship.Speed.Half;
             wide = true;
-            if (Enumerable.Any<string>((IEnumerable<string>)Environment.GetCommandLineArgs(), (Func<string, bool>)((string arg) => arg == "-trailer-final-pickups" || arg == "-trailer-winch-only")))
+            if (Environment.GetCommandLineArgs().Any(arg => arg == "-trailer-final-pickups" || arg == "-trailer-winch-only"))
             {
                 IEnumerator sail = DrakkarNetArtAudit.Tow(ship, player, 4.2f);
                 while (sail.MoveNext())
@@ -1022,7 +1022,7 @@ internal sealed class TrailerCapture
             }
             else
             {
-                yield return Film($"net-{tier}-opening-under-sail", 7f, (float t) => ship.transform.position + new Vector3(14f, 12f, -25f), (float t) => ship.transform.position - ship.transform.forward * 6f, delegate(float t)
+                yield return Film($"net-{tier}-opening-under-sail", 7f, t => ship.transform.position + new Vector3(14f, 12f, -25f), t => ship.transform.position - ship.transform.forward * 6f, delegate(float t)
                 {
                     // Eases the ship from 0.3 to 2.65 m/s over the first 2 s. Example: at t = 1,
                     // SmoothStep gives 0.5 and the speed is 1.475 m/s. The sailor is held at the
@@ -1041,7 +1041,7 @@ internal sealed class TrailerCapture
             player.m_body.constraints = RigidbodyConstraints.FreezeAll;
             yield return Wait(0.3f);
             wide = false;
-            yield return Film($"net-{tier}-new-hauling", 5.8f, (float t) => player.transform.position - forestDirection * 4f + ship.transform.forward * 1.8f + Vector3.up * 2.2f, (float t) => Vector3.Lerp(player.transform.position + Vector3.up, rig.NetAnchor, 0.42f), delegate(float t)
+            yield return Film($"net-{tier}-new-hauling", 5.8f, t => player.transform.position - forestDirection * 4f + ship.transform.forward * 1.8f + Vector3.up * 2.2f, t => Vector3.Lerp(player.transform.position + Vector3.up, rig.NetAnchor, 0.42f), delegate(float t)
             {
                 PlaceSailor();
                 rig.InteractAtStation(player, true, false, RigStation.Net);
@@ -1066,7 +1066,7 @@ internal sealed class TrailerCapture
         yield return Wait(0.5f);
         bool upgraded = false;
         wide = false;
-        yield return Film("08-walk-up-blackmetal-hold-upgrade", 6f, (float t) => target - forestDirection * 4.4f + ship.transform.forward * 3f + Vector3.up * 2.5f, (float t) => target + Vector3.up * 0.65f, delegate(float t)
+        yield return Film("08-walk-up-blackmetal-hold-upgrade", 6f, t => target - forestDirection * 4.4f + ship.transform.forward * 3f + Vector3.up * 2.5f, t => target + Vector3.up * 0.65f, delegate(float t)
         {
             player.SetLookDir(-ship.transform.forward);
             player.SetMoveDir((t < 1f) ? (-ship.transform.forward) : Vector3.zero);
@@ -1109,7 +1109,7 @@ internal sealed class TrailerCapture
             player.EquipItem(Give(name), false);
         }
         // Kits are keyed by prefab. ToDictionary throws if a prefab appears twice.
-        Dictionary<string, ItemDrop.ItemData> kits = FishHoldCatalog.All.ToDictionary((FishHoldDefinition def) => def.Prefab, (FishHoldDefinition def) => Give(def.Prefab));
+        Dictionary<string, ItemDrop.ItemData> kits = FishHoldCatalog.All.ToDictionary(def => def.Prefab, def => Give(def.Prefab));
         ItemDrop.ItemData fish = Give("Fish1", 4);
         Give("Fish3", 2);
         ItemDrop.ItemData[] quickSlots = new ItemDrop.ItemData[8]
@@ -1124,7 +1124,7 @@ internal sealed class TrailerCapture
             Give("LoxPie", 10)
         };
         int bag = 0;
-        foreach (ItemDrop.ItemData item2 in player.GetInventory().GetAllItems().Where((ItemDrop.ItemData item) => !((IEnumerable<ItemDrop.ItemData>)quickSlots).Contains(item)))
+        foreach (ItemDrop.ItemData item2 in player.GetInventory().GetAllItems().Where(item => !quickSlots.Contains(item)))
         {
             item2.m_gridPos = new Vector2i(bag++ % 8, 1);
         }
@@ -1165,7 +1165,7 @@ internal sealed class TrailerCapture
         ((Character)player).SetWalk(walk: true);
         bool upgraded = false;
         wide = false;
-        yield return Film("08-new-fish-box-blackmetal-upgrade", 6f, (float t) => target + ship.transform.right * 3.4f + ship.transform.forward * 1.5f + Vector3.up * 2.4f, (float t) => target + Vector3.up * 0.5f, delegate(float t)
+        yield return Film("08-new-fish-box-blackmetal-upgrade", 6f, t => target + ship.transform.right * 3.4f + ship.transform.forward * 1.5f + Vector3.up * 2.4f, t => target + Vector3.up * 0.5f, delegate(float t)
         {
             player.SetLookDir(-ship.transform.forward);
             player.SetMoveDir((t < 0.85f) ? (-ship.transform.forward) : Vector3.zero);
@@ -1190,7 +1190,7 @@ internal sealed class TrailerCapture
         Seat(ship.transform.InverseTransformPoint(beside), -ship.transform.right);
         yield return Wait(0.5f);
         bool deposited = false;
-        yield return Film("09-new-fish-box-store-catch", 4.5f, (float t) => target + ship.transform.right * 2.8f - ship.transform.forward * 1.8f + Vector3.up * 1.9f, (float t) => target + Vector3.up * 0.32f, delegate(float t)
+        yield return Film("09-new-fish-box-store-catch", 4.5f, t => target + ship.transform.right * 2.8f - ship.transform.forward * 1.8f + Vector3.up * 1.9f, t => target + Vector3.up * 0.32f, delegate(float t)
         {
             if (t >= 0.7f && !deposited)
             {
@@ -1204,7 +1204,7 @@ internal sealed class TrailerCapture
         });
         ExpeditionGear.Instance.OpenHold(player, hold);
         yield return Wait(0.6f);
-        yield return Film("09-new-fish-box-inventory", 3.7f, (float t) => target + ship.transform.right * 2.8f + Vector3.up * 2f, (float t) => target);
+        yield return Film("09-new-fish-box-inventory", 3.7f, t => target + ship.transform.right * 2.8f + Vector3.up * 2f, t => target);
         ExpeditionGear.Instance.Close();
         InventoryGui.instance.Hide();
         string[] modelTrailers = new string[2] { "BA_FishHoldFlametal", "BA_FishHoldBloodgold" };
@@ -1216,7 +1216,7 @@ internal sealed class TrailerCapture
             }
             yield return Wait(0.6f);
             // The take name is the metal name with spaces removed, in lower case.
-            yield return Film("fish-box-" + hold.Definition.Metal.Replace(" ", "").ToLowerInvariant(), 3.5f, (float t) => target + ship.transform.right * 2.3f - ship.transform.forward * 1.4f + Vector3.up * 1.6f, (float t) => target + Vector3.up * 0.25f);
+            yield return Film("fish-box-" + hold.Definition.Metal.Replace(" ", "").ToLowerInvariant(), 3.5f, t => target + ship.transform.right * 2.3f - ship.transform.forward * 1.4f + Vector3.up * 1.6f, t => target + Vector3.up * 0.25f);
         }
         log.LogInfo((object)"[TRAILER NEW HOLDS] Current wood, Blackmetal, Flametal and Bloodgold models; native upgrade, fish deposit, capacity UI and preserved catch.");
         if ((Object)(object)controller != (Object)null)
@@ -1233,7 +1233,7 @@ internal sealed class TrailerCapture
         }
         player.GetInventory().RemoveAll();
         string[] supplies = new string[8] { "BA_BoardingPike", "ShieldBlackmetal", "Hammer", "SwordBlackmetal", "BowDraugrFang", "FishWraps", "BloodPudding", "LoxPie" };
-        ItemDrop.ItemData[] hotbar = supplies.Select<string, ItemDrop.ItemData>((string id) => Give(id)).ToArray();
+        ItemDrop.ItemData[] hotbar = supplies.Select(id => Give(id)).ToArray();
         string[] armor = new string[4] { "ArmorPaddedCuirass", "ArmorPaddedGreaves", "HelmetPadded", "CapeLinen" };
         foreach (string name in armor)
         {
@@ -1242,7 +1242,7 @@ internal sealed class TrailerCapture
         ItemDrop.ItemData torch = Give("Torch");
         int bag = 0;
         foreach (ItemDrop.ItemData item2 in from item in player.GetInventory().GetAllItems()
-                                            where !((IEnumerable<ItemDrop.ItemData>)hotbar).Contains(item)
+                                            where !hotbar.Contains(item)
                                             select item)
         {
             item2.m_gridPos = new Vector2i(bag++ % 8, 1);
@@ -1333,7 +1333,7 @@ internal sealed class TrailerCapture
         wide = true;
         // Over the 9 s take the camera pulls back from 4 to 6 m and out from 1.3 to 5 m to the
         // side.
-        yield return Film("21-torchlit-pequod-wreck-discovery", 9f, (float t) => player.transform.position - seaward * Mathf.Lerp(4f, 6f, Mathf.SmoothStep(0f, 1f, t / 9f)) + side * Mathf.Lerp(1.3f, 5f, t / 9f) + Vector3.up * 2.4f, (float t) => Vector3.Lerp(player.transform.position + Vector3.up * 1.3f, pointOfInterest + Vector3.up * 2.1f, 0.48f), delegate(float t)
+        yield return Film("21-torchlit-pequod-wreck-discovery", 9f, t => player.transform.position - seaward * Mathf.Lerp(4f, 6f, Mathf.SmoothStep(0f, 1f, t / 9f)) + side * Mathf.Lerp(1.3f, 5f, t / 9f) + Vector3.up * 2.4f, t => Vector3.Lerp(player.transform.position + Vector3.up * 1.3f, pointOfInterest + Vector3.up * 2.1f, 0.48f), delegate(float t)
         {
             player.SetLookDir(seaward);
             player.SetMoveDir((t < 7f) ? seaward : Vector3.zero);
@@ -1348,7 +1348,7 @@ internal sealed class TrailerCapture
         {
             ((Behaviour)controller).enabled = true;
         }
-        File.WriteAllLines(Path.Combine(root, "wreck-loadout.csv"), Enumerable.Select<ItemDrop.ItemData, string>((IEnumerable<ItemDrop.ItemData>)player.GetInventory().GetAllItems(), (Func<ItemDrop.ItemData, string>)((ItemDrop.ItemData item) => item.m_gridPos.x + "," + item.m_gridPos.y + "," + item.m_dropPrefab.name + "," + item.m_equipped)));
+        File.WriteAllLines(Path.Combine(root, "wreck-loadout.csv"), player.GetInventory().GetAllItems().Select(item => item.m_gridPos.x + "," + item.m_gridPos.y + "," + item.m_dropPrefab.name + "," + item.m_equipped));
         log.LogInfo((object)("[TRAILER WRECK] Native torchlit walk to " + WorldGenerator.instance.GetBiome(beach).ToString() + " beach, wreck at " + pointOfInterest.ToString()));
     }
     private IEnumerator DolphinRefreshShot()
@@ -1362,7 +1362,7 @@ internal sealed class TrailerCapture
         bool jumped = false;
         wide = false;
         Vector3 focus = dolphin.transform.position;
-        yield return Film("13-current-dolphin-swim-breach", 8f, (float t) => focus + new Vector3(7f, 3.2f, -5f), delegate(float t)
+        yield return Film("13-current-dolphin-swim-breach", 8f, t => focus + new Vector3(7f, 3.2f, -5f), delegate(float t)
         {
             // Moves the focus 1 - e^-0.2 (about 18%) of the way toward the dolphin each frame.
             focus = Vector3.Lerp(focus, dolphin.transform.position, 1f - Mathf.Exp(-0.2f));
@@ -1397,7 +1397,7 @@ internal sealed class TrailerCapture
         List<string> events = new List<string> { "frame,whaleHits,squidHits,attackAge,grapple,whaleX,whaleZ,squidX,squidZ" };
         wide = true;
         Vector3 focus = center + Vector3.forward * 8f;
-        yield return Film("15-whale-squid-fluid-duel", 18f, (float t) => focus + new Vector3(30f - t * 0.18f, 8.5f, 3f + t * 0.1f), delegate(float t)
+        yield return Film("15-whale-squid-fluid-duel", 18f, t => focus + new Vector3(30f - t * 0.18f, 8.5f, 3f + t * 0.1f), delegate(float t)
         {
             Vector3 middle = (whale.transform.position + squid.transform.position) * 0.5f;
             // Moves the focus about 4.9% of the way toward the midpoint each frame.
@@ -1470,11 +1470,11 @@ internal sealed class TrailerCapture
         Projectile aimedArrow = null;
         List<string> trace = new List<string> { "frame,event,x,y,z" };
         // Returns the first serpent-scale drop within 50 m of the spawn point, or null.
-        Func<ItemDrop> loose = () => Enumerable.FirstOrDefault<ItemDrop>((IEnumerable<ItemDrop>)Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None), (Func<ItemDrop, bool>)((ItemDrop i) => i.m_itemData.m_dropPrefab != null && i.m_itemData.m_dropPrefab.name == "SerpentScale" && Vector3.Distance(i.transform.position, center) < 50f));
+        Func<ItemDrop> loose = () => Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).FirstOrDefault(i => i.m_itemData.m_dropPrefab != null && i.m_itemData.m_dropPrefab.name == "SerpentScale" && Vector3.Distance(i.transform.position, center) < 50f);
         Vector3 startEye = player.transform.position - ship.transform.right * 4f - ship.transform.forward * 4f + Vector3.up * 3f;
         Vector3 endEye = player.transform.position - ship.transform.right * 2f - ship.transform.forward * 2f + Vector3.up * 2.2f;
         wide = true;
-        yield return Film("01a-serpent-bow-kill", 3.7f, (float t) => Vector3.Lerp(startEye, endEye, Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(t / 3.7f))), (float t) => Vector3.Lerp(player.transform.position + Vector3.up, center, 0.65f), delegate(float t)
+        yield return Film("01a-serpent-bow-kill", 3.7f, t => Vector3.Lerp(startEye, endEye, Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(t / 3.7f))), t => Vector3.Lerp(player.transform.position + Vector3.up, center, 0.65f), delegate(float t)
         {
             if (serpent != null && !serpent.IsDead())
             {
@@ -1530,7 +1530,7 @@ internal sealed class TrailerCapture
             throw new Exception("No native serpent scale loot appeared.");
         }
         wide = false;
-        yield return Film("01b-native-scales-to-seabed", 9f, (float t) => scales.transform.position + ship.transform.right * 3f - ship.transform.forward * 3f + Vector3.up * 2f, (float t) => scales.transform.position, delegate(float t)
+        yield return Film("01b-native-scales-to-seabed", 9f, t => scales.transform.position + ship.transform.right * 3f - ship.transform.forward * 3f + Vector3.up * 2f, t => scales.transform.position, delegate(float t)
         {
             Vector3 sinking = scales.transform.position;
             trace.Add(Mathf.RoundToInt(t * 30f) + ",sinking-scale," + sinking.x + "," + sinking.y + "," + sinking.z);
@@ -1560,7 +1560,7 @@ internal sealed class TrailerCapture
         Vector3 eye = focus - ship.transform.right * 4f + ship.transform.forward * 1.5f + Vector3.up * 2.4f;
         LobsterPot pot = null;
         wide = false;
-        yield return Film("10-centered-pot-deployment", 3.7f, (float t) => eye, (float t) => (pot != null) ? pot.transform.position : focus, delegate(float t)
+        yield return Film("10-centered-pot-deployment", 3.7f, t => eye, t => (pot != null) ? pot.transform.position : focus, delegate(float t)
         {
             if (pot == null && t >= 0.45f && t < 0.5f)
             {
@@ -1569,7 +1569,7 @@ internal sealed class TrailerCapture
                 {
                     throw new Exception("Centered pot deployment failed.");
                 }
-                pot = Enumerable.Last<LobsterPot>((IEnumerable<LobsterPot>)LobsterPot.All);
+                pot = LobsterPot.All.Last();
             }
         });
         if (pot == null)
@@ -1608,7 +1608,7 @@ internal sealed class TrailerCapture
         }
         focus = pot.transform.position;
         eye = focus - ship.transform.right * 3.8f - ship.transform.forward * 1.8f + Vector3.up * 2.2f;
-        yield return Film("11-centered-buoy-haul", 3.8f, (float t) => eye, (float t) => focus, delegate(float t)
+        yield return Film("11-centered-buoy-haul", 3.8f, t => eye, t => focus, delegate(float t)
         {
             if (pot != null)
             {
@@ -1620,7 +1620,7 @@ internal sealed class TrailerCapture
     private IEnumerator ShoreFishing()
     {
         string[] commandLineArgs = Environment.GetCommandLineArgs();
-        bool outfit = Enumerable.Any<string>((IEnumerable<string>)commandLineArgs, (Func<string, bool>)((string arg) => arg == "-trailer-hold-and-lox-outfit" || arg == "-trailer-lox-fishing-only"));
+        bool outfit = commandLineArgs.Any(arg => arg == "-trailer-hold-and-lox-outfit" || arg == "-trailer-lox-fishing-only");
         ItemDrop.ItemData fishingBag = null;
         if (outfit)
         {
@@ -1751,7 +1751,7 @@ internal sealed class TrailerCapture
             fishingBag.m_customData["BetterAngling.TackleBag.Active"] = "1";
             ItemDrop.ItemData[] quickSlots = new ItemDrop.ItemData[6] { rod, fishingBag, bait, Give("FishWraps", 10), Give("BloodPudding", 10), Give("LoxPie", 10) };
             int bag = 0;
-            foreach (ItemDrop.ItemData item3 in player.GetInventory().GetAllItems().Where((ItemDrop.ItemData item) => !((IEnumerable<ItemDrop.ItemData>)quickSlots).Contains(item)))
+            foreach (ItemDrop.ItemData item3 in player.GetInventory().GetAllItems().Where(item => !quickSlots.Contains(item)))
             {
                 item3.m_gridPos = new Vector2i(bag++ % 8, 1);
             }
@@ -1762,7 +1762,7 @@ internal sealed class TrailerCapture
                 quickSlots[i].m_gridPos = new Vector2i((i < 3) ? i : (i + 2), 0);
             }
             player.GetInventory().Changed(fromDB: false, fromP2P: false);
-            File.WriteAllLines(Path.Combine(root, "fishing-outfit.csv"), Enumerable.Select<ItemDrop.ItemData, string>((IEnumerable<ItemDrop.ItemData>)player.GetInventory().GetAllItems(), (Func<ItemDrop.ItemData, string>)((ItemDrop.ItemData item) => item.m_dropPrefab.name + "," + item.m_equipped + "," + item.m_gridPos.x + "," + item.m_gridPos.y)));
+            File.WriteAllLines(Path.Combine(root, "fishing-outfit.csv"), player.GetInventory().GetAllItems().Select(item => item.m_dropPrefab.name + "," + item.m_equipped + "," + item.m_gridPos.x + "," + item.m_gridPos.y));
         }
         EnvMan.instance.m_debugEnv = "Clear";
         EnvMan.instance.m_debugTime = 0.42f;
@@ -1770,22 +1770,22 @@ internal sealed class TrailerCapture
         yield return QuietSet();
         if (outfit)
         {
-            Transform worn = player.GetComponentsInChildren<Transform>().FirstOrDefault((Transform t) => t.name == "BA_Relic_tackle-lox");
+            Transform worn = player.GetComponentsInChildren<Transform>().FirstOrDefault(t => t.name == "BA_Relic_tackle-lox");
             if (worn == null || !player.IsItemEquiped(fishingBag))
             {
                 throw new Exception("The finished Lox model is not visibly worn.");
             }
             log.LogInfo((object)("[TRAILER OUTFIT] Native Fishing Hat, tunic, leather trousers and worn Lox mesh at " + worn.position.ToString() + "; dry footing=" + player.IsOnGround()));
             wide = false;
-            yield return Film("03-new-lox-bag-fishing-outfit", 4f, (float t) => land - direction * 3.6f - side * Mathf.Lerp(2.2f, 0.8f, t / 4f) + Vector3.up * 2f, (float t) => Vector3.Lerp(player.transform.position + Vector3.up * 1.1f, land + direction * 5f, 0.2f));
+            yield return Film("03-new-lox-bag-fishing-outfit", 4f, t => land - direction * 3.6f - side * Mathf.Lerp(2.2f, 0.8f, t / 4f) + Vector3.up * 2f, t => Vector3.Lerp(player.transform.position + Vector3.up * 1.1f, land + direction * 5f, 0.2f));
             TackleBag.Instance.Open(fishingBag);
             yield return Wait(0.4f);
-            yield return Film("03-new-lox-bag-storage", 2.5f, (float t) => land - direction * 3.5f - side * 2f + Vector3.up * 2.1f, (float t) => player.transform.position + Vector3.up);
+            yield return Film("03-new-lox-bag-storage", 2.5f, t => land - direction * 3.5f - side * 2f + Vector3.up * 2.1f, t => player.transform.position + Vector3.up);
             TackleBag.Instance.Close();
             InventoryGui.instance.Hide();
             yield return Wait(0.5f);
         }
-        GameObject floatPrefab = Enumerable.First<GameObject>((IEnumerable<GameObject>)ZNetScene.instance.m_prefabs, (Func<GameObject, bool>)((GameObject prefab) => prefab != null && prefab.GetComponent<FishingFloat>() != null));
+        GameObject floatPrefab = ZNetScene.instance.m_prefabs.First(prefab => prefab != null && prefab.GetComponent<FishingFloat>() != null);
         Vector3 lakePoint = land + direction * 10f;
         lakePoint.y = ZoneSystem.instance.m_waterLevel - 1f;
         WaterVolume water = null;
@@ -1801,8 +1801,8 @@ internal sealed class TrailerCapture
         fish.m_speed = 0f;
         wide = false;
         // Takes with the outfit are filmed from the other side of the sailor.
-        Func<float, Vector3> position = (float t) => land - direction * 3.5f + side * ((!outfit) ? 2 : (-2)) + Vector3.up * 2.4f;
-        Func<float, Vector3> look = (float t) => land + direction * 6f + Vector3.up * 0.1f;
+        Func<float, Vector3> position = t => land - direction * 3.5f + side * ((!outfit) ? 2 : (-2)) + Vector3.up * 2.4f;
+        Func<float, Vector3> look = t => land + direction * 6f + Vector3.up * 0.1f;
         yield return Film("04-shore-fishing-bite", 3.2f, position, look, delegate(float t)
         {
             // Only frame 36 falls in [1.2, 1.23) and only frame 47 in [1.55, 1.6). Nibble and hook
@@ -1857,7 +1857,7 @@ internal sealed class TrailerCapture
         pequod.m_speed = Ship.Speed.Half;
         yield return Wait(4f);
         wide = true;
-        yield return Film("21-pequod-under-sail", 6f, (float t) => pequod.transform.position + pequod.transform.rotation * new Vector3(15f - t * 0.35f, 7f, 19f), (float t) => pequod.transform.position + Vector3.up * 3f);
+        yield return Film("21-pequod-under-sail", 6f, t => pequod.transform.position + pequod.transform.rotation * new Vector3(15f - t * 0.35f, 7f, 19f), t => pequod.transform.position + Vector3.up * 3f);
         Vector3 site = Vector3.zero;
         Quaternion facing = Quaternion.identity;
         for (int frame = 0; frame < 3600 && !IshmaelQuest.Site(out site, out facing); frame++)
@@ -1877,7 +1877,7 @@ internal sealed class TrailerCapture
         // Waits up to 1950 frames (65 s) for a workroom with a resident.
         for (int frame2 = 0; frame2 < 1950 && cabin == null; frame2++)
         {
-            cabin = Enumerable.FirstOrDefault<IshmaelShack>((IEnumerable<IshmaelShack>)Object.FindObjectsByType<IshmaelShack>(FindObjectsSortMode.None), (Func<IshmaelShack, bool>)((IshmaelShack c) => c.Resident != null));
+            cabin = Object.FindObjectsByType<IshmaelShack>(FindObjectsSortMode.None).FirstOrDefault(c => c.Resident != null);
             yield return null;
         }
         if (cabin == null)
@@ -1890,8 +1890,8 @@ internal sealed class TrailerCapture
         yield return QuietSet();
         wide = false;
         Transform home = cabin.transform;
-        yield return Film("19-ishmael-workroom", 6f, (float t) => home.TransformPoint(new Vector3(1.1f - t * 0.035f, 2.3f, 1.65f - t * 0.08f)), (float t) => home.TransformPoint(new Vector3(0.15f, 2.1f, -1.2f)));
-        yield return Film("20-ishmael-charts", 6f, (float t) => home.TransformPoint(new Vector3(-1.1f - t * 0.04f, 3.08f, -0.32f - t * 0.06f)), (float t) => home.TransformPoint(new Vector3(-1.65f, 1.93f, -1.83f)));
+        yield return Film("19-ishmael-workroom", 6f, t => home.TransformPoint(new Vector3(1.1f - t * 0.035f, 2.3f, 1.65f - t * 0.08f)), t => home.TransformPoint(new Vector3(0.15f, 2.1f, -1.2f)));
+        yield return Film("20-ishmael-charts", 6f, t => home.TransformPoint(new Vector3(-1.1f - t * 0.04f, 3.08f, -0.32f - t * 0.06f)), t => home.TransformPoint(new Vector3(-1.65f, 1.93f, -1.83f)));
         Vector3 north = OrcaAudit.FindSite();
         ZNet.instance.SetReferencePosition(north);
         MobySession.MovePlayer(player, north + Vector3.up * 12f, Quaternion.identity);
@@ -1908,7 +1908,7 @@ internal sealed class TrailerCapture
             throw new Exception("Northern pod capture failed.");
         }
         // Prefers the "Seal" prefab, otherwise the first listed name.
-        Character seal = Object.Instantiate<GameObject>(PrefabManager.Instance.GetPrefab(Enumerable.FirstOrDefault<string>((IEnumerable<string>)OrcaWildlife.SealNames, (Func<string, bool>)((string n) => n == "Seal")) ?? OrcaWildlife.SealNames[0]), north + Vector3.right * 24f + Vector3.forward * 35f, Quaternion.identity).GetComponent<Character>();
+        Character seal = Object.Instantiate<GameObject>(PrefabManager.Instance.GetPrefab(OrcaWildlife.SealNames.FirstOrDefault(n => n == "Seal") ?? OrcaWildlife.SealNames[0]), north + Vector3.right * 24f + Vector3.forward * 35f, Quaternion.identity).GetComponent<Character>();
         yield return Wait(1f);
         wide = true;
         Vector3 focus = seal.transform.position;
@@ -1971,7 +1971,7 @@ internal sealed class TrailerCapture
         yield return QuietSet();
         yield return Wait(0.5f);
         // First throws if no broth recipe exists.
-        Recipe recipe = Enumerable.First<Recipe>((IEnumerable<Recipe>)ObjectDB.instance.m_recipes, (Func<Recipe, bool>)((Recipe r) => r.m_item != null && r.m_item.name == "BA_LobsterBroth"));
+        Recipe recipe = ObjectDB.instance.m_recipes.First(r => r.m_item != null && r.m_item.name == "BA_LobsterBroth");
         // The index is taken from the recipe list the GUI currently shows.
         int index = InventoryGui.instance.m_availableRecipes.FindIndex((InventoryGui.RecipeDataPair r) => (Object)(object)r.Recipe == (Object)(object)recipe);
         if (index < 0)
@@ -1989,6 +1989,6 @@ internal sealed class TrailerCapture
             }
         });
         InventoryGui.instance.Hide();
-        log.LogInfo((object)("[TRAILER COOKING] dish present=" + Enumerable.Any<ItemDrop.ItemData>((IEnumerable<ItemDrop.ItemData>)player.GetInventory().GetAllItems(), (Func<ItemDrop.ItemData, bool>)((ItemDrop.ItemData i) => i.m_dropPrefab.name == "BA_LobsterBroth"))));
+        log.LogInfo((object)("[TRAILER COOKING] dish present=" + player.GetInventory().GetAllItems().Any(i => i.m_dropPrefab.name == "BA_LobsterBroth")));
     }
 }
