@@ -579,7 +579,7 @@ internal sealed class TrailerCapture
             {
                 throw new Exception("Cannot pack emptied salvage fitting.");
             }
-            int[] tiers = new int[2] { 1, 6 };
+            int[] tiers = new[] { 1, 6 };
             for (int i = 0; i < tiers.Length; i++)
             {
                 int tier = tiers[i];
@@ -719,14 +719,14 @@ internal sealed class TrailerCapture
             player.UnequipItem(item2, false);
         }
         player.GetInventory().RemoveAll();
-        string[] supplies = new string[8] { "BA_BoardingPike", "ShieldBlackmetal", "Hammer", "SwordBlackmetal", "BowDraugrFang", "FishWraps", "BloodPudding", "LoxPie" };
+        string[] supplies = new[] { "BA_BoardingPike", "ShieldBlackmetal", "Hammer", "SwordBlackmetal", "BowDraugrFang", "FishWraps", "BloodPudding", "LoxPie" };
         ItemDrop.ItemData[] slots = new ItemDrop.ItemData[8];
         for (int i = 0; i < supplies.Length; i++)
         {
             // The last three supplies, indexes 5 to 7, come as stacks of 10.
             slots[i] = Give(supplies[i], (i >= 5) ? 10 : 1);
         }
-        string[] armor = new string[4] { "ArmorPaddedCuirass", "ArmorPaddedGreaves", "HelmetPadded", "CapeLinen" };
+        string[] armor = new[] { "ArmorPaddedCuirass", "ArmorPaddedGreaves", "HelmetPadded", "CapeLinen" };
         foreach (string name in armor)
         {
             player.EquipItem(Give(name), false);
@@ -744,7 +744,7 @@ internal sealed class TrailerCapture
         }
         player.GetInventory().Changed(fromDB: false, fromP2P: false);
         player.EquipItem(slots[0], false);
-        Skills.SkillType[] relevant = new Skills.SkillType[2] { Skills.SkillType.Spears, Skills.SkillType.Polearms };
+        Skills.SkillType[] relevant = new[] { Skills.SkillType.Spears, Skills.SkillType.Polearms };
         foreach (Skills.SkillType type in relevant)
         {
             Skills.Skill skill2 = player.GetSkills().GetSkill(type);
@@ -842,7 +842,7 @@ internal sealed class TrailerCapture
             player.UnequipItem(item, false);
         }
         player.GetInventory().RemoveAll();
-        string[] armor = new string[4] { "ArmorPaddedCuirass", "ArmorPaddedGreaves", "HelmetPadded", "CapeLinen" };
+        string[] armor = new[] { "ArmorPaddedCuirass", "ArmorPaddedGreaves", "HelmetPadded", "CapeLinen" };
         foreach (string name in armor)
         {
             player.EquipItem(Give(name), false);
@@ -990,7 +990,7 @@ internal sealed class TrailerCapture
         List<string> trace = new List<string> { "tier,frame,fill,halfWidth,gather,state,haulActive" };
         // With -trailer-final-pickups or -trailer-winch-only, only tiers 1 and 6 are filmed.
         // Otherwise all six tiers are filmed in order.
-        int[] tiers = (Environment.GetCommandLineArgs().Any(arg => arg == "-trailer-final-pickups" || arg == "-trailer-winch-only") ? new int[2] { 1, 6 } : new int[6] { 1, 2, 3, 4, 5, 6 });
+        int[] tiers = (Environment.GetCommandLineArgs().Any(arg => arg == "-trailer-final-pickups" || arg == "-trailer-winch-only") ? new[] { 1, 6 } : new[] { 1, 2, 3, 4, 5, 6 });
         for (int index = 0; index < tiers.Length; index++)
         {
             int tier = tiers[index];
@@ -1103,7 +1103,7 @@ internal sealed class TrailerCapture
             player.UnequipItem(item, false);
         }
         player.GetInventory().RemoveAll();
-        string[] armor = new string[4] { "ArmorPaddedCuirass", "ArmorPaddedGreaves", "HelmetPadded", "CapeLinen" };
+        string[] armor = new[] { "ArmorPaddedCuirass", "ArmorPaddedGreaves", "HelmetPadded", "CapeLinen" };
         foreach (string name in armor)
         {
             player.EquipItem(Give(name), false);
@@ -1112,7 +1112,7 @@ internal sealed class TrailerCapture
         Dictionary<string, ItemDrop.ItemData> kits = FishHoldCatalog.All.ToDictionary(def => def.Prefab, def => Give(def.Prefab));
         ItemDrop.ItemData fish = Give("Fish1", 4);
         Give("Fish3", 2);
-        ItemDrop.ItemData[] quickSlots = new ItemDrop.ItemData[8]
+        ItemDrop.ItemData[] quickSlots = new[]
         {
             kits["BA_FishHoldKit"],
             kits["BA_FishHoldBlackMetal"],
@@ -1207,7 +1207,7 @@ internal sealed class TrailerCapture
         yield return Film("09-new-fish-box-inventory", 3.7f, t => target + ship.transform.right * 2.8f + Vector3.up * 2f, t => target);
         ExpeditionGear.Instance.Close();
         InventoryGui.instance.Hide();
-        string[] modelTrailers = new string[2] { "BA_FishHoldFlametal", "BA_FishHoldBloodgold" };
+        string[] modelTrailers = new[] { "BA_FishHoldFlametal", "BA_FishHoldBloodgold" };
         foreach (string prefab in modelTrailers)
         {
             if (!hold.Install(player, kits[prefab]))
@@ -1232,9 +1232,9 @@ internal sealed class TrailerCapture
             player.UnequipItem(item, false);
         }
         player.GetInventory().RemoveAll();
-        string[] supplies = new string[8] { "BA_BoardingPike", "ShieldBlackmetal", "Hammer", "SwordBlackmetal", "BowDraugrFang", "FishWraps", "BloodPudding", "LoxPie" };
+        string[] supplies = new[] { "BA_BoardingPike", "ShieldBlackmetal", "Hammer", "SwordBlackmetal", "BowDraugrFang", "FishWraps", "BloodPudding", "LoxPie" };
         ItemDrop.ItemData[] hotbar = supplies.Select(id => Give(id)).ToArray();
-        string[] armor = new string[4] { "ArmorPaddedCuirass", "ArmorPaddedGreaves", "HelmetPadded", "CapeLinen" };
+        string[] armor = new[] { "ArmorPaddedCuirass", "ArmorPaddedGreaves", "HelmetPadded", "CapeLinen" };
         foreach (string name in armor)
         {
             player.EquipItem(Give(name), false);
@@ -1417,7 +1417,7 @@ internal sealed class TrailerCapture
     private IEnumerator SerpentOpening()
     {
         Seat(new Vector3(0f, 1.7f, 0f), ship.transform.right);
-        string[] armor = new string[4] { "ArmorPaddedCuirass", "ArmorPaddedGreaves", "HelmetPadded", "CapeLinen" };
+        string[] armor = new[] { "ArmorPaddedCuirass", "ArmorPaddedGreaves", "HelmetPadded", "CapeLinen" };
         foreach (string name in armor)
         {
             player.EquipItem(Give(name), false);
@@ -1630,7 +1630,7 @@ internal sealed class TrailerCapture
                 player.UnequipItem(item2, false);
             }
             player.GetInventory().RemoveAll();
-            string[] fishingGear = new string[3] { "ArmorTunic1", "ArmorLeatherLegs", "HelmetFishingHat" };
+            string[] fishingGear = new[] { "ArmorTunic1", "ArmorLeatherLegs", "HelmetFishingHat" };
             foreach (string name in fishingGear)
             {
                 if (!player.EquipItem(Give(name), false))
@@ -1749,7 +1749,7 @@ internal sealed class TrailerCapture
             }
             fishingBag.m_customData["BetterAngling.TackleBag.Bait"] = "FishingBait";
             fishingBag.m_customData["BetterAngling.TackleBag.Active"] = "1";
-            ItemDrop.ItemData[] quickSlots = new ItemDrop.ItemData[6] { rod, fishingBag, bait, Give("FishWraps", 10), Give("BloodPudding", 10), Give("LoxPie", 10) };
+            ItemDrop.ItemData[] quickSlots = new[] { rod, fishingBag, bait, Give("FishWraps", 10), Give("BloodPudding", 10), Give("LoxPie", 10) };
             int bag = 0;
             foreach (ItemDrop.ItemData item3 in player.GetInventory().GetAllItems().Where(item => !quickSlots.Contains(item)))
             {
