@@ -869,7 +869,7 @@ internal sealed class TrailerCapture
             {
                 Vector3 candidate = Quaternion.Euler(0f, angle, 0f) * Vector3.forward * radius;
                 float height = WorldGenerator.instance.GetHeight(candidate);
-                if (!(height < 15f) && !(height > 23f))
+                if (height >= 15f && height <= 23f)
                 {
                     for (int search = 0; search < 360; search += 45)
                     {
@@ -1265,7 +1265,7 @@ internal sealed class TrailerCapture
                 Vector3 candidate = Quaternion.Euler(0f, angle, 0f) * Vector3.forward * radius;
                 float height = WorldGenerator.instance.GetHeight(candidate);
                 Heightmap.Biome biome = WorldGenerator.instance.GetBiome(candidate);
-                if (!(height < 30.5f) && !(height > 33.5f) && (biome == Heightmap.Biome.BlackForest || biome == Heightmap.Biome.Plains))
+                if (height >= 30.5f && height <= 33.5f && (biome == Heightmap.Biome.BlackForest || biome == Heightmap.Biome.Plains))
                 {
                     for (int facing = 0; facing < 360; facing += 30)
                     {
@@ -1671,7 +1671,7 @@ internal sealed class TrailerCapture
                     {
                         Vector3 candidate = site + side * (float)(radius * sideSign) - direction * depth;
                         float height = WorldGenerator.instance.GetHeight(candidate);
-                        if (!(height < 31f) && !(height > 32.5f) && !(WorldGenerator.instance.GetHeight(candidate + direction * 11f) > 28f) && !(WorldGenerator.instance.GetHeight(candidate - direction * 3f) < 30.5f))
+                        if (height >= 31f && height <= 32.5f && WorldGenerator.instance.GetHeight(candidate + direction * 11f) <= 28f && WorldGenerator.instance.GetHeight(candidate - direction * 3f) >= 30.5f)
                         {
                             Heightmap.Biome biome = WorldGenerator.instance.GetBiome(candidate);
                             if (biome == Heightmap.Biome.Meadows || (pass != 0 && biome == Heightmap.Biome.BlackForest))
@@ -1694,7 +1694,7 @@ internal sealed class TrailerCapture
                 Vector3 candidate2 = new Vector3(2708.9f + (float)radius2, 0f, -2541.03f);
                 Vector3 heading = Quaternion.Euler(0f, angle, 0f) * Vector3.forward;
                 float height2 = WorldGenerator.instance.GetHeight(candidate2);
-                if (!(height2 < 31f) && !(height2 > 32.5f) && !(WorldGenerator.instance.GetHeight(candidate2 + heading * 11f) > 28f) && !(WorldGenerator.instance.GetHeight(candidate2 - heading * 3f) < 30.5f))
+                if (height2 >= 31f && height2 <= 32.5f && WorldGenerator.instance.GetHeight(candidate2 + heading * 11f) <= 28f && WorldGenerator.instance.GetHeight(candidate2 - heading * 3f) >= 30.5f)
                 {
                     land = candidate2;
                     land.y = height2;
