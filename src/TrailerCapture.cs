@@ -276,9 +276,9 @@ internal sealed class TrailerCapture
         Give("ArmorLeatherLegs");
         // A copy, so equipping does not run over the live item list.
         ItemDrop.ItemData[] starting = player.GetInventory().GetAllItems().ToArray();
-        foreach (ItemDrop.ItemData item2 in starting)
+        foreach (ItemDrop.ItemData item in starting)
         {
-            player.EquipItem(item2, false);
+            player.EquipItem(item, false);
         }
         Seat(new Vector3(0f, 1.7f, -2f), ship.transform.forward);
         yield return Wait(2f);
@@ -485,9 +485,9 @@ internal sealed class TrailerCapture
             // A snapshot of the items the bag accepts, taken before the deposits change the
             // inventory.
             ItemDrop.ItemData[] storable = player.GetInventory().GetAllItems().Where(TackleStorage.Accepts).ToArray();
-            foreach (ItemDrop.ItemData item3 in storable)
+            foreach (ItemDrop.ItemData item in storable)
             {
-                TackleStorage.Deposit(player.GetInventory(), bag, item3, item3.m_stack);
+                TackleStorage.Deposit(player.GetInventory(), bag, item, item.m_stack);
             }
             yield return QuietSet();
             TackleBag.Instance.Open(bag);
@@ -714,9 +714,9 @@ internal sealed class TrailerCapture
     private IEnumerator StormSquidShots()
     {
         ItemDrop.ItemData[] inventory = player.GetInventory().GetAllItems().ToArray();
-        foreach (ItemDrop.ItemData item2 in inventory)
+        foreach (ItemDrop.ItemData item in inventory)
         {
-            player.UnequipItem(item2, false);
+            player.UnequipItem(item, false);
         }
         player.GetInventory().RemoveAll();
         string[] supplies = new[] { "BA_BoardingPike", "ShieldBlackmetal", "Hammer", "SwordBlackmetal", "BowDraugrFang", "FishWraps", "BloodPudding", "LoxPie" };
@@ -731,12 +731,12 @@ internal sealed class TrailerCapture
         {
             player.EquipItem(Give(name), false);
         }
-        int bag = 0;
+        int column = 0;
         foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems().Where(item => !slots.Contains(item)))
         {
             // Items not on the hotbar go to row 1 across eight columns, cycling after eight. Row 0
             // holds the hotbar in supply order.
-            item.m_gridPos = new Vector2i(bag++ % 8, 1);
+            item.m_gridPos = new Vector2i(column++ % 8, 1);
         }
         for (int i = 0; i < slots.Length; i++)
         {
@@ -747,14 +747,14 @@ internal sealed class TrailerCapture
         Skills.SkillType[] relevant = new[] { Skills.SkillType.Spears, Skills.SkillType.Polearms };
         foreach (Skills.SkillType type in relevant)
         {
-            Skills.Skill skill2 = player.GetSkills().GetSkill(type);
-            skill2.m_level = 15f;
-            skill2.m_accumulator = 0f;
+            Skills.Skill skill = player.GetSkills().GetSkill(type);
+            skill.m_level = 15f;
+            skill.m_accumulator = 0f;
         }
         // Eats the three food stacks.
-        foreach (ItemDrop.ItemData item3 in slots.Skip(5))
+        foreach (ItemDrop.ItemData item in slots.Skip(5))
         {
-            player.EatFood(item3);
+            player.EatFood(item);
         }
         EnvMan.instance.m_debugTime = 0.42f;
         EnvMan.instance.m_debugEnv = "ThunderStorm";
@@ -1123,10 +1123,10 @@ internal sealed class TrailerCapture
             Give("BloodPudding", 10),
             Give("LoxPie", 10)
         };
-        int bag = 0;
-        foreach (ItemDrop.ItemData item2 in player.GetInventory().GetAllItems().Where(item => !quickSlots.Contains(item)))
+        int column = 0;
+        foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems().Where(item => !quickSlots.Contains(item)))
         {
-            item2.m_gridPos = new Vector2i(bag++ % 8, 1);
+            item.m_gridPos = new Vector2i(column++ % 8, 1);
         }
         for (int i = 0; i < 8; i++)
         {
@@ -1240,12 +1240,12 @@ internal sealed class TrailerCapture
             player.EquipItem(Give(name), false);
         }
         ItemDrop.ItemData torch = Give("Torch");
-        int bag = 0;
-        foreach (ItemDrop.ItemData item2 in from item in player.GetInventory().GetAllItems()
+        int column = 0;
+        foreach (ItemDrop.ItemData item in from item in player.GetInventory().GetAllItems()
                                             where !hotbar.Contains(item)
                                             select item)
         {
-            item2.m_gridPos = new Vector2i(bag++ % 8, 1);
+            item.m_gridPos = new Vector2i(column++ % 8, 1);
         }
         for (int i = 0; i < hotbar.Length; i++)
         {
@@ -1309,11 +1309,11 @@ internal sealed class TrailerCapture
                 ((Component)tree).GetComponent<ZNetView>()?.Destroy();
             }
         }
-        foreach (Destructible item3 in Object.FindObjectsByType<Destructible>(FindObjectsSortMode.None))
+        foreach (Destructible destructible in Object.FindObjectsByType<Destructible>(FindObjectsSortMode.None))
         {
-            if (Vector3.Distance(((Component)item3).transform.position, pointOfInterest) < 20f && (Utils.GetPrefabName(((Component)item3).gameObject).Contains("Bush") || Utils.GetPrefabName(((Component)item3).gameObject).Contains("FirTree")))
+            if (Vector3.Distance(((Component)destructible).transform.position, pointOfInterest) < 20f && (Utils.GetPrefabName(((Component)destructible).gameObject).Contains("Bush") || Utils.GetPrefabName(((Component)destructible).gameObject).Contains("FirTree")))
             {
-                ((Component)item3).GetComponent<ZNetView>()?.Destroy();
+                ((Component)destructible).GetComponent<ZNetView>()?.Destroy();
             }
         }
         // The wreck lies broadside to the sea, rolled 6°.
@@ -1625,9 +1625,9 @@ internal sealed class TrailerCapture
         if (outfit)
         {
             ItemDrop.ItemData[] inventory = player.GetInventory().GetAllItems().ToArray();
-            foreach (ItemDrop.ItemData item2 in inventory)
+            foreach (ItemDrop.ItemData item in inventory)
             {
-                player.UnequipItem(item2, false);
+                player.UnequipItem(item, false);
             }
             player.GetInventory().RemoveAll();
             string[] fishingGear = new[] { "ArmorTunic1", "ArmorLeatherLegs", "HelmetFishingHat" };
@@ -1687,17 +1687,17 @@ internal sealed class TrailerCapture
         }
         // Falls back to fixed coordinates. It steps x outward by up to 40 m, tries 24 headings
         // each time, and uses the same slope test without a biome test.
-        for (int radius2 = 0; radius2 <= 40 && !found; radius2 += 4)
+        for (int radius = 0; radius <= 40 && !found; radius += 4)
         {
             for (int angle = 0; angle < 360 && !found; angle += 15)
             {
-                Vector3 candidate2 = new Vector3(2708.9f + (float)radius2, 0f, -2541.03f);
+                Vector3 candidate = new Vector3(2708.9f + (float)radius, 0f, -2541.03f);
                 Vector3 heading = Quaternion.Euler(0f, angle, 0f) * Vector3.forward;
-                float height2 = WorldGenerator.instance.GetHeight(candidate2);
-                if (height2 >= 31f && height2 <= 32.5f && WorldGenerator.instance.GetHeight(candidate2 + heading * 11f) <= 28f && WorldGenerator.instance.GetHeight(candidate2 - heading * 3f) >= 30.5f)
+                float height = WorldGenerator.instance.GetHeight(candidate);
+                if (height >= 31f && height <= 32.5f && WorldGenerator.instance.GetHeight(candidate + heading * 11f) <= 28f && WorldGenerator.instance.GetHeight(candidate - heading * 3f) >= 30.5f)
                 {
-                    land = candidate2;
-                    land.y = height2;
+                    land = candidate;
+                    land.y = height;
                     direction = heading;
                     side = Vector3.Cross(Vector3.up, direction);
                     facing = Quaternion.LookRotation(direction);
@@ -1750,10 +1750,10 @@ internal sealed class TrailerCapture
             fishingBag.m_customData["BetterAngling.TackleBag.Bait"] = "FishingBait";
             fishingBag.m_customData["BetterAngling.TackleBag.Active"] = "1";
             ItemDrop.ItemData[] quickSlots = new[] { rod, fishingBag, bait, Give("FishWraps", 10), Give("BloodPudding", 10), Give("LoxPie", 10) };
-            int bag = 0;
-            foreach (ItemDrop.ItemData item3 in player.GetInventory().GetAllItems().Where(item => !quickSlots.Contains(item)))
+            int column = 0;
+            foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems().Where(item => !quickSlots.Contains(item)))
             {
-                item3.m_gridPos = new Vector2i(bag++ % 8, 1);
+                item.m_gridPos = new Vector2i(column++ % 8, 1);
             }
             for (int i = 0; i < quickSlots.Length; i++)
             {
@@ -1875,7 +1875,7 @@ internal sealed class TrailerCapture
         MobySession.MovePlayer(player, site + facing * new Vector3(1.2f, 1.4f, 5.5f), facing);
         IshmaelShack cabin = null;
         // Waits up to 1950 frames (65 s) for a workroom with a resident.
-        for (int frame2 = 0; frame2 < 1950 && cabin == null; frame2++)
+        for (int frame = 0; frame < 1950 && cabin == null; frame++)
         {
             cabin = Object.FindObjectsByType<IshmaelShack>(FindObjectsSortMode.None).FirstOrDefault(c => c.Resident != null);
             yield return null;
