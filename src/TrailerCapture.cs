@@ -100,7 +100,7 @@ internal sealed class TrailerCapture
         {
             throw new Exception("Unlock notifications are still on screen; refusing a dirty take.");
         }
-        log.LogInfo((object)"[TRAILER QUIET SET] Native unlock notifications finished.");
+        log.LogInfo("[TRAILER QUIET SET] Native unlock notifications finished.");
     }
     private IEnumerator Film(string name, float seconds, Func<float, Vector3> position, Func<float, Vector3> look, Action<float> action = null)
     {
@@ -120,7 +120,7 @@ internal sealed class TrailerCapture
                 RedirectStandardError = true
             }
         };
-        log.LogInfo((object)("[TRAILER RECORD] " + name));
+        log.LogInfo("[TRAILER RECORD] " + name);
         GameMixCapture sound = GameMixCapture.Begin();
         // Example: a 3.7 s take records 111 frames.
         int frames = Mathf.RoundToInt(seconds * 30f);
@@ -131,7 +131,7 @@ internal sealed class TrailerCapture
             {
                 // The action runs before the camera is placed, so the camera paths see any state
                 // the action changed on this frame.
-                float time = (float)frame / 30f;
+                float time = frame / 30f;
                 action?.Invoke(time);
                 if (UnlockPopupVisible)
                 {
@@ -143,7 +143,7 @@ internal sealed class TrailerCapture
                 // Capture runs after the frame has rendered. The frame index is also the file
                 // number, so the "%05d" input pattern of the encoder must stay in step with the
                 // "D5" format below.
-                yield return (object)new WaitForEndOfFrame();
+                yield return new WaitForEndOfFrame();
                 Texture2D capture = ScreenCapture.CaptureScreenshotAsTexture();
                 try
                 {
@@ -200,8 +200,8 @@ internal sealed class TrailerCapture
         ffmpegProcess.Dispose();
         // Each take adds a line of name, frame count and frame rate.
         File.AppendAllText(Path.Combine(root, "takes.csv"), name + "," + frames + ",30\n");
-        log.LogInfo((object)("[TRAILER TAKE READY] " + name + " " + frames + " frames"));
-        log.LogInfo((object)("[TRAILER POPUP CHECK] " + name + " popup frames=" + popupFrames));
+        log.LogInfo("[TRAILER TAKE READY] " + name + " " + frames + " frames");
+        log.LogInfo("[TRAILER POPUP CHECK] " + name + " popup frames=" + popupFrames);
     }
     private IEnumerator Shot(string name, float seconds, Vector3 target, Vector3 offset, Action<float> action = null)
     {
@@ -456,14 +456,14 @@ internal sealed class TrailerCapture
             {
                 throw new Exception("Opening recovery must use the item salvage trawl.");
             }
-            log.LogInfo((object)"[TRAILER SALVAGE] Item salvage trawl mounted; weighted iron basket and native cargo recovery.");
+            log.LogInfo("[TRAILER SALVAGE] Item salvage trawl mounted; weighted iron basket and native cargo recovery.");
             // Between 2 s and 4.5 s the camera cuts to the net itself.
             yield return Film("02-salvage-recovery", 8f, t => (t >= 2f && t < 4.5f) ? (rig.NetCenter - ship.transform.right * 4f - ship.transform.forward * 2f + Vector3.up * 1.2f) : (rig.NetAnchor - ship.transform.right * 4f + ship.transform.forward * 1.5f + Vector3.up * 2.2f), t => (t >= 2f && t < 4.5f) ? (rig.NetCenter - ship.transform.forward) : Vector3.Lerp(player.transform.position + Vector3.up, rig.NetAnchor, 0.5f), delegate(float t)
             {
                 rig.InteractAtStation(player, true, false, RigStation.Net);
             });
             yield return Wait(2f);
-            log.LogInfo((object)("[TRAILER SALVAGE] native scales recovered=" + player.GetInventory().GetAllItems().Any(i => i.m_dropPrefab.name == "SerpentScale")));
+            log.LogInfo("[TRAILER SALVAGE] native scales recovered=" + player.GetInventory().GetAllItems().Any(i => i.m_dropPrefab.name == "SerpentScale"));
             // With -trailer-salvage-only the run stops here, after the shore takes if
             // -trailer-shore-after-salvage is also given.
             if (args.Contains("-trailer-salvage-only"))
@@ -511,7 +511,7 @@ internal sealed class TrailerCapture
             Seat(new Vector3(0f, 1.7f, 2f), ship.transform.forward);
             yield return QuietSet();
             GameObject floatPrefab = ZNetScene.instance.m_prefabs.First(prefab => prefab != null && prefab.GetComponent<FishingFloat>() != null);
-            log.LogInfo((object)("[TRAILER ROD] Native float prefab " + floatPrefab.name));
+            log.LogInfo("[TRAILER ROD] Native float prefab " + floatPrefab.name);
             FishingFloat bobber = Object.Instantiate<GameObject>(floatPrefab, player.transform.position + ship.transform.forward * 8f - Vector3.up, Quaternion.identity).GetComponent<FishingFloat>();
             bobber.Setup(player, Vector3.zero, 0f, null, rod, EquipmentRecord.Create("FishingBait"));
             Fish hooked = SpawnFish(bobber.transform.position - Vector3.up);
@@ -612,7 +612,7 @@ internal sealed class TrailerCapture
             {
                 // Spawns six fish across the net at offsets of -1, -0.65, -0.3, 0.05, 0.4 and 0.75
                 // m along the ship's right axis. Each one is captured 0.4 s after it spawns.
-                SpawnFish(rig.NetCenter + ship.transform.right * ((float)i * 0.35f - 1f)).m_speed = 0f;
+                SpawnFish(rig.NetCenter + ship.transform.right * (i * 0.35f - 1f)).m_speed = 0f;
                 yield return Wait(0.4f);
                 rig.CaptureFish();
             }
@@ -708,7 +708,7 @@ internal sealed class TrailerCapture
         // complete.txt marks a finished full run. Setting captureDeltaTime to 0 returns time to
         // real stepping.
         File.WriteAllText(Path.Combine(root, "complete.txt"), "Native gameplay film session complete. Camera/HUD screenshots, 30 simulation frames per second. Pot soak was advanced between cuts in the disposable capture world.");
-        log.LogInfo((object)("[TRAILER CAPTURE COMPLETE] " + root));
+        log.LogInfo("[TRAILER CAPTURE COMPLETE] " + root);
         Time.captureDeltaTime = 0f;
     }
     private IEnumerator StormSquidShots()
@@ -1089,7 +1089,7 @@ internal sealed class TrailerCapture
         {
             throw new Exception("Black metal hold upgrade failed.");
         }
-        log.LogInfo((object)("[TRAILER NET REFRESH] All six widths, native hauls and " + hold.Capacity + "-slot Blackmetal hold upgrade; Black Forest background at " + forest.ToString()));
+        log.LogInfo("[TRAILER NET REFRESH] All six widths, native hauls and " + hold.Capacity + "-slot Blackmetal hold upgrade; Black Forest background at " + forest.ToString());
         if ((Object)(object)controller != (Object)null)
         {
             ((Behaviour)controller).enabled = true;
@@ -1218,7 +1218,7 @@ internal sealed class TrailerCapture
             // The take name is the metal name with spaces removed, in lower case.
             yield return Film("fish-box-" + hold.Definition.Metal.Replace(" ", "").ToLowerInvariant(), 3.5f, t => target + ship.transform.right * 2.3f - ship.transform.forward * 1.4f + Vector3.up * 1.6f, t => target + Vector3.up * 0.25f);
         }
-        log.LogInfo((object)"[TRAILER NEW HOLDS] Current wood, Blackmetal, Flametal and Bloodgold models; native upgrade, fish deposit, capacity UI and preserved catch.");
+        log.LogInfo("[TRAILER NEW HOLDS] Current wood, Blackmetal, Flametal and Bloodgold models; native upgrade, fish deposit, capacity UI and preserved catch.");
         if ((Object)(object)controller != (Object)null)
         {
             ((Behaviour)controller).enabled = true;
@@ -1349,7 +1349,7 @@ internal sealed class TrailerCapture
             ((Behaviour)controller).enabled = true;
         }
         File.WriteAllLines(Path.Combine(root, "wreck-loadout.csv"), player.GetInventory().GetAllItems().Select(item => item.m_gridPos.x + "," + item.m_gridPos.y + "," + item.m_dropPrefab.name + "," + item.m_equipped));
-        log.LogInfo((object)("[TRAILER WRECK] Native torchlit walk to " + WorldGenerator.instance.GetBiome(beach).ToString() + " beach, wreck at " + pointOfInterest.ToString()));
+        log.LogInfo("[TRAILER WRECK] Native torchlit walk to " + WorldGenerator.instance.GetBiome(beach).ToString() + " beach, wreck at " + pointOfInterest.ToString());
     }
     private IEnumerator DolphinRefreshShot()
     {
@@ -1379,7 +1379,7 @@ internal sealed class TrailerCapture
         {
             throw new Exception("Dolphin breach blocked: " + dolphin.BreachBlocker);
         }
-        log.LogInfo((object)"[TRAILER DOLPHIN] Current flexible swim and native breach captured.");
+        log.LogInfo("[TRAILER DOLPHIN] Current flexible swim and native breach captured.");
     }
     private IEnumerator DuelShot()
     {
@@ -1407,12 +1407,12 @@ internal sealed class TrailerCapture
         {
             // Ticks are 100 ns, so dividing by 10^7 gives seconds. Example: 25,000,000 ticks is
             // 2.5 s.
-            double attackAge = (double)(ZNet.instance.GetTime().Ticks - squid.Data.GetLong("BA_squid_attack")) / 1E+07;
+            double attackAge = (ZNet.instance.GetTime().Ticks - squid.Data.GetLong("BA_squid_attack")) / 1E+07;
             // The grapple column is true when the grapple and attack timestamps are equal.
             events.Add(string.Concat(Mathf.RoundToInt(t * 30f).ToString(), ",", whale.Data.GetInt("BA_whale_hitCount").ToString(), ",", squid.Data.GetInt("BA_squid_hitCount").ToString(), ",", attackAge.ToString(), ",", (squid.Data.GetLong("BA_squid_grapple") == squid.Data.GetLong("BA_squid_attack")).ToString(), ",", whale.transform.position.x, ",", whale.transform.position.z, ",", squid.transform.position.x, ",", squid.transform.position.z));
         });
         File.WriteAllLines(Path.Combine(root, "duel-events.csv"), events);
-        log.LogInfo((object)("[TRAILER DUEL] Native duel captured; whale hits=" + whale.Data.GetInt("BA_whale_hitCount") + " squid hits=" + squid.Data.GetInt("BA_squid_hitCount")));
+        log.LogInfo("[TRAILER DUEL] Native duel captured; whale hits=" + whale.Data.GetInt("BA_whale_hitCount") + " squid hits=" + squid.Data.GetInt("BA_squid_hitCount"));
     }
     private IEnumerator SerpentOpening()
     {
@@ -1497,7 +1497,7 @@ internal sealed class TrailerCapture
                         // 0.5 s, and with gravity 20 the aim rises by 2.5 m.
                         toTarget.y += 0.5f * aimedArrow.m_gravity * flight * flight;
                         aimedArrow.m_vel = toTarget.normalized * speed;
-                        log.LogInfo((object)("[TRAILER ARROW] spawn=" + aimedArrow.transform.position.ToString() + " target=" + bodyCenter.ToString() + " velocity=" + aimedArrow.m_vel.ToString()));
+                        log.LogInfo("[TRAILER ARROW] spawn=" + aimedArrow.transform.position.ToString() + " target=" + bodyCenter.ToString() + " velocity=" + aimedArrow.m_vel.ToString());
                     }
                 }
             }
@@ -1536,7 +1536,7 @@ internal sealed class TrailerCapture
             trace.Add(Mathf.RoundToInt(t * 30f) + ",sinking-scale," + sinking.x + "," + sinking.y + "," + sinking.z);
         });
         File.WriteAllLines(Path.Combine(root, "serpent-opening-events.csv"), trace);
-        log.LogInfo((object)("[TRAILER SERPENT] Native arrow killed serpent at " + deathTime + "s; real scales followed to " + scales.transform.position.ToString()));
+        log.LogInfo("[TRAILER SERPENT] Native arrow killed serpent at " + deathTime + "s; real scales followed to " + scales.transform.position.ToString());
         if ((Object)(object)controller != (Object)null)
         {
             ((Behaviour)controller).enabled = true;
@@ -1669,7 +1669,7 @@ internal sealed class TrailerCapture
                 {
                     for (int depth = 0; depth <= 80 && !found; depth += 2)
                     {
-                        Vector3 candidate = site + side * (float)(radius * sideSign) - direction * depth;
+                        Vector3 candidate = site + side * (radius * sideSign) - direction * depth;
                         float height = WorldGenerator.instance.GetHeight(candidate);
                         if (height >= 31f && height <= 32.5f && WorldGenerator.instance.GetHeight(candidate + direction * 11f) <= 28f && WorldGenerator.instance.GetHeight(candidate - direction * 3f) >= 30.5f)
                         {
@@ -1691,7 +1691,7 @@ internal sealed class TrailerCapture
         {
             for (int angle = 0; angle < 360 && !found; angle += 15)
             {
-                Vector3 candidate = new Vector3(2708.9f + (float)radius, 0f, -2541.03f);
+                Vector3 candidate = new Vector3(2708.9f + radius, 0f, -2541.03f);
                 Vector3 heading = Quaternion.Euler(0f, angle, 0f) * Vector3.forward;
                 float height = WorldGenerator.instance.GetHeight(candidate);
                 if (height >= 31f && height <= 32.5f && WorldGenerator.instance.GetHeight(candidate + heading * 11f) <= 28f && WorldGenerator.instance.GetHeight(candidate - heading * 3f) >= 30.5f)
@@ -1727,7 +1727,7 @@ internal sealed class TrailerCapture
         {
             throw new Exception("Sailor did not settle on real shoreline terrain.");
         }
-        log.LogInfo((object)("[TRAILER FOOTING] Native terrain contact confirmed at " + player.transform.position.ToString()));
+        log.LogInfo("[TRAILER FOOTING] Native terrain contact confirmed at " + player.transform.position.ToString());
         ItemDrop.ItemData rod = Give("FishingRod");
         ItemDrop.ItemData bait = Give("FishingBait", 20);
         player.EquipItem(rod, false);
@@ -1775,7 +1775,7 @@ internal sealed class TrailerCapture
             {
                 throw new Exception("The finished Lox model is not visibly worn.");
             }
-            log.LogInfo((object)("[TRAILER OUTFIT] Native Fishing Hat, tunic, leather trousers and worn Lox mesh at " + worn.position.ToString() + "; dry footing=" + player.IsOnGround()));
+            log.LogInfo("[TRAILER OUTFIT] Native Fishing Hat, tunic, leather trousers and worn Lox mesh at " + worn.position.ToString() + "; dry footing=" + player.IsOnGround());
             wide = false;
             yield return Film("03-new-lox-bag-fishing-outfit", 4f, t => land - direction * 3.6f - side * Mathf.Lerp(2.2f, 0.8f, t / 4f) + Vector3.up * 2f, t => Vector3.Lerp(player.transform.position + Vector3.up * 1.1f, land + direction * 5f, 0.2f));
             TackleBag.Instance.Open(fishingBag);
@@ -1847,7 +1847,7 @@ internal sealed class TrailerCapture
                 }
             }
         });
-        log.LogInfo((object)("[TRAILER SHORE] Real dry ground=" + land.ToString() + "; native nibble, hook, struggle, calm and landing captured."));
+        log.LogInfo("[TRAILER SHORE] Real dry ground=" + land.ToString() + "; native nibble, hook, struggle, calm and landing captured.");
     }
     private IEnumerator Outro()
     {
@@ -1927,7 +1927,7 @@ internal sealed class TrailerCapture
             focus = Vector3.Lerp(focus, subject, 1f - Mathf.Exp(-0.1f));
             return focus;
         });
-        log.LogInfo((object)"[TRAILER OUTRO] Live workroom, charts, Pequod and Deep North orca footage complete.");
+        log.LogInfo("[TRAILER OUTRO] Live workroom, charts, Pequod and Deep North orca footage complete.");
     }
     private IEnumerator Cooking()
     {
@@ -1989,6 +1989,6 @@ internal sealed class TrailerCapture
             }
         });
         InventoryGui.instance.Hide();
-        log.LogInfo((object)("[TRAILER COOKING] dish present=" + player.GetInventory().GetAllItems().Any(i => i.m_dropPrefab.name == "BA_LobsterBroth")));
+        log.LogInfo("[TRAILER COOKING] dish present=" + player.GetInventory().GetAllItems().Any(i => i.m_dropPrefab.name == "BA_LobsterBroth"));
     }
 }
