@@ -13,10 +13,10 @@ namespace BetterAngling
         private readonly float _angle, _length;
         private readonly bool _tentacle;
         private readonly Vector3 _base;
-        private readonly Vector3[] _points = new Vector3[33], _vertices, _xs = new Vector3[33], _ys = new Vector3[33];
+        private readonly Vector3[] _points = new Vector3[Rings], _vertices, _xs = new Vector3[Rings], _ys = new Vector3[Rings];
         private readonly Mesh _mesh;
         private readonly List<Detail> _details = new List<Detail>();
-        internal Vector3 Tip => _points[32];
+        internal Vector3 Tip => _points[Rings - 1];
         internal Vector3 Sample(float t)
         {
             float a = Mathf.Clamp01(t) * 32f;
@@ -27,7 +27,7 @@ namespace BetterAngling
         // Grab detection: the limb's CURRENT surface, which is what its visible geometry penetrates.
         internal float HitRadius(float t) => Mathf.Max(0.075f, Radius(t) * (_tentacle && t > 0.72f ? 1.25f : 1.05f));
         internal Vector3 RootPoint => _points[0];
-        internal Vector3 TipDirection => (_points[32] - _points[31]).normalized;
+        internal Vector3 TipDirection => (_points[Rings - 1] - _points[Rings - 2]).normalized;
         internal SquidLimb(int index, float angle, float length, bool tentacle, Material skin, Material pale, Material horn, Transform parent, List<Mesh> owned)
         {
             _index = index; _angle = angle; _length = length; _tentacle = tentacle;
@@ -40,7 +40,7 @@ namespace BetterAngling
                     v.Add(Vector3.zero); uv.Add(new Vector2(s / (float)Sides, r / 32f));
                     // Triangles join ring r to r+1, so the last ring adds none; (s + 1) % 8 closes
                     // the tube.
-                    if (r < 32) { int a = r * 8 + s, b = r * 8 + (s + 1) % 8; outer.AddRange(new int[] { a, b, a + 8, b, b + 8, a + 8 }); }
+                    if (r < Rings - 1) { int a = r * Sides + s, b = r * Sides + (s + 1) % Sides; outer.AddRange(new int[] { a, b, a + Sides, b, b + Sides, a + Sides }); }
                 }
             }
             for (int ring = 2; ring < 31; ring += 2)
@@ -245,7 +245,7 @@ namespace BetterAngling
                 float radius = Radius(i / 32f); float contract = _tentacle ? SquidMotion.Smooth((i / 32f - .72f) / .10f) : 0f;
                 // Vertex i·8+n is side n of ring i, the layout the constructor triangulated. On
                 // the club the cross-section widens to 1.35 and flattens to .8.
-                for (int n = 0; n < Sides; n++) { float a = n * Mathf.PI * 2 / Sides; _vertices[i * 8 + n] = _points[i] + (x * Mathf.Cos(a) * (1 + contract * .35f) + normal * Mathf.Sin(a) * (1 - contract * .20f)) * radius; }
+                for (int n = 0; n < Sides; n++) { float a = n * Mathf.PI * 2 / Sides; _vertices[i * Sides + n] = _points[i] + (x * Mathf.Cos(a) * (1 + contract * .35f) + normal * Mathf.Sin(a) * (1 - contract * .20f)) * radius; }
             }
             foreach (var d in _details)
             {
