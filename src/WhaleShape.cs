@@ -108,7 +108,7 @@ internal static class WhaleShape
         float headRoll = Mathf.Sin(z * 1.31f + angle * 3f) + 0.48f * Mathf.Sin(z * 2.6f - angle * 5f);
         // Zero at the tail tip and at the nose rim, full between -7 and 8.25, so the surface noise
         // never moves the outline's ends. pad cuts it to 30% past z = 5.
-        float marginFade = Mathf.Clamp01((z + 9f) / 2f) * Mathf.Clamp01((9.65f - z) / 1.4f);
+        float marginFade = Mathf.Clamp01((z + 9f) / 2f) * Mathf.Clamp01((NoseRim - z) / 1.4f);
         float thetaDirt = (0.045f * headRoll + 0.025f * Mathf.Sin(angle * 21f + z * 1.4f + Mathf.Sin(z * 0.8f) * 1.8f)) * pad * marginFade;
         x += cos * thetaDirt;
         y += sin * thetaDirt;
@@ -122,7 +122,7 @@ internal static class WhaleShape
         // Applies to the underside only, at full strength below sin -0.25, and is strongest where
         // x is well inside the jaw half-width.
         float forehead = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(2.5f, 3.2f, z))
-            * (1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(9.0f, 9.65f, z)))
+            * (1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(9.0f, NoseRim, z)))
             * Mathf.Clamp01(-sin * 4f)
             * WhaleMotion.Smooth(1f - Mathf.Abs(x) / JawHalfWidth(z - JawHinge.z));
         y += 0.20f * forehead;
