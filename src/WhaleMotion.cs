@@ -10,7 +10,7 @@ internal static class WhaleMotion
     internal const float BodyLength = 19.8f;
     internal const float BodyRadius = 2.65f;
     /// <summary>
-    /// WhaleDeathPatch uses its own literal 4 seconds, so change it together with DeathSeconds.
+    /// WhaleDeathPatch holds a dead whale for DeathSeconds before the native death runs.
     /// </summary>
     internal const double DeathSeconds = 4d, CommitmentSeconds = 180d, RestSeconds = 60d, DuelCommitmentSeconds = 180d, DuelBreakSeconds = 16d;
     internal const float SwimPeriod = 4f;             // seconds per swim wave
@@ -155,7 +155,7 @@ internal static class WhaleDeathPatch
         __instance.m_isDead = true; __instance.SetMoveDir(Vector3.zero);
         // Ticks are 100 ns, so dividing by 10,000,000 gives seconds. The deathDone flag makes
         // OnDeath run only once.
-        if ((now - started) / 10000000d >= 4d && !creature.Data.GetBool("BA_whale_deathDone", false)) { creature.Data.Set("BA_whale_deathDone", true); __instance.OnDeath(); }
+        if ((now - started) / 10000000d >= WhaleMotion.DeathSeconds && !creature.Data.GetBool("BA_whale_deathDone", false)) { creature.Data.Set("BA_whale_deathDone", true); __instance.OnDeath(); }
         return false;
     }
 }
