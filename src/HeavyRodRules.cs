@@ -56,7 +56,7 @@ internal static class HeavyRodRules
         long reeled = FightClock(now).Reeled - FightClock(resumeAt).Reeled;
         long ran    = now - resumeAt - reeled;
         double recovered = (reeled + ran * 0.5) * PointsPerSecond / 10_000_000.0;
-        return (float)Math.Min(100.0, stored + recovered);
+        return (float)Math.Min(EscapeVitality, stored + recovered);
     }
 
     /// Strain easing off at a quarter per second once a stroke has passed.

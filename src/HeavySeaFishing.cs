@@ -67,7 +67,7 @@ namespace BetterAngling {
         bool TryEscape(long now) {
             // A fish that recovers to 100 escapes. The escape time is written after ClearFight so
             // the Escaped cue can show it.
-            if (Species=="" || VitalityAt(now)<100f) return false;
+            if (Species=="" || VitalityAt(now)<HeavyRodRules.EscapeVitality) return false;
             ClearFight(); rig.Data.Set(EscapeTimeKey,now); return true;
         }
         internal static Vector3 Lure(ShipFishingRig boat) {
