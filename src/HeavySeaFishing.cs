@@ -89,7 +89,7 @@ namespace BetterAngling {
             if (current && current.Took(d.m_uid, since)) { d.Set(CastKey, Now - (bait=="BA_BorealShark"?9:6) * TimeSpan.TicksPerSecond); d.Set(SpeciesKey, bait); d.Set(BaitKey,""); return; }
             // The bait expires 75 s after the later of the soak start or the moment a new fish was
             // found.
-            if (Now - Math.Max(since, d.GetLong(InterestKey, 0L)) > 75 * TimeSpan.TicksPerSecond) { ClearFight(); d.Set(ExpiredKey, Now); return; }
+            if (Now - Math.Max(since, d.GetLong(InterestKey, 0L)) > SoakSeconds * TimeSpan.TicksPerSecond) { ClearFight(); d.Set(ExpiredKey, Now); return; }
             // A fish already chasing keeps the bait out to 120 m, while new fish are only searched
             // within 80 m. This stops the target flipping between two fish at the edge of range.
             if (current && current.AvailableTo(d.m_uid) && Vector3.Distance(current.transform.position,mouth) < 120) return;
