@@ -166,7 +166,7 @@ namespace BetterAngling
                 // the first horn stops the score even when that horn stays silent.
                 while (nextHorn < 3)
                 {
-                    var at = nextHorn == 0 ? 11.65f : nextHorn == 1 ? 14.65f : 17.65f;
+                    var at = nextHorn == 0 ? HuntFinaleTiming.FirstHorn : nextHorn == 1 ? HuntFinaleTiming.SecondHorn : HuntFinaleTiming.ThirdHorn;
                     if (t < at) break;
                     nextHorn++; if (nextHorn == 1) StopScore(); if (t - at < .75f) SoundHorn(nextHorn);
                 }
@@ -186,7 +186,7 @@ namespace BetterAngling
         {
             // The score only starts inside the 3.6–11.65 s window. The first horn at 11.65 cuts
             // it, and once cut it never restarts.
-            if (scoreFinished || t < 3.6f || t >= 11.65f) return;
+            if (scoreFinished || t < 3.6f || t >= HuntFinaleTiming.FirstHorn) return;
             // The volume is reapplied every frame so changes to the music setting take effect
             // during playback.
             orchestra.volume = orchestraHold.volume = .76f * MusicMan.m_masterMusicVolume;
@@ -287,8 +287,8 @@ namespace BetterAngling
             // The screen goes black over 18.3–19 s, clears over 22–23.4 s, and goes black again
             // over 33.4–35.4 s. After waking, the black fades out over 3 s.
             var black = waking >= 0f ? 1f - Mathf.Clamp01((Time.unscaledTime - waking) / 3f) :
-                t < 22f ? EternalFinale.Smooth(t, 18.3f, 19f) :
-                t < 23.4f ? 1f - EternalFinale.Smooth(t, 22f, 23.4f) : EternalFinale.Smooth(t, 33.4f, 35.4f);
+                t < HuntFinaleTiming.CoffinReveal ? EternalFinale.Smooth(t, HuntFinaleTiming.CrashFade, HuntFinaleTiming.CrashBlack) :
+                t < HuntFinaleTiming.CoffinClear ? 1f - EternalFinale.Smooth(t, HuntFinaleTiming.CoffinReveal, HuntFinaleTiming.CoffinClear) : EternalFinale.Smooth(t, HuntFinaleTiming.Fade, HuntFinaleTiming.Black);
             var color = GUI.color; var depth = GUI.depth;
             GUI.depth = -1000;
             // The top and bottom 10% bars are always drawn at 0.95 alpha or more.

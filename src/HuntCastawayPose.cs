@@ -394,10 +394,10 @@ namespace BetterAngling
                     gullFlight[i].SetBool("flapping", Mathf.Sin(t * 1.2f + i * 1.8f) > 0.05f);
             }
             // The raven appears at age 26.9 and lands at 30.9.
-            if (raven == null || age < 26.9f)
+            if (raven == null || age < HuntFinaleTiming.RavenApproach)
                 return;
             var target = perch != null ? perch.position : coffin.TransformPoint(0f, 0.6f, 0.35f);
-            float arrival = EternalFinale.Smooth(age, 26.9f, 30.9f);
+            float arrival = EternalFinale.Smooth(age, HuntFinaleTiming.RavenApproach, HuntFinaleTiming.RavenLanding);
             float distance = 1f - arrival;
             // Starts at (6.2, 2.7, −2.8) and shrinks to zero, lifted by up to 0.35 midway through.
             var offset = new Vector3(distance * 6.2f, distance * 2.7f + Mathf.Sin(arrival * Mathf.PI) * 0.35f, distance * -2.8f);
@@ -413,7 +413,7 @@ namespace BetterAngling
                 }
             }
             // False until the landing time has passed.
-            Perched = age >= 30.9f;
+            Perched = age >= HuntFinaleTiming.RavenLanding;
         }
 
         internal void Frame(Transform camera, float age)
