@@ -359,7 +359,7 @@ public sealed class MarineCreature : MonoBehaviour
     /// <summary>
     /// A break lasts 16 s: 9 s swimming out, then the return leg.
     /// </summary>
-    internal bool DuelBreaking => DuelBreakAge >= 0 && DuelBreakAge < 16;
+    internal bool DuelBreaking => DuelBreakAge >= 0 && DuelBreakAge < WhaleMotion.DuelBreakSeconds;
     internal float SquidDuelDepth => DuelBreaking ? WhaleMotion.DuelSquidDepth(DuelBreakAge) : 1.1f;
     // Find open water between the start and the desired point, nearest the desired point first.
     private static Vector3 SafeDuelPoint(MarineKind kind, Vector3 start, Vector3 desired)
@@ -391,7 +391,7 @@ public sealed class MarineCreature : MonoBehaviour
         Data.Set("BA_duel_squidReturn", SafeDuelPoint(MarineKind.Squid, squid.transform.position, middle - away * 15f + lateral * 4f));
         // The clash clock restarts when the 16 s break ends, so the next break needs another 24 s
         // of stalking from then.
-        Data.Set("BA_duel_clashStart", ZNet.instance.GetTime().AddSeconds(16).Ticks);
+        Data.Set("BA_duel_clashStart", ZNet.instance.GetTime().AddSeconds(WhaleMotion.DuelBreakSeconds).Ticks);
         // Clearing the attack start cancels any whale attack in progress.
         Data.Set(WhaleAttackKey, 0L);
     }
@@ -416,7 +416,7 @@ public sealed class MarineCreature : MonoBehaviour
         Data.Set(OpponentKey, whale.Data.m_uid);
         // The duel ends after 180 s, when the squid strays 200 m from where it started, or when
         // the whale is more than 140 m away.
-        Data.Set("BA_squid_duelUntil", ZNet.instance.GetTime().AddSeconds(180).Ticks);
+        Data.Set("BA_squid_duelUntil", ZNet.instance.GetTime().AddSeconds(WhaleMotion.DuelCommitmentSeconds).Ticks);
         Data.Set("BA_squid_duelOrigin", transform.position);
         Data.Set("BA_squid_duelNext", Now);
         SetSquidStage(SquidStage.Roam);
@@ -1514,7 +1514,7 @@ public sealed class MarineCreature : MonoBehaviour
         var objectView = obj.GetComponent<ZNetView>();
         if (objectView == null || !objectView.IsValid()) return;
         Data.Set(WhaleTargetKey, objectView.GetZDO().m_uid);
-        Data.Set("BA_whale_commitUntil", ZNet.instance.GetTime().AddSeconds(180.0).Ticks);
+        Data.Set("BA_whale_commitUntil", ZNet.instance.GetTime().AddSeconds(WhaleMotion.CommitmentSeconds).Ticks);
         Data.Set(DuelBreakKey, 0L);
         Data.Set("BA_duel_clashStart", Now); Data.Set("BA_duel_previousHits", Data.GetInt("BA_whale_hitCount", 0));
         var ship = obj.GetComponent<Ship>();
@@ -1560,7 +1560,7 @@ public sealed class MarineCreature : MonoBehaviour
                 !shipTarget && Vector3.Distance(transform.position, Data.GetVec3("BA_whale_origin", transform.position)) > 200)
             {
                 Data.Set(WhaleTargetKey, ZDOID.None);
-                Data.Set("BA_whale_restUntil", ZNet.instance.GetTime().AddSeconds(60).Ticks);
+                Data.Set("BA_whale_restUntil", ZNet.instance.GetTime().AddSeconds(WhaleMotion.RestSeconds).Ticks);
                 SetWhaleStage(WhaleStage.Withdraw);
                 target = null;
             }
