@@ -1259,8 +1259,8 @@ public sealed class MarineCreature : MonoBehaviour
         // The affordability check scales 75 by Game.m_staminaRate, while UseStamina is passed a
         // plain 75.
         bool affordable = !player.IsDead() && !player.IsTeleporting() &&
-            player.GetStamina() >= 75f * Game.m_staminaRate;
-        if (affordable) player.UseStamina(75f);
+            player.GetStamina() >= SquidTetherRules.Stamina * Game.m_staminaRate;
+        if (affordable) player.UseStamina(SquidTetherRules.Stamina);
         // The outcome is recorded even when unaffordable, so a retried request is refused the same
         // way.
         zdo.Set(BraceLedgerKey, SquidTetherRules.Receipt(memory, receipt, affordable));
