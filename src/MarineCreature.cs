@@ -1940,7 +1940,7 @@ public sealed class MarineCreature : MonoBehaviour
         float bestScore = float.MaxValue;
         int priorSign = _whaleTurnSign, selectedSign = priorSign;
         _whaleCourse = null;
-        foreach (float orbitAngle in new[] { 0f, 45, -45, 90, -90, 135, -135, WhaleReturnRange })
+        foreach (float orbitAngle in new[] { 0f, 45, -45, 90, -90, 135, -135, 180f })
         {
             var priorDirection = Quaternion.Euler(0, orbitAngle, 0) * incoming;
             // The terminus lies travelDistance beyond the hull point in that direction, plus 3 s
