@@ -176,7 +176,7 @@ namespace BetterAngling
         {
             // Only the owner writes flee state. The flight lasts 45 seconds of network time.
             if (amount <= 0 || Data == null || !View.IsOwner()) return;
-            Data.Set(FleeKey, ZNet.instance.GetTime().AddSeconds(45).Ticks);
+            Data.Set(FleeKey, ZNet.instance.GetTime().AddSeconds(DolphinMotion.FleeSeconds).Ticks);
             Data.Set("BA_dolphin_threat", attacker != null ? attacker.transform.position : transform.position - transform.forward * 4);
             // Getting hurt cancels any slap and fish chase. It also forces a new destination on
             // the next Move so flight begins at once.
@@ -382,7 +382,7 @@ namespace BetterAngling
             var play = DolphinMotion.RollFish(roll, true, Fleeing, Breaching || Slapping || Data.GetZDOID(FishKey) != ZDOID.None, fish != null, now, next);
             // The cooldown is only renewed once it has expired, so repeated failed rolls do not
             // keep pushing it back.
-            if (now >= next) Data.Set("BA_dolphin_nextFish", ZNet.instance.GetTime().AddSeconds(20).Ticks);
+            if (now >= next) Data.Set("BA_dolphin_nextFish", ZNet.instance.GetTime().AddSeconds(DolphinMotion.FishCheckSeconds).Ticks);
             if (!play) return false;
             Data.Set(FishKey, fish.m_nview.GetZDO().m_uid);
             Data.Set("BA_dolphin_fishDeadline", ZNet.instance.GetTime().AddSeconds(5).Ticks);
@@ -410,7 +410,7 @@ namespace BetterAngling
                 // This starts the slap and holds off the next fish play for 90 seconds.
                 Data.Set(SlapKey, Now);
                 Data.Set("BA_dolphin_slapDone", false);
-                Data.Set("BA_dolphin_nextFish", ZNet.instance.GetTime().AddSeconds(90).Ticks);
+                Data.Set("BA_dolphin_nextFish", ZNet.instance.GetTime().AddSeconds(DolphinMotion.FishCooldownSeconds).Ticks);
             }
             return true;
         }
@@ -426,7 +426,7 @@ namespace BetterAngling
             Data.Set(FishKey, ZDOID.None);
             if (!Eligible(fish) || Vector3.Distance(fish.transform.position, transform.TransformPoint(0, 0, -1.9f)) > 2.2f) return false;
             // For 90 seconds this fish is ineligible for every dolphin.
-            fish.m_nview.GetZDO().Set("BA_dolphin_fishCooldown", ZNet.instance.GetTime().AddSeconds(90).Ticks);
+            fish.m_nview.GetZDO().Set("BA_dolphin_fishCooldown", ZNet.instance.GetTime().AddSeconds(DolphinMotion.FishCooldownSeconds).Ticks);
             fish.Jump();
             fish.m_body.linearVelocity = Vector3.up * 7 + transform.right * 2;
             return true;
