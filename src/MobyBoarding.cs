@@ -159,7 +159,7 @@ namespace BetterAngling
             // During the intermission roundUntil is Now + 10, so this passes the time elapsed in
             // it, running from 0 to 10.
             float roll = MobyRealmRules.BoardingRoll(Intermission
-                ? 10 - (roundEnds - MobySession.Now) : roundTime, Intermission);
+                ? MobyRealmRules.RoundBreakSeconds - (roundEnds - MobySession.Now) : roundTime, Intermission);
             // When the finale is ready, the back stays level.
             if (Boss.Eternal && Boss.Data.GetBool("eh_finaleReady", false)) roll = 0;
             // Hold station at the boarding origin rather than chasing Pequod.
@@ -502,7 +502,7 @@ namespace BetterAngling
                 // The last round (2) gets no intermission.
                 if (RoundComplete && Round < 2)
                 {
-                    MobyStoredTime.WriteMobyTime(Boss.Data, "ww_roundUntil", MobySession.Now + 10);
+                    MobyStoredTime.WriteMobyTime(Boss.Data, "ww_roundUntil", MobySession.Now + MobyRealmRules.RoundBreakSeconds);
                     warnedRoll = -1; MobyRealm.Say("HOLD FAST — he seals the wounds and rolls! Brace for the next round.");
                 }
                 // At 27 the attacker and everyone aboard go back to the boat. ToArray snapshots

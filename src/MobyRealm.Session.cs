@@ -108,7 +108,7 @@ namespace BetterAngling
                     // 2 m above the boat's origin.
                     MovePlayer(p, Boat.transform.TransformPoint(Data.GetVec3("aboard", new Vector3(0f, 2f, 0f))), r);
                 }
-                if (Age >= 8d) Enter(p);
+                if (Age >= MobyRealmRules.EntrySeconds) Enter(p);
                 return;
             }
             Build();
@@ -146,7 +146,7 @@ namespace BetterAngling
                 if (State != MobyRealmState.Returning && Age > 12d && !p.IsDead()) { ReturnBoat(); Finish(p); return; }
             }
             // The five seconds match the return fade drawn in OnGUI.
-            if (State == MobyRealmState.Returning && Age >= 5d) { ReturnBoat(); Finish(p); }
+            if (State == MobyRealmState.Returning && Age >= MobyRealmRules.ReturnSeconds) { ReturnBoat(); Finish(p); }
             // A failed encounter waits until the player is alive again before returning them.
             if (State == MobyRealmState.Failed && !p.IsDead()) { ReturnBoat(); Finish(p); }
             // saveAt starts at zero, so the first periodic save comes after 60 real seconds.
