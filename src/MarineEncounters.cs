@@ -570,7 +570,7 @@ namespace BetterAngling
             var list = answered.Split(new[]{','}, StringSplitOptions.RemoveEmptyEntries).ToList();
             list.Add(request);
             ledger.Set("BA_calls_accepted", string.Join(",", list));
-            ledger.Set("BA_nextWhaleCall", ZNet.instance.GetTime().AddSeconds(1800d).Ticks);
+            ledger.Set("BA_nextWhaleCall", ZNet.instance.GetTime().AddSeconds(MarineRules.CooldownSeconds).Ticks);
             Reply(sender, request, true, "Moby Dick has answered. Keep sea room; heed the charge warnings.");
         }
 
