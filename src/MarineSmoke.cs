@@ -165,7 +165,7 @@ internal static class MarineSmoke
                         // within 0.0001, which is 11.0 in total.
                         for(int s=1;s<25;s++)maxGap=Mathf.Max(maxGap,
                             Mathf.Abs(Vector3.Distance(spine.Centers[s],spine.Centers[s-1])-
-                            .45833334f));
+                            WhaleSpine.Step));
                     }
                     Check(highest-lowest>3f&&sideHigh-sideLow>1f&&yaw>.3f,
                         "Swimming moves the whole rear body and sends the tail root through a broad vertical/lateral loop");
