@@ -83,17 +83,17 @@ namespace BetterAngling
         /// Releases the pending access claim as well as the hook, and destroys everything DrawHook
         /// built, including its materials.
         /// </summary>
-        internal void ReleaseHook(){if(Hooked!=null)Hooked.ReleaseHook(Player.m_localPlayer);Hooked=null;if(_pendingHook!=null)ExpeditionAuthority.For((_pendingHook).gameObject).Release(Player.m_localPlayer);_pendingHook=null;if(_hookVisual!=null)UnityEngine.Object.Destroy(_hookVisual);_hookVisual=null;_hookLine=null;if(_hookMaterial!=null)UnityEngine.Object.Destroy(_hookMaterial);_hookMaterial=null;if(_shaftMaterial!=null)UnityEngine.Object.Destroy(_shaftMaterial);_shaftMaterial=null;if(_metalMaterial!=null)UnityEngine.Object.Destroy(_metalMaterial);_metalMaterial=null;_hookShaft=null;_hookHead=null;}
+        internal void ReleaseHook(){if(Hooked!=null)Hooked.ReleaseHook(Player.m_localPlayer);Hooked=null;if(_pendingHook!=null)ExpeditionAuthority.For(_pendingHook.gameObject).Release(Player.m_localPlayer);_pendingHook=null;if(_hookVisual!=null)UnityEngine.Object.Destroy(_hookVisual);_hookVisual=null;_hookLine=null;if(_hookMaterial!=null)UnityEngine.Object.Destroy(_hookMaterial);_hookMaterial=null;if(_shaftMaterial!=null)UnityEngine.Object.Destroy(_shaftMaterial);_shaftMaterial=null;if(_metalMaterial!=null)UnityEngine.Object.Destroy(_metalMaterial);_metalMaterial=null;_hookShaft=null;_hookHead=null;}
         /// <summary>
         /// Death or teleporting drops both the open panel and the hook.
         /// </summary>
-        internal void Update(){BuoyMarkers.UpdateNetwork();var player=Player.m_localPlayer;if(player==null||((Character)player).IsDead()||((Character)player).IsTeleporting()){Close();ReleaseHook();return;}
+        internal void Update(){BuoyMarkers.UpdateNetwork();var player=Player.m_localPlayer;if(player==null||player.IsDead()||player.IsTeleporting()){Close();ReleaseHook();return;}
             // A panel closes when the inventory is hidden, the menu opens or the hold can no
             // longer be acquired.
             if(IsOpen&&(!InventoryGui.IsVisible()||Menu.IsVisible()||(_openHold!=null&&!_openHold.Acquire(player))))Close();
             // A pending hold gives up after its 5-second window or when it can no longer be
             // operated. Until then it retries Acquire every frame.
-            if(_pendingHold!=null){if(Time.time>_holdWaitUntil||!_pendingHold.CanOperate(player)){ExpeditionAuthority.For((_pendingHold).gameObject).Release(player);_pendingHold=null;LobsterFishing.Say(player,"Fish hold is busy or out of reach.");}else if(_pendingHold.Acquire(player)){var htarget=_pendingHold;_pendingHold=null;OpenHold(player,htarget);}}
+            if(_pendingHold!=null){if(Time.time>_holdWaitUntil||!_pendingHold.CanOperate(player)){ExpeditionAuthority.For(_pendingHold.gameObject).Release(player);_pendingHold=null;LobsterFishing.Say(player,"Fish hold is busy or out of reach.");}else if(_pendingHold.Acquire(player)){var htarget=_pendingHold;_pendingHold=null;OpenHold(player,htarget);}}
             if(_pendingHook!=null){if(Time.time>_hookWaitUntil||_pendingHook.Data==null){ReleaseHook();LobsterFishing.Say(player,"Buoy is busy or out of reach.");}else if(_pendingHook.TryHook(player)){Hooked=_pendingHook;_pendingHook=null;BuoyMarkers.Track(player,Hooked);LobsterFishing.Say(player,"Buoy hooked. Hold Use to haul when ready.");}}
             // Buoy markers refresh every 2 seconds, not every frame.
             if(Time.time>=_markerAt&&ZNet.instance!=null){_markerAt=Time.time+2;BuoyMarkers.Refresh(player);}

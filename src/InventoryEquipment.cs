@@ -70,7 +70,7 @@ namespace BetterAngling
         private static void Prefix(Humanoid __instance)
         {
             // This only acts when swimming off the ground, matching the attack rule.
-            if (__instance is Player && ((Character)__instance).IsSwimming() && !((Character)__instance).IsOnGround()
+            if (__instance is Player && __instance.IsSwimming() && !__instance.IsOnGround()
                 && SwimmingKnives.IsKnife(__instance.m_rightItem) && __instance.m_leftItem != null)
             {
                 // A knife is held alone while swimming, so the left-hand item is put away.

@@ -1110,7 +1110,7 @@ public sealed class MarineCreature : MonoBehaviour
         // Only a player's hits with a pike or the whale-tooth harpoon, from within 25 m of the
         // gripped ship, count toward breaking the grip.
         if (Kind != MarineKind.Squid || SquidStageValue != SquidStage.Grip || amount <= 0 || attacker is not Player player) return;
-        var weapon = ((Humanoid)player).GetCurrentWeapon()?.m_dropPrefab?.name;
+        var weapon = player.GetCurrentWeapon()?.m_dropPrefab?.name;
         if (!MarineCrafting.IsPike(weapon) && weapon != "BA_WhaleHarpoon") return;
         var ship = ZNetScene.instance.FindInstance(Data.GetZDOID("BA_squid_target"));
         if (ship == null || Vector3.Distance(player.transform.position, ship.transform.position) > 25) return;

@@ -209,7 +209,7 @@ namespace BetterAngling
             PequodVisual visual;
             if (ship == null ||
                 !ship.TryGetComponent(out visual) ||
-                Vector3.Distance(((Component)__instance).transform.position,
+                Vector3.Distance(__instance.transform.position,
                     ship.transform.TransformPoint(PequodWorkbench.Mount)) >= 3.5f)
                 return;
 

@@ -210,7 +210,7 @@ internal static class HuntStoryRecipePatch
         // The recipe is removed when the story is off, when there is no story instance, or before
         // the Prophecy clue, even if the player already knows it.
         if (HuntStory.Instance?.Enabled != true || HuntStory.Instance.Local.Clue < HuntClue.Prophecy)
-            available.RemoveAll(r => ((Component)r.m_item)?.gameObject.name == HuntStoryAssets.Harpoon);
+            available.RemoveAll(r => r.m_item?.gameObject.name == HuntStoryAssets.Harpoon);
     }
 }
 
@@ -480,7 +480,7 @@ public sealed class PequodChart : MonoBehaviour, Hoverable, Interactable
         ZDO? zdo = Ship.GetComponent<ZNetView>().GetZDO();
         // In the arena the chart only repairs the hull, and only with a hammer in the right hand.
         if (InArena) { if (user.m_rightItem?.m_dropPrefab?.name == "Hammer") EternalHunt.Instance!.RequestRepair(false);
-            else ((Character)user).Message(MessageHud.MessageType.Center, "Equip a hammer to patch the hull."); return true; }
+            else user.Message(MessageHud.MessageType.Center, "Equip a hammer to patch the hull."); return true; }
         // During a voyage plain use only shows status. Alt still falls through to abort.
         if (!alt && HuntStory.Instance?.Local.Voyage != null) { HuntStory.Instance!.Send("status", ZDOID.None); return true; }
         HuntStory.Instance?.Send(alt ? "abort" : (zdo.GetBool("eh_courseBound", false) ? "sail" : "bind"), zdo.m_uid);

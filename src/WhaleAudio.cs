@@ -73,7 +73,7 @@ internal sealed class WhaleAudio : MonoBehaviour
     /// </summary>
     private static EffectList Silent(EffectList effects) => new EffectList
     {
-        m_effectPrefabs = ((IEnumerable<EffectList.EffectData>)effects?.m_effectPrefabs ?? new EffectList.EffectData[0])
+        m_effectPrefabs = (effects?.m_effectPrefabs ?? new EffectList.EffectData[0])
             .Where(p => p.m_prefab == null || p.m_prefab.GetComponentsInChildren<AudioSource>(true).Length == 0).ToArray()
     };
 
@@ -175,7 +175,7 @@ internal sealed class WhaleAudio : MonoBehaviour
 
     internal static void DisposeClips()
     {
-        foreach (AudioClip clip in Clips.Values) if ((Object)clip != (Object)null) Destroy(clip);
+        foreach (AudioClip clip in Clips.Values) if (clip != null) Destroy(clip);
         Clips.Clear();
         // The mixer is cleared too, so the next PreparePrefab or Play looks it up again.
         _mixer = null;
