@@ -207,7 +207,7 @@ namespace BetterAngling
             Check(changedFrames > 35 && maxStep < 4f && Mathf.Abs(Mathf.DeltaAngle(initialYaw, previousYaw)) > 35f, "Turning advances smoothly across physics frames, without 5Hz jumps", log);
             squid.View.Destroy();
 
-            ((Humanoid)player).UnequipItem(((Humanoid)player).m_rightItem, false);
+            player.UnequipItem(player.m_rightItem, false);
             var knife = Give(player, "KnifeChitin"); var spearWeapon = Give(player, "SpearBronze");
             Vector3 seaLocation = ship.transform.position + Vector3.right * 50f;
             WaterVolume seaWater = null;
@@ -219,15 +219,15 @@ namespace BetterAngling
             player.transform.position = seaLocation; player.m_body.position = seaLocation; player.m_debugFly = false;
             yield return new WaitForSecondsRealtime(2f);
             Check(player.IsSwimming() && !player.IsOnGround(), "Fixture is genuinely swimming in deep ocean", log);
-            Check(((Humanoid)player).EquipItem(knife, false) && !((Humanoid)player).EquipItem(spearWeapon, false), "Swimming equips knife while rejecting spear", log);
+            Check(player.EquipItem(knife, false) && !player.EquipItem(spearWeapon, false), "Swimming equips knife while rejecting spear", log);
             yield return new WaitForSecondsRealtime(0.3f);
-            Check(((Humanoid)player).GetCurrentWeapon() == knife, "Native equipment update keeps swimming knife", log);
+            Check(player.GetCurrentWeapon() == knife, "Native equipment update keeps swimming knife", log);
             // The second argument requests the secondary attack (the leap). It must be refused
             // while swimming.
             Check(!player.StartAttack(null, true), "Swimming knife leap is rejected", log);
             float knifeStaminaBefore = player.GetStamina();
             Check(player.StartAttack(null, false), "Swimming knife starts native primary attack", log);
-            var knifeAttack = ((Humanoid)player).m_currentAttack;
+            var knifeAttack = player.m_currentAttack;
             yield return new WaitForSecondsRealtime(2f);
             Check(knifeAttack.IsDone() && player.GetStamina() < knifeStaminaBefore && player.IsSwimming(), "Swimming knife completes native animation/attack and consumes stamina", log);
 

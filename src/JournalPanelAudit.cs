@@ -15,7 +15,7 @@ namespace BetterAngling {
             try {
                 player.m_customData.Remove("BetterAngling.Journal.v1");
                 // Single throws unless exactly one catch journal is in the inventory.
-                ItemDrop.ItemData journal = ((Humanoid)player).GetInventory().GetAllItems().Single(i => ((UnityEngine.Object)i.m_dropPrefab).name == "BA_CatchJournal");
+                ItemDrop.ItemData journal = player.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == "BA_CatchJournal");
                 InventoryGui.instance.Show(null, 1);
                 yield return null;
                 // Goes through the inventory's own right-click handler via reflection, so the

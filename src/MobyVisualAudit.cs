@@ -14,8 +14,8 @@ namespace BetterAngling
    string repo=Path.GetDirectoryName(saves);var tank=new GameObject("Moby model review");tank.SetActive(false);tank.transform.position=new Vector3(0,5000,0);var v=tank.AddComponent<MarineVisual>();v.Species=2;v.Build();foreach(var t in tank.GetComponentsInChildren<Transform>(true))t.gameObject.layer=31;tank.SetActive(true);
    try{using(var cap=new SquidCapture(repo,true,true)){cap.StudioLighting(1.1f,.55f,.45f);
     cap.Still("moby-model.png",tank.transform.position,new Vector3(52,24,36),36);cap.Still("moby-head.png",tank.transform.position+new Vector3(0,0,16),new Vector3(-25,9,20),13);
-    var m=v.WhaleRig;var main=(SkinnedMeshRenderer)m.Root.Find("Massive wrinkled head and body").GetComponent<SkinnedMeshRenderer>();
-    var spray=(SkinnedMeshRenderer)m.Root.Find("Left offset blowhole").GetComponent<SkinnedMeshRenderer>();var flukes=(SkinnedMeshRenderer)m.Root.Find("Broad notched flukes").GetComponent<SkinnedMeshRenderer>();
+    var m=v.WhaleRig;var main=m.Root.Find("Massive wrinkled head and body").GetComponent<SkinnedMeshRenderer>();
+    var spray=m.Root.Find("Left offset blowhole").GetComponent<SkinnedMeshRenderer>();var flukes=m.Root.Find("Broad notched flukes").GetComponent<SkinnedMeshRenderer>();
     var bakedMain=new Mesh();var bakedSpray=new Mesh();var bakedFluke=new Mesh();var sprayVerts=new List<Vector3>();
     var texture=(Texture2D)main.sharedMaterial.mainTexture;var visualExport=new MobyRigExport(Path.Combine(repo,"editable-rig"),m,tank.transform.position);
     // Per-render matrix recalculation keeps captured stills in step with the pose set each frame.
