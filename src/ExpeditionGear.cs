@@ -93,7 +93,7 @@ namespace BetterAngling
             if(IsOpen&&(!InventoryGui.IsVisible()||Menu.IsVisible()||(_openHold!=null&&!_openHold.Acquire(player))))Close();
             // A pending hold gives up after its 5-second window or when it can no longer be
             // operated. Until then it retries Acquire every frame.
-            if(_pendingHold!=null){if(Time.time>_holdWaitUntil||!_pendingHold.CanOperate(player)){ExpeditionAuthority.For(_pendingHold.gameObject).Release(player);_pendingHold=null;LobsterFishing.Say(player,"Fish hold is busy or out of reach.");}else if(_pendingHold.Acquire(player)){var htarget=_pendingHold;_pendingHold=null;OpenHold(player,htarget);}}
+            if(_pendingHold!=null){if(Time.time>_holdWaitUntil||!_pendingHold.CanOperate(player)){ExpeditionAuthority.For(_pendingHold.gameObject).Release(player);_pendingHold=null;LobsterFishing.Say(player,"Fish hold is busy or out of reach.");}else if(_pendingHold.Acquire(player)){var hold=_pendingHold;_pendingHold=null;OpenHold(player,hold);}}
             if(_pendingHook!=null){if(Time.time>_hookWaitUntil||_pendingHook.Data==null){ReleaseHook();LobsterFishing.Say(player,"Buoy is busy or out of reach.");}else if(_pendingHook.TryHook(player)){Hooked=_pendingHook;_pendingHook=null;BuoyMarkers.Track(player,Hooked);LobsterFishing.Say(player,"Buoy hooked. Hold Use to haul when ready.");}}
             // Buoy markers refresh every 2 seconds, not every frame.
             if(Time.time>=_markerAt&&ZNet.instance!=null){_markerAt=Time.time+2;BuoyMarkers.Refresh(player);}

@@ -11,13 +11,13 @@ namespace BetterAngling
   {
    // The model is built while inactive, far above play at y=5000, and moved to layer 31 (inactive
    // children included) before activation.
-   string repo=Path.GetDirectoryName(saves);var tank=new GameObject("Moby model review");tank.SetActive(false);tank.transform.position=new Vector3(0,5000,0);var v=tank.AddComponent<MarineVisual>();v.Species=2;v.Build();foreach(var t in tank.GetComponentsInChildren<Transform>(true))t.gameObject.layer=31;tank.SetActive(true);
+   string repo=Path.GetDirectoryName(saves);var model=new GameObject("Moby model review");model.SetActive(false);model.transform.position=new Vector3(0,5000,0);var v=model.AddComponent<MarineVisual>();v.Species=2;v.Build();foreach(var t in model.GetComponentsInChildren<Transform>(true))t.gameObject.layer=31;model.SetActive(true);
    try{using(var cap=new SquidCapture(repo,true,true)){cap.StudioLighting(1.1f,.55f,.45f);
-    cap.Still("moby-model.png",tank.transform.position,new Vector3(52,24,36),36);cap.Still("moby-head.png",tank.transform.position+new Vector3(0,0,16),new Vector3(-25,9,20),13);
+    cap.Still("moby-model.png",model.transform.position,new Vector3(52,24,36),36);cap.Still("moby-head.png",model.transform.position+new Vector3(0,0,16),new Vector3(-25,9,20),13);
     var m=v.WhaleRig;var main=m.Root.Find("Massive wrinkled head and body").GetComponent<SkinnedMeshRenderer>();
     var spray=m.Root.Find("Left offset blowhole").GetComponent<SkinnedMeshRenderer>();var flukes=m.Root.Find("Broad notched flukes").GetComponent<SkinnedMeshRenderer>();
     var bakedMain=new Mesh();var bakedSpray=new Mesh();var bakedFluke=new Mesh();var sprayVerts=new List<Vector3>();
-    var texture=(Texture2D)main.sharedMaterial.mainTexture;var visualExport=new MobyRigExport(Path.Combine(repo,"editable-rig"),m,tank.transform.position);
+    var texture=(Texture2D)main.sharedMaterial.mainTexture;var visualExport=new MobyRigExport(Path.Combine(repo,"editable-rig"),m,model.transform.position);
     // Per-render matrix recalculation keeps captured stills in step with the pose set each frame.
     ValidateWeights(m);foreach(var r in m.Skeleton.Skins)r.forceMatrixRecalculationPerRender=true;File.WriteAllBytes(Path.Combine(repo,"moby-aged-skin.png"),texture.EncodeToPNG());
     float minPose=100,maxPose=-100,minTail=100,maxTail=-100,tailJoin=0,blowholeJoin=0;double maxCpu=0;var cpu=new System.Diagnostics.Stopwatch();float maxBoneError=0f,maxSkullError=0f,maxSkinError=0f;
@@ -25,7 +25,7 @@ namespace BetterAngling
     int MainIndex(float z){var p=WhaleShape.BodySurface(z,Mathf.PI/2);return Enumerable.Range(0,bindVertices.Length).OrderBy(k=>(bindVertices[k]-p).sqrMagnitude).First();}
     // 38 seconds at 30 fps gives 1140 frames. Turn target: 0° before 4 s, 140° until 10 s, then
     // -45°.
-    int dorsal=MainIndex(3.5f),jaw=MainIndex(2.05f);float minHeading=float.PositiveInfinity,maxHeading=float.NegativeInfinity,heading=0,turnRate=0,turnAcceleration=0;Vector3 at=tank.transform.position;int frames=38*30;
+    int dorsal=MainIndex(3.5f),jaw=MainIndex(2.05f);float minHeading=float.PositiveInfinity,maxHeading=float.NegativeInfinity,heading=0,turnRate=0,turnAcceleration=0;Vector3 at=model.transform.position;int frames=38*30;
     for(int frameIndex=0;frameIndex<frames;frameIndex++){float second=frameIndex/30f;float targetTurn=second<4?0:second<10?140:second<16?-45:-45;
     turnRate=MobyRealmRules.TurnRate(Mathf.DeltaAngle(heading,targetTurn),turnRate,ref turnAcceleration,1/30f);heading+=turnRate/30f;
     // Blend is the seconds since the current attack segment began, or -10 outside attack windows.
@@ -34,7 +34,7 @@ namespace BetterAngling
     // over horizontal 20, so at age 0 it is -atan2(15,20) ≈ -36.9°.
     if(second>=31f && second<31f+MobyRealmRules.BreachDuration){float age=second-31f;rise=MobyRealmRules.BreachHeight(age)+3;pitch=-Mathf.Atan2(15f-9.81f*age,20)*Mathf.Rad2Deg;}
     // maxCpu holds a running total. The report divides it by frames to give a mean.
-    tank.transform.SetPositionAndRotation(at+Vector3.up*rise,Quaternion.Euler(pitch,heading,0));cpu.Restart();m.Animate(second,1/30f,attack,blend,swim,turnRate/32f,0,-10,0,-10);cpu.Stop();maxCpu+=cpu.Elapsed.TotalMilliseconds;
+    model.transform.SetPositionAndRotation(at+Vector3.up*rise,Quaternion.Euler(pitch,heading,0));cpu.Restart();m.Animate(second,1/30f,attack,blend,swim,turnRate/32f,0,-10,0,-10);cpu.Stop();maxCpu+=cpu.Elapsed.TotalMilliseconds;
     main.BakeMesh(bakedMain,true);spray.BakeMesh(bakedSpray,true);visualExport.Frame(second);
     // Every child bone must keep its rest distance to its parent.
     foreach(var b in m.Skeleton.Bones)if(b.Parent>=0)maxBoneError=Mathf.Max(maxBoneError,Mathf.Abs(Vector3.Distance(b.Position,m.Skeleton.Bones[b.Parent].Position)-Vector3.Distance(b.Rest,m.Skeleton.Bones[b.Parent].Rest)));
@@ -67,7 +67,7 @@ namespace BetterAngling
     if(bakedMain.vertexCount<6500||maxPose-minPose<.35f||maxTail-minTail<3||tailJoin>.005f||blowholeJoin>.005f||boardingDrift>.02f||maxBoneError>.001f||maxSkullError>.001f||maxSkinError>.005f||luminance>.62f||luminance<.20f)throw new Exception("Moby anatomy checks failed: "+log);
     // Baked meshes are freed only on a pass. The finally block always destroys the model.
     UnityEngine.Object.Destroy(bakedMain);UnityEngine.Object.Destroy(bakedSpray);UnityEngine.Object.Destroy(bakedFluke);Debug.Log("[MOBY ANATOMY PASS] "+log.Replace('\n',' '));
-   }}finally{UnityEngine.Object.Destroy(tank);}
+   }}finally{UnityEngine.Object.Destroy(model);}
   }
   /// <summary>
   /// Plays the same motion at 60 and 10 fps after 5 s of warm-up. It then samples five landmarks
