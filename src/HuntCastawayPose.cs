@@ -160,8 +160,7 @@ namespace BetterAngling
                 }
                 Transform Joint(HumanBodyBones id)
                 {
-                    var value = Bone(id);
-                    return value ?? throw new InvalidOperationException("Missing castaway joint " + id);
+                    return Bone(id) ?? throw new InvalidOperationException("Missing castaway joint " + id);
                 }
                 var leftArm = Joint(HumanBodyBones.LeftUpperArm);
                 var rightArm = Joint(HumanBodyBones.RightUpperArm);

@@ -120,13 +120,12 @@ public sealed class PursuitHull : MonoBehaviour
             // 1.2.
             body.AddTorque(Vector3.up * (load * Mathf.Clamp(turn * 0.04f, -1.25f, 1.25f)), ForceMode.Acceleration);
             float trim = (course.Stage == Pursuit.FinalTow ? 21f : 9f) * load;
-            float rad = 0.017453292f;
             float pitch = -Mathf.Asin(Mathf.Clamp(transform.forward.y, -1f, 1f)) * Mathf.Rad2Deg;
             Vector3 nose = transform.right;
             float spin = Vector3.Dot(body.angularVelocity, nose);
             // Asks for 2 degrees per second per degree of error, clamped to 15, then converted to
             // radians.
-            float wanted = Mathf.Clamp((trim - pitch) * 2f, -15f, 15f) * rad;
+            float wanted = Mathf.Clamp((trim - pitch) * 2f, -15f, 15f) * Mathf.Deg2Rad;
             float rate = course.Stage == Pursuit.FinalTow ? 6f : 1.6f;
             // Moves spin about the right axis toward the target, limited per step by rate and
             // load.

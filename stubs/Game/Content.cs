@@ -94,7 +94,7 @@ public sealed class VanillaContent
     void Details()
     {
         var holder = Holder.transform;
-        PieceTable Table(string name) { var t = Prefab(name, false).AddComponent<PieceTable>(); return t; }
+        PieceTable Table(string name) => Prefab(name, false).AddComponent<PieceTable>();
         PieceTable hammer = Table("_HammerPieceTable"), feaster = Table("_FeasterPieceTable");
         Shared("Hammer").m_buildPieces = hammer; Shared("Feaster").m_buildPieces = feaster;
         Shared("Hammer").m_skillType = Skills.SkillType.None;
