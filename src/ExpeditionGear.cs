@@ -67,16 +67,16 @@ namespace BetterAngling
         /// <summary>
         /// Matches by drop prefab name; items without a drop prefab never count.
         /// </summary>
-        internal static bool Has(Player player,string prefab)=>player!=null&&(player).GetInventory().GetAllItems().Any(i=>i.m_dropPrefab!=null&&(i.m_dropPrefab).name==prefab);
+        internal static bool Has(Player player,string prefab)=>player!=null&&player.GetInventory().GetAllItems().Any(i=>i.m_dropPrefab!=null&&i.m_dropPrefab.name==prefab);
         /// <summary>
         /// Using the hook while hooked or still waiting for access only releases it. True means the
         /// use was handled; false means nothing was hooked.
         /// </summary>
         internal bool UseHook(Player player){if(Hooked!=null||_pendingHook!=null){ReleaseHook();LobsterFishing.Say(player,"Boat hook released.");return true;}if(!Has(player,Hook)||BoatFishHold.Aboard(player)==null){LobsterFishing.Say(player,"Use the boat hook from aboard a boat.");return false;}
-            var forward=GameCamera.instance!=null?GameCamera.instance.transform.forward:((player)).transform.forward;
+            var forward=GameCamera.instance!=null?GameCamera.instance.transform.forward:player.transform.forward;
             // Candidates must be unredeemed, within HookReach of the player and inside the view
             // cone (dot above .55 is about 57° off centre). The nearest one wins.
-            var target=LobsterPot.All.Where(p=>p!=null&&p.Data!=null&&!p.Data.GetBool("BA_pot_redeemed")&&Vector3.Distance(((player)).transform.position,(p).transform.position)<=HookReach.Value&&Vector3.Dot(forward.normalized,((p).transform.position-((player)).GetEyePoint()).normalized)>.55f).OrderBy(p=>Vector3.Distance(((player)).transform.position,(p).transform.position)).FirstOrDefault();
+            var target=LobsterPot.All.Where(p=>p!=null&&p.Data!=null&&!p.Data.GetBool("BA_pot_redeemed")&&Vector3.Distance(player.transform.position,p.transform.position)<=HookReach.Value&&Vector3.Dot(forward.normalized,(p.transform.position-player.GetEyePoint()).normalized)>.55f).OrderBy(p=>Vector3.Distance(player.transform.position,p.transform.position)).FirstOrDefault();
             // When the buoy is taken, Update retries TryHook each frame for up to 5 seconds.
             if(target==null){LobsterFishing.Say(player,"Face an available pot buoy within "+HookReach.Value.ToString("F0")+"m.");return false;}if(!target.TryHook(player)){_pendingHook=target;_hookWaitUntil=Time.time+5;LobsterFishing.Say(player,"Requesting buoy access. Another crew member may be using it.");return true;}Hooked=target;BuoyMarkers.Track(player,target);LobsterFishing.Say(player,"Buoy hooked. Hold Use to haul when ready; Alternate Use releases the hook.");return true;}
         /// <summary>
@@ -183,12 +183,12 @@ namespace BetterAngling
     /// vanilla use, and the hook acts only if the item is still carried.
     /// </summary>
     [HarmonyPatch(typeof(Humanoid),"UseItem")] static class ExpeditionUsePatch{static bool Prefix(Humanoid __instance,ItemDrop.ItemData item){if((__instance)!=(Player.m_localPlayer)||(item!=null?(item.m_dropPrefab):null)==null)return true;var player=Player.m_localPlayer;if(FishHoldCatalog.IsKit(item)){var fishHold=BoatFishHold.Aboard(player);if(fishHold==null)LobsterFishing.Say(player,"Board a fishing boat to install a fish hold.");else fishHold.Install(player,item);return false;}
-        switch((item.m_dropPrefab).name){case ExpeditionGear.Hook:if(((player)).GetInventory().ContainsItem(item))ExpeditionGear.Instance.UseHook(player);return false;case ExpeditionGear.Journal:LobsterFishing.Say(player,"Right-click the catch journal in your inventory to read it.");return false;}return true;}}
+        switch(item.m_dropPrefab.name){case ExpeditionGear.Hook:if(player.GetInventory().ContainsItem(item))ExpeditionGear.Instance.UseHook(player);return false;case ExpeditionGear.Journal:LobsterFishing.Say(player,"Right-click the catch journal in your inventory to read it.");return false;}return true;}}
     /// <summary>
     /// Vanilla right-click is always suppressed for the journal. It opens only from the player's
     /// own inventory while no panel is open.
     /// </summary>
-    [HarmonyPatch(typeof(InventoryGui),"OnRightClickItem")] static class JournalReadPatch{static bool Prefix(InventoryGrid grid,ItemDrop.ItemData item){if((item!=null?(item.m_dropPrefab)?.name:null)!="BA_CatchJournal")return true;var player=Player.m_localPlayer;if(player!=null&&!((player)).IsDead()&&!((player)).IsTeleporting()){if(ExpeditionGear.Instance?.IsOpen==false&&grid.GetInventory()==((player)).GetInventory()&&((player)).GetInventory().ContainsItem(item))ExpeditionGear.Instance.OpenJournal(player);}return false;}}
+    [HarmonyPatch(typeof(InventoryGui),"OnRightClickItem")] static class JournalReadPatch{static bool Prefix(InventoryGrid grid,ItemDrop.ItemData item){if((item!=null?item.m_dropPrefab?.name:null)!="BA_CatchJournal")return true;var player=Player.m_localPlayer;if(player!=null&&!player.IsDead()&&!player.IsTeleporting()){if(ExpeditionGear.Instance?.IsOpen==false&&grid.GetInventory()==player.GetInventory()&&player.GetInventory().ContainsItem(item))ExpeditionGear.Instance.OpenJournal(player);}return false;}}
     /// <summary>
     /// Selecting, right-clicking and crafting in the inventory are ignored while a panel is open.
     /// </summary>

@@ -163,7 +163,7 @@ internal static class MarineSmoke
                         yaw=Mathf.Max(yaw,Mathf.Abs(fluke.y));
                         // Each of the 24 gaps between the 25 centres must stay 0.45833334 long
                         // within 0.0001, which is 11.0 in total.
-                        for(int s=1;s<25;s++)maxGap=Mathf.Max(maxGap,
+                        for(int s=1;s<WhaleSpine.Nodes;s++)maxGap=Mathf.Max(maxGap,
                             Mathf.Abs(Vector3.Distance(spine.Centers[s],spine.Centers[s-1])-
                             WhaleSpine.Step));
                     }
