@@ -267,9 +267,9 @@ namespace BetterAngling
         internal HuntVoyage Sailing(string key) => Ledger.Voyages.LastOrDefault(v => (v.Status == VoyageStatus.Sailing || v.Status == VoyageStatus.Admission) && v.Crew.Contains(key));
         internal string BeginVoyage(string captain, IEnumerable<string> crew, long user, uint ship, double seconds)
         {
-            // The captain needs the Harpoon clue and each sailor needs Warning. Failure returns null
-            // rather than throwing.
-            var keys = crew.ToList(); if (Clue(captain) < HuntClue.Harpoon || keys.Any(k => Clue(k) < HuntClue.Warning || Sailing(k) != null || Pending(k) != null) || Ledger.Voyages.Any(v => v.ShipUser == user && v.ShipId == ship && (v.Status == VoyageStatus.Sailing || v.Status == VoyageStatus.Admission))) return null;
+            // The captain needs the Harpoon clue and each sailor needs Warning. The crew holds the
+            // captain, at most 32 sailors and no repeats. Failure returns null rather than throwing.
+            var keys = crew.ToList(); if (!keys.Contains(captain) || keys.Count > 32 || keys.Distinct().Count() != keys.Count || Clue(captain) < HuntClue.Harpoon || keys.Any(k => Clue(k) < HuntClue.Warning || Sailing(k) != null || Pending(k) != null) || Ledger.Voyages.Any(v => v.ShipUser == user && v.ShipId == ship && (v.Status == VoyageStatus.Sailing || v.Status == VoyageStatus.Admission))) return null;
             var id = Guid.NewGuid().ToString("N"); Commit(l => l.Voyages.Add(new HuntVoyage { Id = id, Captain = captain, Crew = keys, ShipUser = user, ShipId = ship, SecondsPerDay = seconds, Stage = Pursuit.Sighting })); return id;
         }
         internal bool Sail(string id, double elapsed, bool allAboardAndAtSea)

@@ -111,6 +111,8 @@ public class RulesHuntTests
         Assert.False(state.Discover("a", HuntClue.Wreck)); // clues come one at a time
         foreach (var clue in new[] { HuntClue.Warning, HuntClue.Wreck, HuntClue.SpiritSpout, HuntClue.Prophecy, HuntClue.Harpoon }) Assert.True(state.Discover("a", clue));
         Assert.Null(state.BeginVoyage("b", new[] { "b" }, 1, 2, 120)); // b never met Ishmael
+        Assert.Null(state.BeginVoyage("a", new string[0], 1, 2, 120)); // the captain is not in the crew
+        Assert.Null(state.BeginVoyage("a", new[] { "a", "a" }, 1, 2, 120)); // a sailor is named twice
         string id = state.BeginVoyage("a", new[] { "a" }, 1, 2, 120);
         HuntVoyage V() => state.Voyage(id);
         Assert.False(state.Sail(id, 10, false)); // not all aboard at sea
